@@ -1,0 +1,40 @@
+#nullable enable
+
+#region Using Directives
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LannoDor.Client;
+using LannoDor.Client.Interfaces;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.Models.Search;
+
+#endregion
+
+namespace LannoDor.Core.Extensions
+{
+    /// <summary>
+    /// Filters items by a free-text query and casts the survivors to T, so every item must actually
+    /// be a T or the cast throws.
+    /// </summary>
+    public static class ISearchableItemExtensions
+    {
+        public static T[] FilterBySearchPatterns<T>(this IEnumerable<ISearchableItem> items,
+            string searchQuery)
+        {
+            // A null, empty or whitespace query matches everything, and Safe() also tolerates a
+            // null item sequence there.
+            if (String.IsNullOrWhiteSpace(searchQuery))
+            {
+                return items.Safe().Cast<T>().ToArray();
+            }
+
+            var searchPatterns = new SearchPatterns(searchQuery);
+
+            // An item is kept when any pattern matches any of its searchable strings.
+            return items.Where(searchableItem =>
+                searchPatterns.Any(pattern => searchableItem.SearchableText.Any(pattern.IsMatch))).Cast<T>().ToArray();
+        }
+    }
+}

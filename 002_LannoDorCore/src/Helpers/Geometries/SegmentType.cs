@@ -1,0 +1,11 @@
+namespace LannoDor.Core.Helpers.Geometries
+{
+	/// <summary>
+	/// Kinds of path segments.
+	/// </summary>
+	public enum SegmentType
+	{
+		Line,
+		Arc
+	}
+}

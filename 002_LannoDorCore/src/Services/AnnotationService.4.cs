@@ -1,0 +1,952 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reactive.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.PlatformConfiguration;
+using MvvmCross;
+using LannoDor.Client.Entities;
+using LannoDor.Client.Entities.Annotations;
+using LannoDor.Core.Constants;
+using LannoDor.Core.Extensions;
+using LannoDor.Core.Helpers;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.Services.Entities;
+using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Annotations;
+using LannoDor.Core.ViewModels.Projects;
+using LannoDor.Core.ViewModels.Viewer;
+using LannoDor.Core.Views.Viewer;
+using LannoDor.Core.Views.Viewer.Controls;
+using LannoDor.Database;
+using LannoDor.Logging;
+using LannoDor.Settings.Interfaces;
+using ProjectRole = LannoDor.Client.Entities.ProjectRole;
+using LannoDor.Core.NativeFeatures;
+using System.Reactive.Subjects;
+
+namespace LannoDor.Core.Services;
+
+public partial class AnnotationService : IAnnotationService
+{
+    private void ChangeAnnotationsToLayer(Guid layerId, IEnumerable<AnnotationViewModel> annotations)
+    {
+        // Annotations flagged CannotChangeLayer are skipped entirely and get no change record.
+        foreach (var annotation in annotations.Where(a => !a.CannotChangeLayer))
+        {
+            // An annotation keeps only one change record, holding the layer it had before its
+            // first move, however many moves follow.
+            var annotationLayerChange = _annotationLayerChanges.FirstOrDefault(x => x.AnnotationId == annotation.Id);
+            if (annotationLayerChange != null)
+            {
+                // Moving back to the recorded original layer cancels the change, so round trips
+                // leave no pending move behind.
+                if (annotationLayerChange.OriginalLayerId == layerId)
+                {
+                    _annotationLayerChanges.Remove(annotationLayerChange);
+                }
+            }
+            else
+            {
+                // The first move records the current layer as the original; this must run before
+                // LayerId is overwritten below.
+                _annotationLayerChanges.Add(new AnnotationLayerChange
+                {
+                    AnnotationId = annotation.Id,
+                    OriginalLayerId = annotation.LayerId
+                });
+            }
+
+            annotation.LayerId = layerId;
+        }
+    }
+
+    private Task<IDatabaseConnection> GetUserDb()
+    {
+        return _db.GetUserDatabase(_accountService.Account, true);
+    }
+
+    public async Task<IEnumerable<Layer>> GetConnectedLayers(Guid connectedLayerId, Guid? folderLayerId = null)
+    {
+        var userDb = await GetUserDb();
+        var layerRepo = await userDb.GetRepository<Layer>();
+        List<Layer> layers;
+
+        if (folderLayerId.HasValue)
+        {
+            // When a folder layer id is given, layers connected to either the page layer or the
+            // folder layer are returned in one list.
+            layers = await layerRepo.List(x =>
+                x.ConnectedWithLayerId == connectedLayerId || x.ConnectedWithFolderLayerId == folderLayerId);
+        }
+        else
+        {
+            layers = await layerRepo.List(x => x.ConnectedWithLayerId == connectedLayerId);
+        }
+
+        return layers;
+    }
+
+    public async Task<IEnumerable<Layer>> GetVisibleLayers(bool allPages = false)
+    {
+        // A layer counts as visible only if it and every one of its annotations are visible. A
+        // layer with no annotations passes the All check.
+        var layers = AllLayers
+            .Where(l => l.Layer != null && l.IsVisible && l.Annotations.All(a => a.IsVisible))
+            .Select(l => l.Layer.ToLayer());
+
+        if (!allPages)
+        {
+            return layers;
+        }
+
+        // Every visible layer triggers its own connected-layer query, and all of them run at once
+        // through Task.WhenAll. The results are flattened, so one layer reached from two visible
+        // layers shows up twice.
+        var layerTasks = layers.Select(layer => GetConnectedLayers(layer.ConnectedWithLayerId));
+        var connectedLayersForAllPages = await Task.WhenAll(layerTasks);
+        return connectedLayersForAllPages.SelectMany(pageLayers => pageLayers);
+    }
+
+    public IEnumerable<AnnotationViewModel> GetVisibleIssues()
+    {
+        // Issues come from the public default layers plus any of the user's own layers flagged as
+        // public default; private default layers are never searched.
+        return MyLayers.Where(l => l.IsPublicDefault)
+            .Concat(PublicDefaultLayers)
+            .SelectMany(l => l.Annotations)
+            .Where(a => a.IsIssue && a.IsVisible);
+    }
+
+    public async Task<AnnotationViewModel> FindIssueAnnotation(Document document, Guid issueId)
+    {
+        var issueAnnotation = FindIssueAnnotationFromLayers(document, issueId);
+        if (issueAnnotation != null)
+        {
+            return issueAnnotation;
+        }
+
+        // If the issue is not in the layers already loaded, the document is synced and then the
+        // repository is searched. The call can still return null after the sync.
+        await SyncDown(document.Id);
+        return await FindIssueAnnotationFromRepo(document, issueId);
+    }
+
+    private AnnotationViewModel? FindIssueAnnotationFromLayers(Document document, Guid issueId)
+    {
+        // Only File annotations are searched. The first one whose issue label matches is wrapped
+        // in a new view model, separate from the one held in the layer.
+        var annotation = AllLayers
+            .SelectMany(layer => layer.Annotations.Where(annotation => annotation.AnnotationType == AnnotationType.File))
+            .FirstOrDefault(annotation => annotation.IssueLabel.IssueId == issueId);
+
+        return annotation == null ? null : new AnnotationViewModel(annotation, document, _accountService.Account.Id);
+    }
+
+    public async Task<AnnotationViewModel> FindIssueAnnotation(Guid issueId)
+    {
+        var issueAnnotation = await _documentService.FindIssueAnnotation(issueId);
+        if (issueAnnotation != null)
+        {
+            return issueAnnotation;
+        }
+
+        return null;
+    }
+
+    private async Task<AnnotationViewModel?> FindIssueAnnotationFromRepo(Document document, Guid issueId)
+    {
+        var documentViewerViewModel = Mvx.IoCProvider.Resolve<DocumentViewerViewModel>();
+        // Layers are loaded for page 1 with sync enabled, with no previous selection, and with no
+        // hidden connected layers.
+        var layers = await GetLayersForDocument(document, 1, documentViewerViewModel.ProjectRole, false, null, null, [], null, null);
+        var annotation = layers
+            .SelectMany(layer => layer.Annotations.Where(annotation => annotation.AnnotationType == AnnotationType.File))
+            .FirstOrDefault(annotation => annotation.IssueLabel.IssueId == issueId);
+
+        return annotation == null ? null : new AnnotationViewModel(annotation, document, _accountService.Account.Id);
+    }
+
+    private async Task<IEnumerable<LayerViewModel>> GetLayersForDocument(
+        Document document,
+        int page,
+        ProjectRole projectRole,
+        bool skipSync,
+        Guid? previouslySelectedLayerConnectedWithId,
+        Guid? previouslySelectedFolderLayerId,
+        Guid[] hiddenConnectedLayerIds,
+        LayerViewModel previousPrivateDefaultLayer,
+        LayerViewModel previousPublicDefaultLayer)
+    {
+        // Default layer ids for every page are gathered first. Missing page layers are created by
+        // the call itself, so the list has one id per page.
+        var privateDefaultLayerIds = await GetAllPagesDefaultLayerIds(true);
+        var publicDefaultLayerIds = await GetAllPagesDefaultLayerIds(false);
+
+        var layerIds = privateDefaultLayerIds.Concat(publicDefaultLayerIds);
+
+        // A connected layer chosen on an earlier page pulls in its counterparts on every page, so
+        // the selection carries over when the page changes.
+        if (previouslySelectedLayerConnectedWithId is { } connectedLayerId)
+        {
+            var connectedLayerIds = await GetAllPagesConnectedLayerIds(connectedLayerId);
+            layerIds = layerIds.Concat(connectedLayerIds);
+        }
+
+        var folderDocumentReferences = Array.Empty<DocumentLayerReference>();
+        // Folder-wide default layers are added only when the viewer shows a folder document.
+        if (DocumentViewerViewModel != null && DocumentViewerViewModel.ViewLayout.IsFolderDocument)
+        {
+            var privateFolderDocumentReferences = await GetAllFolderDocumentsDefaultLayerReferences(true);
+            var publicFolderDocumentReferences = await GetAllFolderDocumentsDefaultLayerReferences(false);
+
+            folderDocumentReferences = folderDocumentReferences.Concat(privateFolderDocumentReferences).Concat(publicFolderDocumentReferences).ToArray();
+        }
+
+        if (previouslySelectedFolderLayerId is { } folderLayerId)
+        {
+            var folderDocumentConnectedLayerReferences = await GetAllFolderDocumentsConnectedLayerReferences(folderLayerId);
+            folderDocumentReferences = folderDocumentReferences.Concat(folderDocumentConnectedLayerReferences).ToArray();
+        }
+
+        var layersWithAnnotations = new List<Layer>();
+        var layerViewModels = new List<LayerViewModel>();
+        var analysisRepo = Analysis.Current;
+
+        var userDb = await GetUserDb();
+        var layerRepo = await userDb.GetRepository<Layer>();
+        var annotationRepo = await userDb.GetRepository<Annotation>();
+
+        // Only active layers whose ids were gathered above are loaded. Layers connected through a
+        // folder are found later through folderDocumentReferences.
+        var layersInDb = await layerRepo.List(x => layerIds.Contains(x.Id) && x.IsActive);
+
+        // A selected folder layer is created here if it is missing. This happens when viewing a
+        // folder, or when the document sits directly in that folder.
+        if (previouslySelectedFolderLayerId is { } selectedFolderLayerId && ((DocumentViewerViewModel?.ViewLayout.IsFolderDocument ?? false) || (document.ParentFolderId != null && document.ParentFolderId == selectedFolderLayerId)))
+        {
+            var layer = layersInDb.FirstOrDefault(x => x.Id == selectedFolderLayerId);
+            // This appends to the lazy layerIds query, so the folder layer also passes the filter
+            // in the annotation loop below.
+            layerIds = layerIds.Concat([selectedFolderLayerId]);
+            if (layer == null)
+            {
+                var annotation = new Annotation
+                {
+                    DocumentId = document.Id,
+                    LayerId = selectedFolderLayerId,
+                    OwnerId = _accountService.Account.Id,
+                    CreatedDate = DateTime.UtcNow,
+                    IsIssue = true,
+                    IssueState = IssueState.Open,
+                    IsDirty = true
+                };
+
+                // The placeholder annotation is saved before the layer, and both are marked dirty
+                // so the next sync uploads them.
+                await annotationRepo.SaveItem(annotation);
+
+                layer = new Layer(_accountService.Account, document, true)
+                {
+                    Id = selectedFolderLayerId,
+                    ConnectedWithFolderLayerId = selectedFolderLayerId,
+                };
+                layer.IsDirty = true;
+                // The new layer is also added to layersInDb, so the following steps treat it as if
+                // it came from the database.
+                await layerRepo.SaveItem(layer);
+                layersInDb.Add(layer);
+            }
+        }
+
+        // Sync runs before the default layers are connected, so that step works on synced rows.
+        await skipSync.IsFalseAsync(async () => await SyncLayersForDocumentWithoutContent(document, userDb, layerRepo, layersInDb));
+
+        // Private and public default layers are connected in turn. Either may add a layer to
+        // layersInDb or update one in the database.
+        await ConnectDefaultLayer(skipSync, layersInDb, layerRepo, previousPrivateDefaultLayer,
+            l => l.IsPrivateDefault && l.DocumentId == document.Id, true);
+
+        await ConnectDefaultLayer(skipSync, layersInDb, layerRepo, previousPublicDefaultLayer,
+            l => l.IsPublicDefault && l.DocumentId == document.Id, false);
+
+        foreach (var layer in layersInDb.Where(x => layerIds.Contains(x.Id)))
+        {
+            var docSource = document;
+            // When a layer is connected to a folder annotations layer and names a document, that
+            // document is used as the source for its annotations. The current document is the
+            // fallback if the lookup finds nothing.
+            if ((layersInDb.FirstOrDefault(x => x.Id == layer.ConnectedWithLayerId)?.IsFolderAnnotationsLayer ?? false) && layer.ConnectedWithDocumentId != null)
+            {
+                var linkedDoc = await userDb.GetRepository<Document>();
+                var linkedVersionCollection = await linkedDoc.List(x => x.Id == layer.ConnectedWithDocumentId);
+                var linkedVersion = linkedVersionCollection.FirstOrDefault();
+                if (linkedVersion != null)
+                {
+                    docSource = linkedVersion;
+                }
+            }
+            await GetLayerAnnotations(layer, docSource, annotationRepo, hiddenConnectedLayerIds, skipSync, page, layersWithAnnotations);
+        }
+
+        // Layers from other documents in the folder load their annotations against their own
+        // documents, not the open one.
+        foreach (var reference in folderDocumentReferences)
+        {
+            var layer = layersInDb.FirstOrDefault(x => x.Id == reference.LayerId);
+            if (layer != null)
+            {
+                await GetLayerAnnotations(layer, reference.Document, annotationRepo, hiddenConnectedLayerIds, skipSync, page, layersWithAnnotations);
+            }
+        }
+
+        // This must run after all annotations are loaded and before the view models are built,
+        // because it works on layersWithAnnotations.
+        LayerService.ConnectToDefaultControlValues(layersWithAnnotations, previouslySelectedLayerConnectedWithId, previouslySelectedFolderLayerId);
+
+        foreach (var layer in layersWithAnnotations)
+        {
+            var docSource = document;
+            // A folder layer that belongs to another document gets that document's source,
+            // resolved from the recent-project cache or from the selected project.
+            if (folderDocumentReferences.FirstOrDefault(x => x.LayerId == layer.Id)?.Document is { } annotatedDocument && annotatedDocument.Id != document.Id)
+            {
+                var docKvp = MyProjectsViewModel.IsViewingRecent ? new KeyValuePair<Guid, string>(annotatedDocument.ProjectId, Mvx.IoCProvider.Resolve<ProjectService>().CachedFolders[annotatedDocument.ProjectId].Name) : Mvx.IoCProvider.Resolve<MyProjectsViewModel>().SelectedProjectKvp;
+                annotatedDocument.DocumentSource = DocumentSourceHelper.FromDocumentSource((Entities.Enums.DocumentSource)annotatedDocument.ConvertedDocumentSource, docKvp.Key, docKvp.Value);
+                docSource = annotatedDocument;
+            }
+            else
+            {
+                layer.Document = document;
+            }
+
+            var analysisAnnotationsInLayer = analysisRepo.GetAnalysisAnnotationsInLayer(layer.Id);
+            var isCurrentUserLayerOwner = layer.OwnerId == _accountService.Account.Id;
+            var isMarkupSharingEnabled = _accountService.Account.AreMarkupsShared;
+
+            var projectDisablePublicDefaultLayer = _projectDisablePublicDefaultLayer;
+            // When the project disables public default layers, a visible public default layer is
+            // hidden and saved, its analysis annotations are dropped, and it is left out of the
+            // result.
+            if (projectDisablePublicDefaultLayer && layer.IsPublicDefault && layer.IsVisible)
+            {
+                layer.IsVisible = false;
+                layer.IsDirty = true;
+                await layerRepo.SaveItem(layer);
+                Analysis.Current.RemoveAnalysisAnnotationsFromLayer(layer.Id);
+                continue;
+            }
+
+            var layerViewModel = new LayerViewModel(layer, projectRole, Mvx.IoCProvider.Resolve<ServerConfiguration>().MinimumPrintingRole, projectDisablePublicDefaultLayer, isMarkupSharingEnabled, isCurrentUserLayerOwner);
+            await layerViewModel.Initialize();
+
+            foreach (var annotation in layer.Annotations)
+            {
+                var isCurrentUserAnnotationOwner = annotation.OwnerId == _accountService.Account.Id;
+                // Analysis annotations attach to the annotation whose id matches their
+                // InitialAnnotationId. The same matching is done for each reply.
+                var annotationViewModel = new AnnotationViewModel(
+                    annotation,
+                    docSource,
+                    _accountService.Account.Id,
+                    [.. analysisAnnotationsInLayer.Where(x => x.InitialAnnotationId == annotation.Id).Select(x => new AnalysisAnnotationViewModel(annotation, x, _accountService.Account.Id, isMarkupSharingEnabled, isCurrentUserAnnotationOwner))],
+                    isCurrentUserAnnotationOwner,
+                    isMarkupSharingEnabled);
+                await layerViewModel.Annotations.Add(annotationViewModel);
+                UpdateCanChangeLayerProperty();
+
+                foreach (var reply in annotation.Replies)
+                {
+                    var isCurrentUserReplyOwner = reply.OwnerId == _accountService.Account.Id;
+                    var replyAnnotationViewModel = new AnnotationViewModel(
+                        reply,
+                        docSource,
+                        _accountService.Account.Id,
+                        [.. analysisAnnotationsInLayer.Where(x => x.InitialAnnotationId == reply.Id).Select(x => new AnalysisAnnotationViewModel(reply, x, _accountService.Account.Id, isMarkupSharingEnabled, isCurrentUserReplyOwner))],
+                        isCurrentUserReplyOwner,
+                        isMarkupSharingEnabled);
+                    annotationViewModel.Replies.Add(replyAnnotationViewModel);
+                }
+            }
+
+            // Once a layer is reloaded from storage, any move still pending for it is discarded.
+            RemoveAnnotationLayerChange(layer.Id);
+            layerViewModels.Add(layerViewModel);
+        }
+
+        // The default layers from the previous page are kept if this page produced none, so a
+        // default layer stays available.
+        if (previousPrivateDefaultLayer != null && layerViewModels.All(x => x.Layer.Id != previousPrivateDefaultLayer.Layer.Id))
+        {
+            layerViewModels.Add(previousPrivateDefaultLayer);
+        }
+
+        if (previousPublicDefaultLayer != null && layerViewModels.All(x => x.Layer.Id != previousPublicDefaultLayer.Layer.Id))
+        {
+            layerViewModels.Add(previousPublicDefaultLayer);
+        }
+
+        // A layer connected to a document outside the folder is pointed at the current version of
+        // that document. Layers with no connected document, or whose document is in the folder,
+        // are skipped.
+        foreach (var layer in layerViewModels)
+        {
+            if (layer.Layer.ConnectedWithDocumentId is not { } connectedDocumentId || folderDocumentReferences.Select(x => x.Document.Id).Contains(connectedDocumentId))
+            {
+                continue;
+            }
+
+            var linkedDocumentVersions = await _documentService.GetDocumentVersions(connectedDocumentId);
+            var linkedDocumentVersion = linkedDocumentVersions.FirstOrDefault(x => x.IsCurrent);
+            if (linkedDocumentVersion is not null)
+            {
+                layer.Layer.Document = linkedDocumentVersion;
+            }
+        }
+
+        return layerViewModels;
+    }
+
+    private async Task<IEnumerable<Guid>> GetAllPagesDefaultLayerIds(bool isPrivateDefault)
+    {
+        var document = DocumentViewerViewModel?.DocumentItemViewModel?.Document;
+        // This returns an empty list unless the viewer shows the document this service was
+        // initialised with.
+        if (document == null || document.Id != _document.Id)
+        {
+            return [];
+        }
+
+        var userDb = await GetUserDb();
+        var layerRepo = await userDb.GetRepository<Layer>();
+
+        // A default layer must be exactly one kind: the private flag and the public flag are
+        // opposites, and only active rows count.
+        var layersInDb = await layerRepo.List(x => x.DocumentId == document.Id && x.IsPrivateDefault == isPrivateDefault && x.IsPublicDefault == !isPrivateDefault && x.IsActive);
+        var layerIds = layersInDb.Select(x => x.Id).ToList();
+
+        // When there are fewer layers than pages, pages 1 to PageCount with no layer get a new
+        // default layer. For example, with PageCount 3 and layers on page 1 only, pages 2 and 3
+        // are created, reusing the first layer's connected id.
+        if (document.PageCount > layerIds.Count)
+        {
+            var connectedLayerId = layersInDb.FirstOrDefault()?.ConnectedWithLayerId;
+            var pagesToAdd = Enumerable.Range(1, document.PageCount).Except(layersInDb.Select(x => x.Page));
+
+            foreach (var page in pagesToAdd)
+            {
+                var layer = CreateDefaultLayer(isPrivateDefault, page, connectedLayerId);
+                layerIds.Add(layer.Id);
+            }
+        }
+
+        return layerIds;
+    }
+
+    private async Task<IEnumerable<Guid>> GetAllPagesConnectedLayerIds(Guid connectedLayerId)
+    {
+        var userDb = await GetUserDb();
+        var layerRepo = await userDb.GetRepository<Layer>();
+        var layersInDb = await layerRepo.List(x => x.DocumentId == _document.Id
+                                                   && x.ConnectedWithLayerId == connectedLayerId && x.IsActive);
+        var layerIds = layersInDb.Select(x => x.Id);
+        return layerIds.ToList();
+    }
+
+    private async Task<IEnumerable<DocumentLayerReference>> GetAllFolderDocumentsDefaultLayerReferences(
+        bool isPrivateDefault)
+    {
+        var sourceDocument = DocumentViewerViewModel?.DocumentItemViewModel?.Document;
+        if (sourceDocument == null || sourceDocument.Id != _document.Id)
+        {
+            return [];
+        }
+
+        var folderDocuments = await _documentService.GetFolderDocuments(sourceDocument.ProjectId, sourceDocument.ParentFolderId);
+        var documentIds = folderDocuments.Select(d => d.Id).ToArray();
+
+        var userDb = await GetUserDb();
+        var layerRepo = await userDb.GetRepository<Layer>();
+
+        // For each folder document, only the current user's active page-1 default layer of the
+        // requested kind is used. A document without one gets a new default layer.
+        var layersInDb = await layerRepo.List(
+            ids: documentIds,
+            predicateBuild: ids => l => ids.Contains(l.DocumentId)
+                                        && l.IsPrivateDefault == isPrivateDefault
+                                        && l.IsPublicDefault == !isPrivateDefault
+                                        && l.Page == 1
+                                        && l.IsActive
+                                        && l.OwnerId == _accountService.Account.Id);
+
+        return folderDocuments
+            .Select(d =>
+            {
+                var layer = layersInDb.FirstOrDefault(l => l.DocumentId == d.Id) ??
+                            CreateDefaultLayer(isPrivateDefault, d, connectedLayerId: null);
+                return new DocumentLayerReference { Document = d, LayerId = layer.Id };
+            }).ToArray();
+    }
+
+    private async Task<IEnumerable<DocumentLayerReference>> GetAllFolderDocumentsConnectedLayerReferences(
+        Guid connectedLayerId)
+    {
+        var sourceDocument = DocumentViewerViewModel?.DocumentItemViewModel?.Document;
+        if (sourceDocument == null || sourceDocument.Id != _document.Id)
+        {
+            return [];
+        }
+
+        var folderDocuments = await _documentService.GetFolderDocuments(sourceDocument.ProjectId, sourceDocument.ParentFolderId);
+
+        var userDb = await GetUserDb();
+        var layerRepo = await userDb.GetRepository<Layer>();
+
+        // Connected folder layers are matched on page 1 only. Documents with no such layer are
+        // left out and not created.
+        var layersInDb = await layerRepo.List(l => l.ConnectedWithFolderLayerId == connectedLayerId
+                                    && l.Page == 1
+                                    && l.IsActive);
+
+        var documentReferences = new List<DocumentLayerReference>();
+        foreach (var document in folderDocuments)
+        {
+            var layer = layersInDb.FirstOrDefault(l => l.DocumentId == document.Id);
+            if (layer == null)
+            {
+                continue;
+            }
+
+            documentReferences.Add(new DocumentLayerReference
+            {
+                Document = document,
+                LayerId = layer.Id
+            });
+        }
+
+        return documentReferences;
+    }
+
+    private async Task ConnectDefaultLayer(bool skipSync, List<Layer> layersInDb,
+        IRepository<Layer> layerRepo, LayerViewModel previousDefaultLayer,
+        Func<Layer, bool> defaultLayerSelector, bool isPrivate)
+    {
+        var defaultLayer = layersInDb.FirstOrDefault(defaultLayerSelector);
+
+        // With sync skipped, a page that has no default layer gets a new one connected like the
+        // previous page's. The new layer is added to layersInDb, not saved here.
+        if (skipSync && previousDefaultLayer != null && defaultLayer == null)
+        {
+            /*
+             * page 1 has its default layer from older version of the app (with ConnectedWithLayerId == Guid.Empty),
+             * but page 2 has not, so we need to set the one from the previous views
+             */
+
+            var layer = CreateDefaultLayer(isPrivate, previousDefaultLayer.Layer.ConnectedWithLayerId, false);
+            // A default layer still connected to itself is re-pointed at the previous page's
+            // connected layer and saved as dirty.
+            layersInDb.Add(layer.Layer.ToLayer());
+        }
+        else if (defaultLayer != null && defaultLayer.Id == defaultLayer.ConnectedWithLayerId && previousDefaultLayer != null && defaultLayer.ConnectedWithLayerId != previousDefaultLayer.Layer.ConnectedWithLayerId)
+        {
+            /*
+             * if we had selected a layer connected with another layer and then go to another page where the default layer is already cached,
+             * we must connect to the same connected layer as the previous page and save it to db
+             */
+
+            defaultLayer.ConnectedWithLayerId = previousDefaultLayer.Layer.ConnectedWithLayerId;
+            defaultLayer.IsDirty = true;
+            await layerRepo.Update(defaultLayer);
+        }
+    }
+
+    public async Task InitializeForDocument(Document document, int page,
+        DocumentViewerViewModel viewModel, bool isFirstLaunch, bool preventSync, CancellationToken token)
+    {
+        var project = viewModel.Project;
+        // The page number is passed on as the page to load layers for.
+        var rootDocumentPath = page;
+        _projectDisablePublicDefaultLayer = project.DisablePublicDefaultLayer ?? false;
+
+        var analysisRepo = Analysis.Current;
+        var plansFolder = _db.PlansFolder;
+        var userId = _accountService.Account.Id;
+        var userDb = await GetUserDb();
+        var parentFolderId = document.ParentFolderId;
+
+        // The viewer is held by a weak reference, so this service does not keep a closed viewer
+        // alive.
+        WeakDocumentViewerViewModel = new WeakReference<DocumentViewerViewModel>(viewModel);
+
+        _document = document;
+
+        // Passing null takes the selection state from the layers loaded before, so it has to run
+        // before the new layers replace them.
+        var (previouslySelectedLayerConnectedWithId, previouslySelectedFolderLayerId, hiddenConnectedLayerIds, previousPrivateDefaultLayer, previousPublicDefaultLayer)
+            = ExtractInfoFromLayers(null);
+
+        ProjectHasUnreadAnnotations = document.HasUnreadAnnotations;
+
+        document.Path = _db.GetDocumentPath(document.Id);
+
+        var layers = await GetLayersForDocument(document, rootDocumentPath, project.Role, preventSync,
+            previouslySelectedLayerConnectedWithId, previouslySelectedFolderLayerId, hiddenConnectedLayerIds, previousPrivateDefaultLayer, previousPublicDefaultLayer);
+
+        if (isFirstLaunch)
+        {
+            var issues = GetVisibleIssues();
+            foreach (var issue in issues)
+            {
+                // On first launch, open issues are added to the issue list once each. Closed
+                // issues and ones already listed are skipped.
+                var issueAlreadyExists = IssuesViewModel.Issues.Any(iss => iss.AnnotationId == issue.Id);
+                if (issueAlreadyExists || issue.IssueLabel.State == IssueState.Closed)
+                {
+                    continue;
+                }
+
+                issue.IsHighlighted = issue.IsOpen;
+                IssuesViewModel.Issues.Add(issue);
+            }
+        }
+
+        var settingService = Mvx.IoCProvider.Resolve<ISettingService>();
+        if (settingService.GetIsAnnotationHidden(_accountService.Account.Email, project.Id))
+        {
+            await RunOnMainThread(() => { ProjectRoom.IsVisible = false; });
+        }
+
+        if (settingService.GetHasUnreadAnnotations(project.Id))
+        {
+            async Task MarkAllDocumentsRead()
+            {
+                await _documentService.MarkAllDocumentsRead(project);
+            }
+
+            // Marking documents read is started without awaiting it, so it does not hold up
+            // opening the document.
+            _ = MarkAllDocumentsRead();
+        }
+
+        // Any exception from dismissing the snackbar is caught and discarded, so it cannot stop
+        // the document from opening.
+        try
+        {
+            Snackbar?.Dismiss();
+        }
+        catch (Exception e)
+        {
+            _ = e;
+        }
+
+        // Cancellation is checked only here, after loading finishes and before the annotations are
+        // applied to the view.
+        token.ThrowIfCancellationRequested();
+
+        SetDocumentAnnotations(
+            document,
+            layers,
+            rootDocumentPath,
+            _document.PageCount,
+            isFirstLaunch,
+            document.IssueState == IssueState.Open
+            && Mvx.IoCProvider.Resolve<ILocationService>().AccountUserSetShowNearbyOpenIssues
+            && Mvx.IoCProvider.Resolve<ILocationService>().AccountUserIsLocationSharingEnabled);
+        // When the document reopens, only the issue count is refreshed; restoring saved drawings
+        // happens on first launch only.
+        if (!isFirstLaunch)
+        {
+            UpdateIssuesCount(userId);
+            return;
+        }
+
+        UpdateDefaultLayerForNotFirstTimeUsing(preventSync, layers);
+
+        var annotationRepo = await userDb.GetRepository<Annotation>();
+        var connectedDocumentIds = AllLayers.Where(x => x.Layer is not null && x.Layer.IsConnectedLayer && x.Layer.ConnectedWithDocumentId != null).Select(x => x.Layer!.ConnectedWithDocumentId!.Value).ToArray();
+        // Saved drawings by other users are gathered both for this document and for documents its
+        // connected layers point to.
+        var activeSavedDrawings = await annotationRepo.List(x =>
+            x.DocumentId == document.Id
+            && x.OwnerId != _accountService.Account.Id
+            && x.DrawingTool != null);
+
+        var activeSavedDrawingIds = activeSavedDrawings.Select(x => x.Id);
+        if (project.LocalId != null)
+        {
+            // Copying drawing files is started without awaiting it, and only for projects that
+            // have a local id.
+            _ = _db.CopyDrawingFilesFromProject(userDb, [.. activeSavedDrawingIds], project.LocalId);
+        }
+
+        var activeConnectedDocumentSavedDrawings = await annotationRepo.List(x =>
+            connectedDocumentIds.Contains((Guid)x.DocumentId!)
+            && x.OwnerId != _accountService.Account.Id
+            && x.DrawingTool != null);
+
+        var activeConnectedDocumentSavedDrawingIds = activeConnectedDocumentSavedDrawings.Select(x => x.Id);
+        if (project.LocalId != null)
+        {
+            _ = _db.CopyDrawingFilesFromProject(userDb, [.. activeConnectedDocumentSavedDrawingIds], project.LocalId);
+        }
+
+        activeSavedDrawings = [.. activeSavedDrawings, .. activeConnectedDocumentSavedDrawings];
+        activeSavedDrawingIds = [.. activeSavedDrawingIds, .. activeConnectedDocumentSavedDrawingIds];
+
+        MovingSystemAnnotationsToLocal([.. activeSavedDrawings]);
+        await _db.MoveAttributeSchemeFiles(plansFolder, userId, userDocument: document,
+            drawingsToSearchIn: [.. activeSavedDrawingIds], documentRootId: parentFolderId);
+
+        var layerRepo = await userDb.GetRepository<Layer>();
+        List<Layer> layersInDb = [];
+        if (connectedDocumentIds.Length > 0)
+        {
+            layersInDb = await layerRepo.List(x => connectedDocumentIds.Contains((Guid)x.ConnectedWithDocumentId!));
+        }
+
+        var activeSavedDrawingAnalysisAnnotationsGrouped =
+            (await analysisRepo.GetAnalysisAnnotationsByInitialIds(activeSavedDrawingIds, true)).GroupBy(x =>
+                x.InitialAnnotationId);
+        var activeSavedConnectedDocumentDrawingAnalysisAnnotationsGrouped =
+            (await analysisRepo.GetAnalysisAnnotationsByInitialIds(activeSavedDrawingIds, true)).GroupBy(x =>
+                x.InitialAnnotationId);
+        foreach (var layer in layers)
+        {
+            foreach (var annotationViewModel in layer.Annotations)
+            {
+                // Only annotation types numbered 15 or above, other than System, are matched
+                // against saved drawings.
+                if (!((int)annotationViewModel.AnnotationType < 15) && annotationViewModel.AnnotationType != AnnotationType.System)
+                {
+                    Layer linkedLayer = layersInDb.FirstOrDefault(x => x.Id == annotationViewModel.LayerId) ?? layer.Layer;
+                    var docSource = await _documentService.GetDocumentFromDocSourceItem(_db, userDb, user => user.Id == _accountService.Account.Id, linkedLayer.ConnectedWithDocumentId);
+
+                    var annotationDrawing =
+                        activeSavedDrawings.FirstOrDefault(x => x.Id == annotationViewModel.Id);
+                    var savedDrawing = SavedDrawings.FirstOrDefault(x => x.Id == annotationViewModel.Id);
+                    // If this user is not a participant and there is no local saved drawing, the
+                    // stored drawing is turned off and detached from its layer. The save is not
+                    // awaited.
+                    if (annotationDrawing != null && savedDrawing == null && project != null &&
+                        project.IsParticipant == false)
+                    {
+                        annotationDrawing.IsDrawingActive = false;
+                        annotationDrawing.ReferencedLayerId = null;
+                        annotationRepo.SaveItem(annotationDrawing);
+                    }
+                    else if (savedDrawing != null)
+                    {
+                        SetMyLayer(savedDrawing.Layer);
+                        UpdateSelectedMyLayer(savedDrawing.Layer);
+                        await SetSavedDrawingAsCurrent(savedDrawing, false, true);
+                        savedDrawing.DrawingColor = new DrawingColor(annotationViewModel.DrawingColor.Hex, 100);
+                        savedDrawing.AddText(annotationViewModel.TextValue,
+                            annotationViewModel.Rotation,
+                            new DrawingColor(annotationViewModel.TextBackgroundColor.Hex, annotationViewModel.TextBackgroundColor.Opacity),
+                            annotationViewModel.IsTextBold,
+                            new DrawingColor(annotationViewModel.TextColor.Hex, annotationViewModel.TextColor.Opacity),
+                            annotationViewModel.FontSize,
+                            annotationViewModel.FontFamily);
+                        // The replies are copied to a list first, because removing from the
+                        // collection while iterating over it would throw.
+                        foreach (var reply in annotationViewModel.Replies.ToList())
+                        {
+                            annotationViewModel.Replies.Remove(reply);
+                        }
+                        annotationViewModel.IsOutsidePage = isDrawingOutsidePage(savedDrawing);
+                        annotationDrawing.DrawingColor = savedDrawing.DrawingColor.Hex;
+                        annotationDrawing.ReferencedLayerId = layer.Layer.ConnectedWithLayerId;
+                        annotationDrawing.IsDrawingActive = annotationViewModel.IsActive;
+                        // Analysis annotations belong to another project's document only when the
+                        // layer's document is from a different project; otherwise the open
+                        // document is used.
+                        if (activeSavedDrawingAnalysisAnnotationsGrouped.Any())
+                        {
+                            var analysisAnnotations = activeSavedDrawingAnalysisAnnotationsGrouped.FirstOrDefault(x =>
+                                x.Key == annotationDrawing.Id)?.ToList();
+                            if (analysisAnnotations != null)
+                            {
+                                foreach (var analysisAnnotation in analysisAnnotations)
+                                {
+                                    AnalysisAnnotationViewModel analysisAnnotationViewModel =
+                                        new AnalysisAnnotationViewModel(annotationDrawing, analysisAnnotation,
+                                            _accountService.Account.Id);
+                                    annotationViewModel.AnalysisAnnotations.Add(analysisAnnotationViewModel);
+                                    if (layer.Layer.Document != null && layer.Layer.Document.ProjectId !=
+                                        _document.ProjectId && docSource != null)
+                                    {
+                                        docSource.AttributeScheme ??= _document.AttributeScheme;
+                                        analysisAnnotationViewModel.Document = docSource;
+                                    }
+                                    else
+                                    {
+                                        analysisAnnotationViewModel.Document = _document;
+                                    }
+                                }
+                            }
+                        }
+
+                        if (activeSavedConnectedDocumentDrawingAnalysisAnnotationsGrouped.Any())
+                        {
+                            var analysisAnnotations =
+                                activeSavedConnectedDocumentDrawingAnalysisAnnotationsGrouped.FirstOrDefault(x =>
+                                    x.Key == annotationDrawing.Id)?.ToList();
+                            if (analysisAnnotations != null)
+                            {
+                                foreach (var analysisAnnotation in analysisAnnotations)
+                                {
+                                    AnalysisAnnotationViewModel analysisAnnotationViewModel =
+                                        new AnalysisAnnotationViewModel(annotationDrawing, analysisAnnotation,
+                                            _accountService.Account.Id);
+                                    annotationViewModel.AnalysisAnnotations.Add(analysisAnnotationViewModel);
+                                    if (layer.Layer.Document != null && layer.Layer.Document.ProjectId !=
+                                        _document.ProjectId && docSource != null)
+                                    {
+                                        docSource.AttributeScheme ??= _document.AttributeScheme;
+                                        analysisAnnotationViewModel.Document = docSource;
+                                    }
+                                    else
+                                    {
+                                        analysisAnnotationViewModel.Document = _document;
+                                    }
+                                }
+                            }
+                        }
+
+                        // The handler is removed before it is added again, so restoring a drawing
+                        // more than once never doubles the subscription.
+                        savedDrawing.PropertyChanged -= onSavedDrawingPropertiesChanged;
+                        savedDrawing.PropertyChanged += onSavedDrawingPropertiesChanged;
+                        // Apply the annotation's shape type so shared drawings keep their correct form (line or circle).
+                        savedDrawing.DrawingTool.ShapeType = ViewHelper.DrawingShapeTypeFromAnnotationType(annotationViewModel.AnnotationType) ?? savedDrawing.DrawingTool.ShapeType;
+                        var touchDrawingContainer = DocumentViewerViewModel.View.ViewLayout.ViewContent<TouchDrawingContainer>();
+                        if (touchDrawingContainer is not null)
+                        {
+                            // An active drawing takes its size from the drawing surface. An
+                            // inactive one uses the annotation link view, with 0 when that view
+                            // has no graphics view.
+                            savedDrawing.DrawingTool.IsDrawingActive = savedDrawing.IsDrawingActive;
+                            if (savedDrawing.IsDrawingActive)
+                            {
+                                savedDrawing.DrawingTool.ScaleIndependentWidth = touchDrawingContainer.DrawingSurface.Width;
+                                savedDrawing.DrawingTool.ScaleIndependentHeight = touchDrawingContainer.DrawingSurface.Height;
+                                savedDrawing.DrawingTool.SetScale(touchDrawingContainer.Zoom);
+                            }
+                            else
+                            {
+                                var annotationViewLink = DocumentViewerViewModel.View.ViewLayout.ViewContent<AnnotationViewLink>();
+                                if (annotationViewLink is not null)
+                                {
+                                    savedDrawing.DrawingTool.ScaleIndependentWidth = annotationViewLink.LinkLayout.Element<ZoomableGraphicsView>()?.Width ?? 0;
+                                    savedDrawing.DrawingTool.ScaleIndependentHeight = annotationViewLink.LinkLayout.Element<ZoomableGraphicsView>()?.Height ?? 0;
+                                    savedDrawing.DrawingTool.SetScale(annotationViewLink.Zoom);
+                                }
+                            }
+
+                            touchDrawingContainer.Drawables.Add(savedDrawing.DrawingTool);
+                        }
+
+                        // A drawing belonging to the current project is made current, then removed
+                        // from the pending saved drawings.
+                        if (project != null && savedDrawing.Layer.AssociatedProjectId == project.Id)
+                        {
+                            await SetSavedDrawingAsCurrent(savedDrawing, false);
+                            RemoveSavedDrawing(savedDrawing);
+                        }
+                    }
+                }
+            }
+        }
+
+        UpdateSelectedMyLayerIfCurrentPageHasNoAnnotations();
+
+        UpdateCanChangeLayerProperty();
+        UpdateIssuesCount(userId);
+    }
+
+    private LayerViewModel[] UpdateLayersWithRemoteDefaultLayerAnnotationsIfNeeded(LayerViewModel[] remoteLayers,
+        Func<LayerViewModel, bool> defaultLayerSelector)
+    {
+        var localDefaultLayer = AllLayers.FirstOrDefault(x => defaultLayerSelector(x));
+        var remoteDefaultLayer = remoteLayers.FirstOrDefault(x => defaultLayerSelector(x));
+        var hasBothDefaultLayers = localDefaultLayer != null && remoteDefaultLayer != null;
+        // If either side has no default layer, the remote layers are returned unchanged.
+        if (!hasBothDefaultLayers)
+        {
+            return remoteLayers;
+        }
+
+        // Annotations in the remote default layer that are missing locally are merged into the
+        // local default layer by id. The remote default layer is then dropped, so the local
+        // instance stays.
+        var missingAnnotations = remoteDefaultLayer.Annotations
+            .Where(ra => localDefaultLayer.Annotations.All(la => la.Id != ra.Id))
+            .ToArray();
+        foreach (var annotation in missingAnnotations)
+        {
+            ((Collection<AnnotationViewModel>)localDefaultLayer.Annotations).Add(annotation);
+        }
+
+        return remoteLayers.Where(v => !defaultLayerSelector(v)).ToArray();
+    }
+
+    public LayerViewModel SelectedLayer
+    {
+        get
+        {
+            // Reading this property has a side effect: the annotation filter may be unselected.
+            UnselectAnnotationFilterIfNeeded(true);
+            var selectedLayer = AllLayers.FirstOrDefault(x => x.IsSelected);
+            if (selectedLayer != null)
+            {
+                return selectedLayer;
+            }
+
+            var privateDefaultLayerViewModel = GetPrivateDefault();
+            var publicDefaultLayerViewModel = GetPublicDefault();
+
+            // With nothing selected, the public default layer is used only when the project allows
+            // it, the account makes new markups public, and the user may change visibility.
+            // Otherwise the private default layer is used.
+            if (!_projectDisablePublicDefaultLayer && _accountService.Account.NewMarkupsArePublic &&
+                CanMakePublicOrPrivate)
+            {
+                return publicDefaultLayerViewModel;
+            }
+
+            return privateDefaultLayerViewModel;
+        }
+    }
+
+    public void EnableAnnotationChangeLayerMode(object originalView = null, bool publicLayersOnly = false)
+        => DocumentViewerViewModel.EnableAnnotationChangeLayerMode(originalView, publicLayersOnly);
+
+    public void EnableAnnotationChangeMeasureGroupMode() => DocumentViewerViewModel.EnableAnnotationChangeMeasureGroupMode();
+
+    #region Helpers
+
+    public IObservable<AnnotationLayerMove[]> ObserveLayerMovesSaved() => _layerMovesSavedSubject;
+
+    private WeakReference<DocumentViewerViewModel>? WeakDocumentViewerViewModel { get; set; }
+    private DocumentViewerViewModel DocumentViewerViewModel
+    {
+        get
+        {
+            if (WeakDocumentViewerViewModel is null)
+            {
+                return null;
+            }
+
+            // This returns null once the viewer has been collected or if it was never set, so
+            // callers must allow for null.
+            return WeakDocumentViewerViewModel.TryGetTarget(out var DocumentViewerViewModel) ? DocumentViewerViewModel : null;
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,12 @@
+namespace LannoDor.Core.Services.Entities
+{
+	/// <summary>
+	/// None means the offline selection passed validation.
+	/// </summary>
+	public enum OfflineValidationError
+	{
+		None,
+		NoDocuments,
+		NotEnoughDiskSpace
+	}
+}

@@ -1,0 +1,12 @@
+namespace LannoDor.Core.Services.IssueSyncQueue
+{
+    /// <summary>
+    /// Operation queued for sync.
+    /// </summary>
+    public enum ActionType
+    {
+        Create,
+        Update,
+        Delete,
+    }
+}

@@ -1,0 +1,22 @@
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using MvvmCross.Plugin.Messenger;
+using LannoDor.Client.Entities;
+using LannoDor.Core.Extensions;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.Messages;
+using LannoDor.Core.Resources;
+using LannoDor.Core.Services.Entities;
+using LannoDor.Core.Settings;
+using LannoDor.Core.ViewModels.Base;
+using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Database.EntityServices;
+using LannoDor.Settings;
+using static LannoDor.Client.Entities.ItemType;
+
+namespace LannoDor.Core.Services;
+
+public partial class ProjectBrowseService : IProjectBrowseService
+{
+}

@@ -1,0 +1,46 @@
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using LannoDor.Client.Entities;
+using LannoDor.Core.Extensions;
+using LannoDor.Core.Services.Entities;
+using LannoDor.Core.ViewModels.Browse;
+
+namespace LannoDor.Core.Services;
+
+public partial class ProjectBrowseService
+{
+    /// <summary>
+    /// Searches folder files on a background task, then applies the results with the search text
+    /// and project read before the search began.
+    /// </summary>
+    public async Task SearchAndFilterFiles(
+        SearchLocationSettings settings,
+        CancellationToken token,
+        Context context)
+    {
+        var searchQuery = await _searchQuery.Take(1);
+        var project = await _projectService.GetSimpleProject(context.ProjectId).ConfigureAwait(false);
+        
+        // The background search reports through this source; the Task.Run task is not awaited, so
+        // results come only from here.
+        var tcs = new TaskCompletionSource<SearchResult>();
+        Task.Run(() => SearchFolderFilesRecursive([0], ItemType.Folder, tcs, context, settings), token)
+            .FireAndForget();
+        await tcs.Task.ConfigureAwait(false);
+
+        // Checked after the search finishes, so a cancelled search never reaches
+        // SetFilesAndFolders.
+        token.ThrowIfCancellationRequested();
+
+        await SetFilesAndFolders(
+            tcs.Task.Result.Folders, 
+            tcs.Task.Result.Documents, 
+            project, 
+            searchQuery,
+            token, 
+            context);
+    }
+}

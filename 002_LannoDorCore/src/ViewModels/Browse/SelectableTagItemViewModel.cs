@@ -1,0 +1,10 @@
+namespace LannoDor.Core.ViewModels.Browse
+{
+    /// <summary>
+    /// Selectable row for a tag filter.
+    /// </summary>
+    public class SelectableTagItemViewModel : SelectableItemViewModel
+    {
+        public string TagName { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace LannoDor.Core.ViewModels
+{
+    /// <summary>
+    /// Kind of item a browse list starts from.
+    /// </summary>
+    public enum BrowseListSource
+    {
+        Document,
+        Folder,
+        Project
+    }
+}

@@ -1,0 +1,14 @@
+using LannoDor.Core.ViewModels.Browse;
+using System.Collections.Generic;
+
+namespace LannoDor.Core.ViewModels.Favorites
+{
+    /// <summary>
+    /// A named group of favourite items for grouped lists.
+    /// </summary>
+    public class GroupedFavoriteItemViewModel
+    {
+        public string Name { get; set; }
+        public List<FavoriteItemViewModel> FavoriteItems { get; set; }
+    }
+}
