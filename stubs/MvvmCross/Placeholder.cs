@@ -1,0 +1,2 @@
+// Replaces MvvmCross for this project; filled by the MvvmCross issue.
+namespace MvvmCross { }
