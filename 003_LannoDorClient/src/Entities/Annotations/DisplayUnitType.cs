@@ -1,0 +1,11 @@
+namespace LannoDor.Client.Entities.Annotations;
+
+public enum DisplayUnitType
+{
+    Inch,
+    MeasurementUnits,
+    Meter,
+    MeterSquared,
+    Mm,
+    Unknown,
+}

@@ -1,0 +1,11 @@
+namespace LannoDor.Client.Entities.Annotations;
+
+public enum HyperlinkInfoType
+{
+    Document,
+    DocumentExternalHyperlink,
+    Internal,
+    InternalHyperlink,
+    Url,
+    Website,
+}

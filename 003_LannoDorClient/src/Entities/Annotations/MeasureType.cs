@@ -1,0 +1,8 @@
+namespace LannoDor.Client.Entities.Annotations;
+
+public enum MeasureType
+{
+    Length,
+    Surface,
+    Volume,
+}

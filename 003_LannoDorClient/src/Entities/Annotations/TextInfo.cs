@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.Annotations;
+
+public class TextInfo
+{
+}

@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities;
+
+public class ChatSessionProject
+{
+}

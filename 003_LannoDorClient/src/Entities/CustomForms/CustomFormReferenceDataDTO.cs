@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.CustomForms;
+
+public class CustomFormReferenceDataDTO
+{
+}

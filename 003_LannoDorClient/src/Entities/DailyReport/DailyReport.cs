@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.DailyReport;
+
+public class DailyReport
+{
+}

@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Entities;
+
+public enum HyperlinkShape
+{
+    Rectangle,
+    Ellipse,
+}

@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.IssueTracking;
+
+public class IssueCustomValue
+{
+}

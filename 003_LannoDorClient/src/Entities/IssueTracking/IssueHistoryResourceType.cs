@@ -1,0 +1,10 @@
+namespace LannoDor.Client.Entities.IssueTracking;
+
+public enum IssueHistoryResourceType
+{
+    Alert,
+    Comment,
+    CustomField,
+    Flag,
+    Photo,
+}

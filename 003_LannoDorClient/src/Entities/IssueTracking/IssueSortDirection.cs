@@ -1,0 +1,8 @@
+namespace LannoDor.Client.Entities.IssueTracking;
+
+public enum IssueSortDirection
+{
+    ASC,
+    DESC,
+    Descending,
+}

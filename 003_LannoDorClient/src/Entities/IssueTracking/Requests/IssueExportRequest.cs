@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.IssueTracking.Requests;
+
+public class IssueExportRequest
+{
+}

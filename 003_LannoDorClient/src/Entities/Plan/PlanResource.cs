@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.Plan;
+
+public class PlanResource
+{
+}

@@ -1,0 +1,8 @@
+namespace LannoDor.Client.Entities.SmartPath;
+
+public enum Permission
+{
+    EDIT,
+    VIEW,
+    Write,
+}

@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.SmartPath;
+
+public class SmartPathAnnotation
+{
+}

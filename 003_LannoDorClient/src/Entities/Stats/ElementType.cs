@@ -1,0 +1,8 @@
+namespace LannoDor.Client.Entities.Stats;
+
+public enum ElementType
+{
+    Document,
+    Module,
+    Project,
+}

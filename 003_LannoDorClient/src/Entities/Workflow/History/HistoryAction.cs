@@ -1,0 +1,11 @@
+namespace LannoDor.Client.Entities.Workflow.History;
+
+public enum HistoryAction
+{
+    Added,
+    Created,
+    Edit,
+    Modified,
+    Removed,
+    Updated,
+}

@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.Workflow.History;
+
+public class WorkflowHistory
+{
+}

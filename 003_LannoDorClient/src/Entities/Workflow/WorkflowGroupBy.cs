@@ -1,0 +1,11 @@
+namespace LannoDor.Client.Entities.Workflow;
+
+public enum WorkflowGroupBy
+{
+    None,
+    CreatedBy,
+    Priority,
+    Status,
+    StatusCategoryAndStatus,
+    WorkflowStatus,
+}

@@ -1,0 +1,5 @@
+namespace LannoDor.Client.Entities.Workflow;
+
+public class WorkflowPhoto
+{
+}
