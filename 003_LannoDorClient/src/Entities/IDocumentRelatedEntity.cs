@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Entities
+{
+    public interface IDocumentRelatedEntity
+    {
+        System.Guid DocumentId { get; set; }
+    }
+}

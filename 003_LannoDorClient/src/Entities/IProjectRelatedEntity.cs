@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Entities
+{
+    public interface IProjectRelatedEntity
+    {
+        System.Guid ProjectId { get; set; }
+    }
+}

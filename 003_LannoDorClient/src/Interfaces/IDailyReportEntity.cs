@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Interfaces
+{
+    public interface IDailyReportEntity
+    {
+        System.Guid DailyReportId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Interfaces
+{
+    public interface IKeyEntity
+    {
+        System.Guid Id { get; set; }
+    }
+}

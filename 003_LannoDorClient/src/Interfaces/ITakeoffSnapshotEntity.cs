@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Interfaces
+{
+    public interface ITakeoffSnapshotEntity
+    {
+        System.Guid TakeoffSnapshotId { get; set; }
+    }
+}
