@@ -1,0 +1,10 @@
+namespace LannoDor.Client.Entities
+{
+    public enum FavoritePermission
+    {
+        Private,
+        Shared,
+        Public,
+        OnlyForPeople,
+    }
+}

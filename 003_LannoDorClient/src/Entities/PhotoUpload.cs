@@ -1,0 +1,6 @@
+namespace LannoDor.Client.Entities
+{
+    public class PhotoUpload
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace LannoDor.Client.Entities
+{
+    public enum ProjectStatusType
+    {
+        Active,
+        Archive,
+        Closed,
+        Deleted,
+    }
+}

@@ -1,0 +1,8 @@
+namespace LannoDor.Client.Entities
+{
+    public enum TemplateType
+    {
+        Organization,
+        Project,
+    }
+}
