@@ -1,5 +1,82 @@
+using LannoDor.Client.Entities.Annotations;
+using LannoDor.Client.Interfaces;
+using Newtonsoft.Json;
+using SQLite;
+
 namespace LannoDor.Client.Entities;
 
-public class Annotation
+/// <summary>
+/// One drawn annotation on a document page. Path holds its strokes as JSON, Data the type's own
+/// payload (photos, measure or count info) as JSON.
+/// </summary>
+public class Annotation : IKeyEntity, IDocumentRelatedEntity, ISynchronizableEntity, IActiveEntity
 {
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public Guid DocumentId { get; set; }
+
+    public Guid LayerId { get; set; }
+
+    public Guid? GroupId { get; set; }
+
+    public Guid OwnerId { get; set; }
+
+    public Guid? WorkflowId { get; set; }
+
+    public AnnotationType AnnotationType { get; set; }
+
+    public string Type { get; set; }
+
+    public int Page { get; set; }
+
+    public int PageIndex { get; set; }
+
+    public int Index { get; set; }
+
+    public int Color { get; set; }
+
+    public float Thickness { get; set; }
+
+    public float FontSize { get; set; }
+
+    public float Rotation { get; set; }
+
+    public float InitialScale { get; set; }
+
+    public bool ShowBorder { get; set; }
+
+    public int? LineStyle { get; set; }
+
+    public string Text { get; set; }
+
+    public string Path { get; set; }
+
+    public string Data { get; set; }
+
+    public string Source { get; set; }
+
+    public bool IsActive { get; set; }
+
+    public bool IsClosed { get; set; }
+
+    public bool IsDirty { get; set; }
+
+    public bool IsIssue { get; set; }
+
+    public IssueState IssueState { get; set; }
+
+    public bool IsOnLatestRevision { get; set; }
+
+    public DateTime CreatedDate { get; set; }
+
+    /// <summary>
+    /// The photos of a photo annotation, read from Data; none when Data is empty.
+    /// </summary>
+    public Photo[] DeserializePhotos()
+    {
+        return string.IsNullOrEmpty(Data) ? [] : JsonConvert.DeserializeObject<Photo[]>(Data) ?? [];
+    }
 }

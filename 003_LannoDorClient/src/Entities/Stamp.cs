@@ -2,4 +2,5 @@ namespace LannoDor.Client.Entities;
 
 public class Stamp
 {
+    public Guid Id { get; set; }
 }

@@ -2,4 +2,5 @@ namespace LannoDor.Client.Entities;
 
 public class UserStamp
 {
+    public Guid Id { get; set; }
 }

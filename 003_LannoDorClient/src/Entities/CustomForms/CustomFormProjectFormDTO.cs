@@ -2,4 +2,5 @@ namespace LannoDor.Client.Entities.CustomForms;
 
 public class CustomFormProjectFormDTO
 {
+    public Guid RootVersionId { get; set; }
 }

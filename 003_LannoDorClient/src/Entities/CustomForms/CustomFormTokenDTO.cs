@@ -2,4 +2,5 @@ namespace LannoDor.Client.Entities.CustomForms;
 
 public class CustomFormTokenDTO
 {
+    public string AccessToken { get; set; }
 }

@@ -1,5 +1,8 @@
+using LannoDor.Client.Interfaces;
+
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class DailyReportComment
+public class DailyReportComment : Shared.Comment, IDailyReportEntity
 {
+    public Guid DailyReportId { get; set; }
 }

@@ -1,5 +1,10 @@
+using LannoDor.Client.Interfaces;
+
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class DailyReportDocument
+public class DailyReportDocument : Shared.Document, IDailyReportEntity
 {
+    public Guid DailyReportId { get; set; }
+
+    public Guid ProjectDocumentId { get; set; }
 }

@@ -1,5 +1,12 @@
+using LannoDor.Client.Interfaces;
+
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class DailyReportHealthSafety
+public class DailyReportHealthSafety : Shared.Entity, IDailyReportEntity
 {
+    public Guid DailyReportId { get; set; }
+
+    public string Notes { get; set; }
+
+    public string Title { get; set; }
 }

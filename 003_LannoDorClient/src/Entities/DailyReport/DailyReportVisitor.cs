@@ -1,5 +1,16 @@
+using LannoDor.Client.Interfaces;
+
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class DailyReportVisitor
+public class DailyReportVisitor : Shared.Entity, IDailyReportEntity
 {
+    public DateTime? Arrival { get; set; }
+
+    public Guid DailyReportId { get; set; }
+
+    public DateTime? Departure { get; set; }
+
+    public string Name { get; set; }
+
+    public string Notes { get; set; }
 }

@@ -1,5 +1,8 @@
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class ProjectActivity
+public class ProjectActivity : Shared.Entity
 {
+    public DateTimeOffset? LastUsedDate { get; set; }
+
+    public string Name { get; set; }
 }

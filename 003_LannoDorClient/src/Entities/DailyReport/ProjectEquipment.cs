@@ -1,5 +1,8 @@
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class ProjectEquipment
+public class ProjectEquipment : Shared.Entity
 {
+    public DateTimeOffset? LastUsedDate { get; set; }
+
+    public string Name { get; set; }
 }

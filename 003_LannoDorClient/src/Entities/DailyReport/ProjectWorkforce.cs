@@ -1,5 +1,8 @@
 namespace LannoDor.Client.Entities.DailyReport;
 
-public class ProjectWorkforce
+public class ProjectWorkforce : Shared.Entity
 {
+    public DateTimeOffset? LastUsedDate { get; set; }
+
+    public string Name { get; set; }
 }

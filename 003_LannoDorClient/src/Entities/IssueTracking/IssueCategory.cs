@@ -1,5 +1,23 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueCategory
+/// <summary>
+/// A category of the project's issues; its acronym prefixes issue numbers.
+/// </summary>
+public class IssueCategory : IKeyEntity, IProjectRelatedEntity, IActiveEntity
 {
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public string Acronym { get; set; }
+
+    public string Title { get; set; }
+
+    public bool IsProhibited { get; set; }
+
+    public bool IsActive { get; set; }
 }

@@ -1,5 +1,25 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueComment
+/// <summary>
+/// A comment on an issue.
+/// </summary>
+public class IssueComment : IProjectRelatedEntity
 {
+    [PrimaryKey, AutoIncrement]
+    public int LocalId { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public Guid IssueId { get; set; }
+
+    public string Comment { get; set; }
+
+    public Guid CreatedBy { get; set; }
+
+    public DateTimeOffset Date { get; set; }
+
+    public bool IsSolution { get; set; }
 }

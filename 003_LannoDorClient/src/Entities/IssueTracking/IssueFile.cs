@@ -1,5 +1,15 @@
+using LannoDor.Client.Interfaces;
+
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueFile
+/// <summary>
+/// A file attached to an issue.
+/// </summary>
+public class IssueFile : Shared.File, IActiveEntity
 {
+    public bool IsActive { get; set; }
+
+    public Guid UploadedBy { get; set; }
+
+    public DateTimeOffset UploadedOn { get; set; }
 }

@@ -1,5 +1,19 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueLocation
+/// <summary>
+/// A location issues can be placed at.
+/// </summary>
+public class IssueLocation : IKeyEntity, IProjectRelatedEntity, IActiveEntity
 {
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public string Title { get; set; }
+
+    public bool IsActive { get; set; }
 }

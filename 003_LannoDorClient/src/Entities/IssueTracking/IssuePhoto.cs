@@ -1,5 +1,17 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssuePhoto
+/// <summary>
+/// A photo of an issue as stored locally.
+/// </summary>
+public class IssuePhoto : Photo, IProjectRelatedEntity
 {
+    [PrimaryKey]
+    public new Guid Id { get => base.Id; set => base.Id = value; }
+
+    public Guid ProjectId { get; set; }
+
+    public Guid IssueId { get; set; }
 }

@@ -1,5 +1,19 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueType
+/// <summary>
+/// An issue list (type) of the project.
+/// </summary>
+public class IssueType : IKeyEntity, IProjectRelatedEntity, IActiveEntity
 {
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public string Title { get; set; }
+
+    public bool IsActive { get; set; }
 }

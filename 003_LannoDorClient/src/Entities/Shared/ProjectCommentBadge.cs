@@ -4,7 +4,7 @@ public enum ProjectCommentBadge
 {
     None,
     Approved,
+    Rejected,
     HasNewComment,
     HasNewPrivateComment,
-    Rejected,
 }

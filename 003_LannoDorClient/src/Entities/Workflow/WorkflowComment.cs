@@ -1,5 +1,8 @@
+using LannoDor.Client.Interfaces;
+
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowComment
+public class WorkflowComment : Shared.Comment, IWorkflowEntity
 {
+    public Guid WorkflowId { get; set; }
 }

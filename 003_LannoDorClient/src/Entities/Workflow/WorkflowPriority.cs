@@ -1,5 +1,24 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowPriority
+public class WorkflowPriority : IKeyEntity, IProjectRelatedEntity
 {
+    public string BorderColor { get; set; }
+
+    public string Color { get; set; }
+
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public bool IsDefault { get; set; }
+
+    public string Name { get; set; }
+
+    public int Order { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public Guid ProjectWorkflowTypeId { get; set; }
 }

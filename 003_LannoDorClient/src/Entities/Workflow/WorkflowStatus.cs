@@ -1,5 +1,28 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowStatus
+public class WorkflowStatus : IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity
 {
+    public string BorderColor { get; set; }
+
+    public string Color { get; set; }
+
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public bool IsDirty { get; set; }
+
+    public string Name { get; set; }
+
+    public int Order { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public Guid ProjectWorkflowTypeId { get; set; }
+
+    public ProjectWorkflowStatusType Type { get; set; }
+
+    public Guid WorkflowId { get; set; }
 }

@@ -1,5 +1,7 @@
 namespace LannoDor.Client.Entities.Annotations;
 
-public class Measures
+public enum IssueState
 {
+    Open,
+    Closed,
 }

@@ -1,5 +1,0 @@
-namespace LannoDor.Client.Entities.Annotations;
-
-public class Expression
-{
-}

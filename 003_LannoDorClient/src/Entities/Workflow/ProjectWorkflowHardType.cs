@@ -1,0 +1,9 @@
+namespace LannoDor.Client.Entities.Workflow;
+
+public enum ProjectWorkflowHardType
+{
+    Undefined,
+    Standard,
+    Rfi,
+    Reviewers,
+}

@@ -1,5 +1,0 @@
-namespace LannoDor.Client.Entities.Workflow;
-
-public class WorkflowNotificationInstallationSetting
-{
-}
