@@ -3,7 +3,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowStatus : IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity
+public class WorkflowStatus : IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity, IDeletableEntity
 {
     public string BorderColor { get; set; }
 
@@ -19,6 +19,8 @@ public class WorkflowStatus : IKeyEntity, IProjectRelatedEntity, ISynchronizable
     public int Order { get; set; }
 
     public Guid ProjectId { get; set; }
+
+    public bool IsDeleted { get; set; }
 
     public Guid ProjectWorkflowTypeId { get; set; }
 

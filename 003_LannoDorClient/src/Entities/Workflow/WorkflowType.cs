@@ -3,7 +3,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowType : IKeyEntity, IProjectRelatedEntity
+public class WorkflowType : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
 {
     public DateTimeOffset DateCreated { get; set; }
 
@@ -23,6 +23,8 @@ public class WorkflowType : IKeyEntity, IProjectRelatedEntity
     public string Prefix { get; set; }
 
     public Guid ProjectId { get; set; }
+
+    public bool IsDeleted { get; set; }
 
     public ProjectWorkflowHardType Type { get; set; }
 }

@@ -1,0 +1,13 @@
+using LannoDor.Client.Entities.Sync;
+
+namespace LannoDor.Client.Entities.Workflow.Sync;
+
+/// <summary>
+/// One page of rows of T changed between two row versions.
+/// </summary>
+public class WorkflowEntitySync<T>
+{
+    public T[] Entities { get; set; }
+
+    public SyncPageMetadata Metadata { get; set; }
+}
