@@ -1,6 +1,21 @@
+using SQLite;
+
 namespace LannoDor.Client.Entities
 {
-    public class AttachmentUpload
+    /// <summary>
+    /// A file waiting to be uploaded to a project's storage.
+    /// </summary>
+    public class AttachmentUpload : IProjectRelatedEntity
     {
+        [PrimaryKey]
+        public Guid Id { get; set; }
+
+        public Guid ProjectId { get; set; }
+
+        public string Extension { get; set; }
+
+        public DateTimeOffset DateAdded { get; set; }
+
+        public int RetryCount { get; set; }
     }
 }

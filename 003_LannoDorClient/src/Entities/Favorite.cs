@@ -27,5 +27,10 @@ namespace LannoDor.Client.Entities
         public bool IsActive { get; set; }
 
         public bool IsDirty { get; set; }
+
+        public void ReplaceUsers(IEnumerable<Guid> users)
+        {
+            UserIds = string.Join(",", users ?? Enumerable.Empty<Guid>());
+        }
     }
 }

@@ -16,6 +16,7 @@ namespace LannoDor.Client.Entities
         Public_Read = PublicReadOnly,
         Public_Write = PublicWrite,
         SharedWith = Shared,
+        Public_Read_Write = PublicWrite,
         Public = PublicReadOnly,
     }
 }

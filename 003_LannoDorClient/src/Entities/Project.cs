@@ -8,6 +8,8 @@ namespace LannoDor.Client.Entities
 {
     public class Project : IKeyEntity, IActiveEntity
     {
+        private readonly JsonColumn<ProjectInfoSettings> _settings = new();
+
         [PrimaryKey]
         public Guid Id { get; set; }
 
@@ -51,7 +53,7 @@ namespace LannoDor.Client.Entities
         /// <summary>
         /// The project information settings, stored as JSON.
         /// </summary>
-        public string SettingsString { get; set; }
+        public string SettingsString { get => _settings.Json; set => _settings.Json = value; }
 
         [Ignore, JsonIgnore]
         public Uri StorageUri => string.IsNullOrEmpty(StorageUrl) ? null : new Uri(StorageUrl);
@@ -64,11 +66,7 @@ namespace LannoDor.Client.Entities
         }
 
         [Ignore]
-        public ProjectInfoSettings Settings
-        {
-            get => string.IsNullOrEmpty(SettingsString) ? null : JsonConvert.DeserializeObject<ProjectInfoSettings>(SettingsString);
-            set => SettingsString = value == null ? null : JsonConvert.SerializeObject(value);
-        }
+        public ProjectInfoSettings Settings { get => _settings.Value; set => _settings.Value = value; }
 
         /// <summary>
         /// Filled by the caller from the Timezone table (TimezoneId).

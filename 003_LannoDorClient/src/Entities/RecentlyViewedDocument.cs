@@ -1,6 +1,15 @@
+using SQLite;
+
 namespace LannoDor.Client.Entities
 {
-    public class RecentlyViewedDocument
+    public class RecentlyViewedDocument : IProjectRelatedEntity, IDocumentRelatedEntity
     {
+        [PrimaryKey]
+        public Guid DocumentId { get; set; }
+
+        [Indexed]
+        public Guid ProjectId { get; set; }
+
+        public DateTimeOffset DateViewed { get; set; }
     }
 }

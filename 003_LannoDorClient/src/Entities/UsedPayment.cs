@@ -1,6 +1,14 @@
 namespace LannoDor.Client.Entities
 {
-    public class UsedPayment
+    /// <summary>
+    /// How the user's organization pays for its subscription.
+    /// </summary>
+    public enum UsedPayment
     {
+        None,
+        Stripe,
+        Apple,
+        Google,
+        AppleStore = Apple,
     }
 }

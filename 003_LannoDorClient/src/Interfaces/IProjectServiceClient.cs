@@ -103,7 +103,7 @@ namespace LannoDor.Client.Interfaces
         /// <returns>The users.</returns>
         /// <param name="projectId">The Project for which to acquire the Users.</param>
         /// <param name="includeDisabled">If set to <c>true</c> include disabled users.</param>
-        Task<ServerResult<UserProject[]>> GetUsersForProject(System.Guid projectId, bool includeDisabled);
+        Task<ServerResult<UserProject[]>> GetUsersForProject(System.Guid projectId, bool includeDisabled = true);
 
         /// <summary>
         /// Disciplines take the same row-version triple as the other sync calls.

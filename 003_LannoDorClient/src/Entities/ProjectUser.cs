@@ -1,6 +1,0 @@
-namespace LannoDor.Client.Entities
-{
-    public class ProjectUser
-    {
-    }
-}

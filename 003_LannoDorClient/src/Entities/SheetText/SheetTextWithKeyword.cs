@@ -1,6 +1,0 @@
-namespace LannoDor.Client.Entities.SheetText
-{
-    public class SheetTextWithKeyword
-    {
-    }
-}
