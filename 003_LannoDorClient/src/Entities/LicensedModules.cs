@@ -1,3 +1,5 @@
+using LannoDor.Client.Interfaces;
+using Newtonsoft.Json;
 using SQLite;
 
 namespace LannoDor.Client.Entities
@@ -6,10 +8,16 @@ namespace LannoDor.Client.Entities
     /// The modules licensed for one project; the Organization* flags tell what the project's
     /// organization holds.
     /// </summary>
-    public class LicensedModules : IProjectRelatedEntity
+    public class LicensedModules : IKeyEntity, IProjectRelatedEntity
     {
         [PrimaryKey]
         public Guid ProjectId { get; set; }
+
+        /// <summary>
+        /// The row's key, which is the project id.
+        /// </summary>
+        [Ignore, JsonIgnore]
+        public Guid Id { get => ProjectId; set => ProjectId = value; }
 
         public bool DailyReport { get; set; }
 

@@ -1,3 +1,4 @@
+using LannoDor.Client.Interfaces;
 using SQLite;
 
 namespace LannoDor.Client.Entities
@@ -5,7 +6,7 @@ namespace LannoDor.Client.Entities
     /// <summary>
     /// One tag name on one document.
     /// </summary>
-    public class Tag : IProjectRelatedEntity, IDocumentRelatedEntity
+    public class Tag : IKeyEntity, IProjectRelatedEntity, IDocumentRelatedEntity
     {
         public Tag()
         {
@@ -13,14 +14,15 @@ namespace LannoDor.Client.Entities
 
         public Tag(Guid projectId, Guid? folderId, Guid documentId, string name)
         {
+            Id = Guid.NewGuid();
             ProjectId = projectId;
             FolderId = folderId;
             DocumentId = documentId;
             Name = name;
         }
 
-        [PrimaryKey, AutoIncrement]
-        public int Id { get; set; }
+        [PrimaryKey]
+        public Guid Id { get; set; }
 
         [Indexed]
         public Guid ProjectId { get; set; }
