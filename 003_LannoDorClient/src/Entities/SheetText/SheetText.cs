@@ -34,12 +34,14 @@ namespace LannoDor.Client.Entities.SheetText
         public string Text { get; set; }
 
         /// <summary>
-        /// The column the full-text index is fed from: the text itself.
+        /// The column the full-text index is fed from: the characters of Text, separated by spaces
+        /// ("beam" is stored as "b e a m"), so that a search for any run of characters, sent as the
+        /// phrase of its characters, finds it inside words too.
         /// </summary>
         public string FTSText
         {
-            get => Text;
-            set => Text ??= value;
+            get => Text == null ? null : string.Join(" ", Text.ToCharArray());
+            set => Text ??= value == null ? null : new string(value.Where((_, i) => i % 2 == 0).ToArray());
         }
     }
 
