@@ -47,7 +47,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             }
             // This publishes even when the location is missing from the local list, in which case
             // the message carries null.
-            _messenger.Publish(new IssueLocationUpdatedMessage(this, il), false);
+            _messenger.Publish(new IssueLocationUpdatedMessage(this, il));
             return true;
         }
 

@@ -26,7 +26,6 @@ using System.Reactive.Subjects;
 using Point = System.Drawing.Point;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.Visitor.Decorators;
-using MvvmCross.Logging;
 using LannoDor.Client.Models.Collections;
 using LannoDor.UiComponents.CoachMarks.Views;
 using CoachMarkItemViewModel = LannoDor.UiComponents.CoachMarks.ViewModels.CoachMarkItemViewModel;

@@ -15,7 +15,6 @@ using Diacritics.Extensions;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.Commands;
-using MvvmCross.Core;
 using MvvmCross.IoC;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;

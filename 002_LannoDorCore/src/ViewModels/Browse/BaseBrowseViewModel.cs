@@ -89,7 +89,7 @@ namespace ViewModels.Browse
         /// </summary>
         protected void CloseSideViews()
         {
-            _messenger.Publish(new CloseSideViewsMessage(this), false);
+            _messenger.Publish(new CloseSideViewsMessage(this));
         }
     }
 }

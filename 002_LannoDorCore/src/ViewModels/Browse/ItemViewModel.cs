@@ -1,4 +1,3 @@
-using MvvmCross.Core;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;

@@ -108,7 +108,7 @@ public abstract class BaseTextAccessoryViewModel : BaseViewModel, ITextAccessory
         // so a second message is not handled.
         _token = _messenger.Subscribe<CloseAllPopups>(_ =>
         {
-            _ = _messenger.Unsubscribe<CloseAllPopups>(_token!);
+            _messenger.Unsubscribe<CloseAllPopups>(_token!);
             Close(Context);
         });
     }

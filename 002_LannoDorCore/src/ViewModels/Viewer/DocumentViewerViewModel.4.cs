@@ -430,7 +430,7 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
         _selectedLayerChangedSubscription?.Dispose();
         // Choosing a layer for the annotation changes its LayerId, which ends the mode and saves
         // at once.
-        _selectedLayerChangedSubscription = annotation.WeakSubscribe(nameof(AnnotationViewModel.LayerId),
+        _selectedLayerChangedSubscription = annotation.WeakSubscribe<Guid>(nameof(AnnotationViewModel.LayerId),
             (_, _) => DisableAnnotationChangeLayerMode(true).FireAndForget());
     }
 

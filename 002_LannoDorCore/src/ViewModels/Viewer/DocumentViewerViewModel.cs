@@ -11,7 +11,6 @@ using MathNet.Numerics.LinearAlgebra.Double;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.Commands;
-using MvvmCross.Logging;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using MvvmCross.WeakSubscription;

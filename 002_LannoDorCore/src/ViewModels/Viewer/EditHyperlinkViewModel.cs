@@ -1,3 +1,5 @@
+using MvvmCross.Commands;
+using MvvmCross.Plugin.Messenger;
 using System.Reactive.Disposables;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services.Entities;

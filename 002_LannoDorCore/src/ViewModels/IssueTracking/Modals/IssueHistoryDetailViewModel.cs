@@ -1,3 +1,4 @@
+using MvvmCross;
 using System.Windows.Input;
 using Models.Navigation;
 using MvvmCross.Commands;

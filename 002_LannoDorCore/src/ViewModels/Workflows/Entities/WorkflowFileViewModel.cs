@@ -1,3 +1,6 @@
+using MvvmCross;
+using MvvmCross.Navigation;
+using MvvmCross.Plugin.Messenger;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Core.Services.Entities;
 using System.Windows.Input;

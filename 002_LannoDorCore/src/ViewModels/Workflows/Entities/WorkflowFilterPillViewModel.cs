@@ -1,3 +1,4 @@
+using MvvmCross;
 using MvvmCross.Plugin.Messenger;
 using LannoDor.Core.Messages.Workflow;
 using System.Windows.Input;

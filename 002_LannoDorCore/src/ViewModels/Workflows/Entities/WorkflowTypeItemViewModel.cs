@@ -1,3 +1,4 @@
+using MvvmCross;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Core.Services;
 

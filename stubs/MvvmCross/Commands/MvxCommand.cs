@@ -1,0 +1,60 @@
+// Replaces MvvmCross for this project: commands that run a delegate.
+using System;
+
+namespace MvvmCross.Commands
+{
+    public class MvxCommand : MvxCommandBase, IMvxCommand
+    {
+        private readonly Action _execute;
+        private readonly Func<bool> _canExecute;
+
+        public MvxCommand(Action execute, Func<bool> canExecute = null)
+        {
+            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _canExecute = canExecute;
+        }
+
+        public bool CanExecute(object parameter) => CanExecute();
+
+        public bool CanExecute() => _canExecute == null || _canExecute();
+
+        /// <summary>
+        /// Runs the action only while CanExecute allows it.
+        /// </summary>
+        public void Execute(object parameter)
+        {
+            if (CanExecute(parameter))
+                _execute();
+        }
+
+        public void Execute() => Execute(null);
+    }
+
+    public class MvxCommand<T> : MvxCommandBase, IMvxCommand<T>
+    {
+        private readonly Action<T> _execute;
+        private readonly Func<T, bool> _canExecute;
+
+        public MvxCommand(Action<T> execute, Func<T, bool> canExecute = null)
+        {
+            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _canExecute = canExecute;
+        }
+
+        bool System.Windows.Input.ICommand.CanExecute(object parameter) => CanExecute(ParameterAs<T>(parameter));
+
+        public bool CanExecute(T parameter) => _canExecute == null || _canExecute(parameter);
+
+        public bool CanExecute() => CanExecute(default(T));
+
+        void System.Windows.Input.ICommand.Execute(object parameter) => Execute(ParameterAs<T>(parameter));
+
+        public void Execute(T parameter)
+        {
+            if (CanExecute(parameter))
+                _execute(parameter);
+        }
+
+        public void Execute() => Execute(default(T));
+    }
+}

@@ -1,0 +1,26 @@
+// Replaces MvvmCross for this project: the IoC container's interface.
+using System;
+
+namespace MvvmCross.IoC
+{
+    public interface IMvxIoCProvider
+    {
+        bool CanResolve<T>() where T : class;
+        bool CanResolve(Type type);
+        T Resolve<T>() where T : class;
+        object Resolve(Type type);
+        bool TryResolve<T>(out T resolved) where T : class;
+        bool TryResolve(Type type, out object resolved);
+        T GetSingleton<T>() where T : class;
+        T IoCConstruct<T>() where T : class;
+        object IoCConstruct(Type type);
+        void RegisterSingleton<TInterface>(TInterface instance) where TInterface : class;
+        void RegisterSingleton<TInterface>(Func<TInterface> constructor) where TInterface : class;
+        void RegisterSingleton(Type type, object instance);
+        void LazyConstructAndRegisterSingleton<TInterface, TType>() where TInterface : class where TType : class, TInterface;
+        void LazyConstructAndRegisterSingleton<TInterface>(Func<TInterface> constructor) where TInterface : class;
+        void RegisterType<TInterface, TType>() where TInterface : class where TType : class, TInterface;
+        void RegisterType<TInterface>(Func<TInterface> constructor) where TInterface : class;
+        void RegisterType(Type interfaceType, Type implementationType);
+    }
+}

@@ -1,2 +1,0 @@
-// Replaces MvvmCross for this project; filled by the MvvmCross issue.
-namespace MvvmCross { }

@@ -1,0 +1,21 @@
+// Replaces MvvmCross for this project: where navigation hands what is to be shown. The host
+// implements it and registers it in the container (Mvx.IoCProvider.RegisterSingleton<IMvxViewPresenter>);
+// navigation resolves it on each call, so it may be registered at any time before the first one.
+using System.Threading.Tasks;
+using MvvmCross.ViewModels;
+
+namespace MvvmCross.Presenters
+{
+    public interface IMvxViewPresenter
+    {
+        /// <summary>
+        /// Shows a view for the request; navigation passes an MvxViewModelInstanceRequest that
+        /// carries the built view model. Navigation itself runs the view model's View* lifecycle.
+        /// </summary>
+        Task<bool> Show(MvxViewModelRequest request);
+
+        Task<bool> Close(IMvxViewModel viewModel);
+
+        Task<bool> ChangePresentation(MvxPresentationHint hint);
+    }
+}
