@@ -10,6 +10,12 @@ namespace MvvmCross.Navigation
     {
         Task<bool> Navigate(Type viewModelType, IMvxBundle presentationBundle = null, CancellationToken cancellationToken = default);
 
+        /// <summary>
+        /// Shows the view model that a request names, with the request's ParameterValues as its
+        /// parameters (the way presentation hints carry them).
+        /// </summary>
+        Task<bool> Navigate(MvxViewModelRequest request, IMvxBundle presentationBundle = null, CancellationToken cancellationToken = default);
+
         Task<bool> Navigate<TViewModel>(IMvxBundle presentationBundle = null, CancellationToken cancellationToken = default)
             where TViewModel : IMvxViewModel;
 

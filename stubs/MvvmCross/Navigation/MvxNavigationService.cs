@@ -25,8 +25,16 @@ namespace MvvmCross.Navigation
 
         public Task<bool> Navigate(Type viewModelType, IMvxBundle presentationBundle = null, CancellationToken cancellationToken = default)
         {
-            var request = new MvxViewModelRequest(viewModelType, null, presentationBundle?.Data);
-            var viewModel = Locator(request).Load(viewModelType, new MvxBundle(), null, new MvxNavigateEventArgs(viewModelType));
+            return Navigate(new MvxViewModelRequest(viewModelType), presentationBundle, cancellationToken);
+        }
+
+        /// <summary>
+        /// Builds the request's view model with its ParameterValues as the bundle (the legacy
+        /// way of passing parameters, as presentation hints carry them) and shows it.
+        /// </summary>
+        public Task<bool> Navigate(MvxViewModelRequest request, IMvxBundle presentationBundle = null, CancellationToken cancellationToken = default)
+        {
+            var viewModel = Locator(request).Load(request.ViewModelType, new MvxBundle(request.ParameterValues), null, new MvxNavigateEventArgs(request.ViewModelType));
             return Show(viewModel, presentationBundle, cancellationToken);
         }
 

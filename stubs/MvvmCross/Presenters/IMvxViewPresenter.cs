@@ -10,7 +10,10 @@ namespace MvvmCross.Presenters
     {
         /// <summary>
         /// Shows a view for the request; navigation passes an MvxViewModelInstanceRequest that
-        /// carries the built view model. Navigation itself runs the view model's View* lifecycle.
+        /// carries the built view model. Navigation itself runs the shown view model's View*
+        /// lifecycle (and, on Close, the closed one's); a presenter that covers or uncovers other
+        /// view models calls theirs. Hints that name a view model to show carry an
+        /// MvxViewModelRequest, which IMvxNavigationService.Navigate(request) builds and shows.
         /// </summary>
         Task<bool> Show(MvxViewModelRequest request);
 
