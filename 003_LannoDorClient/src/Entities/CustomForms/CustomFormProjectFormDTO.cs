@@ -1,0 +1,6 @@
+namespace LannoDor.Client.Entities.CustomForms;
+
+public class CustomFormProjectFormDTO
+{
+    public Guid RootVersionId { get; set; }
+}

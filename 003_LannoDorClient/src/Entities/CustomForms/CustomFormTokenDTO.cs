@@ -1,0 +1,6 @@
+namespace LannoDor.Client.Entities.CustomForms;
+
+public class CustomFormTokenDTO
+{
+    public string AccessToken { get; set; }
+}
