@@ -1,8 +1,12 @@
+using LannoDor.Client.Interfaces;
 using SQLite;
 
 namespace LannoDor.Client.Entities;
 
-public class Discipline
+/// <summary>
+/// A discipline (trade) of a project that workflows can be filed under.
+/// </summary>
+public class Discipline : IKeyEntity, IActiveEntity, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

@@ -2,20 +2,26 @@ using SQLite;
 
 namespace LannoDor.Client.Entities.CustomForms;
 
+/// <summary>
+/// A custom form of an organization, as its catalog lists it and as stored locally.
+/// </summary>
 public class CustomFormDTO
 {
-    public string Definition { get; set; }
-
-    public string Description { get; set; }
-
     [PrimaryKey]
-    public Guid Id { get; set; }
-
-    public string Name { get; set; }
+    public long Id { get; set; }
 
     public Guid OrganizationId { get; set; }
 
-    public Guid RootVersionId { get; set; }
+    public string Name { get; set; }
 
-    public string Version { get; set; }
+    public string Description { get; set; }
+
+    public int Version { get; set; }
+
+    public long RootVersionId { get; set; }
+
+    /// <summary>
+    /// The form's definition in the format the form renderer asks for; fetched separately.
+    /// </summary>
+    public string Definition { get; set; }
 }

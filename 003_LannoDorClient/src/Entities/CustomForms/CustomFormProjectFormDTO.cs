@@ -1,6 +1,9 @@
 namespace LannoDor.Client.Entities.CustomForms;
 
+/// <summary>
+/// A form assigned to a project, named by the root version of the form.
+/// </summary>
 public class CustomFormProjectFormDTO
 {
-    public Guid RootVersionId { get; set; }
+    public long RootVersionId { get; set; }
 }

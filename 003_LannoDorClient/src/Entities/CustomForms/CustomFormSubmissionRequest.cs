@@ -1,8 +1,6 @@
 namespace LannoDor.Client.Entities.CustomForms;
 
-public class CustomFormSubmissionRequest
-{
-    public string Fields { get; set; }
-
-    public string Files { get; set; }
-}
+/// <summary>
+/// A form submission as it is sent: its field values and its files.
+/// </summary>
+public record CustomFormSubmissionRequest(IReadOnlyList<KeyValuePair<string, string>> Fields, IReadOnlyList<CustomFormSubmissionRequestFile> Files);

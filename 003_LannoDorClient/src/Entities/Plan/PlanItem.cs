@@ -1,18 +1,35 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.Plan;
 
-public class PlanItem
+/// <summary>
+/// A row of a project's schedule: a group, a task or a milestone.
+/// </summary>
+public class PlanItem : IKeyEntity, IActiveEntity
 {
-    public string EndDay { get; set; }
+    [PrimaryKey]
+    public Guid Id { get; set; }
 
-    public bool IsActive { get; set; }
+    public Guid ProjectId { get; set; }
+
+    public Guid? ParentItemId { get; set; }
 
     public PlanItemType ItemType { get; set; }
 
     public string Name { get; set; }
 
-    public Guid ParentItemId { get; set; }
+    public int SortOrder { get; set; }
 
-    public Guid ProjectId { get; set; }
+    /// <summary>
+    /// The first day; a milestone's only day.
+    /// </summary>
+    public DateTime? StartDay { get; set; }
 
-    public string StartDay { get; set; }
+    /// <summary>
+    /// The day after a task's last day (exclusive).
+    /// </summary>
+    public DateTime? EndDay { get; set; }
+
+    public bool IsActive { get; set; }
 }

@@ -1,8 +1,19 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.Plan;
 
-public class PlanResource
+/// <summary>
+/// A resource (a crew) of an organization that schedule tasks can be given.
+/// </summary>
+public class PlanResource : IKeyEntity, IActiveEntity
 {
-    public bool IsActive { get; set; }
+    [PrimaryKey]
+    public Guid Id { get; set; }
 
     public Guid OrganizationId { get; set; }
+
+    public string Name { get; set; }
+
+    public bool IsActive { get; set; }
 }

@@ -1,8 +1,11 @@
 namespace LannoDor.Client.Entities.SmartPath;
 
+/// <summary>
+/// What a user may do with a shared takeoff snapshot.
+/// </summary>
 public enum Permission
 {
-    EDIT,
     VIEW,
-    Write,
+    EDIT,
+    Write = EDIT,
 }

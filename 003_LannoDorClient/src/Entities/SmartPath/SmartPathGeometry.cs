@@ -1,79 +1,91 @@
+using LannoDor.Client.Interfaces;
 using SQLite;
 
 namespace LannoDor.Client.Entities.SmartPath;
 
-public class SmartPathGeometry
+/// <summary>
+/// A measured shape of a takeoff snapshot on a document viewport, with its scale and measured quantities.
+/// </summary>
+public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity
 {
-    public double CustomLineWidth { get; set; }
+    [PrimaryKey]
+    public Guid Id { get; set; }
 
-    public string CustomSymbolTypeSize { get; set; }
+    public Guid ProjectId { get; set; }
 
-    public double DepthInInches { get; set; }
+    public Guid TakeoffSnapshotId { get; set; }
 
-    public string DisplayUnit { get; set; }
+    public bool IsDeleted { get; set; }
 
-    public int DocumentHeight { get; set; }
+    public Guid ViewportId { get; set; }
+
+    public Guid DrawingToolId { get; set; }
+
+    public SmartPathAnnotationType SmartPathAnnotationType { get; set; }
+
+    public string GeometryWkt { get; set; }
 
     public int DocumentWidth { get; set; }
+
+    public int DocumentHeight { get; set; }
 
     public int DocumentXRes { get; set; }
 
     public int DocumentYRes { get; set; }
 
-    public Guid DrawingToolId { get; set; }
+    public double ScaleRatio { get; set; }
+
+    public double ScaleNumerator { get; set; }
+
+    public double ScaleDenominator { get; set; }
+
+    public string ScaleType { get; set; }
+
+    public bool IsMetric { get; set; }
+
+    public string DisplayUnit { get; set; }
+
+    public double TotalMeasuredQty { get; set; }
+
+    public double Multiplier { get; set; }
+
+    public double ScaledLength { get; set; }
+
+    public double ScaledArea { get; set; }
+
+    public double ScaledWidth { get; set; }
+
+    public double ScaledHeight { get; set; }
+
+    public double WidthInInches { get; set; }
+
+    public double HeightInInches { get; set; }
+
+    public double DepthInInches { get; set; }
+
+    public double RiseInInches { get; set; }
+
+    public double RunInInches { get; set; }
 
     public int DropCount { get; set; }
 
     public double DropLengthInInches { get; set; }
 
-    public GeometryProperty[] GeometryProperties { get; set; }
-
-    public string GeometryWkt { get; set; }
-
-    public double HeightInInches { get; set; }
-
-    [PrimaryKey]
-    public Guid Id { get; set; }
-
-    public bool IsMetric { get; set; }
-
-    public SmartPathLabel[] Labels { get; set; }
-
     public float LineWidth { get; set; }
 
-    public double Multiplier { get; set; }
+    public double CustomLineWidth { get; set; }
 
-    public Guid ProjectId { get; set; }
+    public double CustomSymbolTypeSize { get; set; }
 
-    public int RiseInInches { get; set; }
+    /// <summary>
+    /// Filled locally from the labels and computed properties; not stored.
+    /// </summary>
+    [Ignore]
+    public GeometryProperty[] GeometryProperties { get; set; }
 
-    public int RunInInches { get; set; }
+    [Ignore]
+    public SmartPathLabel[] Labels { get; set; }
 
-    public string ScaleDenominator { get; set; }
-
-    public string ScaleNumerator { get; set; }
-
-    public int ScaleRatio { get; set; }
-
-    public string ScaleType { get; set; }
-
-    public double ScaledArea { get; set; }
-
-    public double ScaledHeight { get; set; }
-
-    public double ScaledLength { get; set; }
-
-    public double ScaledWidth { get; set; }
-
-    public SmartPathAnnotationType SmartPathAnnotationType { get; set; }
-
+    [Ignore]
     public SmartPathLabel[] Tags { get; set; }
-
-    public Guid TakeoffSnapshotId { get; set; }
-
-    public string TotalMeasuredQty { get; set; }
-
-    public Guid ViewportId { get; set; }
-
-    public double WidthInInches { get; set; }
 }

@@ -1,12 +1,21 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
 namespace LannoDor.Client.Entities.SmartPath;
 
-public class SmartPathGeometryLabelRelation
+/// <summary>
+/// Which label a geometry carries.
+/// </summary>
+public class SmartPathGeometryLabelRelation : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
 {
-    public Guid GeometryId { get; set; }
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
 
     public bool IsDeleted { get; set; }
 
-    public Guid LabelId { get; set; }
+    public Guid GeometryId { get; set; }
 
-    public Guid ProjectId { get; set; }
+    public Guid LabelId { get; set; }
 }

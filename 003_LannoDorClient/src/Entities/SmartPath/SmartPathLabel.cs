@@ -1,21 +1,25 @@
+using LannoDor.Client.Interfaces;
 using SQLite;
 
 namespace LannoDor.Client.Entities.SmartPath;
 
-public class SmartPathLabel
+/// <summary>
+/// A label (or tag, by its group type) that takeoff geometries can carry.
+/// </summary>
+public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
 
+    public Guid ProjectId { get; set; }
+
     public bool IsDeleted { get; set; }
 
-    public Guid LabelGroupId { get; set; }
+    public Guid LabelId { get; set; }
+
+    public int LabelGroupId { get; set; }
 
     public string LabelGroupName { get; set; }
 
     public int LabelGroupType { get; set; }
-
-    public Guid LabelId { get; set; }
-
-    public Guid ProjectId { get; set; }
 }
