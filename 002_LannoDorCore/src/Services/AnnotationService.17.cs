@@ -13,7 +13,6 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Entities.Annotations;
 using LannoDor.Database;
-using LannoDor.Database.Enums;
 using SQLite;
 using Document = LannoDor.Client.Entities.Document;
 using KnownFileFormats = LannoDor.Client.Enums.KnownFileFormats;

@@ -12,7 +12,6 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Database;
-using LannoDor.Database.Query;
 using LannoDor.Logging;
 using SQLite;
 

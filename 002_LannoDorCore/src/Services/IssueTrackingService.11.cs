@@ -19,7 +19,6 @@ using LannoDor.Client.Entities;
 using LannoDor.Client.IssueTracking;
 
 using LannoDor.Database;
-using LannoDor.Database.EventArguments;
 
 using LannoDor.Localization;
 using LannoDor.Core.Util;

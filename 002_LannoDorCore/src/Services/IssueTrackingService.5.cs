@@ -15,8 +15,6 @@ using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
 using LannoDor.Core.ViewModels.IssueTracking.Parameters;
 using LannoDor.Database;
-using LannoDor.Database.Query;
-using LannoDor.Database.Query.Providers;
 using LannoDor.Logging;
 using LannoDor.Utils;
 using Exception = System.Exception;

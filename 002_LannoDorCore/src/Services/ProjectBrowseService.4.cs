@@ -56,7 +56,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
     /// and folders are ordered by sortable business name; documents are ordered by plain name.
     /// </summary>
     private static async Task<Context> GetOfflineContext(
-        Database.Repositories.DownloadedItemRepository downloadedItemRepository,
+        Database.IRepository<DownloadedItem> downloadedItemRepository,
         CancellationToken cancellationToken = default,
         string? searchQuery = null)
     {

@@ -11,7 +11,6 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Settings;
 using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Database.EntityServices;
 using LannoDor.Settings;
 using static LannoDor.Client.Entities.ItemType;
 

@@ -32,7 +32,6 @@ using System.Net.Http.Json;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using static LannoDor.Core.Constants.Constants;
-using static LannoDor.Database.Enums;
 using ContextType = LannoDor.Core.Services.Entities.ContextType;
 
 namespace LannoDor.Core.Services;

@@ -15,7 +15,6 @@ using LannoDor.Client.Entities;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Database.EntityServices;
 using LannoDor.Logging;
 
 namespace LannoDor.Core.Services;

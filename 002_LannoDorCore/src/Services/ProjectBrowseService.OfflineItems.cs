@@ -13,8 +13,6 @@ using LannoDor.Core.Resources;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Database.Encryption;
-using LannoDor.Database.EntityServices;
 using static LannoDor.Client.Entities.ItemType;
 
 namespace LannoDor.Core.Services;

@@ -4,9 +4,7 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Database;
-using LannoDor.Database.ViewModels;
 using LannoDor.Logging;
-using static LannoDor.Database.Constants.DataBaseStructure;
 
 namespace LannoDor.Core.Services
 {

@@ -10,7 +10,6 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Database;
-using LannoDor.Database.Entities.Setup;
 using LannoDor.Logging;
 using LannoDor.Settings;
 

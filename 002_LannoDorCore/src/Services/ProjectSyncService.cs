@@ -29,8 +29,6 @@ using LannoDor.Core.Threading;
 using LannoDor.Core.Views;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
-using LannoDor.Database.Generic;
-using LannoDor.Database.PAL.Dapper;
 using LannoDor.Logging;
 using LannoDor.Logging.Entities;
 using LannoDor.Settings;

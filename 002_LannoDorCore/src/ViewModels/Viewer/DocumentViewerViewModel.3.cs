@@ -51,7 +51,6 @@ using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Core.Views.Browse.Popovers.Filters;
 using LannoDor.Core.Views.Viewer.Popovers;
 using LannoDor.Database;
-using LannoDor.Database.Exceptions;
 using LannoDor.Logging;
 using LannoDor.Settings;
 using LannoDor.Settings.Abstractions.Services;

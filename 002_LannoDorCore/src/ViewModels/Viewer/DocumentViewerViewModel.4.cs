@@ -27,7 +27,6 @@ using LannoDor.Core.ViewModels.Alert;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Editor.Issue;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Database.Enums;
 using Task = System.Threading.Tasks.Task;
 using User = Auth.Models.User;
 using LannoDor.Logging;

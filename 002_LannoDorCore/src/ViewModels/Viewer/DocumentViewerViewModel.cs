@@ -51,14 +51,10 @@ using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Core.ViewModels.Viewer.PopupComponents;
 using LannoDor.Core.ViewModels.Viewer.Toasts;
 using LannoDor.Core.ViewModels.Viewer.Undo;
-using LannoDor.Database.Dtos;
 using LannoDor.Database.Entities;
-using LannoDor.Database.Responses;
 using LannoDor.Logging;
 using LannoDor.Settings;
-using Database = LannoDor.Database.Database;
 using LannoDor.Database.Entities;
-using LannoDor.Database.Entities.Filters;
 using Diacritics.Extensions;
 
 namespace LannoDor.Core.ViewModels.Viewer

@@ -15,7 +15,6 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Drilldown;
 using LannoDor.Database.Entities;
-using LannoDor.Database.Services.Filter;
 using LannoDor.Logging;
 using LannoDor.Models;
 using LannoDor.Settings;
