@@ -15,6 +15,7 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
+using SharedAccessSignature = LannoDor.Database.Entities.SharedAccessSignature;
 using LannoDor.Logging;
 using MvvmCross;
 

@@ -5,6 +5,7 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
+using SharedAccessSignature = LannoDor.Client.Entities.SharedAccessSignature;
 using LannoDor.Settings;
 
 using Timezone = LannoDor.Client.Entities.Timezone;
