@@ -12,6 +12,7 @@ using LannoDor.Client;
 using LannoDor.Client.Helpers;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.DownloadCacheEx;
+using LannoDor.Core.FileDownloaderEx;
 using LannoDor.Core.Http;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
@@ -213,7 +214,7 @@ namespace LannoDor.Core
             Mvx.IoCProvider.RegisterSingleton<ILannoDorFileDownloadCache>(downloadCache);
 
             // The downloader allows at most two downloads to run at the same time.
-            var downloader = new MvxHttpFileDownloader(2);
+            var downloader = new LannoDorHttpFileDownloader(2);
             Mvx.IoCProvider.RegisterSingleton<IMvxHttpFileDownloader>(downloader);
 
             // This must stay last so that every service is registered before the app start begins
