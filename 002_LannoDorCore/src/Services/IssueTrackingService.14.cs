@@ -23,48 +23,6 @@ namespace LannoDor.Core.Services;
 
 public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrackingService
 {
-    public async Task<bool> DeleteIssueLocation(IssueLocation issueLocation)
-    {
-        if (!_loadedProject.ProjectRole.CanManageIssueLocations())
-        {
-            throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_location");
-        }
-
-        // The location is marked inactive before syncing, so whichever path SyncOrQueue takes, the
-        // sent or queued item already carries the deleted state.
-        issueLocation.IsActive = false;
-        // The online path just passes the item through and only the offline path queues a Delete
-        // action; a null result means nothing changed and local data is left alone.
-        var itemFromDb = await SyncOrQueue(issueLocation, x => Task.FromResult(x), async (IssueLocation item) =>
-        {
-            await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueLocation, item);
-            return item;
-        }, nameof(DeleteIssueLocation)).ConfigureAwait(false);
-        if (itemFromDb == null)
-            return false;
-
-        // IssueDetails is null-checked here, so issues without details are skipped rather than
-        // throwing; the delete-list filter below has no such check.
-        var affectedItems = Issues.Where(x => x.IssueDetails?.IssueLocation?.Id == itemFromDb.Id);
-        List<Issue> issues = new List<Issue>();
-        foreach(var affectedItem in affectedItems)
-        {
-            // The link is cleared on the in-memory issue before it is converted, so the saved row
-            // and the loaded list agree once UpdateAll runs.
-            affectedItem.IssueDetails.IssueLocation = null;
-            issues.Add(affectedItem.IssueDetails.ToIssue());
-        }
-
-        var issuesRepository = await _userDb.GetRepository<Issue>();
-        await issuesRepository.UpdateAll(issues);
-
-        var issueToDelete = IssueLocations.FirstOrDefault(x => x.Id == itemFromDb.Id);
-        if (issueToDelete != null)
-        {
-            IssueLocations.Remove(issueToDelete);
-        }
-        return true;
-    }
 
     public async Task<bool> UpdateIssueList(IssueType issueType)
     {

@@ -111,49 +111,6 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
         _messenger.Publish(new IssueCommentAddedMessage(this, issue.Id, item));
     }
 
-    public async Task AddFiles(IssueModel issueModel, IssueFile[] files)
-    {
-        var issue = issueModel.ToIssue();
-
-        if (issue.Status == IssueStatus.New)
-        {
-            issue.Files = issue.Files.Concat(files).ToArray();
-            _messenger.Publish<IssueUpdatedMessage>(new IssueUpdatedMessage(this, issue));
-            return;
-        }
-
-        var context = new IssueSyncQueue.IssueFilesOperation
-        {
-            ProjectId = issue.ProjectId,
-            IssueId = issue.Id,
-            IssueFiles = files
-        };
-
-        var result = await SyncOrQueueWithChildren<IssueSyncQueue.IssueFilesOperation, IssueFile, Issue>(
-            context,
-            issue.Files,
-            ctx => UploadNewFiles(ctx, true),
-            async f =>
-            {
-                await AddToQueue(IssueSyncQueue.ActionType.Create, IssueSyncQueue.StateType.IssueFiles, f);
-
-                // Queued files have UploadedOn cleared, which marks them as not on the server yet.
-                // RemoveFiles relies on this to skip them.
-                f.IssueFiles.Do(file => file.UploadedOn = null);
-                issue.Files = issue.Files.Concat(f.IssueFiles).ToArray();
-
-                return issue;
-            },
-            nameof(AddFiles)
-        );
-
-        // No message is published when the sync returns null.
-        if (result != null)
-        {
-            _messenger.Publish<IssueUpdatedMessage>(new IssueUpdatedMessage(this, result));
-        }
-    }
-
     public async Task RemoveFiles(IssueFile[] filesToRemove)
     {
         // For a New issue, the files are removed from CurrentIssue directly and no message is

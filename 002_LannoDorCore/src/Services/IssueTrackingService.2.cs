@@ -106,54 +106,6 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 	    _messenger.Publish(new IssueCustomValueAddedMessage(this, result));
 	    return true;
     });
-
-    public Task<bool> UpdateIssueCustomValue(IssueCustomValue issueCustomValue) => WrapWithErrorHandling(async () => {
-	    if (_loadedProject.ProjectRole.CanManageIssueCustomValues() == false) {
-		    throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_custom_value");
-	    }
-
-	    var result = await SyncOrQueue(
-		    issueCustomValue,
-		    issueCustomValue => UploadModifiedIssueCustomValue(issueCustomValue),
-		    issueCustomValue => AddToQueue(ActionType.Update, StateType.IssueCustomField, issueCustomValue),
-		    nameof(UpdateIssueCustomValue));
-
-	    if (result == null) {
-		    return false;
-	    }
-
-	    // Insert at appropriate index, because the name is updatable too
-	    var index = IssueCustomValues.FindIndex(o => o.Id == result.Id);
-	    // The index is taken before the removal so the update message carries the position the
-	    // value held before its title changed; re-inserting by title may move it elsewhere.
-	    IssueCustomValues.Remove(result);
-	    IssueCustomValues.InsertSorted(result, l => l.Title, false);
-	    _messenger.Publish(new IssueCustomValueUpdatedMessage(this, result, index));
-	    return true;
-    });
-    
-    public Task<bool> DeleteIssueCustomValue(IssueCustomValue issueCustomValue) => WrapWithErrorHandling(async () => {
-	    if (_loadedProject.ProjectRole.CanManageIssueCustomValues() == false) {
-		    throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_custom_value");
-	    }
-
-	    var result = await SyncOrQueue(
-		    issueCustomValue,
-		    customValue => DeleteIssueCustomValueOnRemote(customValue),
-		    customValue => AddToQueue(ActionType.Delete, StateType.IssueCustomField, customValue),
-		    nameof(UpdateIssueCustomValue));
-
-	    if (result == null) {
-		    return false;
-	    }
-
-	    // The index must be found before the removal below, or it would be -1 and the view could
-	    // not tell which row to drop.
-	    var index = IssueCustomValues.FindIndex(o => o.Id == result.Id);
-	    IssueCustomValues.Remove(issueCustomValue);
-	    _messenger.Publish(new IssueCustomValueRemovedMessage(this, issueCustomValue, index));
-	    return true;
-    });
     
     public Task<bool> CreateIssueCustomFieldValueRelation(Issue issue, IssueCustomFieldValueRelation fieldValueRelation) => WrapWithErrorHandling(async () => {
 	    if (_loadedProject.ProjectRole.CanManageIssueCustomRelations() == false) {
@@ -251,54 +203,6 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 
 	    IssueLocations.InsertSorted(result, i => i.Title, false);
 	    _messenger.Publish(new IssueLocationAddedMessage(this, result));
-	    return true;
-    });
-    
-    public Task<bool> UpdateIssueLocation(IssueLocation issueLocation) => WrapWithErrorHandling(async () => {
-	    if (_loadedProject.ProjectRole.CanManageIssueLocations() == false) {
-		    throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_location");
-	    }
-
-	    var result = await SyncOrQueue(
-		    issueLocation,
-		    issueLocation => UploadModifiedIssueLocation(issueLocation),
-		    issueLocation => AddToQueue(ActionType.Update, StateType.IssueLocation, issueLocation),
-		    nameof(UpdateIssueLocation));
-
-	    if (result == null) {
-		    return false;
-	    }
-
-	    // Insert at appropriate index, because the name is updatable too
-	    var index = IssueLocations.FindIndex(o => o.Id == result.Id);
-	    // The index is read before removal so the message carries the old position, since a
-	    // renamed location may land at a different sorted slot.
-	    IssueLocations.Remove(result);
-	    IssueLocations.InsertSorted(result, l => l.Title, false);
-	    _messenger.Publish(new IssueLocationUpdatedMessage(this, result, index));
-	    return true;
-    });
-    
-    public Task<bool> DeleteIssueLocation(IssueLocation issueLocation) => WrapWithErrorHandling(async () => {
-	    if (_loadedProject.ProjectRole.CanManageIssueLocations() == false) {
-		    throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_location");
-	    }
-
-	    var result = await SyncOrQueue(
-		    issueLocation,
-		    location => DeleteIssueLocationOnRemote(location),
-		    location => AddToQueue(ActionType.Delete, StateType.IssueLocation, location),
-		    nameof(UpdateIssueLocation));
-
-	    if (result == null) {
-		    return false;
-	    }
-
-	    // The index must be read before the removal, otherwise the location is no longer in the
-	    // list and the message gets -1.
-	    var index = IssueLocations.FindIndex(o => o.Id == result.Id);
-	    IssueLocations.Remove(issueLocation);
-	    _messenger.Publish(new IssueLocationRemovedMessage(this, issueLocation, index));
 	    return true;
     });
 

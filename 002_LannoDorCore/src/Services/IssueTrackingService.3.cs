@@ -107,12 +107,6 @@ namespace LannoDor.Core.Services
 
         public IObservable<Guid?> GetAndObserveFilterBySingleIssueId() => _filterBySingleIssueId;
 
-        public async Task DeletePhotos(IList<Guid> photosToRemove) =>
-            await WrapWithErrorHandling(async () =>
-            {
-                _userDb.RemovedMediaContent(photosToRemove);
-            });
-
         public void SetShowFlaggedOnly(bool showFlagged)
         {
             _showFlaggedOnlySubject.OnNext(showFlagged);

@@ -107,81 +107,6 @@ namespace LannoDor.Core.Services
             });
         }
 
-        public Task<bool> UpdateIssueCategory(IssueCategory category)
-        {
-            return WrapWithErrorHandling(async () =>
-            {
-                if (!_loadedProject.ProjectRole.CanManageIssueCategories())
-                    throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_category");
-
-                var result = await SyncOrQueue(category, async item =>
-                {
-                    await ThrowIfDuplicateExists(item);
-                    return await UploadModifiedIssueCategory(item);
-                },
-                async item =>
-                {
-                    await ThrowIfDuplicateExists(item);
-                    await AddToQueue(IssueSyncQueue.ActionType.Update, StateType.IssueCategory, item);
-                    return item;
-                },
-                "UpdateIssueCategory");
-
-                if (result == null)
-                    return false;
-
-                // Update is done as remove then sorted insert because a changed title may move the
-                // category to a new position.
-                IssueCategories.Remove(i => i.Id == category.Id);
-                IssueCategories.InsertSorted(result, c => c.Title, false);
-
-                _messenger.Publish(new IssueCategoryUpdatedMessage(this, result));
-                return true;
-            });
-        }
-
-        public Task<bool> DeleteIssueCategory(IssueCategory category)
-        {
-            return WrapWithErrorHandling(async () =>
-            {
-                if (!_loadedProject.ProjectRole.CanManageIssueCategories())
-                    throw new UnauthorizedException("user_cannot_delete_an_issue_category");
-
-                // Categories are soft deleted; the flag is set before SyncOrQueue so both the
-                // upload and the queued entry carry it.
-                category.IsActive = false;
-
-                var result = await SyncOrQueue(category, UploadDeletedEntity,
-                    async item =>
-                    {
-                        await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueCategory, item);
-                        return item;
-                    });
-
-                if (result == null)
-                    return false;
-
-                IssueCategories.Remove(i => i.Id == category.Id);
-                _messenger.Publish(new IssueCategoryDeletedMessage(this, category));
-
-                var anyMatchingIssues = IssueCategories.Any(i => i.Id == category.Id);
-                if (anyMatchingIssues)
-                {
-                    using (await _dispatcher.EnsureMainThread())
-                    {
-                        await _asyncAlert.ShowAlert(
-                            new AlertConfig()
-                                {
-                                    Message = _localize.GetText("remove_issue_category_with_issues_done_this_way"),
-                                    Sender = "RemoveIssueCategoryClick"
-                                });
-                    }
-                }
-
-                return true;
-            });
-        }
-
         /// <summary>
         /// A title is a duplicate only among active categories of the same project, and the
         /// category is never compared with itself, so renaming to the same title passes.
@@ -193,59 +118,6 @@ namespace LannoDor.Core.Services
                 c.Title == category.Title &&
                 c.ProjectId == category.ProjectId &&
                 c.IsActive);
-        }
-
-        public async Task AddComment(string comment)
-        {
-            await WrapWithErrorHandling(async () =>
-            {
-                var issueComment = new IssueComment
-                {
-                    Comment = comment,
-                    CreatedBy = _accountService.Account.Id,
-                    Date = DateTimeOffset.Now,
-                    IssueId = CurrentIssue.Id,
-                    ProjectId = _loadedProject.Id
-                };
-
-                var result = await SyncOrQueue(issueComment, async item =>
-                {
-                    var uploadResult = await UploadNewIssueComment(item);
-
-                    // When online, the server assigns its own Id to the comment; this maps the
-                    // locally generated Id to the server Id so both the comment and the current
-                    // issue refer to the server copy from now on.
-                    Entity.Properties comsumerProperties = new Dictionary<string, ModifiedProperty>()
-                    {
-                        {
-                            "Id", new ModifiedProperty
-                            {
-                                PreviousValue = issueComment.Id,
-                                CurrentValue = uploadResult.Id
-                            }
-                        }
-                    };
-
-                    // The comment is rewritten first, then the issue, so the issue sees the new
-                    // comment Id when it consumes the same property change.
-                    ConsumeEntityProperties(issueComment, comsumerProperties);
-                    ConsumeEntityProperties(CurrentIssue, comsumerProperties);
-
-                    return item;
-                },
-                async item =>
-                {
-                    // When queued, the comment keeps its local Id until the queue is synced.
-                    await AddToQueue(IssueSyncQueue.ActionType.Create, StateType.IssueComment, issueComment);
-                    return item;
-                }, nameof(AddComment));
-
-                if (result == null)
-                    return;
-
-                CurrentIssue.Comments.AddToBeginning(result);
-                _messenger.Publish(new IssueCommentAddedMessage(this, CurrentIssue, result));
-            });
         }
 
         public Task AddFiles(IssueFile[] files) => AddFiles(CurrentIssue, files);
@@ -735,52 +607,6 @@ namespace LannoDor.Core.Services
                     return false;
 
                 _messenger.Publish(new IssueUpdatedMessage(this, result));
-                return true;
-            });
-        }
-
-        public async Task<bool> CompleteIssue(IssueCompletionInfo completionInfo)
-        {
-            if (CurrentIssue == null)
-            {
-                return false;
-            }
-
-            return await WrapWithErrorHandling(async () =>
-            {
-                var task = CurrentIssue.ToTask(completionInfo);
-
-                // Completion is sent as a close with the fixed reason "completed"; when offline
-                // the full completion info is queued instead.
-                var result = await SyncOrQueue(task, item => UploadClose(item, "completed", true),
-                async item =>
-                    {
-                        await AddToQueue(IssueSyncQueue.ActionType.Update, StateType.IssueCompletion, completionInfo);
-
-                    item.Status = IssueStatus.Closed;
-
-                    return item; }, nameof(CompleteIssue));
-
-                if (result == null)
-                    return false;
-
-                // A second round trip fetches the whole issue so subscribers get the completed
-                // state; offline it only marks the local copy closed.
-                var fullResult = await SyncOrQueue(CurrentIssue.ToIssue(), issue => DownloadIssue(issue.ProjectId, issue.Id, true), async issue =>
-                {
-                    issue.Status = IssueStatus.Closed;
-                    return issue;
-                }, nameof(CompleteIssue) + "_Retrieval");
-
-
-                // A failed retrieval does not undo the completion; the method still returns true
-                // and no update message is sent.
-                if (fullResult != null)
-                {
-                    var issueModel = fullResult.ToIssueModel(_loadedProject, _usersInProject, _featureService);
-                    _messenger.Publish(new IssueUpdatedMessage(this, issueModel));
-                }
-
                 return true;
             });
         }

@@ -150,20 +150,4 @@ public partial class ProjectBrowseService : IProjectBrowseService
             Logger.Log(LogLevel.Error, new LogContext(ex.Message, nameof(ProjectBrowseService), nameof(SetContextToOffline)), ex.ToString());
         }
     }
-
-    /// <summary>
-    /// Fills the new context with storage info and copies the display settings of the current
-    /// context. Only then is it made current, so those settings carry over between contexts.
-    /// </summary>
-    private async Task SetContext(Context context)
-    {
-        context.StorageInfo = await _storageService.GetMobileStorageInfo();
-        context.DisplayDescription = _currentContext.DisplayDescription;
-        context.SizeFormat = _currentContext.SizeFormat;
-        context.CurrencySettings = _currentContext.CurrencySettings;
-
-        LoadFlags(context);
-
-        _currentContext = context;
-    }
 }

@@ -516,14 +516,6 @@ public partial class ProjectBrowseService : IProjectBrowseService
         await RefreshFavoriteItemsFilter(ct);
     }
 
-    public async Task SetMultiSelectionActivated(bool value)
-    {
-        // Turning multi-selection off always unselects everything first; turning it on keeps the
-        // current selection.
-        if (!value) await UnselectAll();
-        _multiSelectionActivated.OnNext(value);
-    }
-
     public async Task<bool> ToggleSelectUnselectAll()
     {
         bool hasSelection = false;
