@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using MvvmCross.Converters;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Style.Theme;
+using static LannoDor.Core.Style.Theme;
 
 namespace LannoDor.Core.Converters;
 

@@ -1,10 +1,9 @@
 using MvvmCross.Commands;
 using MvvmCross.Plugin.Messenger;
 using LannoDor.Client.Entities;
-using LannoDor.Core.Annotations;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Messaging;
+using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services.Entities;
 using System;

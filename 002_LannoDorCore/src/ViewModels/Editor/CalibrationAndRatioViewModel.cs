@@ -4,7 +4,7 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 
 namespace LannoDor.Core.ViewModels.Editor;
 

@@ -9,16 +9,13 @@ using MvvmCross.Plugin.Messenger;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Core.DownloadCacheEx;
-using LannoDor.Core.Emums;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.ViewModelInterfaces;
 using LannoDor.Core.ViewModels.PhotosExplorer.Popovers;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Core.ViewModels.Viewer.Popovers.PhotoPopovers;
 using LannoDor.Logging;
 
 namespace LannoDor.Core.ViewModels.PhotosExplorer;

@@ -7,22 +7,15 @@ using MvvmCross;
 using MvvmCross.Commands;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Services.TreeService.FolderNodes;
-using LannoDor.Client.Services.TreeService.Node;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Messages;
-using LannoDor.Core.Models.Transfer;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.Messenger;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Logging;
-using LannoDor.Resources;
-using LannoDor.Settings.Settings;
-using TreeViewItemModel = LannoDor.Core.PlatformIntegrations.TreeViewItemModel;
 
 namespace LannoDor.Core.ViewModels.Viewer
 {

@@ -42,7 +42,7 @@ using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.CustomUserControls;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.Editor.Custom;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.Editor.Stamps;
 using LannoDor.Core.ViewModels.Manage;
 using LannoDor.Core.ViewModels.Viewer.Notes;

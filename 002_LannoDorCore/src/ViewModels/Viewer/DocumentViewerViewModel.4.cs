@@ -43,7 +43,7 @@ using LannoDor.Core.Services;
 using LannoDor.Core.Services.QuotaService;
 using LannoDor.Core.Services.Sync.BundleUpload.Models;
 using LannoDor.Core.ViewModels.Annotations.AR;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.Viewer.ChatViewModel;
 using LannoDor.Core.Views.Editor;
 using LannoDor.Core.Views.Editor.Ratios;

@@ -14,7 +14,7 @@ using LannoDor.Core.Models.Navigation;
 using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Editor.AnnotationGroup.Models.StateInformation;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.Hosts;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.PinTable;

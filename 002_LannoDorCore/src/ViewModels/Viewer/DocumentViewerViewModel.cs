@@ -34,7 +34,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Services.Modals;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.Editor.UseRectangle;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.Services.Entities;

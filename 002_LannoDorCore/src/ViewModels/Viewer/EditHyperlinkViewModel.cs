@@ -1,6 +1,17 @@
 using System.Reactive.Disposables;
+using System.Windows.Input;
+using Models.Navigation;
+using MvvmCross.Commands;
+using MvvmCross.Plugin.Messenger;
+using LannoDor.Client.Entities;
+using LannoDor.Core.Extensions;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
+using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
+using LannoDor.Core.Services.Modals;
+using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
 using Document = LannoDor.Client.Entities.Document;
 

@@ -20,7 +20,6 @@ using System.Windows.Input;
 
 using Models.Navigation;
 
-using static LannoDor.Core.Resources.CultureResources;
 
 namespace LannoDor.Core.ViewModels.Viewer
 {

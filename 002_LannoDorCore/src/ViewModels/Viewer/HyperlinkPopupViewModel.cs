@@ -10,7 +10,6 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Helpers;
 using LannoDor.Core.DownloadCacheEx;
 using LannoDor.Core.Entities;
-using LannoDor.Core.Exceptions;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
@@ -19,7 +18,6 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.Sites;
 using Size = System.Drawing.Size;
 
 namespace LannoDor.Core.ViewModels.Viewer;

@@ -14,15 +14,6 @@ using Point = LannoDor.Client.Entities.Annotations.Point;
 using Rectangle = LannoDor.Client.Entities.Annotations.Rectangle;
 using MvvmCross.Commands;
 using Newtonsoft.Json;
-using LannoDor.Client.Entities.Dto;
-using LannoDor.Client.Entities.Forms;
-using LannoDor.Client.Entities.Tasks;
-using LannoDor.Client.Entities.TransmittalSnapshots;
-using LannoDor.Client.Entities.Workflow;
-using LannoDor.Client.Exceptions;
-using LannoDor.Core.Commands;
-using LannoDor.Client.Entities.MarkupSets;
-using LannoDor.Core.Services.Interfaces;
 using System.Windows.Input;
 using Color = LannoDor.Client.Entities.Annotations.Color;
 

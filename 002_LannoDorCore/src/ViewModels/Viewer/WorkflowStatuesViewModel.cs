@@ -23,7 +23,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         Document _document;
         public Document Document => _document;
 
-        public override void Prepare(Models.Navigation.LegacyNavigationModel parameter)
+        public override void Prepare(global::Models.Navigation.LegacyNavigationModel parameter)
         {
             _document = parameter.Get("document", d => d.Deserialize<Document>());
         }

@@ -1,4 +1,3 @@
-using LannoDor.Core.ViewModels.Popovers;
 using System.Threading.Tasks;
 
 namespace LannoDor.Core.ViewModels.Files.Popovers;

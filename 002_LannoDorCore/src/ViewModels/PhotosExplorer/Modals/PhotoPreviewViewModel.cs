@@ -11,7 +11,6 @@ using LannoDor.Core.ViewModels.Viewer.Popovers;
 using System.Globalization;
 using System.Windows.Input;
 using LannoDor.Core.DownloadCacheEx;
-using static LannoDor.Core.Localization.LocalizationKeys;
 
 namespace LannoDor.Core.ViewModels.PhotosExplorer.Modals
 {

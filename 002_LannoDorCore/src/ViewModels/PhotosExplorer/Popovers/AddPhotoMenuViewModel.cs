@@ -1,5 +1,4 @@
 using LannoDor.Core.Extensions;
-using LannoDor.Core.ViewModelInterfaces;
 
 namespace LannoDor.Core.ViewModels.PhotosExplorer.Popovers;
 

@@ -1,5 +1,4 @@
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Localization;
 
 namespace LannoDor.Core.ViewModels.PhotosExplorer.Popovers
 {

@@ -11,19 +11,14 @@ using MvvmCross.Commands;
 using MvvmCross.Plugin.Messenger;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Core.Client;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
-using LannoDor.Core.Resources.Languages;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Services.Entities.Api;
 using LannoDor.Core.Services.Modals;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.Search;
-using DbService = LannoDor.Core.Client.DbService;
 
 namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 	/// <summary>
@@ -242,7 +237,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 
 		public ObservableList<SelectableItemViewModel> Items => _items;
 
-		public override void Prepare(Models.Navigation.LegacyNavigationModel parameter) {
+		public override void Prepare(global::Models.Navigation.LegacyNavigationModel parameter) {
 			CurrentDocument = parameter.Get("document", d => d.Deserialize<Document>());
 			FolderId = parameter.Get("folderId", f => f.SafeToNullableGuid());
 			CanSeeRevisionToggle = parameter.Get("canSeeToggle", ct => ct.SafeToBool());

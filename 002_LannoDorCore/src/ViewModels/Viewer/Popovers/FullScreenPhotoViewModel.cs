@@ -4,13 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using LannoDor.Core.ApiClient;
 using LannoDor.Core.Services;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Constants;
 using LannoDor.Core.PlatformIntegrations;
-using LannoDor.Core.Annotations;
 using LannoDor.Core.DownloadCacheEx;
 
 using Models.Navigation;
@@ -19,7 +16,6 @@ using MvvmCross.ViewModels;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities;
 using System.Collections.Concurrent;
-using LannoDor.Core.Business;
 
 namespace LannoDor.Core.ViewModels.Viewer.Popovers;
 

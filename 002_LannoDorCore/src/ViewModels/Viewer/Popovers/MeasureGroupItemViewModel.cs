@@ -15,7 +15,6 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Annotations;
-using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Editor;
 

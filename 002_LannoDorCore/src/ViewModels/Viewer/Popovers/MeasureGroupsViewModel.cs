@@ -23,7 +23,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
     /// Popover listing the non-default measure groups of the current document; in Assign mode a tap
     /// moves the selected marks into the tapped group instead of selecting it.
     /// </summary>
-    public class MeasureGroupsViewModel : BaseViewModel, IHasCallingViewModel<DocumentViewerViewModel>, Annotations.Navigation.ICurrentDocumentProvider
+    public class MeasureGroupsViewModel : BaseViewModel, IHasCallingViewModel<DocumentViewerViewModel>, ICurrentDocumentProvider
     {
         public new static string StaticContext = "MeasureGroupsViewModel";
         public override string Context => StaticContext;

@@ -2,9 +2,7 @@ using System;
 using Diacritics.Extensions;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
-using LannoDor.Core.Resources;
 using LannoDor.Core.Services;
-using LannoDor.Core.ViewModels.Viewer.Interfaces;
 using LannoDor.Client.Entities;
 
 namespace LannoDor.Core.ViewModels.Viewer.Popovers;

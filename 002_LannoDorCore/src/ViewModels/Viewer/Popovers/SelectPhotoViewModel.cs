@@ -5,6 +5,7 @@ using LannoDor.Client.Entities;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Services;
+using LannoDor.Core.Services.Entities;
 using System.Windows.Input;
 using LannoDor.Core.Entities;
 using LannoDor.Core.Extensions;

@@ -18,7 +18,6 @@ using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.ViewModels.Issues;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 using Size = LannoDor.Client.Entities.Annotations.Size;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Messaging.Messages;
 using LannoDor.Core.ViewModels.Annotations;
 
 namespace LannoDor.Core.ViewModels.Viewer.Undo

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Messaging.Messages;
 
 namespace LannoDor.Core.ViewModels.Viewer.Undo
 {
