@@ -26,35 +26,22 @@ using MathNet.Numerics.Distributions;
 using MvvmCross;
 using Newtonsoft.Json.Linq;
 using LannoDor.Client;
-using LannoDor.Client.Abstractions.Api.Entities;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Exceptions;
-using LannoDor.Core.Alerts;
 using LannoDor.Core.Comparers;
-using LannoDor.Core.Comparers.Annotations;
 using LannoDor.Core.Entities;
-using LannoDor.Core.Exceptions;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
-using LannoDor.Core.Queues;
-using LannoDor.Core.Resources;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Services.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.Browse.Popovers.Filters;
-using LannoDor.Core.ViewModels.Mobile;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Core.Views.Browse.Popovers.Filters;
-using LannoDor.Core.Views.Viewer.Popovers;
 using LannoDor.Database;
-using LannoDor.Database.Exceptions;
 using LannoDor.Logging;
 using LannoDor.Settings;
-using LannoDor.Settings.Abstractions.Services;
 
 namespace LannoDor.Core.ViewModels.Viewer
 {

@@ -5,21 +5,14 @@ using MvvmCross.ViewModels;
 using Sentry;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Enums;
 using LannoDor.Client.Entities.Stats;
 using LannoDor.Core.Entities;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Models.Navigation;
-using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.Editor.AnnotationGroup.Models.StateInformation;
 using static LannoDor.Core.ViewModels.Editor.Ratios;
-using LannoDor.Core.ViewModels.Hosts;
 using LannoDor.Core.ViewModels.IssueTracking;
-using LannoDor.Core.ViewModels.PinTable;
-using LannoDor.Core.ViewModels.Viewer.Helpers;
-using LannoDor.Core.ViewModels.Viewer.Models;
 using LannoDor.Core.ViewModels.Workflow;
 
 using System;
@@ -30,8 +23,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using static LannoDor.Client.Core.Enums.MovementType;
-using static LannoDor.Core.Achievements.Constants;
 
 using ElementType = LannoDor.Client.Entities.Stats.ElementType;
 using LogLevel = LannoDor.Logging.LogLevel;

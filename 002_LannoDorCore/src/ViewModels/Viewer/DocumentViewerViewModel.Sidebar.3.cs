@@ -39,7 +39,7 @@ public partial class DocumentViewerViewModel
     /// Opens the workflow linked to the pin of the given annotation.
     /// </summary>
     /// <param name="annotationId"></param>
-    private async void ShowWorkflow(Guid annotationId)
+    private async void OpenPinWorkflow(Guid annotationId)
     {
         var annotation = _annotationService.FindAnnotation(annotationId);
         // Returns without any notice when the annotation is unknown or its pin has no workflow.

@@ -1,10 +1,7 @@
 using MvvmCross.Commands;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Entities.Analytics;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Core.Exceptions;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Models.Annotations;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
@@ -280,10 +277,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         public IMvxCommand ShowWorkflow
         {
             get => _showWorkflow ??= new MvxCommand<Guid>(
-                workflowId =>
-                {
-                    ShowModalViewModel<PinWorkflowViewModel>(true, viewModelInfo: new { Id = workflowId, ProjectId = DocumentItemViewModel.Document.ProjectId });
-                },
+                OpenPinWorkflow,
                 (_) => _annotationService.Mode == EditionMode.Edition && !_inCreateSmartLinkMode
             );
         }

@@ -1,6 +1,5 @@
 using MvvmCross.Commands;
 using LannoDor.Core.Services;
-using LannoDor.Core.Services.Annotations;
 
 namespace LannoDor.Core.ViewModels.Viewer;
 
