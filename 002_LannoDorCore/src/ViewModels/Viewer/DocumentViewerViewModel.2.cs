@@ -32,7 +32,6 @@ using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Editor;
 using static LannoDor.Core.ViewModels.Editor.Ratios;
-using LannoDor.Core.ViewModels.Workflow;
 using LannoDor.Logging;
 using LannoDor.Settings;
 

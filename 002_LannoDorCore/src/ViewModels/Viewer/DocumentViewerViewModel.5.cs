@@ -13,7 +13,6 @@ using LannoDor.Core.Models.Navigation;
 using LannoDor.Core.ViewModels.Browse;
 using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.IssueTracking;
-using LannoDor.Core.ViewModels.Workflow;
 
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.ViewModels.Workflow;
 using LannoDor.Core.Models.Navigation;
 using Models.Navigation;
 using LannoDor.Core.PlatformIntegrations;
