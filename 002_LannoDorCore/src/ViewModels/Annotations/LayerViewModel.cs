@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using MvvmCross;
 using MvvmCross.Commands;
-using MvvmCross.Core;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;

@@ -1,5 +1,5 @@
 using MvvmCross.Base;
-using MvvmCross.Mvx;
+using MvvmCross;
 using MvvmCross.ViewModels;
 
 using LannoDor.Client.Entities.Annotations;

@@ -13,7 +13,6 @@ using Azure.Core;
 using Azure.Core.Pipeline;
 using IdentityModel.OidcClient;
 using MvvmCross.Commands;
-using MvvmCross.Logging;
 using MvvmCross.ViewModels;
 using Sentry;
 using System.Net.Http;

@@ -10,7 +10,6 @@ using LannoDor.Client.Entities.Filters;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
-using LannoDor.Core.Services.Annotations;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Database.Entities;

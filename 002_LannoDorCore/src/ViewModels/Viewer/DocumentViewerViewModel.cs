@@ -11,7 +11,6 @@ using MathNet.Numerics.LinearAlgebra.Double;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.Commands;
-using MvvmCross.Logging;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using MvvmCross.WeakSubscription;
@@ -41,7 +40,6 @@ using LannoDor.Core.ViewModels.Viewer.Undo;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
 using LannoDor.Settings;
-using Database = LannoDor.Database.Database;
 using LannoDor.Database.Entities;
 using Diacritics.Extensions;
 
