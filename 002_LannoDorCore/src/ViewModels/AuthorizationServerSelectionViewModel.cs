@@ -10,7 +10,7 @@ using MvvmCross.ViewModels;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Extensions;
 
-using Models.Navigation;
+using global::Models.Navigation;
 
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Services;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using LannoDor.Client.Entities;
 using LannoDor.Core.Extensions;
+using LannoDor.Core.ViewModels.Preferences;
 
 namespace ViewModels
 {

@@ -186,7 +186,7 @@ public class CustomFormSelectionViewModel(ICustomFormsService customFormsService
     /// Before the first load _allForms is null, so typing a filter early gives an empty list
     /// instead of throwing.
     /// </summary>
-    private void ApplyFilter() => Forms = (_allForms ?? Array.Empty<CustomFormInfo>()).FilterBySearchPatterns(FilterText);
+    private void ApplyFilter() => Forms = (_allForms ?? Array.Empty<CustomFormInfo>()).FilterBySearchPatterns<CustomFormInfo>(FilterText);
 
     private Task SelectForm(CustomFormInfo form)
     {

@@ -4,7 +4,7 @@ using LannoDor.Client.Entities.Workflow;
 using System;
 using System.Linq;
 
-namespace LannoDor.Core.ViewModels.Workflow
+namespace LannoDor.Core.ViewModels.Workflows
 {
     public class WorkflowItemViewModel : MvxNotifyPropertyChanged
     {
