@@ -3,7 +3,6 @@ using MvvmCross.Base;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Entities.Constants;
 using LannoDor.Core.Enums;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.PlatformIntegrations;

@@ -1,4 +1,3 @@
-using LanguageResources = LannoDor.Core.Resources.Language;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using LannoDor.Core.Extensions;

@@ -32,12 +32,8 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Services.Payments;
-using LannoDor.Core.Services.Payments.Entities;
-using LannoDor.Core.Services.Payments.Entities.Validators;
 using LannoDor.Core.Threading;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Http;
 using LannoDor.Logging;
 using Models.Navigation;
 

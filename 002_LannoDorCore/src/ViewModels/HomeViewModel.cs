@@ -14,7 +14,6 @@ using MvvmCross.WeakSubscription;
 using Sentry;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Core.Exceptions;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Models;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
-using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Logging;

@@ -6,7 +6,6 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Enums;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Models;

@@ -7,7 +7,6 @@ using MvvmCross.ViewModels;
 using LannoDor.Core.Enums;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Services;
-using LannoDor.Core.Utils;
 using ViewModels;
 
 namespace LannoDor.Core.ViewModels

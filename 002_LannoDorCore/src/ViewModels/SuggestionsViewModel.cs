@@ -6,7 +6,6 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Utils;
 using LannoDor.Client;
 
 namespace LannoDor.Core.ViewModels

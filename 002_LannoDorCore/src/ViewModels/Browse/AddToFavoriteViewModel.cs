@@ -12,7 +12,6 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Client.Entities;
-using Models.Base.Entities;
 using Models.Navigation;
 
 namespace LannoDor.Core.ViewModels.Browse

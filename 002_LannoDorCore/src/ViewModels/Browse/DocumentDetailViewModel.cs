@@ -3,10 +3,8 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using MvvmCross.Commands;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Features.Report.Data;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Viewer;
-using Models.Base.Entities;
 using Models.Navigation;
 using LannoDor.Core.Services.Entities;
 

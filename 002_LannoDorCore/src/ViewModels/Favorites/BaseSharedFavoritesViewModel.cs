@@ -7,9 +7,6 @@ using LannoDor.Core.Navigation;
 using LannoDor.Core.Extensions;
 using Models.Navigation;
 using LannoDor.Core.Messages.Favorites;
-using LannoDor.Core.ViewModels.Projects;
-using LannoDor.Core.Commands;
-using LannoDor.Core.ViewModels.Menu.Controls;
 using MvvmCross.Commands;
 
 namespace LannoDor.Core.ViewModels.Favorites;

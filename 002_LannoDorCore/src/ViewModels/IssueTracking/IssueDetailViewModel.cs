@@ -14,14 +14,11 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Interfaces.Repositories;
-using LannoDor.Core.Interfaces.Services;
 using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
-using LannoDor.Core.ViewModels.Settings;
 
 namespace LannoDor.Core.ViewModels.IssueTracking;
 

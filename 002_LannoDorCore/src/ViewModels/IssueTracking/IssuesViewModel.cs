@@ -19,7 +19,6 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Entities.IssueTracking.Requests;
 using LannoDor.Core.DownloadCacheEx;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Factories;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Messages.Issues;

@@ -5,7 +5,6 @@ using Extensions;
 using MvvmCross;
 using MvvmCross.Localization;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Localization;
 
 
 namespace LannoDor.Core.ViewModels.Modals

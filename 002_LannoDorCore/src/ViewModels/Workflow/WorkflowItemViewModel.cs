@@ -1,5 +1,4 @@
 using MvvmCross.ViewModels;
-using LannoDor.Client.Entities.Tasks;
 using LannoDor.Client.Entities.Workflow;
 using System;
 using System.Linq;

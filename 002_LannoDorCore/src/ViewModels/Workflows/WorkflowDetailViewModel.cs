@@ -30,7 +30,6 @@ using LannoDor.Core.Messages.Workflow;
 using LannoDor.Core.Models.Calendar;
 using LannoDor.Core.Models.Navigation;
 using LannoDor.Core.Navigation;
-using LannoDor.Core.Parameters.Documents;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;

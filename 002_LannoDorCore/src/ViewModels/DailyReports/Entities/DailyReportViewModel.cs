@@ -14,7 +14,6 @@ using MvvmCross.Plugin.ResxLocalization;
 using MvvmCross.ViewModels;
 using LannoDor.Client;
 using LannoDor.Client.Entities.DailyReport;
-using LannoDor.Client.Entities.Documents;
 using LannoDor.Client.Entities.Shared;
 using LannoDor.Core.Converters;
 using LannoDor.Core.Enums.DailyReport;

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Localization.Core.Services;
 using LannoDor.Client.Entities.DailyReport;
 using LannoDor.Core.ViewModels.DailyReports.Entities;
 

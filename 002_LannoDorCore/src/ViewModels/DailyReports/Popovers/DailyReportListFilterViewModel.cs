@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using Localization.Core.Services;
 using Models.Navigation;
 using LannoDor.Core.Enums.DailyReport;
 using LannoDor.Core.Extensions;

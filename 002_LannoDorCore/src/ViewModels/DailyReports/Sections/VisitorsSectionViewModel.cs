@@ -3,7 +3,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using MvvmCross.Localization;
-using LannoDor.Client.Entities.Common;
 using LannoDor.Client.Entities.DailyReport;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;

@@ -1,6 +1,5 @@
 using MvvmCross.Commands;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Helpers.Ports;
 using LannoDor.Core.Services;
 using LannoDor.Database.Entities;
 using System;

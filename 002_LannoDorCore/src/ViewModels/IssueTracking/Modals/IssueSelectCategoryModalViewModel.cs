@@ -10,7 +10,6 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Messages;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
-using LannoDor.DataAccess.Services;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 

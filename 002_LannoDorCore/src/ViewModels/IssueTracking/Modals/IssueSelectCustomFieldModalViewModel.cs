@@ -3,7 +3,6 @@ using LannoDor.Client;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Messages.Issues;
-using LannoDor.Core.ViewModels.IssueTracking.Actions;
 using Models.Navigation;
 using System;
 using System.Collections.Generic;

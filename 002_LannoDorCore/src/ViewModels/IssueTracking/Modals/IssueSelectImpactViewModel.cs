@@ -1,12 +1,9 @@
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Enums.IssueTracking;
-using LannoDor.Core.Analytics;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using System;
-using CommandFactory = LannoDor.Core.Commands.CommandFactory;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 

@@ -1,10 +1,6 @@
 using MvvmCross.Commands;
 using Models.Navigation;
-using LannoDor.Client.Entities.Extensions;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Entities.IssueTracking.Extensions;
-using LannoDor.Client.Enums.IssueTracking;
-using LannoDor.Core.Analytics;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Messages.Issues;
 using System;
@@ -12,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Windows.Input;
-using CommandFactory = LannoDor.Core.Commands.CommandFactory;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 

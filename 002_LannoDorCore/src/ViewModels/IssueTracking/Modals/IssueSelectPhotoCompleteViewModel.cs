@@ -1,7 +1,6 @@
 using MvvmCross.Commands;
 using LannoDor.Client.Entities;
 using LannoDor.Core.MvxFix;
-using LannoDor.Core.Analytics;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
@@ -12,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using CommandFactory = LannoDor.Core.Commands.CommandFactory;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.ViewModels.Entities;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals
 {

@@ -1,4 +1,3 @@
-using LannoDor.Client.Entities.Common;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Models;
 

@@ -1,6 +1,5 @@
-using LannoDor.Client.Entities.Addressbook;
-using LannoDor.Client.Entities.Projects;
 using LannoDor.Client.Entities.Workflow.Filter;
+using LannoDor.Core.ViewModels.Browse;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>

@@ -1,6 +1,7 @@
 using MvvmCross.Plugin.Messenger;
 using LannoDor.Core.Messages.Workflow;
 using System.Windows.Input;
+using LannoDor.Core.ViewModels.Browse;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>

@@ -1,8 +1,9 @@
-using LannoDor.Client.Entities.Addressbook;
-using LannoDor.Client.Entities.Projects;
-using LannoDor.Client.Entities.Projects.Financials.Actual;
 using LannoDor.Client.Entities.Workflow.Filter;
 using System.ComponentModel;
+using System.Reactive;
+using System.Reactive.Linq;
+using LannoDor.Core.Extensions;
+using LannoDor.Core.ViewModels.Browse;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>

@@ -1,5 +1,4 @@
 using LannoDor.Core.Enums.Workflow;
-using LannoDor.Client.Entities.Search;
 using LannoDor.Client.Entities.Workflow;
 
 namespace LannoDor.Core.ViewModels.Workflows.Groups;
