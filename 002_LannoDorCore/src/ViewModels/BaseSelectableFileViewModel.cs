@@ -1,5 +1,6 @@
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities.Shared;
+using File = LannoDor.Client.Entities.Shared.File;
 using LannoDor.Core.ViewModels.Files.Popovers;
 using System.Windows.Input;
 

@@ -33,6 +33,7 @@ using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
+using AsyncLock = LannoDor.Core.Threading.AsyncLock;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Logging;
 using Models.Navigation;

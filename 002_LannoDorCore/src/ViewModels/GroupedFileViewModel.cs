@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Shared;
+using File = LannoDor.Client.Entities.Shared.File;
 using LannoDor.Core.Extensions;
 
 namespace LannoDor.Core.ViewModels;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using Color = System.Drawing.Color;
 using System.Globalization;
 using System.Linq;
 using System.Reactive.Disposables;
@@ -752,7 +753,7 @@ public class IssueDetailViewModel : BaseIssueTrackingViewModel
             submit,
             Localize("cancel"),
             placeholder,
-            initialValue: "",
+            prefilledValue: "",
             positiveBackgroundColor: positiveBackgroundColor,
             isMultiline: isMultiline);
 

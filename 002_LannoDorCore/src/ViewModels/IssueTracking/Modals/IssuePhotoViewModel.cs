@@ -9,7 +9,7 @@ using LannoDor.Core.ViewModels.Viewer.Popovers;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 
-public partial class IssuePhotoViewModel : BasePhotoViewModel, IMvxViewModel<Guid?>
+public abstract partial class IssuePhotoViewModel : BasePhotoViewModel, IMvxViewModel<Guid?>
 {
 	protected IPhotoManager PhotoManager { get; }
 
@@ -51,6 +51,11 @@ public partial class IssuePhotoViewModel : BasePhotoViewModel, IMvxViewModel<Gui
 		}
 		base.ViewDestroy(viewFinishing);
 	}
+
+	/// <summary>
+	/// Adds the picked images to the photo list and to the current issue; returns the new rows.
+	/// </summary>
+	protected abstract Task<IList<SelectablePhotoViewModel>> AddImage(params ImageResult[] imageResults);
 
 	public Guid? IssueId { get; set; }
 	public Guid ProjectId { get; set; }

@@ -1,6 +1,13 @@
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Core.Services.Entities;
 using System.Windows.Input;
+using MvvmCross;
+using MvvmCross.Navigation;
+using MvvmCross.Plugin.Messenger;
+using LannoDor.Core.DownloadCacheEx;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.PlatformIntegrations;
+using LannoDor.Database.Entities;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 

@@ -4,6 +4,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Client.Entities.Workflow;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>

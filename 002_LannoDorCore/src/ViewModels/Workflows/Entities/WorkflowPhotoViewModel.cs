@@ -3,6 +3,8 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.PhotosExplorer;
 using LannoDor.Core.ViewModelsContext;
 using System.Windows.Input;
+using LannoDor.Core.Enums;
+using LannoDor.Core.Interfaces;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 
