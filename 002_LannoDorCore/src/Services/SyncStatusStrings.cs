@@ -8,7 +8,7 @@ public class SyncStatusStrings
     public string SyncText { get; }
     public string ShortSyncText { get; }
 
-    public SyncStatusStrings(string text, string shortText)
+    public SyncStatusStrings(string text, string shortText = null)
     {
         SyncText = text;
         ShortSyncText = shortText ?? text;
