@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using Color = System.Drawing.Color;
 using System.Globalization;
 using System.Linq;
 using System.Reactive.Disposables;
@@ -14,14 +15,11 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Interfaces.Repositories;
-using LannoDor.Core.Interfaces.Services;
 using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
-using LannoDor.Core.ViewModels.Settings;
 
 namespace LannoDor.Core.ViewModels.IssueTracking;
 
@@ -755,7 +753,7 @@ public class IssueDetailViewModel : BaseIssueTrackingViewModel
             submit,
             Localize("cancel"),
             placeholder,
-            initialValue: "",
+            prefilledValue: "",
             positiveBackgroundColor: positiveBackgroundColor,
             isMultiline: isMultiline);
 

@@ -1,10 +1,9 @@
 using MvvmCross.ViewModels;
-using LannoDor.Client.Entities.Tasks;
 using LannoDor.Client.Entities.Workflow;
 using System;
 using System.Linq;
 
-namespace LannoDor.Core.ViewModels.Workflow
+namespace LannoDor.Core.ViewModels.Workflows
 {
     public class WorkflowItemViewModel : MvxNotifyPropertyChanged
     {
