@@ -1,0 +1,115 @@
+// Stand-in for the backend's project routes: ProjectServiceClient (project list, sync metadata,
+// the per-entity row-version syncs, storage signatures, licensed modules) and the generic
+// create/read/update/delete of project entities that the other clients send.
+using System.Text.Json.Nodes;
+
+namespace LannoDor.ApiServer;
+
+public static partial class Routes
+{
+    /// <summary>
+    /// Collections (as the routes name them) and the entity name the sync metadata gives each,
+    /// as ProjectSyncService looks them up.
+    /// </summary>
+    private static readonly Dictionary<string, string> SyncEntityNames = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["folders"] = "FolderDTO",
+        ["documents"] = "DocumentDTO",
+        ["versions"] = "VersionDTO",
+        ["disciplines"] = "DisciplineDTO",
+        ["issues"] = "IssueDTO",
+        ["issue-categories"] = "IssueCategoryDTO",
+        ["issue-types"] = "IssueTypeDTO",
+        ["issue-locations"] = "IssueLocationDTO",
+        ["issue-priorities"] = "IssuePriorityDTO",
+        ["issue-custom-fields"] = "IssueCustomFieldDTO",
+        ["issue-custom-values"] = "IssueCustomValueDTO",
+        ["plan/items"] = "PlanItemSyncDTO",
+        ["plan/item-resources"] = "PlanItemResourceSyncDTO",
+        ["plan/resources"] = "PlanResourceSyncDTO",
+    };
+
+    private static bool InProject(JsonObject entity, string projectId) => Store.Matches(entity, "ProjectId", projectId);
+
+    private static void MapProjects(WebApplication app)
+    {
+        // ProjectServiceClient.GetOrganizationsProjects: every project of the seeded organization.
+        app.MapGet("organizations/projects", (int? page, int? pageSize, Store store) =>
+            Page(store.List("projects"), page ?? 1, pageSize ?? 100)).RequireAuthorization();
+
+        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store) =>
+            store.Find("projects", projectId.ToString()) is { } project ? Json(project) : Results.NotFound()).RequireAuthorization();
+
+        // ProjectServiceClient.GetProjectSyncMetadata: per entity, how many rows changed after the
+        // given row version; from no row version on, every entity is synced in full.
+        app.MapGet("project/{projectId:guid}/sync/metadata", (Guid projectId, HttpRequest request, Store store) =>
+        {
+            var start = Store.ParseRowVersion(request.Query["startRowVersion"]);
+            var end = store.CurrentRowVersion;
+            var id = projectId.ToString();
+            var entities = new JsonArray();
+            foreach (var (collection, name) in SyncEntityNames)
+            {
+                var count = store.List(collection, e => InProject(e, id), start ?? 0, end, includeDeleted: start is not null).Count;
+                entities.Add(new JsonObject { ["Name"] = name, ["Count"] = count, ["FullSync"] = false });
+            }
+            return Json(new JsonObject
+            {
+                ["ForceFullSync"] = start is null,
+                ["EndRowVersion"] = Store.RowVersionToBase64(end),
+                ["Entities"] = entities,
+            });
+        }).RequireAuthorization();
+
+        // The per-entity syncs: project/{id}/{collection}/sync and project/{id}/{group}/{collection}/sync.
+        app.MapGet("project/{projectId:guid}/{collection}/sync", (Guid projectId, string collection, HttpRequest request, Store store) =>
+            Sync(store, request, collection, e => InProject(e, projectId.ToString()))).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/{group}/{collection}/sync", (Guid projectId, string group, string collection, HttpRequest request, Store store) =>
+            Sync(store, request, $"{group}/{collection}", e => InProject(e, projectId.ToString()))).RequireAuthorization();
+
+        // ProjectServiceClient.GetSharedAccessSignature and ...ForResourceUploadBlob: SAS tokens
+        // for the project's container in azurite.
+        app.MapGet("project/{projectId:guid}/sas", async (Guid projectId, Blobs blobs) =>
+            Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), false)).Token)).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/sas/upload", async (Guid projectId, Blobs blobs) =>
+            Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), true)).Token)).RequireAuthorization();
+
+        // ProjectServiceClient.GetLicensedModules: the stand-in grants no licensed module.
+        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(new JsonObject())).RequireAuthorization();
+
+        // ProjectServiceClient.GetUsersForProject: every user of the organization.
+        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store, Users users) =>
+            Json(new JsonArray(store.Seed.Users.Select(u => (JsonNode)new JsonObject
+            {
+                ["ProjectId"] = projectId,
+                ["UserId"] = u.Id,
+                ["Email"] = u.Email,
+                ["FirstName"] = u.FirstName,
+                ["LastName"] = u.LastName,
+                ["IsActive"] = true,
+            }).ToArray()))).RequireAuthorization();
+
+        // Project entities that clients create, read, change and delete; kept, and sent back in
+        // later syncs with a new row version.
+        app.MapGet("project/{projectId:guid}/{collection}", (Guid projectId, string collection, Store store) =>
+            Json(new JsonArray(store.List(collection, e => InProject(e, projectId.ToString())).Select(e => (JsonNode)e).ToArray()))).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/{collection}/{id}", (Guid projectId, string collection, string id, Store store) =>
+            store.Find(collection, id) is { } entity && InProject(entity, projectId.ToString()) ? Json(entity) : Results.NotFound()).RequireAuthorization();
+        app.MapPost("project/{projectId:guid}/{collection}", async (Guid projectId, string collection, HttpRequest request, Store store) =>
+        {
+            var body = await Body(request);
+            body["ProjectId"] = projectId;
+            body["IsActive"] ??= true;
+            return Json(store.Put(collection, body));
+        }).RequireAuthorization();
+        app.MapPut("project/{projectId:guid}/{collection}/{id}", async (Guid projectId, string collection, string id, HttpRequest request, Store store) =>
+        {
+            var body = await Body(request);
+            body["Id"] = id;
+            body["ProjectId"] = projectId;
+            return Json(store.Put(collection, body));
+        }).RequireAuthorization();
+        app.MapDelete("project/{projectId:guid}/{collection}/{id}", (Guid projectId, string collection, string id, Store store) =>
+            store.Delete(collection, id) is { } deleted ? Json(deleted) : Results.NotFound()).RequireAuthorization();
+    }
+}
