@@ -1,0 +1,154 @@
+// Stands for the platform's IAnnotationManager (the renderer that draws annotations on the
+// document view): draws nothing, but records each call with its arguments and keeps the state
+// that callers read back (annotations per layer, selection, scale and zoom per context).
+using LannoDor.Client.Entities.Annotations;
+using LannoDor.Core.PlatformIntegrations;
+using LannoDor.Core.ViewModels.Annotations;
+
+namespace LannoDor.Platform;
+
+public class AnnotationManager : IAnnotationManager
+{
+    private readonly object _lock = new();
+    private readonly Dictionary<Guid, (Guid LayerId, bool Visible, AnnotationViewModel Annotation)> _annotations = new();
+    private readonly Dictionary<string, float> _scales = new();
+    private readonly Dictionary<string, float> _zooms = new();
+    private readonly Dictionary<(Guid, string), object[]> _subElements = new();
+
+    /// <summary>Every call, in order, as "Method(arguments)".</summary>
+    public List<string> Calls { get; } = new();
+
+    public HashSet<Guid> Selected { get; } = new();
+
+    public HashSet<string> Contexts { get; } = new();
+
+    public IReadOnlyCollection<Guid> Annotations { get { lock (_lock) return _annotations.Keys.ToList(); } }
+
+    private void Record(string call)
+    {
+        lock (_lock) Calls.Add(call);
+    }
+
+    public void Add(AnnotationViewModel[] annotations, Guid layerId, bool isLayerVisible)
+    {
+        lock (_lock)
+        {
+            foreach (var annotation in annotations) _annotations[annotation.Id] = (layerId, isLayerVisible, annotation);
+        }
+        Record($"Add({string.Join(",", annotations.Select(a => a.Id))}, {layerId}, {isLayerVisible})");
+    }
+
+    public void Remove(AnnotationViewModel[] annotations, Guid layerId)
+    {
+        lock (_lock)
+        {
+            foreach (var annotation in annotations) _annotations.Remove(annotation.Id);
+        }
+        Record($"Remove({string.Join(",", annotations.Select(a => a.Id))}, {layerId})");
+    }
+
+    public void Draw(Guid id, string context, bool updatePath = false) => Record($"Draw({id}, {context}, {updatePath})");
+
+    public void Draw(IEnumerable<Guid> ids, string context, bool updatePath = false) => Record($"Draw({string.Join(",", ids)}, {context}, {updatePath})");
+
+    public void SelectAnnotation(Guid id, string context = "")
+    {
+        lock (_lock) Selected.Add(id);
+        Record($"SelectAnnotation({id}, {context})");
+    }
+
+    public void UnselectAnnotation(Guid id, string context = "")
+    {
+        lock (_lock) Selected.Remove(id);
+        Record($"UnselectAnnotation({id}, {context})");
+    }
+
+    public void SetAnnotationManagerContext(string context, object mainContainer, object editionContainer)
+    {
+        lock (_lock) Contexts.Add(context);
+        Record($"SetAnnotationManagerContext({context})");
+    }
+
+    public void UpdateAnnotationsVisibilityForLayer(Guid id) => Record($"UpdateAnnotationsVisibilityForLayer({id})");
+
+    public void UpdateAnnotationsVisibilityForSmartPathLayer(Guid id) => Record($"UpdateAnnotationsVisibilityForSmartPathLayer({id})");
+
+    public void DeleteLayer(Guid id)
+    {
+        lock (_lock)
+        {
+            foreach (var key in _annotations.Where(a => a.Value.LayerId == id).Select(a => a.Key).ToList()) _annotations.Remove(key);
+        }
+        Record($"DeleteLayer({id})");
+    }
+
+    public void Reset(string context, bool removeContext = false)
+    {
+        lock (_lock)
+        {
+            _annotations.Clear();
+            Selected.Clear();
+            if (removeContext) Contexts.Remove(context);
+        }
+        Record($"Reset({context}, {removeContext})");
+    }
+
+    public float GetScale(string context)
+    {
+        lock (_lock) return _scales.TryGetValue(context ?? "", out var scale) ? scale : 1f;
+    }
+
+    public float GetZoom(string context)
+    {
+        lock (_lock) return _zooms.TryGetValue(context ?? "", out var zoom) ? zoom : 1f;
+    }
+
+    public void ResetZoom(string context)
+    {
+        lock (_lock) _zooms[context ?? ""] = 1f;
+        Record($"ResetZoom({context})");
+    }
+
+    public void SetScale(float scale, string context)
+    {
+        lock (_lock) _scales[context ?? ""] = scale;
+        Record($"SetScale({scale}, {context})");
+    }
+
+    public void SetEditionContainerAnimationState(bool isMoving, string context) => Record($"SetEditionContainerAnimationState({isMoving}, {context})");
+
+    public void SetContainersAnimationState(bool isMoving, string context) => Record($"SetContainersAnimationState({isMoving}, {context})");
+
+    public object GetPhysicalAnnotation(Guid id, string context)
+    {
+        lock (_lock) return _annotations.TryGetValue(id, out var entry) ? entry.Annotation : null;
+    }
+
+    public void CountPixelsForArea(CancellationToken ct, Guid id, string context) => Record($"CountPixelsForArea({id}, {context})");
+
+    public object GetAccessoryPositionRect(AnnotationViewModel annotation) => null;
+
+    public Point GetCenterOfDocumentViewer(string context = "Main")
+    {
+        var size = GetCanvasSize(context);
+        return new Point { X = size.Width / 2, Y = size.Height / 2 };
+    }
+
+    public void SetAnnotationSubElements(Guid id, string groupName, object[] subElements)
+    {
+        lock (_lock) _subElements[(id, groupName)] = subElements;
+        Record($"SetAnnotationSubElements({id}, {groupName}, {subElements?.Length ?? 0})");
+    }
+
+    public void DrawAnnotationSubElements(Guid id, string groupName, bool isVisible) => Record($"DrawAnnotationSubElements({id}, {groupName}, {isVisible})");
+
+    public void RedrawAll(string context = "Main") => Record($"RedrawAll({context})");
+
+    public bool IsAnnotationInsideContainer(AnnotationViewModel annotation, string context)
+    {
+        lock (_lock) return _annotations.ContainsKey(annotation.Id);
+    }
+
+    /// <summary>The canvas the stand-in pretends to draw on: a 1920x1080 view.</summary>
+    public Size GetCanvasSize(string context) => new Size { Width = 1920, Height = 1080 };
+}
