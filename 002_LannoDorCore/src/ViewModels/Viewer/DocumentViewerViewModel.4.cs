@@ -9,47 +9,25 @@ using System.Reactive.Disposables;
 using System.Runtime.InteropServices;
 using MvvmCross.WeakSubscription;
 using Sentry;
-using LannoDor.Client.Constants;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Filters;
 using LannoDor.Core.Entities;
-using LannoDor.Core.Entities.Plan;
-using LannoDor.Core.ExceptionHandling;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
-using LannoDor.Core.Services.API;
-using LannoDor.Core.Services.Sync;
-using LannoDor.Core.Services.Sync.BundleUpload;
-using LannoDor.Core.ViewModels.Alert;
 using LannoDor.Core.ViewModels.Annotations;
-using LannoDor.Core.ViewModels.Editor.Issue;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Database.Enums;
 using Task = System.Threading.Tasks.Task;
-using User = Auth.Models.User;
 using LannoDor.Logging;
-using StackAgentModels;
-using Unit = StackAgentModels.Unit;
-using StackAgentWebSocketService = LannoDor.Core.Services.Stackagent.StackAgentWebSocketService;
 using System.Net.NetworkInformation;
 using System.Reactive;
 using System.Threading;
 using LannoDor.Client.Entities.SheetText;
-using LannoDor.Client.Network;
 using LannoDor.Core.Services;
-using LannoDor.Core.Services.QuotaService;
-using LannoDor.Core.Services.Sync.BundleUpload.Models;
-using LannoDor.Core.ViewModels.Annotations.AR;
-using LannoDor.Core.ViewModels.Editor.Ratios;
-using LannoDor.Core.ViewModels.Viewer.ChatViewModel;
-using LannoDor.Core.Views.Editor;
-using LannoDor.Core.Views.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Database.Entities;
 using LannoDor.Settings;
-using ChatMessage = StackAgentModels.ChatMessage;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 
 namespace LannoDor.Core.ViewModels.Viewer;
@@ -430,7 +408,7 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
         _selectedLayerChangedSubscription?.Dispose();
         // Choosing a layer for the annotation changes its LayerId, which ends the mode and saves
         // at once.
-        _selectedLayerChangedSubscription = annotation.WeakSubscribe(nameof(AnnotationViewModel.LayerId),
+        _selectedLayerChangedSubscription = annotation.WeakSubscribe<Guid>(nameof(AnnotationViewModel.LayerId),
             (_, _) => DisableAnnotationChangeLayerMode(true).FireAndForget());
     }
 
