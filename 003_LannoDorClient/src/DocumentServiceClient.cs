@@ -44,6 +44,24 @@ namespace LannoDor.Client
             return _httpClient.PutAsJsonAsync($"{Doc(documentId)}/calibration", new { CalibrationRatio = calibrationRatio, CalibrationUnitType = calibrationUnitType }).ToServerResult();
         }
 
+        public Task<ServerResult<LayersRepresentation>> GetLayersForDocuments(SyncDocumentRequest request)
+        {
+            return _httpClient.PostAsJsonAsync("documents/layers/sync", request).ToServerResult<LayersRepresentation>();
+        }
+
+        public Task<ServerResult<LayersRepresentation>> GetLayersForDocument(Guid documentId, DateTimeOffset? modifiedSince)
+        {
+            var query = modifiedSince.HasValue
+                ? "?modifiedSince=" + Uri.EscapeDataString(modifiedSince.Value.ToString("o", CultureInfo.InvariantCulture))
+                : string.Empty;
+            return _httpClient.GetAsync($"{Doc(documentId)}/layers{query}").ToServerResult<LayersRepresentation>();
+        }
+
+        public Task<ServerResult> UpdateLayers(LayersUpdateObject layers)
+        {
+            return _httpClient.PostAsJsonAsync("documents/layers", layers).ToServerResult();
+        }
+
         public Task<ServerResult<SmartlinksRepresentation>> GetSmartlinksForDocuments(SyncDocumentRequest request)
         {
             return _httpClient.PostAsJsonAsync("documents/smartlinks/sync", request).ToServerResult<SmartlinksRepresentation>();

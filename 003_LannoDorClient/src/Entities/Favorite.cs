@@ -28,6 +28,14 @@ namespace LannoDor.Client.Entities
 
         public bool IsDirty { get; set; }
 
+        /// <summary>
+        /// UserIds as ids.
+        /// </summary>
+        [Ignore]
+        public List<Guid> Users => string.IsNullOrEmpty(UserIds)
+            ? new List<Guid>()
+            : UserIds.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
+
         public void ReplaceUsers(IEnumerable<Guid> users)
         {
             UserIds = string.Join(",", users ?? Enumerable.Empty<Guid>());

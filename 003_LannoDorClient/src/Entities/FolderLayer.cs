@@ -1,3 +1,4 @@
+using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
 using SQLite;
 

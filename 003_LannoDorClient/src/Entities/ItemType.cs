@@ -6,6 +6,8 @@ namespace LannoDor.Client.Entities
         Folder,
         Document,
         Favorite,
+        Revision,
+        CompletePackage,
         FOLDER = Folder,
         DOCUMENT = Document,
     }

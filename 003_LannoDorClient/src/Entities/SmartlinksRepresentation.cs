@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities
     /// </summary>
     public class SmartlinksRepresentation
     {
-        public List<Hyperlink> Hyperlinks { get; set; } = new List<Hyperlink>();
+        public List<Smartlink> Hyperlinks { get; set; } = new List<Smartlink>();
 
         public DateTimeOffset RequestDate { get; set; }
 

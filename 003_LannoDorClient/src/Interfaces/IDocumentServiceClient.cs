@@ -19,6 +19,15 @@ namespace LannoDor.Client.Interfaces
 
         Task<ServerResult> UpdateCalibration(Guid documentId, decimal? calibrationRatio, UnitType calibrationUnitType);
 
+        Task<ServerResult<LayersRepresentation>> GetLayersForDocuments(SyncDocumentRequest request);
+
+        /// <summary>
+        /// Changes since modifiedSince, or everything without it.
+        /// </summary>
+        Task<ServerResult<LayersRepresentation>> GetLayersForDocument(Guid documentId, DateTimeOffset? modifiedSince);
+
+        Task<ServerResult> UpdateLayers(LayersUpdateObject layers);
+
         Task<ServerResult<SmartlinksRepresentation>> GetSmartlinksForDocuments(SyncDocumentRequest request);
 
         /// <summary>

@@ -1,4 +1,4 @@
-namespace LannoDor.Client.Entities
+namespace LannoDor.Client.Entities.Annotations
 {
     /// <summary>
     /// Who may see and edit a layer. Some values go by a second name in parts of the app
