@@ -25,6 +25,15 @@ namespace LannoDor.Client
             return result.IsSuccessful ? result.Payload : null;
         }
 
+        /// <summary>
+        /// A token to read another user's resources (e.g. their stamps on a shared document).
+        /// </summary>
+        public async Task<string> GetSharedAccessSignatureForRead(Guid userId)
+        {
+            var result = await _httpClient.GetAsync($"user/{userId}/resources/sas").ToServerResult<string>();
+            return result.IsSuccessful ? result.Payload : null;
+        }
+
         public async Task<string> GetSharedAccessSignatureForResourceUploadBlob(string path)
         {
             var result = await _httpClient.GetAsync($"user/resources/sas/upload?path={Uri.EscapeDataString(path ?? string.Empty)}").ToServerResult<string>();
