@@ -1,10 +1,14 @@
 namespace LannoDor.Client.Entities
 {
+    /// <summary>
+    /// 1 (Active) is what the local database gives projects stored before the status existed.
+    /// </summary>
     public enum ProjectStatusType
     {
-        Active,
-        Archive,
-        Closed,
-        Deleted,
+        None = 0,
+        Active = 1,
+        Archive = 2,
+        Closed = 3,
+        Deleted = 4,
     }
 }
