@@ -54,6 +54,6 @@ public class DailyReportDocumentSync : DailyReportEntitySync<DailyReportDocument
 {
 }
 
-public class DailyReportSync : DailyReportEntitySync<DailyReport.DailyReport>
+public class DailyReportSync : DailyReportEntitySync<DailyReport>
 {
 }

@@ -3,7 +3,7 @@ using LannoDor.Client.Entities.Workflow.History;
 
 namespace LannoDor.Client.Entities.Workflow.Sync;
 
-public class WorkflowSync : WorkflowEntitySync<Workflow.Workflow>
+public class WorkflowSync : WorkflowEntitySync<Workflow>
 {
 }
 
