@@ -38,6 +38,18 @@ public class Annotation : IKeyEntity, IDocumentRelatedEntity, ISynchronizableEnt
 
     public int Color { get; set; }
 
+    /// <summary>
+    /// A stored size means the record keeps only the top-left point of the shape.
+    /// </summary>
+    public int Width { get; set; }
+
+    public int Height { get; set; }
+
+    /// <summary>
+    /// Set on saved drawings: the drawing tool they were made with.
+    /// </summary>
+    public string DrawingTool { get; set; }
+
     public float Thickness { get; set; }
 
     public float FontSize { get; set; }

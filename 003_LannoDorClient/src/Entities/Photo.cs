@@ -17,4 +17,6 @@ public class Photo
     public Guid UploadedBy { get; set; }
 
     public bool IsSolution { get; set; }
+
+    public bool IsActive { get; set; }
 }

@@ -34,6 +34,14 @@ public class Point
 
     public int Y { get; set; }
 
+    public void Set(int x, int y)
+    {
+        X = x;
+        Y = y;
+    }
+
+    public void Set(double x, double y) => Set((int)Math.Round(x), (int)Math.Round(y));
+
     /// <summary>
     /// The offset that moves other onto this point.
     /// </summary>

@@ -99,6 +99,23 @@ public class Unit
         return true;
     }
 
+    /// <summary>
+    /// The total of a group of measures: the included values added, the excluded ones (openings)
+    /// taken away. Each value is already real, so the total carries ratio 1. Null when there is
+    /// nothing to add.
+    /// </summary>
+    public static Unit SumOfValuesForRatio1(IEnumerable<Unit> included, IEnumerable<Unit> excluded)
+    {
+        var includedUnits = included?.Where(u => u != null).ToArray() ?? [];
+        var excludedUnits = excluded?.Where(u => u != null).ToArray() ?? [];
+        var first = includedUnits.FirstOrDefault() ?? excludedUnits.FirstOrDefault();
+        if (first == null)
+            return null;
+
+        var total = includedUnits.Sum(u => u.Value) - excludedUnits.Sum(u => u.Value);
+        return new Unit(total, 1m, first.UnitType, first.UnitList, first.MeasureType, first.FractionPrecision);
+    }
+
     public string AsString()
     {
         if (IsMetric)

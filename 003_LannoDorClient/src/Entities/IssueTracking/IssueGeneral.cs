@@ -1,5 +1,12 @@
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueGeneral
+/// <summary>
+/// The general filters of the issue list.
+/// </summary>
+public enum IssueGeneral
 {
+    RelevantToMe,
+    CreatedByMe,
+    FlaggedItems,
+    MayComplete,
 }

@@ -1,5 +1,12 @@
 namespace LannoDor.Client.Entities.IssueTracking;
 
-public class IssueRecentChange
+/// <summary>
+/// The "changed recently" filters of the issue list.
+/// </summary>
+public enum IssueRecentChange
 {
+    Today,
+    OneToThreeDays,
+    FourToSevenDays,
+    SevenToFourteenDays,
 }

@@ -21,6 +21,8 @@ public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnap
 
     public Guid DrawingToolId { get; set; }
 
+    public Guid? TakeoffTemplateId { get; set; }
+
     public SmartPathAnnotationType SmartPathAnnotationType { get; set; }
 
     public string GeometryWkt { get; set; }

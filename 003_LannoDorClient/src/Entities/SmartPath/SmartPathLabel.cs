@@ -17,6 +17,8 @@ public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntit
 
     public Guid LabelId { get; set; }
 
+    public string LabelName { get; set; }
+
     public int LabelGroupId { get; set; }
 
     public string LabelGroupName { get; set; }
