@@ -50,6 +50,15 @@ public class Annotation : IKeyEntity, IDocumentRelatedEntity, ISynchronizableEnt
     /// </summary>
     public string DrawingTool { get; set; }
 
+    public string DrawingColor { get; set; }
+
+    public bool IsDrawingActive { get; set; }
+
+    /// <summary>
+    /// The layer a saved drawing was taken from.
+    /// </summary>
+    public Guid? ReferencedLayerId { get; set; }
+
     public float Thickness { get; set; }
 
     public float FontSize { get; set; }

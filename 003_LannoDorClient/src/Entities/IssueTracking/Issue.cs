@@ -101,12 +101,12 @@ public class Issue : IKeyEntity, IProjectRelatedEntity, IActiveEntity
     [Ignore]
     public Photo[] Photos
     {
-        get => string.IsNullOrEmpty(PhotosString) ? null : JsonConvert.DeserializeObject<Photo[]>(PhotosString);
-        set => PhotosString = value == null ? null : JsonConvert.SerializeObject(value);
+        get => string.IsNullOrEmpty(PhotoString) ? null : JsonConvert.DeserializeObject<Photo[]>(PhotoString);
+        set => PhotoString = value == null ? null : JsonConvert.SerializeObject(value);
     }
 
     [JsonIgnore]
-    public string PhotosString { get; set; }
+    public string PhotoString { get; set; }
 
     /// <summary>
     /// The category the issue is filed under, looked up locally; not stored.

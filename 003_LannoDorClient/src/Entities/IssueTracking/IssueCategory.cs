@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// <summary>
 /// A category of the project's issues; its acronym prefixes issue numbers.
 /// </summary>
-public class IssueCategory : IKeyEntity, IProjectRelatedEntity, IActiveEntity
+public class IssueCategory : IIssueList, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

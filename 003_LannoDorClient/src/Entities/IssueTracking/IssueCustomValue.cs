@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// <summary>
 /// One value a custom field can take.
 /// </summary>
-public class IssueCustomValue : IKeyEntity, IProjectRelatedEntity, IActiveEntity
+public class IssueCustomValue : IIssueList, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

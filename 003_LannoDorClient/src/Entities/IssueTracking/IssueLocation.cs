@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// <summary>
 /// A location issues can be placed at.
 /// </summary>
-public class IssueLocation : IKeyEntity, IProjectRelatedEntity, IActiveEntity
+public class IssueLocation : IIssueList, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

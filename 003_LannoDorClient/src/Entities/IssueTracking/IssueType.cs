@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// <summary>
 /// An issue list (type) of the project.
 /// </summary>
-public class IssueType : IKeyEntity, IProjectRelatedEntity, IActiveEntity
+public class IssueType : IIssueList, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

@@ -18,5 +18,5 @@ public class Comment : Entity
     public Guid ProjectUserAuthorId { get; set; }
 
     [Ignore]
-    public ProjectUser ProjectUserAuthor { get; set; }
+    public DailyReport.ProjectUser ProjectUserAuthor { get; set; }
 }

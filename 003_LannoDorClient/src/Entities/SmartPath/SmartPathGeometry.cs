@@ -23,6 +23,14 @@ public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnap
 
     public Guid? TakeoffTemplateId { get; set; }
 
+    public string TakeoffTemplateName { get; set; }
+
+    public string SymbolTypeUnicode { get; set; }
+
+    public string LineColor { get; set; }
+
+    public string FillColor { get; set; }
+
     public SmartPathAnnotationType SmartPathAnnotationType { get; set; }
 
     public string GeometryWkt { get; set; }

@@ -19,6 +19,8 @@ public class TakeoffSnapshot : IKeyEntity, IProjectRelatedEntity, IDeletableEnti
 
     public bool IsVisible { get; set; }
 
+    public DateTimeOffset? CreatedOn { get; set; }
+
     public bool IsDeleted { get; set; }
 
     public bool IsDirty { get; set; }

@@ -76,10 +76,10 @@ public class Workflow : Shared.Entity
     public Guid TypeId => ProjectWorkflowTypeId;
 
     [Ignore]
-    public User UserCreated { get; set; }
+    public DailyReport.User UserCreated { get; set; }
 
     [Ignore]
-    public User UserModified { get; set; }
+    public DailyReport.User UserModified { get; set; }
 
     [Ignore]
     public WorkflowComment[] Comments { get; set; }

@@ -35,9 +35,9 @@ public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntit
     public bool IsDeleted { get; set; }
 
     [Ignore]
-    public User User
+    public DailyReport.User User
     {
-        get => string.IsNullOrEmpty(UserString) ? null : JsonConvert.DeserializeObject<User>(UserString);
+        get => string.IsNullOrEmpty(UserString) ? null : JsonConvert.DeserializeObject<DailyReport.User>(UserString);
         set => UserString = value == null ? null : JsonConvert.SerializeObject(value);
     }
 
