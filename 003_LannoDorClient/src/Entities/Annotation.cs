@@ -9,7 +9,7 @@ namespace LannoDor.Client.Entities;
 /// One drawn annotation on a document page. Path holds its strokes as JSON, Data the type's own
 /// payload (photos, measure or count info) as JSON.
 /// </summary>
-public class Annotation : IKeyEntity, IDocumentRelatedEntity, ISynchronizableEntity, IActiveEntity
+public class Annotation : IKeyEntity, IProjectRelatedEntity, IDocumentRelatedEntity, ISynchronizableEntity, IActiveEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

@@ -6,6 +6,19 @@ namespace LannoDor.Client.Entities;
 /// </summary>
 public class Photo
 {
+    public Photo()
+    {
+    }
+
+    public Photo(Guid id, Guid uploadedBy, string description, DateTimeOffset? takenOn, string extension)
+    {
+        Id = id;
+        UploadedBy = uploadedBy;
+        Description = description;
+        TakenOn = takenOn;
+        Extension = extension;
+    }
+
     public Guid Id { get; set; }
 
     public string Description { get; set; }

@@ -8,7 +8,7 @@ namespace LannoDor.Client.Entities.Annotations;
 /// Groups annotations (a measure group, a count, the default group of a document). Data holds the
 /// group's own info as JSON; Content lists the ids of its members in display order.
 /// </summary>
-public class AnnotationGroup : IKeyEntity, ISynchronizableEntity, IActiveEntity
+public class AnnotationGroup : IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity, IActiveEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

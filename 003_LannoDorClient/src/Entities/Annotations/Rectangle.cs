@@ -84,6 +84,13 @@ public class Rectangle
         return new Rectangle(points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
     }
 
+    /// <summary>
+    /// The box with every edge divided, e.g. to go from the annotation viewport scale back to the
+    /// document's.
+    /// </summary>
+    public static Rectangle operator /(Rectangle rectangle, int divisor) =>
+        new Rectangle(rectangle.Left / divisor, rectangle.Top / divisor, rectangle.Right / divisor, rectangle.Bottom / divisor);
+
     public Rectangle Inflate(int amount) => new Rectangle(Left - amount, Top - amount, Right + amount, Bottom + amount);
 
     public Rectangle Translate(Point offset) => new Rectangle(Left + offset.X, Top + offset.Y, Right + offset.X, Bottom + offset.Y);

@@ -6,10 +6,12 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// <summary>
 /// One change of an issue, as the server records it.
 /// </summary>
-public class IssueHistory : IKeyEntity
+public class IssueHistory : IKeyEntity, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
 
     public IssueHistoryEvent Event { get; set; }
 

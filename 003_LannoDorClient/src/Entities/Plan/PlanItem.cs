@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.Plan;
 /// <summary>
 /// A row of a project's schedule: a group, a task or a milestone.
 /// </summary>
-public class PlanItem : IKeyEntity, IActiveEntity
+public class PlanItem : IKeyEntity, IActiveEntity, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

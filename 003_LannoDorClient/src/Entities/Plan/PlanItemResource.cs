@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.Plan;
 /// <summary>
 /// Assigns a resource (a crew) to a schedule task.
 /// </summary>
-public class PlanItemResource : IKeyEntity, IActiveEntity
+public class PlanItemResource : IKeyEntity, IActiveEntity, IProjectRelatedEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }

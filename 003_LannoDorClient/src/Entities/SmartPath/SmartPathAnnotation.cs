@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// A markup (text, callout, cloud...) of a takeoff snapshot on a document viewport.
 /// </summary>
-public class SmartPathAnnotation : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity
+public class SmartPathAnnotation : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -16,6 +16,8 @@ public class SmartPathAnnotation : IKeyEntity, IProjectRelatedEntity, ITakeoffSn
     public Guid TakeoffSnapshotId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
 
     public Guid ViewportId { get; set; }
 

@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// A measured shape of a takeoff snapshot on a document viewport, with its scale and measured quantities.
 /// </summary>
-public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity
+public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -16,6 +16,8 @@ public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnap
     public Guid TakeoffSnapshotId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
 
     public Guid ViewportId { get; set; }
 

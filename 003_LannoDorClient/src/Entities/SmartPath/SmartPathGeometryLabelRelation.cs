@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// Which label a geometry carries.
 /// </summary>
-public class SmartPathGeometryLabelRelation : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
+public class SmartPathGeometryLabelRelation : IKeyEntity, IProjectRelatedEntity, IDeletableEntity, ISynchronizableEntity, ITakeoffSnapshotEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -14,6 +14,10 @@ public class SmartPathGeometryLabelRelation : IKeyEntity, IProjectRelatedEntity,
     public Guid ProjectId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
+
+    public Guid TakeoffSnapshotId { get; set; }
 
     public Guid GeometryId { get; set; }
 

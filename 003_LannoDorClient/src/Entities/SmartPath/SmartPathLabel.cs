@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// A label (or tag, by its group type) that takeoff geometries can carry.
 /// </summary>
-public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
+public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -14,6 +14,8 @@ public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntit
     public Guid ProjectId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
 
     public Guid LabelId { get; set; }
 

@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// A document a takeoff snapshot measures on, with the page size and resolution its viewport was drawn at.
 /// </summary>
-public class TakeoffSnapshotDocument : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity
+public class TakeoffSnapshotDocument : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -16,6 +16,8 @@ public class TakeoffSnapshotDocument : IKeyEntity, IProjectRelatedEntity, ITakeo
     public Guid TakeoffSnapshotId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
 
     public Guid DocumentId { get; set; }
 

@@ -3,7 +3,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowPriority : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
+public class WorkflowPriority : IKeyEntity, IProjectRelatedEntity, IDeletableEntity, ISynchronizableEntity, IWorkflowEntity
 {
     public string BorderColor { get; set; }
 
@@ -21,6 +21,10 @@ public class WorkflowPriority : IKeyEntity, IProjectRelatedEntity, IDeletableEnt
     public Guid ProjectId { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
+
+    public Guid WorkflowId { get; set; }
 
     public Guid ProjectWorkflowTypeId { get; set; }
 }

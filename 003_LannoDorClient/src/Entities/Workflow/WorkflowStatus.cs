@@ -3,7 +3,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities.Workflow;
 
-public class WorkflowStatus : IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity, IDeletableEntity
+public class WorkflowStatus : IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity, IDeletableEntity, IWorkflowEntity
 {
     public string BorderColor { get; set; }
 

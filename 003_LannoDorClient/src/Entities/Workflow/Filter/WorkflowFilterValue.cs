@@ -14,9 +14,9 @@ public class WorkflowFilterValue
 
     public string Color { get; set; }
 
-    public DateFilters? DateFilters { get; set; }
+    public DateFilters DateFilters { get; set; }
 
-    public DueDateFilters? DueDateFilters { get; set; }
+    public DueDateFilters DueDateFilters { get; set; }
 
     public string Field { get; set; }
 

@@ -9,7 +9,7 @@ namespace LannoDor.Client.Entities.Workflow.History;
 /// One change of a workflow: which field went from what to what, by whom. The embedded user and
 /// status are kept as JSON.
 /// </summary>
-public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntity, IDeletableEntity
+public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -33,6 +33,8 @@ public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntit
     public DateTimeOffset Date { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public bool IsDirty { get; set; }
 
     [Ignore]
     public DailyReport.User User
