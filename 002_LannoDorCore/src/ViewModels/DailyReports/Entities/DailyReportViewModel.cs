@@ -14,7 +14,6 @@ using MvvmCross.Plugin.ResxLocalization;
 using MvvmCross.ViewModels;
 using LannoDor.Client;
 using LannoDor.Client.Entities.DailyReport;
-using LannoDor.Client.Entities.Documents;
 using LannoDor.Client.Entities.Shared;
 using LannoDor.Core.Converters;
 using LannoDor.Core.Enums.DailyReport;
@@ -24,6 +23,7 @@ using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModelsContext;
 using LannoDor.Database.Entities;
+using LannoDor.Client.Entities;
 
 namespace LannoDor.Core.ViewModels.DailyReports.Entities
 {

@@ -1,6 +1,8 @@
+using MvvmCross;
 using MvvmCross.Plugin.Messenger;
 using LannoDor.Core.Messages.Workflow;
 using System.Windows.Input;
+using LannoDor.Core.ViewModels.Browse;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>
