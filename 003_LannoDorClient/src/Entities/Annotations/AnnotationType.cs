@@ -150,4 +150,10 @@ public enum AnnotationType
     WorkflowPin,
     X,
     XLargeStamp,
+    FreehandMeasure,
+    LineCutMeasure,
+    LineMeasure,
+    MultipleSelect,
+    RectangleMeasure,
+    StraightMeasure,
 }

@@ -8,4 +8,6 @@ public enum HyperlinkInfoType
     InternalHyperlink,
     Url,
     Website,
+    ExternalLink,
+    InternalLink,
 }

@@ -21,4 +21,5 @@ public enum IssueStatus
     Solved,
     Unsuspecting,
     open,
+    Completed,
 }

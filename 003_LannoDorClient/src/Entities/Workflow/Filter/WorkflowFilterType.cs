@@ -42,4 +42,5 @@ public enum WorkflowFilterType
     Statuses,
     User,
     WorkflowType,
+    SelectedUsersForAssistantFilter,
 }

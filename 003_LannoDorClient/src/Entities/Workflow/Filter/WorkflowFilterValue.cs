@@ -41,7 +41,7 @@ public class WorkflowFilterValue
 
     public Guid? ValueId { get; set; }
 
-    public ProjectWorkflowStatusType? WorkflowStatusType { get; set; }
+    public ProjectWorkflowStatusType WorkflowStatusType { get; set; }
 
     public Guid WorkflowTypeId { get; set; }
 }
