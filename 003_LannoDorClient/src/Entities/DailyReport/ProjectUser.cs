@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace LannoDor.Client.Entities.DailyReport;
 
 /// <summary>
@@ -10,4 +12,7 @@ public class ProjectUser
     public Guid UserId { get; set; }
 
     public User User { get; set; }
+
+    [JsonIgnore]
+    public string FullName => User?.FullName;
 }

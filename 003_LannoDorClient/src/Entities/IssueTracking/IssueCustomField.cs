@@ -15,5 +15,7 @@ public class IssueCustomField : IKeyEntity, IProjectRelatedEntity, IActiveEntity
 
     public string Title { get; set; }
 
+    public int Order { get; set; }
+
     public bool IsActive { get; set; }
 }
