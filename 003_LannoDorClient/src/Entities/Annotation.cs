@@ -32,7 +32,11 @@ public class Annotation : IKeyEntity, IProjectRelatedEntity, IDocumentRelatedEnt
 
     public int Page { get; set; }
 
-    public int PageIndex { get; set; }
+    /// <summary>
+    /// The page under the name some callers give it.
+    /// </summary>
+    [Ignore, JsonIgnore]
+    public int PageIndex { get => Page; set => Page = value; }
 
     public int Index { get; set; }
 
