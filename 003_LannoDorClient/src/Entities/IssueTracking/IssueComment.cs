@@ -8,7 +8,10 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// </summary>
 public class IssueComment : IProjectRelatedEntity
 {
-    [PrimaryKey, AutoIncrement]
+    /// <summary>
+    /// The local row key; comments have no id of their own.
+    /// </summary>
+    [PrimaryKey, AutoIncrement, Newtonsoft.Json.JsonIgnore]
     public int LocalId { get; set; }
 
     public Guid ProjectId { get; set; }
