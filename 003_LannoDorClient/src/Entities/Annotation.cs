@@ -9,7 +9,7 @@ namespace LannoDor.Client.Entities;
 /// One drawn annotation on a document page. Path holds its strokes as JSON, Data the type's own
 /// payload (photos, measure or count info) as JSON.
 /// </summary>
-public class Annotation : IKeyEntity, IDocumentRelatedEntity, ISynchronizableEntity, IActiveEntity
+public class Annotation : IKeyEntity, IProjectRelatedEntity, IDocumentRelatedEntity, ISynchronizableEntity, IActiveEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -37,6 +37,27 @@ public class Annotation : IKeyEntity, IDocumentRelatedEntity, ISynchronizableEnt
     public int Index { get; set; }
 
     public int Color { get; set; }
+
+    /// <summary>
+    /// A stored size means the record keeps only the top-left point of the shape.
+    /// </summary>
+    public int Width { get; set; }
+
+    public int Height { get; set; }
+
+    /// <summary>
+    /// Set on saved drawings: the drawing tool they were made with.
+    /// </summary>
+    public string DrawingTool { get; set; }
+
+    public string DrawingColor { get; set; }
+
+    public bool IsDrawingActive { get; set; }
+
+    /// <summary>
+    /// The layer a saved drawing was taken from.
+    /// </summary>
+    public Guid? ReferencedLayerId { get; set; }
 
     public float Thickness { get; set; }
 

@@ -14,9 +14,9 @@ public class WorkflowFilterValue
 
     public string Color { get; set; }
 
-    public DateFilters? DateFilters { get; set; }
+    public DateFilters DateFilters { get; set; }
 
-    public DueDateFilters? DueDateFilters { get; set; }
+    public DueDateFilters DueDateFilters { get; set; }
 
     public string Field { get; set; }
 
@@ -41,7 +41,7 @@ public class WorkflowFilterValue
 
     public Guid? ValueId { get; set; }
 
-    public ProjectWorkflowStatusType? WorkflowStatusType { get; set; }
+    public ProjectWorkflowStatusType WorkflowStatusType { get; set; }
 
     public Guid WorkflowTypeId { get; set; }
 }
