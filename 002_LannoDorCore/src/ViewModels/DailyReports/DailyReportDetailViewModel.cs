@@ -40,6 +40,7 @@ using LannoDor.Core.ViewModels.PhotosExplorer.Modals;
 using LannoDor.Core.ViewModels.PhotosExplorer.Popovers;
 using LannoDor.Core.ViewModelsContext;
 using LannoDor.Database.Entities;
+using User = LannoDor.Database.Entities.User;
 using LannoDor.Settings;
 
 namespace LannoDor.Core.ViewModels.DailyReports;

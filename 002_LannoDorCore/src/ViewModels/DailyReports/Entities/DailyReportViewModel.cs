@@ -23,6 +23,7 @@ using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModelsContext;
 using LannoDor.Database.Entities;
+using User = LannoDor.Database.Entities.User;
 using LannoDor.Client.Entities;
 
 namespace LannoDor.Core.ViewModels.DailyReports.Entities

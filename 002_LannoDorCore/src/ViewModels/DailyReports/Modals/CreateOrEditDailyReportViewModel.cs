@@ -11,6 +11,7 @@ using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.DailyReport;
 using LannoDor.Core.ViewModels.DailyReports.Entities;
 using LannoDor.Database.Entities;
+using User = LannoDor.Database.Entities.User;
 using LannoDor.Core.Messages;
 using Models.Navigation;
 using MvvmCross;
