@@ -28,7 +28,7 @@ namespace LannoDor.Core.Extensions
         }
 
         /// <summary>
-        /// iOS is always supported. WPF and Android need the WorkflowsMobile flag, with false as
+        /// iOS is always supported. WPF and Android need the WorkflowsAndroidWpf flag, with false as
         /// the fallback; any other platform gets false.
         /// </summary>
         public static async Task<bool> SupportsWorkflows(this IDeviceInfo deviceInfo, IFeatureService featureService)
@@ -40,7 +40,7 @@ namespace LannoDor.Core.Extensions
 
             var isWPFOrAndroid = IsWPF(deviceInfo) || IsAndroid(deviceInfo);
             if (isWPFOrAndroid)
-                isWPFOrAndroid = await featureService.IsFeatureEnabled(FeatureFlags.WorkflowsMobile)
+                isWPFOrAndroid = await featureService.IsFeatureEnabled(FeatureFlags.WorkflowsAndroidWpf)
                                                     .SafeOrDefault(false);
 
             return isWPFOrAndroid;
@@ -55,14 +55,14 @@ namespace LannoDor.Core.Extensions
 
             var isWPFOrAndroid = IsWPF(deviceInfo) || IsAndroid(deviceInfo);
             if (isWPFOrAndroid)
-                isWPFOrAndroid = await featureService.IsFeatureEnabled(FeatureFlags.DailyReportsMobile)
+                isWPFOrAndroid = await featureService.IsFeatureEnabled(FeatureFlags.DailyReportsAndroidWpf)
                                                     .SafeOrDefault(false);
 
             return isWPFOrAndroid;
         }
 
         /// <summary>
-        /// Requires workflow support first. The Pins flag is not queried when workflows are
+        /// Requires workflow support first. The WorkflowPins flag is not queried when workflows are
         /// unsupported.
         /// </summary>
         public static async Task<bool> SupportsWorkflowPins(this IDeviceInfo deviceInfo, IFeatureService featureService)
@@ -71,7 +71,7 @@ namespace LannoDor.Core.Extensions
             if (!supportsWorkflows)
                 return false;
 
-            var supportsWorkflowPins = await featureService.IsFeatureEnabled(FeatureFlags.Pins)
+            var supportsWorkflowPins = await featureService.IsFeatureEnabled(FeatureFlags.WorkflowPins)
                                                     .SafeOrDefault(false);
 
             return supportsWorkflowPins;

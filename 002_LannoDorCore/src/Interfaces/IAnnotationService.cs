@@ -12,7 +12,7 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Editor;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;

@@ -10,7 +10,6 @@ using LannoDor.Database;
 using MvvmCross.Localization;
 using System.Reactive.Linq;
 using System.Linq;
-using LannoDor.Core.Exceptions;
 using Diacritics.Extensions;
 using LannoDor.Core.Extensions;
 using System.IO.Compression;

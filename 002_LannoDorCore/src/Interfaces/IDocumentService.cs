@@ -9,22 +9,17 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities.SheetText;
 using LannoDor.Client.Requests.SyncObjects;
 using LannoDor.Core.Models;
-using LannoDor.Core.Models.Measurements;
 using LannoDor.Core.Models.Search;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Shared;
 using LannoDor.Database;
 using LannoDor.Logging;
-using SerializationHelper = LannoDor.Core.Services.SerializationHelper;
 using Document = LannoDor.Client.Entities.Document;
 using Folder = LannoDor.Client.Entities.Folder;
-using AnnotatableDocument = LannoDor.Client.Entities.AnnotatableDocument;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using LannoDor.Client.Entities.TakeOffs;
-using CoordinateSystem = LannoDor.Core.Models.Measurements.CoordinateSystem;
-using Expression = LannoDor.Client.Entities.Annotations.Expression;
 
 namespace LannoDor.Core.Interfaces
 {

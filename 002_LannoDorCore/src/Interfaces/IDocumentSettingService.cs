@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using LannoDor.Client.Entities;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Services.Entities.Settings;
 
 namespace LannoDor.Core.Interfaces
 {

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Sync;
-using LannoDor.Core.Entities.Log;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Database;
 using LannoDor.Database.Entities;

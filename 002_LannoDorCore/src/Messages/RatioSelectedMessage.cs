@@ -1,5 +1,5 @@
 using MvvmCross.Plugin.Messenger;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 
 namespace LannoDor.Core.Messages
 {

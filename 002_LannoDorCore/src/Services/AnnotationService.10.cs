@@ -11,7 +11,6 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
-using LannoDor.Core.Resources;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Annotations;

@@ -197,8 +197,8 @@ public partial class AnnotationService : IAnnotationService
 
     private async Task<SmartPathLayerViewModel[]> GetSmartPathLayersForDocument(Guid projectId, Guid documentId, CancellationToken cancellationToken = default)
     {
-        var smartPath2Enabled = await _featureService.IsFeatureEnabled(FeatureFlags.SmartPath2Enabled);
-        var smartPath3Enabled = await _featureService.IsFeatureEnabled(FeatureFlags.SmartPath3Enabled);
+        var smartPath2Enabled = await _featureService.IsFeatureEnabled(FeatureFlags.SmartPath2);
+        var smartPath3Enabled = await _featureService.IsFeatureEnabled(FeatureFlags.SmartPath3);
 
         var snapshots = await GetTakeoffSnapshotsForDocument(projectId, documentId, cancellationToken);
 

@@ -11,7 +11,6 @@ using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Database;
 using LannoDor.Database.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Interfaces.Messenger;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Models;
 using LannoDor.Core.Services;

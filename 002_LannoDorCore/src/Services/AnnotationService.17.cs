@@ -1,5 +1,4 @@
 using Diacritics.Extensions;
-using LannoDor.BusinessLogic.Annotations.Enums;
 using LannoDor.Client.DTOs;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
@@ -8,10 +7,8 @@ using LannoDor.Client.Entities.Layers.Models;
 using LannoDor.Client.Entities.Projects.Models;
 using LannoDor.Client.Enums;
 using LannoDor.Client.Repositories;
-using LannoDor.Core.Managers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;
-using LannoDor.Core.ViewModels.Entities.Annotations;
 using LannoDor.Database;
 using LannoDor.Database.Enums;
 using SQLite;

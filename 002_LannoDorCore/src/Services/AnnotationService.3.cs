@@ -7,10 +7,7 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Core.Attributes;
-using LannoDor.Core.Constants;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Factories;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
@@ -18,11 +15,10 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Editor;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Logging;
-using LannoDor.Settings.Options;
 
 public partial class AnnotationService : IAnnotationService
 {

@@ -10,9 +10,8 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Services.Parameters;
 using LannoDor.Core.ViewModels.Annotations;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Database;
 using LannoDor.Logging;
@@ -362,7 +361,7 @@ namespace LannoDor.Core.Services
         {
             get => _isCalibrating;
             // On phones calibration can never be switched on; assigning true stores false.
-            set => _isCalibrating = _deviceInfo.FormFactor != DeviceFormFactor.Phone && value;
+            set => _isCalibrating = _deviceInfo.FormFactor != FormFactor.Phone && value;
         }
 
         private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs args)

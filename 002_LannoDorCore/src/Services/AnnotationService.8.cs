@@ -10,7 +10,7 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Editor;
-using LannoDor.Core.ViewModels.Editor.Ratios;
+using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.IssueTracking;
 using Document = LannoDor.Client.Entities.Document;
 using Rectangle = LannoDor.Client.Entities.Annotations.Rectangle;

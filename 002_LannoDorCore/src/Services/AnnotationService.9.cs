@@ -3,7 +3,6 @@ using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.ExtensionsDotNet;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Style;

@@ -10,7 +10,6 @@ using LannoDor.Client.Extensions;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Editor;
-using LannoDor.Core.ViewModels.Toolbars;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 
 namespace LannoDor.Core.Services;

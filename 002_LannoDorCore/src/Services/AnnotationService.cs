@@ -31,11 +31,9 @@ namespace LannoDor.Core.Services
 
     using Interfaces;
 
-    using Localization;
 
     using Logging;
 
-    using MethodTimer;
 
     using MvvmCross.Base;
     using MvvmCross.Localization;
@@ -45,21 +43,14 @@ namespace LannoDor.Core.Services
 
     using PlatformIntegrations;
 
-    using Polyline;
 
     using Settings;
 
     using ViewModels;
     using ViewModels.Annotations;
     using ViewModels.Editor;
-    using ViewModels.Editor.Section;
-    using ViewModels.Editor.Tools;
-    using ViewModels.Mc4;
-    using ViewModels.Property;
-    using ViewModels.Report;
     using ViewModels.Viewer;
     using ViewModels.Viewer.Popovers;
-    using ViewModels.Viewer.Tools;
 
 
     #endregion

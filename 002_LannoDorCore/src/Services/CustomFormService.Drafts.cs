@@ -5,7 +5,6 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Models;
-using LannoDor.Core.Models.Extensions;
 using LannoDor.Core.Services.CustomForms;
 using LannoDor.Database;
 using LannoDor.Logging;

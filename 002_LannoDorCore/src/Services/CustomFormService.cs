@@ -5,7 +5,6 @@ using LannoDor.Client.Interfaces;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
-using LannoDor.Core.Models.Extensions;
 using LannoDor.Core.Services.CustomForms;
 using LannoDor.Core.Threading;
 using LannoDor.Database;
@@ -342,8 +341,8 @@ namespace LannoDor.Core.Services
         public async Task<bool> IsCustomFormsEnabled()
         {
             // A failed feature lookup counts as disabled, because SafeOrDefault yields false.
-            var webContentSelection = await _featureService.IsFeatureEnabled(FeatureFlags.DataEntryAndCustomForms).SafeOrDefault();
-            return webContentSelection || await _featureService.IsFeatureEnabled(FeatureFlags.EmbeddedCustomFormsView).SafeOrDefault();
+            var webContentSelection = await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsSync).SafeOrDefault();
+            return webContentSelection || await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsLocal).SafeOrDefault();
         }
 
         /// <summary>

@@ -21,15 +21,11 @@ using LannoDor.Client.IssueTracking;
 using LannoDor.Database;
 using LannoDor.Database.EventArguments;
 
-using LannoDor.Localization;
-using LannoDor.Core.Util;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Services.Interfaces;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Entities.Generated.RestEntities;
 
 using LannoDor.Logging;
 
@@ -38,9 +34,6 @@ using static LannoDor.Client.Entities.Generated.RestEntities.Enumerations;
 using static LannoDor.Client.IssueTracking.Enumerations;
 using static LannoDor.Client.Enumerations;
 
-using DatabaseIssueTask = LannoDor.Client.Entities.Generated.DatabaseEntities.IssueTask;
-using DatabaseIssueComment = LannoDor.Client.Entities.Generated.DatabaseEntities.IssueComment;
-using DatabaseIssueCategory = LannoDor.Client.Entities.Generated.DatabaseEntities.IssueCategory;
 using DatabaseIssueCategoryTranslation = LannoDor.Client.Entities.Generated.DatabaseEntities.IssueCategoryTranslation;
 
 using LannoDor.Core.Messages;

@@ -5,11 +5,8 @@ using LannoDor.Client.Services;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages.Issues;
-using LannoDor.Core.Ninja;
-using LannoDor.Core.Services.Jobs;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Database;
-using LannoDor.Logging.Aspects;
 using LannoDor.Settings;
 
 namespace LannoDor.Core.Services

@@ -6,7 +6,6 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Models.ApiModels;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Messages.Data;
 using LannoDor.Core.Messages.Issues;
 using LannoDor.Core.ViewModels.IssueTracking;
 

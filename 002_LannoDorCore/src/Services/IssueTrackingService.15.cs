@@ -7,15 +7,9 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Entities.Network;
 using LannoDor.Database;
 using LannoDor.Converters;
-using LannoDor.Core.Client;
-using LannoDor.Core.Constants;
-using LannoDor.Core.Exceptions.NetworkExceptions;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
-using LannoDor.Core.Models.IssueTracking;
-using LannoDor.Core.Resx;
-using LannoDor.Core.Utils;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Logging;
 

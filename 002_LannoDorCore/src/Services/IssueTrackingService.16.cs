@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using MvvmCross.Navigation;
 using LannoDor.Client.Api;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Core.Helpers.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using MvvmCross;

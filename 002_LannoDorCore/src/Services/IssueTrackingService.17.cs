@@ -15,7 +15,6 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.IssueTracking;
-using LannoDor.Core.WorkManager.Extensions;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
 

@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using MvvmCross.ViewModels;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Interfaces.ViewModels;
 using LannoDor.Database;
 using LannoDor.Logging;
 

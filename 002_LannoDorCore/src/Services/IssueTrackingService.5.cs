@@ -10,15 +10,12 @@ using LannoDor.Client.Models.IssueTracking.Filters;
 using LannoDor.Client.Requests;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Models.Errors;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
-using LannoDor.Core.ViewModels.IssueTracking.Parameters;
 using LannoDor.Database;
 using LannoDor.Database.Query;
 using LannoDor.Database.Query.Providers;
 using LannoDor.Logging;
-using LannoDor.Utils;
 using Exception = System.Exception;
 
 namespace LannoDor.Core.Services

@@ -13,8 +13,6 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
 using LannoDor.Database;
-using LannoDor.EntityCreation;
-using LannoDor.FunctionalProgramming;
 using LannoDor.Logging;
 using LannoDor.Settings;
 using System;

@@ -10,7 +10,6 @@ using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Settings;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Database;
 using LannoDor.Settings;
@@ -24,8 +23,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using MvvmCross.ViewModels;
 using QueueMessageReceivedAction = System.Action<LannoDor.Core.Messages.QueueMessageReceived>;
-using QueueSyncCompletedAction = System.Action<LannoDor.Client.Entities.IssueTracking.QueueSyncCompleted>;
-using LannoDor.Core.Helpers.Extensions;
 using static LannoDor.Core.Services.IssueSyncQueue;
 using LannoDor.Logging;
 

@@ -20,16 +20,13 @@ using IException = LannoDor.Client.Exceptions.IException;
 using MvvmCross.ViewModels;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
-using LannoDor.Core.Exceptions;
 using LannoDor.Core.Services.IssueSyncQueue;
-using LannoDor.Core.Utils;
 using LannoDor.Client.Exceptions;
 using System.Reactive.Disposables;
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Client.Interfaces;
-using LannoDor.Core.Exceptions.CustomFields;
 using LannoDor.Logging;
 
 namespace LannoDor.Core.Services

@@ -20,7 +20,6 @@ using LannoDor.Core.ViewModels;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
-using LannoDor.Logging.Extensions;
 
 namespace LannoDor.Core.Services;
 

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 
 using LannoDor.Core.Models;
 using LannoDor.Core.PlatformIntegrations;
-using LannoDor.Logging.Extensions;
 using LannoDor.Logging;
 
 namespace LannoDor.Core.Services;

@@ -13,9 +13,7 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels;
-using LannoDor.Core.ViewModels.Account;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.Project;
 using LannoDor.Logging;
 using static LannoDor.Core.Extensions.TaskExtensions;
 

@@ -11,7 +11,6 @@ using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Core.ViewModels.CreateAnnotation;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Logging;
 using Folder = LannoDor.Client.Entities.Folder;

@@ -14,8 +14,6 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Services.Extensions;
-using LannoDor.Core.Services.Utils;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Database;
 using LannoDor.Logging;

@@ -3,16 +3,13 @@ using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Core.Comparers;
 using LannoDor.Core.Entities;
-using LannoDor.Core.Entities.PlanItemsCsv;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.Utils;
 using LannoDor.Database;
 using LannoDor.Logging;
 using LannoDor.Settings;
-using LannoDor.Settings.StringEvents;
 
 namespace LannoDor.Core.Services;
 

@@ -23,7 +23,7 @@ namespace LannoDor.Core.Services
         {
             // When the feature is off, nothing is downloaded or purged, and the local plan is left
             // as it is.
-            if (!await _featureService.IsFeatureEnabled(FeatureFlags.PlannedWork).SafeOrDefault())
+            if (!await _featureService.IsFeatureEnabled(FeatureFlags.Plan).SafeOrDefault())
             {
                 return;
             }

@@ -457,7 +457,7 @@ namespace LannoDor.Core.Services
 
                 // The flag is read once per load, so every geometry in one result is built the
                 // same way.
-                bool isSmartPath2Enabled = await _featureService.IsFeatureEnabled(FeatureFlags.ISP2);
+                bool isSmartPath2Enabled = await _featureService.IsFeatureEnabled(FeatureFlags.SmartPath2);
 
                 foreach (TakeoffSnapshotDocument document in documents)
                 {

@@ -107,9 +107,9 @@ namespace LannoDor.Core.Services
                 (id, start, next, end) => _workflowClient.GetDocuments(id, start, next, end));
             await SyncDownEntity<WorkflowFile, WorkflowFileSync>(db, projectId, startRowVersion, result.Payload, "ProjectWorkflowFile",
                 (id, start, next, end) => _workflowClient.GetFiles(id, start, next, end));
-            // Pins are only pulled when the Annotations feature is on. Sync up applies the same
+            // Pins are only pulled when the WorkflowPins feature is on. Sync up applies the same
             // check.
-            if (await _featureService.IsFeatureEnabled(FeatureFlags.Annotations))
+            if (await _featureService.IsFeatureEnabled(FeatureFlags.WorkflowPins))
             {
                 await SyncDownEntity<WorkflowPin, WorkflowPinSync>(db, projectId, startRowVersion, result.Payload, "ProjectWorkflowPin",
                     (id, start, next, end) => _workflowClient.GetWorkflowPins(id, start, next, end));
@@ -240,7 +240,7 @@ namespace LannoDor.Core.Services
             await SyncHelper.SyncUpEntity<WorkflowPhoto>(db, (projectId, entities) => _workflowClient.UpdatePhotos(projectId, entities));
             await SyncHelper.SyncUpEntity<WorkflowDocument>(db, (projectId, entities) => _workflowClient.UpdateDocuments(projectId, entities));
             await SyncHelper.SyncUpEntity<WorkflowFile>(db, (projectId, entities) => _workflowClient.UpdateFiles(projectId, entities));
-            if (await _featureService.IsFeatureEnabled(FeatureFlags.Annotations))
+            if (await _featureService.IsFeatureEnabled(FeatureFlags.WorkflowPins))
             {
                 await SyncHelper.SyncUpEntity<WorkflowPin>(db, (projectId, entities) => _workflowClient.UpdateWorkflowPins(projectId, entities));
             }

@@ -31,7 +31,7 @@ namespace LannoDor.Core.Services.CustomForms
 
         public static CustomFormSubmissionBuildResult Build(CustomFormShowResult result)
         {
-            if (result == null || result.Outcome != CustomFormOutcome.Submitted)
+            if (result == null || result.Outcome != CustomFormShowOutcome.Submitted)
             {
                 return CustomFormSubmissionBuildResult.Failure("not_submitted");
             }
