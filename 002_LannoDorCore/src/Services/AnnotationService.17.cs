@@ -10,7 +10,6 @@ using LannoDor.Client.Repositories;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Database;
-using LannoDor.Database.Enums;
 using SQLite;
 using Document = LannoDor.Client.Entities.Document;
 using KnownFileFormats = LannoDor.Client.Enums.KnownFileFormats;

@@ -13,8 +13,6 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
 using LannoDor.Database;
-using LannoDor.Database.Query;
-using LannoDor.Database.Query.Providers;
 using LannoDor.Logging;
 using Exception = System.Exception;
 

@@ -8,7 +8,6 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Database.EntityServices;
 using LannoDor.Settings;
 using static LannoDor.Client.Entities.ItemType;
 

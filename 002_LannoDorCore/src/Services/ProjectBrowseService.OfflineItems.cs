@@ -11,8 +11,6 @@ using LannoDor.Client.Entities;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse;
-using LannoDor.Database.Encryption;
-using LannoDor.Database.EntityServices;
 using static LannoDor.Client.Entities.ItemType;
 
 namespace LannoDor.Core.Services;

@@ -27,8 +27,6 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
-using LannoDor.Database.Generic;
-using LannoDor.Database.PAL.Dapper;
 using LannoDor.Logging;
 using LannoDor.Settings;
 using IHasId = LannoDor.Client.Entities.IHasId;
