@@ -84,7 +84,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 			    // already used by another active value in the same field and project is refused
 			    // even offline.
 			    await ThrowIfDuplicateExists(item);
-			    return await UploadNewIssueCustomValue(item);
+			    return await UploadNewIssueCustomValue(item, true);
 		    },
 		    async item => {
 			    await ThrowIfDuplicateExists(item);
@@ -122,7 +122,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 		    result = await SyncOrQueue(
 			    issue,
 			    async item => {
-				    var relation = await UploadNewIssueCustomFieldValueRelation(issue.ProjectId, fieldValueRelation);
+				    var relation = await UploadNewIssueCustomFieldValueRelation(issue.ProjectId, fieldValueRelation, true);
 				    item.FieldValueRelations = item.FieldValueRelations.Safe().Concat(new[] { relation }).ToArray();
 				    return item;
 			    },
@@ -156,7 +156,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 	    } else {
 		    result = await SyncOrQueue(
 			    issue,
-			    async item => await UploadModifiedIssueCustomFieldValueRelation(issue.ProjectId, fieldValueRelation),
+			    async item => await UploadModifiedIssueCustomFieldValueRelation(issue.ProjectId, fieldValueRelation, true),
 			    async item => {
 				    await AddToQueue(ActionType.Update, StateType.IssueCustomFieldValueRelation, fieldValueRelation);
 				    return item;
@@ -187,7 +187,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 		    issueLocation,
 		    async item => {
 			    await ThrowIfDuplicateExists(item);
-			    return await UploadNewIssueLocation(item);
+			    return await UploadNewIssueLocation(item, true);
 		    },
 		    async item => {
 			    await ThrowIfDuplicateExists(item);
@@ -229,7 +229,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 		    result = await SyncOrQueueWithChildren(
 			    issue,
 			    tasks,
-			    item => UploadIssueTasks(item.ProjectId, item.Id, tasks),
+			    item => UploadIssueTasks(item.ProjectId, item.Id, tasks, true),
 			    async item => {
 				    await AddToQueue(ActionType.Update, StateType.IssueTasks, new IssueTasksUpdateOperation { ProjectId = item.ProjectId, IssueId = item.Id, IssueTasks = tasks });
 				    
@@ -262,7 +262,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 		    issueType,
 		    async item => {
 			    await ThrowIfDuplicateExists(item);
-			    return await UploadNewIssueType(item);
+			    return await UploadNewIssueType(item, true);
 		    },
 		    async item => {
 			    await ThrowIfDuplicateExists(item);
@@ -288,7 +288,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 
 	    var result = await SyncOrQueue(
 		    issueType,
-		    issueType => UploadModifiedIssueType(issueType),
+		    issueType => UploadModifiedIssueType(issueType, true),
 		    issueType => AddToQueue(ActionType.Update, StateType.IssueType, issueType),
 		    nameof(UpdateIssueTypes));
 

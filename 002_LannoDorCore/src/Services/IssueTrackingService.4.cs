@@ -212,6 +212,24 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
     }
 
     /// <summary>
+    /// Runs the upload when the device is online and the queueing branch otherwise; either
+    /// branch's result (null when it did not go through) is returned.
+    /// </summary>
+    private async Task<TResult?> SyncOrQueue<T, TResult>(T item,
+        Func<T, Task<TResult?>> syncFunction, Func<T, Task<TResult?>> queueFunction,
+        [CallerMemberName] string callerMethod = "Unknown")
+        where TResult : class
+    {
+        if (_connectivityService.IsConnected)
+        {
+            return await syncFunction(item);
+        }
+
+        _logger.Info("{0}: offline, the change is queued", callerMethod);
+        return await queueFunction(item);
+    }
+
+    /// <summary>
     /// The children array and TChild are not used; this only forwards to SyncOrQueue.
     /// </summary>
     private async Task<TResult?> SyncOrQueueWithChildren<T, TChild, TResult>(T item, TChild[] children,

@@ -63,7 +63,7 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
                 var customValue = action.State.Deserialize<Client.Entities.IssueTracking.IssueCustomValue>();
-                var request = await UploadNewIssueCustomValue(customValue);
+                var request = await UploadNewIssueCustomValue(customValue, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -74,7 +74,7 @@ namespace LannoDor.Core.Services
             else if (action.Operation == IssueSyncQueue.ActionType.Update)
             {
                 var customField = action.State.Deserialize<Client.Entities.IssueTracking.IssueCustomValue>();
-                var request = await UploadModifiedIssueCustomValue(customField);
+                var request = await UploadModifiedIssueCustomValue(customField, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -85,7 +85,7 @@ namespace LannoDor.Core.Services
             else if (action.Operation == IssueSyncQueue.ActionType.Delete)
             {
                 var customField = action.State.Deserialize<Client.Entities.IssueTracking.IssueCustomValue>();
-                var request = await UploadDeletedIssueCustomValue(customField);
+                var request = await UploadDeletedIssueCustomValue(customField, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -159,13 +159,13 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
                 var info = action.State.Deserialize<IssueSyncQueue.IssueFilesOperation>();
-                var request = await UploadNewFiles(info);
+                var request = await UploadNewFiles(info, false);
                 _changesCount += await issueRepo.Update(request);
             }
             else if (action.Operation == IssueSyncQueue.ActionType.Delete)
             {
                 var info = action.State.Deserialize<IssueSyncQueue.IssueFilesOperation>();
-                var request = await UploadDeletedFiles(info);
+                var request = await UploadDeletedFiles(info, false);
                 _changesCount += await issueRepo.Update(request);
             }
         }
@@ -178,7 +178,7 @@ namespace LannoDor.Core.Services
             // carries photo ids. The other actions send just the comment.
             if (issueAndMessage.Action == IssueStatusAction.SendBack)
             {
-                var request = await UploadSendBack(issueAndMessage.Issue, issueAndMessage.Comment);
+                var request = await UploadSendBack(issueAndMessage.Issue, issueAndMessage.Comment, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -192,7 +192,7 @@ namespace LannoDor.Core.Services
                 {
                     Comment = issueAndMessage.Comment,
                     PhotoIds = issueAndMessage.PhotoIds
-                });
+                }, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -202,7 +202,7 @@ namespace LannoDor.Core.Services
             }
             else if (issueAndMessage.Action == IssueStatusAction.Retract)
             {
-                var request = await UploadRetract(issueAndMessage.Issue, issueAndMessage.Comment);
+                var request = await UploadRetract(issueAndMessage.Issue, issueAndMessage.Comment, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -212,7 +212,7 @@ namespace LannoDor.Core.Services
             }
             else if (issueAndMessage.Action == IssueStatusAction.Reject)
             {
-                var request = await UploadReject(issueAndMessage.Issue, issueAndMessage.Comment);
+                var request = await UploadReject(issueAndMessage.Issue, issueAndMessage.Comment, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -222,7 +222,7 @@ namespace LannoDor.Core.Services
             }
             else if (issueAndMessage.Action == IssueStatusAction.Reopen)
             {
-                var request = await UploadReopen(issueAndMessage.Issue, issueAndMessage.Comment);
+                var request = await UploadReopen(issueAndMessage.Issue, issueAndMessage.Comment, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -232,7 +232,7 @@ namespace LannoDor.Core.Services
             }
             else if (issueAndMessage.Action == IssueStatusAction.Close)
             {
-                var request = await UploadClose(issueAndMessage.Issue, issueAndMessage.Comment);
+                var request = await UploadClose(issueAndMessage.Issue, issueAndMessage.Comment, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -251,7 +251,7 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
                 var issue = action.State.Deserialize<Client.Entities.IssueTracking.Issue>();
-                var request = await UploadNewIssue(issue);
+                var request = await UploadNewIssue(issue, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -277,7 +277,7 @@ namespace LannoDor.Core.Services
             else
             {
                 var issue = action.State.Deserialize<Client.Entities.IssueTracking.Issue>();
-                var request = await UploadDeleteIssue(issue);
+                var request = await UploadDeleteIssue(issue, false);
 
                 if (!request)
                 {
@@ -299,7 +299,7 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Update)
             {
                 var req = action.State.Deserialize<IssueSyncQueue.IssueTasksUpdateOperation>();
-                var request = await UploadIssueTasks(req.ProjectId, req.IssueId, req.IssueTasks);
+                var request = await UploadIssueTasks(req.ProjectId, req.IssueId, req.IssueTasks, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -315,7 +315,7 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
                 var issueLocation = action.State.Deserialize<Client.Entities.IssueTracking.IssueLocation>();
-                var request = await UploadNewIssueLocation(issueLocation);
+                var request = await UploadNewIssueLocation(issueLocation, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -326,7 +326,7 @@ namespace LannoDor.Core.Services
             else if (action.Operation == IssueSyncQueue.ActionType.Update)
             {
                 var issueLocation = action.State.Deserialize<Client.Entities.IssueTracking.IssueLocation>();
-                var request = await UploadModifiedIssueLocation(issueLocation);
+                var request = await UploadModifiedIssueLocation(issueLocation, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -337,7 +337,7 @@ namespace LannoDor.Core.Services
             else if (action.Operation == IssueSyncQueue.ActionType.Delete)
             {
                 var issueLocation = action.State.Deserialize<Client.Entities.IssueTracking.IssueLocation>();
-                var request = await UploadDeletedIssueLocation(issueLocation);
+                var request = await UploadDeletedIssueLocation(issueLocation, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -357,21 +357,21 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
                 var photos = action.State.Deserialize<IssueSyncQueue.IssuePhotos>();
-                var request = await UploadNewPhoto(photos);
+                var request = await UploadNewPhoto(photos, false);
 
                 _changesCount += await issueRepo.Update(request);
             }
             else if (action.Operation == IssueSyncQueue.ActionType.Update)
             {
                 var photoInfo = action.State.Deserialize<IssueSyncQueue.IssuePhotos>();
-                var request = await UploadPhotoDescription(photoInfo);
+                var request = await UploadPhotoDescription(photoInfo, false);
 
                 _changesCount += await issueRepo.Update(request);
             }
             else if (action.Operation == IssueSyncQueue.ActionType.Delete)
             {
                 var photos = action.State.Deserialize<IssueSyncQueue.IssuePhotos>();
-                var request = await UploadDeletedPhoto(photos);
+                var request = await UploadDeletedPhoto(photos, false);
 
                 _changesCount += await issueRepo.Update(request);
             }
@@ -623,7 +623,7 @@ namespace LannoDor.Core.Services
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
                 var issueType = action.State.Deserialize<Client.Entities.IssueTracking.IssueType>();
-                var request = await UploadNewIssueType(issueType);
+                var request = await UploadNewIssueType(issueType, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -634,7 +634,7 @@ namespace LannoDor.Core.Services
             else if (action.Operation == IssueSyncQueue.ActionType.Update)
             {
                 var issueType = action.State.Deserialize<Client.Entities.IssueTracking.IssueType>();
-                var request = await UploadModifiedIssueType(issueType);
+                var request = await UploadModifiedIssueType(issueType, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -645,7 +645,7 @@ namespace LannoDor.Core.Services
             else if (action.Operation == IssueSyncQueue.ActionType.Delete)
             {
                 var issueType = action.State.Deserialize<Client.Entities.IssueTracking.IssueType>();
-                var request = await UploadDeletedIssueType(issueType);
+                var request = await UploadDeletedIssueType(issueType, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace LannoDor.Client
+{
+    public static class EnumerableExtensions
+    {
+        /// <summary>
+        /// A null sequence enumerates as empty.
+        /// </summary>
+        public static IEnumerable<T> Safe<T>(this IEnumerable<T> items)
+        {
+            return items ?? Enumerable.Empty<T>();
+        }
+    }
+}
