@@ -46,7 +46,7 @@ namespace LannoDor.Core.Extensions
         /// <summary>
         /// Produces "{documentId}_{scale}.zip".
         /// </summary>
-        public static string GetTilesAndThumbnailsArchiveName(Guid documentId, string scale)
+        public static string GetTilesAndThumbnailsArchiveName(this Guid documentId, string scale)
         {
             return $"{documentId}_{scale}.zip";
         }

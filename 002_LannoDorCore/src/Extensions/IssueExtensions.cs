@@ -7,7 +7,7 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services;
-using LannoDor.Core.Style.Theme;
+using LannoDor.Core.Style;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Database.Entities;
 using System;

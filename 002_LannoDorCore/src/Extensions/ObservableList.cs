@@ -55,4 +55,18 @@ public class ObservableList<T> : MvxObservableCollection<T>
 	}
 
 	public IDisposable SuppressChangeEvents() => SuppressEvents();
+
+	/// <summary>
+	/// The index of the first item that matches, or -1.
+	/// </summary>
+	public int FindIndex(Predicate<T> match)
+	{
+		for (var i = 0; i < Count; i++)
+		{
+			if (match(this[i]))
+				return i;
+		}
+
+		return -1;
+	}
 }

@@ -34,7 +34,7 @@ public static class URLExtensions
         return UrlTarget.LocalDrive;
     }
 
-    public static string[] GetArchiveAndEntryName(string url)
+    public static string[] GetArchiveAndEntryName(this string url)
     {
         // With one "?entry=" this yields ArchiveUrlPatternPartCount parts: archive path then entry
         // path.

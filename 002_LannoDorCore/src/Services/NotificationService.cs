@@ -278,7 +278,7 @@ public class NotificationService : INotificationService
         using (await _navigationLock.LockAsync())
         {
             // we need to check in lock, data could have changed in the meantime
-            if (_notificationToProcess?.Data == null || _notificationToProcess.Destination == NotificationDestination.Default || _navigationStackService == null)
+            if (_notificationToProcess?.Data == null || _notificationToProcess.Destination == NotificationDestination.None || _navigationStackService == null)
             {
                 _logger.Log(LogLevel.Info, "Failed to navigate to destination because notification is empty.");
                 return;

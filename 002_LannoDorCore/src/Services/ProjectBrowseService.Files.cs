@@ -331,7 +331,7 @@ public partial class ProjectBrowseService
             // files.
             if (context.ProjectId != _currentContext.ProjectId)
             {
-                _logger.Information("Set files and folders - Project change detected, aborting");
+                _logger.Info("Set files and folders - Project change detected, aborting");
 
                 return;
             }
@@ -340,7 +340,7 @@ public partial class ProjectBrowseService
             {
                 var showEmptyFoldersMessage = await HasActiveKeywordSearch() || HasActiveFilters(); // force-enabled "empty folders message" because of filter/keyword search results
 
-                _items.Reset(list);
+                _items.ReplaceAll(list);
 
                 await UpdateContextInfoForFiles();
 
@@ -350,7 +350,7 @@ public partial class ProjectBrowseService
             }
             catch (TaskCanceledException)
             {
-                _logger.Information("Task canceled in SetFilesAndFolders");
+                _logger.Info("Task canceled in SetFilesAndFolders");
             }
         }).FireAndForget();
     }

@@ -36,8 +36,8 @@ namespace LannoDor.Core.Helpers.Geometries
         /// </summary>
         public WellknownType GetWellknownType() =>
             Segments.Any(it => it.GetWellknownType().IsCurvedLineString())
-                ? WellknownType.CompoundCurve
-                : WellknownType.LineString;
+                ? WellknownType.CurvePolyline
+                : WellknownType.Line;
 
         public IWellknown Scale(decimal x, decimal y)
         {

@@ -21,8 +21,8 @@ namespace LannoDor.Core.Models.Calendar
             // Zero-based, so January is 0 and December is 11.
             MonthIndex = currentDate.Month - 1;
             DaysInCurrentMonth = currentDate.Date.GetDaysInMonth();
-            FirstDayOfMonth = currentDate.Date.GetFirstDayOfMonth().Value;
-            LastDayOfMonth = currentDate.Date.GetLastDayOfMonth().Value;
+            FirstDayOfMonth = currentDate.Date.GetFirstDayOfMonth();
+            LastDayOfMonth = currentDate.Date.GetLastDayOfMonth();
             // Invariant culture keeps the month name in English whatever the device language.
             Name = currentDate.ToString("MMMM", CultureInfo.InvariantCulture);
         }
