@@ -6,15 +6,12 @@ using MvvmCross;
 using MvvmCross.Commands;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Filters;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Database.Entities;
-using Point = LannoDor.Core.ViewModels.Annotations.Point;
-using PointDtoExtensions = LannoDor.Client.Entities.Annotations.PointDtoExtensions;
 
 namespace LannoDor.Core.ViewModels.Viewer;
 
@@ -62,180 +59,8 @@ public partial class DocumentViewerViewModel
     {
         get
         {
-            return _showWorkflowPinLink ??= new MvxCommand<AnnotationViewModel>(async annotation =>
-            {
-                if (annotation.LinkedSourceDocumentId == null)
-                {
-                    // Check if we're in an external link context
-                    if (_extLinkContext != null && _extLinkContext.ExtDocViewer != null)
-                    {
-                        _analyticsService.TrackEvent("workflow_pin_link_hyperlink", new Dictionary<string, object>
-                        {
-                            { "viewer_type", nameof(DocumentViewerViewModel) }
-                        });
-                        
-                        // Copy the context before launching
-                        var contextCopy = _extLinkContext;
-                        
-                        await _protocolLaunchService.CanLaunchProtocol(annotation.Link!, async () =>
-                        {
-                            // Capture workflow pin info for external apps
-                            // Workflow pins can be at all zoom levels, so always capture them
-                            if (annotation.WorkflowPin != null)
-                            {
-                                var pin = annotation.WorkflowPin;
-                                _externalWorkflowPinInfo = new ExternalWorkflowPinInfo
-                                {
-                                    DocumentName = Document?.Options?.Name ?? "",
-                                    MeasuresScale = Document?.Options?.MeasuresScale ?? 1f,
-                                    WP = (Width: (float)(pin.Max!.X - pin.Min!.X), Height: (float)(pin.Max!.Y - pin.Min!.Y)),
-                                    X = (float)pin.Min.X,
-                                    Y = (float)pin.Min.Y,
-                                    ZoomLevel = GetIntZoom(ZoomLevel)
-                                };
-                            }
-                            
-                            try
-                            {
-                                contextCopy.ExtDocViewer!.UseExtViewScale = false;
-                                await CloseExtLinkContext();
-                                
-                                // Add a small delay to ensure the app has fully launched before we check
-                                await System.Threading.Tasks.Task.Delay(3000);
-                                
-                                await MainThread.InvokeOnMainThreadAsync(() => {});
-                                await System.Threading.Tasks.Task.Delay(1000);
-                            }
-                            finally
-                            {
-                                // Clear the context after launch
-                                _protocolLaunchService.ClearExternalLinkContext();
-                            }
-                        });
-                    }
-                    else
-                    {
-                        _analyticsService.TrackEvent("workflow_pin_link_hyperlink", new Dictionary<string, object>
-                        {
-                            { "viewer_type", nameof(DocumentViewerViewModel) }
-                        });
-                        
-                        // Create source link context
-                        var linkContext = new LinkContext
-                        {
-                            SourceAnnotationId = _annotationService.FocusedAnnotation?.Id,
-                            SourceDocumentId = Document?.Options?.Id,
-                            SourceDocumentVersion = Document?.Options?.Version ?? 0,
-                            SourceMeasureValue = _annotationService.FocusedAnnotation?.DisplayMeasureValue,
-                            SourceAnnotationType = (int)(_annotationService.FocusedAnnotation?.AnnotationType ?? AnnotationType.None)
-                        };
-                        
-                        // Encode and include in URL
-                        var encodedContext = _protocolLaunchService.EncodeLinkContext(linkContext);
-                        var urlWithContext = $"{annotation.Link}?ctx={encodedContext}";
-                        Debug.WriteLine($"[LINKTRACE] workflow pin link: integration should configure context result on resume deeplink");
-                        System.Diagnostics.Debug.WriteLine($"[ViewerExternalLink] Sending URL to integration: {urlWithContext}");
-                        
-                        // Set workflow pin link state for the integration
-                        _protocolLaunchService._isWorkflowPinLink = true;
-                        System.Diagnostics.Debug.WriteLine($"[ViewerExternalLink] Set _isWorkflowPinLink=true, launching protocol...");
-                        
-                        await _protocolLaunchService.CanLaunchProtocol(urlWithContext, async () =>
-                        {
-                            // Capture workflow pin info for external apps
-                            // Workflow pins can be at all zoom levels, so always capture them
-                            if (annotation.WorkflowPin != null)
-                            {
-                                var pin = annotation.WorkflowPin;
-                                _externalWorkflowPinInfo = new ExternalWorkflowPinInfo
-                                {
-                                    DocumentName = Document?.Options?.Name ?? "",
-                                    MeasuresScale = Document?.Options?.MeasuresScale ?? 1f,
-                                    WP = (Width: (float)(pin.Max!.X - pin.Min!.X), Height: (float)(pin.Max!.Y - pin.Min!.Y)),
-                                    X = (float)pin.Min.X,
-                                    Y = (float)pin.Min.Y,
-                                    ZoomLevel = GetIntZoom(ZoomLevel)
-                                };
-                            }
-                        });
-                    }
-                    return;
-                }
-                
-                _analyticsService.TrackEvent("workflow_pin_link_smartlink");
-                
-                try
-                {
-                    var documentId = annotation.LinkedSourceDocumentId.Value;
-                    var annotationId = annotation.LinkedSourceAnnotationId!.Value;
-                    
-                    var doc = await _android.GetUsableDocumentWithUpdate(documentId, _project.Id, false);
-                    
-                    if (doc == null)
-                    { 
-                        await _asyncAlert!.ShowSystem(Localize("error"), Localize("other_document_not_found")); 
-                        return; 
-                    }
-
-                    var opt = new DocumentNavigationOptions
-                    {
-                        CalibrationRatio = doc.MeasuresScale,
-                        MeasureUnit = doc.MeasuresUnit,
-                        Filters = new List<AnnotationsAttachedAndCreatedByFilter>(),
-                        FilterContext = new FilterContextDto(),
-                        x = 0,
-                        y = 0,
-                        zoom = 0
-                    };
-
-                    if (!_fileSystem!.IsFilePresent(doc.DocumentFilePath))
-                    {
-                        var path = $"{opt.SelectedProjectId}/{opt.SelectedDocumentId}/{Path.GetFileName(doc.DocumentFilePath)}";
-                        var result = await _android!.DownloadFile(FileStorageType.Document, doc.DocumentFilePath , path, _project.Id);
-                        if (!result) return;
-                    }
-
-                    opt.FilterContext.x = AnnotationViewModelConverter.ConvertGroupFilter(GroupFilter.Me);
-                    opt.FilterContext.documentId = opt.SelectedDocumentId.ToString();
-                    opt.FilterContext.module = ModuleContext.Projects.ToString();
-
-                    if (annotationId != Guid.Empty)
-                    {
-                        var documentAnnotations = await _android.GetDocumentAnnotations(new List<Guid>() { documentId });
-
-                        if (documentAnnotations != null && documentAnnotations.Count > 0)
-                        {
-                            var annot = documentAnnotations.Where(x => x.Id == annotationId && x.DeletedDate == null).FirstOrDefault();
-                            if (annot != null)
-                            {
-                                var annotX = ConvertToDouble(annot.Content.TopLeftPoint.X);
-                                opt.x = ((annotX + ConvertToDouble(annot.Content.TopRightPoint.X) / 2f) / doc.width) - 0.5f;
-                                var originY = doc.height / 2f;
-                                opt.y = (originY - ConvertToDouble(annot.Content.TopLeftPoint.Y) + ConvertToDouble(annot.Content.TopRightPoint.Y) / 2f) / doc.width;
-                                opt.zoom = 0f;
-                            }
-                        }
-                    }
-
-                    await _navigationService.Navigate<DocumentViewerViewModel, DocumentViewerNavModel>(
-                        new DocumentViewerNavModel
-                        {
-                            document = doc,
-                            project = _project,
-                            options = opt,
-                            isOtherProject = false,
-                            filterContext = ModuleContext.Viewer
-                        });
-                }
-                catch (TaskCanceledException)
-                {
-                    Debug.WriteLine("show workflow pin link canceled tasks");
-                }
-                catch (Exception ex)
-                {
-                    await _asyncAlert!.ShowSystem(Localize("error"), ex.Message);
-                }
-            });
+            // A new pin opens the selection of the workflow it is linked to.
+            return _showWorkflowPinLink ??= new MvxCommand<AnnotationViewModel>(ShowWorkflowSelection);
         }
     }
     

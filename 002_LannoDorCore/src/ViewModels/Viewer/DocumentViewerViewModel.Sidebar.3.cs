@@ -104,7 +104,7 @@ public partial class DocumentViewerViewModel
         };
 
         // Waits for the touch to end so the gesture does not reach the modal.
-        await ShowModalAfterTouchUp(() => ShowModalViewModel<WorkflowSelectionViewModel>(true, null, navModel));
+        await ShowModalAfterTouchUp(() => ShowModalViewModel<WorkflowPinLinkViewModel>(true, null, navModel));
     }
 
     /// <summary>
