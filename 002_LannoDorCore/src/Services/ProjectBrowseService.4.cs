@@ -56,7 +56,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
     /// and folders are ordered by sortable business name; documents are ordered by plain name.
     /// </summary>
     private static async Task<Context> GetOfflineContext(
-        Database.Repositories.DownloadedItemRepository downloadedItemRepository,
+        Database.IRepository<DownloadedItem> downloadedItemRepository,
         CancellationToken cancellationToken = default,
         string? searchQuery = null)
     {
@@ -149,21 +149,5 @@ public partial class ProjectBrowseService : IProjectBrowseService
         {
             Logger.Log(LogLevel.Error, new LogContext(ex.Message, nameof(ProjectBrowseService), nameof(SetContextToOffline)), ex.ToString());
         }
-    }
-
-    /// <summary>
-    /// Fills the new context with storage info and copies the display settings of the current
-    /// context. Only then is it made current, so those settings carry over between contexts.
-    /// </summary>
-    private async Task SetContext(Context context)
-    {
-        context.StorageInfo = await _storageService.GetMobileStorageInfo();
-        context.DisplayDescription = _currentContext.DisplayDescription;
-        context.SizeFormat = _currentContext.SizeFormat;
-        context.CurrencySettings = _currentContext.CurrencySettings;
-
-        LoadFlags(context);
-
-        _currentContext = context;
     }
 }

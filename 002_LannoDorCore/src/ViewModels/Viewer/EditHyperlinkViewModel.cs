@@ -1,3 +1,5 @@
+using MvvmCross.Commands;
+using MvvmCross.Plugin.Messenger;
 using System.Reactive.Disposables;
 using System.Windows.Input;
 using Models.Navigation;

@@ -1,0 +1,7 @@
+namespace LannoDor.Client.Entities.Annotations;
+
+public enum IssueState
+{
+    Open,
+    Closed,
+}
