@@ -337,7 +337,7 @@ namespace LannoDor.Core.ViewModels.Viewer
 
         public async Task LoadLineStyleFeature(IFeatureService featureService)
         {
-            IsLineStyleButtonVisible = await featureService.IsFeatureEnabled(FeatureFlags.MobileSettingsArrowLineStyle);
+            IsLineStyleButtonVisible = await featureService.IsFeatureEnabled(FeatureFlags.MarkupLineStyles);
         }
 
         public void SetSelectedLineStyle(LineStyle lineStyle)

@@ -333,7 +333,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 .Merge();
             this.Observe(measureSelectionChanged, _ => OnMeasureAnnotationSelected());
 
-            var lineStyleEnabled = ObserveFlag(featureService, FeatureFlags.LineStyles);
+            var lineStyleEnabled = ObserveFlag(featureService, FeatureFlags.MarkupLineStyles);
             this.Observe(lineStyleEnabled, enabled => IsLineStyleButtonVisible = enabled);
             // Switch keeps only the newest inner stream. When the flag turns off, the
             // selected-line-style stream is dropped for Observable.Empty, so CurrentLineStyle

@@ -118,7 +118,7 @@ public abstract class BaseColorSelectorViewModel<TViewModel> : BaseViewModel, IH
 
         // A failed feature lookup counts as disabled, so neither recent colors nor the custom
         // panel are offered.
-        IsCustomColorsEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.ColorPicker).SafeOrDefault(false);
+        IsCustomColorsEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.CustomMarkupColors).SafeOrDefault(false);
         if (IsCustomColorsEnabled)
         {
             try
