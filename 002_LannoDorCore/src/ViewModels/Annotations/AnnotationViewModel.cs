@@ -28,6 +28,7 @@ using DateTime = System.DateTime;
 using DateTimeOffset = System.DateTimeOffset;
 using Encoding = System.Text.Encoding;
 using Guid = System.Guid;
+using Point = LannoDor.Client.Entities.Annotations.Point;
 using Rectangle = LannoDor.Client.Entities.Annotations.Rectangle;
 
 namespace LannoDor.Core.ViewModels.Annotations

@@ -26,7 +26,6 @@ using MvvmCross;
 using Newtonsoft.Json.Linq;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Exceptions;
 using LannoDor.Core.Comparers;
 using LannoDor.Core.Entities;
 using LannoDor.Core.Extensions;
