@@ -112,7 +112,7 @@ namespace LannoDor.Core.ViewModels.Annotations
             Measure.Annotation.MeasureGroup?.UpdateAllMeasuredProperties();
             // Drawing is marshalled to the main thread; the stored annotation below is written
             // without waiting for it.
-            AsyncDispatcher.ExecuteOnMainThreadAsync(() =>
+            Dispatcher.ExecuteOnMainThreadAsync(() =>
                 _annotationManager.Draw(Measure.Annotation.Id, Measure.Annotation.AnnotationManagerContextId, true), true);
             _annotationService.AddOrUpdate(Measure.Annotation.ToAnnotation(), false).FireAndForget();
 

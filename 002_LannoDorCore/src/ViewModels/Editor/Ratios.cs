@@ -132,7 +132,7 @@ namespace LannoDor.Core.ViewModels.Editor
             /// </summary>
             public decimal Ratio { get; }
 
-            public UnitType UnitType { get; }
+            public UnitType UnitType { get; set; }
 
             /// <summary>
             /// Architectural scales show the drawing inches as a fraction to one foot.

@@ -463,7 +463,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// Resets every tool except the given one. Passing AnnotationType.None resets all of them,
         /// closes the shape picker and hides the bottom buttons.
         /// </summary>
-        public virtual void UnselectAllAnnotationToolsExcept(AnnotationType except)
+        public virtual void UnselectAllAnnotationToolsExcept(AnnotationType except = AnnotationType.None)
         {
             if (except != AnnotationType.Cloud) (UnselectAnnotation as ICommand)?.Execute(AnnotationType.Cloud);
             if (except != AnnotationType.DistancePolyline) (UnselectAnnotation as ICommand)?.Execute(AnnotationType.DistancePolyline);

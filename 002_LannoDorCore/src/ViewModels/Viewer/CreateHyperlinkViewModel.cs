@@ -13,6 +13,7 @@ using System.Reactive.Disposables;
 using System.Windows.Input;
 using Document = LannoDor.Client.Entities.Document;
 using Folder = LannoDor.Client.Entities.Folder;
+using Project = LannoDor.Client.Entities.Project;
 using HyperlinkInfoType = LannoDor.Client.Entities.Annotations.HyperlinkInfoType;
 
 namespace LannoDor.Core.ViewModels.Viewer

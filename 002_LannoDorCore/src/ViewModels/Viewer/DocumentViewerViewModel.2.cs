@@ -498,7 +498,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     /// With no selected ratio nothing happens. Unit types other than Mm and Inch leave
     /// DisplayMeasureMode unchanged but still write it to the document.
     /// </summary>
-    public void SetSelectedUnitType(UnitType measureUnitType, bool save)
+    public void SetSelectedUnitType(UnitType measureUnitType, bool save = false)
     {
         if (SelectedRatio == null)
             return;
@@ -625,7 +625,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         await Task.Run(async () =>
         {
             Logger.Log(LogLevel.Information, $"LoadDocument - InnerLoadDocument - Document is null: {Document == null}, DocumentId requested: {documentId}");
-            await InnerLoadDocument(token, Document, page, resetImageUrl, shouldResetZoomScale, isFirstLaunch, skipUpdateSurroundings).Safe();
+            await InnerLoadDocument(Document, page, token, isFirstLaunch, resetImageUrl, shouldResetZoomScale, skipUpdateSurroundings).Safe();
         });
 
         // An initial scroll target is applied only once, on first launch. The coordinates are

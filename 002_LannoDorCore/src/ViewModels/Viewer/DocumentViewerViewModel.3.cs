@@ -131,7 +131,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             set => SetProperty(ref _potentialHyperlinkViewModels, value);
         }
 
-        private async Task<string> GetPageThumbnail(DocumentItemViewModel documentItemViewModel, int page, int size)
+        private async Task<string> GetPageThumbnail(DocumentItemViewModel documentItemViewModel, int page, int size = 0)
         {
             var thumbnailUrl = documentItemViewModel.GetThumbnailUrl(page, size);
             return await _documentCacheService.GetOrDownloadTile(new Uri(thumbnailUrl));

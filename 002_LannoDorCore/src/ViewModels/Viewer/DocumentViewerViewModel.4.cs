@@ -619,14 +619,14 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
             {
                 if (CalibrationMeasureState)
                 {
-                    ShowPopoverViewModel<Annotations.CalibrationAndRatioViewModel>(context: Annotations.CalibrationAndRatioViewModel.StaticContext);
+                    ShowPopoverViewModel<Editor.CalibrationAndRatioViewModel>(context: Editor.CalibrationAndRatioViewModel.StaticContext);
                     UnselectAllAnnotationToolsExcept(AnnotationType.Calibration);
                 }
                 else
                 {
                     // Stop the calibration process
                     _annotationService.IsCalibrating = false;
-                    Close(Annotations.CalibrationAndRatioViewModel.StaticContext);
+                    Close(Editor.CalibrationAndRatioViewModel.StaticContext);
                     UnselectAllAnnotationToolsExcept();
                 }
             }

@@ -39,7 +39,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     /// superseded load stops before it touches later view state. When a newer revision exists, the
     /// load hands off to that revision and returns early.
     /// </summary>
-    public override async Task InnerLoadDocument(Document document, int page, CancellationToken token, bool isFirstLaunch = false, bool resetImageUrl = true, bool shouldResetZoomScale = true, bool skipUpdateSurroundings = false)
+    public async Task InnerLoadDocument(Document document, int page, CancellationToken token, bool isFirstLaunch = false, bool resetImageUrl = true, bool shouldResetZoomScale = true, bool skipUpdateSurroundings = false)
     {
         token.ThrowIfCancellationRequested();
 

@@ -2,6 +2,7 @@ using MvvmCross.Commands;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Services;
+using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using System;
 using System.Collections.Generic;
@@ -172,7 +173,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// Group state is restored before saving or discarding, and redraw runs last so it shows
         /// the final state.
         /// </summary>
-        private async System.Threading.Tasks.Task DisableAnnotationChangeMeasureGroupMode(bool shouldSave)
+        private async System.Threading.Tasks.Task DisableAnnotationChangeMeasureGroupMode(bool shouldSave = true)
         {
             if (MultiSelectState)
             {

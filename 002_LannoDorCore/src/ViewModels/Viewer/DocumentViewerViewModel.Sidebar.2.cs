@@ -78,7 +78,7 @@ public partial class DocumentViewerViewModel
         // This prevents ASyncAlert's MainThread.InvokeOnMainThreadAsync deadlock
         // when processing PointerReleased from the hyperlink translate icon
         await Task.Delay(100);
-        await AsyncDispatcher.ExecuteOnMainThreadAsync(showModal);
+        await Dispatcher.ExecuteOnMainThreadAsync(showModal);
     }
 
     public IMvxCommand Text =>

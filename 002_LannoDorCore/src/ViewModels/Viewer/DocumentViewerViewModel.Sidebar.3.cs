@@ -31,7 +31,7 @@ public partial class DocumentViewerViewModel
         {
             // Waits for the touch to end before showing the modal, so the gesture that opened it
             // does not reach the new view.
-            ShowModalAfterTouchUp(() => ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new { AnnotationId = annotationId.ToString(), DocumentId = DocumentItemViewModel.Document.Id })).FireAndForget(true);
+            ShowModalAfterTouchUp(() => ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new { AnnotationId = annotationId.ToString(), DocumentId = DocumentItemViewModel.Document.Id })).FireAndForget(logException: true);
         }
     }
 

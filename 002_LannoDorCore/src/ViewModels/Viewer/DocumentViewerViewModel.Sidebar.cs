@@ -193,7 +193,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// Issue pins and workflow pins exclude each other, so choosing one turns the other off.
         /// The stamp picker closes for any tool other than stamp.
         /// </summary>
-        public override void UnselectAllAnnotationToolsExcept(AnnotationType except)
+        public override void UnselectAllAnnotationToolsExcept(AnnotationType except = AnnotationType.None)
         {
             base.UnselectAllAnnotationToolsExcept(except);
             if (SelectStampViewOpened && except != AnnotationType.Stamp)

@@ -319,7 +319,7 @@ public partial class DocumentViewerViewModel
         // A failed undo gives null, which skips both the toast and the recount.
         var step = await _annotationHistory.Undo().SafeOrDefault();
         ShowToastForStep(step, "toast_undo_on_page", "toast_undo_on_hidden_annotation");
-        RecountAfterStep(step).FireAndForget(true);
+        RecountAfterStep(step).FireAndForget(logException: true);
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public partial class DocumentViewerViewModel
 
         var step = await _annotationHistory.Redo().SafeOrDefault();
         ShowToastForStep(step, "toast_redo_on_page", "toast_redo_on_hidden_annotation");
-        RecountAfterStep(step).FireAndForget(true);
+        RecountAfterStep(step).FireAndForget(logException: true);
     }
 
     /// <summary>
@@ -363,11 +363,11 @@ public partial class DocumentViewerViewModel
         // page 5 is shown formats otherPageKey with 3.
         if (step.Page != CurrentPage)
         {
-            ShowStepToast(LocalizeFormat(otherPageKey, step.Page)).FireAndForget(true);
+            ShowStepToast(LocalizeFormat(otherPageKey, step.Page)).FireAndForget(logException: true);
         }
         else if (IsHiddenByMode(step.Action))
         {
-            ShowStepToast(Localize(hiddenKey)).FireAndForget(true);
+            ShowStepToast(Localize(hiddenKey)).FireAndForget(logException: true);
         }
     }
 
