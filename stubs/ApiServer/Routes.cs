@@ -18,6 +18,7 @@ public static partial class Routes
         MapAuthentication(app);
         MapAccount(app);
         MapProjects(app);
+        MapModules(app);
 
         // Anything else: logged, so a route a client calls and this stand-in lacks shows up.
         app.MapFallback((HttpContext context) =>

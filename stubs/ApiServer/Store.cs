@@ -63,7 +63,13 @@ public class Store
         {
             if (string.Equals(key, property, StringComparison.OrdinalIgnoreCase))
             {
-                return value is JsonValue v ? v.ToString() : value?.ToJsonString();
+                return value switch
+                {
+                    null => null,
+                    JsonValue v when v.TryGetValue<string>(out var text) => text,
+                    JsonValue v => v.ToJsonString().Trim('"'),
+                    _ => value.ToJsonString(),
+                };
             }
         }
         return null;
