@@ -1,0 +1,21 @@
+using LannoDor.Client.Interfaces;
+using SQLite;
+
+namespace LannoDor.Client.Entities.SmartPath;
+
+/// <summary>
+/// Which label a geometry carries.
+/// </summary>
+public class SmartPathGeometryLabelRelation : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
+{
+    [PrimaryKey]
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public bool IsDeleted { get; set; }
+
+    public Guid GeometryId { get; set; }
+
+    public Guid LabelId { get; set; }
+}
