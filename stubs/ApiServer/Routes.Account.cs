@@ -50,15 +50,17 @@ public static partial class Routes
         var account = new JsonObject
         {
             ["Id"] = user.Id,
-            ["UserServerId"] = user.Id,
             ["Email"] = user.Email,
+            ["EmailConfirmed"] = true,
             ["FirstName"] = user.FirstName,
             ["LastName"] = user.LastName,
-            ["FullName"] = $"{user.FirstName} {user.LastName}".Trim(),
             ["PreferredLanguage"] = user.PreferredLanguage,
+            ["TimezoneId"] = Guid.Empty,
             ["OrganizationId"] = Store.Get(store.Seed.Organization, "Id"),
-            ["StorageUri"] = blobs.StorageUri.ToString(),
+            ["OrganizationName"] = Store.Get(store.Seed.Organization, "Name"),
+            ["StorageUrl"] = blobs.StorageUri.ToString(),
             ["Trial"] = null,
+            ["TrialExpiration"] = null,
             ["DocumentNavigationVisible"] = true,
             ["NewMarkupsArePublic"] = false,
             ["NewLayersArePublic"] = false,
@@ -68,7 +70,7 @@ public static partial class Routes
         {
             foreach (var (key, value) in stored)
             {
-                if (key is "Id" or "Email") continue;
+                if (key is "Id" or "Email" or "RowVersion" or "IsActive" || value is null) continue;
                 account[key] = value?.DeepClone();
             }
         }

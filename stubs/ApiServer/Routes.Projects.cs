@@ -31,14 +31,21 @@ public static partial class Routes
 
     private static bool InProject(JsonObject entity, string projectId) => Store.Matches(entity, "ProjectId", projectId);
 
+    /// <summary>A project with the storage account its documents are in (azurite).</summary>
+    private static JsonObject WithStorage(JsonObject project, Blobs blobs)
+    {
+        project["StorageUrl"] = blobs.StorageUri.ToString();
+        return project;
+    }
+
     private static void MapProjects(WebApplication app)
     {
         // ProjectServiceClient.GetOrganizationsProjects: every project of the seeded organization.
-        app.MapGet("organizations/projects", (int? page, int? pageSize, Store store) =>
-            Page(store.List("projects"), page ?? 1, pageSize ?? 100)).RequireAuthorization();
+        app.MapGet("organizations/projects", (int? page, int? pageSize, Store store, Blobs blobs) =>
+            Page(store.List("projects").Select(p => WithStorage(p, blobs)), page ?? 1, pageSize ?? 100)).RequireAuthorization();
 
-        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store) =>
-            store.Find("projects", projectId.ToString()) is { } project ? Json(project) : Results.NotFound()).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store, Blobs blobs) =>
+            store.Find("projects", projectId.ToString()) is { } project ? Json(WithStorage(project, blobs)) : Results.NotFound()).RequireAuthorization();
 
         // ProjectServiceClient.GetProjectSyncMetadata: per entity, how many rows changed after the
         // given row version; from no row version on, every entity is synced in full.
