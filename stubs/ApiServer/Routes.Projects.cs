@@ -96,6 +96,33 @@ public static partial class Routes
                 ["IsActive"] = true,
             }).ToArray()))).RequireAuthorization();
 
+        // AnnotationServiceClient: the folder layers, and the layers and annotations on photos,
+        // changed after the given row version (all without one).
+        app.MapGet("project/{projectId:guid}/annotations/folder-layers", (Guid projectId, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            return Json(new JsonObject
+            {
+                ["FolderLayers"] = new JsonArray(store.List("folder-layers", e => InProject(e, projectId.ToString()), after ?? 0, includeDeleted: after is not null)
+                    .Select(e => (JsonNode)e).ToArray()),
+                ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
+                ["RequestDate"] = DateTimeOffset.UtcNow,
+            });
+        }).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/annotations/photos", (Guid projectId, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            JsonArray Of(string collection) => new(store.List(collection, e => InProject(e, projectId.ToString()), after ?? 0, includeDeleted: after is not null)
+                .Select(e => (JsonNode)e).ToArray());
+            return Json(new JsonObject
+            {
+                ["Layers"] = Of("photo-layers"),
+                ["Annotations"] = Of("photo-annotations"),
+                ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
+                ["RequestDate"] = DateTimeOffset.UtcNow,
+            });
+        }).RequireAuthorization();
+
         // Project entities that clients create, read, change and delete; kept, and sent back in
         // later syncs with a new row version.
         app.MapGet("project/{projectId:guid}/{collection}", (Guid projectId, string collection, Store store) =>

@@ -19,6 +19,7 @@ public static partial class Routes
         MapAccount(app);
         MapProjects(app);
         MapModules(app);
+        MapIssues(app);
 
         // Anything else: logged, so a route a client calls and this stand-in lacks shows up.
         app.MapFallback((HttpContext context) =>
@@ -30,17 +31,17 @@ public static partial class Routes
 
     // ----- helpers -----
 
-    internal static async Task<JsonObject> Body(HttpRequest request)
+    private static async Task<JsonNode?> ReadBody(HttpRequest request)
     {
-        var node = await JsonNode.ParseAsync(request.Body);
-        return node as JsonObject ?? new JsonObject();
+        using var reader = new StreamReader(request.Body);
+        var text = await reader.ReadToEndAsync();
+        return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
     }
 
-    internal static async Task<JsonArray> BodyArray(HttpRequest request)
-    {
-        var node = await JsonNode.ParseAsync(request.Body);
-        return node as JsonArray ?? new JsonArray();
-    }
+    /// <summary>The request's JSON object (an empty one for an empty body).</summary>
+    internal static async Task<JsonObject> Body(HttpRequest request) => await ReadBody(request) as JsonObject ?? new JsonObject();
+
+    internal static async Task<JsonArray> BodyArray(HttpRequest request) => await ReadBody(request) as JsonArray ?? new JsonArray();
 
     internal static IResult Json(object? value) => Results.Json(value, (JsonSerializerOptions?)null);
 

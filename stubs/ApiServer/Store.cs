@@ -110,6 +110,7 @@ public class Store
                     }
                 }
             }
+            Set(entity, "LastModified", DateTimeOffset.UtcNow);
             if (Get(entity, "IsActive") is null)
             {
                 Set(entity, "IsActive", true);
