@@ -52,10 +52,10 @@ public class Blobs
         return (builder.ToSasQueryParameters(_credential).ToString(), expires);
     }
 
-    /// <summary>A blob's URL with a read SAS, for downloads that go by URL.</summary>
-    public async Task<string> BlobUrl(string container, string path)
+    /// <summary>A blob's URL with a SAS (read, or write too), for transfers that go by URL.</summary>
+    public async Task<string> BlobUrl(string container, string path, bool write = false)
     {
-        var (token, _) = await ContainerSas(container, false);
+        var (token, _) = await ContainerSas(container, write);
         return $"{StorageUri}{container}/{path}?{token}";
     }
 }

@@ -77,6 +77,12 @@ public static partial class Routes
         return account;
     }
 
+    internal static JsonObject NoLicensedModules() => new()
+    {
+        ["DailyReport"] = false, ["Workflow"] = false, ["CustomForms"] = false, ["ChatWithPlans"] = false,
+        ["OrganizationDailyReport"] = false, ["OrganizationWorkflow"] = false, ["OrganizationCustomForms"] = false,
+    };
+
     private static void MapAuthentication(WebApplication app)
     {
         // AuthorizationServerServiceClient.GetAuthorizationServers: an unknown email gets none.
@@ -87,7 +93,7 @@ public static partial class Routes
         });
 
         // CookiesAuthenticationServiceClient.SignIn: the email and password checked against the seed.
-        app.MapPost("authentication/signin", async (HttpContext context, Users users, Store store, Blobs blobs) =>
+        app.MapPost("auth/sign-in", async (HttpContext context, Users users, Store store, Blobs blobs) =>
         {
             var body = await Body(context.Request);
             var user = users.Check(Store.Get(body, "Email"), Store.Get(body, "Password"));
@@ -99,16 +105,16 @@ public static partial class Routes
             return Json(Account(store, blobs, user));
         });
 
-        app.MapPost("authentication/signout", async (HttpContext context) =>
+        app.MapPost("auth/sign-out", async (HttpContext context) =>
         {
             await context.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             return Results.Ok();
         });
 
         // A reset mail would go out here; the stand-in sends none and only answers.
-        app.MapPost("authentication/forgot-password", () => Results.Ok());
+        app.MapPost("auth/forgotten-password", () => Results.Ok());
 
-        app.MapPost("authentication/change-password", async (HttpContext context, Users users) =>
+        app.MapPost("auth/change-password", async (HttpContext context, Users users) =>
         {
             var user = CurrentUser(context);
             if (user is null) return Results.Unauthorized();
@@ -183,13 +189,18 @@ public static partial class Routes
             return Results.Ok();
         }).RequireAuthorization();
 
-        // OrganizationServiceClient.GetOrganizations: the seeded organization, with no licensed module and no trial.
+        // OrganizationServiceClient.GetOrganizations: the seeded organization, no trial.
         app.MapGet("organizations", (Store store) =>
         {
             var organization = store.Seed.Organization.DeepClone().AsObject();
-            organization["LicensedModules"] = new JsonObject();
-            organization["Trial"] = null;
+            organization["IsTrial"] = false;
             return Json(new JsonArray(organization));
         }).RequireAuthorization();
+
+        // OrganizationServiceClient.GetPaymentUsed: nothing was ever paid.
+        app.MapGet("organizations/payment", () => Json("None")).RequireAuthorization();
+
+        // OrganizationServiceClient.GetLicensedModules: the stand-in grants no licensed module.
+        app.MapGet("organization/{organizationId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();
     }
 }

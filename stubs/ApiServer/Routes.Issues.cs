@@ -92,6 +92,18 @@ public static partial class Routes
         }
     }
 
+    /// <summary>The issue's tasks also stand on their own (the project sync reads them), each with its issue.</summary>
+    private static void KeepTasks(Store store, JsonObject issue)
+    {
+        foreach (var task in Items(issue, "Tasks").OfType<JsonObject>())
+        {
+            var entry = task.DeepClone().AsObject();
+            entry["IssueId"] = Store.Get(issue, "Id");
+            entry["ProjectId"] = Store.Get(issue, "ProjectId");
+            store.Put("issue-tasks", entry);
+        }
+    }
+
     /// <summary>Reads the issue, lets the change run on it, stores it (new row version) and answers it.</summary>
     private static async Task<IResult> ChangeIssue(HttpContext context, Guid projectId, Guid issueId, Func<JsonObject, Guid, JsonObject, IResult?> change, bool readBody = true)
     {
@@ -103,6 +115,7 @@ public static partial class Routes
         var body = readBody ? await Body(context.Request) : new JsonObject();
         var refused = change(issue, user.Id, body);
         if (refused is not null) return refused;
+        KeepTasks(store, issue);
         return Json(store.Put("issues", issue));
     }
 
@@ -149,7 +162,9 @@ public static partial class Routes
                 task["Status"] = StatusName(task["Status"]);
             }
             AddHistory(store, issue, user.Id, "Created");
-            return Json(store.Put("issues", issue));
+            var stored = store.Put("issues", issue);
+            KeepTasks(store, stored);
+            return Json(stored);
         }).RequireAuthorization();
 
         app.MapPut($"{issues}/{{issueId:guid}}/properties/{{propertyName}}", (HttpContext context, Guid projectId, Guid issueId, string propertyName) =>

@@ -24,6 +24,12 @@ public static partial class Routes
         ["issue-priorities"] = "IssuePriorityDTO",
         ["issue-custom-fields"] = "IssueCustomFieldDTO",
         ["issue-custom-values"] = "IssueCustomValueDTO",
+        ["document-annotations-info"] = "AnnotatedDocumentInfoDTO",
+        ["issue-history"] = "IssueHistoryDTO",
+        ["issue-files"] = "IssueFileDTO",
+        ["issue-tasks"] = "IssueTaskDTO",
+        ["issue-comments"] = "IssueCommentDTO",
+        ["issue-photos"] = "IssuePhotoDTO",
         ["plan/items"] = "PlanItemSyncDTO",
         ["plan/item-resources"] = "PlanItemResourceSyncDTO",
         ["plan/resources"] = "PlanResourceSyncDTO",
@@ -41,7 +47,7 @@ public static partial class Routes
     private static void MapProjects(WebApplication app)
     {
         // ProjectServiceClient.GetOrganizationsProjects: every project of the seeded organization.
-        app.MapGet("organizations/projects", (int? page, int? pageSize, Store store, Blobs blobs) =>
+        app.MapGet("projects", (int? page, int? pageSize, Store store, Blobs blobs) =>
             Page(store.List("projects").Select(p => WithStorage(p, blobs)), page ?? 1, pageSize ?? 100)).RequireAuthorization();
 
         app.MapGet("project/{projectId:guid}", (Guid projectId, Store store, Blobs blobs) =>
@@ -82,18 +88,17 @@ public static partial class Routes
             Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), true)).Token)).RequireAuthorization();
 
         // ProjectServiceClient.GetLicensedModules: the stand-in grants no licensed module.
-        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(new JsonObject())).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();
 
         // ProjectServiceClient.GetUsersForProject: every user of the organization.
-        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store, Users users) =>
+        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store) =>
             Json(new JsonArray(store.Seed.Users.Select(u => (JsonNode)new JsonObject
             {
-                ["ProjectId"] = projectId,
-                ["UserId"] = u.Id,
+                ["Id"] = u.Id,
                 ["Email"] = u.Email,
                 ["FirstName"] = u.FirstName,
                 ["LastName"] = u.LastName,
-                ["IsActive"] = true,
+                ["IsInvitePending"] = false,
             }).ToArray()))).RequireAuthorization();
 
         // AnnotationServiceClient: the folder layers, and the layers and annotations on photos,

@@ -20,6 +20,7 @@ public static partial class Routes
         MapProjects(app);
         MapModules(app);
         MapIssues(app);
+        MapResources(app);
 
         // Anything else: logged, so a route a client calls and this stand-in lacks shows up.
         app.MapFallback((HttpContext context) =>
