@@ -24,6 +24,12 @@ public static partial class Routes
         ["issue-priorities"] = "IssuePriorityDTO",
         ["issue-custom-fields"] = "IssueCustomFieldDTO",
         ["issue-custom-values"] = "IssueCustomValueDTO",
+        ["document-annotations-info"] = "AnnotatedDocumentInfoDTO",
+        ["issue-history"] = "IssueHistoryDTO",
+        ["issue-files"] = "IssueFileDTO",
+        ["issue-tasks"] = "IssueTaskDTO",
+        ["issue-comments"] = "IssueCommentDTO",
+        ["issue-photos"] = "IssuePhotoDTO",
         ["plan/items"] = "PlanItemSyncDTO",
         ["plan/item-resources"] = "PlanItemResourceSyncDTO",
         ["plan/resources"] = "PlanResourceSyncDTO",
@@ -31,14 +37,21 @@ public static partial class Routes
 
     private static bool InProject(JsonObject entity, string projectId) => Store.Matches(entity, "ProjectId", projectId);
 
+    /// <summary>A project with the storage account its documents are in (azurite).</summary>
+    private static JsonObject WithStorage(JsonObject project, Blobs blobs)
+    {
+        project["StorageUrl"] = blobs.StorageUri.ToString();
+        return project;
+    }
+
     private static void MapProjects(WebApplication app)
     {
         // ProjectServiceClient.GetOrganizationsProjects: every project of the seeded organization.
-        app.MapGet("organizations/projects", (int? page, int? pageSize, Store store) =>
-            Page(store.List("projects"), page ?? 1, pageSize ?? 100)).RequireAuthorization();
+        app.MapGet("projects", (int? page, int? pageSize, Store store, Blobs blobs) =>
+            Page(store.List("projects").Select(p => WithStorage(p, blobs)), page ?? 1, pageSize ?? 100)).RequireAuthorization();
 
-        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store) =>
-            store.Find("projects", projectId.ToString()) is { } project ? Json(project) : Results.NotFound()).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store, Blobs blobs) =>
+            store.Find("projects", projectId.ToString()) is { } project ? Json(WithStorage(project, blobs)) : Results.NotFound()).RequireAuthorization();
 
         // ProjectServiceClient.GetProjectSyncMetadata: per entity, how many rows changed after the
         // given row version; from no row version on, every entity is synced in full.
@@ -75,19 +88,45 @@ public static partial class Routes
             Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), true)).Token)).RequireAuthorization();
 
         // ProjectServiceClient.GetLicensedModules: the stand-in grants no licensed module.
-        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(new JsonObject())).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();
 
         // ProjectServiceClient.GetUsersForProject: every user of the organization.
-        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store, Users users) =>
+        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store) =>
             Json(new JsonArray(store.Seed.Users.Select(u => (JsonNode)new JsonObject
             {
-                ["ProjectId"] = projectId,
-                ["UserId"] = u.Id,
+                ["Id"] = u.Id,
                 ["Email"] = u.Email,
                 ["FirstName"] = u.FirstName,
                 ["LastName"] = u.LastName,
-                ["IsActive"] = true,
+                ["IsInvitePending"] = false,
             }).ToArray()))).RequireAuthorization();
+
+        // AnnotationServiceClient: the folder layers, and the layers and annotations on photos,
+        // changed after the given row version (all without one).
+        app.MapGet("project/{projectId:guid}/annotations/folder-layers", (Guid projectId, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            return Json(new JsonObject
+            {
+                ["FolderLayers"] = new JsonArray(store.List("folder-layers", e => InProject(e, projectId.ToString()), after ?? 0, includeDeleted: after is not null)
+                    .Select(e => (JsonNode)e).ToArray()),
+                ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
+                ["RequestDate"] = DateTimeOffset.UtcNow,
+            });
+        }).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/annotations/photos", (Guid projectId, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            JsonArray Of(string collection) => new(store.List(collection, e => InProject(e, projectId.ToString()), after ?? 0, includeDeleted: after is not null)
+                .Select(e => (JsonNode)e).ToArray());
+            return Json(new JsonObject
+            {
+                ["Layers"] = Of("photo-layers"),
+                ["Annotations"] = Of("photo-annotations"),
+                ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
+                ["RequestDate"] = DateTimeOffset.UtcNow,
+            });
+        }).RequireAuthorization();
 
         // Project entities that clients create, read, change and delete; kept, and sent back in
         // later syncs with a new row version.
