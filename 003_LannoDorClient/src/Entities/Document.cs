@@ -47,6 +47,16 @@ namespace LannoDor.Client.Entities
 
         public bool IsCurrentRevision { get; set; }
 
+        /// <summary>
+        /// The first upload of the file, as opposed to a later revision.
+        /// </summary>
+        public bool IsOriginal { get; set; }
+
+        /// <summary>
+        /// The revision was uploaded again over an earlier one.
+        /// </summary>
+        public bool IsReuploaded { get; set; }
+
         public Guid VersionSetId { get; set; }
 
         public string VersionName { get; set; }
