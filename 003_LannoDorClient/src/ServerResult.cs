@@ -14,8 +14,8 @@ namespace LannoDor.Client
     ///   read with Newtonsoft, in Payload (an empty body gives default(T)).
     /// - Any other status gives IsSuccessful = false with StatusCode and Response set; the body is
     ///   read as the error: a JSON object's "message" (or "error"/"errorMessage") becomes
-    ///   ErrorMessage and its "fieldErrors" (or "errors") object becomes FieldErrors; a body that is
-    ///   not a JSON object becomes ErrorMessage as trimmed text.
+    ///   ErrorMessage and its "fieldErrors" (or "errors") object becomes FieldErrors; a JSON string
+    ///   becomes ErrorMessage as it is, and any other body as trimmed text.
     /// - An exception (no answer, cancellation, unreadable JSON) gives IsSuccessful = false with
     ///   Exception set and no Response.
     /// Request bodies are sent as JSON through Newtonsoft (HttpClient.PostAsJsonAsync/PutAsJsonAsync
@@ -73,7 +73,14 @@ namespace LannoDor.Client
 
             try
             {
-                if (JToken.Parse(body) is JObject error)
+                var token = JToken.Parse(body);
+                if (token.Type == JTokenType.String)
+                {
+                    ErrorMessage = (string)token;
+                    return;
+                }
+
+                if (token is JObject error)
                 {
                     ErrorMessage = (string)(error["message"] ?? error["error"] ?? error["errorMessage"]) ?? ErrorMessage;
                     if ((error["fieldErrors"] ?? error["errors"]) is JObject fields)
