@@ -31,7 +31,7 @@ public partial class DocumentViewerViewModel
         {
             // Waits for the touch to end before showing the modal, so the gesture that opened it
             // does not reach the new view.
-            ShowModalAfterTouchUp(() => ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new { AnnotationId = annotationId.ToString(), DocumentId = DocumentItemViewModel.Document.Id })).FireAndForget(true);
+            ShowModalAfterTouchUp(() => ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new { AnnotationId = annotationId.ToString(), DocumentId = DocumentItemViewModel.Document.Id })).FireAndForget(logException: true);
         }
     }
 
@@ -104,7 +104,7 @@ public partial class DocumentViewerViewModel
         };
 
         // Waits for the touch to end so the gesture does not reach the modal.
-        await ShowModalAfterTouchUp(() => ShowModalViewModel<WorkflowSelectionViewModel>(true, null, navModel));
+        await ShowModalAfterTouchUp(() => ShowModalViewModel<WorkflowPinLinkViewModel>(true, null, navModel));
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// A measured shape of a takeoff snapshot on a document viewport, with its scale and measured quantities.
 /// </summary>
-public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity
+public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnapshotEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -17,9 +17,21 @@ public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnap
 
     public bool IsDeleted { get; set; }
 
+    public bool IsDirty { get; set; }
+
     public Guid ViewportId { get; set; }
 
     public Guid DrawingToolId { get; set; }
+
+    public Guid? TakeoffTemplateId { get; set; }
+
+    public string TakeoffTemplateName { get; set; }
+
+    public string SymbolTypeUnicode { get; set; }
+
+    public string LineColor { get; set; }
+
+    public string FillColor { get; set; }
 
     public SmartPathAnnotationType SmartPathAnnotationType { get; set; }
 
