@@ -228,7 +228,7 @@ namespace LannoDor.Core.Services
                 {
                     // Other views are told about the change only when it went through, either
                     // online or by queue.
-                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue), false);
+                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue));
                     return true;
                 }
             }
@@ -262,7 +262,7 @@ namespace LannoDor.Core.Services
 
                 if (newIssue is not null)
                 {
-                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue), false);
+                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue));
                     return true;
                 }
             }
