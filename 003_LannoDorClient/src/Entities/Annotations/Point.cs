@@ -47,6 +47,37 @@ public class Point
     /// </summary>
     public Point Delta(Point other) => new Point(X - other.X, Y - other.Y);
 
+    /// <summary>
+    /// The length of this point taken as an offset from the origin.
+    /// </summary>
+    public double Hypotenuse() => Math.Sqrt((double)X * X + (double)Y * Y);
+
+    /// <summary>
+    /// Whether a touch at (x, y) lands on this point: within the handle radius, 25 pixels at
+    /// handle scale 1, which shrinks as the view zooms in (scale).
+    /// </summary>
+    public bool TouchAt(int x, int y, float scale, float handleScale)
+    {
+        var radius = 25 * handleScale / (scale == 0 ? 1 : scale);
+        var dx = (double)x - X;
+        var dy = (double)y - Y;
+        return dx * dx + dy * dy <= radius * radius;
+    }
+
+    /// <summary>
+    /// This point turned by angle degrees around the center of the rectangle.
+    /// </summary>
+    public Point RotateInRectangle(double angle, Rectangle rectangle)
+    {
+        var center = rectangle.Center();
+        var radians = angle * Math.PI / 180;
+        var cos = Math.Cos(radians);
+        var sin = Math.Sin(radians);
+        var dx = X - center.X;
+        var dy = Y - center.Y;
+        return new Point(center.X + dx * cos - dy * sin, center.Y + dx * sin + dy * cos);
+    }
+
     public static Point operator +(Point a, Point b) => new Point(a.X + b.X, a.Y + b.Y);
 
     public static Point operator -(Point a, Point b) => new Point(a.X - b.X, a.Y - b.Y);

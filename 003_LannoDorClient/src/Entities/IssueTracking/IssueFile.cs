@@ -7,6 +7,8 @@ namespace LannoDor.Client.Entities.IssueTracking;
 /// </summary>
 public class IssueFile : Shared.File, IActiveEntity
 {
+    public Guid IssueId { get; set; }
+
     public bool IsActive { get; set; }
 
     public Guid UploadedBy { get; set; }

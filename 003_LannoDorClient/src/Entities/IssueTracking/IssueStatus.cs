@@ -22,4 +22,6 @@ public enum IssueStatus
     Unsuspecting,
     open,
     Completed,
+    Done,
+    Audited,
 }
