@@ -25,7 +25,7 @@ namespace LannoDor.Core.Extensions
         /// The whole stream is decompressed into memory before decoding. Disposing the GZipStream
         /// also closes the input stream.
         /// </summary>
-        public static async Task<string> Decompress(Stream stream, Encoding encoding)
+        public static async Task<string> Decompress(this Stream stream, Encoding encoding)
         {
             using var mso = new MemoryStream();
             using (var gs = new GZipStream(stream, CompressionMode.Decompress))

@@ -18,7 +18,7 @@ namespace LannoDor.Core.Extensions
         /// Downloads into memory, rewinds, then decompresses as UTF-8. Any failure, including a
         /// malformed URI, yields null instead of throwing.
         /// </summary>
-        public static async Task<string?> GetDownloadedJsonContent(string jsonUri, Func<Uri, Stream, Task> DownloadJson)
+        public static async Task<string?> GetDownloadedJsonContent(this string jsonUri, Func<Uri, Stream, Task> DownloadJson)
         {
             try
             {
@@ -39,7 +39,7 @@ namespace LannoDor.Core.Extensions
         /// <summary>
         /// Any failure, such as a missing archive entry or bad content, yields null.
         /// </summary>
-        public static async Task<string?> GetArchivedJsonContent(string filePathInArchive)
+        public static async Task<string?> GetArchivedJsonContent(this string filePathInArchive)
         {
             try
             {

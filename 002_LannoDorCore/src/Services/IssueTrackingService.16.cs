@@ -57,7 +57,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
             x => UploadDeletedPhoto(x, true),
             async _ =>
             {
-                await AddToQueue(IssueSyncQueue.ActionType.Delete, IssueSyncQueue.StateType.IssuePhoto,
+                await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssuePhoto,
                     photoElementToQueue);
 
                 // This filter runs only in the queued path. The result of the direct upload comes
@@ -96,7 +96,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
                 c => UploadNewComment(c, true),
                 async _ =>
                 {
-                    await AddToQueue(IssueSyncQueue.ActionType.Create, IssueSyncQueue.StateType.IssueComment, item);
+                    await AddToQueue(IssueSyncQueue.ActionType.Create, StateType.IssueComment, item);
                     issue.Comments = issue.Comments.Concat(new[] { item }).ToArray();
 
                     return issue;
@@ -108,6 +108,49 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
         // This is published in both paths with the same item, so listeners get the comment even
         // when it is only queued.
         _messenger.Publish(new IssueCommentAddedMessage(this, issue.Id, item));
+    }
+
+    public async Task AddFiles(IssueModel issueModel, IssueFile[] files)
+    {
+        var issue = issueModel.ToIssue();
+
+        if (issue.Status == IssueStatus.New)
+        {
+            issue.Files = issue.Files.Concat(files).ToArray();
+            _messenger.Publish<IssueUpdatedMessage>(new IssueUpdatedMessage(this, issue));
+            return;
+        }
+
+        var context = new IssueSyncQueue.IssueFilesOperation
+        {
+            ProjectId = issue.ProjectId,
+            IssueId = issue.Id,
+            IssueFiles = files
+        };
+
+        var result = await SyncOrQueueWithChildren<IssueSyncQueue.IssueFilesOperation, IssueFile, Issue>(
+            context,
+            issue.Files,
+            ctx => UploadNewFiles(ctx, true),
+            async f =>
+            {
+                await AddToQueue(IssueSyncQueue.ActionType.Create, StateType.IssueFiles, f);
+
+                // Queued files have UploadedOn cleared, which marks them as not on the server yet.
+                // RemoveFiles relies on this to skip them.
+                f.IssueFiles.Do(file => file.UploadedOn = null);
+                issue.Files = issue.Files.Concat(f.IssueFiles).ToArray();
+
+                return issue;
+            },
+            nameof(AddFiles)
+        );
+
+        // No message is published when the sync returns null.
+        if (result != null)
+        {
+            _messenger.Publish<IssueUpdatedMessage>(new IssueUpdatedMessage(this, result));
+        }
     }
 
     public async Task RemoveFiles(IssueFile[] filesToRemove)
@@ -145,7 +188,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
             UploadDeletedFile,
             async _ =>
             {
-                await AddToQueue(IssueSyncQueue.ActionType.Delete, IssueSyncQueue.StateType.IssueFiles, context);
+                await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueFiles, context);
                 
                 // Returning null in the queued path means no IssueUpdatedMessage is published, and
                 // the local file list is left as it was.

@@ -41,7 +41,7 @@ namespace LannoDor.Core.Services
             // next attempt repeats the same request.
             if (!response.IsSuccessful)
             {
-                _logger.Log(LogLevel.Warning, response.Exception,
+                _logger.Log(LogLevel.Warn, response.Exception,
                     "Unable to sync issues structure. Response status: {0}. Response message: {1}.",
                     response.StatusCode, response.ErrorMessage ?? "None");
                 return;

@@ -22,8 +22,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using MvvmCross.ViewModels;
-using QueueMessageReceivedAction = System.Action<LannoDor.Core.Messages.QueueMessageReceived>;
-using static LannoDor.Core.Services.IssueSyncQueue;
+using LannoDor.Core.Services.IssueSyncQueue;
 using LannoDor.Logging;
 
 namespace LannoDor.Core.Services

@@ -119,55 +119,6 @@ namespace LannoDor.Core.Services
 
         public Task AddFiles(IssueFile[] files) => AddFiles(CurrentIssue, files);
 
-        public async Task AddFiles(IssueModel issueModel, IssueFile[] files)
-        {
-            await WrapWithErrorHandling(async () =>
-            {
-                var result = await SyncOrQueue(files, async item =>
-                    {
-                        var uploadResult = new List<IssueFileAddResult>();
-
-                        foreach (var file in item)
-                        {
-                            // Files are uploaded one at a time; if one throws, the files before it
-                            // are already on the server but none are added to the issue model.
-                            uploadResult.Add(await UploadNewIssueFile(file, true));
-                        }
-
-                        // Upload results come back in the same order as the input, so index i of
-                        // the results replaces index i of the caller's array in place; the
-                        // caller's array holds server copies afterwards.
-                        for (var i = 0; i < uploadResult.Count; i++)
-                        {
-                            item[i] = uploadResult[i].File;
-                        }
-
-                        return item;
-                    },
-                    async item =>
-                    {
-                        foreach (var file in item)
-                        {
-                            await AddToQueue(IssueSyncQueue.ActionType.Create, StateType.IssueFile, file);
-                        }
-
-                        return item;
-                    }, nameof(AddFiles));
-
-                if (result == null)
-                    return;
-
-                foreach (var file in result)
-                {
-                    issueModel.Files.Add(file);
-                }
-
-                issueModel.LastModified = DateTimeOffset.Now;
-
-                _messenger.Publish(new IssueFilesAddedMessage(this, issueModel, result));
-            });
-        }
-
         public Task DeleteFiles(IssueFile[] filesToRemove) => DeleteFiles(CurrentIssue, filesToRemove);
 
         public async Task DeleteFiles(IssueModel issueModel, IssueFile[] filesToRemove)
