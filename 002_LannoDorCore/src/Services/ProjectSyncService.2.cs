@@ -1,4 +1,5 @@
 using Diacritics.Extensions;
+using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Extensions;
@@ -304,7 +305,7 @@ namespace LannoDor.Core.Services
                 // Sheet text is cleared before the projects are deleted, while they are still in
                 // the local store. Errors here are logged and ignored, so a failed cleanup never
                 // stops the sync.
-                await _textService.CleanUpSheetText(account, projectsToRemove.ToArray()).Safe(logMessage: "Unable to cleanup sheet text");
+                await _textService.CleanUpSheetText(account, projectsToRemove.ToArray()).Safe(message: "Unable to cleanup sheet text");
             }
 
             // Kept projects are saved before the deletions, so an error while deleting does not

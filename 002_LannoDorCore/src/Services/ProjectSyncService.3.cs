@@ -11,6 +11,7 @@ using LannoDor.Database;
 using LannoDor.Database.Entities;
 using Version = LannoDor.Client.Entities.Version;
 using User = LannoDor.Database.Entities.User;
+using SharedAccessSignature = LannoDor.Database.Entities.SharedAccessSignature;
 
 public partial class ProjectSyncService : IProjectSyncService
 {
@@ -176,7 +177,7 @@ public partial class ProjectSyncService : IProjectSyncService
     /// </summary>
     private async Task DeleteProjectSyncs(IRepository<ProjectSync> repository, IEnumerable<Guid> projectIds)
     {
-        var projectSyncsToRemove = await repository.List(projectIds, projectIds => s => projectIds.Contains(s.ProjectId));
+        var projectSyncsToRemove = await repository.List(projectIds.Select(id => (Guid?)id), projectIds => s => projectIds.Contains(s.ProjectId));
         await repository.DeleteAll(projectSyncsToRemove, s => s.Id);
     }
 

@@ -62,6 +62,76 @@ public partial class ProjectSyncService : IProjectSyncService
         return reference;
     }
 
+    /// <summary>
+    /// A project list sync row (not yet stored) that starts from the modified-since value kept in
+    /// the settings by earlier versions.
+    /// </summary>
+    private async Task<ProjectSync> GetProjectListSyncFromSettings(Account account)
+    {
+        var projectListSync = CreateProjectSync(null, ProjectSyncType.ProjectList);
+        projectListSync.ModifiedSince = await GetModifiedSinceFromSettings(GetModifiedSinceKeyForProjects(account.Id));
+        return projectListSync;
+    }
+
+    /// <summary>
+    /// The project's sync rows (not yet stored) started from the modified-since values kept in the
+    /// settings by earlier versions.
+    /// </summary>
+    private async Task<List<ProjectSync>> GetProjectSyncsFromSettings(Account account, Guid projectId)
+    {
+        var keys = new Dictionary<ProjectSyncType, string>
+        {
+            [ProjectSyncType.ProjectInfo] = GetModifiedSinceKeyForProjects(account.Id),
+            [ProjectSyncType.Folders] = GetModifiedSinceKeyForFolders(account.Id),
+            [ProjectSyncType.Documents] = GetModifiedSinceKeyForDocuments(account.Id),
+            [ProjectSyncType.Layers] = GetModifiedSinceKeyForLayers(account.Id),
+            [ProjectSyncType.Issues] = GetModifiedSinceKeyForIssues(account.Id),
+        };
+
+        var projectSyncs = new List<ProjectSync>();
+        foreach (var key in keys)
+        {
+            var modifiedSince = await GetModifiedSinceFromSettings(key.Value);
+            if (modifiedSince != null)
+            {
+                var projectSync = CreateProjectSync(projectId, key.Key);
+                projectSync.ModifiedSince = modifiedSince;
+                projectSyncs.Add(projectSync);
+            }
+        }
+
+        return projectSyncs;
+    }
+
+    private static ProjectSync CreateProjectSync(Guid? projectId, ProjectSyncType syncType) => new ProjectSync
+    {
+        Id = Guid.NewGuid(),
+        ProjectId = projectId,
+        ProjectSyncType = syncType,
+    };
+
+    /// <summary>
+    /// The stored sync row of this kind for the project, or a new one (not yet stored) that makes
+    /// the first sync a full one.
+    /// </summary>
+    public async Task<ProjectSync?> GetProjectSync(Guid projectId, ProjectSyncType projectSyncType)
+    {
+        var userDb = await _db.GetUserDatabase(_accountService.Account);
+        var projectSyncRepo = await userDb.GetRepository<ProjectSync>();
+        var projectSyncs = await projectSyncRepo.List(x => x.ProjectId == projectId && x.ProjectSyncType == projectSyncType);
+        return projectSyncs.FirstOrDefault() ?? CreateProjectSync(projectId, projectSyncType);
+    }
+
+    public async Task UpdateProjectSync(IDatabaseConnection userDb, ProjectSync projectSync, byte[] rowVersion,
+        DateTimeOffset modifiedSince)
+    {
+        var projectSyncRepo = await userDb.GetRepository<ProjectSync>();
+        projectSync.RowVersion = rowVersion;
+        projectSync.ModifiedSince = modifiedSince;
+        projectSync.LastSuccessfullSync = DateTimeOffset.UtcNow;
+        await projectSyncRepo.InsertOrUpdate(projectSync);
+    }
+
     private async Task SetProjectListSyncModifiedSince(ProjectStructure payload,
         IDatabaseConnection userDb,
         ProjectSync projectListSync)
@@ -211,8 +281,7 @@ public partial class ProjectSyncService : IProjectSyncService
         // Download cleanup and the offline update are not awaited, so these timings measure only
         // the start of the calls.
         _documentDownloadService.DeleteDownloadedItemsIfNeeded(account,
-                documentsToRemove.Select(d => d.Id).ToArray(),
-                refreshFavorites: false)
+                documentsToRemove.Select(d => d.Id).ToArray())
             .Safe();
         _logger.Info($"UpdateDocumentsAndRevisions.DeleteDownloadedItemsIfNeeded : {sw.Elapsed - previous}");
         previous = sw.Elapsed;

@@ -29,7 +29,7 @@ public partial class ProjectSyncService : IProjectSyncService
             _logger.Info("Start of IssueTrackingService.RefreshIssues");
 
             // The stopwatch brackets only this call, so the logged time is the issue reload alone.
-            await _issueTrackingService.RefreshIssues(projectId);
+            await _issueTrackingService.RefreshIssues(new[] { projectId });
 
             sw.Stop();
 
@@ -78,5 +78,48 @@ public partial class ProjectSyncService : IProjectSyncService
 
         // Keys are per account, so this overwrites only this account's five entries.
         await settingRepo.InsertOrUpdateAll(settings);
+    }
+
+    private static string GetModifiedSinceKeyForDocuments(Guid accountId) => $"ModifiedSince_Documents_{accountId}";
+
+    private static string GetModifiedSinceKeyForProjects(Guid accountId) => $"ModifiedSince_Projects_{accountId}";
+
+    private static string GetModifiedSinceKeyForFolders(Guid accountId) => $"ModifiedSince_Folders_{accountId}";
+
+    private static string GetModifiedSinceKeyForLayers(Guid accountId) => $"ModifiedSince_Layers_{accountId}";
+
+    private static string GetModifiedSinceKeyForIssues(Guid accountId) => $"ModifiedSince_Issues_{accountId}";
+
+    /// <summary>
+    /// Removes the account's five modified-since values, so the next sync fetches everything.
+    /// </summary>
+    private async Task DeleteModifiedSinceValues(Guid accountId)
+    {
+        var commonDb = await _db.GetCommonDatabase();
+        var settingRepo = await commonDb.GetRepository<Setting>();
+        foreach (var key in GetModifiedSinceKeys(accountId))
+        {
+            await settingRepo.DeleteByKey(key);
+        }
+    }
+
+    private static string[] GetModifiedSinceKeys(Guid accountId) => new[]
+    {
+        GetModifiedSinceKeyForDocuments(accountId),
+        GetModifiedSinceKeyForProjects(accountId),
+        GetModifiedSinceKeyForFolders(accountId),
+        GetModifiedSinceKeyForLayers(accountId),
+        GetModifiedSinceKeyForIssues(accountId),
+    };
+
+    /// <summary>
+    /// The stored modified-since value of a key, or null when it is missing or unreadable.
+    /// </summary>
+    private async Task<DateTimeOffset?> GetModifiedSinceFromSettings(string key)
+    {
+        var commonDb = await _db.GetCommonDatabase();
+        var settingRepo = await commonDb.GetRepository<Setting>();
+        var setting = await settingRepo.Find(key);
+        return DateTimeOffset.TryParse(setting?.Value, null, System.Globalization.DateTimeStyles.RoundtripKind, out var value) ? value : null;
     }
 }

@@ -50,7 +50,7 @@ namespace LannoDor.Core.Services
                     {
                         // Folders have a special case because they form a tree structure
                         // so we need to ensure that the tree does not have any hole
-                        await SyncDownEntity<Folder, EntitySync<Folder>>(
+                        await SyncProjectData<Folder, EntitySync<Folder>>(
                             db,
                             projectId,
                             startRowVersion,
@@ -88,7 +88,7 @@ namespace LannoDor.Core.Services
                             }
                         );
 
-                        await SyncDownEntity<Client.Entities.Version, EntitySync<Client.Entities.Version>>(
+                        await SyncProjectData<Client.Entities.Version, EntitySync<Client.Entities.Version>>(
                             db,
                             projectId,
                             startRowVersion,
@@ -112,7 +112,7 @@ namespace LannoDor.Core.Services
 
                         // Documents are a special case because some metadata might be updated directly by the plugin
                         // So we need to make sure that we don't overwrite their changes
-                        await SyncDownEntity<Document, EntitySync<Document>>(
+                        await SyncProjectData<Document, EntitySync<Document>>(
                             db,
                             projectId,
                             startRowVersion,
@@ -159,7 +159,7 @@ namespace LannoDor.Core.Services
                             }
                         );
 
-                        await SyncDownEntity<Discipline, EntitySync<Discipline>>(
+                        await SyncProjectData<Discipline, EntitySync<Discipline>>(
                             db,
                             projectId,
                             startRowVersion,
@@ -202,7 +202,7 @@ namespace LannoDor.Core.Services
                     _loadingOverlay.Value?.UpdateText(Localize("syncstatus_finalizing"));
                     // Issues are reloaded before the document update, because the changes to added
                     // documents are only found after issues are in place.
-                    await ReloadIssues(projectId, metadata);
+                    await RefreshIssues(projectId, metadata);
 
                     // Deleted documents are removed here rather than inside the document callback,
                     // after issues have been synced and reloaded.
@@ -264,7 +264,7 @@ namespace LannoDor.Core.Services
         private async Task SyncIssues(ProjectSyncReference syncReference, Guid projectId, IDatabaseConnection db,
             byte[] startRowVersion, SyncMetadata result, Func<Guid, int, int, SyncEntity, Task>? progressCallback = null)
         {
-            await SyncDownEntity<IssueCategory, EntitySync<IssueCategory>>(
+            await SyncProjectData<IssueCategory, EntitySync<IssueCategory>>(
                 db,
                 projectId,
                 startRowVersion,
@@ -289,7 +289,7 @@ namespace LannoDor.Core.Services
                 }
             );
 
-            await SyncDownEntity<IssueType, EntitySync<IssueType>>(
+            await SyncProjectData<IssueType, EntitySync<IssueType>>(
                 db,
                 projectId,
                 startRowVersion,
@@ -311,7 +311,7 @@ namespace LannoDor.Core.Services
                 }
             );
 
-            await SyncDownEntity<IssueLocation, EntitySync<IssueLocation>>(
+            await SyncProjectData<IssueLocation, EntitySync<IssueLocation>>(
                 db,
                 projectId,
                 startRowVersion,
@@ -333,7 +333,7 @@ namespace LannoDor.Core.Services
                 }
             );
 
-            await SyncDownEntity<IssuePriority, EntitySync<IssuePriority>>(
+            await SyncProjectData<IssuePriority, EntitySync<IssuePriority>>(
                 db,
                 projectId,
                 startRowVersion,
@@ -356,7 +356,7 @@ namespace LannoDor.Core.Services
                 }
             );
 
-            await SyncDownEntity<IssueCustomField, EntitySync<IssueCustomField>>(
+            await SyncProjectData<IssueCustomField, EntitySync<IssueCustomField>>(
                 db,
                 projectId,
                 startRowVersion,
@@ -378,7 +378,7 @@ namespace LannoDor.Core.Services
                 }
             );
 
-            await SyncDownEntity<IssueCustomValue, EntitySync<IssueCustomValue>>(
+            await SyncProjectData<IssueCustomValue, EntitySync<IssueCustomValue>>(
                 db,
                 projectId,
                 startRowVersion,
@@ -402,7 +402,7 @@ namespace LannoDor.Core.Services
 
             // Issues are synced after all their configuration entities, and only this step stores
             // its progress in IssuesSync and reports real item counts.
-            await SyncDownEntity<Issue, EntitySync<Issue>>(
+            await SyncProjectData<Issue, EntitySync<Issue>>(
                 db,
                 projectId,
                 startRowVersion,

@@ -41,7 +41,7 @@ namespace LannoDor.Core.Services
             {
                 // The order matters: items, then assignments, then resources. A failure stops the
                 // later entities too, and the catch rewinds all three together.
-                await SyncDownEntity<PlanItem, EntitySync<PlanItem>>(db, projectId, startRowVersion, result, PlanItemEntityName,
+                await SyncProjectData<PlanItem, EntitySync<PlanItem>>(db, projectId, startRowVersion, result, PlanItemEntityName,
                     (id, start, next, end) => _planClient.GetPlanItems(id, start, next, end),
                     () => syncReference.PlanItemsSync,
                     null,
@@ -49,7 +49,7 @@ namespace LannoDor.Core.Services
                     syncReference.PlanItemsSync.RowVersion == null,
                     repo => repo.DeleteProjectRelatedItems(new[] { projectId }));
 
-                await SyncDownEntity<PlanItemResource, EntitySync<PlanItemResource>>(db, projectId, startRowVersion, result, PlanItemResourceEntityName,
+                await SyncProjectData<PlanItemResource, EntitySync<PlanItemResource>>(db, projectId, startRowVersion, result, PlanItemResourceEntityName,
                     (id, start, next, end) => _planClient.GetPlanItemResources(id, start, next, end),
                     () => syncReference.PlanItemResourcesSync,
                     null,
@@ -57,7 +57,7 @@ namespace LannoDor.Core.Services
                     syncReference.PlanItemResourcesSync.RowVersion == null,
                     repo => repo.DeleteProjectRelatedItems(new[] { projectId }));
 
-                await SyncDownEntity<PlanResource, EntitySync<PlanResource>>(db, projectId, startRowVersion, result, PlanResourceEntityName,
+                await SyncProjectData<PlanResource, EntitySync<PlanResource>>(db, projectId, startRowVersion, result, PlanResourceEntityName,
                     (id, start, next, end) => _planClient.GetPlanResources(id, start, next, end),
                     () => syncReference.PlanResourcesSync,
                     null,

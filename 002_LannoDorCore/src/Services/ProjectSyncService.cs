@@ -109,6 +109,55 @@ public partial class ProjectSyncService : IProjectSyncService
         return await SyncPaginatedProjectList(ignoreThrottle);
     }
 
+    /// <summary>
+    /// Reads the whole project list page by page (pages count from 1) and the organizations that
+    /// changed since the last project list sync, then replaces the local list with it.
+    /// </summary>
+    private Task<bool> SyncPaginatedProjectList(bool ignoreThrottle = false)
+    {
+        return SyncWithContextConstraints(_projectListLock,
+            ignoreThrottle ? TimeSpan.Zero : Constants.Sync.ProjectListSyncThrottle,
+            () => _projectListContext,
+            async account =>
+            {
+                var userDb = await _db.GetUserDatabase(account);
+                var searchDb = await _db.GetSearchDatabase(account);
+                var projectListSync = await GetProjectListSync(account);
+
+                var structureResult = await _client.GetProjectStructure(projectListSync.ModifiedSince, projectsOnly: true);
+                if (!structureResult.IsSuccessful)
+                {
+                    structureResult.LogException();
+                    return SyncResult.Error;
+                }
+
+                var projects = new List<Project>();
+                PaginatedResponse<Project> page = null;
+                for (var pageNumber = 1; page == null || !page.IsCompleted; pageNumber++)
+                {
+                    var pageResult = await _client.GetOrganizationsProjects(pageNumber);
+                    if (!pageResult.IsSuccessful)
+                    {
+                        pageResult.LogException();
+                        return SyncResult.Error;
+                    }
+
+                    page = pageResult.Payload;
+                    projects.AddRange(page.Data.Safe());
+                }
+
+                var structure = structureResult.Payload;
+                structure.Projects = projects.ToArray();
+
+                await UpdateProjectStructure(account, userDb, searchDb, structure);
+                await SetProjectListSyncModifiedSince(structure, userDb, projectListSync);
+
+                // The whole list is written each time, so any project or organization counts as an
+                // update.
+                return projects.Any() || structure.Organizations.Safe().Any() ? SyncResult.WithUpdates : SyncResult.NoUpdates;
+            });
+    }
+
     public async Task<ServerResult<SyncMetadata>> GetProjectSyncMetadata(Guid projectId, byte[]? rowVersion = null)
     {
         return await _client.GetProjectSyncMetadata(projectId, rowVersion);
@@ -293,7 +342,7 @@ public partial class ProjectSyncService : IProjectSyncService
 
         deletedDocuments.AddDistinctRange(// delete document from deleted folder
             await documentRepo.List(deletedFolderIds,
-                ids => d => ids.Contains(d.FolderId)));
+                ids => d => ids.Contains(d.ParentFolderId)));
 
         deletedDocuments.AddDistinctRange(// delete document from deleted documents
             await documentRepo.List(deletedDocumentIds,

@@ -19,7 +19,7 @@ public class StampService : IStampService
     private readonly ResourceServiceClient _resourceServiceClient;
     private readonly AzureBlobStorage _blobStorage;
     private readonly ILogger _logger;
-    private readonly IStampManager _stampManager;
+    private readonly IPhotoManager _stampManager;
     private readonly IProjectServiceClient _projectServiceClient;
     private readonly IProjectService _projectService;
     private readonly UserResourceClient _userResourceClient;
@@ -27,7 +27,7 @@ public class StampService : IStampService
     private readonly IAccountService _accountService;
     protected readonly IDeviceInfo DeviceInfo = Mvx.IoCProvider.Resolve<IDeviceInfo>();
 
-    public StampService(UserResourceClient userResourceClient, UserResourceService userResourceService, IProjectServiceClient projectServiceClient, IProjectService projectService, IAccountService accountService, ResourceServiceClient resourceServiceClient, AzureBlobStorage blobStorage, IStampManager stampManager, ILoggerFactory loggerFactory)
+    public StampService(UserResourceClient userResourceClient, UserResourceService userResourceService, IProjectServiceClient projectServiceClient, IProjectService projectService, IAccountService accountService, ResourceServiceClient resourceServiceClient, AzureBlobStorage blobStorage, IPhotoManager stampManager, ILoggerFactory loggerFactory)
     {
         _userResourceClient = userResourceClient;
         _userResourceService = userResourceService;
