@@ -65,7 +65,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		public IDeviceInfo DeviceInfo { get; } = Mvx.IoCProvider.Resolve<IDeviceInfo>();
 
 		private readonly IAccountService _accountService = Mvx.IoCProvider.Resolve<IAccountService>();
-		private string FormerUserName => Mvx.IoCProvider.Resolve<IMvxLanguageBinder>().GetText(nameof (Resources.user_notavailable));
+		private string FormerUserName => Mvx.IoCProvider.Resolve<IMvxLanguageBinder>().GetText(nameof (Strings.user_notavailable));
 
 		public IAnnotationManager AnnotationManager { get; } = Mvx.IoCProvider.Resolve<IAnnotationManager>();
 		public string AnnotationManagerContextId { get; set; } = "Main";
@@ -1847,7 +1847,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		public bool IsIssue => AnnotationType == AnnotationType.Issue;
 		public bool IsWorkflowPin => AnnotationType == AnnotationType.WorkflowPin;
 		public bool IsMeasure => AnnotationType is AnnotationType.MeasureText or AnnotationType.MeasureLine or AnnotationType.MeasureFreeLine or AnnotationType.MeasureArea or AnnotationType.MeasureDepth;
-		public bool DisplayMeasure => IsMeasure && Measure!.CalibrationRatio > 0 && AnnotationService.CurrentCalibrationUnitType is not CalibrationUnitType.Unknown;
+		public bool DisplayMeasure => IsMeasure && Measure!.CalibrationRatio > 0 && AnnotationService.CurrentCalibrationUnitType is not UnitType.Unknown;
 		public bool HasMeasureBadges => IsMeasure && Measure != null && Measure.CalibrationRatio > 0 && AnnotationService.CurrentDisplayUnitType is not DisplayUnitType.MeasurementUnits;
 
 		public bool IsAreaMeasure => AnnotationType is AnnotationType.MeasureArea or AnnotationType.MeasureDepth;
@@ -1881,7 +1881,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			var localize = Mvx.IoCProvider.Resolve<IMvxLanguageBinder>();
 			var alertService = Mvx.IoCProvider.Resolve<IAsyncAlert>();
 
-			var result = await alertService.ShowSystem(localize.GetText(nameof(Resources.count_resize_title)), localize.GetText(nameof(Resources.count_resize_message)), localize.GetText(nameof(Resources.yes)), localize.GetText(nameof(Resources.no)));
+			var result = await alertService.ShowSystem(localize.GetText(nameof(Strings.count_resize_title)), localize.GetText(nameof(Strings.count_resize_message)), localize.GetText(nameof(Strings.yes)), localize.GetText(nameof(Strings.no)));
 
 			if (!result)
 			{
@@ -2017,7 +2017,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		}
 
 		public bool IsMainEditor => AnnotationManagerContextId == "Main";
-		public bool ShouldDrawMeasureBadges => DeviceInfo.FormFactor is not FormFactor.Smartphone || IsSelected;
+		public bool ShouldDrawMeasureBadges => DeviceInfo.FormFactor is not FormFactor.Phone || IsSelected;
 
 		public bool IsTextWithNote => AnnotationType is AnnotationType.Text or AnnotationType.ArrowText && !string.IsNullOrEmpty(TextInfo?.Description);
 

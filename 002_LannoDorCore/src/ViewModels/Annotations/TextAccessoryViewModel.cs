@@ -270,12 +270,12 @@ namespace LannoDor.Core.ViewModels.Annotations
             var showBorderSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBorderSettingKey" : "ArrowTextAnnotationBorderSettingKey";
             var hasBackgroundSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBackgroundSettingKey" : "ArrowTextAnnotationBackgroundSettingKey";
 
-            var fontSize = await _settingsProvider
+            var fontSize = await ept
                                         .GetSetting(fontSizeSettingKey, RegularFont);
             // The border defaults to on for every type except plain Text.
-            var fontShowBorder = await _settingsProvider
+            var fontShowBorder = await ept
                                         .GetSetting(showBorderSettingKey, annotationType != Client.Entities.Annotations.AnnotationType.Text);
-            var fontHasBackground = await _settingsProvider
+            var fontHasBackground = await ept
                                         .GetSetting(hasBackgroundSettingKey, false);
 
             // HasBackground is applied last because the ShowBorder setter reloads HasBackground
@@ -293,10 +293,10 @@ namespace LannoDor.Core.ViewModels.Annotations
             var showBorderSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBorderSettingKey" : "ArrowTextAnnotationBorderSettingKey";
             var hasBackgroundSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBackgroundSettingKey" : "ArrowTextAnnotationBackgroundSettingKey";
 
-            // Values are stored as strings with shouldSync set to false.
-            await _settingsProvider.SetSetting(fontSizeSettingKey, FontSize.ToString(), shouldSync: false);
-            await _settingsProvider.SetSetting(showBorderSettingKey, ShowBorder.ToString(), shouldSync: false);
-            await _settingsProvider.SetSetting(hasBackgroundSettingKey, HasBackground.ToString(), shouldSync: false);
+            // Values are stored as strings in the user database.
+            await ept.SetSetting(fontSizeSettingKey, FontSize.ToString());
+            await ept.SetSetting(showBorderSettingKey, ShowBorder.ToString());
+            await ept.SetSetting(hasBackgroundSettingKey, HasBackground.ToString());
         }
 
         #endregion Setters and Getters

@@ -305,7 +305,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             }
             else
             {
-                this.ShowInPopoverViewModel<CreateHyperlinkViewModel>(StaticContext, [CurrentDocument!.Serialize(), item.GetId(), AnnotationId.ToString()]);
+                this.ShowInPopoverViewModel<CreateHyperlinkViewModel>(StaticContext, new { document = CurrentDocument!.Serialize(), folderId = item.GetId(), annotationId = AnnotationId.ToString() });
             }
         }));
 

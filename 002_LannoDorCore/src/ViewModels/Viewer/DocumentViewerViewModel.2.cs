@@ -572,19 +572,19 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         await ResetContextForDocument(documentId);
         token.ThrowIfCancellationRequested();
         
-        Logger.Log(LogLevel.Information, $"LoadDocument - Attempting to load document - DocumentId: {documentId}, PreviousDocumentId: {previousDocumentId}, IsFirstLaunch: {isFirstLaunch}");
-        Logger.Log(LogLevel.Information, $"LoadDocument - Current state before GetDocument - ProjectId: {_project?.Id}, IsConnected: {_connectivityService?.IsConnected}, LastSearchContext: {_lastSearchContext}");
+        Logger.Log(LogLevel.Info, $"LoadDocument - Attempting to load document - DocumentId: {documentId}, PreviousDocumentId: {previousDocumentId}, IsFirstLaunch: {isFirstLaunch}");
+        Logger.Log(LogLevel.Info, $"LoadDocument - Current state before GetDocument - ProjectId: {_project?.Id}, IsConnected: {_connectivityService?.IsConnected}, LastSearchContext: {_lastSearchContext}");
         Document = await _documentService.GetDocument(documentId);
         token.ThrowIfCancellationRequested();
-        Logger.Log(LogLevel.Information, $"LoadDocument - GetDocument completed - Document is null: {Document == null}, DocumentId requested: {documentId}");
+        Logger.Log(LogLevel.Info, $"LoadDocument - GetDocument completed - Document is null: {Document == null}, DocumentId requested: {documentId}");
         
         // A null document counts as access denied only when there is no search context. Coming
         // from search results, a null document goes on to the code below unchecked.
         if (Document == null && _lastSearchContext == null)
         {
-            Logger.Log(LogLevel.Information, $"Document access denied - DocumentId: {documentId}, Document is null: {Document == null}, LastSearchContext is null: {_lastSearchContext == null}");
-            Logger.Log(LogLevel.Information, $"Document access denied - Current context - ProjectId: {_project?.Id}, ProjectName: {_project?.Name}, AccountId: {_project?.Account?.Id}");
-            Logger.Log(LogLevel.Information, $"Document access denied - Connectivity status: IsConnected: {_connectivityService?.IsConnected}");
+            Logger.Log(LogLevel.Info, $"Document access denied - DocumentId: {documentId}, Document is null: {Document == null}, LastSearchContext is null: {_lastSearchContext == null}");
+            Logger.Log(LogLevel.Info, $"Document access denied - Current context - ProjectId: {_project?.Id}, ProjectName: {_project?.Name}, AccountId: {_project?.Account?.Id}");
+            Logger.Log(LogLevel.Info, $"Document access denied - Connectivity status: IsConnected: {_connectivityService?.IsConnected}");
 
             // The reload starts before the alert so it runs while the user reads the message. If
             // it faults, the navigation stack is reset to Home before this view closes.
@@ -624,7 +624,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         // not reach this method. It gets the same token as this load.
         await Task.Run(async () =>
         {
-            Logger.Log(LogLevel.Information, $"LoadDocument - InnerLoadDocument - Document is null: {Document == null}, DocumentId requested: {documentId}");
+            Logger.Log(LogLevel.Info, $"LoadDocument - InnerLoadDocument - Document is null: {Document == null}, DocumentId requested: {documentId}");
             await InnerLoadDocument(Document, page, token, isFirstLaunch, resetImageUrl, shouldResetZoomScale, skipUpdateSurroundings).Safe();
         });
 

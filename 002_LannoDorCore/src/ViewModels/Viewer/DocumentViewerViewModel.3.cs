@@ -303,7 +303,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             set
             {
                 // On a watch form factor navigation is never shown, whatever value is assigned.
-                SetProperty(ref _documentNavigationVisible, DeviceInfo.FormFactor != DeviceFormFactor.Watch && value);
+                SetProperty(ref _documentNavigationVisible, DeviceInfo.FormFactor != FormFactor.Watch && value);
                 RaisePropertyChanged(() => ShouldShowTopPageIndicator);
             }
         }

@@ -50,10 +50,10 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
             {
                 Logger.Info($"Hyperlink Tapped with Id: {hyperlinkViewModel.Hyperlink.Id}");
                 ShowPopoverViewModel<HyperlinkPopupViewModel>(
-                    hyperlinkViewModel.View, new HyperlinkPopupParameters()
+                    hyperlinkViewModel.View, new
                     {
-                        HyperlinkSerialized = hyperlinkViewModel.Hyperlink.Serialize(),
-                        CanEditSmartLinks = CanEditSmartLinks
+                        smartlink = hyperlinkViewModel.Hyperlink.Serialize(),
+                        canEdit = CanEditSmartLinks
                     },
                     hyperlinkViewModel.Hyperlink.Id.ToString());
             }
@@ -62,11 +62,11 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
     public ICommand CreateHyperlink => _createHyperlink ??= new MvxCommand<Guid>(
         (annotationId) =>
         {
-            ShowPopoverViewModel<CreateHyperlinkViewModel>(parameter: new CreateHyperlinkParameters()
+            ShowPopoverViewModel<CreateHyperlinkViewModel>(parameterValuesObject: new
             {
-                CanChooseSheetLinkType = true,
-                DocumentSerialized = DocumentItemViewModel.Document.Serialize(),
-                HyperlinkAnnotationId = annotationId.ToString(),
+                isEntryPoint = true,
+                document = DocumentItemViewModel.Document.Serialize(),
+                annotationId = annotationId.ToString(),
             }, context: CreateHyperlinkViewModel.StaticContext);
         });
 
@@ -97,11 +97,11 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
             _editedSmartLinkId = hyperlinkViewModel.Hyperlink.Id;
 
             ShowPopoverViewModel<HyperlinkPopupViewModel>(
-                hyperlinkViewModel.View, new HyperlinkPopupParameters()
+                hyperlinkViewModel.View, new
                 {
-                    HyperlinkSerialized = hyperlinkViewModel.Hyperlink.Serialize(),
-                    Edit = true,
-                    CanEditSmartLinks = true
+                    smartlink = hyperlinkViewModel.Hyperlink.Serialize(),
+                    navigateToEdit = true,
+                    canEdit = true
                 },
                 hyperlinkViewModel.Hyperlink.Id.ToString());
         });
@@ -471,14 +471,15 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
 
         IsSharePopupVisible = true;
 
-        ShowPopoverViewModel<ShareViewModel>(parameters.OriginatingView, new SharePageDocumentParameters(
-            parameters.CurrentViewFilePath,
-            parameters.FullSheetFilePath,
-            DocumentItemViewModel.ShareFileName,
-            DocumentItemViewModel.Document.Id,
-            CurrentPage,
-            DocumentItemViewModel.Document.PageCount
-        ));
+        ShowPopoverViewModel<ShareViewModel>(parameters.OriginatingView, new
+        {
+            currentViewFilePath = parameters.CurrentViewFilePath,
+            fullSheetFilePath = parameters.FullSheetFilePath,
+            sheetName = DocumentItemViewModel.ShareFileName,
+            id = DocumentItemViewModel.Document.Id,
+            page = CurrentPage,
+            pageCount = DocumentItemViewModel.Document.PageCount
+        });
     });
 
     public Document Document
@@ -721,9 +722,9 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
                 UnselectAllAnnotationToolsExcept();
 
                 ShowPopoverViewModel<MeasureGroupsViewModel>(
-                    parameter: new MeasureGroupsParameters
+                    parameterValuesObject: new
                     {
-                        UsersInProjectSerialized = UsersInProject.Serialize()
+                        usersInProject = UsersInProject.Serialize()
                     }, context: MeasureGroupsViewModel.StaticContext);
             }
             else

@@ -124,7 +124,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
                 if (latestRevisionDocument != null)
                 {
-                    Logger.Log(LogLevel.Warning, $"Reloading Document {document.Name} to newest revision; Requested : {document.RevisionName}; Displaying {latestRevisionDocument.RevisionName}");
+                    Logger.Log(LogLevel.Warn, $"Reloading Document {document.Name} to newest revision; Requested : {document.RevisionName}; Displaying {latestRevisionDocument.RevisionName}");
 
                     // Reloads through LoadDocument for the latest revision and returns, so nothing
                     // below runs for the outdated document.
@@ -211,20 +211,20 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     {
         // Dialogs are shown on the main thread because these methods can be invoked from non-UI
         // callbacks.
-        ClickHandlerProvider.DoOnMainThread(() =>
+        Dispatcher.ExecuteOnMainThreadAsync(() =>
         {
             // The annotation id is passed as a string key and the current document id as the
             // value. DocumentItemViewModel must already be loaded.
             ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new IdentifierAndValueNavModel<string, Guid>(annotationId.ToString(), DocumentItemViewModel.Document.Id));
-        });
+        }).FireAndForget();
     }
 
     public void OpenSmartLinkMenu(WorkflowPinLinkNavModel navModel)
     {
-        ClickHandlerProvider.DoOnMainThread(() =>
+        Dispatcher.ExecuteOnMainThreadAsync(() =>
         {
             ShowModalViewModel<WorkflowPinLinkViewModel>(true, null, navModel);
-        });
+        }).FireAndForget();
     }
 
     #endregion

@@ -222,8 +222,8 @@ namespace LannoDor.Core.ViewModels.Viewer
                                                                                                         annotation.PhysicalAnnotation,
                                                                                                         new
                                                                                                         {
-                                                                                                            Id = annotation.Id.ToString(),
-                                                                                                            CanEdit = (annotation.IsOwner || CanEditOtherAnnotations)
+                                                                                                            hyperlinkAnnotationId = annotation.Id.ToString(),
+                                                                                                            canEdit = (annotation.IsOwner || CanEditOtherAnnotations)
                                                                                                         }, annotation.Id.ToString()));
 
         /// <summary>
@@ -252,11 +252,11 @@ namespace LannoDor.Core.ViewModels.Viewer
                 annotationId =>
                 {
                     ShowModalViewModel<SelectPhotoViewModel>(
-                        isClosable: true, 
-                        viewModelInfo: new
+                        true, 
+                        parameterValuesObject: new
                         {
-                            Id = annotationId, 
-                            ProjectId = DocumentItemViewModel.Document.ProjectId
+                            annotationId, 
+                            projectId = DocumentItemViewModel.Document.ProjectId
                         });
                 },
                 (_) => _annotationService.Mode == EditionMode.Edition && !_inCreateSmartLinkMode
@@ -266,10 +266,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         public IMvxCommand ShowIssue
         {
             get => _showIssue ??= new MvxCommand<Guid>(
-                issueId =>
-                {
-                    ShowModalViewModel<IssueViewModel>(true, viewModelInfo: new { Id = issueId, ProjectId = DocumentItemViewModel.Document.ProjectId });
-                },
+                ShowIssueForAnnotation,
                 (_) => _annotationService.Mode == EditionMode.Edition && !_inCreateSmartLinkMode
             );
         }

@@ -168,7 +168,7 @@ public partial class DocumentViewerViewModel
     private void ShowCalibrateSheetToast()
     {
         IsInformativeMode = false;
-        ToastText = Localize(_deviceInfo.FormFactor == FormFactors.Phone ? "toast_need_calibration_phone" : "toast_need_calibration");
+        ToastText = Localize(_deviceInfo.FormFactor == FormFactor.Phone ? "toast_need_calibration_phone" : "toast_need_calibration");
         ToastPositiveText = Localize("ok");
         ToastImage = "toolbarMeasure";
         _positiveAction = () =>

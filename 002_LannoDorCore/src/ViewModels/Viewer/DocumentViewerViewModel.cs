@@ -86,9 +86,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// </summary>
         public IMvxCommand ToggleCompareSelection => _toggleCompareSelection ??= new MvxAsyncCommand(async () =>
         {
-            var resultPage = await CreateDocumentSelectionViewModel();
-
-            CompareWith(resultPage.Item1, resultPage.Item2);
+            await CompareFiles();
         }, () => IsAnnotationToolsEnabled, true);
 
         /// <summary>

@@ -18,6 +18,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Logging;
 using Size = System.Drawing.Size;
 
 namespace LannoDor.Core.ViewModels.Viewer;

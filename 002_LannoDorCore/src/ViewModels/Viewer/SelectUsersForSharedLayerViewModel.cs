@@ -134,11 +134,11 @@ namespace LannoDor.Core.ViewModels.Viewer
                         var mappedPermission = permission switch
                         {
                             null when isEditAdmin => SharedLayerPermission.Read,
-                            { Permission: TakeOffSnapShotUserPermission.Read } => SharedLayerPermission.Read,
+                            { Permission: Client.Entities.SmartPath.Permission.VIEW } => SharedLayerPermission.Read,
                             _ => SharedLayerPermission.Write
                         };
 
-                        var hasExistingReadPermission = permission is { Permission: TakeOffSnapShotUserPermission.Read };
+                        var hasExistingReadPermission = permission is { Permission: Client.Entities.SmartPath.Permission.VIEW };
                         // A row stays editable for the owner viewing their own row, for takeoff
                         // admins when the logged-in user may edit snapshots, and for anyone
                         // already holding Read.

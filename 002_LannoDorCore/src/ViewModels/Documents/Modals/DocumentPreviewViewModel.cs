@@ -222,11 +222,13 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
 
                     IsRevisionsShown = true;
 
-                    DocumentRevisionNavModel nav = (
-                        CurrentDocument.Document.Serialize(),
-                        _projectTimezone.Serialize());
+                    var nav = new
+                    {
+                        document = CurrentDocument.Document.Serialize(),
+                        projectTimezone = _projectTimezone.Serialize()
+                    };
 
-                    ShowPopoverViewModel<DocumentRevisionsViewModel>(originatingView, parameter: nav);
+                    ShowPopoverViewModel<DocumentRevisionsViewModel>(originatingView, parameterValuesObject: nav);
                 }, originatingView => CanShowRevisions);
             }
         }

@@ -196,7 +196,7 @@ namespace LannoDor.Core.ViewModels.PhotosExplorer.Modals
                     // share popover.
                     if (DeviceInfo.IsWPF())
                     {
-                        var parameters = new Pair<string, string>(platformTemporaryImageFilePath, Localize("fullscreenphoto_sharedimage"));
+                        var parameters = new { currentViewFilePath = platformTemporaryImageFilePath, sheetName = Localize("fullscreenphoto_sharedimage") };
                         ShowPopoverViewModel<ShareImageViewModel>(originatingView, parameters);
                     }
                     else

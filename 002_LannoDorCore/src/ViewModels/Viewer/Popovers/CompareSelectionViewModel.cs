@@ -19,6 +19,7 @@ using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Services.Modals;
 using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Logging;
 
 namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 	/// <summary>

@@ -156,7 +156,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
         {
             if (e.Action == NotifyCollectionChangedAction.Reset)
             {
-                base.AsyncDispatcher.ExecuteOnMainThreadAsync(() => AnnotationGroups.Clear()).FireAndForget();
+                base.Dispatcher.ExecuteOnMainThreadAsync(() => AnnotationGroups.Clear()).FireAndForget();
             }
             else if (e.Action == NotifyCollectionChangedAction.Remove)
             {
@@ -166,7 +166,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                 var toDelete = AnnotationGroups
                     .Where(g => e.OldItems.Contains(g.AnnotationGroup))
                     .ToArray();
-                base.AsyncDispatcher.ExecuteOnMainThreadAsync(() => AnnotationGroups.RemoveRange(toDelete)).FireAndForget();
+                base.Dispatcher.ExecuteOnMainThreadAsync(() => AnnotationGroups.RemoveRange(toDelete)).FireAndForget();
             }
             else if (e.Action == NotifyCollectionChangedAction.Replace)
             {
@@ -204,7 +204,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                 // never shows a new group with a placeholder count.
                 var toAdd = await Task.WhenAll(toAddTasks);
 
-                base.AsyncDispatcher.ExecuteOnMainThreadAsync(() => AnnotationGroups.AddRange(toAdd)).FireAndForget();
+                base.Dispatcher.ExecuteOnMainThreadAsync(() => AnnotationGroups.AddRange(toAdd)).FireAndForget();
             }
 
             await RaisePropertyChanged(() => IsListVisible);
@@ -259,7 +259,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                 };
 
                 newGroup.LayerId = layer.Layer.ConnectedWithLayerId;
-                newGroup.OwnerId = Session.Account.Id;
+                newGroup.OwnerId = CurrentAccount.Id;
                 newGroup.Data = countContainer.Serialize();
                 // Not awaited. The new row appears through the Add branch of
                 // CountGroups_CollectionChanged, not from this method.

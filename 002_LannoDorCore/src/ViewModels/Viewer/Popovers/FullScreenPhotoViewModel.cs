@@ -262,7 +262,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
 
                     if (DeviceInfo.IsWPF())
                     {
-                        var bag = new { filePath, title = Localize("fullscreenphoto_sharedimage") };
+                        var bag = new { currentViewFilePath = filePath, sheetName = Localize("fullscreenphoto_sharedimage") };
 
                         this.ShowPopoverViewModel<ShareImageViewModel>(originatingView, bag);
                     }

@@ -55,7 +55,7 @@ public class IssuesPhotoMenuViewModel : BaseViewModel
         await NavigationService.Close(this);
         // The folder is loaded only to pass its name; with no folder id, folderName is null.
         Folder folder = _folderId.HasValue ? await _folderService.GetSimpleFolder(_folderId.Value) : null;
-        ShowModalViewModel<IssuesViewModel>(true, context: new
+        ShowModalViewModel<IssuesViewModel>(true, parameterValuesObject: new
         {
             documentId = _documentId?.ToString(),
             documentRevisionOf = _documentRevisionOf?.ToString(),
@@ -71,7 +71,7 @@ public class IssuesPhotoMenuViewModel : BaseViewModel
         Folder folder = _folderId.HasValue ? await _folderService.GetSimpleFolder(_folderId.Value) : null;
         // The photo explorer is given the project id, unlike the issue list, but not
         // documentRevisionOf.
-        ShowModalViewModel<PhotosExplorerViewModel>(true, context: new
+        ShowModalViewModel<PhotosExplorerViewModel>(true, parameterValuesObject: new
         {
             projectId = _projectId.ToString(),
             folderId = _folderId?.ToString(),
