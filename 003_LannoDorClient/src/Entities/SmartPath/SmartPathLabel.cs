@@ -6,7 +6,7 @@ namespace LannoDor.Client.Entities.SmartPath;
 /// <summary>
 /// A label (or tag, by its group type) that takeoff geometries can carry.
 /// </summary>
-public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntity
+public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -15,7 +15,11 @@ public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntit
 
     public bool IsDeleted { get; set; }
 
+    public bool IsDirty { get; set; }
+
     public Guid LabelId { get; set; }
+
+    public string LabelName { get; set; }
 
     public int LabelGroupId { get; set; }
 
