@@ -29,6 +29,7 @@ using DateTimeOffset = System.DateTimeOffset;
 using Encoding = System.Text.Encoding;
 using Guid = System.Guid;
 using Point = LannoDor.Client.Entities.Annotations.Point;
+using Unit = System.Reactive.Unit;
 using Rectangle = LannoDor.Client.Entities.Annotations.Rectangle;
 
 namespace LannoDor.Core.ViewModels.Annotations
@@ -1446,7 +1447,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 				}
 
 				if (SetProperty(ref _color, value))
-					AnnotationManager.Draw(Id, AnnotationManagerContextId, redrawSynchronously: false);
+					AnnotationManager.Draw(Id, AnnotationManagerContextId);
 			}
 		}
 
@@ -1469,7 +1470,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			{
 				// Rotation is kept in (-360, 360) by the remainder; negative angles stay negative.
 				if (SetProperty(ref _rotation, value % 360))
-					AnnotationManager.Draw(Id, AnnotationManagerContextId, redrawSynchronously: AnnotationType == AnnotationType.Text);
+					AnnotationManager.Draw(Id, AnnotationManagerContextId);
 			}
 		}
 

@@ -634,7 +634,7 @@ namespace LannoDor.Core.ViewModels.Annotations
                 // Blocks delete, rename and permission changes while the layer is being connected
                 // to a folder.
                 IsBusyFolderLayer = true;
-                using (_loadingOverlay.Show(layer: true, title: Localize("progress_loading_folder_layer")))
+                using (_loadingOverlay.Show(true, true, Localize("progress_loading_folder_layer")))
                 {
                     await _annotationService.ConnectLayerWithFolder(this);
                 }

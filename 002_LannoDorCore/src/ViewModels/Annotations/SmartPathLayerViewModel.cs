@@ -354,7 +354,7 @@ public class SmartPathLayerViewModel : LayerViewModel
     {
         var name = Name;
         var takeoffSnapshotName = await _asyncAlert.Prompt(Localize("rename_layer"), null,
-            Localize("ok"), Localize("cancel"), "", false, initialValue: name);
+            Localize("ok"), Localize("cancel"), "", false, prefilledValue: name);
 
         // A null result means the prompt was cancelled.
         if (takeoffSnapshotName == null) return;

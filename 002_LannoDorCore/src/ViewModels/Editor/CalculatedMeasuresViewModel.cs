@@ -1,6 +1,7 @@
 using System.ComponentModel;
 
 using MvvmCross.ViewModels;
+using LannoDor.Client.Entities.Annotations;
 
 namespace LannoDor.Core.ViewModels.Editor;
 

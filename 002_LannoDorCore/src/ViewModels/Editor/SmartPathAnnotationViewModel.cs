@@ -2,6 +2,7 @@ using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.SmartPath;
 using LannoDor.Core.Helpers.Geometries;
 using LannoDor.Core.ViewModels.Annotations;
+using AnnotationType = LannoDor.Client.Entities.Annotations.AnnotationType;
 namespace LannoDor.Core.ViewModels.Editor;
 /// <summary>
 /// View model for one markup or takeoff shape; notes come from SmartPathAnnotation and measured

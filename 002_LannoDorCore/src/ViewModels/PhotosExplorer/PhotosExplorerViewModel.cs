@@ -239,7 +239,7 @@ public class PhotosExplorerViewModel : BasePhotoViewModel
 	public override async Task Initialize()
 	{
 		await base.Initialize();
-		using (Progress(showOverlay: true, blockUI: true))
+		using (Progress(showOverlay: true))
 		{
 			// Both must finish before filtering, because the folder filter needs _documentIds
 			// filled in.
@@ -339,7 +339,7 @@ public class PhotosExplorerViewModel : BasePhotoViewModel
 		{
 			IEnumerable<SelectablePhotoViewModel> itemsToAdd = e.NewItems.OfType<SelectablePhotoViewModel>();
 			SelectablePhotoViewModel[] source = ApplyFilters(itemsToAdd);
-			Photos.InsertRangeSorted(source, (SelectablePhotoViewModel p) => p.TakenOn, descending: true);
+			Photos.InsertRangeSorted(source, (SelectablePhotoViewModel p) => p.TakenOn, isDesc: true);
 			UpdateItemsSelectedChangedSubscription();
 		}
 		if (e.OldItems != null)
@@ -414,7 +414,7 @@ public class PhotosExplorerViewModel : BasePhotoViewModel
 				// Select mode ends before deleting; the selection was already captured in
 				// photosToRemove.
 				Cancel.Execute();
-				using (Progress(showOverlay: true, blockUI: true))
+				using (Progress(showOverlay: true))
 				{
 					// Only photos the user may delete are sent; the rest stay and lead to the
 					// permission notice below.
@@ -435,7 +435,7 @@ public class PhotosExplorerViewModel : BasePhotoViewModel
 		ConcurrentBag<ZipFileEntry> photosToShareLocalImagePaths = new ConcurrentBag<ZipFileEntry>();
 		string shareName = string.Empty;
 		string zipPath = string.Empty;
-		using (Progress(showOverlay: true, blockUI: true))
+		using (Progress(showOverlay: true))
 		{
 			SelectablePhotoViewModel[] photosToShare = GetSelectedPhotos();
 			if (photosToShare.Length == 0)

@@ -45,7 +45,7 @@ namespace LannoDor.Core.ViewModels.Plan
             // tasks, so reload once it lands. Re-reading on `Syncing` too would refetch while a sync
             // is still in flight.
             this.Observe(
-                _globalSyncService.GetAndObserveSyncStatus(observeOnMainThread: true)
+                _globalSyncService.GetAndObserveSyncStatus()
                     .Where(s => s.ProjectId == ProjectId && s.State == SyncState.Completed),
                 _ => LoadWeeks().FireAndForget());
         }
@@ -218,7 +218,7 @@ namespace LannoDor.Core.ViewModels.Plan
             {
                 // Sync errors are swallowed so the plan is still reread from local data
                 // afterwards.
-                await _globalSyncService.SyncProject(ProjectId, manualRefresh: true)
+                await _globalSyncService.SyncProject(ProjectId, ignoreThrottle: true)
                     .Safe("Unable to sync the plan");
             }
 

@@ -610,12 +610,11 @@ namespace LannoDor.Core.ViewModels.Viewer
                     {
                         annotation.SetState(AnnotationState.Unselected, true);
 
-                        // Only DocumentViewerViewModel saves through the service, and it does so
-                        // without committing. The save runs fire-and-forget, so the handler never
-                        // waits for it.
+                        // Only DocumentViewerViewModel saves through the service. The save runs
+                        // fire-and-forget, so the handler never waits for it.
                         if (this is DocumentViewerViewModel)
                         {
-                            _annotationService.AddOrUpdate(annotation.ToAnnotation(), commit: false).FireAndForget();
+                            _annotationService.AddOrUpdate(annotation.ToAnnotation()).FireAndForget();
                         }
                     }
                 }
@@ -672,8 +671,8 @@ namespace LannoDor.Core.ViewModels.Viewer
                     if (this is DocumentViewerViewModel)
                     {
                         // Removing points or annotations can change measure groupings, so the
-                        // groups are recomputed without committing.
-                        _annotationService.UpdateMeasureGroups(commit: false);
+                        // groups are recomputed.
+                        _annotationService.UpdateMeasureGroups();
                     }
                     RaiseColorSelectionCanExecuteChanged();
                 }
@@ -697,7 +696,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         {
             if (this is DocumentViewerViewModel)
             {
-                _annotationService.RemoveAnnotation(annotation, commit: false);
+                _annotationService.RemoveAnnotation(annotation);
             }
             else
             {

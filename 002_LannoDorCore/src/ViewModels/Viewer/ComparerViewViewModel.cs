@@ -406,7 +406,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         public ICommand ToggleAlignMode => _toggleAlignMode ??= new MvxCommand(() =>
         {
             CloseColorSelectorIfNeeded();
-            SimpleLayersViewModel.UnselectAllAnnotations(unselectMeasurementOnly: false);
+            SimpleLayersViewModel.UnselectAllAnnotations();
             SimpleLayersViewModel.UnselectAllAnnotationToolsExcept(AnnotationType.NotSelected);
             IsCancelRequested = false;
             IsAlignMode = !IsAlignMode;

@@ -618,7 +618,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         var storageUri = await _projectService.GetStorageUri(Document.ProjectId);
         token.ThrowIfCancellationRequested();
         
-        _fallbackImageUrl = Document.GetDocumentThumbnailUrl(storageUri, page);
+        _fallbackImageUrl = Document.GetDocumentThumbnailUrl(storageUri, page, 0);
 
         // InnerLoadDocument runs on the thread pool and is wrapped in Safe(), so its failures do
         // not reach this method. It gets the same token as this load.

@@ -335,7 +335,7 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
         // The manage-layers panel is closed on exit only if this mode opened it; a panel the user
         // already had open is left open.
         _shouldCloseManageLayers = !ManageLayersViewOpened;
-        CloseOtherViewsExcept(keepManageLayersOpened: !_shouldCloseManageLayers);
+        CloseOtherViewsExcept(exceptLayers: !_shouldCloseManageLayers);
 
         if (MeasureState)
         {

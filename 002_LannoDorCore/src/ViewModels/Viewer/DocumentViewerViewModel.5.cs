@@ -74,7 +74,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
             // or earlier.
             _project = await _projectService.GetSimpleProject(document.ProjectId); // we need this for loading users, we use simple here to avoid any unnecessary requests
             CanShowRevisions = _project.ProjectRole.CanSeeAllRevisions();
-            var users = await _projectService.GetUsers(_project.Id, retrieveOnlySmartLinksEnabled: false, mergeWithFromDbLocalProjectUsers: true, existingDocumentHasAllTilesDownloaded: downloadedItem?.AllDocumentsAreDownloaded ?? false);
+            var users = await _projectService.GetUsers(_project.Id, false, true, downloadedItem?.AllDocumentsAreDownloaded ?? false);
             UsersInProject = users.ToList();
             await RaisePropertyChanged(nameof(CanEditSmartLinks));
         }
@@ -213,9 +213,9 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         // callbacks.
         Dispatcher.ExecuteOnMainThreadAsync(() =>
         {
-            // The annotation id is passed as a string key and the current document id as the
-            // value. DocumentItemViewModel must already be loaded.
-            ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new IdentifierAndValueNavModel<string, Guid>(annotationId.ToString(), DocumentItemViewModel.Document.Id));
+            // The annotation id and the current document id go under the keys the category picker
+            // reads. DocumentItemViewModel must already be loaded.
+            ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new { annotationId = annotationId.ToString(), documentId = DocumentItemViewModel.Document.Id });
         }).FireAndForget();
     }
 

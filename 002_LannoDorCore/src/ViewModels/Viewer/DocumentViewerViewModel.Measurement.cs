@@ -29,7 +29,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             var newMode = measureModes[++currentModeIndex >= measureModes.Count ? 0 : currentModeIndex];
             ChangeDisplayMode(newMode);
             UpdateMeasureUnitType();
-            _annotationService.UpdateMeasureGroups(updateAnnotations: true);
+            _annotationService.UpdateMeasureGroups();
             _annotationService.UpdateMeasureUnitDisplayMode();
             CalibrationMeasureState = false;
         }

@@ -117,8 +117,8 @@ public partial class DocumentViewerViewModel
             RaiseMeasureToolsCanExecuteChanged();
             ShowHyperlinksLayer = false;
 
-            if (double.IsNaN(_annotationService.CurrentCalibrationRatio) ||
-                Math.Abs(_annotationService.CurrentCalibrationRatio) < double.Epsilon)
+            if (double.IsNaN((double)_annotationService.CurrentCalibrationRatio) ||
+                Math.Abs((double)_annotationService.CurrentCalibrationRatio) < double.Epsilon)
             {
                 foreach (var measure in _annotationService.MyAnnotations.Where(a => a.AnnotationType == AnnotationType.CalibrationMeasure).ToArray())
                 {

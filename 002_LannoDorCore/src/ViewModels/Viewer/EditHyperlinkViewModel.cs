@@ -396,7 +396,7 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
             Localize("cancel"),
             Localize("hyperlink_page_placeholder"),
             true,
-            initialValue: 1.ToString());
+            prefilledValue: 1.ToString());
 
         // Cancelling the prompt falls back to page 1.
         if (pageEntered == null)
@@ -421,7 +421,7 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
 
     private async Task ShowHyperlinkNamePrompt()
     {
-        var hyperlinkName = await _asyncAlert.Prompt(Localize("create_hyperlink_prompt"), null, Localize("ok"), Localize("cancel"), "", initialValue: HyperlinkTitle);
+        var hyperlinkName = await _asyncAlert.Prompt(Localize("create_hyperlink_prompt"), null, Localize("ok"), Localize("cancel"), "", prefilledValue: HyperlinkTitle);
 
         // A cancelled prompt keeps the current title. An accepted name is stored trimmed.
         if (hyperlinkName == null) return;
@@ -502,7 +502,7 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
 
             // The save is started but not awaited, with saveImmediately false. Listeners are
             // notified right after, without waiting for it.
-            _annotationService.AddOrUpdate(after, saveImmediately: false).FireAndForget();
+            _annotationService.AddOrUpdate(after).FireAndForget();
             _annotationService.NotifyHyperlinkEdited(before, after);
 
             _messenger.Publish(new HyperlinkUpdated(this, Hyperlink));

@@ -78,7 +78,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             // document list is used instead.
             if (sourceDocument.ParentFolderId != null)
             {
-                var folder = await _folderService.GetFolder(sourceDocument.ParentFolderId.Value, includeDocuments: true);
+                var folder = await _folderService.GetFolder(sourceDocument.ParentFolderId.Value, true);
                 var project = await _projectService.GetSimpleProject(sourceDocument.ProjectId);
 
                 // Both branches sort with the project's order patterns so the list matches the

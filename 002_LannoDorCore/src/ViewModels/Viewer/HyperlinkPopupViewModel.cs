@@ -562,7 +562,7 @@ public class HyperlinkPopupViewModel : BaseViewModel, IHasCallingViewModel<Docum
       // Loads the target into the viewer that opened this popup. This only happens when both the
       // viewer and the target document are present.
       CallingViewModel
-        .LoadDocument(DocumentItemViewModel.Document.Id, TargetPage, skipAnimation: true)
+        .LoadDocument(DocumentItemViewModel.Document.Id, TargetPage)
         .FireAndForget();
     }
   }, _ => CanNavigate);

@@ -193,11 +193,10 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 			var pageEntered = await _asyncAlert.Prompt(
 				title: Localize("hyperlink_page_title"),
 				message: string.Format(Localize("hyperlink_page_values"), pageCount),
-				okText: Localize("ok"),
-				cancelText: Localize("cancel"),
+				positiveButton: Localize("ok"),
+				negativeButton: Localize("cancel"),
 				placeholder: Localize("hyperlink_page_placeholder"),
-				cancelable: true,
-				text: "1");
+				prefilledValue: "1");
 
 			if (pageEntered == null) {
 				return 1;
@@ -342,7 +341,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 					items = _unfilteredProjectItems;
 				} else {
 					var searchResults = await _searchService.SearchFolderTreeForDocuments(CurrentDocument.ProjectId, FolderId, null, query, new SelectableVersionItemViewModel[] { }, new SelectableTagItemViewModel[] { },
-						new SelectableAnnotationItemViewModel[]{}, token, offlineMode: !IsConnected);
+						new SelectableAnnotationItemViewModel[]{}, token, downloadedOnly: !IsConnected);
 					// Checked right after the search so a superseded query does not build item
 					// view models for nothing.
 					token.ThrowIfCancellationRequested();

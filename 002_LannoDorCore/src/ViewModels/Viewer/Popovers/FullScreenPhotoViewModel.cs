@@ -276,8 +276,8 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
 
     private async Task ShowRename()
     {
-        var photoDescription = await _asyncAlert.Prompt(Localize("selectphoto_renamephoto"),
-            positiveButtonTitle: Localize("ok"), negativeButtonTitle: Localize("cancel"), defaultText: PhotoService.CurrentPhoto.Description);
+        var photoDescription = await _asyncAlert.Prompt(Localize("selectphoto_renamephoto"), null,
+            positiveButton: Localize("ok"), negativeButton: Localize("cancel"), prefilledValue: PhotoService.CurrentPhoto.Description);
             
         // Null means the prompt was cancelled. An empty answer is still saved, after trimming.
         if (photoDescription == null)

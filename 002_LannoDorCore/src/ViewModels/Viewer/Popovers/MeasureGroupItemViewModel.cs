@@ -198,7 +198,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                                                    string.Empty,
                                                    _localize.GetText("ok"),
                                                    _localize.GetText("cancel"),
-                                                   defaultText: Name);
+                                                   prefilledValue: Name);
 
             // Cancel or an empty entry keeps the old name. Whitespace-only text is accepted.
             if (string.IsNullOrEmpty(newName))

@@ -231,7 +231,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                 if (measureGroupViewModel.Selected)
                 {
                     // Disable selection for Addition of Annotation
-                    _annotationService.SetSelectedMeasureGroup(null, persistDefaultMeasureGroup: true);
+                    _annotationService.SetSelectedMeasureGroup(null);
                     measureGroupViewModel.Selected = false;
                 }
                 else

@@ -156,8 +156,8 @@ namespace LannoDor.Core.ViewModels.Viewer.Undo
             }
 
             // Both loaded and database-only annotations are saved here in one call, after the
-            // screen is updated; sync is false.
-            await _annotationService.AddOrUpdate(toSave.ToArray(), save: true, sync: false);
+            // screen is updated; they are not synced up.
+            await _annotationService.AddOrUpdate(toSave.ToArray(), skipSyncUp: true);
             return true;
         }
 
@@ -249,8 +249,8 @@ namespace LannoDor.Core.ViewModels.Viewer.Undo
             measure.Color = Color.FromInt(snapshot.Color);
 
             // Keep the source and destination group totals correct.
-            _annotationService.UpdateMeasureGroups(null, oldGroupId, sync: false, includeIssues: true);
-            _annotationService.UpdateMeasureGroups(null, group.Id, sync: false, includeIssues: true);
+            _annotationService.UpdateMeasureGroups(null, oldGroupId);
+            _annotationService.UpdateMeasureGroups(null, group.Id);
             return true;
         }
 

@@ -96,7 +96,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Undo
                 annotationService.TryRestoreAnnotationInLayer(snapshot);
             }
 
-            await annotationService.AddOrUpdate(missing, save: true, sync: false);
+            await annotationService.AddOrUpdate(missing, skipSyncUp: true);
             return true;
         }
     }

@@ -52,7 +52,7 @@ public class HyperlinkEditAction : IUndoableAction
         {
             stored.Text = snapshot.Text;
             stored.Data = snapshot.Data;
-            await _annotationService.AddOrUpdate(new[] { stored }, reload: true, triggeredByCurrentUser: false);
+            await _annotationService.AddOrUpdate(new[] { stored });
             return true;
         }
 
@@ -65,7 +65,7 @@ public class HyperlinkEditAction : IUndoableAction
             ? hyperlinkInfo.TargetDocumentId
             : null;
 
-        await _annotationService.AddOrUpdate(new[] { hyperlink.ToAnnotation() }, reload: true, triggeredByCurrentUser: false);
+        await _annotationService.AddOrUpdate(new[] { hyperlink.ToAnnotation() });
         // Sent after the save so listeners see the persisted state.
         _messenger.Publish(new HyperlinkUpdated(this, hyperlink));
         return true;
