@@ -236,7 +236,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                 }
                 else
                 {
-                    _annotationService.SetSelectedMeasureGroup(measureGroupViewModel.Id, persistDefaultMeasureGroup: true);
+                    _annotationService.SetSelectedMeasureGroup(measureGroupViewModel.Id);
                     measureGroupViewModel.Selected = true;
 
                     // At most one group is selected and only the selected one stays expanded.
