@@ -18,6 +18,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Logging;
 using Size = System.Drawing.Size;
 
 namespace LannoDor.Core.ViewModels.Viewer;
@@ -561,7 +562,7 @@ public class HyperlinkPopupViewModel : BaseViewModel, IHasCallingViewModel<Docum
       // Loads the target into the viewer that opened this popup. This only happens when both the
       // viewer and the target document are present.
       CallingViewModel
-        .LoadDocument(DocumentItemViewModel.Document.Id, TargetPage, skipAnimation: true)
+        .LoadDocument(DocumentItemViewModel.Document.Id, TargetPage)
         .FireAndForget();
     }
   }, _ => CanNavigate);
