@@ -219,9 +219,9 @@ public class NavigationMenuViewModel : BaseViewModel, IHasCallingViewModel<IBase
 
         DailyReportsVisible = (HasDailyReportsAccess || IsDailyReportsProBadgeVisible) && await _deviceInfo.SupportsDailyReports(_featureService);
         WorkflowVisible = (HasWorkflowsAccess || IsWorkflowsProBadgeVisible) && await _deviceInfo.SupportsWorkflows(_featureService);
-        _customFormsShowLocal = await _featureService.IsFeatureEnabled(FeatureFlags.LocalCustomForms).SafeOrDefault(false);
+        _customFormsShowLocal = await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsLocal).SafeOrDefault(false);
         CustomFormsVisible = (HasCustomFormsAccess || IsCustomFormsProBadgeVisible) && await _customFormService.IsCustomFormsEnabled();
-        PlanVisible = (HasPlanAccess || IsPlanProBadgeVisible) && await _featureService.IsFeatureEnabled(FeatureFlags.StackPlanTab).SafeOrDefault(false);
+        PlanVisible = (HasPlanAccess || IsPlanProBadgeVisible) && await _featureService.IsFeatureEnabled(FeatureFlags.Plan).SafeOrDefault(false);
         await LoadWorkflowTypes();
 
         await RaisePropertyChanged(nameof(DailyReportsVisible));
@@ -285,7 +285,7 @@ public class NavigationMenuViewModel : BaseViewModel, IHasCallingViewModel<IBase
         _licensedModules =
             await _projectService.GetLicensedModules(_projectId, _project.OrganizationId ?? Guid.Empty,
                 GetFolderId() != null);
-        _isStackAgentFeatureEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.StackAgentResponse);
+        _isStackAgentFeatureEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.StackAgent);
 
         await RaisePropertyChanged(nameof(HasDailyReportsProLicense));
         await RaisePropertyChanged(nameof(IsDailyReportsProBadgeVisible));

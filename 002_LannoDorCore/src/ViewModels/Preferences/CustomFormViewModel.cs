@@ -130,8 +130,8 @@ public class CustomFormViewModel(ICustomFormsService customFormsService, ICustom
 		_organizationId = project.OrganizationId;
 
 		// Feature flag errors fall back to false, so any failure hides both sections.
-		var oldWayEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsSyncService).SafeOrDefault(false);
-		var syncEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsLocationSelection).SafeOrDefault(false);
+		var oldWayEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsLocal).SafeOrDefault(false);
+		var syncEnabled = await _featureService.IsFeatureEnabled(FeatureFlags.CustomFormsSync).SafeOrDefault(false);
 		ShowOldWay = oldWayEnabled && _customFormsService.IsSupported;
 		ShowSync = syncEnabled && _customFormsService.SupportsSync;
 

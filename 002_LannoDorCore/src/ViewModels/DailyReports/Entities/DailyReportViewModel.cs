@@ -23,7 +23,7 @@ using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModelsContext;
 using LannoDor.Database.Entities;
-using LannoDor.Client.Entities;
+using ProjectRole = LannoDor.Client.Entities.ProjectRole;
 
 namespace LannoDor.Core.ViewModels.DailyReports.Entities
 {
