@@ -1,8 +1,8 @@
 namespace LannoDor.Core.Models
 {
     /// <summary>
-    /// One open-source licence as read from osslicenses.json: the component's name and the link
-    /// to its licence text.
+    /// One open-source package of the licences list (osslicenses.json): its name and where its
+    /// licence is read.
     /// </summary>
     public class LicenseItemModel
     {

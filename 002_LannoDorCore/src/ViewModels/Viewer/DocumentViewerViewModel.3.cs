@@ -26,7 +26,6 @@ using MvvmCross;
 using Newtonsoft.Json.Linq;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Exceptions;
 using LannoDor.Core.Comparers;
 using LannoDor.Core.Entities;
 using LannoDor.Core.Extensions;
@@ -132,7 +131,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             set => SetProperty(ref _potentialHyperlinkViewModels, value);
         }
 
-        private async Task<string> GetPageThumbnail(DocumentItemViewModel documentItemViewModel, int page, int size)
+        private async Task<string> GetPageThumbnail(DocumentItemViewModel documentItemViewModel, int page, int size = 0)
         {
             var thumbnailUrl = documentItemViewModel.GetThumbnailUrl(page, size);
             return await _documentCacheService.GetOrDownloadTile(new Uri(thumbnailUrl));
