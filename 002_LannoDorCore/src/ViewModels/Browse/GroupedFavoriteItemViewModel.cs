@@ -7,7 +7,7 @@ namespace LannoDor.Core.ViewModels.Browse
     /// <summary>
     /// Groups favourites under a title so grouped list views can use Title as the IGrouping key.
     /// </summary>
-    public class GroupedFavoriteItemViewModel : IGrouping<string, FavoriteItemViewModel>
+    public partial class GroupedFavoriteItemViewModel : IGrouping<string, FavoriteItemViewModel>
     {
         public GroupedFavoriteItemViewModel(string title, IList<FavoriteItemViewModel> favorites)
         {

@@ -1,12 +1,12 @@
 using LannoDor.Core.ViewModels.Browse;
 using System.Collections.Generic;
 
-namespace LannoDor.Core.ViewModels.Favorites
+namespace LannoDor.Core.ViewModels.Browse
 {
     /// <summary>
     /// A named group of favourite items for grouped lists.
     /// </summary>
-    public class GroupedFavoriteItemViewModel
+    public partial class GroupedFavoriteItemViewModel
     {
         public string Name { get; set; }
         public List<FavoriteItemViewModel> FavoriteItems { get; set; }
