@@ -178,6 +178,18 @@ public class Oidc
         }
     }
 
+    /// <summary>A token for the stats API, signed like the access tokens.</summary>
+    public (string Token, DateTimeOffset Expires) StatsToken(SeedUser user)
+    {
+        var expires = DateTime.UtcNow.Add(AccessTokenLifetime);
+        var jwt = new JwtSecurityToken(Issuer, "stats", new[]
+        {
+            new Claim(JwtRegisteredClaimNames.Sub, user.Id.ToString()),
+            new Claim(JwtRegisteredClaimNames.Email, user.Email),
+        }, DateTime.UtcNow, expires, _credentials);
+        return (new JwtSecurityTokenHandler().WriteToken(jwt), expires);
+    }
+
     private object IssueTokens(SeedUser user, string clientId, string? nonce)
     {
         var now = DateTime.UtcNow;

@@ -21,6 +21,7 @@ public static partial class Routes
         MapModules(app);
         MapIssues(app);
         MapResources(app);
+        MapDocuments(app);
 
         // Anything else: logged, so a route a client calls and this stand-in lacks shows up.
         app.MapFallback((HttpContext context) =>
