@@ -9,9 +9,7 @@ using Newtonsoft.Json;
 using Sentry;
 using LannoDor.Client.Entities;
 using LannoDor.Core.Extensions;
-using LannoDor.Core.Resources;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.ViewModels.Base;
 using LannoDor.Core.ViewModels.Browse;
 using static LannoDor.Client.Entities.ItemType;
 

@@ -9,7 +9,7 @@ namespace LannoDor.Client.Entities.Workflow.History;
 /// One change of a workflow: which field went from what to what, by whom. The embedded user and
 /// status are kept as JSON.
 /// </summary>
-public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntity, IDeletableEntity
+public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntity, IDeletableEntity, ISynchronizableEntity
 {
     [PrimaryKey]
     public Guid Id { get; set; }
@@ -34,10 +34,12 @@ public class WorkflowHistory : IKeyEntity, IProjectRelatedEntity, IWorkflowEntit
 
     public bool IsDeleted { get; set; }
 
+    public bool IsDirty { get; set; }
+
     [Ignore]
-    public User User
+    public DailyReport.User User
     {
-        get => string.IsNullOrEmpty(UserString) ? null : JsonConvert.DeserializeObject<User>(UserString);
+        get => string.IsNullOrEmpty(UserString) ? null : JsonConvert.DeserializeObject<DailyReport.User>(UserString);
         set => UserString = value == null ? null : JsonConvert.SerializeObject(value);
     }
 
