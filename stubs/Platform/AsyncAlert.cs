@@ -1,7 +1,6 @@
 // Stands for the platform's IAsyncAlert (dialogs): records each alert (title, message, buttons)
 // and answers as the user would with the answers queued by AnswerNext; with none queued the user
 // presses the positive (first) button, and a prompt is cancelled (null).
-using System.Drawing;
 using LannoDor.Core.PlatformIntegrations;
 
 namespace LannoDor.Platform;
@@ -72,7 +71,7 @@ public class AsyncAlert : IAsyncAlert
     }
 
     public Task<string> Prompt(string title, string message, string positiveButton, string negativeButton, string placeholder = "", bool isNumeric = false,
-        bool isEmail = false, bool isPassword = false, bool isMultiline = false, string prefilledValue = "", Color? positiveBackgroundColor = null)
+        bool isEmail = false, bool isPassword = false, bool isMultiline = false, string prefilledValue = "", System.Drawing.Color? positiveBackgroundColor = null)
         => Task.FromResult(Record(title, message, positiveButton, negativeButton) as string);
 
     public Task<PromptResult> PromptWithCheckbox(string title, string message, string positiveButton, string negativeButton, string placeholder = "",
