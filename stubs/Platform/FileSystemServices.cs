@@ -1,5 +1,6 @@
 // Stands for the platform's IFileSystemServices: sizes on the local disk; the app's bundled assets
-// are the files in this project's Assets folder.
+// are the files in this project's Assets folder (osslicenses.json: the packages the core uses and
+// their licences, as the platform bundles it for the licences screen).
 using LannoDor.Core.PlatformIntegrations;
 
 namespace LannoDor.Platform;
