@@ -6,8 +6,10 @@ using System.Net;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.IoC;
+using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
+using MvvmCross.Plugin.ResxLocalization;
 using MvvmCross.Presenters;
 using MvvmCross.ViewModels;
 using Microsoft.Maui.Networking;
@@ -68,6 +70,8 @@ public class Setup
         ioc.RegisterSingleton<IMvxViewPresenter>(Presenter);
         ioc.LazyConstructAndRegisterSingleton<IMvxNavigationService, MvxNavigationService>();
         ioc.LazyConstructAndRegisterSingleton<IMvxMessenger, MvxMessengerHub>();
+        // The app's texts, from its Strings resources, as the platform's setup hands them to the language binders.
+        ioc.RegisterSingleton<IMvxTextProvider>(new MvxResxTextProvider(Strings.ResourceManager));
 
         // The platform's stand-ins.
         ioc.RegisterSingleton<IStorageLocationService>(Storage);
