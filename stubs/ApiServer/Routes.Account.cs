@@ -143,7 +143,11 @@ public static partial class Routes
             var email = Store.Get(body, "Email") ?? "";
             if (users.Find(email) is not null)
             {
-                return Error(409, "An account with this email already exists.");
+                return Results.Json(new JsonObject
+                {
+                    ["message"] = "An account with this email already exists.",
+                    ["fieldErrors"] = new JsonObject { ["50001"] = new JsonArray("An account with this email already exists.") },
+                }, (System.Text.Json.JsonSerializerOptions?)null, statusCode: 400);
             }
             var user = users.Add(new SeedUser
             {
@@ -154,7 +158,7 @@ public static partial class Routes
                 PreferredLanguage = Store.Get(body, "PreferredLanguage") ?? "en",
                 SignIn = "cookies",
             });
-            return Json(Account(store, blobs, user));
+            return Results.Ok();
         });
 
         app.MapPut("account", async (HttpContext context, Store store, Blobs blobs) =>
@@ -198,7 +202,7 @@ public static partial class Routes
         }).RequireAuthorization();
 
         // OrganizationServiceClient.GetPaymentUsed: nothing was ever paid.
-        app.MapGet("organizations/payment", () => Json("None")).RequireAuthorization();
+        app.MapGet("organizations/payment", () => Json(0)).RequireAuthorization();
 
         // OrganizationServiceClient.GetLicensedModules: the stand-in grants no licensed module.
         app.MapGet("organization/{organizationId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();

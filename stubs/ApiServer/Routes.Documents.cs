@@ -19,11 +19,67 @@ public static partial class Routes
             var latest = store.List("documents", d => Store.Matches(d, "InitialRevisionId", root) || Store.Matches(d, "Id", root))
                 .OrderByDescending(d => DateTimeOffset.TryParse(Store.Get(d, "VersionDate"), out var date) ? date : DateTimeOffset.MinValue)
                 .First();
-            return Json(new JsonObject { ["VersionDate"] = latest["VersionDate"]?.DeepClone() ?? latest["LastModified"]?.DeepClone() });
+            return Json(new JsonObject
+            {
+                ["DocumentId"] = latest["Id"]?.DeepClone(),
+                ["DocumentRevisionName"] = latest["RevisionName"]?.DeepClone(),
+                ["VersionDate"] = latest["VersionDate"]?.DeepClone() ?? latest["LastModified"]?.DeepClone(),
+            });
         }).RequireAuthorization();
+
+        app.MapGet("document/{documentId:guid}", (Guid documentId, Store store) =>
+            store.Find("documents", documentId.ToString()) is { } document ? Json(document) : Results.NotFound()).RequireAuthorization();
 
         app.MapGet("project/{projectId:guid}/versions/{versionId:guid}", (Guid projectId, Guid versionId, Store store) =>
             store.Find("versions", versionId.ToString()) is { } version && InProject(version, projectId.ToString()) ? Json(version) : Results.NotFound()).RequireAuthorization();
+
+        // Layers, annotations and annotation groups of documents, changed since a date (all without one).
+        app.MapPost("documents/layers/sync", async (HttpRequest request, Store store) =>
+        {
+            var body = await Body(request);
+            var answer = LayersAnswer(new JsonArray(), new JsonArray(), new JsonArray());
+            foreach (var document in (body["Documents"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                DateTimeOffset? since = DateTimeOffset.TryParse(Store.Get(document, "ModifiedSince"), out var date) ? date : null;
+                AddLayers(store, answer, Store.Get(document, "DocumentId")!, since);
+            }
+            return Json(answer);
+        }).RequireAuthorization();
+        app.MapGet("document/{documentId:guid}/layers", (Guid documentId, DateTimeOffset? modifiedSince, Store store) =>
+        {
+            var answer = LayersAnswer(new JsonArray(), new JsonArray(), new JsonArray());
+            AddLayers(store, answer, documentId.ToString(), modifiedSince);
+            return Json(answer);
+        }).RequireAuthorization();
+        // The device's changes: kept, and sent back to everyone from then on.
+        app.MapPost("documents/layers", async (HttpContext context, Store store) =>
+        {
+            var user = CurrentUser(context);
+            var body = await Body(context.Request);
+            foreach (var (property, collection) in new[] { ("Layers", "layers"), ("AnnotationGroups", "annotation-groups"), ("Annotations", "annotations") })
+            {
+                foreach (var item in (body[property] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+                {
+                    var entity = item.DeepClone().AsObject();
+                    entity["IsDirty"] = false;
+                    if (Store.Get(entity, "OwnerId") is null or "00000000-0000-0000-0000-000000000000") entity["OwnerId"] = user?.Id;
+                    if (collection == "annotations" && Store.Get(entity, "DocumentId") is null && store.Find("layers", Store.Get(entity, "LayerId") ?? "") is { } layer)
+                    {
+                        entity["DocumentId"] = Store.Get(layer, "DocumentId");
+                    }
+                    if (Store.Get(entity, "IsActive") == "false" || Store.Get(entity, "IsDeleted") == "true")
+                    {
+                        store.Put(collection, entity);
+                        store.Delete(collection, Store.Get(entity, "Id")!);
+                    }
+                    else
+                    {
+                        store.Put(collection, entity);
+                    }
+                }
+            }
+            return Results.Ok();
+        }).RequireAuthorization();
 
         app.MapPut("document/{documentId:guid}/calibration", async (Guid documentId, HttpRequest request, Store store) =>
         {
@@ -51,8 +107,12 @@ public static partial class Routes
             }
             return Json(SmartlinksAnswer(store, smartlinks));
         }).RequireAuthorization();
-        app.MapGet("document/{documentId:guid}/smartlinks", (Guid documentId, DateTimeOffset? modifiedSince, Store store) =>
-            Json(SmartlinksAnswer(store, ArrayOf(store.List("smartlinks", s => Store.Matches(s, "DocumentId", documentId) && ModifiedSince(s, modifiedSince), includeDeleted: modifiedSince is not null))))).RequireAuthorization();
+        app.MapGet("document/{documentId:guid}/smartlinks", (Guid documentId, DateTimeOffset? modifiedSince, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            var changed = modifiedSince is not null || after is not null;
+            return Json(SmartlinksAnswer(store, ArrayOf(store.List("smartlinks", s => Store.Matches(s, "DocumentId", documentId) && ModifiedSince(s, modifiedSince), after ?? 0, includeDeleted: changed))));
+        }).RequireAuthorization();
         app.MapPost("document/{documentId:guid}/smartlinks", async (Guid documentId, HttpRequest request, Store store) =>
         {
             var link = await Body(request);
@@ -73,7 +133,8 @@ public static partial class Routes
         app.MapPost("document/{documentId:guid}/smartlinks/delete", async (Guid documentId, HttpRequest request, Store store) =>
         {
             var body = await Body(request);
-            foreach (var id in body.Select(p => p.Value).OfType<JsonArray>().SelectMany(a => a).Select(n => n?.ToString()).Where(i => i is not null))
+            foreach (var id in body.Select(p => p.Value).OfType<JsonArray>().SelectMany(a => a)
+                         .Select(n => n is JsonObject link ? Store.Get(link, "Id") : n?.ToString()).Where(i => i is not null))
             {
                 store.Delete("smartlinks", id!);
             }
@@ -182,6 +243,26 @@ public static partial class Routes
         app.MapMethods("agent/{**rest}", new[] { "GET", "POST" }, () => Error(403, "module_not_licensed")).RequireAuthorization();
     }
 
+    private static JsonObject LayersAnswer(JsonArray layers, JsonArray annotations, JsonArray groups) => new()
+    {
+        ["Layers"] = layers,
+        ["Annotations"] = annotations,
+        ["AnnotationGroups"] = groups,
+        ["RequestDate"] = DateTimeOffset.UtcNow,
+    };
+
+    private static void AddLayers(Store store, JsonObject answer, string documentId, DateTimeOffset? since)
+    {
+        var changed = since is not null;
+        var layers = store.List("layers", l => Store.Matches(l, "DocumentId", documentId) && ModifiedSince(l, since), includeDeleted: changed);
+        var layerIds = store.List("layers", l => Store.Matches(l, "DocumentId", documentId), includeDeleted: true)
+            .Select(l => Store.Get(l, "Id")).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        bool InDocument(JsonObject e) => Store.Matches(e, "DocumentId", documentId) || layerIds.Contains(Store.Get(e, "LayerId") ?? "");
+        foreach (var layer in layers) ((JsonArray)answer["Layers"]!).Add(layer);
+        foreach (var annotation in store.List("annotations", a => InDocument(a) && ModifiedSince(a, since), includeDeleted: changed)) ((JsonArray)answer["Annotations"]!).Add(annotation);
+        foreach (var group in store.List("annotation-groups", g => InDocument(g) && ModifiedSince(g, since), includeDeleted: changed)) ((JsonArray)answer["AnnotationGroups"]!).Add(group);
+    }
+
     private static string SettingsKey(HttpContext context, Guid projectId)
         => $"{CurrentUser(context)?.Id}-{projectId}-{context.Request.RouteValues["installationId"] ?? "email"}";
 
@@ -189,8 +270,8 @@ public static partial class Routes
 
     private static JsonObject SmartlinksAnswer(Store store, JsonArray smartlinks) => new()
     {
-        ["Smartlinks"] = smartlinks,
-        ["Hyperlinks"] = new JsonArray(),
+        // The smartlinks travel as "Hyperlinks", as the client reads them.
+        ["Hyperlinks"] = smartlinks,
         ["RequestDate"] = DateTimeOffset.UtcNow,
         ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
     };

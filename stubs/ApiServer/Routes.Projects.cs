@@ -44,14 +44,36 @@ public static partial class Routes
         return project;
     }
 
+    /// <summary>The user's role in a project, as the seed's Roles (email to ProjectRole number) names it; none: not a member.</summary>
+    private static int RoleOf(JsonObject project, SeedUser? user)
+    {
+        var roles = project["Roles"] as JsonObject;
+        var role = roles?.FirstOrDefault(r => string.Equals(r.Key, user?.Email, StringComparison.OrdinalIgnoreCase)).Value;
+        return role is JsonValue v && v.TryGetValue<int>(out var number) ? number : 0;
+    }
+
+    /// <summary>A project as the user sees it: with its storage and the user's role, without the other members' roles.</summary>
+    internal static JsonObject ForUser(JsonObject project, SeedUser? user, Blobs blobs)
+    {
+        project["ProjectRole"] = RoleOf(project, user);
+        project.Remove("Roles");
+        return WithStorage(project, blobs);
+    }
+
+    internal static bool IsMember(JsonObject project, SeedUser? user) => RoleOf(project, user) > 0;
+
     private static void MapProjects(WebApplication app)
     {
         // ProjectServiceClient.GetOrganizationsProjects: every project of the seeded organization.
-        app.MapGet("projects", (int? page, int? pageSize, Store store, Blobs blobs) =>
-            Page(store.List("projects").Select(p => WithStorage(p, blobs)), page ?? 1, pageSize ?? 100)).RequireAuthorization();
+        app.MapGet("projects", (HttpContext context, int? page, int? pageSize, Store store, Blobs blobs) =>
+        {
+            var user = CurrentUser(context);
+            return Page(store.List("projects", p => IsMember(p, user)).Select(p => ForUser(p, user, blobs)), page ?? 1, pageSize ?? 100);
+        }).RequireAuthorization();
 
-        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store, Blobs blobs) =>
-            store.Find("projects", projectId.ToString()) is { } project ? Json(WithStorage(project, blobs)) : Results.NotFound()).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}", (HttpContext context, Guid projectId, Store store, Blobs blobs) =>
+            store.Find("projects", projectId.ToString()) is { } project && IsMember(project, CurrentUser(context))
+                ? Json(ForUser(project, CurrentUser(context), blobs)) : Results.NotFound()).RequireAuthorization();
 
         // ProjectServiceClient.GetProjectSyncMetadata: per entity, how many rows changed after the
         // given row version; from no row version on, every entity is synced in full.
@@ -92,14 +114,21 @@ public static partial class Routes
 
         // ProjectServiceClient.GetUsersForProject: every user of the organization.
         app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store) =>
-            Json(new JsonArray(store.Seed.Users.Select(u => (JsonNode)new JsonObject
+        {
+            var project = store.Find("projects", projectId.ToString());
+            if (project is null) return Results.NotFound();
+            return Json(new JsonArray(store.Seed.Users.Where(u => IsMember(project, u)).Select(u => (JsonNode)new JsonObject
             {
                 ["Id"] = u.Id,
+                ["UserProjectRelationId"] = u.Id,
                 ["Email"] = u.Email,
                 ["FirstName"] = u.FirstName,
                 ["LastName"] = u.LastName,
+                ["ProjectRole"] = RoleOf(project, u),
+                ["IsActive"] = true,
                 ["IsInvitePending"] = false,
-            }).ToArray()))).RequireAuthorization();
+            }).ToArray()));
+        }).RequireAuthorization();
 
         // AnnotationServiceClient: the folder layers, and the layers and annotations on photos,
         // changed after the given row version (all without one).

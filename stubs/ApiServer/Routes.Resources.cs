@@ -17,10 +17,11 @@ public static partial class Routes
     {
         // ProjectServiceClient.GetProjectStructure: projects and what changed in them since the given dates.
         app.MapGet("projects/structure", (DateTimeOffset? modifiedSince, DateTimeOffset? layersModifiedSince, DateTimeOffset? issuesModifiedSince,
-            bool? projectsOnly, Guid? projectId, Store store, Blobs blobs) =>
+            bool? projectsOnly, Guid? projectId, HttpContext context, Store store, Blobs blobs) =>
         {
+            var user = CurrentUser(context);
             bool InScope(JsonObject e) => projectId is null || InProject(e, projectId.Value.ToString());
-            var projects = store.List("projects", p => projectId is null || Store.Matches(p, "Id", projectId)).Select(p => WithStorage(p, blobs));
+            var projects = store.List("projects", p => IsMember(p, user) && (projectId is null || Store.Matches(p, "Id", projectId))).Select(p => ForUser(p, user, blobs));
             var only = projectsOnly == true;
             JsonArray Of(string collection, DateTimeOffset? since) =>
                 only ? new JsonArray() : ArrayOf(store.List(collection, e => InScope(e) && ModifiedSince(e, since)));
@@ -111,6 +112,8 @@ public static partial class Routes
         // UserResourceClient: the user's container and stamps.
         app.MapGet("user/resources/sas", async (HttpContext context, Blobs blobs) =>
             CurrentUser(context) is { } user ? Json((await blobs.ContainerSas(Blobs.UserContainer(user.Id), false)).Token) : Results.Unauthorized()).RequireAuthorization();
+        app.MapGet("user/{userId:guid}/resources/sas", async (Guid userId, Blobs blobs) =>
+            Json((await blobs.ContainerSas(Blobs.UserContainer(userId), false)).Token)).RequireAuthorization();
         app.MapGet("user/resources/sas/upload", async (HttpContext context, Blobs blobs) =>
             CurrentUser(context) is { } user ? Json((await blobs.ContainerSas(Blobs.UserContainer(user.Id), true)).Token) : Results.Unauthorized()).RequireAuthorization();
         app.MapGet("user/stamps", (HttpContext context, Store store) =>
