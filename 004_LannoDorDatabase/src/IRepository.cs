@@ -60,4 +60,11 @@ public interface IRepository<T>
     Task<bool> ColumnExists(string columnName);
     Task ReplaceAll(IEnumerable<T> entities);
     Task<bool> Exists(Expression<Func<T, bool>> predicate);
+    /// <summary>
+    /// Opens a transaction on the repository's connection; the calls made on that connection until
+    /// CommitTransaction or RollbackTransaction belong to it.
+    /// </summary>
+    void BeginTransaction();
+    void CommitTransaction();
+    void RollbackTransaction();
 }

@@ -193,7 +193,7 @@ namespace LannoDor.Core.Services
 
             await UpdateFolderLayers(userDb, payload.FolderLayers);
 
-            await ProjectSyncService.UpdateProjectSync(userDb, projectSync, payload.RowVersion, payload.RequestDate);
+            await ProjectSyncService.UpdateProjectSync(userDb, projectSync, payload.RowVersion, payload.RequestDate.GetValueOrDefault());
         }
         
         private async Task UpdateFolderLayers(IDatabaseConnection userDb, IList<FolderLayer> folderLayers)

@@ -53,6 +53,22 @@ namespace LannoDor.Core.Services
                 await MergeAndSaveHyperlinksForDocument(hyperlink.Key, hyperlink.Value);
         }
 
+        /// <summary>
+        /// Lets the smartlinks stored for a document take over the hyperlinks stored for it.
+        /// </summary>
+        public async Task SyncHyperlinks(Guid documentId)
+        {
+            var userDB = await _db.GetUserDatabase(_accountService.Account, true);
+            var smartlinkRepo = await userDB.GetRepository<Smartlink>();
+            var hyperlinkRepo = await userDB.GetRepository<Hyperlink>();
+            var smartlinks = await smartlinkRepo.List(h => h.DocumentId == documentId);
+            if (smartlinks.None())
+                return;
+
+            var hyperlinks = await hyperlinkRepo.List(h => h.DocumentId == documentId);
+            await OverrideHyperlinksWithSmartlinks(hyperlinkRepo, smartlinks, hyperlinks);
+        }
+
         private async Task MergeAndSaveHyperlinksForDocument(Guid documentId, List<Hyperlink> hyperlinks)
         {
             if (hyperlinks.None())

@@ -1,5 +1,4 @@
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Users;
 using LannoDor.Client.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Models;
@@ -76,7 +75,7 @@ public class RecentColorsService : IRecentColorsService
             return Array.Empty<Color>();
         }
 
-        var stored = await _accountService.GetSetting<string>(SettingKey);
+        var stored = await _accountService.GetSetting<string>(SettingKey, null);
 
         if (string.IsNullOrEmpty(stored))
         {

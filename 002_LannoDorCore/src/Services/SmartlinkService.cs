@@ -237,10 +237,10 @@ namespace LannoDor.Core.Services
                 throw new Exception("Bad Request");
             }
 
-            // The local hyperlink is marked pending, and the smartlink row is saved as built from
+            // The local hyperlink is saved as a smartlink's link, and the smartlink row as built from
             // the parsed input.
             await hyperlinkRepo.Insert(Hyperlink.CreateHyperlink(hyperlinkToSave.DocumentId, hyperlinkToSave,
-                isPending: true));
+                isSmartlink: true));
             await smartlinkRepo.Insert(hyperlinkToSave);
             // Returns the caller's input, not the normalised smartlink.
             return hyperlink;
@@ -278,7 +278,7 @@ namespace LannoDor.Core.Services
                 x.ProjectId == document.ProjectId && x.ParentFolderId == document.ParentFolderId &&
                 x.IsCurrentRevision);
 
-            return HyperlinkHelper.Build(hyperlink, document, allDocumentsInSearchableArea);
+            return HyperlinkHelper.Build(hyperlink, document, allDocumentsInSearchableArea, 2);
         }
 
         public async Task DeleteSmartlink(Guid hyperlinkId)

@@ -354,5 +354,20 @@ namespace LannoDor.Database.Repositories
             int existingElementsCount = await _db.ExecuteScalarAsync<int>(existsQuery, args.ToArray());
             return existingElementsCount > 0;
         }
+
+        public void BeginTransaction()
+        {
+            _db.GetConnection().BeginTransaction();
+        }
+
+        public void CommitTransaction()
+        {
+            _db.GetConnection().Commit();
+        }
+
+        public void RollbackTransaction()
+        {
+            _db.GetConnection().Rollback();
+        }
     }
 }

@@ -7,6 +7,7 @@ using MvvmCross.Localization;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.SmartPath;
+using AnnotationType = LannoDor.Client.Entities.Annotations.AnnotationType;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Interfaces.Takeoffs;

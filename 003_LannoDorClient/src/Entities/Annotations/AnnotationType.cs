@@ -156,4 +156,6 @@ public enum AnnotationType
     MultipleSelect,
     RectangleMeasure,
     StraightMeasure,
+    Takeoff,
+    RevisionCloud,
 }

@@ -23,7 +23,7 @@ public class SmartPathGeometry : IKeyEntity, IProjectRelatedEntity, ITakeoffSnap
 
     public Guid DrawingToolId { get; set; }
 
-    public Guid? TakeoffTemplateId { get; set; }
+    public int TakeoffTemplateId { get; set; }
 
     public string TakeoffTemplateName { get; set; }
 

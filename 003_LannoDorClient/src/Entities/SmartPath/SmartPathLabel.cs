@@ -17,7 +17,7 @@ public class SmartPathLabel : IKeyEntity, IProjectRelatedEntity, IDeletableEntit
 
     public bool IsDirty { get; set; }
 
-    public Guid LabelId { get; set; }
+    public int LabelId { get; set; }
 
     public string LabelName { get; set; }
 
