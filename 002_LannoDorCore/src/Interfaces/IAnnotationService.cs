@@ -16,6 +16,7 @@ using static LannoDor.Core.ViewModels.Editor.Ratios;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
+using Unit = System.Reactive.Unit;
 
 namespace LannoDor.Core.Interfaces;
 
@@ -294,7 +295,7 @@ public interface IAnnotationService
         /// Must finish before the other members are used on a document; preventSync skips the
         /// initial sync down, and the token cancels loading when the viewer closes.
         /// </summary>
-        Task InitializeForDocument(Document document, int page, DocumentViewerViewModel viewModel, bool isFirstLaunch, bool preventSync, System.Threading.CancellationToken token);
+        Task BindDocument(Document document, int page, DocumentViewerViewModel viewModel, System.Threading.CancellationToken token, bool isFirstLaunch, bool preventSync);
         void EnableAnnotationChangeLayerMode(object originalView = null, bool publicLayersOnly = false);
         void EnableAnnotationChangeMeasureGroupMode();
         Task SaveAnnotationLayerChanges();

@@ -99,7 +99,7 @@ public partial class AnnotationService : IAnnotationService
         if (viewModels.Any(a => a.AnnotationType == AnnotationType.Measurement))
         {
             SetMeasuredCalibration(0);
-            SetSelectedRatio();
+            SetSelectedRatio(DocumentViewerViewModel?.SelectedRatio);
         }
 
         var workflows = viewModels.Where(a => a.AnnotationType == AnnotationType.WorkflowPin).ToArray();
@@ -227,14 +227,14 @@ public partial class AnnotationService : IAnnotationService
     {
         if(annotationJustCreated) annotation.IsPopupShown = true;
         DocumentViewerViewModel.ShowSelectPhoto.ExecuteIfPossible(annotation.Id);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowIssue(AnnotationViewModel annotation, bool unselectAnnotation = true, bool annotationJustCreated = false)
     {
         if(annotationJustCreated) annotation.IsPopupShown = true;
         DocumentViewerViewModel.ShowIssue.ExecuteIfPossible(annotation.Id);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowWorkflow(AnnotationViewModel annotation, bool unselectAnnotation = true)
@@ -242,38 +242,38 @@ public partial class AnnotationService : IAnnotationService
         // Annotations without a workflow id, or with an empty one, open nothing.
         if (annotation?.WorkflowPinInfo?.WorkflowId == null || annotation.WorkflowPinInfo.WorkflowId == Guid.Empty) return;
         DocumentViewerViewModel.ShowWorkflow.ExecuteIfPossible(annotation.Id);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowWorkflowPinLink(AnnotationViewModel annotation, bool unselectAnnotation = true, bool annotationJustCreated = false)
     {
         if (annotationJustCreated) annotation.IsPopupShown = true;
         DocumentViewerViewModel.ShowWorkflowPinLink.ExecuteIfPossible(annotation);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowViewHyperlink(AnnotationViewModel annotation, bool unselectAnnotation = true)
     {
         DocumentViewerViewModel.ShowHyperlinkPopup.ExecuteIfPossible(annotation);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowEstimateLegend(SmartPathAnnotationViewModel annotation, bool unselectAnnotation = true)
     {
         DocumentViewerViewModel.ShowEstimateLegendPopup.ExecuteIfPossible(annotation);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowEstimateStickyNote(SmartPathAnnotationViewModel annotation, bool unselectAnnotation = true)
     {
         DocumentViewerViewModel.ShowEstimateStickyNotePopup.ExecuteIfPossible(annotation);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     public void ShowEstimateComment(SmartPathAnnotationViewModel annotation, bool unselectAnnotation = true)
     {
         DocumentViewerViewModel.ShowEstimateCommentPopup.ExecuteIfPossible(annotation);
-        if (unselectAnnotation) UnselectAnnotations(annotation);
+        if (unselectAnnotation) UnselectAnnotations(new[] { annotation });
     }
 
     /// <summary>

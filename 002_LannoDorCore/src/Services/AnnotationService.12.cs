@@ -103,7 +103,7 @@ public partial class AnnotationService : IAnnotationService
                         }
 
                         // the annotation is the one to which we add an anchor point
-                        _annotationManager.Add(new[] { annotation }, annotation.LayerId);
+                        _annotationManager.Add(new[] { annotation }, annotation.LayerId, true);
                         // The points are cleared so that the anchor added further down is the only
                         // point. SkipSaveOnTouchEnd is reset so that the swapped annotation is
                         // saved when the touch ends.
@@ -130,7 +130,7 @@ public partial class AnnotationService : IAnnotationService
                             annotation.Strokes[0].Points = Array.Empty<Point>();
                             annotation.SkipSaveOnTouchEnd = false;
 
-                            _annotationManager.Add(new[] { annotation }, annotation.LayerId);
+                            _annotationManager.Add(new[] { annotation }, annotation.LayerId, true);
                         }
                         else
                         {
@@ -199,7 +199,7 @@ public partial class AnnotationService : IAnnotationService
                             annotation.MeasureGroup.UpdateMeasures();
                             // The measured perimeter is passed on as the calibration value. A
                             // missing measure gives 0.
-                            SetMeasuredCalibration(annotation.Measure?.Perimeter.Value ?? 0);
+                            SetMeasuredCalibration((double)(annotation.Measure?.Perimeter.Value ?? 0));
                             annotation.SetState(AnnotationState.Selected);
                         }
                         else if (annotation.AnnotationType == AnnotationType.Polyline)
@@ -296,7 +296,7 @@ public partial class AnnotationService : IAnnotationService
                     // dragged.
                     if (selectedAnnotations.Any(a => a.IsMoving))
                     {
-                        _annotationManager.SetContainersAnimationState(false);
+                        _annotationManager.SetContainersAnimationState(false, "Main");
                     }
 
                     foreach (var selectedAnnotation in selectedAnnotations)
@@ -319,7 +319,7 @@ public partial class AnnotationService : IAnnotationService
                 {
                     if (annotation.IsMoving)
                     {
-                        _annotationManager.SetContainersAnimationState(false);
+                        _annotationManager.SetContainersAnimationState(false, "Main");
                     }
                     // A polyline with fewer than two points goes back to drawing instead of being
                     // selected, so the user can keep adding anchors.
@@ -341,7 +341,7 @@ public partial class AnnotationService : IAnnotationService
                 // If a measure is already selected (but not be drawn), touching it again shouldn't delete it and create a new anchor point, instead shouldn't touch it
                 if (annotation.IsMoving || annotation.IsRotating)
                 {
-                    _annotationManager.SetContainersAnimationState(false);
+                    _annotationManager.SetContainersAnimationState(false, "Main");
                     // In multiselect mode, every selected annotation is reported, because all of
                     // them moved together.
                     touchTargets = Multiselect ? SelectedAnnotations : touchTargets;
@@ -526,9 +526,9 @@ public partial class AnnotationService : IAnnotationService
         targetView = targetView ?? _annotationManager.GetAccessoryPositionRect(measure);
         var measureId = measure.Id.ToString();
 
-        // The measure id serves both as the lifetime key and as the unique id, so each measure
-        // gets a single accessory popover.
-        viewModel!.ShowPopoverViewModel<MeasureAccessoryViewModel>(viewModelLifetime: measureId, uniqueId: measureId, targetView: targetView);
+        // The measure id is the popover's context, so each measure gets a single accessory
+        // popover.
+        viewModel!.ShowPopoverViewModel<MeasureAccessoryViewModel>(targetView, null, measureId);
     }
 
     #endregion

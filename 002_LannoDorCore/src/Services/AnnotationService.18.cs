@@ -41,8 +41,7 @@ namespace LannoDor.Core.Services
 		    var documentFolderLayers = await _folderLayerService.GetFolderLayers(
 			    document.ProjectId,
 			    Array.Empty<Guid>(),
-			    new[] { document.Id },
-			    forLayerFiltering: true
+			    new[] { document.Id }
 		    );
 
 		    var userId = _accountService.Account!.Id;
@@ -56,19 +55,19 @@ namespace LannoDor.Core.Services
 		    {
 			    // only allow owner to see it's own layers
 			    layers = layers.Where(l =>
-				    documentFolderLayers.Where(fl => fl.IsLocked).Select(fl => fl.LayerId).Contains(l.Id) ||
+				    documentFolderLayers.Where(fl => fl.Permission == LayerPermission.PublicReadOnly).Select(fl => (Guid?)fl.Id).Contains(l.ConnectedWithFolderLayerId) ||
 
 				    // userid can be null if the user is unauthenticated via an authentication code
-				    l.UserID == userId
+				    l.OwnerId == userId
 			    ).ToList();
 		    }
 
 		    if (layers.Any(l => l.IsPrivateDefault)
-		        && layers.Any(l => l.UserID == userId) == false)
+		        && layers.Any(l => l.OwnerId == userId) == false)
 		    {
 			    var defaultLayer = CreateDefaultLayer(
 				    false,
-				    connectedWithLayerId: previousPublicDefaultLayer?.Layer?.ConnectedWithLayerId
+				    connectedLayerId: previousPublicDefaultLayer?.Layer?.ConnectedWithLayerId
 			    );
 			    layers.Add(defaultLayer.Layer.ToLayer());
 		    }
@@ -87,7 +86,7 @@ namespace LannoDor.Core.Services
 			    layers,
 			    layerRepository,
 			    previousPublicDefaultLayer,
-			    l => l.UserID == userId && l.IsPublicDefault,
+			    l => l.OwnerId == userId && l.IsPublicDefault,
 			    false
 		    );
 
@@ -122,7 +121,8 @@ namespace LannoDor.Core.Services
 
 		    DocumentViewerViewModel.LayersReady = true;
 
-		    var layerList = layers.Select(l => l.ToLayerFull()).Select(l => new LayerViewModel(l)).ToList();
+		    var layerList = layers.Select(l => new LayerFull(l, annotationsInDb.Where(a => a.LayerId == l.Id)))
+			    .Select(l => new LayerViewModel(l, document, () => DocumentViewerViewModel.UsersInProject)).ToList();
 
 		    if (await _deviceInfo.SupportsWorkflowPins(_featureService))
 		    {
@@ -133,16 +133,15 @@ namespace LannoDor.Core.Services
 			    {
 				    await _dispatcher.ExecuteOnMainThreadAsync(() =>
 				    {
-					    var publicDefaultLayer = CreateDefaultLayer(includePrivateDefaultLayer: false).Layer
-						    .ToLayerFull();
-					    layerList.Add(new LayerViewModel(publicDefaultLayer));
+					    var publicDefaultLayer = CreateDefaultLayer(isPrivateDefault: false).Layer;
+					    layerList.Add(new LayerViewModel(publicDefaultLayer, document, () => DocumentViewerViewModel.UsersInProject));
 				    }, true);
 
 				    defaultLayer = layerList.Where(l => l.IsOwner && l.IsPublicDefault)
 					    .OrderByDescending(l => l.Annotations.Count).FirstOrDefault();
 			    }
 
-			    var pinAnnotations = await GetWorkflowPinAnnotationsForDocument(document, page, defaultLayer);
+			    var pinAnnotations = await LoadWorkflowPinAnnotationsForPage(document, page, defaultLayer);
 			    if (pinAnnotations.Any())
 			    {
 				    foreach (var pinAnnotation in pinAnnotations)

@@ -15,10 +15,8 @@ using MvvmCross.Plugin.Messenger;
 using Sentry;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Exception;
 using LannoDor.Client.Helpers;
 using LannoDor.Client.Interfaces;
-using LannoDor.Client.Responses;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
@@ -92,7 +90,7 @@ public partial class AnnotationService : IAnnotationService
     private readonly ISubject<Guid?> _selectedMeasureGroupsSubject =
         new Subject<Guid?>();
     private readonly ISubject<LineStyle> _lineStyleSelectedSubject =
-        new BehaviorSubject<LineStyle>(LineStyle.Default);
+        new BehaviorSubject<LineStyle>(LineStyle.Solid);
     /// <summary>
     /// Holds only the latest area pixel count; assigning a new one disposes the previous, which
     /// cancels its token.
@@ -124,7 +122,7 @@ public partial class AnnotationService : IAnnotationService
 
     public Color SelectedColor { get; private set; } = Color.Red;
 
-    public LineStyle SelectedLineStyle { get; set; } = LineStyle.Default;
+    public LineStyle SelectedLineStyle { get; set; } = LineStyle.Solid;
 
     public UnitType PreviousUnitType { get; protected set; } = UnitType.US;
     #endregion

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Events;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;
@@ -19,7 +18,7 @@ namespace LannoDor.Core.Services
         /// <summary>
         /// Loads workflow pins on a specific page and converts them to AnnotationViewModels for display as appropriate icons.
         /// </summary>
-        public async Task<List<AnnotationViewModel>> LoadWorkflowPinAnnotationsForPage(Document document, int pageNumber)
+        public async Task<List<AnnotationViewModel>> LoadWorkflowPinAnnotationsForPage(Document document, int pageNumber, LayerViewModel defaultLayer)
         {
             var db = await GetUserDb();
             var pinRepo = await db.GetRepository<WorkflowPin>();
@@ -126,7 +125,7 @@ namespace LannoDor.Core.Services
 
                 // No parent group view model is passed here; the group link is only through
                 // GroupId on the annotation.
-                var pinVm = new AnnotationViewModel(pinAnnotation, parentGroup: null!, document: document);
+                var pinVm = new AnnotationViewModel(pinAnnotation, group: null!, document: document);
 
                 // Set PinInfo for the click callback and hover tooltips
                 pinVm.WorkflowPinInfo = CreateWorkflowPinInfo(pin.WorkflowId, workflow, type, status);

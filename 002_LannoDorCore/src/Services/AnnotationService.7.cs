@@ -104,7 +104,7 @@ namespace LannoDor.Core.Services
 
             // The update is queued even when nothing changed. It is not awaited, so errors are not
             // seen by the caller.
-            Task.Run(UpdateLayer).FireAndForget();
+            Task.Run(() => AddOrUpdate(layer.Layer.ToLayer())).FireAndForget();
         }
 
         public void RenameLayer(Guid layerId, string newName)
@@ -122,7 +122,7 @@ namespace LannoDor.Core.Services
                 layer.Name = newName;
             }
 
-            Task.Run(UpdateLayer).FireAndForget();
+            Task.Run(() => AddOrUpdate(layer.Layer.ToLayer())).FireAndForget();
         }
 
         private void CopySharedPermissionsToLayers(LayerViewModel source, List<Layer> destination)
@@ -161,7 +161,7 @@ namespace LannoDor.Core.Services
 
             InnerAddUserToLayer(layer.Layer, userIds, permission);
 
-            Task.Run(UpdateLayer).FireAndForget();
+            Task.Run(() => AddOrUpdate(layer.Layer.ToLayer())).FireAndForget();
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace LannoDor.Core.Services
 
             InnerRemoveUser(layer.Layer, userIds);
 
-            Task.Run(UpdateLayer).FireAndForget();
+            Task.Run(() => AddOrUpdate(layer.Layer.ToLayer())).FireAndForget();
         }
 
         private void InnerRemoveUser(Layer layer, IEnumerable<Guid> userIds)
@@ -244,7 +244,7 @@ namespace LannoDor.Core.Services
 
             // The layer leaves memory at once. The database delete runs afterwards and is not
             // awaited.
-            Task.Run(RemoveLayerFromDb).FireAndForget();
+            Task.Run(() => Remove(new[] { layer.Layer.ToLayer() })).FireAndForget();
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace LannoDor.Core.Services
         {
             var layer = CreateDefaultLayer(isPrivateDefault, _page, connectedLayerId);
             var layerFull = new LayerFull(layer, null);
-            var viewModel = new LayerViewModel(layerFull, DocumentViewerViewModel.Document, () => DocumentViewerViewModel.UsersInProject, visible: true, sync: false, scroll: false, thumbnail: false);
+            var viewModel = new LayerViewModel(layerFull, DocumentViewerViewModel.Document, () => DocumentViewerViewModel.UsersInProject, isVisible: true);
             if (!skipUpdateAllLayers)
             {
                 AllLayers.Add(viewModel);
@@ -321,7 +321,8 @@ namespace LannoDor.Core.Services
                 layers.AddRange(otherDocLayers);
             }
 
-            AddOrUpdate(layers, setCurrentLayer: true).FireAndForget();
+            AddOrUpdate(layers).FireAndForget();
+            SetSelectedLayer(AllLayers.FirstOrDefault(l => layers.Any(x => x.Id == l.Id)));
         }
 
         // Used to connect a simple layer with a folder Layer
@@ -418,7 +419,7 @@ namespace LannoDor.Core.Services
                 // AllLayers. Layers on other pages and documents are only persisted.
                 if (isOriginal && document.Id == _document!.Id)
                 {
-                    var viewModel = new LayerViewModel(new LayerFull(layer, null), DocumentViewerViewModel.Document, () => DocumentViewerViewModel.UsersInProject, visible: !AnnotationFilterHideAll, sync: false, scroll: false, thumbnail: false);
+                    var viewModel = new LayerViewModel(new LayerFull(layer, null), DocumentViewerViewModel.Document, () => DocumentViewerViewModel.UsersInProject, isVisible: !AnnotationFilterHideAll);
                     AllLayers.Add(viewModel);
                 }
                 yield return layer;

@@ -105,7 +105,7 @@ namespace LannoDor.Core.Services
 				EnableMultiSelect();
 			}
 
-			_annotationManager.SetContainersAnimationState(false);
+			_annotationManager.SetContainersAnimationState(false, "Main");
 
 			RefreshSelectedAnnotations();
 		}
@@ -154,7 +154,7 @@ namespace LannoDor.Core.Services
 					EnableMultiSelect();
 				}
 
-				_annotationManager.SetContainersAnimationState(false);
+				_annotationManager.SetContainersAnimationState(false, "Main");
 
 				RefreshSelectedAnnotations();
 			}
@@ -199,7 +199,7 @@ namespace LannoDor.Core.Services
 					EnableMultiSelect();
 				}
 
-				_annotationManager.SetContainersAnimationState(false);
+				_annotationManager.SetContainersAnimationState(false, "Main");
 
 				RefreshSelectedAnnotations();
 			}
@@ -423,8 +423,7 @@ namespace LannoDor.Core.Services
 
 			foreach (var annotation in annotationsToSelect)
 			{
-				// resetState false adds to the current selection rather than replacing it.
-				annotation.SetState(AnnotationState.Selected, resetState: false);
+				annotation.SetState(AnnotationState.Selected);
 			}
 
 			FocusedAnnotation = null;

@@ -266,7 +266,7 @@ namespace LannoDor.Core.Services
                 return false;
             }
 
-            RemoveAnnotation(stroke, addToUndoStack: false);
+            RemoveAnnotation(stroke);
             return true;
         }
 
@@ -360,7 +360,7 @@ namespace LannoDor.Core.Services
             }
             finally
             {
-                await AddOrUpdate(drawn, false, publishSaveAnnotationsCommand: false);
+                await AddOrUpdate(drawn, false);
             }
         }
 
@@ -448,7 +448,7 @@ namespace LannoDor.Core.Services
             // annotation holds the strokes and so their z-order.
             foreach (var annotation in MyAnnotations.Where(x => _lockList.Any(id => id == x.Id)))
             {
-                _annotationManager.Draw(annotation.Id, annotation.AnnotationManagerContextId, recreate: true); // redraw all pixels with new z-index
+                _annotationManager.Draw(annotation.Id, annotation.AnnotationManagerContextId, updatePath: true); // redraw all pixels with new z-index
             }
         }
 
@@ -491,8 +491,7 @@ namespace LannoDor.Core.Services
                 _annotationsDeletedByUserSubject.OnNext(list.Select(a => a.ToAnnotation()).ToArray());
             }
 
-            // User deletions are never added to the undo stack.
-            RemoveAnnotation(list, addToUndoStack: false);
+            RemoveAnnotation(list);
         }
 
     }

@@ -7,21 +7,18 @@ namespace LannoDor.Core.Services
     using System.Collections.Generic;
     using System.Linq;
     using System.Reactive;
+    using Unit = System.Reactive.Unit;
     using System.Reactive.Linq;
     using System.Reactive.Subjects;
     using System.Threading.Tasks;
 
     using Client.Entities;
     using Client.Entities.Annotations;
-    using Client.Entities.MC4;
-    using Client.Entities.Settings;
     using Client.Entities.SmartPath;
-    using Client.Entities.ViewerScreen;
     using Client.Exceptions;
     using Client.Extensions;
     using Client.Helpers;
     using Client.Interfaces;
-    using Client.Strings;
 
     using Database;
 
@@ -265,7 +262,7 @@ namespace LannoDor.Core.Services
             // annotations.
             group.IsDirty = true;
             await annotationGroupRepo.InsertOrUpdate(group);
-            await AddOrUpdate(annotations, syncUp: false);
+            await AddOrUpdate(annotations, skipSyncUp: true);
             await SyncUp();
         }
 

@@ -772,7 +772,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         private async Task InitLayers(Document document, int page, bool isFirstLaunch, bool skipSync,
             CancellationToken token)
         {
-            await _annotationService.InitializeForDocument(document, page, this, isFirstLaunch, skipSync, token);
+            await _annotationService.BindDocument(document, page, this, token, isFirstLaunch, skipSync);
             token.ThrowIfCancellationRequested();
         }
 

@@ -84,5 +84,11 @@ public class Point
 
     public static Point operator -(Point a) => new Point(-a.X, -a.Y);
 
+    public void Deconstruct(out int x, out int y)
+    {
+        x = X;
+        y = Y;
+    }
+
     public override string ToString() => $"{X},{Y}";
 }

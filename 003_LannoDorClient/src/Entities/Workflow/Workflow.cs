@@ -12,7 +12,7 @@ namespace LannoDor.Client.Entities.Workflow;
 /// </summary>
 public class Workflow : Shared.Entity
 {
-    public Guid ProjectWorkflowTypeId { get; set; }
+    public Guid? ProjectWorkflowTypeId { get; set; }
 
     public Guid? ProjectWorkflowStatusId { get; set; }
 
@@ -73,7 +73,7 @@ public class Workflow : Shared.Entity
     public Guid StatusId => ProjectWorkflowStatusId ?? Guid.Empty;
 
     [Ignore, JsonIgnore]
-    public Guid TypeId => ProjectWorkflowTypeId;
+    public Guid TypeId => ProjectWorkflowTypeId ?? Guid.Empty;
 
     [Ignore]
     public DailyReport.User UserCreated { get; set; }
