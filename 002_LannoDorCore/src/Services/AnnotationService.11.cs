@@ -140,7 +140,7 @@ public partial class AnnotationService : IAnnotationService
 
                         // Counts are complete after one tap. They are sized to the default and
                         // saved at once, and focus is cleared so the next tap adds a new count.
-                        AddOrUpdate(annotation.ToAnnotation(), false).FireAndForget(null, init: true);
+                        AddOrUpdate(annotation.ToAnnotation(), false).FireAndForget();
 
                         FocusedAnnotation = null;
                     }
@@ -190,7 +190,7 @@ public partial class AnnotationService : IAnnotationService
 
                         if (isMoving)
                         {
-                            annotationToTouchStart.SetSelectedPoint();
+                            annotationToTouchStart.SetSelectedPoint(null);
                             continue;
                         }
 
@@ -214,7 +214,7 @@ public partial class AnnotationService : IAnnotationService
                                 }
                                 else
                                 {
-                                    annotationToTouchStart.SetSelectedPoint();
+                                    annotationToTouchStart.SetSelectedPoint(null);
                                 }
                             }
                         }
@@ -343,7 +343,7 @@ public partial class AnnotationService : IAnnotationService
                                 // only the continuing pencil goes on drawing.
                                 annotation.SetState(AnnotationState.Unselected);
                                 annotation.SkipSaveOnTouchEnd = true;
-                                annotation.SetSelectedPoint();
+                                annotation.SetSelectedPoint(null);
 
                                 //Add new pencil
                                 AddAnnotation(AnnotationSelectedType, AnnotationSelectedState, false);

@@ -118,12 +118,12 @@ namespace LannoDor.Core.Services {
 
             var annotation = oldLayer.Annotations.First(x => x.Id == annotationId);
 
-            // The annotation is disposed and removed before cloning, so the old layer no longer
-            // holds it.
-            annotation.Dispose();
+            // The annotation's drawing is dropped and the annotation removed before copying, so
+            // the old layer no longer holds it.
+            _annotationManager.Remove(new[] { annotation }, oldLayer.Id);
             oldLayer.Annotations.Remove(annotation);
 
-            var newAnnotation = annotation.Clone();
+            var newAnnotation = new AnnotationViewModel(annotation, _document, _accountService.Account.Id);
 
             // The clone gets a new id, so the moved annotation is a separate entity from the
             // removed one.

@@ -133,24 +133,23 @@ public partial class AnnotationService : IAnnotationService
 
     private AnnotationViewModel? FindIssueAnnotationFromLayers(Document document, Guid issueId)
     {
-        // Only File annotations are searched. The first one whose issue label matches is wrapped
+        // Only issue annotations are searched. The first one whose issue info matches is wrapped
         // in a new view model, separate from the one held in the layer.
         var annotation = AllLayers
-            .SelectMany(layer => layer.Annotations.Where(annotation => annotation.AnnotationType == AnnotationType.File))
-            .FirstOrDefault(annotation => annotation.IssueLabel.IssueId == issueId);
+            .SelectMany(layer => layer.Annotations.Where(annotation => annotation.AnnotationType == AnnotationType.Issue))
+            .FirstOrDefault(annotation => annotation.IssueAnnotationInfo?.IssueId == issueId);
 
         return annotation == null ? null : new AnnotationViewModel(annotation, document, _accountService.Account.Id);
     }
 
     private async Task<AnnotationViewModel?> FindIssueAnnotationFromRepo(Document document, Guid issueId)
     {
-        var documentViewerViewModel = Mvx.IoCProvider.Resolve<DocumentViewerViewModel>();
         // Layers are loaded for page 1 with sync enabled, with no previous selection, and with no
         // hidden connected layers.
-        var layers = await GetLayersForDocument(document, 1, documentViewerViewModel.ProjectRole, false, null, null, [], null, null);
+        var layers = await GetLayersForDocument(document, 1, _projectRole, false, null, null, [], null, null);
         var annotation = layers
-            .SelectMany(layer => layer.Annotations.Where(annotation => annotation.AnnotationType == AnnotationType.File))
-            .FirstOrDefault(annotation => annotation.IssueLabel.IssueId == issueId);
+            .SelectMany(layer => layer.Annotations.Where(annotation => annotation.AnnotationType == AnnotationType.Issue))
+            .FirstOrDefault(annotation => annotation.IssueAnnotationInfo?.IssueId == issueId);
 
         return annotation == null ? null : new AnnotationViewModel(annotation, document, _accountService.Account.Id);
     }
@@ -219,8 +218,8 @@ public partial class AnnotationService : IAnnotationService
         // For each folder document, only the current user's active page-1 default layer of the
         // requested kind is used. A document without one gets a new default layer.
         var layersInDb = await layerRepo.List(
-            ids: documentIds,
-            predicateBuild: ids => l => ids.Contains(l.DocumentId)
+            documentIds,
+            ids => l => ids.Contains(l.DocumentId)
                                         && l.IsPrivateDefault == isPrivateDefault
                                         && l.IsPublicDefault == !isPrivateDefault
                                         && l.Page == 1
@@ -231,7 +230,7 @@ public partial class AnnotationService : IAnnotationService
             .Select(d =>
             {
                 var layer = layersInDb.FirstOrDefault(l => l.DocumentId == d.Id) ??
-                            CreateDefaultLayer(isPrivateDefault, d, connectedLayerId: null);
+                            CreateDefaultLayer(isPrivateDefault, d, 1, connectedLayerId: null);
                 return new DocumentLayerReference { Document = d, LayerId = layer.Id };
             }).ToArray();
     }

@@ -51,7 +51,7 @@ namespace LannoDor.Core.Services
                 }
                 else
                 {
-                    _ = SyncUp().FireAndForget();
+                    SyncUp().FireAndForget();
                 }
             }
         }
@@ -188,7 +188,7 @@ namespace LannoDor.Core.Services
 
             NotifyAnnotationPropertiesChanged(new AnnotationPropertyChange(AnnotationProperty.Closed, oldValues, newValues));
 
-            _ = AddOrUpdate(newValues).FireAndForget();
+            AddOrUpdate(newValues).FireAndForget();
 
             if (unselectAfter)
                 UnselectAnnotations(annotations.ToArray());
@@ -218,7 +218,7 @@ namespace LannoDor.Core.Services
 
             NotifyAnnotationPropertiesChanged(new AnnotationPropertyChange(AnnotationProperty.Closed, oldValues, newValues));
 
-            _ = AddOrUpdate(newValues).FireAndForget();
+            AddOrUpdate(newValues).FireAndForget();
 
             if (unselectAfter)
                 UnselectAnnotations(annotations.ToArray());
@@ -236,7 +236,7 @@ namespace LannoDor.Core.Services
         {
             ChangeAnnotationsToLayer(GetPrivateDefault().Id, annotations.ToArray());
 
-            _ = SaveAnnotationLayerChanges().FireAndForget();
+            SaveAnnotationLayerChanges().FireAndForget();
 
             if (unselectAfter)
                 UnselectAnnotations(annotations.ToArray());
@@ -260,7 +260,7 @@ namespace LannoDor.Core.Services
 
             ChangeAnnotationsToLayer(GetPublicDefault().Id, annotations.ToArray());
 
-            _ = SaveAnnotationLayerChanges().FireAndForget();
+            SaveAnnotationLayerChanges().FireAndForget();
 
             if (unselectAfter)
                 UnselectAnnotations(annotations.ToArray());
@@ -283,7 +283,7 @@ namespace LannoDor.Core.Services
         {
             var measureGroup = GetDefaultMeasureGroup(true);
             ChangeMeasureAnnotationsToGroup(measureGroup.Id, annotations);
-            _ = SaveMeasureGroupChanges().FireAndForget();
+            SaveMeasureGroupChanges().FireAndForget();
 
             if (unselectAfter)
                 UnselectAnnotations(annotations.ToArray());
@@ -307,7 +307,7 @@ namespace LannoDor.Core.Services
 
             var measureGroup = GetDefaultMeasureGroup(false);
             ChangeMeasureAnnotationsToGroup(measureGroup.Id, annotations);
-            _ = SaveMeasureGroupChanges().FireAndForget();
+            SaveMeasureGroupChanges().FireAndForget();
 
             if (unselectAfter)
                 UnselectAnnotations(annotations.ToArray());

@@ -398,24 +398,24 @@ namespace LannoDor.Core.Services
                     existingStrokes = sameType.FirstOrDefault(a =>
                     {
                         //new annotation lines...
-                        foreach (Skia.SKPath line in a.GetLines())
+                        foreach (Line line in a.GetLines())
                         {
                             //...hit detection for all existing lines
-                            foreach (Skia.SKPath sourceLine in sourceLines)
+                            foreach (Line sourceLine in sourceLines)
                             {
                                 // A failed intersection test on one pair of paths is logged and
                                 // skipped, so the merge goes on with the remaining lines.
                                 try
                                 {
-                                    if (sourceLine.NativeSKPath.Intersects(line.NativeSKPath))
+                                    if (sourceLine.LinesIntersecting(line))
                                     {
                                         return true;
                                     }
                                 }
                                 catch (Exception e)
                                 {
-                                    Loggers.Main.LogWarning($"Pencil hit detection problem - MergePencilAnnotationsIfNeeded (owner = {a.Layer.Object.Name}; type = {a.AnnotationType}; state = {a.State}; AttachedToId = {a.PencilAttachedToId}; CountInfo = {a.CountInfo})",
-                                        e, a.DocumentId, ("ownerName", a.Layer.Object.Name));
+                                    _logger.Warn(e, "Pencil hit detection problem - MergePencilAnnotationsIfNeeded (owner = {0}; type = {1}; state = {2}; AttachedToId = {3}; CountInfo = {4}; document = {5})",
+                                        a.Layer?.Name, a.AnnotationType, a.State, a.PencilAttachedToId, a.CountInfo, a.DocumentId);
                                 }
                             }
                         }

@@ -134,7 +134,7 @@ public partial class AnnotationService
             var defaultLayer = myLayers.FirstOrDefault(it => (privateDefault && it.IsPrivateDefault) || (!privateDefault && it.IsPublicDefault));
             if (defaultLayer == null)
             {
-                var newLayerData = CreateDefaultLayer(privateDefault);
+                var newLayerData = CreateDefaultLayer(privateDefault, _page);
                 defaultLayer = new LayerViewModel(new LayerFull(newLayerData), DocumentViewerViewModel.Document,
                     () => DocumentViewerViewModel.UsersInProject, true);
                 AllLayers.Add(defaultLayer);
@@ -259,7 +259,7 @@ public partial class AnnotationService
         {
             // Both the target group and each source group that lost annotations get refreshed;
             // AddDistinct keeps each group id from being refreshed more than once.
-            UpdateMeasureGroups(measureGroupIdToExclude: changedGroupId, updateExternal:true);
+            UpdateMeasureGroups(groupId: changedGroupId);
         }
 
     }
@@ -330,7 +330,7 @@ public partial class AnnotationService
             var annotation = MyAnnotations.FirstOrDefault(x => x.Id == measureGroupChange.AnnotationId);
             if (annotation != null)
             {
-                changedGroupIds.AddDistinctRange(annotation.Group.Id, measureGroupChange.OriginalGroupId);
+                changedGroupIds.AddDistinctRange(new[] { annotation.Group.Id, measureGroupChange.OriginalGroupId });
                 annotation.Group = MeasureGroups.First(it => it.Id == measureGroupChange.OriginalGroupId).AnnotationGroup;
                 // Colour is reset from the group colour, not from the recorded OriginalColor, so a
                 // measure whose colour differed from its group's comes back with the group colour.
@@ -341,7 +341,7 @@ public partial class AnnotationService
 
         foreach (var changedGroupId in changedGroupIds)
         {
-            UpdateMeasureGroups(measureGroupIdToExclude: changedGroupId, updateExternal:true);
+            UpdateMeasureGroups(groupId: changedGroupId);
         }
     }
 

@@ -17,9 +17,9 @@ public class AnnotationGroup : IKeyEntity, IProjectRelatedEntity, ISynchronizabl
 
     public Guid? DocumentId { get; set; }
 
-    public Guid? LayerId { get; set; }
+    public Guid LayerId { get; set; }
 
-    public Guid? OwnerId { get; set; }
+    public Guid OwnerId { get; set; }
 
     public AnnotationGroupType GroupType { get; set; }
 
