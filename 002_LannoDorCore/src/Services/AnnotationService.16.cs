@@ -84,31 +84,31 @@ namespace LannoDor.Core.Services
 
         public async Task RemoveAnnotationGroupFromMemory(Guid groupId)
         {
-            var rs = measureAnnotationCache;
+            var rs = MeasureGroups;
 
-            // Copies the matching keys into a list first, so the cache is not changed while it is
-            // being enumerated.
-            var keys = rs.Values
+            // Copies the matching groups into a list first, so the groups are not changed while
+            // they are being enumerated.
+            var keys = rs
                 .Where(g => g.Id == groupId)
-                .Select(r => r.Id)
                 .ToList();
 
             foreach (var k in keys)
             {
-                rs.TryRemove(k, out _);
+                rs.Remove(k);
             }
         }
 
         public async Task<AnnotationViewModel[]> GetIntersectingAnnotations(AnnotationViewModel annotation)
         {
             var sourceLines = annotation.GetLines();
-            var annotations = await GetAnnotations(FilterByPage(await annotation.LayerVM()));
+            // A layer holds the annotations of one page.
+            var annotations = annotation.Layer.Annotations;
 
             // Skips the annotation itself. The bounding-box test with tolerance 1 is a cheap first
             // filter before the line-by-line crossing check.
             return annotations
                 .Where(a => a.Id != annotation.Id
-                            && a.BoundingBox.Intersects(annotation.BoundingBox, 1)
+                            && a.BoundingBox.Inflate(1).Intersects(annotation.BoundingBox)
                             && a.GetLines().Any(l => sourceLines.Any(l.LinesIntersecting)))
                 .ToArray();
         }
@@ -116,17 +116,17 @@ namespace LannoDor.Core.Services
         public async Task<AnnotationViewModel[]> GetIntersectedByAnnotations(AnnotationViewModel annotation)
         {
             var sourceLines = annotation.GetLines();
-            var layer = await annotation.LayerVM();
+            var layer = annotation.Layer;
 
-            // Layers linked to another layer are searched through the connected-layer filter in
-            // snap mode. Both branches pass page number -1.
-            var annotations = !string.IsNullOrEmpty(layer.ConnectedWithLayerId)
-                ? await GetAnnotations(FilterByConnectedLayer(await annotation.LayerVM(), pageNumber: -1, forSnap: true))
-                : await GetAnnotations(FilterByPage(await annotation.LayerVM(), -1));
+            // Layers linked to another layer are searched together with the layers connected to
+            // the same one.
+            var annotations = layer.ConnectedWithLayerId != Guid.Empty
+                ? AllLayers.Where(l => l.ConnectedWithLayerId == layer.ConnectedWithLayerId).SelectMany(l => l.Annotations)
+                : layer.Annotations;
 
             return annotations
                 .Where(a => a.Id != annotation.Id
-                            && a.BoundingBox.Intersects(annotation.BoundingBox, 1)
+                            && a.BoundingBox.Inflate(1).Intersects(annotation.BoundingBox)
                             && a.GetLines().Any(l => sourceLines.Any(l.LinesIntersecting)))
                 .ToArray();
         }

@@ -98,19 +98,16 @@ public partial class AnnotationService : IAnnotationService
 
         DismissTextAccessory();
 
-        // Revision state is carried over only for the same server account; after an account change
-        // both lookups are null.
+        // The previous page's default layers are carried over only for the same server account, so
+        // the new page's defaults connect to the same layers; after an account change both
+        // lookups are null.
         LayerViewModel lastSelectedLayerRevisionVm = accountChanged
             ? null
-            : AllLayers.FirstOrDefault(l => _hasActivatedRevisionLayer && l.HostingRevisionId == _lastSelectedRevisionId);
+            : AllLayers.FirstOrDefault(l => l.IsOwner && l.IsPrivateDefault);
 
         LayerViewModel lastActiveRevisionLayerHoster = accountChanged
             ? null
-            : AllLayers.FirstOrDefault(l => l.HasActiveRevisionLayer);
-
-        // Read-only use is blocked until layers are loaded; each exit path on the main thread
-        // below sets it back to true.
-        await _dispatcher.ExecuteOnMainThreadAsync(() => { DocumentViewerViewModel.Loading.UsableReadonly = false; });
+            : AllLayers.FirstOrDefault(l => l.IsOwner && l.IsPublicDefault);
 
         //START warten
         await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
@@ -135,22 +132,14 @@ public partial class AnnotationService : IAnnotationService
             // still goes on to measure groups and smart paths.
             if (viewModels?.Any() != true)
             {
-                NativeViewModel.Loading = false;
                 SetAnnotationToolsEnabled(false);
-                DocumentViewerViewModel.Loading.UsableReadonly = true;
+                DocumentViewerViewModel.LayersReady = true;
                 return;
             }
 
-            // Old layers are unregistered from the comparison service before the collections are
-            // cleared, because afterwards AllLayers no longer holds them.
-            if (AllLayers.Any() || Groups.Any())
+            if (AllLayers.Any())
             {
-                _comparisonService.UnregisterLayers(AllLayers.Select(x => x.Layer));
                 AllLayers.Clear();
-                Groups.Clear();
-                ConnectedWithFolderLayerIds.Clear();
-                ConnectedWithLayerIds.Clear();
-                MetaViewModel.Layers.Clear();
             }
 
             AddLayersToViewModel(viewModels);
@@ -158,25 +147,14 @@ public partial class AnnotationService : IAnnotationService
             // for example from preSelectLayerId.
             LayerViewModel firstLayerViewModel = AllLayers.Where(x => x.IsSelected).FirstOrDefault();
             SetSelectedLayer(firstLayerViewModel);
-            LayerViewModel firstColorLayerViewModel = AllLayers.Where(x => x.IsColorRelevant).FirstOrDefault();
-            SetSelectedColorLayer(firstColorLayerViewModel);
-
-            NativeViewModel.Loading = false;
 
             SetAnnotationToolsEnabled(true);
-
-            DocumentViewerViewModel.Loading.UsableReadonly = true;
 
             SetSelectedMeasureGroup(null, false);
 
             // LayersReady is set only after selection and tools are set up, so listeners see a
             // complete state.
             DocumentViewerViewModel.LayersReady = true;
-
-            if (LayerInEditing == null)
-            {
-                SelectFirstAnnotationTool();
-            }
         });
         token.ThrowIfCancellationRequested();
 
@@ -223,6 +201,44 @@ public partial class AnnotationService : IAnnotationService
 
         // Null, not an empty array, means no group with this id was found.
         return null;
+    }
+
+    private void AddLayersToViewModel(IEnumerable<LayerViewModel> layers) => AllLayers.AddRange(layers);
+
+    /// <summary>
+    /// The given layer becomes the only selected one; null leaves none selected, and SelectedLayer
+    /// then falls back to a default layer.
+    /// </summary>
+    private void SetSelectedLayer(LayerViewModel layer)
+    {
+        foreach (var l in AllLayers)
+        {
+            l.IsSelected = l == layer;
+        }
+    }
+
+    /// <summary>
+    /// Smart path layers of an earlier binding are replaced by the ones loaded for this one.
+    /// </summary>
+    private void AddSmartPathLayersToViewModel(IEnumerable<SmartPathLayerViewModel> layers)
+    {
+        var previous = AllLayers.OfType<SmartPathLayerViewModel>().ToArray();
+        foreach (var layer in previous)
+        {
+            AllLayers.Remove(layer);
+        }
+
+        AllLayers.AddRange(layers);
+    }
+
+    private void SetAnnotationToolsEnabled(bool enabled)
+    {
+        if (!enabled)
+        {
+            UnselectAnnotationTools();
+        }
+
+        DocumentViewerViewModel?.RaisePropertyChanged(nameof(DocumentViewerViewModel.IsAnnotationToolsEnabled));
     }
 }
 
