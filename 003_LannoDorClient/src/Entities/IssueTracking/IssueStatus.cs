@@ -20,8 +20,8 @@ public enum IssueStatus
     Review,
     Solved,
     Unsuspecting,
-    open,
     Completed,
     Done,
     Audited,
+    open = Open,
 }
