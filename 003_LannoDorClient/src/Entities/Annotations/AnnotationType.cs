@@ -102,7 +102,6 @@ public enum AnnotationType
     Photo,
     Photos,
     Pin,
-    PolyLine,
     Polygon,
     PolygonAreaMeasurement,
     Polyline,
@@ -156,4 +155,5 @@ public enum AnnotationType
     MultipleSelect,
     RectangleMeasure,
     StraightMeasure,
+    PolyLine = Polyline,
 }

@@ -1,11 +1,15 @@
 namespace LannoDor.Client.Entities.Workflow.History;
 
+/// <summary>
+/// What a workflow history entry did to its field. The callers name each of the three in
+/// several ways.
+/// </summary>
 public enum HistoryAction
 {
     Added,
-    Created,
-    Edit,
-    Modified,
-    Removed,
     Updated,
+    Removed,
+    Created = Added,
+    Modified = Updated,
+    Edit = Updated,
 }
