@@ -29,6 +29,7 @@ using DateTimeOffset = System.DateTimeOffset;
 using Encoding = System.Text.Encoding;
 using Guid = System.Guid;
 using Point = LannoDor.Client.Entities.Annotations.Point;
+using Unit = System.Reactive.Unit;
 using Rectangle = LannoDor.Client.Entities.Annotations.Rectangle;
 
 namespace LannoDor.Core.ViewModels.Annotations
@@ -65,7 +66,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		public IDeviceInfo DeviceInfo { get; } = Mvx.IoCProvider.Resolve<IDeviceInfo>();
 
 		private readonly IAccountService _accountService = Mvx.IoCProvider.Resolve<IAccountService>();
-		private string FormerUserName => Mvx.IoCProvider.Resolve<IMvxLanguageBinder>().GetText(nameof (Resources.user_notavailable));
+		private string FormerUserName => Mvx.IoCProvider.Resolve<IMvxLanguageBinder>().GetText(nameof (Strings.user_notavailable));
 
 		public IAnnotationManager AnnotationManager { get; } = Mvx.IoCProvider.Resolve<IAnnotationManager>();
 		public string AnnotationManagerContextId { get; set; } = "Main";
@@ -1446,7 +1447,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 				}
 
 				if (SetProperty(ref _color, value))
-					AnnotationManager.Draw(Id, AnnotationManagerContextId, redrawSynchronously: false);
+					AnnotationManager.Draw(Id, AnnotationManagerContextId);
 			}
 		}
 
@@ -1469,7 +1470,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			{
 				// Rotation is kept in (-360, 360) by the remainder; negative angles stay negative.
 				if (SetProperty(ref _rotation, value % 360))
-					AnnotationManager.Draw(Id, AnnotationManagerContextId, redrawSynchronously: AnnotationType == AnnotationType.Text);
+					AnnotationManager.Draw(Id, AnnotationManagerContextId);
 			}
 		}
 
@@ -1847,7 +1848,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		public bool IsIssue => AnnotationType == AnnotationType.Issue;
 		public bool IsWorkflowPin => AnnotationType == AnnotationType.WorkflowPin;
 		public bool IsMeasure => AnnotationType is AnnotationType.MeasureText or AnnotationType.MeasureLine or AnnotationType.MeasureFreeLine or AnnotationType.MeasureArea or AnnotationType.MeasureDepth;
-		public bool DisplayMeasure => IsMeasure && Measure!.CalibrationRatio > 0 && AnnotationService.CurrentCalibrationUnitType is not CalibrationUnitType.Unknown;
+		public bool DisplayMeasure => IsMeasure && Measure!.CalibrationRatio > 0 && AnnotationService.CurrentCalibrationUnitType is not UnitType.Unknown;
 		public bool HasMeasureBadges => IsMeasure && Measure != null && Measure.CalibrationRatio > 0 && AnnotationService.CurrentDisplayUnitType is not DisplayUnitType.MeasurementUnits;
 
 		public bool IsAreaMeasure => AnnotationType is AnnotationType.MeasureArea or AnnotationType.MeasureDepth;
@@ -1881,7 +1882,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			var localize = Mvx.IoCProvider.Resolve<IMvxLanguageBinder>();
 			var alertService = Mvx.IoCProvider.Resolve<IAsyncAlert>();
 
-			var result = await alertService.ShowSystem(localize.GetText(nameof(Resources.count_resize_title)), localize.GetText(nameof(Resources.count_resize_message)), localize.GetText(nameof(Resources.yes)), localize.GetText(nameof(Resources.no)));
+			var result = await alertService.ShowSystem(localize.GetText(nameof(Strings.count_resize_title)), localize.GetText(nameof(Strings.count_resize_message)), localize.GetText(nameof(Strings.yes)), localize.GetText(nameof(Strings.no)));
 
 			if (!result)
 			{
@@ -2017,7 +2018,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		}
 
 		public bool IsMainEditor => AnnotationManagerContextId == "Main";
-		public bool ShouldDrawMeasureBadges => DeviceInfo.FormFactor is not FormFactor.Smartphone || IsSelected;
+		public bool ShouldDrawMeasureBadges => DeviceInfo.FormFactor is not FormFactor.Phone || IsSelected;
 
 		public bool IsTextWithNote => AnnotationType is AnnotationType.Text or AnnotationType.ArrowText && !string.IsNullOrEmpty(TextInfo?.Description);
 
