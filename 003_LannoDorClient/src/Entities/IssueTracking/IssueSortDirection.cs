@@ -4,5 +4,5 @@ public enum IssueSortDirection
 {
     ASC,
     DESC,
-    Descending,
+    Descending = DESC,
 }
