@@ -1,5 +1,8 @@
 namespace LannoDor.Client.Entities.IssueTracking;
 
+/// <summary>
+/// The state of an issue. A few states go by two names in the callers.
+/// </summary>
 public enum IssueStatus
 {
     None,
@@ -14,7 +17,6 @@ public enum IssueStatus
     New,
     OnHold,
     Open,
-    PendingValidation,
     Planned,
     Progress,
     Review,
@@ -24,4 +26,5 @@ public enum IssueStatus
     Done,
     Audited,
     open = Open,
+    PendingValidation = InValidation,
 }
