@@ -16,7 +16,7 @@ namespace LannoDor.Core.Helpers
     public static class SyncHelper
     {
         public static async Task SyncUpEntity<T>(
-            IDatabaseConnection db,
+            this IDatabaseConnection db,
             Func<Guid, T[], Task<ServerResult<UpdateResult>>> syncFunction)
             where T : class, IKeyEntity, IProjectRelatedEntity, ISynchronizableEntity, new()
         {

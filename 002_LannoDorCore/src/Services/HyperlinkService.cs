@@ -268,7 +268,7 @@ namespace LannoDor.Core.Services
                         hyperlink.SequenceNumber = document.SheetNumber;
                     }
 
-                    await hyperlinkRepo.Insert(hyperlinks);
+                    await hyperlinkRepo.InsertAll(hyperlinks.ToList());
                     
                     await _mergeService.SyncHyperlinks(document.Id);
 

@@ -223,7 +223,7 @@ namespace LannoDor.Core.Services
                 // The in-memory list is tried first; the database is only consulted for a category
                 // not loaded there.
                 var category = IssueCategories.FirstOrDefault(c => c.Id == categoryId) ??
-                               await _db.GetItemAsync<IssueCategory>(categoryId);
+                               await (await _userDb.GetRepository<IssueCategory>()).Find(categoryId);
 
                 if (category == null)
                 {
