@@ -50,15 +50,17 @@ public static partial class Routes
         var account = new JsonObject
         {
             ["Id"] = user.Id,
-            ["UserServerId"] = user.Id,
             ["Email"] = user.Email,
+            ["EmailConfirmed"] = true,
             ["FirstName"] = user.FirstName,
             ["LastName"] = user.LastName,
-            ["FullName"] = $"{user.FirstName} {user.LastName}".Trim(),
             ["PreferredLanguage"] = user.PreferredLanguage,
+            ["TimezoneId"] = Guid.Empty,
             ["OrganizationId"] = Store.Get(store.Seed.Organization, "Id"),
-            ["StorageUri"] = blobs.StorageUri.ToString(),
+            ["OrganizationName"] = Store.Get(store.Seed.Organization, "Name"),
+            ["StorageUrl"] = blobs.StorageUri.ToString(),
             ["Trial"] = null,
+            ["TrialExpiration"] = null,
             ["DocumentNavigationVisible"] = true,
             ["NewMarkupsArePublic"] = false,
             ["NewLayersArePublic"] = false,
@@ -68,12 +70,18 @@ public static partial class Routes
         {
             foreach (var (key, value) in stored)
             {
-                if (key is "Id" or "Email") continue;
+                if (key is "Id" or "Email" or "RowVersion" or "IsActive" || value is null) continue;
                 account[key] = value?.DeepClone();
             }
         }
         return account;
     }
+
+    internal static JsonObject NoLicensedModules() => new()
+    {
+        ["DailyReport"] = false, ["Workflow"] = false, ["CustomForms"] = false, ["ChatWithPlans"] = false,
+        ["OrganizationDailyReport"] = false, ["OrganizationWorkflow"] = false, ["OrganizationCustomForms"] = false,
+    };
 
     private static void MapAuthentication(WebApplication app)
     {
@@ -85,7 +93,7 @@ public static partial class Routes
         });
 
         // CookiesAuthenticationServiceClient.SignIn: the email and password checked against the seed.
-        app.MapPost("authentication/signin", async (HttpContext context, Users users, Store store, Blobs blobs) =>
+        app.MapPost("auth/sign-in", async (HttpContext context, Users users, Store store, Blobs blobs) =>
         {
             var body = await Body(context.Request);
             var user = users.Check(Store.Get(body, "Email"), Store.Get(body, "Password"));
@@ -97,16 +105,16 @@ public static partial class Routes
             return Json(Account(store, blobs, user));
         });
 
-        app.MapPost("authentication/signout", async (HttpContext context) =>
+        app.MapPost("auth/sign-out", async (HttpContext context) =>
         {
             await context.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             return Results.Ok();
         });
 
         // A reset mail would go out here; the stand-in sends none and only answers.
-        app.MapPost("authentication/forgot-password", () => Results.Ok());
+        app.MapPost("auth/forgotten-password", () => Results.Ok());
 
-        app.MapPost("authentication/change-password", async (HttpContext context, Users users) =>
+        app.MapPost("auth/change-password", async (HttpContext context, Users users) =>
         {
             var user = CurrentUser(context);
             if (user is null) return Results.Unauthorized();
@@ -135,7 +143,11 @@ public static partial class Routes
             var email = Store.Get(body, "Email") ?? "";
             if (users.Find(email) is not null)
             {
-                return Error(409, "An account with this email already exists.");
+                return Results.Json(new JsonObject
+                {
+                    ["message"] = "An account with this email already exists.",
+                    ["fieldErrors"] = new JsonObject { ["50001"] = new JsonArray("An account with this email already exists.") },
+                }, (System.Text.Json.JsonSerializerOptions?)null, statusCode: 400);
             }
             var user = users.Add(new SeedUser
             {
@@ -146,7 +158,7 @@ public static partial class Routes
                 PreferredLanguage = Store.Get(body, "PreferredLanguage") ?? "en",
                 SignIn = "cookies",
             });
-            return Json(Account(store, blobs, user));
+            return Results.Ok();
         });
 
         app.MapPut("account", async (HttpContext context, Store store, Blobs blobs) =>
@@ -181,13 +193,18 @@ public static partial class Routes
             return Results.Ok();
         }).RequireAuthorization();
 
-        // OrganizationServiceClient.GetOrganizations: the seeded organization, with no licensed module and no trial.
+        // OrganizationServiceClient.GetOrganizations: the seeded organization, no trial.
         app.MapGet("organizations", (Store store) =>
         {
             var organization = store.Seed.Organization.DeepClone().AsObject();
-            organization["LicensedModules"] = new JsonObject();
-            organization["Trial"] = null;
+            organization["IsTrial"] = false;
             return Json(new JsonArray(organization));
         }).RequireAuthorization();
+
+        // OrganizationServiceClient.GetPaymentUsed: nothing was ever paid.
+        app.MapGet("organizations/payment", () => Json(0)).RequireAuthorization();
+
+        // OrganizationServiceClient.GetLicensedModules: the stand-in grants no licensed module.
+        app.MapGet("organization/{organizationId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();
     }
 }

@@ -24,6 +24,12 @@ public static partial class Routes
         ["issue-priorities"] = "IssuePriorityDTO",
         ["issue-custom-fields"] = "IssueCustomFieldDTO",
         ["issue-custom-values"] = "IssueCustomValueDTO",
+        ["document-annotations-info"] = "AnnotatedDocumentInfoDTO",
+        ["issue-history"] = "IssueHistoryDTO",
+        ["issue-files"] = "IssueFileDTO",
+        ["issue-tasks"] = "IssueTaskDTO",
+        ["issue-comments"] = "IssueCommentDTO",
+        ["issue-photos"] = "IssuePhotoDTO",
         ["plan/items"] = "PlanItemSyncDTO",
         ["plan/item-resources"] = "PlanItemResourceSyncDTO",
         ["plan/resources"] = "PlanResourceSyncDTO",
@@ -31,14 +37,43 @@ public static partial class Routes
 
     private static bool InProject(JsonObject entity, string projectId) => Store.Matches(entity, "ProjectId", projectId);
 
+    /// <summary>A project with the storage account its documents are in (azurite).</summary>
+    private static JsonObject WithStorage(JsonObject project, Blobs blobs)
+    {
+        project["StorageUrl"] = blobs.StorageUri.ToString();
+        return project;
+    }
+
+    /// <summary>The user's role in a project, as the seed's Roles (email to ProjectRole number) names it; none: not a member.</summary>
+    private static int RoleOf(JsonObject project, SeedUser? user)
+    {
+        var roles = project["Roles"] as JsonObject;
+        var role = roles?.FirstOrDefault(r => string.Equals(r.Key, user?.Email, StringComparison.OrdinalIgnoreCase)).Value;
+        return role is JsonValue v && v.TryGetValue<int>(out var number) ? number : 0;
+    }
+
+    /// <summary>A project as the user sees it: with its storage and the user's role, without the other members' roles.</summary>
+    internal static JsonObject ForUser(JsonObject project, SeedUser? user, Blobs blobs)
+    {
+        project["ProjectRole"] = RoleOf(project, user);
+        project.Remove("Roles");
+        return WithStorage(project, blobs);
+    }
+
+    internal static bool IsMember(JsonObject project, SeedUser? user) => RoleOf(project, user) > 0;
+
     private static void MapProjects(WebApplication app)
     {
         // ProjectServiceClient.GetOrganizationsProjects: every project of the seeded organization.
-        app.MapGet("organizations/projects", (int? page, int? pageSize, Store store) =>
-            Page(store.List("projects"), page ?? 1, pageSize ?? 100)).RequireAuthorization();
+        app.MapGet("projects", (HttpContext context, int? page, int? pageSize, Store store, Blobs blobs) =>
+        {
+            var user = CurrentUser(context);
+            return Page(store.List("projects", p => IsMember(p, user)).Select(p => ForUser(p, user, blobs)), page ?? 1, pageSize ?? 100);
+        }).RequireAuthorization();
 
-        app.MapGet("project/{projectId:guid}", (Guid projectId, Store store) =>
-            store.Find("projects", projectId.ToString()) is { } project ? Json(project) : Results.NotFound()).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}", (HttpContext context, Guid projectId, Store store, Blobs blobs) =>
+            store.Find("projects", projectId.ToString()) is { } project && IsMember(project, CurrentUser(context))
+                ? Json(ForUser(project, CurrentUser(context), blobs)) : Results.NotFound()).RequireAuthorization();
 
         // ProjectServiceClient.GetProjectSyncMetadata: per entity, how many rows changed after the
         // given row version; from no row version on, every entity is synced in full.
@@ -75,19 +110,52 @@ public static partial class Routes
             Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), true)).Token)).RequireAuthorization();
 
         // ProjectServiceClient.GetLicensedModules: the stand-in grants no licensed module.
-        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(new JsonObject())).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();
 
         // ProjectServiceClient.GetUsersForProject: every user of the organization.
-        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store, Users users) =>
-            Json(new JsonArray(store.Seed.Users.Select(u => (JsonNode)new JsonObject
+        app.MapGet("project/{projectId:guid}/users", (Guid projectId, Store store) =>
+        {
+            var project = store.Find("projects", projectId.ToString());
+            if (project is null) return Results.NotFound();
+            return Json(new JsonArray(store.Seed.Users.Where(u => IsMember(project, u)).Select(u => (JsonNode)new JsonObject
             {
-                ["ProjectId"] = projectId,
-                ["UserId"] = u.Id,
+                ["Id"] = u.Id,
+                ["UserProjectRelationId"] = u.Id,
                 ["Email"] = u.Email,
                 ["FirstName"] = u.FirstName,
                 ["LastName"] = u.LastName,
+                ["ProjectRole"] = RoleOf(project, u),
                 ["IsActive"] = true,
-            }).ToArray()))).RequireAuthorization();
+                ["IsInvitePending"] = false,
+            }).ToArray()));
+        }).RequireAuthorization();
+
+        // AnnotationServiceClient: the folder layers, and the layers and annotations on photos,
+        // changed after the given row version (all without one).
+        app.MapGet("project/{projectId:guid}/annotations/folder-layers", (Guid projectId, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            return Json(new JsonObject
+            {
+                ["FolderLayers"] = new JsonArray(store.List("folder-layers", e => InProject(e, projectId.ToString()), after ?? 0, includeDeleted: after is not null)
+                    .Select(e => (JsonNode)e).ToArray()),
+                ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
+                ["RequestDate"] = DateTimeOffset.UtcNow,
+            });
+        }).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/annotations/photos", (Guid projectId, string? rowVersion, Store store) =>
+        {
+            var after = Store.ParseRowVersion(rowVersion);
+            JsonArray Of(string collection) => new(store.List(collection, e => InProject(e, projectId.ToString()), after ?? 0, includeDeleted: after is not null)
+                .Select(e => (JsonNode)e).ToArray());
+            return Json(new JsonObject
+            {
+                ["Layers"] = Of("photo-layers"),
+                ["Annotations"] = Of("photo-annotations"),
+                ["RowVersion"] = Store.RowVersionToBase64(store.CurrentRowVersion),
+                ["RequestDate"] = DateTimeOffset.UtcNow,
+            });
+        }).RequireAuthorization();
 
         // Project entities that clients create, read, change and delete; kept, and sent back in
         // later syncs with a new row version.

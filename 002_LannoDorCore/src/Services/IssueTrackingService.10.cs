@@ -10,9 +10,7 @@ using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
-using LannoDor.Core.Resources;
 using LannoDor.Core.ViewModels.IssueTracking;
-using LannoDor.Core.ViewModels.IssueTracking.Filters;
 using LannoDor.Logging;
 using LannoDor.Database;
 using Diacritics.Extensions;
@@ -230,7 +228,7 @@ namespace LannoDor.Core.Services
                 {
                     // Other views are told about the change only when it went through, either
                     // online or by queue.
-                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue), false);
+                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue));
                     return true;
                 }
             }
@@ -264,7 +262,7 @@ namespace LannoDor.Core.Services
 
                 if (newIssue is not null)
                 {
-                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue), false);
+                    _messenger.Publish(new IssueUpdatedMessage(this, newIssue));
                     return true;
                 }
             }

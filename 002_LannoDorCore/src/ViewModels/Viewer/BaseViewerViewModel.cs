@@ -337,7 +337,7 @@ namespace LannoDor.Core.ViewModels.Viewer
 
         public async Task LoadLineStyleFeature(IFeatureService featureService)
         {
-            IsLineStyleButtonVisible = await featureService.IsFeatureEnabled(FeatureFlags.MobileSettingsArrowLineStyle);
+            IsLineStyleButtonVisible = await featureService.IsFeatureEnabled(FeatureFlags.MarkupLineStyles);
         }
 
         public void SetSelectedLineStyle(LineStyle lineStyle)
@@ -463,7 +463,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// Resets every tool except the given one. Passing AnnotationType.None resets all of them,
         /// closes the shape picker and hides the bottom buttons.
         /// </summary>
-        public virtual void UnselectAllAnnotationToolsExcept(AnnotationType except)
+        public virtual void UnselectAllAnnotationToolsExcept(AnnotationType except = AnnotationType.None)
         {
             if (except != AnnotationType.Cloud) (UnselectAnnotation as ICommand)?.Execute(AnnotationType.Cloud);
             if (except != AnnotationType.DistancePolyline) (UnselectAnnotation as ICommand)?.Execute(AnnotationType.DistancePolyline);
@@ -610,12 +610,11 @@ namespace LannoDor.Core.ViewModels.Viewer
                     {
                         annotation.SetState(AnnotationState.Unselected, true);
 
-                        // Only DocumentViewerViewModel saves through the service, and it does so
-                        // without committing. The save runs fire-and-forget, so the handler never
-                        // waits for it.
+                        // Only DocumentViewerViewModel saves through the service. The save runs
+                        // fire-and-forget, so the handler never waits for it.
                         if (this is DocumentViewerViewModel)
                         {
-                            _annotationService.AddOrUpdate(annotation.ToAnnotation(), commit: false).FireAndForget();
+                            _annotationService.AddOrUpdate(annotation.ToAnnotation()).FireAndForget();
                         }
                     }
                 }
@@ -672,8 +671,8 @@ namespace LannoDor.Core.ViewModels.Viewer
                     if (this is DocumentViewerViewModel)
                     {
                         // Removing points or annotations can change measure groupings, so the
-                        // groups are recomputed without committing.
-                        _annotationService.UpdateMeasureGroups(commit: false);
+                        // groups are recomputed.
+                        _annotationService.UpdateMeasureGroups();
                     }
                     RaiseColorSelectionCanExecuteChanged();
                 }
@@ -697,7 +696,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         {
             if (this is DocumentViewerViewModel)
             {
-                _annotationService.RemoveAnnotation(annotation, commit: false);
+                _annotationService.RemoveAnnotation(annotation);
             }
             else
             {

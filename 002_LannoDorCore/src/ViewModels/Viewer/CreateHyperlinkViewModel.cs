@@ -13,6 +13,7 @@ using System.Reactive.Disposables;
 using System.Windows.Input;
 using Document = LannoDor.Client.Entities.Document;
 using Folder = LannoDor.Client.Entities.Folder;
+using Project = LannoDor.Client.Entities.Project;
 using HyperlinkInfoType = LannoDor.Client.Entities.Annotations.HyperlinkInfoType;
 
 namespace LannoDor.Core.ViewModels.Viewer
@@ -304,7 +305,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             }
             else
             {
-                this.ShowInPopoverViewModel<CreateHyperlinkViewModel>(StaticContext, [CurrentDocument!.Serialize(), item.GetId(), AnnotationId.ToString()]);
+                this.ShowInPopoverViewModel<CreateHyperlinkViewModel>(StaticContext, new { document = CurrentDocument!.Serialize(), folderId = item.GetId(), annotationId = AnnotationId.ToString() });
             }
         }));
 

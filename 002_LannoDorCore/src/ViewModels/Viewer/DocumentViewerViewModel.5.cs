@@ -39,7 +39,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     /// superseded load stops before it touches later view state. When a newer revision exists, the
     /// load hands off to that revision and returns early.
     /// </summary>
-    public override async Task InnerLoadDocument(Document document, int page, CancellationToken token, bool isFirstLaunch = false, bool resetImageUrl = true, bool shouldResetZoomScale = true, bool skipUpdateSurroundings = false)
+    public async Task InnerLoadDocument(Document document, int page, CancellationToken token, bool isFirstLaunch = false, bool resetImageUrl = true, bool shouldResetZoomScale = true, bool skipUpdateSurroundings = false)
     {
         token.ThrowIfCancellationRequested();
 
@@ -74,7 +74,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
             // or earlier.
             _project = await _projectService.GetSimpleProject(document.ProjectId); // we need this for loading users, we use simple here to avoid any unnecessary requests
             CanShowRevisions = _project.ProjectRole.CanSeeAllRevisions();
-            var users = await _projectService.GetUsers(_project.Id, retrieveOnlySmartLinksEnabled: false, mergeWithFromDbLocalProjectUsers: true, existingDocumentHasAllTilesDownloaded: downloadedItem?.AllDocumentsAreDownloaded ?? false);
+            var users = await _projectService.GetUsers(_project.Id, false, true, downloadedItem?.AllDocumentsAreDownloaded ?? false);
             UsersInProject = users.ToList();
             await RaisePropertyChanged(nameof(CanEditSmartLinks));
         }
@@ -124,7 +124,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
                 if (latestRevisionDocument != null)
                 {
-                    Logger.Log(LogLevel.Warning, $"Reloading Document {document.Name} to newest revision; Requested : {document.RevisionName}; Displaying {latestRevisionDocument.RevisionName}");
+                    Logger.Log(LogLevel.Warn, $"Reloading Document {document.Name} to newest revision; Requested : {document.RevisionName}; Displaying {latestRevisionDocument.RevisionName}");
 
                     // Reloads through LoadDocument for the latest revision and returns, so nothing
                     // below runs for the outdated document.
@@ -211,20 +211,20 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     {
         // Dialogs are shown on the main thread because these methods can be invoked from non-UI
         // callbacks.
-        ClickHandlerProvider.DoOnMainThread(() =>
+        Dispatcher.ExecuteOnMainThreadAsync(() =>
         {
-            // The annotation id is passed as a string key and the current document id as the
-            // value. DocumentItemViewModel must already be loaded.
-            ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new IdentifierAndValueNavModel<string, Guid>(annotationId.ToString(), DocumentItemViewModel.Document.Id));
-        });
+            // The annotation id and the current document id go under the keys the category picker
+            // reads. DocumentItemViewModel must already be loaded.
+            ShowModalViewModel<IssueSelectCategoryViewModel>(true, null, new { annotationId = annotationId.ToString(), documentId = DocumentItemViewModel.Document.Id });
+        }).FireAndForget();
     }
 
     public void OpenSmartLinkMenu(WorkflowPinLinkNavModel navModel)
     {
-        ClickHandlerProvider.DoOnMainThread(() =>
+        Dispatcher.ExecuteOnMainThreadAsync(() =>
         {
             ShowModalViewModel<WorkflowPinLinkViewModel>(true, null, navModel);
-        });
+        }).FireAndForget();
     }
 
     #endregion

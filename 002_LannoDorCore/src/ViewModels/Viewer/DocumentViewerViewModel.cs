@@ -86,9 +86,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// </summary>
         public IMvxCommand ToggleCompareSelection => _toggleCompareSelection ??= new MvxAsyncCommand(async () =>
         {
-            var resultPage = await CreateDocumentSelectionViewModel();
-
-            CompareWith(resultPage.Item1, resultPage.Item2);
+            await CompareFiles();
         }, () => IsAnnotationToolsEnabled, true);
 
         /// <summary>
@@ -333,7 +331,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 .Merge();
             this.Observe(measureSelectionChanged, _ => OnMeasureAnnotationSelected());
 
-            var lineStyleEnabled = ObserveFlag(featureService, FeatureFlags.LineStyles);
+            var lineStyleEnabled = ObserveFlag(featureService, FeatureFlags.MarkupLineStyles);
             this.Observe(lineStyleEnabled, enabled => IsLineStyleButtonVisible = enabled);
             // Switch keeps only the newest inner stream. When the flag turns off, the
             // selected-line-style stream is dropped for Observable.Empty, so CurrentLineStyle
