@@ -13,8 +13,6 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Entities.SheetText;
 using LannoDor.Client.Entities.Sync;
 using LannoDor.Client.Interfaces;
-using LannoDor.Client.Paging;
-using LannoDor.Client.Search;
 using LannoDor.Core.Entities;
 using LannoDor.Core.Enums;
 using LannoDor.Core.Extensions;
@@ -29,7 +27,6 @@ using LannoDor.Database;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
 using LannoDor.Settings;
-using IHasId = LannoDor.Client.Entities.IHasId;
 using Version = LannoDor.Client.Entities.Version;
 
 namespace LannoDor.Core.Services;
