@@ -129,8 +129,8 @@ namespace LannoDor.Core.Services
                 var persistentFiles = Directory.GetFiles(offlinePersistentPath);
                 if (persistentFiles.Any())
                 {
-                    using var progressToken = _loadingOverlay.Show(withDimmer: false, isIndeterminate: true,
-                        message: Localize("moving_offline_data_to_externe_storage"));
+                    using var progressToken = _loadingOverlay.Show(showStatusBar: true, showOverlay: false,
+                        text: Localize("moving_offline_data_to_externe_storage"));
                     await Task.Run(() =>
                     {
                         // The total size is summed as ulong. A file that has vanished since the

@@ -198,7 +198,7 @@ namespace LannoDor.Core.Services
 
         private void StartBusyIndicator()
         {
-            _busyIndicatorSubscription.Disposable = _loadingOverlay.Show(true);
+            _busyIndicatorSubscription.Disposable = _loadingOverlay.Show(true, false);
         }
 
         private void StopBusyIndicator()

@@ -29,7 +29,7 @@ public partial class ProjectBrowseService
 
         // The screen is only dimmed when no project data exists locally yet; with cached data the
         // overlay shows without dimming.
-        using (Mvx.IoCProvider!.Resolve<ILoadingOverlay>().Show(windowDim: !projectAlreadyLoaded, message: Localize("progress_loading_project_initial")))
+        using (Mvx.IoCProvider!.Resolve<ILoadingOverlay>().Show(showStatusBar: false, showOverlay: !projectAlreadyLoaded, text: Localize("progress_loading_project_initial")))
         {
             token.ThrowIfCancellationRequested();
 

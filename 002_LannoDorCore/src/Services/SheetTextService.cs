@@ -434,7 +434,7 @@ namespace LannoDor.Core.Services
             await _mainDispatcher.ExecuteOnMainThreadAsync(async () =>
             {
                 var loadingOverlay = Mvx.IoCProvider!.Resolve<ILoadingOverlay>();
-                using (loadingOverlay.Show(cancellable: false, disableBackgroundInteraction: true, text: _languageBinder.GetText("loading_please_wait")))
+                using (loadingOverlay.Show(showStatusBar: false, showOverlay: true, text: _languageBinder.GetText("loading_please_wait")))
                 {
                     // With allRevisions set to true, text for every revision is removed and the
                     // documents are marked unsaved.
