@@ -24,7 +24,7 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModelsContext;
 using LannoDor.Database.Entities;
 using User = LannoDor.Database.Entities.User;
-using LannoDor.Client.Entities;
+using ProjectRole = LannoDor.Client.Entities.ProjectRole;
 
 namespace LannoDor.Core.ViewModels.DailyReports.Entities
 {
