@@ -4,7 +4,6 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Settings;
-using Document = LannoDor.Client.Entities.DailyReport.Document;
 using User = LannoDor.Client.Entities.DailyReport.User;
 
 namespace LannoDor.Core.Extensions

@@ -1,5 +1,4 @@
 using MvvmCross.Navigation;
-using LannoDor.Client.DataContracts.Request;
 using LannoDor.Core.ViewModels.Preferences;
 using LannoDor.Client.Entities;
 

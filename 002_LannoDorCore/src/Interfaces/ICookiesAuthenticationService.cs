@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Requests;
 
 namespace LannoDor.Core.Interfaces
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.CustomForms;
-using LannoDor.Client.Requests;
 using LannoDor.Core.Models;
 
 namespace LannoDor.Core.Interfaces;

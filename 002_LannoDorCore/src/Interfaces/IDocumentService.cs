@@ -7,7 +7,6 @@ using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities.SheetText;
-using LannoDor.Client.Requests.SyncObjects;
 using LannoDor.Core.Models;
 using LannoDor.Core.Models.Search;
 using LannoDor.Core.Services.Entities;
@@ -19,7 +18,6 @@ using Document = LannoDor.Client.Entities.Document;
 using Folder = LannoDor.Client.Entities.Folder;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using LannoDor.Client.Entities.TakeOffs;
 
 namespace LannoDor.Core.Interfaces
 {

@@ -3,7 +3,6 @@ using System.Reactive.Subjects;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Images;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Client.Extensions;
 using LannoDor.Client.Interfaces;

@@ -1,12 +1,6 @@
 using Diacritics.Extensions;
-using LannoDor.Client.DTOs;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Annotations.Models;
-using LannoDor.Client.Entities.Layers.Models;
-using LannoDor.Client.Entities.Projects.Models;
-using LannoDor.Client.Enums;
-using LannoDor.Client.Repositories;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Database;

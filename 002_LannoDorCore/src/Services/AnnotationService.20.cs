@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Events;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Annotations;

@@ -1,10 +1,7 @@
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Enums;
 using LannoDor.Client.Helpers;
-using LannoDor.Client.Parameters;
-using LannoDor.Client.Services;
 using LannoDor.Core.Comparers;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;

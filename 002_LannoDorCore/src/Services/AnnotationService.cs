@@ -13,15 +13,11 @@ namespace LannoDor.Core.Services
 
     using Client.Entities;
     using Client.Entities.Annotations;
-    using Client.Entities.MC4;
-    using Client.Entities.Settings;
     using Client.Entities.SmartPath;
-    using Client.Entities.ViewerScreen;
     using Client.Exceptions;
     using Client.Extensions;
     using Client.Helpers;
     using Client.Interfaces;
-    using Client.Strings;
 
     using Database;
 

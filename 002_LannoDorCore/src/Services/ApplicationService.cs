@@ -3,7 +3,6 @@ using MvvmCross.Base;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using LannoDor.Client;
-using LannoDor.Client.Entities.OidcClient;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;

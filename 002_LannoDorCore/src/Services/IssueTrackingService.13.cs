@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using MvvmCross.ViewModels;
 using LannoDor.Client;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Models.ApiModels;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages.Issues;

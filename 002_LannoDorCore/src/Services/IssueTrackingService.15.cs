@@ -4,7 +4,6 @@ using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Entities.Network;
 using LannoDor.Database;
 using LannoDor.Converters;
 using LannoDor.Core.Extensions;

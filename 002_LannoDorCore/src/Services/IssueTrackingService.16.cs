@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MvvmCross.Navigation;
-using LannoDor.Client.Api;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;

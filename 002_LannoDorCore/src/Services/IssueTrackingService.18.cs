@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Enumerations;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.IssueTracking;

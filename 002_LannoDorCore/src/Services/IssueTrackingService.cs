@@ -16,7 +16,6 @@ using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
-using IException = LannoDor.Client.Exceptions.IException;
 using MvvmCross.ViewModels;
 using LannoDor.Database;
 using LannoDor.Database.Entities;

@@ -18,7 +18,6 @@ using LannoDor.Database;
 using LannoDor.Logging;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
-using LannoDor.Client.Entities.DocumentTemplates;
 using LannoDor.Core.DownloadCacheEx;
 
 namespace LannoDor.Core.Services;

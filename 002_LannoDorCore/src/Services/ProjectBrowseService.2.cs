@@ -19,7 +19,6 @@ using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Logging;
 using LannoDor.Settings;
 using static System.Reactive.Linq.Observable;
-using ObservableExtensions = System.Reactive.ObservableExtensions;
 
 namespace LannoDor.Core.Services
 {

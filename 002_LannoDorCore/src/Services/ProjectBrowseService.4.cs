@@ -7,7 +7,6 @@ using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Queries.Projects;
 using LannoDor.Core.Entities;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;

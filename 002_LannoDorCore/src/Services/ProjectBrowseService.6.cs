@@ -7,7 +7,6 @@ using System.Reactive.Threading.Tasks;
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Interfaces;
-using LannoDor.Client.Services.Document;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;

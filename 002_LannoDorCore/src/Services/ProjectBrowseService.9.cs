@@ -1,10 +1,6 @@
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using Newtonsoft.Json.Linq;
-using LannoDor.Client.Models.Downloadables;
-using LannoDor.Client.Models.Entities;
-using LannoDor.Client.Models.HttpResponses;
-using LannoDor.Client.Services.Interfaces;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
@@ -18,9 +14,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Point = System.Drawing.Point;
 using LannoDor.Core.ViewModels;
-using LannoDor.Client.Models.Collections;
-using CoachMarkItemViewModel = LannoDor.UiComponents.CoachMarks.ViewModels.CoachMarkItemViewModel;
-using ICoachMarkMenuAnchorView = LannoDor.UiComponents.CoachMarks.Interfaces.ICoachMarkMenuAnchorView;
 
 namespace LannoDor.Core.Services;
 

@@ -3,8 +3,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
-using LannoDor.Client.Models.Downloadables;
-using LannoDor.Client.Services.Interfaces;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services.Entities;

@@ -1,5 +1,4 @@
 using LannoDor.Client.Entities.Annotations;
-using LannoDor.Client.Entities.Users;
 using LannoDor.Client.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Models;

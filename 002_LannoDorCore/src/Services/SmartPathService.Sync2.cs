@@ -1,9 +1,7 @@
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.SmartPath;
 using LannoDor.Client.Entities.SmartPath.Sync;
-using LannoDor.Client.Entities.LannoDor2.Sync;
 using LannoDor.Client.Entities.Sync;
-using LannoDor.Client.Entities.Sync.Sync.LannoDor;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;

@@ -3,7 +3,6 @@ using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.SmartPath;
 using LannoDor.Client.Entities.Sync;
 using LannoDor.Client.Interfaces;
-using LannoDor.Client.Interfaces.SmartPath;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Helpers.Geometries;

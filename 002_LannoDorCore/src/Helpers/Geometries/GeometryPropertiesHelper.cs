@@ -4,7 +4,6 @@ using LannoDor.Client.Entities.SmartPath;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LannoDor.Client.Entities.Projects;
 
 namespace LannoDor.Core.Helpers.Geometries;
 
