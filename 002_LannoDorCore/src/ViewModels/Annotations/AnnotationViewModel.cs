@@ -748,7 +748,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 					return true;
 				}
 
-				if (AnnotationService.Mode == EditionMode.Annotate && !AnnotationService.IsCountMode && !AnnotationService.IsMeasureMode)
+				if (AnnotationService.Mode == EditionMode.Edition && !AnnotationService.IsCountMode && !AnnotationService.IsMeasureMode)
 				{
 					return true;
 				}
@@ -761,12 +761,12 @@ namespace LannoDor.Core.ViewModels.Annotations
 					return true;
 				}
 
-				if (AnnotationService.Mode == EditionMode.Annotate && AnnotationService.IsCountMode && IsCount)
+				if (AnnotationService.Mode == EditionMode.Edition && AnnotationService.IsCountMode && IsCount)
 				{
 					return true;
 				}
 
-				if (AnnotationService.Mode == EditionMode.Annotate && AnnotationService.IsMeasureMode && IsMeasure)
+				if (AnnotationService.Mode == EditionMode.Edition && AnnotationService.IsMeasureMode && IsMeasure)
 				{
 					return true;
 				}
@@ -1886,7 +1886,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 
 			if (!result)
 			{
-				AnnotationService.UnselectAnnotations(this);
+				AnnotationService.UnselectAnnotations(new[] { this });
 				return;
 			}
 

@@ -86,8 +86,8 @@ public abstract class BaseTextAccessoryViewModel : BaseViewModel, ITextAccessory
 
         // Unselect and save are started without waiting; closing goes on even if saving fails
         // later.
-        _ = _annotationService.UnselectAnnotations(Annotation!);
-        _ = _annotationService
+        _annotationService.UnselectAnnotations(new[] { Annotation! });
+        _annotationService
             .AddOrUpdate(Annotation!.ToAnnotation())
             .FireAndForget();
 
@@ -95,7 +95,7 @@ public abstract class BaseTextAccessoryViewModel : BaseViewModel, ITextAccessory
         // to close with it.
         var annotationid = _annotationService.CurrentAnnotationInAccessory!.Id;
         _annotationService.CurrentAnnotationInAccessory = null;
-        _ = _messenger.Unsubscribe<CloseAllPopups>(_token!);
+        _messenger.Unsubscribe<CloseAllPopups>(_token!);
 
         Close(annotationid.ToString());
     }

@@ -309,7 +309,7 @@ public class CalibrationAndRatioViewModel : BaseViewModel
 
             if (_annotationService.CalibrationMeasure != null)
             {
-                _ = _annotationService.AddOrUpdate(
+                _annotationService.AddOrUpdate(
                         _annotationService.CalibrationMeasure.ToAnnotation())
                     .FireAndForget();
             }

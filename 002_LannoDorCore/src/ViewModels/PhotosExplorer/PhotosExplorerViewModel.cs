@@ -203,7 +203,7 @@ public class PhotosExplorerViewModel : BasePhotoViewModel
 		// name is still read so the user can switch to the folder later.
 		if (_documentId.HasValue)
 		{
-			_documentName = parameter.Get<string>("documentName");
+			_documentName = parameter.Get("documentName");
 			_listSource = BrowseListSource.Document;
 		}
 		else if (_folderId.HasValue)
@@ -216,7 +216,7 @@ public class PhotosExplorerViewModel : BasePhotoViewModel
 		}
 		if (_folderId.HasValue)
 		{
-			_folderName = parameter.Get<string>("folderName");
+			_folderName = parameter.Get("folderName");
 		}
 	}
 

@@ -196,7 +196,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     /// </summary>
     private void OnAnnotationSelectionChanged(AnnotationViewModel[] selection)
     {
-        if (_annotationService.Mode != EditionMode.None)
+        if (_annotationService.Mode != EditionMode.Edition)
         {
             return;
         }

@@ -127,7 +127,7 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
         try
         {
             await _smarlinkSyncService.DeleteSmartlink(hyperlinkViewModel.Hyperlink.Id);
-            _messenger.Publish(new SmartLinkDeleted(this, hyperlinkViewModel.Hyperlink, isCurrentDocument: true));
+            _messenger.Publish(new SmartLinkDeleted(this, hyperlinkViewModel.Hyperlink));
         }
         catch (Exception)
         {
@@ -351,7 +351,7 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
 
         // Setting the mode before the layer panel opens and before the annotation list is rebuilt
         // means both see the new mode.
-        _annotationService.Mode = publicLayersOnly ? EditionMode.PublicLayersOnlyMode : EditionMode.LayerManagementMode;
+        _annotationService.Mode = publicLayersOnly ? EditionMode.ChangingAnnotationPublicLayer : EditionMode.ChangingAnnotationLayer;
         if (_shouldCloseManageLayers)
         {
             ToggleManageLayers.ExecuteIfPossible(originalView);

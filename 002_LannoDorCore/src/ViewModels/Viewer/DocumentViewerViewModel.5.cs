@@ -81,8 +81,8 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
         // Session and agent checks are not awaited, so their failures and delays never hold up
         // page display.
-        _ = _sessionService.CreateSession(document.Id, _project.Id, ElementType.Document).FireAndForget();
-        _ = CheckStackAgentAvailability(_project.Id, _project.OrganizationId.GetValueOrDefault()).FireAndForget();
+        _sessionService.CreateSession(document.Id, _project.Id, ElementType.Document).FireAndForget();
+        CheckStackAgentAvailability(_project.Id, _project.OrganizationId.GetValueOrDefault()).FireAndForget();
 
         if (!skipUpdateSurroundings)
             await UpdateSurroundingDocumentsIfNeeded(document);
@@ -91,7 +91,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
         // Layers start before the revision check below. If the load then swaps to a newer
         // revision, this layer work still runs for the document it was given.
-        _ = InitLayers(document, page, isFirstLaunch, downloadedItem?.AllDocumentsAreDownloaded ?? false, token).FireAndForget();
+        InitLayers(document, page, isFirstLaunch, downloadedItem?.AllDocumentsAreDownloaded ?? false, token).FireAndForget();
 
         if (_connectivityService.IsConnected && document.IsCurrentRevision)
         {
@@ -189,12 +189,12 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
         token.ThrowIfCancellationRequested();
 
-        _ = LoadTiles(token).FireAndForget();
+        LoadTiles(token).FireAndForget();
 
         // The search query is refreshed only when the document itself changed, not on page changes
         // within it.
         if (isNewDocument)
-            _ = UpdateSearchQuery().FireAndForget();
+            UpdateSearchQuery().FireAndForget();
 
         token.ThrowIfCancellationRequested();
 
@@ -204,7 +204,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
         token.ThrowIfCancellationRequested();
 
-        _ = PreFetchThumbnails().FireAndForget();
+        PreFetchThumbnails().FireAndForget();
     }
 
     public void OpenCustomMarkupMenu(Guid annotationId)

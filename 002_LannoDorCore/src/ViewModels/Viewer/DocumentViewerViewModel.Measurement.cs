@@ -104,7 +104,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 {
                     LineMeasureState = !LineMeasureState;
                     UnselectAllAnnotationToolsExcept(LineMeasureState ? AnnotationType.LineMeasure : AnnotationType.None);
-                    _annotationService.AddAnnotation(AnnotationType.LineMeasure, LineMeasureState ? AnnotationToolState.On : AnnotationToolState.Unselected, true);
+                    _annotationService.AddAnnotation(AnnotationType.LineMeasure, LineMeasureState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
                 },
                 () => _annotationService.CurrentCalibrationRatio > 0 && _annotationService.Mode == EditionMode.Edition);
         }
@@ -116,7 +116,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 {
                     AreaMeasureState = !AreaMeasureState;
                     UnselectAllAnnotationToolsExcept(AreaMeasureState ? AnnotationType.AreaMeasure : AnnotationType.None);
-                    _annotationService.AddAnnotation(AnnotationType.AreaMeasure, AreaMeasureState ? AnnotationToolState.On : AnnotationToolState.Unselected, true);
+                    _annotationService.AddAnnotation(AnnotationType.AreaMeasure, AreaMeasureState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
                 },
                 () => _annotationService.CurrentCalibrationRatio > 0 && _annotationService.Mode == EditionMode.Edition);
         }

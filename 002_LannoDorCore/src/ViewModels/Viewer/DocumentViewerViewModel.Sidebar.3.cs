@@ -124,13 +124,13 @@ public partial class DocumentViewerViewModel
         }
         else if (_project != null && DocumentItemViewModel?.Document != null)
         {
-            // The popover task is discarded on purpose. This method instead waits for the
-            // selection result through the folder navigation service.
-            _ = ShowPopoverViewModel<CompareSelectionViewModel>(null!, new
+            // This method does not wait for the popover; it waits for the selection result
+            // through the folder navigation service.
+            ShowPopoverViewModel<CompareSelectionViewModel>(null!, new
                 {
-                    IsCompare = true,
-                    Document = DocumentItemViewModel.Document.Serialize(),
-                    CanSeeAllRevisions = _project.ProjectRole.CanSeeAllRevisions()
+                    isEntryPoint = true,
+                    document = DocumentItemViewModel.Document.Serialize(),
+                    canSeeToggle = _project.ProjectRole.CanSeeAllRevisions()
                 },
                 "CompareSelectionViewModel",
                 false);

@@ -366,7 +366,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 // The photo tool is excluded even when it is toggled off, so other tools are
                 // unselected either way.
                 UnselectAllAnnotationToolsExcept(AnnotationType.Photo);
-                _annotationService.AddAnnotation(AnnotationType.Photo, PhotoState ? AnnotationToolState.On : AnnotationToolState.Unselected, true);
+                _annotationService.AddAnnotation(AnnotationType.Photo, PhotoState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
             }, () => CanToggleCommand());
         }
 
@@ -377,7 +377,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 _analyticsService.TrackEvent("annotation_issue_tool_clicked");
                 IssueState = !IssueState;
                 UnselectAllAnnotationToolsExcept(AnnotationType.Issue);
-                _annotationService.AddAnnotation(AnnotationType.Issue, IssueState ? AnnotationToolState.On : AnnotationToolState.Unselected, true);
+                _annotationService.AddAnnotation(AnnotationType.Issue, IssueState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
             }, () => CanToggleCommand());
         }
 

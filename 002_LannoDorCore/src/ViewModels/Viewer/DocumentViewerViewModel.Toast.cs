@@ -1,4 +1,5 @@
 using MvvmCross.Commands;
+using LannoDor.Core.Extensions;
 using LannoDor.Core.Services;
 
 namespace LannoDor.Core.ViewModels.Viewer;

@@ -227,7 +227,7 @@ public partial class DocumentViewerViewModel
     /// Whether the annotation service is in an edition mode other than the
     /// default one or multiple selection.
     /// </summary>
-    private bool IsChangingLayerOrGroup => _annotationService.Mode != EditionMode.Default && _annotationService.Mode != EditionMode.MultipleSelection;
+    private bool IsChangingLayerOrGroup => _annotationService.Mode != EditionMode.Edition && _annotationService.Mode != EditionMode.MultipleSelection;
 
     /// <summary>
     /// Whether another annotation view has been opened on top of the document viewer.

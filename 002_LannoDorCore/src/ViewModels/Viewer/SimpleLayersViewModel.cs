@@ -32,7 +32,7 @@ public class SimpleLayersViewModel : BaseViewerViewModel
     private IMvxCommand _toggleHighlighter;
     private IMvxCommand _toggleText;
     private IMvxCommand _toggleArrowWithText;
-    public LineStyle SelectedLineStyle { get; set; } = LineStyle.Straight;
+    public LineStyle SelectedLineStyle { get; set; } = LineStyle.Solid;
     public List<AnnotationViewModel> AnnotationViewModels = new List<AnnotationViewModel>();
     private Point _firstShapePoint;
     private Point _lastMovedPoint;

@@ -251,7 +251,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 				_modalFolderNavigationService.UpdateSelectedDocument(null);
 				_modalFolderNavigationService.UpdateSelectedPage(1);
 				
-				_modalFolderNavigationService.NavigationComplete();
+				_modalFolderNavigationService.NavigationComplete(false);
 				
 				_modalFolderNavigationService.GetAndObserveNavigationEnded()
 					.Subscribe((ended) => {

@@ -19,9 +19,9 @@ public class SelectLineStyleViewModel : BaseViewModel, IHasCallingViewModel<Base
 
     public LineStyle[] LineStyles { get; } =
     [
-            LineStyle.Regular,
+            LineStyle.Solid,
             LineStyle.Dotted,
-            LineStyle.DashDot
+            LineStyle.Dashed
     ];
 
     public BaseViewerViewModel? CallingViewModel
@@ -36,9 +36,9 @@ public class SelectLineStyleViewModel : BaseViewModel, IHasCallingViewModel<Base
         }
     }
     /// <summary>
-    /// Falls back to Regular until a caller is attached.
+    /// Falls back to Solid until a caller is attached.
     /// </summary>
-    public LineStyle SelectedLineStyle => CallingViewModel?.CurrentLineStyle ?? LineStyle.Regular;
+    public LineStyle SelectedLineStyle => CallingViewModel?.CurrentLineStyle ?? LineStyle.Solid;
 
     public ICommand LineStyleSelected => _lineStyleSelected ??= new MvxCommand<LineStyle>(lineStyle =>
     {
