@@ -135,7 +135,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             // always come first, ordered by name.
             var documentItems = (await documents.SelectAsync(async d => addPathToDocumentInfo
                 ? await DocumentItemViewModel.CreateDocumentItemViewModelWithPath(d)
-                : DocumentItemViewModel.Create(d))).SortByPatternsAndName(d => d.Document.Name, _project!.DocumentOrderPatterns!);
+                : DocumentItemViewModel.Create(d, StorageInfo.Empty))).SortByPatternsAndName(d => d.Document.Name, _project!.DocumentOrderPatterns!);
 
             return folders.Select(f => FolderItemViewModel.Create(f))
                 .OrderBy(f => f.Folder.Name.AsSortableBusinessName())
