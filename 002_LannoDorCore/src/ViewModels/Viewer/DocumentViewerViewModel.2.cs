@@ -583,7 +583,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         if (Document == null && _lastSearchContext == null)
         {
             Logger.Log(LogLevel.Info, $"Document access denied - DocumentId: {documentId}, Document is null: {Document == null}, LastSearchContext is null: {_lastSearchContext == null}");
-            Logger.Log(LogLevel.Info, $"Document access denied - Current context - ProjectId: {_project?.Id}, ProjectName: {_project?.Name}, AccountId: {_project?.Account?.Id}");
+            Logger.Log(LogLevel.Info, $"Document access denied - Current context - ProjectId: {_project?.Id}, ProjectName: {_project?.Name}, AccountId: {CurrentAccount?.Id}");
             Logger.Log(LogLevel.Info, $"Document access denied - Connectivity status: IsConnected: {_connectivityService?.IsConnected}");
 
             // The reload starts before the alert so it runs while the user reads the message. If

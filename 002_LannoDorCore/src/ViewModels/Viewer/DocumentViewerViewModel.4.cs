@@ -277,11 +277,11 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
         _smartlinkCreatorAnnotation.ResizeFromBottomRight(new LannoDor.Client.Entities.Annotations.Size(annotationWidth, annotationWidth));
 
         _annotationManager.Add([_smartlinkCreatorAnnotation],
-            _smartlinkCreatorAnnotation.LayerId);
+            _smartlinkCreatorAnnotation.LayerId, true);
 
         // All other annotations are hidden while the smart link area is being placed.
         annotationFilterHideAnnotation.Selected = true;
-        _annotationService.SetAnnotationDocumentFilters();
+        _annotationService.SetAnnotationDocumentFilters(false, isTemporary: true);
 
         // Going to Unselected and then Selected forces a state change, so the selection is applied
         // even if the annotation already counted as selected.
@@ -325,7 +325,8 @@ public partial class DocumentViewerViewModel: BaseViewerViewModel, IPreventClose
 
         var annotationFilterHideAnnotation = _annotationService.AnnotationFilters.FirstOrDefault(f => f.FilterType == DocumentAnnotationFilter.HideAllAnnotations)!;
         annotationFilterHideAnnotation.Selected = _createSmartlinkHidAnnotations;
-        _annotationService.SetAnnotationDocumentFilters();
+        // Clearing hide-all again refreshes every layer.
+        _annotationService.SetAnnotationDocumentFilters(!_createSmartlinkHidAnnotations, isTemporary: true);
 
         InCreateSmartLinkMode = false;
     }

@@ -380,7 +380,7 @@ public class SimpleLayersViewModel : BaseViewerViewModel
             
             // The annotation is added to the manager only after its first handles or stroke point
             // exist, so the first draw already has geometry.
-            AnnotationManager.Add([SelectedAnnotation]);
+            AnnotationManager.Add([SelectedAnnotation], Guid.Empty, true);
             AnnotationManager.Draw(SelectedAnnotation.Id, SelectedAnnotation.AnnotationManagerContextId);
             result.ModifiedAnnotations = [SelectedAnnotation];
             result.GiveBackTouchToView = true;
@@ -569,7 +569,7 @@ public class SimpleLayersViewModel : BaseViewerViewModel
         // Guid.Empty is passed to the constructor here; the copy's Id is then used for drawing.
         var newAnnotation = new AnnotationViewModel(CopiedAnnotation, document, Guid.Empty);
         newAnnotation.AnnotationManagerContextId = _currentAnnotationManagerContextId;
-        AnnotationManager.Add([newAnnotation]);
+        AnnotationManager.Add([newAnnotation], Guid.Empty, true);
 
         var previousPoint = CopiedAnnotation.TopLeftPoint;
 
@@ -597,7 +597,7 @@ public class SimpleLayersViewModel : BaseViewerViewModel
       // before the local list.
       if (SelectedAnnotation != null)
         {
-          AnnotationManager.Remove(new []{SelectedAnnotation});
+          AnnotationManager.Remove(new []{SelectedAnnotation}, Guid.Empty);
           AnnotationViewModels.Remove(SelectedAnnotation);
           SelectedAnnotation = null;
         }
