@@ -377,7 +377,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 		}
 
 		async Task<IEnumerable<SelectableDownloadableItemViewModel>> GetItems(IEnumerable<Document> documents, IEnumerable<Folder> folders, bool addPathToDocumentInfo = true) {
-			var documentItems = (await documents.SelectAsync(async d => addPathToDocumentInfo ? await DocumentItemViewModel.CreateDocumentItemViewModelWithPath(d) : DocumentItemViewModel.Create(d, StorageInfo.Empty, null, DownloadStatus.SERVER_FILE_CONTENTS_NEWEST)))
+			var documentItems = (await documents.SelectAsync(async d => addPathToDocumentInfo ? await DocumentItemViewModel.CreateDocumentItemViewModelWithPath(d) : DocumentItemViewModel.Create(d, StorageInfo.Empty)))
 				.SortByPatternsAndName((d) => d.Document.Name, _project.DocumentOrderPatterns);
 
 			var folderItems = folders.Select(f => FolderItemViewModel.Create(f)).OrderBy((f) => f.Folder.Name.AsSortableBusinessName()).Cast<SelectableDownloadableItemViewModel>();
