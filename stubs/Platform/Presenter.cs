@@ -1,9 +1,14 @@
 // Stands for the platform's view presenter (the views are not in this repository): records each
 // view model shown and closed and keeps the stack of what is on screen, so a caller can read the
-// current screen. It also answers INavigationStackService, as the platform's does, from that stack.
+// current screen. It carries out the core's presentation hints as the platform presenters do
+// (show and clear the stack, modals, popovers, pop, close modals and popover contexts; sharing is
+// recorded), and answers INavigationStackService from its stack.
+using MvvmCross;
+using MvvmCross.Navigation;
 using MvvmCross.Presenters;
 using MvvmCross.ViewModels;
 using MvvmCross.Views;
+using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels;
 
@@ -13,6 +18,9 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 {
     private readonly object _lock = new();
     private readonly List<IMvxViewModel> _stack = new();
+    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown)> _pending = new();
+    private readonly HashSet<IMvxViewModel> _modalRoots = new();
+    private readonly Dictionary<IMvxViewModel, string> _popoverContexts = new();
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>Every view model shown, in order.</summary>
@@ -21,12 +29,15 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     /// <summary>Every view model closed, in order.</summary>
     public List<IMvxViewModel> Closed { get; } = new();
 
+    /// <summary>Every presentation hint, in order.</summary>
     public List<MvxPresentationHint> Hints { get; } = new();
 
     /// <summary>The screen on top: the view model shown last and not closed.</summary>
     public IMvxViewModel? Current { get { lock (_lock) return _stack.LastOrDefault(); } }
 
     public IReadOnlyList<IMvxViewModel> Stack { get { lock (_lock) return _stack.ToList(); } }
+
+    private static IMvxNavigationService Navigation => Mvx.IoCProvider.Resolve<IMvxNavigationService>();
 
     /// <summary>Waits until the current screen is of type T (or the timeout passes) and returns it.</summary>
     public async Task<T?> WaitFor<T>(TimeSpan timeout) where T : class, IMvxViewModel
@@ -58,13 +69,21 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
         {
             return Task.FromResult(false);
         }
+        TaskCompletionSource<IMvxViewModel>? shown = null;
         lock (_lock)
         {
             Shown.Add(viewModel);
             _stack.Remove(viewModel);
             _stack.Add(viewModel);
+            var index = _pending.FindIndex(p => p.Type.IsInstanceOfType(viewModel));
+            if (index >= 0)
+            {
+                shown = _pending[index].Shown;
+                _pending.RemoveAt(index);
+            }
             Changed();
         }
+        shown?.TrySetResult(viewModel);
         return Task.FromResult(true);
     }
 
@@ -74,15 +93,121 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
         {
             Closed.Add(viewModel);
             var removed = _stack.Remove(viewModel);
+            _modalRoots.Remove(viewModel);
+            _popoverContexts.Remove(viewModel);
             Changed();
             return Task.FromResult(removed);
         }
     }
 
-    public Task<bool> ChangePresentation(MvxPresentationHint hint)
+    public async Task<bool> ChangePresentation(MvxPresentationHint hint)
     {
         lock (_lock) Hints.Add(hint);
-        return Task.FromResult(true);
+        switch (hint)
+        {
+            case ShowViewModelAndClearTopHint clearTop:
+            {
+                var shown = await ShowRequest(clearTop.MvxViewModelRequest);
+                if (shown is null) return false;
+                // Everything under the new screen goes, down to the screen it clears up to (kept).
+                var stack = Stack.Where(v => v != shown).ToList();
+                var keep = clearTop.ViewModelToClearUpTo is null ? -1 : stack.FindLastIndex(v => clearTop.ViewModelToClearUpTo.IsInstanceOfType(v));
+                await CloseAll(stack.Skip(keep + 1));
+                return true;
+            }
+            case ShowModalViewModelHint modal:
+            {
+                var shown = await ShowRequest(modal.MvxViewModelRequest);
+                if (shown is null) return false;
+                if (modal.IsEntryPoint)
+                {
+                    lock (_lock) _modalRoots.Add(shown);
+                }
+                return true;
+            }
+            case ShowPopoverViewModelHint popover:
+                return await ShowInContext(popover.MvxViewModelRequest, popover.Context);
+            case ShowInPopoverContextHint inContext:
+                return await ShowInContext(inContext.MvxViewModelRequest, inContext.Context);
+            case PopViewHint pop:
+            {
+                var stack = Stack;
+                var count = pop.ClearAllExceptFirst
+                    ? stack.Count - 1
+                    : int.Parse(pop.MvxViewModelRequest.ParameterValues[PopViewHint.NumberOfViewsToPop], System.Globalization.CultureInfo.InvariantCulture);
+                await CloseAll(stack.Skip(Math.Max(0, stack.Count - count)));
+                return true;
+            }
+            case CloseAllModalPresentationHint:
+                return await CloseFromModal(includeRoot: true, topmost: false);
+            case CloseModalChildrenPresentationHint:
+                return await CloseFromModal(includeRoot: false, topmost: true);
+            case MvxCloseContextPresentationHint closeContext:
+            {
+                List<IMvxViewModel> inContext;
+                lock (_lock) inContext = _popoverContexts.Where(p => p.Value == closeContext.ContextToClose).Select(p => p.Key).ToList();
+                await CloseAll(inContext);
+                return true;
+            }
+            case MvxCloseAllContextPresentationHint:
+            {
+                List<IMvxViewModel> popovers;
+                lock (_lock) popovers = _popoverContexts.Keys.ToList();
+                await CloseAll(popovers);
+                return true;
+            }
+            case ShowShareFilePopoverViewModelHint shareFile:
+                shareFile.CompletionHandler?.Invoke();
+                return true;
+            case ShowShareMessagePopoverViewModelHint shareMessage:
+                shareMessage.CompletionHandler?.Invoke();
+                return true;
+            default:
+                // Sharing an image or a link, a secondary window: recorded in Hints, nothing else to show here.
+                return true;
+        }
+    }
+
+    /// <summary>Has navigation build the view model of the request (through the IoC, with its lifecycle) and show it here.</summary>
+    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request)
+    {
+        var shown = new TaskCompletionSource<IMvxViewModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (_lock) _pending.Add((request.ViewModelType, shown));
+        await Navigation.Navigate(request);
+        lock (_lock) _pending.RemoveAll(p => p.Shown == shown);
+        return shown.Task.IsCompletedSuccessfully ? shown.Task.Result : null;
+    }
+
+    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context)
+    {
+        var shown = await ShowRequest(request);
+        if (shown is null) return false;
+        lock (_lock) _popoverContexts[shown] = context ?? "";
+        return true;
+    }
+
+    private async Task<bool> CloseFromModal(bool includeRoot, bool topmost)
+    {
+        List<IMvxViewModel> stack;
+        lock (_lock)
+        {
+            stack = _stack.ToList();
+            var roots = stack.Select((v, i) => (v, i)).Where(p => _modalRoots.Contains(p.v)).Select(p => p.i).ToList();
+            if (roots.Count == 0) return false;
+            var from = (topmost ? roots.Last() : roots.First()) + (includeRoot ? 0 : 1);
+            stack = stack.Skip(from).ToList();
+        }
+        await CloseAll(stack);
+        return true;
+    }
+
+    /// <summary>Closes the view models as the platform does when their views go: top first, through navigation so their lifecycle runs.</summary>
+    private static async Task CloseAll(IEnumerable<IMvxViewModel> viewModels)
+    {
+        foreach (var viewModel in viewModels.Reverse().ToList())
+        {
+            await Navigation.Close(viewModel);
+        }
     }
 
     public IEnumerable<BaseViewModel> GetNavigationStackViewModels()
