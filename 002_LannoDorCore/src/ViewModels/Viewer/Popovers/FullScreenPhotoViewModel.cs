@@ -262,7 +262,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
 
                     if (DeviceInfo.IsWPF())
                     {
-                        var bag = new { filePath, title = Localize("fullscreenphoto_sharedimage") };
+                        var bag = new { currentViewFilePath = filePath, sheetName = Localize("fullscreenphoto_sharedimage") };
 
                         this.ShowPopoverViewModel<ShareImageViewModel>(originatingView, bag);
                     }
@@ -276,8 +276,8 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
 
     private async Task ShowRename()
     {
-        var photoDescription = await _asyncAlert.Prompt(Localize("selectphoto_renamephoto"),
-            positiveButtonTitle: Localize("ok"), negativeButtonTitle: Localize("cancel"), defaultText: PhotoService.CurrentPhoto.Description);
+        var photoDescription = await _asyncAlert.Prompt(Localize("selectphoto_renamephoto"), null,
+            positiveButton: Localize("ok"), negativeButton: Localize("cancel"), prefilledValue: PhotoService.CurrentPhoto.Description);
             
         // Null means the prompt was cancelled. An empty answer is still saved, after trimming.
         if (photoDescription == null)

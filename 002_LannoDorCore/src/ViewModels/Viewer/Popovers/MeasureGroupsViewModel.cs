@@ -231,12 +231,12 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
                 if (measureGroupViewModel.Selected)
                 {
                     // Disable selection for Addition of Annotation
-                    _annotationService.SetSelectedMeasureGroup(null, persistDefaultMeasureGroup: true);
+                    _annotationService.SetSelectedMeasureGroup(null);
                     measureGroupViewModel.Selected = false;
                 }
                 else
                 {
-                    _annotationService.SetSelectedMeasureGroup(measureGroupViewModel.Id, persistDefaultMeasureGroup: true);
+                    _annotationService.SetSelectedMeasureGroup(measureGroupViewModel.Id);
                     measureGroupViewModel.Selected = true;
 
                     // At most one group is selected and only the selected one stays expanded.
