@@ -2,6 +2,7 @@
 // the SQLite full-text version that the bundled SQLite offers. What would leave the app (opening a
 // URL, mail, printing, the clipboard, saving a file elsewhere) is recorded; files saved "as" go
 // into the external data folder's Saved folder.
+using LannoDor.Client.Entities;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
@@ -37,7 +38,8 @@ public class DeviceInfo : IDeviceInfo
     public string AppVersion => typeof(LannoDor.Core.App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     public string OSVersion => Environment.OSVersion.Version.ToString();
     public FormFactor FormFactor => FormFactor.Desktop;
-    public Store Store => default;
+    // No app store on this stand-in: purchases go nowhere.
+    public Store Store => Store.None;
     public FTSVersion FTSVersion => FTSVersion.FTS5;
 
     public string GetTileScale() => "1";
