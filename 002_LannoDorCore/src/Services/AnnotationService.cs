@@ -7,6 +7,7 @@ namespace LannoDor.Core.Services
     using System.Collections.Generic;
     using System.Linq;
     using System.Reactive;
+    using Unit = System.Reactive.Unit;
     using System.Reactive.Linq;
     using System.Reactive.Subjects;
     using System.Threading.Tasks;
@@ -261,7 +262,7 @@ namespace LannoDor.Core.Services
             // annotations.
             group.IsDirty = true;
             await annotationGroupRepo.InsertOrUpdate(group);
-            await AddOrUpdate(annotations, syncUp: false);
+            await AddOrUpdate(annotations, skipSyncUp: true);
             await SyncUp();
         }
 

@@ -155,5 +155,7 @@ public enum AnnotationType
     MultipleSelect,
     RectangleMeasure,
     StraightMeasure,
+    Takeoff,
+    RevisionCloud,
     PolyLine = Polyline,
 }
