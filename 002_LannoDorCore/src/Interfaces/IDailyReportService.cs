@@ -5,7 +5,6 @@ using LannoDor.Client.Entities.DailyReport;
 using LannoDor.Client.Entities.Shared;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Database;
-using BaseSection = LannoDor.Client.Entities.DailyReport.BaseSection;
 
 namespace LannoDor.Core.Interfaces
 {

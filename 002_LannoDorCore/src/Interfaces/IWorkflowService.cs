@@ -73,7 +73,7 @@ public interface IWorkflowService
 	
 	Task DeletePhoto(WorkflowPhoto photo);
 
-	Task<WorkflowDocument[]> LinkDocuments(Guid workflowId, Document[] selectedDocuments, IDatabaseConnection? database = null);
+	Task<WorkflowDocument[]> LinkDocuments(Guid workflowId, Client.Entities.Document[] selectedDocuments, IDatabaseConnection? database = null);
 
 	Task UpdateDocument(WorkflowDocument linkedDocument);
 

@@ -215,11 +215,11 @@ namespace LannoDor.Core.Services
         {
             var db = await _databaseService.GetUserDatabase(_accountService.Account);
 
-            await db.SyncUpEntity<ProjectWorkforce>((projectId, entities) => _client.UpdateProjectWorkforces(projectId, entities));
-            await db.SyncUpEntity<ProjectEquipment>((projectId, entities) => _client.UpdateProjectEquipment(projectId, entities));
-            await db.SyncUpEntity<ProjectActivity>((projectId, entities) => _client.UpdateProjectActivities(projectId, entities));
+            await SyncHelper.SyncUpEntity<ProjectWorkforce>(db, (projectId, entities) => _client.UpdateProjectWorkforces(projectId, entities));
+            await SyncHelper.SyncUpEntity<ProjectEquipment>(db, (projectId, entities) => _client.UpdateProjectEquipment(projectId, entities));
+            await SyncHelper.SyncUpEntity<ProjectActivity>(db, (projectId, entities) => _client.UpdateProjectActivities(projectId, entities));
             
-            await db.SyncUpEntity<DailyReport>(async (projectId, entities) =>
+            await SyncHelper.SyncUpEntity<DailyReport>(db, async (projectId, entities) =>
             {
                 // A completed or deleted report that still has dirty children is uploaded as open
                 // and undeleted in this first pass. The local entity objects are changed here too.
@@ -243,16 +243,16 @@ namespace LannoDor.Core.Services
                 return result;
             });
 
-            await db.SyncUpEntity<DailyReportWorkforce>((projectId, entities) => _client.UpdateWorkforces(projectId, entities));
-            await db.SyncUpEntity<DailyReportEquipment>((projectId, entities) => _client.UpdateEquipment(projectId, entities));
-            await db.SyncUpEntity<DailyReportObservation>((projectId, entities) => _client.UpdateObservations(projectId, entities));
-            await db.SyncUpEntity<DailyReportHealthSafety>((projectId, entities) => _client.UpdateHealthSafety(projectId, entities));
-            await db.SyncUpEntity<DailyReportVisitor>((projectId, entities) => _client.UpdateVisitors(projectId, entities));
-            await db.SyncUpEntity<DailyReportDelivery>((projectId, entities) => _client.UpdateDeliveries(projectId, entities));
-            await db.SyncUpEntity<DailyReportPhoto>((projectId, entities) => _client.UpdatePhotos(projectId, entities));
-            await db.SyncUpEntity<DailyReportComment>((projectId, entities) => _client.UpdateComments(projectId, entities));
-            await db.SyncUpEntity<DailyReportDocument>((projectId, entities) => _client.UpdateDocuments(projectId, entities));
-            await db.SyncUpEntity<DailyReport>((projectId, entities) => _client.Update(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportWorkforce>(db, (projectId, entities) => _client.UpdateWorkforces(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportEquipment>(db, (projectId, entities) => _client.UpdateEquipment(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportObservation>(db, (projectId, entities) => _client.UpdateObservations(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportHealthSafety>(db, (projectId, entities) => _client.UpdateHealthSafety(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportVisitor>(db, (projectId, entities) => _client.UpdateVisitors(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportDelivery>(db, (projectId, entities) => _client.UpdateDeliveries(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportPhoto>(db, (projectId, entities) => _client.UpdatePhotos(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportComment>(db, (projectId, entities) => _client.UpdateComments(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReportDocument>(db, (projectId, entities) => _client.UpdateDocuments(projectId, entities));
+            await SyncHelper.SyncUpEntity<DailyReport>(db, (projectId, entities) => _client.Update(projectId, entities));
         }
 
         /// <summary>

@@ -984,7 +984,7 @@ namespace LannoDor.Core.Services
             // Only rows of type Document are matched, so a downloaded item of another type that
             // shares the id does not set the status.
             var downloadedDocuments = await downloadedItemsRepo.AsQueryable()
-                .Where(d => selectedDocumentIds.Contains(d.Id) && d.Type == DownloadType.Document)
+                .Where(d => selectedDocumentIds.Contains(d.Id) && d.Type == ItemType.Document)
                 .ToListAsync();
             
             foreach (var doc in selectedDocuments)

@@ -165,9 +165,9 @@ public class IssuesFilterService : IIssuesFilterService
         };
 
         // The total depends on the status selection. With Closed selected, every assignee counts.
-        // Otherwise only assignees whose status orders at or below Deactivated count. This is why
+        // Otherwise only assignees whose status is not Closed count. This is why
         // the subscription below also listens to status changes.
-        filter.SetValue(IssueAssigneeFilters, IssueStatusFilters.Contains(IssueStatus.Closed) ? _issueTrackingService.IssueAssigneesWithStatus.Count : _issueTrackingService.IssueAssigneesWithStatus.Count(a => a.Status <= UserStatus.Deactivated),
+        filter.SetValue(IssueAssigneeFilters, IssueStatusFilters.Contains(IssueStatus.Closed) ? _issueTrackingService.IssueAssigneesWithStatus.Count : _issueTrackingService.IssueAssigneesWithStatus.Count(a => a.Status != IssueStatus.Closed),
             id => id == Constants.IssueTracking.UnassignedUserId ? Localize("issues_unassigned") : _issueTrackingService.IssueAssigneesWithStatus.Select(assigneeStatus => assigneeStatus.User).FirstOrDefault(c => c.UserId == id)?.FullName);
 
         Observable.Merge(
@@ -183,7 +183,7 @@ public class IssuesFilterService : IIssuesFilterService
         {
             // Same computation as at creation, repeated on every assignee or status change so that
             // the total follows the current Closed selection.
-            filter.SetValue(IssueAssigneeFilters, IssueStatusFilters.Contains(IssueStatus.Closed) ? _issueTrackingService.IssueAssigneesWithStatus.Count : _issueTrackingService.IssueAssigneesWithStatus.Count(a => a.Status <= UserStatus.Deactivated),
+            filter.SetValue(IssueAssigneeFilters, IssueStatusFilters.Contains(IssueStatus.Closed) ? _issueTrackingService.IssueAssigneesWithStatus.Count : _issueTrackingService.IssueAssigneesWithStatus.Count(a => a.Status != IssueStatus.Closed),
             id => id == Constants.IssueTracking.UnassignedUserId ? Localize("issues_unassigned") : _issueTrackingService.IssueAssigneesWithStatus.Select(assigneeStatus => assigneeStatus.User).FirstOrDefault(c => c.UserId == id)?.FullName);
         }).DisposeWith(subscription);
 

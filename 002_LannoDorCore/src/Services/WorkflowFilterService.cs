@@ -205,7 +205,7 @@ namespace LannoDor.Core.Services
                     case WorkflowFilterType.RaisedBy:
                         // Assignees and RaisedBy take the same user list; default users are kept
                         // in it.
-                        await InitUserValues(repo, values, field, exceptDefaultUsers: false);
+                        await InitUserValues(repo, values, field, includeDisabledUsers: false);
                         break;
                     case WorkflowFilterType.Statuses:
                         await InitStatuses(repo, values, field);

@@ -174,7 +174,7 @@ namespace LannoDor.Core.Services
 						).ToArray();
 			// With disabled users excluded, only members whose ProjectRole is above Unspecified
 			// are kept.
-			if (!includeDisabledUsers) users = users.Where(u => u.ProjectRole > InvitationBase.Roles.Unspecified).ToArray();
+			if (!includeDisabledUsers) users = users.Where(u => u.ProjectRole > Client.Entities.ProjectRole.None).ToArray();
 
 			var currentUsers = values.Where(v => v.FieldId == field.Id).ToArray();
 

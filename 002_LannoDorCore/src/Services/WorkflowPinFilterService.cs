@@ -107,7 +107,7 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         // yields a null name.
         _projectUsers = users
             .Where(u => !string.IsNullOrWhiteSpace(u.FullName))
-            .Where(u => u.ProjectRole > ProjectParticipantRole.Administrator)
+            .Where(u => u.ProjectRole > ProjectRole.Admin)
             .OrderBy(u => u.FullName)
             .ToArray();
         var disciplines = await _projectService.GetDisciplines(projectId);
@@ -156,8 +156,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.WorkflowType,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_filter_workflow_types)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_filter_workflow_types)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateFilterValue();
@@ -188,8 +188,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.StatusType,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_filter_status_type)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_filter_status_type)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         // Every enum member counts as an option, so the total passed to SetValue is the member
@@ -223,8 +223,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.Assignee,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_filter_assignees)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_filter_assignees)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateFilterValue();
@@ -253,8 +253,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.DueDate,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_due_date)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_due_date)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateDueDateFilterLabel(filter);
@@ -282,8 +282,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.Disciplines,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_add_info_discipline)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_add_info_discipline)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateFilterValue();
@@ -312,8 +312,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.RaisedBy,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_filter_raised_by)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_filter_raised_by)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateFilterValue();
@@ -342,8 +342,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.CostImpact,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_add_info_cost_impact)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_add_info_cost_impact)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateImpactFilterLabel(filter, CostImpactAbove, CostImpactBelow);
@@ -357,8 +357,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.ScheduleImpact,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_add_info_schedule_impact)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_add_info_schedule_impact)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateImpactFilterLabel(filter, ScheduleImpactAbove, ScheduleImpactBelow);
@@ -396,8 +396,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.OpenedDate,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_opened_date)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_opened_date)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateDateFilterLabel(filter, OpenedDateFilter);
@@ -411,8 +411,8 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         {
             FilterId = Guid.NewGuid(),
             FilterType = WorkflowFilterType.ClosedDate,
-            Name = Localize(nameof(LannoDor.Core.I18N.workflow_closed_date)),
-            AllFilterLabel = Localize(nameof(LannoDor.Core.I18N.workflow_filter_all))
+            Name = Localize(nameof(LannoDor.Core.Strings.workflow_closed_date)),
+            AllFilterLabel = Localize(nameof(LannoDor.Core.Strings.workflow_filter_all))
         };
 
         UpdateDateFilterLabel(filter, ClosedDateFilter);

@@ -407,7 +407,7 @@ namespace LannoDor.Core.Services
             var typesRepo = await db.GetRepository<WorkflowType>();
 
             // Get data
-            return await typesRepo.List(w => w.ProjectId == projectId && w.Type != WorkflowTypeFilter.AllWorkflows).ToArrayAsync();
+            return await typesRepo.List(w => w.ProjectId == projectId && w.Type != ProjectWorkflowHardType.Undefined).ToArrayAsync();
         }
 
         /// <summary>
@@ -544,7 +544,7 @@ namespace LannoDor.Core.Services
         /// Links documents to a workflow, setting each document's download status from the local
         /// download records. An empty selection returns early without touching the database.
         /// </summary>
-        public async Task<WorkflowDocument[]> LinkDocuments(Guid workflowId, Document[] selectedDocuments, IDatabaseConnection database = null)
+        public async Task<WorkflowDocument[]> LinkDocuments(Guid workflowId, Client.Entities.Document[] selectedDocuments, IDatabaseConnection database = null)
         {
             if (selectedDocuments.None())
             {
@@ -560,7 +560,7 @@ namespace LannoDor.Core.Services
             var selectedDocumentIds = selectedDocuments.Select(sd => sd.Id);
             var downloadedDocuments = await downloadedItemsRepo.AsQueryable()
                 .Where(d => selectedDocumentIds.Contains(d.Id)
-                    && d.Type == DownloadedItemType.Document)
+                    && d.Type == ItemType.Document)
                 .ToListAsync();
 
             foreach (var doc in selectedDocuments)

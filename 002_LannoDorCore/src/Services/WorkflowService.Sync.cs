@@ -8,7 +8,6 @@ using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Sync;
 using LannoDor.Client.Interfaces;
 using MvvmCross;
-using LannoDor.Client.Entities.Users;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Client.Entities.Workflow.Filter;
 using LannoDor.Client.Entities.Workflow.History;

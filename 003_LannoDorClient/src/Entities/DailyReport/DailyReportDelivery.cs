@@ -12,7 +12,7 @@ public class DailyReportDelivery : Shared.Entity, IDailyReportEntity
 
     public string Notes { get; set; }
 
-    public DateTime? Time { get; set; }
+    public DateTimeOffset? Time { get; set; }
 
     public string TrackingNumber { get; set; }
 }

@@ -4,11 +4,11 @@ namespace LannoDor.Client.Entities.DailyReport;
 
 public class DailyReportVisitor : Shared.Entity, IDailyReportEntity
 {
-    public DateTime? Arrival { get; set; }
+    public DateTimeOffset? Arrival { get; set; }
 
     public Guid DailyReportId { get; set; }
 
-    public DateTime? Departure { get; set; }
+    public DateTimeOffset? Departure { get; set; }
 
     public string Name { get; set; }
 
