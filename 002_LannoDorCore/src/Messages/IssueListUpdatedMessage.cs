@@ -10,9 +10,15 @@ namespace LannoDor.Core.Messages
     {
         public IssueType IssueType { get; }
 
-        public IssueListUpdatedMessage(object sender, IssueType issueType) : base(sender)
+        /// <summary>
+        /// The type's position in the list before the update, or -1 when not given.
+        /// </summary>
+        public int Index { get; }
+
+        public IssueListUpdatedMessage(object sender, IssueType issueType, int index = -1) : base(sender)
         {
             IssueType = issueType;
+            Index = index;
         }
     }
 }

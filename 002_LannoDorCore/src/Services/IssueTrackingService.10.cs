@@ -24,10 +24,10 @@ namespace LannoDor.Core.Services
         /// Writes one log line with the count, offline flag and every item in the queue, plus the
         /// issue this operation concerns.
         /// </summary>
-        private void LogQueueStatus(string operation, IssueActionQueueItem? queueItem = null)
+        private void LogQueueStatus(string operation, IssueSyncQueue.IssueAction? queueItem = null)
         {
-            var currentCount = _queueManager.CurrentQueueCount;
-            var isOfflineMode = _queueManager.IsOfflineMode;
+            var currentCount = GetOrderedListForSync().Count;
+            var isOfflineMode = !_connectivityService.IsConnected;
             
             // Zjisti o jaké issue se jedná
             string? issueInfo = null;
@@ -51,7 +51,7 @@ namespace LannoDor.Core.Services
             // Zjisti o jaké issue se jedná (pro operace bez queueItem)
             if (issueInfo == null && CurrentIssue != null)
             {
-                issueInfo = $"Issue: {CurrentIssue.Title ?? "Unknown"} (ID: {CurrentIssue.Id})";
+                issueInfo = $"Issue: {CurrentIssue.Description ?? "Unknown"} (ID: {CurrentIssue.Id})";
                 if (CurrentIssue.Category?.Title != null)
                 {
                     issueInfo += $", Category: {CurrentIssue.Category.Title}";
@@ -59,13 +59,13 @@ namespace LannoDor.Core.Services
             }
             
             // Vytvoř seznam položek ve frontě
-            var queueItems = _queueManager.CurrentQueue;
+            var queueItems = GetOrderedListForSync();
             // Every queued item is written out, so this line grows with the queue.
             var queueDetails = string.Join(", ", queueItems.Select(item => 
             {
                 var (id, title, category, status) = GetQueueItemInfo(item);
                  
-                var itemStr = $"[{item.ActionType}] {title ?? "?"}";
+                var itemStr = $"[{item.Operation}] {title ?? "?"}";
                 if (!string.IsNullOrEmpty(category))
                 {
                     itemStr += $" ({category})";
@@ -90,7 +90,7 @@ namespace LannoDor.Core.Services
             _logger.Info(message);
         }
         
-        private (Guid? id, string? title, string? category, Client.Entities.IssueTracking.IssueStatus? status) GetQueueItemInfo(IssueActionQueueItem? queueItem)
+        private (Guid? id, string? title, string? category, Client.Entities.IssueTracking.IssueStatus? status) GetQueueItemInfo(IssueSyncQueue.IssueAction? queueItem)
         {
             if (queueItem == null) return (null, null, null, null);
             
@@ -100,56 +100,17 @@ namespace LannoDor.Core.Services
                 // match, the code falls through to the empty tuple at the end.
                 switch (queueItem.StateType)
                 {
-                    case StateType.IssueWithTaskInfo:
-                        if (queueItem.Data is IssueSyncQueue.IssueWithTaskInfo wrapper)
-                        {
-                            return (wrapper.Entity.Id, wrapper.Entity.Title, wrapper.Entity.Category?.Title, wrapper.Entity.Status);
-                        }
-                        break;
                     case StateType.Issue:
-                        if (queueItem.Data is Client.Entities.IssueTracking.Issue issue)
+                        if (queueItem.State.Deserialize<Client.Entities.IssueTracking.Issue>() is { } issue)
                         {
                             return (issue.Id, issue.Title, issue.Category?.Title, issue.Status);
                         }
                         break;
-                    case StateType.IssueDetailModel:
-                        // Pro IssueDetailModel (nový endpoint pro výrobu) nemáme jednoduchý přístup k datům
-                        // Zkusíme alespoň získat ID z stateId
-                        if (Guid.TryParse(queueItem.StateId, out var detailModelId))
-                        {
-                            // Data for this type has no plain issue fields, so the title, category
-                            // and status are read from the local database by the Id in StateId.
-                            var localIssue = _issueTrackingDb.Issues.GetByGuidId(detailModelId);
-                            if (localIssue != null)
-                            {
-                                var category = _issueTrackingDb.IssueCategories.GetByGuidId(localIssue.CategoryId);
-                                return (localIssue.Id, localIssue.Title, category?.Title, localIssue.Status);
-                            }
-                            // The issue is not stored locally, so only the parsed Id can be
-                            // logged.
-                            return (detailModelId, null, null, null);
-                        }
-                        break;
-                    case StateType.IssueStatusAction:
                     case StateType.IssueStatusActionWithComment:
-                        if (queueItem.Data is IssueStatusActionWithInfo actionInfo)
+                        if (queueItem.State.Deserialize<IssueStatusActionWithInfo>() is { } actionInfo)
                         {
-                            // Status is the target of the queued action, not the issue's current
-                            // status.
-                            return (actionInfo.Issue.Id, actionInfo.Issue.Title, actionInfo.Issue.Category?.Title, actionInfo.TargetStatus);
-                        }
-                        break;
-                    default:
-                        // Pro jiné StateType zkusíme získat ID pomocí helper metody
-                        if (Guid.TryParse(queueItem.StateId, out var issueId))
-                        {
-                            var localIssue = _issueTrackingDb.Issues.GetByGuidId(issueId);
-                            if (localIssue != null)
-                            {
-                                var category = _issueTrackingDb.IssueCategories.GetByGuidId(localIssue.CategoryId);
-                                return (localIssue.Id, localIssue.Title, category?.Title, localIssue.Status);
-                            }
-                            return (issueId, null, null, null);
+                            // Status is the issue's status when the action was queued.
+                            return (actionInfo.Issue.Id, actionInfo.Issue.Title, actionInfo.Issue.Category?.Title, actionInfo.Issue.Status);
                         }
                         break;
                 }
@@ -162,7 +123,9 @@ namespace LannoDor.Core.Services
             return (null, null, null, null);
         }
 
-        private void UpdateAnnotationsIfNeeded(List<IssueModel> issuesModel)
+        private string GetStatusText(Client.Entities.IssueTracking.IssueStatus status) => _localize.GetText($"IssueStatus_{status}");
+
+        private void UpdateAnnotationsIfNeeded(List<IssueModel> issuesModel, System.Diagnostics.Stopwatch stopwatch, ref TimeSpan previous, Guid session)
         {
             _annotationService.UpdateAnnotationsIfNeeded(issuesModel);
             // Each timing line logs the time since the previous step and then moves the mark
@@ -276,7 +239,7 @@ namespace LannoDor.Core.Services
             {
                 // Retract needs a task assigned to the current user and is never offered for an
                 // Approved issue; the check above already rules out OnHold.
-                return CurrentIssue.Tasks.Any(t => t.AssigneeId == _accountService.Account.Id) && CurrentIssue.Status != Client.Entities.IssueTracking.IssueStatus.Approved;
+                return CurrentIssue.Tasks.Any(t => t.Assignee?.UserId == _accountService.Account.Id) && CurrentIssue.Status != Client.Entities.IssueTracking.IssueStatus.Approved;
             }
 
             return false;
@@ -314,26 +277,6 @@ namespace LannoDor.Core.Services
                 // The category change is always queued, whether SyncOrQueue calls this as the
                 // online upload or as the offline fallback.
                 await AddToQueue(ActionType.Update, StateType.IssueCategory, item);
-
-                if (item.IsProhibited)
-                {
-                    // Matches by Id so a second prohibit of the same category, even as another
-                    // instance, is never added twice.
-                    if (!CategoriesFilter.TemporarilyProhibitedCategories.Any(ic => ic.Id == item.Id) )
-                    {
-                        CategoriesFilter.TemporarilyProhibitedCategories = CategoriesFilter.TemporarilyProhibitedCategories.Concat(new[] { item }).ToArray();
-                    }
-                }
-                else
-                {
-                    // Except matches by equality, not by Id as the check above does, so an entry
-                    // left only by Id can survive the removal.
-                    CategoriesFilter.TemporarilyProhibitedCategories = CategoriesFilter.TemporarilyProhibitedCategories.Except(new[] { item }).ToArray();
-                    CategoriesFilter.AddPermitted(item);
-                }
-
-                NotifyFiltersChanged();
-                NotifyIssuesChanged(NotifyIssuesChangedReason.CategoriesFilterChange);
             }
             catch (Exception)
             {

@@ -13,10 +13,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using LannoDor.Client;
-using LannoDor.Client.Application;
-using LannoDor.Client.Broker;
 using LannoDor.Client.Entities;
-using LannoDor.Client.IssueTracking;
 
 using LannoDor.Database;
 
@@ -28,16 +25,10 @@ using LannoDor.Core.Interfaces;
 
 using LannoDor.Logging;
 
-using static LannoDor.Client.Entities.Generated.DatabaseEntities.Enumerations;
-using static LannoDor.Client.Entities.Generated.RestEntities.Enumerations;
-using static LannoDor.Client.IssueTracking.Enumerations;
-using static LannoDor.Client.Enumerations;
 
-using DatabaseIssueCategoryTranslation = LannoDor.Client.Entities.Generated.DatabaseEntities.IssueCategoryTranslation;
 
 using LannoDor.Core.Messages;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Entities.IssueTracking.Contexts;
 
 namespace LannoDor.Core.Services
 {

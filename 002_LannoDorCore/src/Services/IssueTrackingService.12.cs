@@ -1,7 +1,5 @@
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Entities.Projects;
-using LannoDor.Client.Services;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages.Issues;

@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using MvvmCross.ViewModels;
 using LannoDor.Client;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Models.ApiModels;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages.Issues;
@@ -71,9 +70,13 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         // SyncOrQueue returns null.
         issueLocation.IsActive = false;
 
-        // The same upload method serves as the queue path, called without the second argument.
+        // Offline, the delete is queued and uploaded by the next sync.
         var r = await SyncOrQueue(issueLocation, x => UploadDeletedIssueLocation(x, true),
-            UploadDeletedIssueLocation, "DeleteIssueLocation").ConfigureAwait(false);
+            async x =>
+            {
+                await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueLocation, x);
+                return x;
+            }, "DeleteIssueLocation").ConfigureAwait(false);
 
         if (r != null)
         {
@@ -97,7 +100,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 
         // Every loaded issue is checked for this category, so IssueCategory must not be null on
         // any of them.
-        if (Issues.Any(ic => ic.IssueCategory.Id == category.Id))
+        if (Issues.Any(ic => ic.IssueDetails.Category.Id == category.Id))
         {
             throw new Exception("category_still_in_use_in_active_issue");
         }

@@ -2,7 +2,6 @@ using Diacritics.Extensions;
 using MvvmCross.ViewModels;
 using LannoDor.Client;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Entities.Projects;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;

@@ -4,7 +4,6 @@ using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Entities.Network;
 using LannoDor.Database;
 using LannoDor.Converters;
 using LannoDor.Core.Extensions;
@@ -28,13 +27,17 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         // First throws if the id is not in the loaded project's list, so callers must pass a type
         // that belongs to the loaded project.
         var issueType = _loadedProject.IssueTypes.First(i => i.Id == issueTypeId);
-        issueType.Name = name;
+        issueType.Title = name;
 
         // The returned instance replaces the cached one, so callers get the synced or queued
         // result rather than the locally edited object.
-        issueType = (await SyncOrQueue(issueType, (_issueDelegates.UpdateIssueType(_loadedProject.Id)), async (x) => await GetIssueType(x.Id), "ModifyIssueTypeName"))!;
+        issueType = (await SyncOrQueue(issueType, x => UploadModifiedIssueType(x, true), async x =>
+        {
+            await AddToQueue(IssueSyncQueue.ActionType.Update, StateType.IssueType, x);
+            return x;
+        }, "ModifyIssueTypeName"))!;
         
-        SetPropertyChanged(nameof(IssueTypes));
+        RaisePropertyChanged(nameof(IssueTypes));
 
         return issueType;
     }
@@ -58,11 +61,11 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         var issueType = _loadedProject.IssueTypes.First(i => i.Id == issueTypeId);
         issueType.IsActive = false;
 
-        var queued = await SyncOrQueue(issueType, (async (item) =>
+        var queued = await SyncOrQueue(issueType, item => UploadDeletedIssueType(item, true), (async (item) =>
         {
             await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueType, item);
             return item;
-        }), (_issueDelegates.DeleteIssueType(issueType.ProjectId, issueType.Id)), "DeleteIssueType").ConfigureAwait(false);
+        }), "DeleteIssueType").ConfigureAwait(false);
 
         // A null result means the delete was neither synced nor queued, so issues and the type
         // list are left as they are.
@@ -86,7 +89,8 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 
         // Removal from the list happens only after the issues are saved; an id already absent is
         // ignored.
-        IssueTypes.FirstOrDefault(i => i.Id == issueTypeId)?.Let(i => IssueTypes.Remove(i));
+        var removedType = IssueTypes.FirstOrDefault(i => i.Id == issueTypeId);
+        if (removedType != null) IssueTypes.Remove(removedType);
         
         return true;
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MvvmCross.Navigation;
-using LannoDor.Client.Api;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;
@@ -185,7 +184,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
         var result = await SyncOrQueueWithChildren<IssueSyncQueue.IssueFilesOperation, IssueFile, Issue>(
             context,
             filesToRemove,
-            UploadDeletedFile,
+            ctx => UploadDeletedFiles(ctx, true),
             async _ =>
             {
                 await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueFiles, context);

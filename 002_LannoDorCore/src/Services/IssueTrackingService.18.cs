@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.IssueTracking;
-using LannoDor.Client.Enumerations;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.IssueTracking;
@@ -120,28 +119,17 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
                 IssueCategories.Clear();
                 if (issueCategories != null)
                 {
-                    //Select the first category
-                    var first = _projectService.IssueCategories.FirstOrDefault();
-                    //If we cant find it, just assume the first one (this should never happen)
-                    if (first == null)
-                        first = issueCategories.FirstOrDefault();
-                    first.IsSelected = true;
-
                     foreach (var category in issueCategories)
                     {
-                        IssueCategories.Add(new IssueCategoryModel()
-                        {
-                            IssueCategory = category,
-                            IsSelected = false
-                        });
+                        IssueCategories.Add(category);
                     }
                 }
-                IssueLists.Clear();
+                IssueTypes.Clear();
                 if (issueLists != null)
                 {
                     foreach (var list in issueLists)
                     {
-                        IssueLists.Add(list);
+                        IssueTypes.Add(list);
                     }
                 }
 
@@ -189,7 +177,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             // With OnlyOnRanToCompletion, a faulted or cancelled GetUsers makes the continuation
             // cancelled. The await then throws an OperationCanceledException, which is logged
             // below as a cancellation.
-            _usersInProject = (await _projectService.GetUsers(projectId)
+            _usersInProject = (await _projectService.GetUsers(projectId, false, true)
             .ContinueWith(task => task.Result.ToImmutableArray(), TaskContinuationOptions.OnlyOnRanToCompletion).ConfigureAwait(false));
             _logger.Info($"get _usersInProject : {stopwatch.Elapsed - previous} - {session}");
             previous = stopwatch.Elapsed;
@@ -198,10 +186,10 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             var issues = new List<IssueModel>();
             foreach (var issue in issueRows)
             {
-                var issueCategory = issueCategories.FirstOrDefault(c => c.Id == issue.IssueCategory);
-                var issueType = issueLists.FirstOrDefault(l => l.Id == issue.Id);
-                var issueLocation = issueLocations.FirstOrDefault(l => l.Id == issue.IssueLocation);
-                var issuePriority = issuePriorities.FirstOrDefault(p => p.Id == issue.IssuePriority);
+                var issueCategory = issueCategories.FirstOrDefault(c => c.Id == issue.CategoryId);
+                var issueType = issueLists.FirstOrDefault(l => l.Id == issue.TypeId);
+                var issueLocation = issueLocations.FirstOrDefault(l => l.Id == issue.LocationId);
+                var issuePriority = issuePriorities.FirstOrDefault(p => p.Id == issue.PriorityId);
 
                 // The IssueCustomFields collection filled on the main thread above is passed here,
                 // not the local query result.
@@ -230,14 +218,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             // main-thread pass.
             await _dispatcher.ExecuteOnMainThreadAsync(() =>
             {
-                Issues.Clear();
-                if (issues != null)
-                {
-                    foreach (var issue in issues)
-                    {
-                        Issues.Add(issue);
-                    }
-                }
+                UpdateAnnotationsIfNeeded(issues, stopwatch, ref previous, session);
             })
             .ConfigureAwait(false);
         }

@@ -23,23 +23,12 @@ using LannoDor.Database;
 namespace LannoDor.Core.Services;
 
 public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrackingService {
-    public Task<bool> UpdateCurrentIssue(string property, object? value, object? oldValue) => WrapWithErrorHandling(async () => {
-	    // Only public instance properties of IssueModel can be set by name; any other name is
-	    // treated as a bug and throws.
-	    var prop = typeof(IssueModel).GetProperty(property, BindingFlags.Instance|BindingFlags.Public);
-
-	    if (prop == null) {
-		    throw new ArgumentException($"{nameof(IssueModel)} does not have property \"{property}\". Please report this bug!");
-	    }
-	    
-	    // The model is changed before syncing so that ToIssue carries the new value; if the sync
-	    // fails the local model keeps it.
-	    CurrentIssue!.SetPropertyValue(prop, value, out _);
-	    return await SyncOrQueue(CurrentIssue.ToIssue(),
-		    issueModel => UploadIssueUpdate(issueModel, new IssuePropertyUpdateMessage(property, value)),
-		    issueModel => AddToQueue(ActionType.Update, StateType.Issue, new IssueUpdateOperation(issueModel)),
-		    $"UpdateCurrentIssue of type {typeof(IssueModel).FullName}, property {property} and values [{oldValue} -> {value}]");
-    });
+    /// <summary>
+    /// The property is named as on Issue (TypeId, LocationId, PriorityId, DueDate, ...);
+    /// UploadModifiedProperty sets it, uploads or queues it and publishes the updated issue.
+    /// </summary>
+    public Task<bool> UpdateCurrentIssue(string property, object? value, object? oldValue) =>
+	    WrapWithErrorHandling(() => UploadModifiedProperty(property, value, oldValue));
 
     /// <summary>
     /// Only Solved and Closed are handled; any other status throws so that callers use the method
@@ -289,7 +278,10 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 	    var result = await SyncOrQueue(
 		    issueType,
 		    issueType => UploadModifiedIssueType(issueType, true),
-		    issueType => AddToQueue(ActionType.Update, StateType.IssueType, issueType),
+		    async issueType => {
+			    await AddToQueue(ActionType.Update, StateType.IssueType, issueType);
+			    return issueType;
+		    },
 		    nameof(UpdateIssueTypes));
 
 	    if (result == null) {
@@ -313,8 +305,11 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 
 	    var result = await SyncOrQueue(
 		    issueType,
-		    type => DeleteIssueTypeOnRemote(type),
-		    type => AddToQueue(ActionType.Delete, StateType.IssueType, type),
+		    type => UploadDeletedIssueType(type, true),
+		    async type => {
+			    await AddToQueue(ActionType.Delete, StateType.IssueType, type);
+			    return type;
+		    },
 		    nameof(UpdateIssueTypes));
 
 	    if (result == null) {
@@ -341,7 +336,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 	    CurrentIssue!.Photos.AddRange(photos);
 	    
 	    await SyncOrQueue(CurrentIssue.ToIssue(),
-		    issueModel => UploadIssueUpdate(issueModel, new IssuePropertyUpdateMessage(nameof(IssueModel.Photos), photos)),
+		    issueModel => UploadNewPhoto(ToIssuePhotos(issueModel.ProjectId, issueModel.Id, photos), true),
 		    issueModel => AddImagesToQueue(issueModel.ProjectId, photos),
 		    $"UpdateCurrentIssue of type {typeof(IssueModel).FullName} and property {nameof(IssueModel.Photos)}");
     });
@@ -353,8 +348,25 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 		photo.Description = description;
 	    
 	    await SyncOrQueue(photo,
-		    photo => UploadModifiedPhotoDescription(CurrentIssue.ProjectId, photo.Id, description),
-		    photo => AddToQueue(ActionType.Update, StateType.Image, new ImageUpdateOperation(CurrentIssue.ProjectId, photo)),
+		    photo => UploadPhotoDescription(ToIssuePhotos(CurrentIssue.Project.Id, CurrentIssue.Id, new[] { photo }), true),
+		    async photo => {
+			    await AddToQueue(ActionType.Update, StateType.IssuePhoto, ToIssuePhotos(CurrentIssue.Project.Id, CurrentIssue.Id, new[] { photo }));
+			    return CurrentIssue.ToIssue();
+		    },
 		    $"AddPhotos to {typeof(IssueModel).FullName}, value {description}");
     });
+
+	/// <summary>
+	/// Queues the upload of photos added to the current issue; the next sync sends them.
+	/// </summary>
+	private async Task<Issue?> AddImagesToQueue(Guid projectId, IList<Photo> photos) {
+		await AddToQueue(ActionType.Create, StateType.IssuePhoto, ToIssuePhotos(projectId, CurrentIssue!.Id, photos));
+		return CurrentIssue.ToIssue();
+	}
+
+	private static IssuePhotos ToIssuePhotos(Guid projectId, Guid issueId, IEnumerable<Photo> photos) => new() {
+		ProjectId = projectId,
+		IssueId = issueId,
+		Photos = photos.Select(p => new SimpleIssuePhoto { PhotoId = p.Id, Description = p.Description, Timestamp = p.TakenOn }).ToArray()
+	};
 }

@@ -379,6 +379,6 @@ namespace LannoDor.Core.Services
         /// or a revision finds its issues. ToList takes a snapshot before the search.
         /// </summary>
         public bool DocumentHasIssues(Guid documentRevisionOfOrDocumentId) =>
-            Issues.ToList().Any(d => d.IssueDetails.DocumentId == documentRevisionOfOrDocumentId || d.IssueDetails.DocumentRevisionId == documentRevisionOfOrDocumentId);
+            Issues.ToList().Any(d => d.IssueDetails.Document?.InitialRevisionId == documentRevisionOfOrDocumentId || d.IssueDetails.Document?.Id == documentRevisionOfOrDocumentId);
     }
 }

@@ -5,9 +5,6 @@ using Newtonsoft.Json;
 using LannoDor.Client;
 using LannoDor.Client.Extensions;
 using LannoDor.Client.Interfaces;
-using LannoDor.Client.Models.IssueTracking;
-using LannoDor.Client.Models.IssueTracking.Filters;
-using LannoDor.Client.Requests;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.IssueTracking;
@@ -109,7 +106,7 @@ namespace LannoDor.Core.Services
 
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
-                var request = await UploadNewIssueCustomFieldValueRelation(issue.ProjectId, patchAction);
+                var request = await UploadNewIssueCustomFieldValueRelation(issue.ProjectId, patchAction, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -140,7 +137,7 @@ namespace LannoDor.Core.Services
                     return;
                 }
 
-                var request = await UploadModifiedIssueCustomFieldValueRelation(issue.ProjectId, patchAction);
+                var request = await UploadModifiedIssueCustomFieldValueRelation(issue.ProjectId, patchAction, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -266,7 +263,7 @@ namespace LannoDor.Core.Services
                 // property, so the upload can work from the stored state.
                 var issue = await issueRepo.Find(patchAction.IssueId);
                 var request = await UploadModifiedIssue(issue, patchAction.ProjectId,
-                    patchAction.IssueId, patchAction.Property, patchAction.Value, patchAction.OldValue);
+                    patchAction.IssueId, patchAction.Property, patchAction.Value, patchAction.OldValue, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();

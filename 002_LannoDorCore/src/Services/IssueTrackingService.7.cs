@@ -4,7 +4,6 @@ using MvvmCross.Plugin.Messenger;
 using LannoDor.Client;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Entities.Shared;
-using LannoDor.Client.Extensions.IssueTracking;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;

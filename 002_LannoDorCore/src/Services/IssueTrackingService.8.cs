@@ -3,7 +3,6 @@ using MvvmCross.ViewModels;
 using Newtonsoft.Json;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
-using LannoDor.Client.Entities.Identity;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.Extensions;

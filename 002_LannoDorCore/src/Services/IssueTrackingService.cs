@@ -11,12 +11,10 @@ using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Extensions;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
-using static LannoDor.Core.Extensions.DictionaryExtensions;
 using LannoDor.Core.Messages;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
-using IException = LannoDor.Client.Exceptions.IException;
 using MvvmCross.ViewModels;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
@@ -129,23 +127,18 @@ namespace LannoDor.Core.Services
                 // upload and the queued entry carry IsActive = false.
                 Array.ForEach(filesToRemove, f => f.IsActive = false);
 
+                var operation = new IssueFilesOperation { ProjectId = issueModel.Project.Id, IssueId = issueModel.Id, IssueFiles = filesToRemove };
+
                 var result = await SyncOrQueue(filesToRemove, async item =>
                     {
-                        foreach (var itemToRemove in item)
-                        {
-                            // Online, each file is patched on the server by setting its "IsActive"
-                            // property to false rather than being removed.
-                            await UploadModifiedIssueFile(itemToRemove, itemToRemove.IssueId, itemToRemove.Id, "IsActive", false, false);
-                        }
+                        // Online, the files are deleted on the server.
+                        await UploadDeletedFiles(operation, true);
 
                         return item;
                     },
                     async item =>
                     {
-                        foreach (var itemToRemove in item)
-                        {
-                            await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueFile, itemToRemove);
-                        }
+                        await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueFiles, operation);
 
                         return item;
                     }, nameof(DeleteFiles));
@@ -157,10 +150,10 @@ namespace LannoDor.Core.Services
                 {
                     // Files are matched by Id, not by reference, because the instances in the
                     // model may differ from the ones passed in.
-                    issueModel.Files.Remove(file => file.Id.Equals(fileToRemove.Id));
+                    issueModel.Files.RemoveRange(issueModel.Files.Where(file => file.Id.Equals(fileToRemove.Id)).ToArray());
                 }
 
-                _messenger.Publish(new IssueFilesDeletedMessage(this, issueModel, result));
+                _messenger.Publish(new IssueFilesDeletedMessage(this, issueModel.Id, result));
             });
         }
 
@@ -171,7 +164,7 @@ namespace LannoDor.Core.Services
                 // The in-memory list is tried first; the database is only consulted for a category
                 // not loaded there.
                 var category = IssueCategories.FirstOrDefault(c => c.Id == categoryId) ??
-                               await _db.GetItemAsync<IssueCategory>(categoryId);
+                               await (await _userDb.GetRepository<IssueCategory>()).Find(categoryId);
 
                 if (category == null)
                 {
@@ -209,8 +202,8 @@ namespace LannoDor.Core.Services
                     Files = new ObservableList<IssueFile>(),
                     Comments = new ObservableList<IssueComment>(),
                     History = new System.Collections.Generic.List<IssueHistoryModel>(),
-                    IssueType = _lastIssueTypeId != null ? await _featureService.TryGetIssueTypeWithFeaturesForProject(_lastIssueTypeId.Value, _loadedProject.Id) : null,
-                    IssueLocation = _lastIssueLocationId != null ? await _featureService.TryGetIssueLocationWithFeaturesForProject(_lastIssueLocationId.Value, _loadedProject.Id) : null,
+                    IssueType = _lastIssueTypeId != null ? IssueTypes.FirstOrDefault(t => t.Id == _lastIssueTypeId.Value) : null,
+                    IssueLocation = _lastIssueLocationId != null ? IssueLocations.FirstOrDefault(l => l.Id == _lastIssueLocationId.Value) : null,
                     IsActive = true
                 };
                 // The handler is attached before the model becomes CurrentIssue so location
@@ -302,6 +295,15 @@ namespace LannoDor.Core.Services
             return user;
         }
 
+        /// <summary>
+        /// Logs the location chosen for the issue being created.
+        /// </summary>
+        private void ReportIssueLocationChangedDetails(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(IssueModel.IssueLocation) && sender is IssueModel issue)
+                _logger.Info($"Issue {issue.Id}: location set to {issue.IssueLocation?.Title ?? "none"}");
+        }
+
         public async Task UpdateDescription(string value)
         {
             await WrapWithErrorHandling(async () =>
@@ -354,7 +356,7 @@ namespace LannoDor.Core.Services
             {
                 var issue = CurrentIssue.ToIssue();
 
-                var result = await SyncOrQueue(issue, item => UploadSendBackIssue(item, reason, true),
+                var result = await SyncOrQueue(issue, item => UploadSendBack(item, reason, true),
                     async item =>
                     {
                         await AddToQueue(IssueSyncQueue.ActionType.Update, StateType.IssueStatusActionWithComment,
@@ -391,7 +393,7 @@ namespace LannoDor.Core.Services
             {
                 var issue = CurrentIssue.ToIssue();
 
-                var result = await SyncOrQueue(issue, item => UploadRetractIssue(item, comment, true),
+                var result = await SyncOrQueue(issue, item => UploadRetract(item, comment, true),
                     async item =>
                     {
                         await AddToQueue(IssueSyncQueue.ActionType.Update, StateType.IssueStatusActionWithComment,

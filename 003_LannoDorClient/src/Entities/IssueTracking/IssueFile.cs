@@ -13,5 +13,5 @@ public class IssueFile : Shared.File, IActiveEntity
 
     public Guid UploadedBy { get; set; }
 
-    public DateTimeOffset UploadedOn { get; set; }
+    public DateTimeOffset? UploadedOn { get; set; }
 }
