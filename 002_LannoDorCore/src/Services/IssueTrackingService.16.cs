@@ -184,7 +184,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
         var result = await SyncOrQueueWithChildren<IssueSyncQueue.IssueFilesOperation, IssueFile, Issue>(
             context,
             filesToRemove,
-            UploadDeletedFile,
+            ctx => UploadDeletedFiles(ctx, true),
             async _ =>
             {
                 await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueFiles, context);
