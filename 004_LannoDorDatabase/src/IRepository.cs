@@ -61,8 +61,8 @@ public interface IRepository<T>
     Task ReplaceAll(IEnumerable<T> entities);
     Task<bool> Exists(Expression<Func<T, bool>> predicate);
     /// <summary>
-    /// Opens a transaction on the repository's connection; the calls made on that connection until
-    /// CommitTransaction or RollbackTransaction belong to it.
+    /// The transaction is the database connection's, so it takes in what every repository of
+    /// the same database writes until it is committed or rolled back.
     /// </summary>
     void BeginTransaction();
     void CommitTransaction();

@@ -357,17 +357,29 @@ namespace LannoDor.Database.Repositories
 
         public void BeginTransaction()
         {
-            _db.GetConnection().BeginTransaction();
+            SQLiteConnectionWithLock connection = _db.GetConnection();
+            using (connection.Lock())
+            {
+                connection.BeginTransaction();
+            }
         }
 
         public void CommitTransaction()
         {
-            _db.GetConnection().Commit();
+            SQLiteConnectionWithLock connection = _db.GetConnection();
+            using (connection.Lock())
+            {
+                connection.Commit();
+            }
         }
 
         public void RollbackTransaction()
         {
-            _db.GetConnection().Rollback();
+            SQLiteConnectionWithLock connection = _db.GetConnection();
+            using (connection.Lock())
+            {
+                connection.Rollback();
+            }
         }
     }
 }

@@ -102,7 +102,6 @@ public enum AnnotationType
     Photo,
     Photos,
     Pin,
-    PolyLine,
     Polygon,
     PolygonAreaMeasurement,
     Polyline,
@@ -158,4 +157,5 @@ public enum AnnotationType
     StraightMeasure,
     Takeoff,
     RevisionCloud,
+    PolyLine = Polyline,
 }
