@@ -166,7 +166,7 @@ public interface IAnnotationService
         IObservable<int> GetAndObserveNbAnnotationFilters();
         Task RestoreFilters(Guid projectId);
         void UnselectAnnotationFilterIfNeeded(bool isOwner);
-        void SetDocumentFilters(bool refreshAllLayers);
+        void SetDocumentFilters(bool refreshAllLayers = true);
         void SetAnnotationDocumentFilters(bool refreshAllLayers, bool isTemporary = false);
         /// <summary>
         /// The touch id tells simultaneous touches apart; the default empty id is used for
@@ -343,6 +343,7 @@ public interface IAnnotationService
         void DeleteInvalidCalibrationMeasures();
         void UnselectAnnotation(AnnotationViewModel annotation);
         void UnselectAnnotations(IEnumerable<AnnotationViewModel> annotations);
+        void UnselectAnnotations(AnnotationViewModel annotation);
         void UnselectAnnotationTools();
         Task AddOrUpdate(Annotation annotation, bool skipValidation = false);
         /// <summary>
@@ -381,7 +382,7 @@ public interface IAnnotationService
         Task<Annotation[]> GetAnnotations(IEnumerable<Guid> annotationIds);
         LayerViewModel GetPrivateDefault();
         LayerViewModel GetPublicDefault();
-        Task CreateLayer(string name, bool connectWithFolder);
+        Task CreateLayer(string name, bool connectWithFolder = false);
         Task ConnectLayerWithFolder(LayerViewModel layerViewModel);
         void ChangePermission(Guid layerId, LayerPermission permission);
         void RenameLayer(Guid layerId, string newName);

@@ -322,6 +322,8 @@ namespace LannoDor.Core.Services
         /// Sets the "Unselected" state to the annotations that were selected before.
         /// </summary>
         /// <param name="annotations"> List of annotations that want to undo their selection state.</param>
+        public void UnselectAnnotations(AnnotationViewModel annotation) => UnselectAnnotations(new[] { annotation });
+
         public void UnselectAnnotations(IEnumerable<AnnotationViewModel> annotations)
         {
             // Calibration annotations are never deselected here. If nothing is left to deselect,

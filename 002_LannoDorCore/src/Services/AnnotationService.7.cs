@@ -304,7 +304,7 @@ namespace LannoDor.Core.Services
             return layer;
         }
 
-        public async Task CreateLayer(string name, bool connectWithFolder)
+        public async Task CreateLayer(string name, bool connectWithFolder = false)
         {
             // A new layer is public only if the role allows choosing, and either the account
             // prefers public layers or the layer is being made from the public-layer mode.

@@ -187,7 +187,7 @@ public partial class AnnotationService
         FilterAnnotationsForVisibility(AllLayers);
     }
 
-    public void SetDocumentFilters(bool refreshAllLayers)
+    public void SetDocumentFilters(bool refreshAllLayers = true)
     {
         SetAnnotationDocumentFilters(refreshAllLayers);
     }
