@@ -15,26 +15,25 @@ using LannoDor.Core.Models.Search;
 namespace LannoDor.Core.Extensions
 {
     /// <summary>
-    /// Filters items by a free-text query and casts the survivors to T, so every item must actually
-    /// be a T or the cast throws.
+    /// Filters items by a free-text query.
     /// </summary>
     public static class ISearchableItemExtensions
     {
-        public static T[] FilterBySearchPatterns<T>(this IEnumerable<ISearchableItem> items,
-            string searchQuery)
+        public static T[] FilterBySearchPatterns<T>(this IEnumerable<T> items,
+            string searchQuery) where T : ISearchableItem
         {
             // A null, empty or whitespace query matches everything, and Safe() also tolerates a
             // null item sequence there.
             if (String.IsNullOrWhiteSpace(searchQuery))
             {
-                return items.Safe().Cast<T>().ToArray();
+                return items.Safe().ToArray();
             }
 
             var searchPatterns = new SearchPatterns(searchQuery);
 
             // An item is kept when any pattern matches any of its searchable strings.
             return items.Where(searchableItem =>
-                searchPatterns.Any(pattern => searchableItem.SearchableText.Any(pattern.IsMatch))).Cast<T>().ToArray();
+                searchPatterns.Any(pattern => searchableItem.SearchableText.Any(pattern.IsMatch))).ToArray();
         }
     }
 }

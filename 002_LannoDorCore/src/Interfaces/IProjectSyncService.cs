@@ -31,7 +31,7 @@ public interface IProjectSyncService
 	/// point.
 	/// </summary>
 	Task UpdateProjectSync(IDatabaseConnection userDb, ProjectSync projectSync, byte[] rowVersion,
-		DateTimeOffset modifiedSince);
+		DateTimeOffset? modifiedSince);
 
 	string LocalizeSyncStatus(string key, int count, int total);
 

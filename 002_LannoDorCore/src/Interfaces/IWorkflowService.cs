@@ -2,6 +2,7 @@ using System.Reactive.Subjects;
 using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Shared;
+using Document = LannoDor.Client.Entities.Document;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Client.Entities.Workflow.History;
 using LannoDor.Core.Services.Entities;

@@ -25,10 +25,6 @@ using LannoDor.Core.Interfaces;
 
 using LannoDor.Logging;
 
-using static LannoDor.Client.Entities.Generated.DatabaseEntities.Enumerations;
-using static LannoDor.Client.Entities.Generated.RestEntities.Enumerations;
-using static LannoDor.Client.IssueTracking.Enumerations;
-using static LannoDor.Client.Enumerations;
 
 
 using LannoDor.Core.Messages;

@@ -7,6 +7,7 @@ using LannoDor.Client;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Entities.Shared;
+using Photo = LannoDor.Client.Entities.Photo;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Messages;

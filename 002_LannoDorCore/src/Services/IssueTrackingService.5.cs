@@ -106,7 +106,7 @@ namespace LannoDor.Core.Services
 
             if (action.Operation == IssueSyncQueue.ActionType.Create)
             {
-                var request = await UploadNewIssueCustomFieldValueRelation(issue.ProjectId, patchAction);
+                var request = await UploadNewIssueCustomFieldValueRelation(issue.ProjectId, patchAction, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -137,7 +137,7 @@ namespace LannoDor.Core.Services
                     return;
                 }
 
-                var request = await UploadModifiedIssueCustomFieldValueRelation(issue.ProjectId, patchAction);
+                var request = await UploadModifiedIssueCustomFieldValueRelation(issue.ProjectId, patchAction, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();
@@ -263,7 +263,7 @@ namespace LannoDor.Core.Services
                 // property, so the upload can work from the stored state.
                 var issue = await issueRepo.Find(patchAction.IssueId);
                 var request = await UploadModifiedIssue(issue, patchAction.ProjectId,
-                    patchAction.IssueId, patchAction.Property, patchAction.Value, patchAction.OldValue);
+                    patchAction.IssueId, patchAction.Property, patchAction.Value, patchAction.OldValue, false);
                 if (request == null)
                 {
                     throw new QueueOperationException();

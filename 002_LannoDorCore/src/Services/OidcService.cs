@@ -165,13 +165,16 @@ public class OidcService
                     }
 
                     var options = PrepareOidcOptions(AuthorizationServer);
-                    var discoveryClient = new DiscoveryClient(options.Authority, options.BackchannelHandler)
-                    {
-                        Policy = options.Policy.Discovery,
-                        Timeout = options.BackchannelTimeout
-                    };
+                    using var discoveryHttpClient = options.BackchannelHandler != null
+                        ? new HttpClient(options.BackchannelHandler, false)
+                        : new HttpClient();
+                    discoveryHttpClient.Timeout = options.BackchannelTimeout;
 
-                    var discoveryResponse = await discoveryClient.GetAsync();
+                    var discoveryResponse = await discoveryHttpClient.GetDiscoveryDocumentAsync(new DiscoveryDocumentRequest
+                    {
+                        Address = options.Authority,
+                        Policy = options.Policy.Discovery
+                    });
                     // The browser logout runs only when discovery succeeds and the server
                     // advertises an end-session endpoint; otherwise the result is false.
                     if (!discoveryResponse.IsError && !string.IsNullOrWhiteSpace(discoveryResponse.EndSessionEndpoint))
@@ -299,8 +302,7 @@ public class OidcService
                     ValidateEndpoints = false
                 },
                 RequireAccessTokenHash = app.RequireAccessTokenHash
-            },
-            Flow = OidcClientOptions.AuthenticationFlow.Hybrid
+            }
         };
         return options;
     }

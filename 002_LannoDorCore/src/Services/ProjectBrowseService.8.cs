@@ -17,7 +17,6 @@ using LannoDor.Core.ViewModels.Browse;
 using System.Net.Http.Json;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using static LannoDor.Core.Constants.Constants;
 using ContextType = LannoDor.Core.Services.Entities.ContextType;
 
 namespace LannoDor.Core.Services;

@@ -123,7 +123,7 @@ public partial class ProjectSyncService : IProjectSyncService
     }
 
     public async Task UpdateProjectSync(IDatabaseConnection userDb, ProjectSync projectSync, byte[] rowVersion,
-        DateTimeOffset modifiedSince)
+        DateTimeOffset? modifiedSince)
     {
         var projectSyncRepo = await userDb.GetRepository<ProjectSync>();
         projectSync.RowVersion = rowVersion;

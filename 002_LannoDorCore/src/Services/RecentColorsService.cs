@@ -75,7 +75,7 @@ public class RecentColorsService : IRecentColorsService
             return Array.Empty<Color>();
         }
 
-        var stored = await _accountService.GetSetting<string>(SettingKey);
+        var stored = await _accountService.GetSetting<string>(SettingKey, null);
 
         if (string.IsNullOrEmpty(stored))
         {

@@ -1,5 +1,4 @@
 using LannoDor.Client.Entities;
-using LannoDor.Client.Entities.Project;
 using LannoDor.Client.Entities.Workflow.Filter;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;

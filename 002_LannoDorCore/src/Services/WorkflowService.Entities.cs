@@ -8,6 +8,7 @@ using LannoDor.Client.Interfaces;
 using MvvmCross;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Entities.Shared;
+using Document = LannoDor.Client.Entities.Document;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Client.Entities.Workflow.History;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using IdentityModel.Client;
 using IdentityModel.OidcClient;
 using IdentityModel.OidcClient.Results;
 using LannoDor.Client.Entities;
@@ -18,7 +19,7 @@ namespace LannoDor.PlatformIntegrations
             PrepareOidcClientOptions(oidcClient.Options, authorizationServer);
             return oidcClient.LoginAsync(new LoginRequest()
             {
-                FrontChannelExtraParameters = extraLoginParameters,
+                FrontChannelExtraParameters = extraLoginParameters == null ? null : Parameters.FromObject(extraLoginParameters),
             });
         }
 
