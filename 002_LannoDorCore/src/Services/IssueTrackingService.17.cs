@@ -53,7 +53,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         issue.Category = IssueCategories.First(i => i.Id == categoryId);
         issue.Status = IssueStatus.open;
         issue.IssuePriority = DefaultIssuePriority;
-        issue.Photos = new List<Photo>();
+        issue.Photos = new List<Client.Entities.Photo>();
         issue.Files = new ObservableList<IssueFile>();
         issue.Comments = new ObservableList<IssueComment>();
         issue.History = new List<IssueHistoryModel>();
