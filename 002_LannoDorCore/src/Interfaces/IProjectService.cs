@@ -5,6 +5,7 @@ using LannoDor.Client.Entities.Sync;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
+using Version = LannoDor.Client.Entities.Version;
 
 namespace LannoDor.Core.Interfaces;
 

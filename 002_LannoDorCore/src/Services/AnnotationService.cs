@@ -48,7 +48,6 @@ namespace LannoDor.Core.Services
     using ViewModels.Editor;
     using ViewModels.Viewer;
     using ViewModels.Viewer.Popovers;
-    using Unit = System.Reactive.Unit;
 
 
     #endregion

@@ -3,6 +3,7 @@ using MvvmCross.Base;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using LannoDor.Client;
+using LannoDor.Client.Entities;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;

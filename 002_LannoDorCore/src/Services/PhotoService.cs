@@ -19,6 +19,7 @@ using LannoDor.Logging;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
 using LannoDor.Core.DownloadCacheEx;
+using User = LannoDor.Database.Entities.User;
 
 namespace LannoDor.Core.Services;
 

@@ -255,46 +255,4 @@ public partial class ProjectBrowseService
         }
         return newContext;
     }
-
-    /// <summary>
-    /// Replaces the item list with folders first, then documents. The order follows the two
-    /// AddRange calls. It then publishes the context and rewires selection tracking.
-    /// </summary>
-    private async Task SetFilesAndFolders(IEnumerable<Folder> folders, IEnumerable<Document> documents, Project? project, string? searchQuery = null, CancellationToken token = default, Context? context = null)
-    {
-        var list = new List<SelectableDownloadableItemViewModel>().With(l =>
-        {
-            l.AddRange(folders.Select(FolderItemViewModel.Create));
-            l.AddRange(documents.Select(DocumentItemViewModel.Create));
-        });
-
-        // A null search query is assigned as is when no search is active.
-        list.ForEach(d => d.SearchContext = searchQuery!);
-
-        try
-        {
-            token.ThrowIfCancellationRequested();
-
-            // This runs without being awaited. SetContext assigns _currentContext only after its
-            // storage lookup completes, so that assignment can land after the steps below.
-            FireAndForget(SetContext(context!));
-
-            // The list is cleared and refilled only after the cancellation check, so a stale load
-            // never empties the visible list.
-            _items.Clear();
-            _items.AddRange(list);
-
-            _contextLoaded.OnNext(context);
-            await UpdateContextInfo(context);
-
-            // Selection changes on the new items refresh the context info. The subscription
-            // replaces the one held for the previous list.
-            _itemsSelectedChangeSubcription.Disposable = SubscribeToSelectedChanged(list.Select(x => x.SelectedChanged()), (_) => FireAndForget(UpdateContextInfo()));
-        }
-        catch (OperationCanceledException) { }
-        catch (Exception ex)
-        {
-            ex.LogException();
-        }
-    }
 }
