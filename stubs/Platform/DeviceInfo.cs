@@ -5,6 +5,7 @@
 using LannoDor.Client.Entities;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
+using IDeviceInfo = LannoDor.Core.Services.IDeviceInfo;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Database.Entities;
 
@@ -35,7 +36,7 @@ public class DeviceInfo : IDeviceInfo
     public float AnnotationHandleScale => 1f;
     public string Platform => "WPF";
     public string ApplicationName => "LannoDor";
-    public string AppVersion => typeof(LannoDor.Core.App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+    public string AppVersion => typeof(LannoDor.Core.Services.IDeviceInfo).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
     public string OSVersion => Environment.OSVersion.Version.ToString();
     public FormFactor FormFactor => FormFactor.Desktop;
     // No app store on this stand-in: purchases go nowhere.

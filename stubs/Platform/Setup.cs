@@ -17,6 +17,7 @@ using LannoDor.Core;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
+using IDeviceInfo = LannoDor.Core.Services.IDeviceInfo;
 using LannoDor.Database;
 using LannoDor.PlatformIntegrations;
 
