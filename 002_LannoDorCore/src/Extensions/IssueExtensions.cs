@@ -25,6 +25,11 @@ namespace LannoDor.Core.Extensions
     /// </summary>
     public static class IssueExtensions
     {
+        /// <summary>
+        /// A light copy holding only what document lists need to mark documents with issues.
+        /// </summary>
+        public static Issue ForVm(this Issue issue) => new Issue { Id = issue.Id, ProjectId = issue.ProjectId, DocumentId = issue.DocumentId, Status = issue.Status };
+
         public static IssueModel ToIssueModel(this Issue issue,
             Project project,
             IList<User> users,

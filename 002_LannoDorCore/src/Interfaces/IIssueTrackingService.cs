@@ -82,6 +82,11 @@ namespace LannoDor.Core.Interfaces
         /// </summary>
         Task RefreshIssues(Guid[] projectsAffected = null);
         Task LoadClosedIssuesAsync();
+        /// <summary>
+        /// The project's stored issues that sit on a document, mapped through selector; closed
+        /// issues are included only with ignoreClose.
+        /// </summary>
+        Task<TResult[]> LoadIssuesOfLatestRevisionsOfProjectIfExisting<TResult>(Guid projectId, Func<Issue, TResult> selector, System.Threading.CancellationToken token, bool ignoreClose = false);
         User GetUnassignedUser();
         Task<bool> CreateIssueLocation(IssueLocation issueLocation);
         Task<bool> UpdateIssueLocation(IssueLocation issueLocation);

@@ -29,6 +29,22 @@ namespace LannoDor.Core.Services;
 public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrackingService
 {
     /// <summary>
+    /// Issues point at a document's first revision, so they hold for its latest revision too.
+    /// Nothing is returned before the user database is open.
+    /// </summary>
+    public async Task<TResult[]> LoadIssuesOfLatestRevisionsOfProjectIfExisting<TResult>(Guid projectId, Func<Issue, TResult> selector, System.Threading.CancellationToken token, bool ignoreClose = false)
+    {
+        if (_userDb == null)
+            return Array.Empty<TResult>();
+
+        var issueRepo = await _userDb.GetRepository<Issue>().ConfigureAwait(false);
+        var issues = await issueRepo.List(i => i.ProjectId == projectId && i.IsActive && i.DocumentId != null).ConfigureAwait(false);
+        token.ThrowIfCancellationRequested();
+
+        return issues.Where(i => ignoreClose || i.Status != IssueStatus.Closed).Select(selector).ToArray();
+    }
+
+    /// <summary>
     /// Load the issues for a project.
     /// </summary>
     /// <param name="projectId">Project ID</param>
