@@ -107,7 +107,7 @@ public class WorkflowPinFilterService : IWorkflowPinFilterService
         // yields a null name.
         _projectUsers = users
             .Where(u => !string.IsNullOrWhiteSpace(u.FullName))
-            .Where(u => u.ProjectRole > ProjectRole.Admin)
+            .Where(u => u.ProjectRole < ProjectRole.Admin)
             .OrderBy(u => u.FullName)
             .ToArray();
         var disciplines = await _projectService.GetDisciplines(projectId);
