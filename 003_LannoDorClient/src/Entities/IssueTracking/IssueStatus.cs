@@ -1,5 +1,8 @@
 namespace LannoDor.Client.Entities.IssueTracking;
 
+/// <summary>
+/// The state of an issue. A few states go by two names in the callers.
+/// </summary>
 public enum IssueStatus
 {
     None,
@@ -14,14 +17,14 @@ public enum IssueStatus
     New,
     OnHold,
     Open,
-    PendingValidation,
     Planned,
     Progress,
     Review,
     Solved,
     Unsuspecting,
-    open,
     Completed,
     Done,
     Audited,
+    open = Open,
+    PendingValidation = InValidation,
 }
