@@ -87,7 +87,7 @@ namespace LannoDor.Core.Services
                 .SelectMany<Account, Unit>(async account =>
                 {
                     _userDb = await _db.GetUserDatabase(account, true);
-                    await InitializeQueue(account);
+                    await SyncBackgroundActions(account);
                     return Unit.Default;
                 })
                 .LogException()

@@ -420,20 +420,6 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         }
     }
 
-    /// <summary>
-    /// Reads back the queue that SaveQueue stored in the account's database, so changes made
-    /// offline before a restart are still sent.
-    /// </summary>
-    private async Task InitializeQueue(Account account)
-    {
-        var userDb = await _db.GetUserDatabase(account, true);
-        var settingsRepo = await userDb.GetRepository<Setting>();
-        var saved = await settingsRepo.Find("Key_Issue_Tracking_Processing_Queue");
-        var actions = saved?.Value?.Deserialize<IssueSyncQueue.IssueAction[]>() ?? Array.Empty<IssueSyncQueue.IssueAction>();
-
-        _issueActions[account.UserServerId] = new AccountActions { Account = account, Actions = actions.ToList() };
-    }
-
     private Task AddToQueue(IssueSyncQueue.ActionType operation, StateType type, object state)
     {
         var action = new IssueSyncQueue.IssueAction()
