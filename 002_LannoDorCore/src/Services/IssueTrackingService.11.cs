@@ -53,9 +53,9 @@ namespace LannoDor.Core.Services
 
             Issue updatedIssue;
 
-            // An issue with status None has never been uploaded, so the new value is only set
-            // locally and nothing is queued or sent; a later sync is expected to carry it.
-            if (issue.Status == IssueStatus.None) // not exists online //further sync expecte
+            // An issue still Unsuspecting (StartNewIssueCreation) has never been uploaded, so the
+            // new value is only set locally and nothing is queued or sent; the create carries it.
+            if (issue.Status == IssueStatus.Unsuspecting) // not exists online
             {
                 // The property is set by name through reflection, so the name must match a public
                 // settable property of Issue and the value must fit its type.

@@ -21,9 +21,9 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
         var projectId = CurrentProjectId;
         var issue = CurrentIssue.ToIssue();
 
-        // An issue still marked New exists only locally, so photos are dropped from the local copy
+        // An issue still Unsuspecting exists only locally, so photos are dropped from the local copy
         // and nothing is sent or queued.
-        if (CurrentIssue.Status == IssueStatus.New)
+        if (CurrentIssue.Status == IssueStatus.Unsuspecting)
         {
             issue.Photos = issue.Photos.Where(p => !photosToRemove.Contains(p.Id)).ToArray();
 
@@ -83,9 +83,9 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
         };
         var issue = CurrentIssue.ToIssue();
 
-        // Comments on a New issue are only appended locally. They reach the server later, along
+        // Comments on an Unsuspecting issue are only appended locally. They reach the server later, along
         // with the issue itself.
-        if (issue.Status == IssueStatus.New)
+        if (issue.Status == IssueStatus.Unsuspecting)
         {
             issue.Comments = issue.Comments.Concat(new[] { item }).ToArray();
         }
@@ -113,7 +113,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
     {
         var issue = issueModel.ToIssue();
 
-        if (issue.Status == IssueStatus.New)
+        if (issue.Status == IssueStatus.Unsuspecting)
         {
             issue.Files = issue.Files.Concat(files).ToArray();
             _messenger.Publish<IssueUpdatedMessage>(new IssueUpdatedMessage(this, issue));
@@ -154,9 +154,9 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
 
     public async Task RemoveFiles(IssueFile[] filesToRemove)
     {
-        // For a New issue, the files are removed from CurrentIssue directly and no message is
+        // For an Unsuspecting issue, the files are removed from CurrentIssue directly and no message is
         // published.
-        if (CurrentIssue.Status == IssueStatus.New)
+        if (CurrentIssue.Status == IssueStatus.Unsuspecting)
         {
             foreach (var fileModel in filesToRemove)
             {
