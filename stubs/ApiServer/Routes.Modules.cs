@@ -64,15 +64,15 @@ public static partial class Routes
             }
         }
 
-        // Batch writes: the body's array holds the entities to keep; the answer names their ids.
+        // Batch writes: the body's array holds the entities to keep (clean: the backend holds no
+        // upload state); the answer names their ids. The workflows' own are in Routes.Workflows.cs.
         foreach (var route in new[]
                  {
                      "daily-reports/workforces", "daily-reports/equipment", "daily-reports/activities", "daily-reports/reports",
                      "daily-reports/daily-workforces", "daily-reports/daily-equipment", "daily-reports/daily-observations",
                      "daily-reports/daily-health-safety", "daily-reports/daily-visitors", "daily-reports/daily-deliveries",
                      "daily-reports/daily-photos", "daily-reports/daily-comments", "daily-reports/daily-documents",
-                     "workflows/workflows", "workflows/comments", "workflows/assignees", "workflows/disciplines",
-                     "workflows/photos", "workflows/documents", "workflows/files", "workflows/pins",
+                     "workflows/assignees", "workflows/disciplines",
                      "takeoffs/snapshot-permissions", "takeoffs/snapshots",
                  })
         {
@@ -86,6 +86,7 @@ public static partial class Routes
                 {
                     var entity = item.DeepClone().AsObject();
                     entity["ProjectId"] = projectId;
+                    entity["IsDirty"] = false;
                     if (key is "workflows/assignees" or "workflows/disciplines")
                     {
                         // One row per workflow: the list replaces the previous one.
@@ -105,6 +106,7 @@ public static partial class Routes
         {
             var body = await Body(request);
             body["ProjectId"] = projectId;
+            body["IsDirty"] = false;
             return Json(store.Put("daily-reports/reports", body));
         }).RequireAuthorization();
 

@@ -22,6 +22,8 @@ public static partial class Routes
         MapIssues(app);
         MapResources(app);
         MapDocuments(app);
+        MapDailyReports(app);
+        MapWorkflows(app);
 
         // Anything else: logged, so a route a client calls and this stand-in lacks shows up.
         app.MapFallback((HttpContext context) =>
