@@ -40,7 +40,8 @@ public class Store
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         value = value.Trim();
-        if (long.TryParse(value, out var number)) return number;
+        // Sixteen digits are the hex of 8 bytes (as ClientHelper sends them), even when no letter is among them.
+        if (value.Length != 16 && long.TryParse(value, out var number)) return number;
         byte[]? bytes = null;
         var hex = value.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? value[2..] : value;
         if (hex.Length % 2 == 0 && hex.All(Uri.IsHexDigit))
