@@ -34,21 +34,21 @@ public static partial class Routes
             store.Find("versions", versionId.ToString()) is { } version && InProject(version, projectId.ToString()) ? Json(version) : Results.NotFound()).RequireAuthorization();
 
         // Layers, annotations and annotation groups of documents, changed since a date (all without one).
-        app.MapPost("documents/layers/sync", async (HttpRequest request, Store store) =>
+        app.MapPost("documents/layers/sync", async (HttpContext context, Store store) =>
         {
-            var body = await Body(request);
+            var body = await Body(context.Request);
             var answer = LayersAnswer(new JsonArray(), new JsonArray(), new JsonArray());
             foreach (var document in (body["Documents"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
             {
                 DateTimeOffset? since = DateTimeOffset.TryParse(Store.Get(document, "ModifiedSince"), out var date) ? date : null;
-                AddLayers(store, answer, Store.Get(document, "DocumentId")!, since);
+                AddLayers(store, answer, Store.Get(document, "DocumentId")!, since, CurrentUser(context));
             }
             return Json(answer);
         }).RequireAuthorization();
-        app.MapGet("document/{documentId:guid}/layers", (Guid documentId, DateTimeOffset? modifiedSince, Store store) =>
+        app.MapGet("document/{documentId:guid}/layers", (HttpContext context, Guid documentId, DateTimeOffset? modifiedSince, Store store) =>
         {
             var answer = LayersAnswer(new JsonArray(), new JsonArray(), new JsonArray());
-            AddLayers(store, answer, documentId.ToString(), modifiedSince);
+            AddLayers(store, answer, documentId.ToString(), modifiedSince, CurrentUser(context));
             return Json(answer);
         }).RequireAuthorization();
         // The device's changes: kept, and sent back to everyone from then on.
@@ -251,13 +251,15 @@ public static partial class Routes
         ["RequestDate"] = DateTimeOffset.UtcNow,
     };
 
-    private static void AddLayers(Store store, JsonObject answer, string documentId, DateTimeOffset? since)
+    private static void AddLayers(Store store, JsonObject answer, string documentId, DateTimeOffset? since, SeedUser? user)
     {
         var changed = since is not null;
-        var layers = store.List("layers", l => Store.Matches(l, "DocumentId", documentId) && ModifiedSince(l, since), includeDeleted: changed);
-        var layerIds = store.List("layers", l => Store.Matches(l, "DocumentId", documentId), includeDeleted: true)
-            .Select(l => Store.Get(l, "Id")).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        bool InDocument(JsonObject e) => Store.Matches(e, "DocumentId", documentId) || layerIds.Contains(Store.Get(e, "LayerId") ?? "");
+        var layers = store.List("layers", l => Store.Matches(l, "DocumentId", documentId) && LayerVisible(l, user) && ModifiedSince(l, since), includeDeleted: changed);
+        var documentLayers = store.List("layers", l => Store.Matches(l, "DocumentId", documentId), includeDeleted: true);
+        var layerIds = documentLayers.Select(l => Store.Get(l, "Id")).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var hiddenLayerIds = documentLayers.Where(l => !LayerVisible(l, user)).Select(l => Store.Get(l, "Id")).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        bool InDocument(JsonObject e) => (Store.Matches(e, "DocumentId", documentId) || layerIds.Contains(Store.Get(e, "LayerId") ?? ""))
+            && !hiddenLayerIds.Contains(Store.Get(e, "LayerId") ?? "");
         foreach (var layer in layers) ((JsonArray)answer["Layers"]!).Add(layer);
         foreach (var annotation in store.List("annotations", a => InDocument(a) && ModifiedSince(a, since), includeDeleted: changed)) ((JsonArray)answer["Annotations"]!).Add(annotation);
         foreach (var group in store.List("annotation-groups", g => InDocument(g) && ModifiedSince(g, since), includeDeleted: changed)) ((JsonArray)answer["AnnotationGroups"]!).Add(group);
