@@ -24,6 +24,7 @@ public static partial class Routes
         MapDocuments(app);
         MapDailyReports(app);
         MapWorkflows(app);
+        MapPlan(app);
 
         // Anything else: logged, so a route a client calls and this stand-in lacks shows up.
         app.MapFallback((HttpContext context) =>
