@@ -27,6 +27,20 @@ public static partial class Routes
         weather["WeatherData"] = seeded?["WeatherData"]?.DeepClone();
     }
 
+    /// <summary>A new weather row of the report, with the weather of its day; a report made through the API gets one at once.</summary>
+    internal static JsonObject CreateWeather(Store store, JsonObject report, bool isPublished)
+    {
+        var weather = new JsonObject
+        {
+            ["ProjectId"] = Store.Get(report, "ProjectId"),
+            ["DailyReportId"] = Store.Get(report, "Id"),
+            ["IsPublished"] = isPublished,
+            ["IsDeleted"] = false,
+        };
+        RequestWeather(store, weather, report);
+        return store.Put(Weathers, weather);
+    }
+
     private static void MapDailyReports(WebApplication app)
     {
         const string weather = "project/{projectId:guid}/daily-reports/{dailyReportId:guid}/weather";
@@ -41,16 +55,7 @@ public static partial class Routes
         {
             if (DailyReportOf(store, projectId, dailyReportId) is not { } report) return Results.NotFound();
             var body = await Body(request);
-            if (WeatherOfReport(store, dailyReportId) is { } existing) return Json(existing);
-            var created = new JsonObject
-            {
-                ["ProjectId"] = projectId,
-                ["DailyReportId"] = dailyReportId,
-                ["IsPublished"] = body["IsPublished"]?.DeepClone() ?? true,
-                ["IsDeleted"] = false,
-            };
-            RequestWeather(store, created, report);
-            return Json(store.Put(Weathers, created));
+            return Json(WeatherOfReport(store, dailyReportId) ?? CreateWeather(store, report, body["IsPublished"]?.GetValue<bool>() ?? true));
         }).RequireAuthorization();
 
         // UpdateWeatherRequest { Id, IsPublished, IsDeleted }: the row is published or deleted as

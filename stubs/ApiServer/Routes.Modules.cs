@@ -98,7 +98,7 @@ public static partial class Routes
             }).RequireAuthorization();
         }
 
-        // DailyReportClient: one daily report by id, and a new one.
+        // DailyReportClient: one daily report by id, and a new one (its weather is requested at once).
         app.MapGet("project/{projectId:guid}/daily-reports/{dailyReportId:guid}", (Guid projectId, Guid dailyReportId, Store store) =>
             store.Find("daily-reports/reports", dailyReportId.ToString()) is { } report && InProject(report, projectId.ToString())
                 ? Json(report) : Results.NotFound()).RequireAuthorization();
@@ -107,7 +107,9 @@ public static partial class Routes
             var body = await Body(request);
             body["ProjectId"] = projectId;
             body["IsDirty"] = false;
-            return Json(store.Put("daily-reports/reports", body));
+            var report = store.Put("daily-reports/reports", body);
+            if (WeatherOfReport(store, Guid.Parse(Store.Get(report, "Id")!)) is null) CreateWeather(store, report, true);
+            return Json(report);
         }).RequireAuthorization();
 
         // Exports are made by the backend and mailed; the stand-in records the request.
