@@ -64,15 +64,15 @@ public static partial class Routes
             }
         }
 
-        // Batch writes: the body's array holds the entities to keep; the answer names their ids.
+        // Batch writes: the body's array holds the entities to keep (clean: the backend holds no
+        // upload state); the answer names their ids. The workflows' own are in Routes.Workflows.cs.
         foreach (var route in new[]
                  {
                      "daily-reports/workforces", "daily-reports/equipment", "daily-reports/activities", "daily-reports/reports",
                      "daily-reports/daily-workforces", "daily-reports/daily-equipment", "daily-reports/daily-observations",
                      "daily-reports/daily-health-safety", "daily-reports/daily-visitors", "daily-reports/daily-deliveries",
                      "daily-reports/daily-photos", "daily-reports/daily-comments", "daily-reports/daily-documents",
-                     "workflows/workflows", "workflows/comments", "workflows/assignees", "workflows/disciplines",
-                     "workflows/photos", "workflows/documents", "workflows/files", "workflows/pins",
+                     "workflows/assignees", "workflows/disciplines",
                      "takeoffs/snapshot-permissions", "takeoffs/snapshots",
                  })
         {
@@ -86,6 +86,7 @@ public static partial class Routes
                 {
                     var entity = item.DeepClone().AsObject();
                     entity["ProjectId"] = projectId;
+                    entity["IsDirty"] = false;
                     if (key is "workflows/assignees" or "workflows/disciplines")
                     {
                         // One row per workflow: the list replaces the previous one.
@@ -97,7 +98,7 @@ public static partial class Routes
             }).RequireAuthorization();
         }
 
-        // DailyReportClient: one daily report by id, and a new one.
+        // DailyReportClient: one daily report by id, and a new one (its weather is requested at once).
         app.MapGet("project/{projectId:guid}/daily-reports/{dailyReportId:guid}", (Guid projectId, Guid dailyReportId, Store store) =>
             store.Find("daily-reports/reports", dailyReportId.ToString()) is { } report && InProject(report, projectId.ToString())
                 ? Json(report) : Results.NotFound()).RequireAuthorization();
@@ -105,7 +106,10 @@ public static partial class Routes
         {
             var body = await Body(request);
             body["ProjectId"] = projectId;
-            return Json(store.Put("daily-reports/reports", body));
+            body["IsDirty"] = false;
+            var report = store.Put("daily-reports/reports", body);
+            if (WeatherOfReport(store, Guid.Parse(Store.Get(report, "Id")!)) is null) CreateWeather(store, report, true);
+            return Json(report);
         }).RequireAuthorization();
 
         // Exports are made by the backend and mailed; the stand-in records the request.
