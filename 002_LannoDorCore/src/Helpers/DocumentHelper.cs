@@ -41,7 +41,7 @@ public static class DocumentHelper
         List<Document> documents,
         ILogger logger,
         Guid projectId,
-        Guid? folderId)
+        Guid? folderId = null)
     {
         if (!documents.Any())
         {

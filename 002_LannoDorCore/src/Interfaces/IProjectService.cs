@@ -25,7 +25,7 @@ public interface IProjectService
 	/// currentRevisionOnly limits the result to current revisions, which keeps the loaded structure
 	/// smaller.
 	/// </summary>
-	Task<ProjectFull> GetProject(Guid id, bool currentRevisionOnly, CancellationToken token = default);
+	Task<ProjectFull> GetProject(Guid id, bool currentRevisionOnly = false, CancellationToken token = default);
 
 	Task<ProjectFull> GetOfflineModeProject(Guid id);
 
@@ -39,7 +39,7 @@ public interface IProjectService
 	/// skipGetFromBackend set to true asks for the locally held list without a backend request,
 	/// which is useful when offline.
 	/// </summary>
-	Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser, bool includeDisabled,
+	Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser = false, bool includeDisabled = false,
 		bool skipGetFromBackend = false);
 
 	Task<IEnumerable<Discipline>> GetDisciplines(Guid projectId);

@@ -153,7 +153,7 @@ public class AccountService : IAccountService {
 		.LogException()
 		.ThrowIfError()
 		.Safe()
-		.Any(o => o.OrganizationRole == ProjectRole.Owner);
+		.Any(o => o.OrganizationRole == OrganizationRole.Owner);
 
 	/// <inheritdoc/>
 	internal async Task LoadAccount(Guid serverId, Account account = null) {

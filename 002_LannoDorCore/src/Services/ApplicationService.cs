@@ -119,7 +119,7 @@ public class ApplicationService : IApplicationService
                 {
                     // If composing in the mail app fails, the method falls back to the endpoint
                     // and then asks for recipients.
-                    useEndpoint = !await _deviceInfo.ComposeMail(recipients, subject, body, true, attachmentContent, attachmentName: attachmentName, fileType: fileType);
+                    useEndpoint = !await _deviceInfo.ComposeMail(recipients, subject, body, true, attachmentContent, fileName: attachmentName, fileType: fileType);
 
                     if (useEndpoint)
                     {

@@ -154,7 +154,7 @@ namespace LannoDor.Core.Services
 
         async Task<IRepository<CustomFormDraft>> GetDraftRepository(Account account)
         {
-            var db = await _databaseService.GetUserDatabase(account, cache: true);
+            var db = await _databaseService.GetUserDatabase(account, autoCreate: true);
             return await db.GetRepository<CustomFormDraft>();
         }
     }

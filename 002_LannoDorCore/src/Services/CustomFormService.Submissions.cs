@@ -348,7 +348,7 @@ namespace LannoDor.Core.Services
 
         async Task<IRepository<CustomFormSubmissionUpload>> GetSubmissionRepository(Account account)
         {
-            var db = await _databaseService.GetUserDatabase(account, cache: true);
+            var db = await _databaseService.GetUserDatabase(account, autoCreate: true);
             return await db.GetRepository<CustomFormSubmissionUpload>();
         }
     }

@@ -138,7 +138,7 @@ namespace LannoDor.Core.Services
             foreach (var form in forms)
                 form.OrganizationId = organizationId;
 
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var repo = await db.GetRepository<CustomFormDTO>();
 
             var existingForms = await repo.List(f => f.OrganizationId == organizationId);
@@ -220,7 +220,7 @@ namespace LannoDor.Core.Services
             // removed. A failed request returns early and keeps the existing rows.
             var rootVersionIds = new HashSet<long>((result.Payload ?? []).Select(f => f.RootVersionId));
 
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var repo = await db.GetRepository<CustomFormProjectForm>();
 
             var existingRows = await repo.List(f => f.ProjectId == projectId);
@@ -267,7 +267,7 @@ namespace LannoDor.Core.Services
             foreach (var set in sets)
                 set.OrganizationId = organizationId;
 
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var repo = await db.GetRepository<CustomFormReferenceDataDTO>();
 
             var existingSets = await repo.List(s => s.OrganizationId == organizationId);
@@ -324,7 +324,7 @@ namespace LannoDor.Core.Services
         /// </summary>
         public async Task DeleteStructure(Account account)
         {
-            var db = await _databaseService.GetUserDatabase(account, cache: true);
+            var db = await _databaseService.GetUserDatabase(account, autoCreate: true);
             var formRepo = await db.GetRepository<CustomFormDTO>();
             await formRepo.Drop(true);
 
@@ -360,7 +360,7 @@ namespace LannoDor.Core.Services
 
         public async Task<IReadOnlyList<CustomFormDTO>> GetForms(Guid organizationId)
         {
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var repo = await db.GetRepository<CustomFormDTO>();
             return await repo.List(f => f.OrganizationId == organizationId);
         }
@@ -370,7 +370,7 @@ namespace LannoDor.Core.Services
         /// </summary>
         public async Task<IReadOnlyList<CustomFormDTO>> GetProjectForms(Guid organizationId, Guid projectId)
         {
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var projectFormRepo = await db.GetRepository<CustomFormProjectForm>();
             var projectForms = await projectFormRepo.List(f => f.ProjectId == projectId);
 
@@ -390,7 +390,7 @@ namespace LannoDor.Core.Services
         /// </summary>
         public async Task<string> GetFormDefinition(Guid organizationId, long formId)
         {
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var repo = await db.GetRepository<CustomFormDTO>();
             var form = await repo.Find(formId);
             // Find looks up the id across all organizations, so the organization check keeps
@@ -400,7 +400,7 @@ namespace LannoDor.Core.Services
 
         public async Task<IReadOnlyList<CustomFormReferenceDataDTO>> GetReferenceDataSets(Guid organizationId)
         {
-            var db = await _databaseService.GetUserDatabase(_accountService.Account, cache: true);
+            var db = await _databaseService.GetUserDatabase(_accountService.Account, autoCreate: true);
             var repo = await db.GetRepository<CustomFormReferenceDataDTO>();
             return await repo.List(s => s.OrganizationId == organizationId);
         }

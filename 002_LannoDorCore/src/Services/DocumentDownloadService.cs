@@ -1359,7 +1359,7 @@ namespace LannoDor.Core.Services
                     var favoriteVM = item as FavoriteItemViewModel;
                     var favorite = favoriteVM.Favorite;
                     // Favorite documents never get a root, only the favorite id.
-                    return (await _favoriteQueryService.GetAllDocumentsForFavorite(favorite, recursive: false))
+                    return (await _favoriteQueryService.GetAllDocumentsForFavorite(favorite))
                         .Select(d => new DocumentWithOfflineRoot
                         {
                             Document = d,

@@ -36,8 +36,8 @@ public class DocumentFilterService(
         IEnumerable<SelectableVersionItemViewModel>? versions,
         IEnumerable<SelectableTagItemViewModel>? tags,
         IEnumerable<SelectableAnnotationItemViewModel>? annotations,
-        bool downloadedOnly,
-        CancellationToken token)
+        bool downloadedOnly = false,
+        CancellationToken token = default)
     {
         if (documents.None())
         {
@@ -134,7 +134,7 @@ public class DocumentFilterService(
         var downloadedItems = await downloadedRepo.List(item =>
             item.ProjectId == projectId &&
             item.Status == DownloadStatus.Downloaded &&
-            item.Type == DownloadableItemType.Document &&
+            item.Type == ItemType.Document &&
             docIds.Contains(item.Id));
         // Keeps the order of the incoming documents rather than the order returned by the
         // repository.

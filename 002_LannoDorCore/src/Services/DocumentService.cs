@@ -56,7 +56,7 @@ namespace LannoDor.Core.Services
 			{
 				documentIds = documentIds.Safe();
 				var downloadedItemsRepo = await userDb.GetRepository<DownloadedItem>();
-				downloadedDocuments = await downloadedItemsRepo.List(d => documentIds.Contains(d.Id) && d.Type == DownloadedItemType.Document);
+				downloadedDocuments = await downloadedItemsRepo.List(d => documentIds.Contains(d.Id) && d.Type == ItemType.Document);
 			}
 
 			var documents = await documentRepo.List(documentIds, ids => d => ids.Contains(d.Id));
@@ -88,7 +88,7 @@ namespace LannoDor.Core.Services
 				// match no downloaded item.
 				var revisionIds = revisions.Values.Select(r => r?.Id).ToList();
 				var downloadedItemsRepo = await userDb.GetRepository<DownloadedItem>();
-				downloadedDocuments = await downloadedItemsRepo.List(d => revisionIds.Contains(d.Id) && d.Type == DownloadedItemType.Document);
+				downloadedDocuments = await downloadedItemsRepo.List(d => revisionIds.Contains(d.Id) && d.Type == ItemType.Document);
 			}
 
 			// Null entries stay in the returned dictionary but get no download status.
@@ -188,12 +188,12 @@ namespace LannoDor.Core.Services
 				// with those in every nested folder.
 				var subfolderIds = GetAllSubfoldersOfFolder(foldersOfProject, folderId.GetValueOrDefault(), true, token).Select(f => f?.Id);
 				token.ThrowIfCancellationRequested();
-				documentsToSearch = await documentRepo.ListWithRowIds(subfolderIds, f => x => x.ProjectId == projectId && f.Contains(x.ParentFolderId), token);
+				documentsToSearch = await documentRepo.ListWithRowIds<DocumentWithRowId, Guid?>(subfolderIds, f => x => x.ProjectId == projectId && f.Contains(x.ParentFolderId), token);
 			}
 			else
 			{
 				// With neither a folder nor a favourite, the whole project is searched.
-				documentsToSearch = await documentRepo.ListWithRowIds(d => d.ProjectId == projectId);
+				documentsToSearch = await documentRepo.ListWithRowIds<DocumentWithRowId>(d => d.ProjectId == projectId);
 			}
 			
 			token.ThrowIfCancellationRequested();
@@ -219,7 +219,7 @@ namespace LannoDor.Core.Services
 			}
 			else
 			{
-				documents = await documentRepo.ListWithRowIds(x => x.ProjectId == projectId && x.ParentFolderId == folderId);
+				documents = await documentRepo.ListWithRowIds<DocumentWithRowId>(x => x.ProjectId == projectId && x.ParentFolderId == folderId);
 			}
 
 			token.ThrowIfCancellationRequested();
@@ -309,7 +309,7 @@ namespace LannoDor.Core.Services
 			var favoriteItemRepo = await userDb.GetRepository<FavoriteItem>();
 			// Both the favourite items and their revisions are gathered, so opening a favourite
 			// shows the whole revision set and not only the item that was saved.
-			var favoriteDocumentItems = await favoriteItemRepo.List(x => x.FavoriteId == favoriteId && x.Type == FavoriteItemType.Document);
+			var favoriteDocumentItems = await favoriteItemRepo.List(x => x.FavoriteId == favoriteId && x.Type == FavoriteItem.ItemType.Document);
 			token.ThrowIfCancellationRequested();
 			var documentIdsToFind = favoriteDocumentItems.Select(x => x.ItemId).ToList();
 
@@ -322,7 +322,7 @@ namespace LannoDor.Core.Services
 				token.ThrowIfCancellationRequested();
 			}
 			
-			return await documentRepo.ListWithRowIds(x => x.ProjectId == projectId && documentIdsToFind.Contains(x.Id));
+			return await documentRepo.ListWithRowIds<DocumentWithRowId>(x => x.ProjectId == projectId && documentIdsToFind.Contains(x.Id));
 		}
 
 		public async Task UpdateMeasureUnitType(Guid id, DisplayUnitType unitType)
@@ -349,7 +349,7 @@ namespace LannoDor.Core.Services
 			
 			token.ThrowIfCancellationRequested();
 			var foldersOfProject = await folderRepo.List(x => x.ProjectId == projectId);
-			var documentsOfProject = await documentRepo.ListWithRowIds(x => x.ProjectId == projectId);
+			var documentsOfProject = await documentRepo.ListWithRowIds<DocumentWithRowId>(x => x.ProjectId == projectId);
 			token.ThrowIfCancellationRequested();
 
 			IEnumerable<Folder> directSubfolders;
@@ -404,7 +404,7 @@ namespace LannoDor.Core.Services
 		private static async Task<IEnumerable<Folder>> GetFavoriteFolders(IDatabaseConnection userDb, Guid projectId, Guid favoriteId, IEnumerable<Folder> foldersOfProject)
 		{
 			var favoriteItemRepo = await userDb.GetRepository<FavoriteItem>();
-			var favoriteFolders = await favoriteItemRepo.List(x => x.FavoriteId == favoriteId && x.ProjectId == projectId && x.Type == FavoriteItemType.Folder);
+			var favoriteFolders = await favoriteItemRepo.List(x => x.FavoriteId == favoriteId && x.ProjectId == projectId && x.Type == FavoriteItem.ItemType.Folder);
 			var favoriteFolderItemIds = favoriteFolders.Select(f => f.ItemId);
 			return foldersOfProject.Where(x => favoriteFolderItemIds.Contains(x.Id));
 		}
@@ -509,7 +509,7 @@ namespace LannoDor.Core.Services
 		{
 			var userDb = await databaseService.GetUserDatabase(accountService.Account);
 			var offlineItemsRepo = await userDb.GetRepository<DownloadedItem>();
-			return await offlineItemsRepo.List(x => x.ProjectId == projectId && (x.Type == DownloadedItemType.Revision || x.RootId == x.Id));
+			return await offlineItemsRepo.List(x => x.ProjectId == projectId && (x.Type == ItemType.Revision || x.RootId == x.Id));
 		}
 		
 		/// <summary>
@@ -541,7 +541,7 @@ namespace LannoDor.Core.Services
 		{
 			var userDatabase = await databaseService.GetUserDatabase(accountService.Account);
 			var downloadRepository = await userDatabase.GetRepository<DownloadedItem>();
-			var items = await downloadRepository.AsQueryable().Where(item => item.Type == DownloadedItemType.Document).ToListAsync();
+			var items = await downloadRepository.AsQueryable().Where(item => item.Type == ItemType.Document).ToListAsync();
 			return items.Select(x => x.Id).ToList();
 		}
 		

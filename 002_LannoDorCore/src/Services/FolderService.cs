@@ -146,7 +146,7 @@ public class FolderService : IFolderService
 		
 		var downloadItemsForProject = await downloadRepo.List(item => item.Status == DownloadStatus.Completed 
 		                                          && item.ProjectId == projectId 
-		                                          && item.Type != DownloadType.CompletePackage);
+		                                          && item.Type != ItemType.CompletePackage);
 
 		var result = new FolderFull(currentFolder);
 

@@ -336,7 +336,7 @@ public class MigrationService : IMigrationService
         var sessions = await sessionSourceRepo.List();
         // Sessions are read into memory before the table is dropped; if inserting into the stats
         // database fails afterwards, those sessions are lost.
-        await sessionSourceRepo.Drop(recreateIfNotExist: false);
+        await sessionSourceRepo.Drop(recreate: false);
 
         if (sessions.None())
         {

@@ -20,6 +20,7 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.Threading;
 using LannoDor.Core.DownloadCacheEx;
 using User = LannoDor.Database.Entities.User;
+using AnnotationType = LannoDor.Client.Entities.Annotations.AnnotationType;
 
 namespace LannoDor.Core.Services;
 

@@ -189,7 +189,7 @@ public partial class ProjectBrowseService
     {
         var projectId = context.ProjectId;
 
-        var project = await _projectService.GetProject(projectId, true, ct: token);
+        var project = await _projectService.GetProject(projectId, true, token: token);
 
         token.ThrowIfCancellationRequested();
 

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
@@ -109,7 +110,7 @@ public class ProjectService : IProjectService
         return project.ProjectRole;
     }
 
-    public async Task<ProjectFull> GetProject(Guid id, bool currentRevisionOnly, CancellationToken token = default(CancellationToken))
+    public async Task<ProjectFull> GetProject(Guid id, bool currentRevisionOnly = false, CancellationToken token = default(CancellationToken))
     {
         IDatabaseConnection userDb = await _db.GetUserDatabase(_accountService.Account);
         IRepository<Project> projectRepo = await userDb.GetRepository<Project>();
@@ -175,8 +176,8 @@ public class ProjectService : IProjectService
             d.ProjectId == id && d.ParentFolderId == null && d.IsCurrentRevision && d.IsActive);
 
         List<DownloadedItem> downloadItemsForProject = await downloadedRepo.List(
-            item => item.Status == DownloadedItem.DownloadStatusEnum.Completed && item.ProjectId == id &&
-                    item.Type != DownloadedItem.DownloadedItemType.Folder);
+            item => item.Status == DownloadStatus.Completed && item.ProjectId == id &&
+                    item.Type != ItemType.Folder);
 
         // A document is kept only when a completed download exists with the same Id. Folder
         // downloads are excluded so that their Ids cannot match documents.
@@ -249,7 +250,7 @@ public class ProjectService : IProjectService
     /// <param name="includeDisabled"></param>
     /// <param name="skipGetFromBackend">typically used when leaving a project (the API will fail if we request it)</param>
     /// <returns></returns>
-    public async Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser, bool includeDisabled,
+    public async Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser = false, bool includeDisabled = false,
         bool skipGetFromBackend = false)
     {
         IDatabaseConnection userDb = await _db.GetUserDatabase(_accountService.Account);

@@ -100,7 +100,7 @@ public class ResourceSyncService
 
         // Priorities are written to the user's database, not the common one, although the variable
         // is named commonDb.
-        var commonDb = await _db.GetUserDatabase(account, connectToUserDb: true);
+        var commonDb = await _db.GetUserDatabase(account, autoCreate: true);
         var priorityRepo = await commonDb.GetRepository<IssuePriority>();
 
         await priorityRepo.ReplaceAll(priorities);

@@ -31,7 +31,7 @@ namespace LannoDor.Core.Services
 
         public async Task<ServerResult<SyncMetadata>> GetSyncMetadata(Guid projectId, byte[]? rowVersion = null)
         {
-            return await _smartPathClient.GetSyncMetadata(projectId, rowVersion: rowVersion);
+            return await _smartPathClient.GetSyncMetadata(projectId, startRowVersion: rowVersion);
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace LannoDor.Core.Services
                     // reset and the total is re-read from fresh metadata.
                     startRowVersion = null;
                     currentRowVersion = null;
-                    ServerResult<SyncMetadata> result = await _smartPathClient.GetSyncMetadata(projectId, rowVersion: null);
+                    ServerResult<SyncMetadata> result = await _smartPathClient.GetSyncMetadata(projectId, startRowVersion: null);
                     entity = result.Payload.Entities.FirstOrDefault(e => e.Name == entityName);
                     count = 0;
                     continue;

@@ -23,19 +23,19 @@ namespace LannoDor.Core.Services
             IDatabaseConnection db = await _databaseService.GetUserDatabase(account);
 
             IRepository<TakeoffSnapshotDocument> takeoffSnapshotFile = await db.GetRepository<TakeoffSnapshotDocument>();
-            await takeoffSnapshotFile.Drop(removeFromDatabase: true);
+            await takeoffSnapshotFile.Drop(recreate: false);
 
             IRepository<SmartPathAnnotation> smartPathAnnotation = await db.GetRepository<SmartPathAnnotation>();
-            await smartPathAnnotation.Drop(removeFromDatabase: true);
+            await smartPathAnnotation.Drop(recreate: false);
 
             IRepository<SmartPathGeometry> smartPathGeometry = await db.GetRepository<SmartPathGeometry>();
-            await smartPathGeometry.Drop(removeFromDatabase: true);
+            await smartPathGeometry.Drop(recreate: false);
 
             IRepository<SmartPathLabel> smartPathLabel = await db.GetRepository<SmartPathLabel>();
-            await smartPathLabel.Drop(removeFromDatabase: true);
+            await smartPathLabel.Drop(recreate: false);
 
             IRepository<SmartPathGeometryLabelRelation> smartPathGeometryLabelRelation = await db.GetRepository<SmartPathGeometryLabelRelation>();
-            await smartPathGeometryLabelRelation.Drop(removeFromDatabase: true);
+            await smartPathGeometryLabelRelation.Drop(recreate: false);
         }
 
         public async Task CleanDeletedProjects(IEnumerable<Guid> projectIds)
