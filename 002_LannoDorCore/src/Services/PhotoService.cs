@@ -156,7 +156,7 @@ public partial class PhotoService : MvxNotifyPropertyChanged, IPhotoService
         var project = await _projectService.GetProject(projectId);
         // Only project managers, site managers and admins may edit. A null project fails the
         // property pattern, which leaves IsReadOnly false.
-        IsReadOnly = project is { CurrentUserRole: not (ProjectRole.ProjectManager or ProjectRole.SiteManager or ProjectRole.Admin) };
+        IsReadOnly = project is { ProjectRole: not (ProjectRole.ProjectManager or ProjectRole.SiteManager or ProjectRole.Admin) };
         PhotoViewModels.Clear();
 
         Func<Guid, bool> canDeleteFunc;

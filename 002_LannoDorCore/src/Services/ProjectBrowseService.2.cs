@@ -77,7 +77,7 @@ namespace LannoDor.Core.Services
         {
             // An explicit status wins; otherwise offline sync status is tried, then the document
             // status. Missing strings become empty text rather than null.
-            var currentStatus = syncStatus ?? await GetOfflineSyncStatusStrings() ?? await GetCurrentDocumentTextSyncStatus();
+            var currentStatus = syncStatus ?? GetOfflineSyncStatusStrings(_documentDownloadService.CurrentlyDownloadingCount) ?? await GetCurrentDocumentTextSyncStatus();
             _currentContextInfo.OnNext(new ContextInfo(text, iconName, spinning, currentStatus?.SyncText ?? "", currentStatus?.ShortSyncText ?? ""));
         }
 
@@ -103,7 +103,7 @@ namespace LannoDor.Core.Services
         /// this must be called from the UI thread for the callback to run there.
         /// </summary>
         private IDisposable SubscribeToSelectedChanged(IEnumerable<IObservable<Unit>> changes, Action<Unit> action) 
-            => Merge(changes)
+            => changes.Merge()
                 .Throttle(TimeSpan.FromMilliseconds(200))
                 .ObserveOn(SynchronizationContext.Current)
                 .Subscribe(action,
@@ -133,7 +133,7 @@ namespace LannoDor.Core.Services
         {
             var projectId = context.ProjectId;
 
-            var favorites = await _favoriteQueryService.GetFavoritesForProject(projectId, filterOnlyExistingFavoriteId: false);
+            var favorites = await _favoriteQueryService.GetFavoritesForProject(projectId);
             ct.ThrowIfCancellationRequested();
 
             await SetFavorites(ct, context, favorites);
@@ -154,7 +154,7 @@ namespace LannoDor.Core.Services
 
                     ct.ThrowIfCancellationRequested();
 
-                    favorites = await _favoriteQueryService.GetFavoritesForProject(projectId, filterOnlyExistingFavoriteId: false);
+                    favorites = await _favoriteQueryService.GetFavoritesForProject(projectId);
 
                     ct.ThrowIfCancellationRequested();
 
@@ -233,7 +233,7 @@ namespace LannoDor.Core.Services
                 }
             }
 
-            await RefreshFilesAndFolders(ct, context, updateMetadata: true);
+            await RefreshFilesAndFolders(ct, context, executeSync: true);
 
             await UpdateContextInfo(context);
         }
@@ -411,7 +411,7 @@ namespace LannoDor.Core.Services
                 UpdateContextInfo().FireAndForget();
                 // Uses the context current when the throttle fires, not the one the filters were
                 // loaded for, and cannot be cancelled by a later navigation.
-                RefreshFilesAndFolders(CancellationToken.None, _currentContext, updateMetadata: false).FireAndForget();
+                RefreshFilesAndFolders(CancellationToken.None, _currentContext, executeSync: false).FireAndForget();
                 #pragma warning restore 4014
             });
         }

@@ -1,5 +1,6 @@
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.SheetText;
+using LannoDor.Client.Extensions;
 using LannoDor.Core.Comparers;
 using LannoDor.Core.Extensions;
 using LannoDor.Core.Helpers;
@@ -72,7 +73,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
 
 	private async Task HandleOfflineItemsContext(CancellationToken ct, Context context)
 	{
-		await RefreshOfflineItems(ct, context);
+		await RefreshOfflineItems(context, ct);
 		await UpdateContextInfo(context);
 	}
 
@@ -231,7 +232,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
 
 	private async Task<bool> HasActiveKeywordSearch()
 	{
-		var query = GetSearchQuery(_currentContext);
+		var query = GetSearchQuery();
 		var keywordFilter = await GetInputFilter();
 
 		return HasActiveKeywordSearch(query) || HasActiveKeywordSearch(keywordFilter?.InputText);
@@ -260,7 +261,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
 
 	private async Task UpdateSearchForOfflineItems(CancellationToken ct, Context context)
 	{
-		await RefreshOfflineItems(ct, context);
+		await RefreshOfflineItems(context, ct);
 
 		await UpdateContextInfo(context);
 	}

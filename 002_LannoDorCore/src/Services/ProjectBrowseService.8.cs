@@ -69,7 +69,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
     /// cleared, otherwise every item is selected. Returns the new state, true meaning all were just
     /// selected.
     /// </summary>
-    public async Task<bool> ToggleSelectAll()
+    public async Task<bool> ToggleSelectUnselectAll()
     {
         var shouldUnselectAll = await _anyItemSelected.Take(1);
 

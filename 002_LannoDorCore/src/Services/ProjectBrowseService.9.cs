@@ -67,14 +67,14 @@ public partial class ProjectBrowseService
                                         .Select(x => x.VersionName)
                                         .Aggregate((i, j) => i + ", " + j);
 
-              await SetNewContextInfo(versionSet, icon: "icon_versionname_header");
+              await SetNewContextInfo(versionSet, iconName: "icon_versionname_header");
             }
             else if (_tags.Any(t => t.Selected))
             {
               var tagSet = _tags.Where(x => x.Selected)
                               .Select(x => x.TagName)
                               .Aggregate((i, j) => i + ", " + j);
-              await SetNewContextInfo(tagSet, icon: "icon_tags_header");
+              await SetNewContextInfo(tagSet, iconName: "icon_tags_header");
             }
             else
             {
@@ -84,7 +84,7 @@ public partial class ProjectBrowseService
                                  .Select(a => a.Name)
                                  .Aggregate((i, j) => i + ", " + j);
 
-              await SetNewContextInfo(annotationSet, icon: "icon_annotation_header");
+              await SetNewContextInfo(annotationSet, iconName: "icon_annotation_header");
             }
           }
           finally

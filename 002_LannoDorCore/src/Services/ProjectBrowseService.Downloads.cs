@@ -28,7 +28,7 @@ public partial class ProjectBrowseService
     /// Skips the update when the value is unchanged, so typing the same text does not start a
     /// redundant search.
     /// </summary>
-    public async Task UpdateFavoritesSearchQuery(string value, CancellationToken ct)
+    public async Task UpdateFavoritesSearchQuery(CancellationToken ct, string value)
     {
       var query = await _favoritesSearchQuery.Take(1);
 

@@ -47,7 +47,7 @@ public partial class ProjectBrowseService
         // favorites are shown.
         _dispatcher.ExecuteOnMainThreadAsync(() =>
         {
-            SetFavorites(context, items).FireAndForget();
+            SetFavorites(context, items, ct).FireAndForget();
         }).FireAndForget();
     }
 }

@@ -172,7 +172,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
             .SelectMany(async count =>
             {
                 var offlineStatusInfo = GetOfflineSyncStatusStrings(count);
-                await SetNewContextInfo(offlineStatusInfo);
+                await UpdateSyncStatus(offlineStatusInfo);
                 return Unit.Default;
             })
             .LogException()
@@ -186,7 +186,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
         _sheetTextService.SyncStatus
             .SelectMany(async s =>
             {
-                await SetNewContextInfo(s);
+                await UpdateSyncStatus(s);
                 return Unit.Default;
             })
             .LogException()
@@ -270,7 +270,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
         _activeFiltersCount.OnNext(0);
 
         _annotationService.ResetContext();
-        _sheetTextService.CancelRunningSyncTask(forceRebootPage: true);
+        _sheetTextService.CancelRunningSyncTask(resetSyncStatus: true);
         _globalSyncService.ResetProjectSync();
 
         _logger.Info($"Project Browse context is reset.");
@@ -498,81 +498,6 @@ public partial class ProjectBrowseService : IProjectBrowseService
         return _anyItemSelected;
     }
 
-    public async Task UpdateFavoritesSearchQuery(CancellationToken ct, string value)
-    {
-        // Favorites search only applies in a favorites context; elsewhere the call is logged and
-        // ignored without changing the query.
-        if (_currentContext?.ContextType != ContextType.Favorites)
-        {
-            _logger.Warn($"Context is not favorites but {_currentContext?.ContextType}");
-            return;
-        }
-        _favoritesSearchQuery.OnNext(value);
-        // Content filters are reset on each favorites search change before the favorites filter is
-        // refreshed.
-        _filterService.ResetContentFilters();
-        await RefreshFavoriteItemsFilter(ct);
-    }
-
-    public async Task<bool> ToggleSelectUnselectAll()
-    {
-        bool hasSelection = false;
-
-        switch (_currentContext?.ContextType)
-        {
-            case ContextType.Files:
-                // In a files context the toggle acts on the document list when the content filter
-                // includes documents, and on the offline list otherwise.
-                if (_filterService.HasSelectedContentTypeContaining(ContentSelector.Documents))
-                {
-                    if (GetVisibleItems() is null)
-                    {
-                        _logger.Warn("Toggle select/unselect called before set context");
-                        return false;
-                    }
-                    hasSelection = await GetVisibleItems()!.ToggleSelectUnselectAll(GetVisibleItems()!.CurrentList);
-                }
-                else
-                {
-                    if (GetVisibleOfflineItems() is null)
-                    {
-                        _logger.Warn("Toggle select/unselect called before set context");
-                        return false;
-                    }
-                    hasSelection =
-                        await GetVisibleOfflineItems()!.ToggleSelectUnselectAll(GetVisibleOfflineItems()!.CurrentList);
-                }
-
-                break;
-            case ContextType.OfflineItems:
-                if (GetVisibleOfflineItems() is null)
-                {
-                    _logger.Warn("Toggle select/unselect called before set context");
-                    return false;
-                }
-                hasSelection =
-                    await GetVisibleOfflineItems()!.ToggleSelectUnselectAll(GetVisibleOfflineItems()!.CurrentList);
-                break;
-            case ContextType.Favorites:
-                if (GetVisibleFavoriteItems() is null)
-                {
-                    _logger.Warn("Toggle select/unselect called before set context");
-                    return false;
-                }
-                hasSelection =
-                    await GetVisibleFavoriteItems()!.ToggleSelectUnselectAll(GetVisibleFavoriteItems()!.CurrentList);
-                break;
-            case ContextType.None:
-                // Toggling with no context is treated as a programming error and throws.
-                throw new InvalidOperationException("Should not reach this hope");
-        }
-
-        // Context info is refreshed after toggling so the selection count it shows matches the new
-        // selection.
-        await UpdateContextInfo();
-        return hasSelection;
-    }
-
     /// <summary>
     /// Requires a current context; _currentContext is only reassigned with a non-null Context in
     /// the shown code.
@@ -598,7 +523,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
                 }
                 else
                 {
-                    await UpdateContextInfoForFavorites();
+                    await UpdateFavoritesContextInfo();
                 }
 
                 break;

@@ -13,6 +13,10 @@ namespace LannoDor.Core.Services.Entities
 		public Guid? FolderId { get; set; }
 		public Guid? FavoriteId { get; set; }
 
+		public bool IsFiles => ContextType == ContextType.Files;
+
+		public bool IsFavorites => ContextType == ContextType.Favorites;
+
 		public override bool Equals(object obj)
 		{
 			return obj is Context db
