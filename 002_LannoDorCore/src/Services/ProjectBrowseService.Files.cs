@@ -59,7 +59,7 @@ public partial class ProjectBrowseService
 
                         if (executeSync)
                         {
-                            _globalSyncService.RequestManualSync();
+                            _globalSyncService.RequestManualSync(false, true);
                         }
                     }
                 }
@@ -115,7 +115,7 @@ public partial class ProjectBrowseService
         var projectId = context.ProjectId;
         var folderId = context.FolderId!.Value;
 
-        var folder = await _folderService.GetFolder(folderId, true, ct: token);
+        var folder = await _folderService.GetFolder(folderId, true, token: token);
 
         if (folder is null)
         {
