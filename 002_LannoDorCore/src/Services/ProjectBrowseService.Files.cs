@@ -59,7 +59,7 @@ public partial class ProjectBrowseService
 
                         if (executeSync)
                         {
-                            _globalSyncService.RequestManualSync();
+                            _globalSyncService.RequestManualSync(false, true);
                         }
                     }
                 }
@@ -115,7 +115,7 @@ public partial class ProjectBrowseService
         var projectId = context.ProjectId;
         var folderId = context.FolderId!.Value;
 
-        var folder = await _folderService.GetFolder(folderId, true, ct: token);
+        var folder = await _folderService.GetFolder(folderId, true, token: token);
 
         if (folder is null)
         {
@@ -189,7 +189,7 @@ public partial class ProjectBrowseService
     {
         var projectId = context.ProjectId;
 
-        var project = await _projectService.GetProject(projectId, true, ct: token);
+        var project = await _projectService.GetProject(projectId, true, token: token);
 
         token.ThrowIfCancellationRequested();
 
