@@ -29,6 +29,12 @@ public class AnnotationGroup : IKeyEntity, IProjectRelatedEntity, ISynchronizabl
 
     public string Data { get; set; }
 
+    /// <summary>
+    /// A count group's info, read from Data; an empty Count when Data holds none.
+    /// </summary>
+    [Ignore, JsonIgnore]
+    public Count CountInfo => (string.IsNullOrEmpty(Data) ? null : JsonConvert.DeserializeObject<Count>(Data)) ?? new Count();
+
     public bool IsDefault { get; set; }
 
     public bool IsActive { get; set; }

@@ -27,6 +27,8 @@ public class Unit
     /// </summary>
     public decimal Value { get; }
 
+    public decimal AbsoluteValue => Math.Abs(Value);
+
     public decimal Ratio { get; }
 
     public UnitType UnitType { get; }

@@ -21,6 +21,8 @@ public class SmartPathAnnotation : IKeyEntity, IProjectRelatedEntity, ITakeoffSn
 
     public Guid ViewportId { get; set; }
 
+    public Guid DrawingToolId { get; set; }
+
     public SmartPathAnnotationType SmartPathAnnotationType { get; set; }
 
     public string GeometryWkt { get; set; }
