@@ -618,14 +618,14 @@ namespace LannoDor.Core.ViewModels.Viewer
                 LeftDocument = DocumentItemViewModel.Create(leftDocument, storageInfo);
                 // Offline copies are read from the archive by page number padded to three digits.
                 // For example, page 7 becomes "page_007_thumbnail.png".
-                LeftImageUrl = IsLeftDocumentOffline ? _documentDownloadService.GetFilePathFromArchive(leftDocument.Id, $"page_{leftPage:000}_thumbnail.png") : LeftDocument.GetThumbnailUrl(leftPage);
+                LeftImageUrl = IsLeftDocumentOffline ? _documentDownloadService.GetFilePathFromArchive(leftDocument.Id, $"page_{leftPage:000}_thumbnail.png") : LeftDocument.GetThumbnailUrl(leftPage, 0);
                 LeftTiles = await TileHelpers.GetTiles(LeftDocument, _projectService, leftPage);
             });
             // The two sides load concurrently, and the method completes only when both are done.
             var rightTask = Task.Run(async () =>
             {
                 RightDocument = DocumentItemViewModel.Create(rightDocument, storageInfo);
-                RightImageUrl = IsRightDocumentOffline ? _documentDownloadService.GetFilePathFromArchive(rightDocument.Id, $"page_{rightPage:000}_thumbnail.png") : RightDocument.GetThumbnailUrl(rightPage);
+                RightImageUrl = IsRightDocumentOffline ? _documentDownloadService.GetFilePathFromArchive(rightDocument.Id, $"page_{rightPage:000}_thumbnail.png") : RightDocument.GetThumbnailUrl(rightPage, 0);
                 RightTiles = await TileHelpers.GetTiles(RightDocument, _projectService, rightPage);
             });
             await Task.WhenAll([leftTask, rightTask]);

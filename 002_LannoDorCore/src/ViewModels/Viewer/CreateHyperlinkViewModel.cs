@@ -99,7 +99,7 @@ namespace LannoDor.Core.ViewModels.Viewer
 
             if (FolderId.HasValue)
             {
-                var folder = await _folderService.GetFolder(FolderId.Value);
+                var folder = await _folderService.GetFolder(FolderId.Value, true);
                 documents.AddRange(folder.Documents);
                 folders.AddRange(folder.Folders);
                 // The simple project is loaded only for its document order patterns. The folder
@@ -108,7 +108,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             }
             else
             {
-                var project = await _projectService.GetProject(CurrentDocument!.ProjectId);
+                var project = await _projectService.GetProject(CurrentDocument!.ProjectId, true);
                 documents.AddRange(project.Documents);
                 folders.AddRange(project.Folders);
                 _project = project;

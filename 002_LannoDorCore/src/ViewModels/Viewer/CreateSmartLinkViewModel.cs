@@ -76,14 +76,14 @@ public class CreateSmartLinkViewModel : BaseViewModel<ParsedHyperlink>
         // project's document order patterns; without one, the project's own documents are listed.
         if (CurrentDocument.ParentFolderId.HasValue)
         {
-            var folder = await _folderService.GetFolder(CurrentDocument.ParentFolderId.Value);
+            var folder = await _folderService.GetFolder(CurrentDocument.ParentFolderId.Value, true);
             var project = await _projectService.GetSimpleProject(CurrentDocument.ProjectId);
             surroundingDocuments = folder.Documents.SortByPatternsAndName(x => x.Name, project.DocumentOrderPatterns)
                 .ToArray();
         }
         else
         {
-            var project = await _projectService.GetProject(CurrentDocument.ProjectId);
+            var project = await _projectService.GetProject(CurrentDocument.ProjectId, true);
             surroundingDocuments = project.Documents.SortByPatternsAndName(x => x.Name, project.DocumentOrderPatterns)
                 .ToArray();
         }
@@ -102,7 +102,7 @@ public class CreateSmartLinkViewModel : BaseViewModel<ParsedHyperlink>
         // main thread.
         await Task.Run(() =>
         {
-            var searchResults = _unfilteredDocuments.FilterBySearchPatterns(query);
+            var searchResults = _unfilteredDocuments.FilterBySearchPatterns<DocumentItemViewModel>(query);
 
             InvokeOnMainThread(() =>
             {

@@ -82,7 +82,7 @@ public class DocumentRevisionsViewModel : BaseViewModel, IHasCallingViewModel<ID
             var versionDateFormatted = dateConverter.Convert(dt, typeof(string), "docRevisionFormat", System.Globalization.CultureInfo.CurrentCulture) as string;
             var revision = new RevisionItem
             {
-                RevisionName = DocumentHelper.GetDisplayableRevisionName(document.RevisionName),
+                RevisionName = DocumentHelper.GetDisplayableRevisionName(document.RevisionName, true),
                 VersionName = document.VersionName,
                 VersionDate = document.VersionDate,
                 UploadedOn = document.UploadedOn,

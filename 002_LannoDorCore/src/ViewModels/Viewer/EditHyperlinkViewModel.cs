@@ -140,14 +140,14 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
 
         if (FolderId.HasValue)
         {
-            var folder = await _folderService.GetFolder(FolderId.Value);
+            var folder = await _folderService.GetFolder(FolderId.Value, true);
             documents.AddRange(folder.Documents);
             folders.AddRange(folder.Folders);
             _project = await _projectService.GetSimpleProject(folder.ProjectId);
         }
         else
         {
-            var project = await _projectService.GetProject(Hyperlink.ProjectId);
+            var project = await _projectService.GetProject(Hyperlink.ProjectId, true);
             documents.AddRange(project.Documents);
             folders.AddRange(project.Folders);
             _project = project;

@@ -149,7 +149,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         {
             await Task.Run(() =>
             {
-                var searchResults = _unfilteredDocuments.FilterBySearchPatterns(query);
+                var searchResults = _unfilteredDocuments.FilterBySearchPatterns<DocumentItemViewModel>(query);
 
                 // Documents is bound to the UI, so it is only modified on the main thread.
                 InvokeOnMainThread(() =>

@@ -304,7 +304,7 @@ public class HyperlinkPopupViewModel : BaseViewModel, IHasCallingViewModel<Docum
     {
       Logger.Info("Document not Offline. Getting Thumbnail URL.");
       ShouldDisplayOfflineMessage = !IsConnected;
-      ImageUrl = documentItemViewModel.GetThumbnailUrl(TargetPage);
+      ImageUrl = documentItemViewModel.GetThumbnailUrl(TargetPage, 0);
       Logger.Info("Thumbnail ImageUrl: " + PiiSanitizer.SanitizeUrl(ImageUrl));
     }
 

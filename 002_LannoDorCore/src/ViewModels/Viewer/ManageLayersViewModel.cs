@@ -356,7 +356,7 @@ public class ManageLayersViewModel : BaseViewModel, IHasCallingViewModel<BaseVie
         if (response == null) return;
         if (!string.IsNullOrWhiteSpace(response))
         {
-            await _annotationService.CreateLayer(response);
+            await _annotationService.CreateLayer(response, false);
         }
         else
         {

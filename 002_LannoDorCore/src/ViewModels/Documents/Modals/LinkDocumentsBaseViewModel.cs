@@ -192,7 +192,7 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
             }
             else
             {
-                var project = await _projectService.GetProject(_project.Id);
+                var project = await _projectService.GetProject(_project.Id, true);
                 documents.AddRange(project.Documents);
                 folders.AddRange(project.Folders);
             }

@@ -307,11 +307,11 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 			List<Folder> folders = new List<Folder>();
 			
 			if (FolderId.HasValue) {
-				var folder = IsConnected ? await _folderService.GetFolder(FolderId.Value) : await _folderService.GetFolderForOffline(FolderId.Value);
+				var folder = IsConnected ? await _folderService.GetFolder(FolderId.Value, true) : await _folderService.GetFolderForOffline(FolderId.Value);
 				documents.AddRange(folder.Documents);
 				folders.AddRange(folder.Folders);
 			} else {
-				var project = IsConnected ? await _projectService.GetProject(CurrentDocument.ProjectId) : await _projectService.GetOfflineModeProject(CurrentDocument.ProjectId);
+				var project = IsConnected ? await _projectService.GetProject(CurrentDocument.ProjectId, true) : await _projectService.GetOfflineModeProject(CurrentDocument.ProjectId);
 				documents.AddRange(project.Documents);
 				folders.AddRange(project.Folders);
 			}
@@ -396,7 +396,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 					var revisions = await _documentService.GetRevisionsForDocument(currentDocumentId);
 					return revisions.Select(doc => new CompareItemViewModel {
 						Document = doc,
-						RevisionName = DocumentHelper.GetDisplayableRevisionName(doc.RevisionName),
+						RevisionName = DocumentHelper.GetDisplayableRevisionName(doc.RevisionName, true),
 						IsCurrentlyDisplayedRevision = doc.Id == currentDocumentId
 					}).ToArray();
 				});

@@ -180,7 +180,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
     {
         get
         {
-            return _rename ??= new MvxAsyncCommand(async _ =>
+            return _rename ??= new MvxAsyncCommand(async () =>
                 {
                     await ShowRename();
                 },
