@@ -346,7 +346,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
                     // written.
                     photoViewModel.LocalImagePath = null;
 
-                    var result = PhotoService.SavePhoto(bytes, notEditedPhotoId: _notEditedPhotoId);
+                    var result = PhotoService.SavePhoto(bytes);
                     photoViewModel.Id = result.Id;
                     photoViewModel.LocalImagePath = result.LocalPath;
                     photoViewModel.TakenOn = DateTimeOffset.Now;
