@@ -5,6 +5,7 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
     using MvvmCross.Commands;
     using MvvmCross.Localization;
     using MvvmCross.ViewModels;
+    using LannoDor.Client;
     using LannoDor.Client.Entities;
     using LannoDor.Client.Helpers;
     using LannoDor.Core.Converters;
