@@ -250,6 +250,12 @@ public class ProjectService : IProjectService
     /// <param name="includeDisabled"></param>
     /// <param name="skipGetFromBackend">typically used when leaving a project (the API will fail if we request it)</param>
     /// <returns></returns>
+    public async Task<bool> IsAdmin(Guid projectId, Guid userId)
+    {
+        var users = await GetUsers(projectId, includeDisabled: true, skipGetFromBackend: true);
+        return users.Any(user => user.UserId == userId && user.ProjectRole >= ProjectRole.Admin);
+    }
+
     public async Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser = false, bool includeDisabled = false,
         bool skipGetFromBackend = false)
     {
