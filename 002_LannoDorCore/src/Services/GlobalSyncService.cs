@@ -547,6 +547,17 @@ namespace LannoDor.Core.Services
             }
         }
 
+        /// <summary>
+        /// A folder is synced with its project: when asked to, the current project is synced.
+        /// </summary>
+        public Task SyncFolder(Guid folderId, bool executeSync) => executeSync ? SyncCurrentProject() : Task.CompletedTask;
+
+        /// <summary>
+        /// A favorite is synced with its project: when asked to, that project is synced.
+        /// </summary>
+        public Task SyncFavorite(Guid projectId, Guid favoriteId, bool executeSync, bool createdInOfflineMode) =>
+            executeSync ? SyncProject(projectId) : Task.CompletedTask;
+
         public async Task<bool> SyncCurrentProject(bool ignoreThrottle = false)
         {
             if (_lastProjectId != null)

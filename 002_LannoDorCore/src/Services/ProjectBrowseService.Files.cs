@@ -219,7 +219,7 @@ public partial class ProjectBrowseService
         {
             _logger.Warn($"Favorite {favoriteId} no longer exists locally, browsing project {projectId} root instead");
 
-            await RefreshFilesAndFoldersOfProject(token, CreateContext(context.ContextType, projectId), executeSync, initialSync);
+            await RefreshFilesAndFoldersOfProject(token, CreateContext(context.ContextType, projectId, null, null), executeSync, initialSync);
             return;
         }
 
@@ -342,7 +342,7 @@ public partial class ProjectBrowseService
 
                 _items.ReplaceAll(list);
 
-                await UpdateContextInfoForFiles();
+                await ToggleMultiSelection();
 
                 // The empty message is only shown for filter or keyword results that came back
                 // empty; favorites use their own empty text, files use the default.
@@ -355,29 +355,10 @@ public partial class ProjectBrowseService
         }).FireAndForget();
     }
 
-    private async Task UpdateContextInfoForFiles()
-    {
-        // Selection mode is only offered online; offline mode instead shows a hint about it.
-        var offlineMode = !UserOptedForOnlineMode();
-
-        // Rebuilds the context from the current one for the files view, keeping project, folder
-        // and favorite.
-        Context context = CreateContextForFiles(x => new Context(ContextType.Files, _currentContext.ProjectId, _currentContext.FolderId, _currentContext.FavoriteId, x)
-        {
-            Backs = _folderStack.Count - 2, // -1 for root, -1 for the "just added" folder. if we're wrong, the view will autocorrect to -1
-            ShowOfflineSelectionModeHint = offlineMode,
-            SelectionMode = IsSelectionActive && !offlineMode,
-            OfflineMode = offlineMode
-        });
-
-        await SetContext(context);
-    }
-
     private async Task<SyncStatusStrings> GetCurrentDocumentTextSyncStatus()
     {
-        var isDownloadingContent = _context.current.IsDownloadingContent();
-
-        return new SyncStatusStrings(isDownloadingContent ? "content_download_progress" : "cache_content_header", isDownloadingContent ? "content_download_progress_msg" : "cache_content_body");
+        // The sheet text service holds the status of the document text download.
+        return await _sheetTextService.SyncStatus.Take(1);
     }
 
     private async Task<List<FolderItemViewModel>> CreateFolderItemViewModels(IEnumerable<Folder> folders, CancellationToken token)
@@ -401,8 +382,8 @@ public partial class ProjectBrowseService
         // document.
         var issues = await _issueTrackingService.LoadIssuesOfLatestRevisionsOfProjectIfExisting(projectId, z => z.ForVm(), token, ignoreClose: true); 
         var downloadItems = await _documentDownloadService.GetDownloadItems(projectId, documents.Select(x => x.Document.Id));
-        var storage = await Task.Run(() => _fileStorageService.GetStorageInfo());
-        var offline = UserOptedForOfflineModeViaSetting();
+        var storage = await _projectService.GetStorageInfo(projectId);
+        var offline = await _accountService.GetAndObserveDisplayDescriptionInList().Take(1);
 
         token.ThrowIfCancellationRequested();
 
@@ -425,7 +406,7 @@ public partial class ProjectBrowseService
     private DocumentItemViewModel CreateDocumentItemModelWithOfflineInfo(DocumentSearchResult document, DownloadedItem? downloadedItem, StorageInfo storageInfo, bool displayDescription, bool hasIssues)
     {
         // note: whenever we set things here that are not necessary, opening the collection view becomes a lot slower on large projects => just initialize offline values in one create statement and don't modify
-        var vm = DocumentItemViewModel.Create(document, storageInfo, downloadedItem, selectionMode: SelectionMode.Csv);
+        var vm = DocumentItemViewModel.Create(document, storageInfo, downloadedItem);
         vm.DisplayDescription = displayDescription;
         vm.HasIssues = hasIssues;
 

@@ -38,6 +38,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
     private readonly ISubject<ContextInfo?> _currentContextInfo = new BehaviorSubject<ContextInfo?>(null);
     private readonly ISubject<bool> _multiSelectionActivated = new BehaviorSubject<bool>(false);
     private readonly ISubject<Context?> _contextLoaded = new BehaviorSubject<Context?>(null);
+    private readonly ISubject<EmptyFolderMessage> _emptyFoldersList = new BehaviorSubject<EmptyFolderMessage>(null);
     private readonly ISubject<Context?> _contextLoading = new BehaviorSubject<Context?>(null);
     private readonly ISubject<bool> _anyItemSelected = new BehaviorSubject<bool>(false);
     private readonly ISubject<Guid> _currentFolderRemoved = new Subject<Guid>();
@@ -509,17 +510,17 @@ public partial class ProjectBrowseService : IProjectBrowseService
         switch (context.ContextType)
         {
             case ContextType.Files:
-                await UpdateContextInfoForFiles();
+                await ToggleMultiSelection();
                 break;
             case ContextType.OfflineItems:
-                await UpdateContextInfoForOfflineItems();
+                await ToggleOfflineMultiSelection();
                 break;
             case ContextType.Favorites:
                 // A favorites context with a favorite id shows files-style info; the favorites
                 // list itself uses the favorites info.
                 if (context.FavoriteId != null)
                 {
-                    await UpdateContextInfoForFiles();
+                    await ToggleMultiSelection();
                 }
                 else
                 {
