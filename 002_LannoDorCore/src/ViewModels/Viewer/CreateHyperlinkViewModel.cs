@@ -242,7 +242,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                         // Checked again right before touching the list, so a query typed meanwhile
                         // wins over this stale result.
                         token.ThrowIfCancellationRequested();
-                        InvokeOnMainThread(() => RefreshList(unfilteredItems));
+                        Dispatcher.ExecuteOnMainThreadAsync(() => RefreshList(unfilteredItems));
                     }
                 }
                 else
@@ -256,7 +256,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                     var items = (await GetItems(searchResult.Documents.Select(d => d.Document), searchResult.Folders))
                         .Do(i => i.SearchContext = query);
                     token.ThrowIfCancellationRequested();
-                    InvokeOnMainThread(() => RefreshList(items));
+                    Dispatcher.ExecuteOnMainThreadAsync(() => RefreshList(items));
                 }
             });
         }

@@ -104,7 +104,7 @@ public class CreateSmartLinkViewModel : BaseViewModel<ParsedHyperlink>
         {
             var searchResults = _unfilteredDocuments.FilterBySearchPatterns<DocumentItemViewModel>(query);
 
-            InvokeOnMainThread(() =>
+            Dispatcher.ExecuteOnMainThreadAsync(() =>
             {
                 RefreshList(searchResults);
             });

@@ -296,7 +296,7 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
                     // also skips RefreshList.
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    InvokeOnMainThread(() => RefreshList(items));
+                    Dispatcher.ExecuteOnMainThreadAsync(() => RefreshList(items));
                 });
     }
 

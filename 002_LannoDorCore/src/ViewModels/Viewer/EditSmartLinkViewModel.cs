@@ -152,7 +152,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 var searchResults = _unfilteredDocuments.FilterBySearchPatterns<DocumentItemViewModel>(query);
 
                 // Documents is bound to the UI, so it is only modified on the main thread.
-                InvokeOnMainThread(() =>
+                Dispatcher.ExecuteOnMainThreadAsync(() =>
                 {
                     RefreshList(searchResults);
                 });

@@ -273,7 +273,7 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
                     return result;
                 });
 
-            await InvokeOnMainThreadAsync(() => RefreshList(_searchResultItems), true);
+            await Dispatcher.ExecuteOnMainThreadAsync(() => RefreshList(_searchResultItems), true);
         }
 
         private void RefreshList(IEnumerable<SelectableDownloadableItemViewModel> items)

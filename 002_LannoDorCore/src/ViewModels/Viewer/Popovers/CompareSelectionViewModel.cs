@@ -350,7 +350,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 
 				token.ThrowIfCancellationRequested();
 				// Items is bound to the view, so it is only changed on the main thread.
-				InvokeOnMainThread(() => RefreshList(items));
+				Dispatcher.ExecuteOnMainThreadAsync(() => RefreshList(items));
 			});
 		}
 
