@@ -90,8 +90,8 @@ public class AccountViewModel : BasePreferencesViewModel
 
     private async Task RefreshPreferences()
     {
-        await _editFirstNameItem.SetValue(ept.Account.FirstName);
-        await _editLastNameItem.SetValue(ept.Account.LastName);
+        await _editFirstNameItem.SetValue(AccountService.Account.FirstName);
+        await _editLastNameItem.SetValue(AccountService.Account.LastName);
     }
 
     private void BuildPreferenceItems()
@@ -102,8 +102,8 @@ public class AccountViewModel : BasePreferencesViewModel
         _languageItem = new PreferencesItem(Localize(LanguageTextKey)) { Name = Localize("preferences_item_name_language"), Action = () => NavigateToLanguageSelection.Execute() };
         // The lambda reads the account name when tapped, not when the item is built, so the edit
         // screen opens with the current value.
-        _editFirstNameItem = new PreferencesItem(ept.Account.FirstName) { Name = Localize("editprofile_firstname"), Action = () => EditProfile.Execute(new EditProfileModel { Value = ept.Account.FirstName, PropertyName = "FirstName", Title = Localize("editprofile_firstname") }) };
-        _editLastNameItem = new PreferencesItem(ept.Account.LastName) { Name = Localize("editprofile_lastname"), Action = () => EditProfile.Execute(new EditProfileModel { Value = ept.Account.LastName, PropertyName = "LastName", Title = Localize("editprofile_lastname") }) };
+        _editFirstNameItem = new PreferencesItem(AccountService.Account.FirstName) { Name = Localize("editprofile_firstname"), Action = () => EditProfile.Execute(new EditProfileModel { Value = AccountService.Account.FirstName, PropertyName = "FirstName", Title = Localize("editprofile_firstname") }) };
+        _editLastNameItem = new PreferencesItem(AccountService.Account.LastName) { Name = Localize("editprofile_lastname"), Action = () => EditProfile.Execute(new EditProfileModel { Value = AccountService.Account.LastName, PropertyName = "LastName", Title = Localize("editprofile_lastname") }) };
         if (_authorizationServerService?.CurrentAuthorizationServer.UsesCookies ?? false)
         {
             _changePasswordItem = new PreferencesItem(string.Empty) { Name = Localize("preferences_item_name_changepassword"), Action = () => ChangePassword.Execute() };
@@ -172,7 +172,7 @@ public class AccountViewModel : BasePreferencesViewModel
 
       try
       {
-        NavigationService.GoToNextDeleteAccountStep(await ept.IsOwner(), await ept.GetPaymentUsed(), true);
+        NavigationService.GoToNextDeleteAccountStep(await AccountService.IsOwner(), await AccountService.GetPaymentUsed(), true);
       }
       catch
       {

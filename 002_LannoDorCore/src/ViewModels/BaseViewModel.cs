@@ -56,7 +56,7 @@ public class BaseViewModel : MvxViewModel, IDisposable, IMvxViewModel<LegacyNavi
     protected readonly INavigationStackService NavigationStackService = Mvx.IoCProvider.Resolve<INavigationStackService>();
     protected readonly IMvxNavigationService NavigationService = Mvx.IoCProvider.Resolve<IMvxNavigationService>();
     protected readonly MvxResxTextProvider TextProvider = Mvx.IoCProvider.Resolve<IMvxTextProvider>() as MvxResxTextProvider;
-    protected readonly IAccountService ept = Mvx.IoCProvider.Resolve<IAccountService>();
+    protected readonly IAccountService AccountService = Mvx.IoCProvider.Resolve<IAccountService>();
     protected readonly IAuthorizationServerService _authorizationServerService = Mvx.IoCProvider.Resolve<IAuthorizationServerService>();
     private readonly Lazy<IMvxMainThreadAsyncDispatcher> _dispatcher = new Lazy<IMvxMainThreadAsyncDispatcher>(() => Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>());
     private readonly IUpdateService _updateService = Mvx.IoCProvider.Resolve<IUpdateService>();
@@ -79,7 +79,7 @@ public class BaseViewModel : MvxViewModel, IDisposable, IMvxViewModel<LegacyNavi
         // Every instance observes these flags, so several live view models react to the same
         // change. The static locks make them take turns. DistinctUntilChanged means a handler runs
         // only when the flag goes from false to true.
-        Observe(this.ept.GetAndObserveUnauthorized().DistinctUntilChanged().IsValueTrue(),
+        Observe(this.AccountService.GetAndObserveUnauthorized().DistinctUntilChanged().IsValueTrue(),
             _ => HandleUnauthorized().FireAndForget());
 
         Observe(this._updateService.GetAndObserveUpgradeRequired().DistinctUntilChanged().IsValueTrue(),
@@ -136,7 +136,7 @@ public class BaseViewModel : MvxViewModel, IDisposable, IMvxViewModel<LegacyNavi
         using (await _unauthorizedLock.LockAsync())
         {
             // If no account exists, this VM can be alive without processing "Unauthorised"
-            if (ept.Account != null)
+            if (AccountService.Account != null)
             {
                 await AsyncAlert.ShowSystem(Localize("unauthorized_title"),
                     Localize("unauthorized_message"), Localize("ok"));
@@ -152,7 +152,7 @@ public class BaseViewModel : MvxViewModel, IDisposable, IMvxViewModel<LegacyNavi
 
         // Clearing the flag lets the next true fire again, since DistinctUntilChanged ignores a
         // repeated true. This is reached only when an account was present.
-        ept.SetUnauthorizedReceived(false);
+        AccountService.SetUnauthorizedReceived(false);
 
         ShowViewModelAndClearTop<EmailSelectionViewModel>();
     }
@@ -646,7 +646,7 @@ public class BaseViewModel : MvxViewModel, IDisposable, IMvxViewModel<LegacyNavi
         set => TextProvider.CurrentLanguage = new System.Globalization.CultureInfo(value);
     }
 
-    public Account CurrentAccount => ept.Account;
+    public Account CurrentAccount => AccountService.Account;
 
     public ICommand PrivacyPolicyCommand =>
         _privacyPolicyCommand ?? (_privacyPolicyCommand = new MvxCommand(() =>

@@ -70,5 +70,5 @@ public class ForgotPasswordViewModel : BaseViewModel<string>
     /// <summary>
     /// The typed address is carried back to the login screen.
     /// </summary>
-    protected virtual void NavigateBack() => this.PopToViewModelOrShowOnTop<LoginViewModel>(new NavigationParameter<string>(Email));
+    protected virtual void NavigateBack() => this.PopToViewModelOrShowOnTop<LoginViewModel>(new { email = Email });
 }

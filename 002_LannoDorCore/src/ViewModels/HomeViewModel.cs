@@ -341,7 +341,7 @@ namespace LannoDor.Core.ViewModels
 
 			// Progress is reported off the UI thread. Without an account there is nothing to
 			// migrate.
-			await _migrationService.ApplyMigrations(account, () => Progress(onUI: false, progressMessage: "migration_in_progress"));
+			await _migrationService.ApplyMigrations(account, () => Progress(textKey: "migration_in_progress"));
 		}
 
 		protected override async Task HandleUnauthorized()
@@ -586,7 +586,7 @@ namespace LannoDor.Core.ViewModels
 
 			// Progress is shown on screen only when the project has no local data yet. It is
 			// disposed when this lambda returns, because the navigation below is not awaited.
-			using var _ = Progress(autoUIExecution:true, !projectDataExists);
+			using var _ = Progress(true, !projectDataExists);
 			// Do not await as this is a big loading time
 			#pragma warning disable CS4014
 			ShowViewModel<FolderViewModel, FolderNavModel>(new FolderNavModel() { ProjectId = projectId });

@@ -453,7 +453,7 @@ public abstract class IssuesFilterViewModel : BaseViewModel, IIssueFiltersViewMo
                 foreach (var vm in GetActiveAssignees(showCompleted).Select(u => new
                              SelectableIssueUserItemViewModel(u, IssueAssigneeFilters.Contains(u.UserId), false)))
                 {
-                    vm.IsCurrentUser = vm.Id == ept.Account.Id;
+                    vm.IsCurrentUser = vm.Id == AccountService.Account.Id;
                     IssueAssignees.Add(vm);
                 }
 

@@ -31,7 +31,7 @@ namespace LannoDor.Core.ViewModels
 
             // Returns to the email selection screen with the same address, reusing an existing
             // instance when one is on the stack.
-            DoneCommand = CommandFactory.CreateCommand(() => PopToViewModelOrShowOnTop<EmailSelectionViewModel>(new Parameters<string>(Email)));
+            DoneCommand = CommandFactory.CreateCommand(() => PopToViewModelOrShowOnTop<EmailSelectionViewModel>(new { email = Email }));
         }
     }
 }

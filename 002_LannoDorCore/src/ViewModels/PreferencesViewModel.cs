@@ -71,9 +71,9 @@ namespace LannoDor.Core.ViewModels
         {
             // On WPF the document arrows setting is read from its own account field, separate from
             // other platforms.
-            _initialDocumentNavValue = DeviceInfo.IsWPF() ? ept.Account.DocumentWPFNavigationVisible : ept.Account.DocumentNavigationVisible;
-            _initialNewMarkupsArePublicValue = ept.Account.NewMarkupsArePublic;
-            _initialNewLayersArePublicValue = ept.Account.NewLayersArePublic;
+            _initialDocumentNavValue = DeviceInfo.IsWPF() ? AccountService.Account.DocumentWPFNavigationVisible : AccountService.Account.DocumentNavigationVisible;
+            _initialNewMarkupsArePublicValue = AccountService.Account.NewMarkupsArePublic;
+            _initialNewLayersArePublicValue = AccountService.Account.NewLayersArePublic;
 
             _documentNavItem = new PreferencesItem(_initialDocumentNavValue)
             {
@@ -181,19 +181,19 @@ namespace LannoDor.Core.ViewModels
 
             // Take(1) reads only the current value of the observed setting, so later changes do
             // not update the item.
-            _initialDisplayDescriptionItemValue = await ept.GetAndObserveDisplayDescriptionInList().Take(1);
+            _initialDisplayDescriptionItemValue = await AccountService.GetAndObserveDisplayDescriptionInList().Take(1);
             await _displayDescriptionItem!.SetValue(_initialDisplayDescriptionItemValue);
             _displayDescriptionItem.IsEnabled = true;
 
-            _initialShowSidebarValue = await ept.GetAndObserveShowSidebar().Take(1);
+            _initialShowSidebarValue = await AccountService.GetAndObserveShowSidebar().Take(1);
             await _showSidebar!.SetValue(_initialShowSidebarValue);
             _showSidebar.IsEnabled = true;
 
-            _initialShowMoveHandleValue = await ept.GetAndObserveShowAnnotationMoveHandle().Take(1);
+            _initialShowMoveHandleValue = await AccountService.GetAndObserveShowAnnotationMoveHandle().Take(1);
             await _showMoveHandle!.SetValue(_initialShowMoveHandleValue);
             _showMoveHandle.IsEnabled = true;
 
-            _initialUseCellDataValue = await ept.GetAndObserveUseCellData().Take(1);
+            _initialUseCellDataValue = await AccountService.GetAndObserveUseCellData().Take(1);
             await _useCellData!.SetValue(_initialUseCellDataValue);
 
             if (IsInProject)
@@ -213,14 +213,14 @@ namespace LannoDor.Core.ViewModels
             if (useBiometricLogin.IsEnabled)
             {
                 // A missing stored value counts as false.
-                _initialUseBiometricLoginValue = (await ept.GetAndObserveUseBiometricLogin().Take(1)).GetValueOrDefault();
+                _initialUseBiometricLoginValue = (await AccountService.GetAndObserveUseBiometricLogin().Take(1)).GetValueOrDefault();
                 await useBiometricLogin.SetValue(_initialUseBiometricLoginValue);
                 // Turning the switch on first runs biometric setup; a false result from that setup
                 // is passed back as the validation result.
                 useBiometricLogin.EnablingValidation = GetUserPermissionForBiometricUse;
             }
 
-            _initialStraightLineDrawingSensitivityValue = await ept.GetStraightLineDrawingSensitivity();
+            _initialStraightLineDrawingSensitivityValue = await AccountService.GetStraightLineDrawingSensitivity();
             await _straightLineDrawingSensitivity!.SetValue(_initialStraightLineDrawingSensitivityValue);
             _straightLineDrawingSensitivity.IsEnabled = true;
         }
@@ -230,7 +230,7 @@ namespace LannoDor.Core.ViewModels
             // Only enabling needs setup; switching off is always accepted.
             if ((bool)newValue)
             {
-                return await _biometricService.SetupBiometricLogin(ept.Account.Email!);
+                return await _biometricService.SetupBiometricLogin(AccountService.Account.Email!);
             }
             else
             {
@@ -309,7 +309,7 @@ namespace LannoDor.Core.ViewModels
             {
                 // Saves are started without awaiting so the screen closes at once; failures are
                 // not reported here.
-                ept.UpdateAccountSettings((bool)_documentNavItem.Value,
+                AccountService.UpdateAccountSettings((bool)_documentNavItem.Value,
                                             (bool)_newMarkupsArePublicItem.Value,
                                             (bool)_newLayersArePublicItem.Value)
                     .FireAndForget();
@@ -317,33 +317,33 @@ namespace LannoDor.Core.ViewModels
 
             if (_initialDisplayDescriptionItemValue != (bool)_displayDescriptionItem!.Value!)
             {
-                ept.SetDisplayDescriptionInList((bool)_displayDescriptionItem!.Value!).FireAndForget();
+                AccountService.SetDisplayDescriptionInList((bool)_displayDescriptionItem!.Value!).FireAndForget();
             }
 
             if (_initialShowSidebarValue != (bool)_showSidebar!.Value!)
             {
-                ept.SetShowSidebar((bool)_showSidebar.Value!).FireAndForget();
+                AccountService.SetShowSidebar((bool)_showSidebar.Value!).FireAndForget();
             }
 
             if (_initialShowMoveHandleValue != (bool)_showMoveHandle!.Value!)
             {
-                ept.SetShowAnnotationMoveHandle((bool)_showMoveHandle!.Value!).FireAndForget();
+                AccountService.SetShowAnnotationMoveHandle((bool)_showMoveHandle!.Value!).FireAndForget();
             }
 
             if (_initialUseCellDataValue != (bool)_useCellData!.Value!)
             {
-                ept.SetUseCellData((bool)_useCellData.Value!).FireAndForget();
+                AccountService.SetUseCellData((bool)_useCellData.Value!).FireAndForget();
             }
 
             // The null check guards the cast; the value is not compared when it is null.
             if (_useBiometricLogin!.Value is not null && _initialUseBiometricLoginValue != (bool)_useBiometricLogin.Value)
             {
-                ept.SetUseBiometricLogin((bool)_useBiometricLogin.Value).FireAndForget();
+                AccountService.SetUseBiometricLogin((bool)_useBiometricLogin.Value).FireAndForget();
             }
 
             if (_initialStraightLineDrawingSensitivityValue != (int)_straightLineDrawingSensitivity!.Value!)
             {
-                ept.SetStraightLineDrawingSensitivity((int)_straightLineDrawingSensitivity.Value!).FireAndForget();
+                AccountService.SetStraightLineDrawingSensitivity((int)_straightLineDrawingSensitivity.Value!).FireAndForget();
             }
 
             Close(null!);

@@ -72,7 +72,7 @@ namespace LannoDor.Core.ViewModels
 
                         // The recent list can name a document that has since left the local
                         // database. The lookup makes sure a stale entry never reaches the viewer.
-                        var documentAvailable = await _documentService.GetDocument(documentId, ept.Account) != null;
+                        var documentAvailable = await _documentService.GetDocument(documentId, AccountService.Account) != null;
 
                         if (documentAvailable)
                         {

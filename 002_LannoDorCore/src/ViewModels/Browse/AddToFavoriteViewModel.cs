@@ -171,7 +171,7 @@ namespace LannoDor.Core.ViewModels.Browse
                     // with no storage check or download.
                     if (!offlineFavorites.Any())
                     {
-                        using (Progress(displayLoadingMessage: true))
+                        using (Progress())
                         {
                             foreach (var favorite in selectedFavorites)
                             {
@@ -204,7 +204,7 @@ namespace LannoDor.Core.ViewModels.Browse
                             await _asyncAlert.ShowSystem(Localize("addtofavorite_title"), Localize("favorites_offline_dialog_error_no_connection"), Localize("ok"));
                             return;
                         }
-                        using (Progress(displayLoadingMessage: true))
+                        using (Progress())
                         {
                             foreach (var favorite in selectedFavorites)
                             {

@@ -171,9 +171,9 @@ public class FolderViewModel
             }
         );
 
-        Observe(ept.GetAndObserveDisplayDescriptionInList(), ShowHideDescriptionInList);
-        Observe(ept.GetAndObservePreferredThumbnailSize(), value => SetProperty(ref _thumbnailZoomLevel, value));
-        Observe(ept.GetAndObserveListViewPreferred(), value => SetProperty(ref _isList, value));
+        Observe(AccountService.GetAndObserveDisplayDescriptionInList(), ShowHideDescriptionInList);
+        Observe(AccountService.GetAndObservePreferredThumbnailSize(), value => SetProperty(ref _thumbnailZoomLevel, value));
+        Observe(AccountService.GetAndObserveListViewPreferred(), value => SetProperty(ref _isList, value));
 
         Observe(
             _searchService.GetAndObserveSearchInDocumentsName(),
@@ -328,7 +328,7 @@ public class FolderViewModel
 
         // Only the owner of a favorite may remove items from it; see CanRemoveFromFavorite.
         if (FavoriteId != null)
-            CanEditFavorite = (await _favoriteService.GetFavorite(FavoriteId.Value)).OwnerId == ept.Account.Id;
+            CanEditFavorite = (await _favoriteService.GetFavorite(FavoriteId.Value)).OwnerId == AccountService.Account.Id;
     }
 
     protected override void InitCommands()
@@ -806,7 +806,7 @@ public class FolderViewModel
         set
         {
             if (SetProperty(ref _thumbnailZoomLevel, value))
-                ept.SetPreferredThumbnailSize(value).FireAndForget();
+                AccountService.SetPreferredThumbnailSize(value).FireAndForget();
         }
     }
 
@@ -825,7 +825,7 @@ public class FolderViewModel
             value = DeviceInfo.FormFactor == FormFactor.Untethered ? value : false; // webviews crash on device
             if (SetProperty(ref _isList, value))
             {
-                ept.SetIsListViewPreferred(value.GetValueOrDefault()).FireAndForget();
+                AccountService.SetIsListViewPreferred(value.GetValueOrDefault()).FireAndForget();
                 RaisePropertyChanged(nameof(ToolTipListOrThumbnails));
             }
         }
@@ -944,10 +944,10 @@ public class FolderViewModel
                 var baseUrl = await _resourceService.GetWebAppBaseUrl();
                 var project = await _projectService.GetProject(ProjectId, true);
                 var destination =
-                    $"{baseUrl}/{project.OrganizationId}/{ProjectId}/documents/{FolderId?.ToString() ?? "root"}?email={Uri.EscapeDataString(ept.Account.Email!)}&authserver={Uri.EscapeDataString(_authorizationServerService.CurrentAuthorizationServer.Id.ToString())}";
+                    $"{baseUrl}/{project.OrganizationId}/{ProjectId}/documents/{FolderId?.ToString() ?? "root"}?email={Uri.EscapeDataString(AccountService.Account.Email!)}&authserver={Uri.EscapeDataString(_authorizationServerService.CurrentAuthorizationServer.Id.ToString())}";
                 var navParam = new LegacyNavigationModel();
                 navParam.Data["url"] = destination;
-                navParam.Data["cacheId"] = ept.Account.UserServerId.ToString();
+                navParam.Data["cacheId"] = AccountService.Account.UserServerId.ToString();
                 await NavigationService.Navigate<EmbeddedWebBrowserViewModel, LegacyNavigationModel>(navParam);
             },
             () => IsConnected
@@ -1696,7 +1696,7 @@ public class FolderViewModel
         await this.RaisePropertyChanged(nameof(ShowOfflineSurveyBanner));
 
         // Records how many times the banner was dismissed, kept as a setting.
-        var count = await ept.GetSetting<int>("OfflineSurveyDismissCount");
-        await ept.SetSetting("OfflineSurveyDismissCount", (++count).ToString());
+        var count = await AccountService.GetSetting<int>("OfflineSurveyDismissCount");
+        await AccountService.SetSetting("OfflineSurveyDismissCount", (++count).ToString());
     }
 }

@@ -66,7 +66,7 @@ namespace LannoDor.Core.ViewModels.Browse
             }
 
             MakeAvailableOfflineValidation validationResult;
-            using (Progress(isMandatory: true, displaysProgress: true, message: "loading_calculating_required_space"))
+            using (Progress(textKey: "loading_calculating_required_space"))
             {
                 validationResult = await _documentDownloadService.GetOfflineDocumentsWithValidation(itemsToAddToOffline, ProjectId);
             }
@@ -81,7 +81,7 @@ namespace LannoDor.Core.ViewModels.Browse
             // about to start.
             await _projectBrowseService.SetMultiSelectionActivated(false);
 
-            using (Progress(isMandatory: true, displaysProgress: true, message: "loading_preparing_for_download"))
+            using (Progress(textKey: "loading_preparing_for_download"))
             {
                 // Runs on a background thread so the progress overlay stays responsive while items
                 // are queued.
@@ -89,7 +89,7 @@ namespace LannoDor.Core.ViewModels.Browse
             }
 
             //Show offline documents list
-            ShowViewModelAndClearTop<OfflineItemsViewModel>(typeof(HomeViewModel), new ProjectIdParameter<System.Guid>(ProjectId));
+            ShowViewModelAndClearTop<OfflineItemsViewModel>(typeof(HomeViewModel), new { projectId = ProjectId });
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace LannoDor.Core.ViewModels.Browse
             DocumentDownloadResult result;
 
             // Not mandatory, unlike the add flow's progress overlays.
-            using (Progress(isMandatory: false, displaysProgress: true, message: "loading_please_wait"))
+            using (Progress(textKey: "loading_please_wait"))
             {
                 result = await _documentDownloadService.DeleteDownloadedItemIfNeeded(item.GetId(), false);
             }

@@ -159,7 +159,7 @@ public class DailyReportListViewModel : BaseBrowseViewModel
         var users = await _projectService.GetUsers(ProjectId, includeNoAccess: true).SafeOrDefault();
         _projectUsers = users?.ToArray() ?? [];
 
-        using (Progress(supressTextForContinuous: true, message: "progress_loading"))
+        using (Progress(textKey: "progress_loading"))
         {
             await RefreshDailyReports();
         }

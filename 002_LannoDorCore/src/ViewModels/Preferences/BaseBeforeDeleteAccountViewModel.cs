@@ -73,7 +73,7 @@ public abstract class BaseBeforeDeleteAccountViewModel : BaseViewModel
     {
         try
         {
-            _usedPayment = await ept.GetPaymentUsed();
+            _usedPayment = await AccountService.GetPaymentUsed();
             _refreshPaymentUsedFailed = false;
         }
         catch
@@ -91,7 +91,7 @@ public abstract class BaseBeforeDeleteAccountViewModel : BaseViewModel
     {
         try
         {
-            _isOwner = await ept.IsOwner();
+            _isOwner = await AccountService.IsOwner();
             _refreshOwnerFailed = false;
         }
         catch

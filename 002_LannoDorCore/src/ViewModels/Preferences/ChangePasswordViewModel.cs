@@ -135,6 +135,6 @@ namespace LannoDor.Core.ViewModels.Preferences
         private bool IsValidPassword =>
             !string.IsNullOrEmpty(NewPassword)
             && _passwordRegex.IsMatch(NewPassword)
-            && NewPassword != ept.Account.Email;
+            && NewPassword != AccountService.Account.Email;
     }
 }

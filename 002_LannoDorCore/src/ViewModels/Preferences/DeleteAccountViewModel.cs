@@ -34,7 +34,7 @@ public class DeleteAccountViewModel : BaseViewModel<bool>
         
         using (Progress(true))
         {
-            var result = await _accountService.DeleteAccount();
+            var result = await AccountService.DeleteAccount();
             if (!result)
             {
                 await ShowGenericErrorMessage();

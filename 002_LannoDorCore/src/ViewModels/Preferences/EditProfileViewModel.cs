@@ -74,14 +74,14 @@ namespace LannoDor.Core.ViewModels.Preferences
 				// name other than these two saves nothing and leaves the page open.
 				if (_propertyName.Equals("FirstName"))
 				{
-					await _accountService.UpdateAccount(StringValue, _accountService.Account.LastName,
-						_accountService.Account.PreferredLanguage, _accountService.Account.TimezoneId);
+					await AccountService.UpdateAccount(StringValue, AccountService.Account.LastName,
+						AccountService.Account.PreferredLanguage, AccountService.Account.TimezoneId);
 					await NavigationService.Close(this);
 				}
 				else if (_propertyName.Equals("LastName"))
 				{
-					await _accountService.UpdateAccount(_accountService.Account.FirstName, StringValue,
-						_accountService.Account.PreferredLanguage, _accountService.Account.TimezoneId);
+					await AccountService.UpdateAccount(AccountService.Account.FirstName, StringValue,
+						AccountService.Account.PreferredLanguage, AccountService.Account.TimezoneId);
 					await NavigationService.Close(this);
 				}
 			}, () => CanSave);

@@ -128,7 +128,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 
 			// The banner flag is stored per project under the same key CloseBanner writes. It
 			// defaults to true when no setting exists.
-			ShouldShowMoreWorkflowsBanner = await _accountService.GetSetting($"{ProjectId}_moreWorkflowsBanner", true);
+			ShouldShowMoreWorkflowsBanner = await AccountService.GetSetting($"{ProjectId}_moreWorkflowsBanner", true);
 
 			// The group-by default is set after loading, so the first grouping runs against loaded
 			// workflows.
@@ -840,7 +840,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 		void ShowWorkflowFilters(object originatingView) =>
 			ShowPopoverViewModel<WorkflowFiltersViewModel>(
 				originatingView,
-				new NavigationTuple<Guid, Guid>(ProjectId, _workflowTypeId));
+				new { projectId = ProjectId, workflowTypeId = _workflowTypeId });
 
 		/// <summary>
 		/// Passes the inverse of the item's current state, so tapping a selected option turns
@@ -1108,7 +1108,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 		void CloseBanner()
 		{
 			ShouldShowMoreWorkflowsBanner = false;
-			_accountService.SetSetting(
+			AccountService.SetSetting(
 				$"{ProjectId}_moreWorkflowsBanner",
 				ShouldShowMoreWorkflowsBanner.ToString());
 		}

@@ -236,7 +236,7 @@ public class CreateOrEditDailyReportViewModel : BaseViewModel<Guid>
         }
         // When editing the reporter comes from the report, otherwise it is the signed-in account;
         // a null id leaves the dropdown empty.
-        var reporterId = IsEditingReportDetails ? DailyReport.Reporter?.UserId : ept.Account?.Id;
+        var reporterId = IsEditingReportDetails ? DailyReport.Reporter?.UserId : AccountService.Account?.Id;
         if (reporterId != null)
         {
             var reporter = _projectUsers.FirstOrFormerUser(u => u.UserId == reporterId, reporterId.Value);
@@ -303,7 +303,7 @@ public class CreateOrEditDailyReportViewModel : BaseViewModel<Guid>
 
         if (ProjectRole.IsDailyReportCollaborator())
         {
-            var accountId = ept.Account.Id;
+            var accountId = AccountService.Account.Id;
             return _projectUsers.Safe().Where(u => u.UserId == accountId);
         }
 

@@ -186,7 +186,7 @@ public class EditIssueListModalViewModel : BaseIssueTrackingViewModel, IMvxViewM
             return false;
         }
 
-        using (Progress(showAsyncAnimation: true, isCancelable: true))
+        using (Progress())
         {
             return _isEditing ? await IssueTrackingService.UpdateIssueTypes(issueType) : await IssueTrackingService.CreateIssueType(issueType);
         }
@@ -217,7 +217,7 @@ public class EditIssueListModalViewModel : BaseIssueTrackingViewModel, IMvxViewM
             return false;
         }
 
-        using (Progress(showAsyncAnimation: true, isCancelable: true))
+        using (Progress())
         {
             return _isEditing ? await IssueTrackingService.UpdateIssueCategory(issueCategory) : await IssueTrackingService.CreateIssueCategory(issueCategory);
         }
@@ -236,7 +236,7 @@ public class EditIssueListModalViewModel : BaseIssueTrackingViewModel, IMvxViewM
             return false;
         }
 
-        using (Progress(showAsyncAnimation: true, isCancelable: true))
+        using (Progress())
         {
             return _isEditing ? await IssueTrackingService.UpdateIssueLocation(issueLocation) : await IssueTrackingService.CreateIssueLocation(issueLocation);
         }
@@ -258,7 +258,7 @@ public class EditIssueListModalViewModel : BaseIssueTrackingViewModel, IMvxViewM
             return false;
         }
 
-        using (Progress(showAsyncAnimation: true, isCancelable: true))
+        using (Progress())
         {
             return _isEditing
                 ? await IssueTrackingService.UpdateIssueCustomValue(issueCustomValue)
@@ -269,7 +269,7 @@ public class EditIssueListModalViewModel : BaseIssueTrackingViewModel, IMvxViewM
     private async Task Delete()
     {
         bool result;
-        using (Progress(showAsyncAnimation: true, isCancelable: true))
+        using (Progress())
         {
             // The value as first loaded is deleted, not the edited copy, so unsaved title changes
             // do not matter here.

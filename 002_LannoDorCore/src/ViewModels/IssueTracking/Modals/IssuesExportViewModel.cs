@@ -275,7 +275,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
 
             try
             {
-                using (Progress(show: true, cancellable: true))
+                using (Progress())
                 {
                     // Changes the ContentDefinition of the request passed in through Prepare, not
                     // a copy, so the caller's request carries these choices.
