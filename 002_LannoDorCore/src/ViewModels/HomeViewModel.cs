@@ -199,7 +199,7 @@ namespace LannoDor.Core.ViewModels
 			});
 			_notificationRegistrationFailedSubscription = _platformNotificationService.WeakSubscribe<IPlatformNotificationService, string>(nameof(_platformNotificationService.RegistrationFailed), (sender, error) =>
 			{
-				Logger.Log(LogLevel.WARN, $"APNS notifications registration failed ({error})");
+				Logger.Log(LogLevel.Warn, $"APNS notifications registration failed ({error})");
 			});
 
 			_platformNotificationService.RegisterForNotificationsOnDevice();
@@ -310,7 +310,7 @@ namespace LannoDor.Core.ViewModels
 			catch (Exception ex)
 			{
 				// If we're unable to check device integrity, log the error but don't block the user
-				Logger.Log(LogLevel.ERROR, ex, "Device integrity check failed");
+				Logger.Log(LogLevel.Error, ex, "Device integrity check failed");
 				SentrySdk.CaptureException(ex);
 			}
 		}
@@ -374,7 +374,7 @@ namespace LannoDor.Core.ViewModels
 				await _globalSyncService.ResetSyncContexts();
 			}
 
-			bool updated = await _projectSyncService.SyncProjectList(showDialogOnError: false);
+			bool updated = await _projectSyncService.SyncProjectList();
 			// The sync may change maintenance mode, so the property is raised after every sync,
 			// whether or not the list changed.
 			await RaisePropertyChanged(() => IsInMaintenanceMode);

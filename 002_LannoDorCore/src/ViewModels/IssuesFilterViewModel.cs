@@ -18,6 +18,7 @@ using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Database.Entities;
 using LannoDor.Settings;
+using System.Collections.Specialized;
 
 namespace LannoDor.Core.ViewModels;
 
@@ -174,52 +175,52 @@ public abstract class IssuesFilterViewModel : BaseViewModel, IIssueFiltersViewMo
 
     private IObservable<Unit> ObserveIssueFiltersCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueFilters.CollectionChanged += h, h => IssueFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueFilters.CollectionChanged += h, h => IssueFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveGeneralCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueGeneralFilters.CollectionChanged += h, h => IssueGeneralFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueGeneralFilters.CollectionChanged += h, h => IssueGeneralFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveStatusCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueStatusFilters.CollectionChanged += h, h => IssueStatusFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueStatusFilters.CollectionChanged += h, h => IssueStatusFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveTypesCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueListFilters.CollectionChanged += h, h => IssueListFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueListFilters.CollectionChanged += h, h => IssueListFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveLocationsCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueLocationFilters.CollectionChanged += h, h => IssueLocationFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueLocationFilters.CollectionChanged += h, h => IssueLocationFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveCategoriesCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueCategoryFilters.CollectionChanged += h, h => IssueCategoryFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueCategoryFilters.CollectionChanged += h, h => IssueCategoryFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveAssigneesCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueAssigneeFilters.CollectionChanged += h, h => IssueAssigneeFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueAssigneeFilters.CollectionChanged += h, h => IssueAssigneeFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObservePrioritiesCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssuePriorityFilters.CollectionChanged += h, h => IssuePriorityFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssuePriorityFilters.CollectionChanged += h, h => IssuePriorityFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveRecentChangesCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueRecentChangesFilters.CollectionChanged += h, h => IssueRecentChangesFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueRecentChangesFilters.CollectionChanged += h, h => IssueRecentChangesFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private IObservable<Unit> ObserveCustomValueCollectionChanged()
     {
-        return Observable.FromEventPattern(h => IssueCustomValueFilters.CollectionChanged += h, h => IssueCustomValueFilters.CollectionChanged -= h).SelectUnit();
+        return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(h => IssueCustomValueFilters.CollectionChanged += h, h => IssueCustomValueFilters.CollectionChanged -= h).SelectUnit();
     }
 
     private async Task InitializeLists()

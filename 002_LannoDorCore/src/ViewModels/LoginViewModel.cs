@@ -128,7 +128,7 @@ namespace LannoDor.Core.ViewModels
         private void NavigateBack()
         {
             PreventSavePasswordPrompt();
-            this.PopToViewModelOrShowOnTop<EmailSelectionViewModel>(new(Email, true));
+            this.PopToViewModelOrShowOnTop<EmailSelectionViewModel>(new { email = Email, isNavigatedBack = true });
         }
 
         private void ShowForgotPassword()
@@ -192,7 +192,7 @@ namespace LannoDor.Core.ViewModels
             if (isSignedIn)
             {
                 // On success the home screen replaces the back stack.
-                ShowViewModelAndClearTop<HomeViewModel>(null, new(true));
+                ShowViewModelAndClearTop<HomeViewModel>(null, new { isFromNewLogin = true });
             }
             else
             {

@@ -10,6 +10,7 @@ using Microsoft.Maui.Essentials;
 using MvvmCross;
 using MvvmCross.ViewModels;
 using Sentry;
+using LannoDor.Core.ViewModels.Preferences;
 
 namespace LannoDor.Core.ViewModels
 {
@@ -50,7 +51,7 @@ namespace LannoDor.Core.ViewModels
 
             // Keeps the account entry's label in step with account updates, including the
             // background refresh started in Initialize.
-            Observe(ApplicationStateProvider.GetAndObserveAccountUpdated(), RefreshMenuItem);
+            Observe(AccountService.GetAndObserveAccountUpdated(), RefreshMenuItem);
         }
 
         private string FormatAccountName(Account account)
@@ -72,12 +73,12 @@ namespace LannoDor.Core.ViewModels
 
             // Login is judged once per initialization; signing in or out later does not rebuild
             // the list.
-            var isLoggedIn = ApplicationStateProvider.Account != null;
+            var isLoggedIn = AccountService.Account != null;
 
             if (isLoggedIn)
             {
                 // Kept in a field so RefreshMenuItem can rename it when the account changes.
-                _accountMenuItem = new MenuItemViewModel { Name = FormatAccountName(ApplicationStateProvider.Account), Command = ShowAccountSettingsCommand };
+                _accountMenuItem = new MenuItemViewModel { Name = FormatAccountName(AccountService.Account), Command = ShowAccountSettingsCommand };
                 MenuItems.Add(_accountMenuItem);
 
                 // if we're connected to a connection, we will try to pull the latest information from the account
@@ -85,7 +86,7 @@ namespace LannoDor.Core.ViewModels
                 {
                     // Not awaited, so the menu shows at once with the cached name and is renamed
                     // by the observer when the refresh completes.
-                    ApplicationStateProvider.RefreshAccount().FireAndForget();
+                    AccountService.RefreshAccount().FireAndForget();
                 }
 
                 MenuItems.Add(new MenuItemViewModel { Name = Localize("menu_item_preferences"), Command = ShowPreferencesCommand });

@@ -151,7 +151,7 @@ namespace LannoDor.Core.ViewModels
 
             // Document arrows and sheet descriptions are only listed on non-PC form factors, but
             // they are still compared and saved on close.
-            if (DeviceInfo.FormFactor != MauiDeviceFormFactor.Pc)
+            if (DeviceInfo.FormFactor != FormFactor.Desktop)
             {
                 PreferencesItems.Add(_documentNavItem);
                 PreferencesItems.Add(_displayDescriptionItem);

@@ -530,7 +530,7 @@ public class ProjectSettingsViewModel : BasePreferencesViewModel
         {
             // The account is read here, before the background task starts, so the cleanup uses the
             // account current at close time.
-            var account = UserSession.Account;
+            var account = AccountService.Account;
             Task.Run(async () =>
             {
                 using (DelayedProgress(100, false, true, "sheet_text_sync_cleaning"))
@@ -553,7 +553,7 @@ public class ProjectSettingsViewModel : BasePreferencesViewModel
         // it off just restarts the sync so older revisions are fetched too.
         if (updatedLastRevisions)
         {
-            var account = UserSession.Account;
+            var account = AccountService.Account;
             Task.Run(async () =>
             {
                 using (DelayedProgress(100, false, true, "sheet_text_sync_cleaning"))

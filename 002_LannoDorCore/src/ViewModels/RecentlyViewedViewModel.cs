@@ -81,7 +81,7 @@ namespace LannoDor.Core.ViewModels
                         }
                         else
                         {
-                            Logger.Log(LogLevel.Warning,
+                            Logger.Log(LogLevel.Warn,
                                 $"Trying to open document with ID {documentId} from recently viewed but it was not found in the database.");
                             // The list is reloaded for the document's own project, not ProjectId,
                             // so the stale entry goes before the alert shows.
@@ -154,7 +154,7 @@ namespace LannoDor.Core.ViewModels
 
             // The fetch runs off the UI thread, but the collection is bound to the view, so Clear
             // and Add are marshalled to the main thread. A null result leaves the list empty.
-            await AsyncDispatcher.ExecuteOnMainThreadAsync(() =>
+            await Dispatcher.ExecuteOnMainThreadAsync(() =>
             {
                 RecentlyViewedDocuments.Clear();
             

@@ -72,7 +72,7 @@ namespace LannoDor.Core.ViewModels
         {
             // Retry always asks for a full sync with a forced authentication refresh, not just a
             // resume.
-            _globalSync.RequestManualSync(isFullSync: true, forceAuthenticationRefresh: true, allowAsyncTransfers: true);
+            _globalSync.RequestManualSync(syncProjectStructure: true, syncCurrentProject: true, ignoreThrottle: true);
         }
 
         private void UpdateLabels(SyncStatus status)

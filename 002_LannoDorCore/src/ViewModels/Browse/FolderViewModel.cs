@@ -228,7 +228,7 @@ public class FolderViewModel
         ShowPopoverViewModelWithContext<FolderViewMenuViewModel>(
             message.Origin,
             new { CanShareWithALink },
-            viewModel: message.ViewModel
+            vmContext: message.ViewModel
         );
     }
 
@@ -610,7 +610,7 @@ public class FolderViewModel
     {
         if (!string.IsNullOrEmpty(issueNavigationModel))
         {
-            ShowModalViewModel<IssuesViewModel>(true, viewModelParameter: new { issueNavigationModel });
+            ShowModalViewModel<IssuesViewModel>(true, parameterValuesObject: new { issueNavigationModel });
         }
     }
 
@@ -822,7 +822,7 @@ public class FolderViewModel
         {
             // Only one form factor keeps the chosen value; all others are forced to thumbnails
             // (false).
-            value = DeviceInfo.FormFactor == FormFactor.Untethered ? value : false; // webviews crash on device
+            value = DeviceInfo.FormFactor == FormFactor.Desktop ? value : false; // webviews crash on device
             if (SetProperty(ref _isList, value))
             {
                 AccountService.SetIsListViewPreferred(value.GetValueOrDefault()).FireAndForget();
@@ -1088,7 +1088,7 @@ public class FolderViewModel
                     {
                         ShowModalViewModel<FileRevisionsViewModel>(
                             true,
-                            viewModelParameter: new { document = documentItemViewModel.Document.Serialize() }
+                            parameterValuesObject: new { document = documentItemViewModel.Document.Serialize() }
                         );
                     }
                 }
@@ -1432,7 +1432,7 @@ public class FolderViewModel
             {
                 folders.Add(((FolderItemViewModel)item).Folder);
             }
-            ShowModalViewModel<AddToFavoriteViewModel>(true, viewModelParameter: new { folders = folders.Serialize(), documents = documents.Serialize() });
+            ShowModalViewModel<AddToFavoriteViewModel>(true, parameterValuesObject: new { folders = folders.Serialize(), documents = documents.Serialize() });
         })!;
 
     private ICommand? _addItemsToFavorite;
@@ -1461,7 +1461,7 @@ public class FolderViewModel
 
             // The modal is shown before multi-select ends, and the favorite itself is chosen in
             // that modal.
-            ShowModalViewModel<AddToFavoriteViewModel>(true, viewModelParameter: new { folders = folders.Serialize(), documents = documents.Serialize() });
+            ShowModalViewModel<AddToFavoriteViewModel>(true, parameterValuesObject: new { folders = folders.Serialize(), documents = documents.Serialize() });
             await _projectBrowseService.SetMultiSelectionActivated(false);
         });
 

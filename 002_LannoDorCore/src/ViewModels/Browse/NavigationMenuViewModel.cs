@@ -79,7 +79,7 @@ public class NavigationMenuViewModel : BaseViewModel, IHasCallingViewModel<IBase
     public ICommand CustomFormsCommand { get; private set; }
     public ICommand PlanCommand { get; private set; }
 
-    public bool FavoritesVisible => _deviceInfo.FormFactor is not DeviceFormFactorType.Phone;
+    public bool FavoritesVisible => _deviceInfo.FormFactor is not FormFactor.Phone;
     public bool RecentlyViewedVisible => CallingViewModel is not (CustomFormSelectionViewModel or PlanViewModel);
 
     public bool IsDocumentsSelected => CallingViewModel is FolderViewModel;

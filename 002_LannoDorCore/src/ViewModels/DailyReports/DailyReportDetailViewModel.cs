@@ -156,7 +156,7 @@ public class DailyReportDetailViewModel(
         ? DailyReport.DateReport.ToString("MMM dd, yyyy", TextProvider.CurrentLanguage)
         : DailyReport.DateReport.ToString("D", TextProvider.CurrentLanguage);
 
-    public string Title => Localize(nameof(LannoDor.Resources.Strings.daily_reports_title));
+    public string Title => Localize(nameof(LannoDor.Core.Strings.daily_reports_title));
 
     /// <summary>
     /// Commit is the reporter's path when no reviewer is assigned. With a reviewer, the reporter
@@ -928,11 +928,11 @@ public class DailyReportDetailViewModel(
         // succeeded, not a file.
         if (response)
         {
-            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Resources.Strings.daily_report_export_pdf_title)), Localize(nameof(LannoDor.Resources.Strings.daily_report_export_details_message)), Localize(nameof(LannoDor.Resources.Strings.ok)));
+            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Core.Strings.daily_report_export_pdf_title)), Localize(nameof(LannoDor.Core.Strings.daily_report_export_details_message)), Localize(nameof(LannoDor.Core.Strings.ok)));
         }
         else
         {
-            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Resources.Strings.daily_report_export_pdf_title)), Localize(nameof(LannoDor.Resources.Strings.error_generating_pdf)), Localize(nameof(LannoDor.Resources.Strings.ok)));
+            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Core.Strings.daily_report_export_pdf_title)), Localize(nameof(LannoDor.Core.Strings.error_generating_pdf)), Localize(nameof(LannoDor.Core.Strings.ok)));
         }
     }
 
@@ -941,11 +941,11 @@ public class DailyReportDetailViewModel(
         var response = await _dailyReportService.GenerateXlsExport(DailyReport.ProjectId, DailyReport.Id);
         if (response)
         {
-            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Resources.Strings.daily_report_export_xls_title)), Localize(nameof(LannoDor.Resources.Strings.daily_report_export_details_message)), Localize(nameof(LannoDor.Resources.Strings.ok)));
+            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Core.Strings.daily_report_export_xls_title)), Localize(nameof(LannoDor.Core.Strings.daily_report_export_details_message)), Localize(nameof(LannoDor.Core.Strings.ok)));
         }
         else
         {
-            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Resources.Strings.daily_report_export_xls_title)), Localize(nameof(LannoDor.Resources.Strings.error_generating_xls)), Localize(nameof(LannoDor.Resources.Strings.ok)));
+            await AsyncAlert.ShowSystem(Localize(nameof(LannoDor.Core.Strings.daily_report_export_xls_title)), Localize(nameof(LannoDor.Core.Strings.error_generating_xls)), Localize(nameof(LannoDor.Core.Strings.ok)));
         }
     }
 
@@ -961,7 +961,7 @@ public class DailyReportDetailViewModel(
 
     private async Task Delete()
     {
-        var result = await AsyncAlert.ShowSystem(TextProvider.GetText(nameof(LannoDor.Resources.Strings.daily_report_delete_title)), TextProvider.GetText(nameof(LannoDor.Resources.Strings.daily_report_delete_message)), TextProvider.GetText(nameof(LannoDor.Resources.Strings.delete)), TextProvider.GetText(nameof(LannoDor.Resources.Strings.cancel)));
+        var result = await AsyncAlert.ShowSystem(TextProvider.GetText(nameof(LannoDor.Core.Strings.daily_report_delete_title)), TextProvider.GetText(nameof(LannoDor.Core.Strings.daily_report_delete_message)), TextProvider.GetText(nameof(LannoDor.Core.Strings.delete)), TextProvider.GetText(nameof(LannoDor.Core.Strings.cancel)));
 
         // A cancelled confirmation leaves the report untouched.
         if (!result)
@@ -2016,7 +2016,7 @@ public class DailyReportDetailViewModel(
             {
                 // The returned comment is placed at index 0, newest first, without reloading the
                 // comment list.
-                DailyReport.Comments.Insert(0, new CommentViewModel(comment, AppSession.Account.Id));
+                DailyReport.Comments.Insert(0, new CommentViewModel(comment, AccountService.Account.Id));
             }
 
             await Refresh();
@@ -2032,7 +2032,7 @@ public class DailyReportDetailViewModel(
             var comment = await _dailyReportService.Reject(DailyReport.ToDailyReport(), result.Comment.Truncate(2000));
             if (comment != null)
             {
-                DailyReport.Comments.Insert(0, new CommentViewModel(comment, AppSession.Account.Id));
+                DailyReport.Comments.Insert(0, new CommentViewModel(comment, AccountService.Account.Id));
             }
 
             await Refresh();

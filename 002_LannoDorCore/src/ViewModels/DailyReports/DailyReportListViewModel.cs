@@ -335,7 +335,7 @@ public class DailyReportListViewModel : BaseBrowseViewModel
 
     private CultureInfo Culture => TextProvider?.CurrentLanguage ?? CultureInfo.CurrentCulture;
 
-    private void CreateNewDailyReport() => ShowModalViewModel<Modals.CreateOrEditDailyReportViewModel>(true, parameter: new(DefaultReportDate().ToString(), ProjectId));
+    private void CreateNewDailyReport() => ShowModalViewModel<Modals.CreateOrEditDailyReportViewModel>(true, parameterValuesObject: new { reportDate = DefaultReportDate().ToString(), projectId = ProjectId });
 
     /// <summary>
     /// Clamps today into the project's start and end dates. For example, if the project ended on 10
@@ -370,5 +370,5 @@ public class DailyReportListViewModel : BaseBrowseViewModel
     /// <summary>
     /// The column is passed as its enum name string, which the popover receives as its parameter.
     /// </summary>
-    private void ShowFilter(object originatingView, DailyReportListColumn column) => ShowPopoverViewModel<DailyReportListFilterViewModel>(originatingView, new(parameterValue: column.ToString()));
+    private void ShowFilter(object originatingView, DailyReportListColumn column) => ShowPopoverViewModel<DailyReportListFilterViewModel>(originatingView, new { filterColumn = column.ToString() });
 }

@@ -455,11 +455,11 @@ public class DailyReportsViewModel : BaseBrowseViewModel
     {
         switch (DeviceInfo.FormFactor)
         {
-            case FormFactor.PhoneOrSmallTablet:
+            case FormFactor.Phone:
                 UpdateDailyReports(calendarCell);
                 break;
             case FormFactor.Tablet:
-            case FormFactor.LargeTablet:
+            case FormFactor.Desktop:
                 OnDaySelected(calendarCell);
                 break;
         }

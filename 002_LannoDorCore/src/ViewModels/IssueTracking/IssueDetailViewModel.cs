@@ -491,9 +491,9 @@ public class IssueDetailViewModel : BaseIssueTrackingViewModel
         // Assumes the current issue has a Document; the tuple passes the document id first, then
         // the issue id.
         ShowModalViewModel<IssueDocumentPreviewViewModel>(
-            modal: true,
-            background: null,
-            (issue.Document.Id, issue.Id));
+            true,
+            null,
+            new { documentId = issue.Document.Id, issueId = issue.Id });
     }
 
     private void ShowCustomField(IssueCustomFieldItemViewModel customField)

@@ -27,6 +27,7 @@ using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Settings;
+using MvvmCross;
 
 namespace LannoDor.Core.ViewModels.IssueTracking
 {
@@ -293,7 +294,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking
             var i = message.IssueItemViewModel.IssueDetails;
             ShowModalViewModel<IssueDocumentPreviewViewModel>(
                 true,
-                parameters: (i.Document.Id, i.Id));
+                parameterValuesObject: new { documentId = i.Document.Id, issueId = i.Id });
         }
 
         public override void ViewWillAppear(bool isFirstTime)
@@ -302,7 +303,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking
 
             // Each appearance asks for a manual sync, so the list reflects server changes made
             // while the screen was hidden.
-            IoCProvider.Resolve<GlobalSyncService>().RequestManualSync(true, true);
+            Mvx.IoCProvider.Resolve<GlobalSyncService>().RequestManualSync(true, true);
         }
 
         public override void Prepare(LegacyNavigationModel parameter)
@@ -636,8 +637,8 @@ namespace LannoDor.Core.ViewModels.IssueTracking
 
                 if (tasksFromMe.Any())
                 {
-                    return tasksFromOthers.All(t => t.Status >= IssueTaskStatus.Completed)
-                           && tasksFromMe.Any(t => t.Status < IssueTaskStatus.Completed);
+                    return tasksFromOthers.All(t => t.Status >= IssueStatus.Completed)
+                           && tasksFromMe.Any(t => t.Status < IssueStatus.Completed);
                 }
 
                 return false;
@@ -671,7 +672,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking
 
         private void ShowIssuesSourceFilter(object originatingView)
         {
-            ShowPopoverViewModel<IssuesSourceFilterViewModel>(originatingView, parameters: (_documentName, _folderName));
+            ShowPopoverViewModel<IssuesSourceFilterViewModel>(originatingView, new { documentName = _documentName, folderName = _folderName });
         }
 
         private void SelectIssue(IssueItemViewModel item)
@@ -682,7 +683,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking
             }
             else
             {
-                ShowModalViewModel<IssueDetailViewModel>(parameters: item.IssueDetails.Id);
+                ShowModalViewModel<IssueDetailViewModel>(parameterValuesObject: new { issueId = item.IssueDetails.Id });
             }
         }
 

@@ -421,10 +421,10 @@ namespace LannoDor.Core.ViewModels.Workflows
 						.ToList()
 					: new List<WorkflowFilterValuesViewModel>();
 
-			// AsQueryable over an in-memory array keeps the Where chain deferred until ToList
+			// AsEnumerable over an in-memory array keeps the Where chain deferred until ToList
 			// below. The lambdas capture tmp and filterValue, so they must not change before the
 			// query is run.
-			var workflows = Workflows.AsQueryable();
+			var workflows = Workflows.AsEnumerable();
 
 			// today is read once, so every date window in this pass uses the same day even if
 			// midnight passes during the loop.
@@ -823,9 +823,9 @@ namespace LannoDor.Core.ViewModels.Workflows
 			// FilterByCurrentUser.
 			var workflowFilterViewModel = WorkflowFilters.FirstOrDefault(w => !w.IsGrouping);
 
-			if (workflowFilterViewModel?.SelectedFilterId.HasValue == true)
+			if (workflowFilterViewModel != null)
 			{
-				ClearSelectedFilter(new ClearFilterMessage(this, workflowFilterViewModel.SelectedFilterId.Value));
+				ClearSelectedFilter(new ClearFilterMessage(this, workflowFilterViewModel.SelectedFilterId));
 			}
 		}
 

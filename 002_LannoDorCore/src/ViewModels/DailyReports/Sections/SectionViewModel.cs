@@ -54,7 +54,7 @@ public abstract class SectionViewModel : MvxNotifyPropertyChanged
     /// </summary>
     protected async Task ShowSavedToast()
     {
-        if (_deviceInfo.FormFactor != DeviceFormFactor.Phone)
+        if (_deviceInfo.FormFactor != FormFactor.Phone)
             return;
 
         // Toast duration, passed as 3 to the toast service.

@@ -27,7 +27,7 @@ public class WorkflowDocumentViewModel : DocumentItemViewModel, IDocumentViewMod
     private readonly WorkflowDocument _source;
     
     public WorkflowDocumentViewModel(WorkflowDocument source, StorageInfo storageInfo,  bool canDelete) 
-        : base(source.LinkedDocument, storageInfo, LannoDorFileDownloadTarget.Thumbnail)
+        : base(source.LinkedDocument, storageInfo, 3)
     {
         _source = source ?? throw new ArgumentNullException("WorkflowDocument is required for its view model");
 

@@ -11,6 +11,10 @@ using LannoDor.Core.DownloadCacheEx;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Database.Entities;
+using LannoDor.Core.Extensions;
+using LannoDor.Core.Messages.Files;
+using LannoDor.Core.PresentationHints;
+using LannoDor.Core.ViewModels.Files.Popovers;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 

@@ -5,6 +5,7 @@ using LannoDor.Core.ViewModelsContext;
 using System.Windows.Input;
 using LannoDor.Core.Enums;
 using LannoDor.Core.Interfaces;
+using LannoDor.Core.Extensions;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 

@@ -1,5 +1,6 @@
 using LannoDor.Client.Entities.Workflow;
 using System.Windows.Input;
+using LannoDor.Core.Extensions;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>
