@@ -198,7 +198,7 @@ namespace LannoDor.Core.ViewModels
 
             if (IsInProject)
             {
-                var projectFull = await _projectService.GetProject(_projectId!.Value, expandUsers: true);
+                var projectFull = await _projectService.GetProject(_projectId!.Value, true);
                 // A project that disables the public default layer forces this option off and
                 // locks it; CloseCommand then skips it in the change check.
                 _newMarkupsArePublicItem!.IsEnabled = !projectFull.DisablePublicDefaultLayer;

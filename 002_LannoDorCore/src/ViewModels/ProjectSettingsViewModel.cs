@@ -320,8 +320,7 @@ public class ProjectSettingsViewModel : BasePreferencesViewModel
             AccessibilityIdentifier = "dailyReportsAssignedToMeEmail"
         };
 
-        PreferencesItems.AddRange(_dailyReportCreatedNotificationsEmail,
-            _dailyReportsAssignedNotificationEmail);
+        PreferencesItems.AddRange(new[] { _dailyReportCreatedNotificationsEmail, _dailyReportsAssignedNotificationEmail });
     }
 
     private void AddWorkflowNotificationSettings(string group)

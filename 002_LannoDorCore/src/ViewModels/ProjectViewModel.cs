@@ -101,7 +101,7 @@ namespace LannoDor.Core.ViewModels
         {
             var projectSync = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.Sync);
 
-            return (status ?? new SyncStatus(projectId, SyncState.Unknown), projectSync.LastSuccessfullSync);
+            return (status ?? new SyncStatus(projectId, SyncState.Unknown, null), projectSync.LastSuccessfullSync);
         }
     }
 }

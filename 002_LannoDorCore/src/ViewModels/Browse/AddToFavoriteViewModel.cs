@@ -195,7 +195,7 @@ namespace LannoDor.Core.ViewModels.Browse
 
                         // Any validation error stops here and the screen stays open; nothing has
                         // been added yet.
-                        if (validationResult.Error != OfflineDownloadError.None)
+                        if (validationResult.Error != OfflineValidationError.None)
                         {
                             return;
                         }

@@ -108,7 +108,7 @@ public class FavoritesViewModel : MakeAvailableOfflineViewModel
         // Each appearance takes a fresh token, which cancels any load still running from an
         // earlier appearance.
         var token = GetContextCancellationToken();
-        _projectBrowseService.ChangeToFavoritesContext(token, ProjectId).FireAndForget();
+        _projectBrowseService.ChangeToFavoritesContext(token, ProjectId, null, null).FireAndForget();
     }
 
     public override void ViewWillDisappear()
@@ -664,8 +664,9 @@ public class FavoritesViewModel : MakeAvailableOfflineViewModel
 
         // Show a popup for the user to select email app, and then continue.
         NavigationService.ChangePresentation(new ShowShareMessagePopoverViewModelHint(
+            originatingView: null,
             subject: subject,
-            body: body,
+            message: body,
             url: response.Url,
             fileName: response.FileName
         ));

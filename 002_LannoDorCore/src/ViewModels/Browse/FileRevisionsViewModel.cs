@@ -83,7 +83,7 @@ public class FileRevisionsViewModel(IDocumentDownloadService documentDownloadSer
         // A null result from the service becomes an empty list, giving zero rows and a count text
         // of "0".
         var documentRevisions = (await _documentService.GetRevisionsForDocument(_document.Id)).Safe().ToArray();
-        _projectUsers = (await _projectService.GetUsers(_document.ProjectId)).ToArray();
+        _projectUsers = (await _projectService.GetUsers(_document.ProjectId, false, false)).ToArray();
         _project = await _projectService.GetSimpleProject(_document.ProjectId);
 
         var revisions = new List<RevisionItemViewModel>();
@@ -95,7 +95,7 @@ public class FileRevisionsViewModel(IDocumentDownloadService documentDownloadSer
         {
             // Uploaders no longer in the project still resolve through FirstOrFormerUser, so each
             // row keeps a name slot; a null result leaves the name blank.
-            var uploadedBy = _projectUsers.FirstOrFormerUser(u => u.UserId == revision.UploadedBy, revision.UploadedBy);
+            var uploadedBy = _projectUsers.FirstOrFormerUser(u => u.UserId == revision.UploadedBy, revision.UploadedBy.GetValueOrDefault());
             // The version date is shifted to the project's timezone before local conversion, so
             // the shown time depends on the project setting.
             var uploadedOn = revision.VersionDate.ToTimezone(_project.Timezone).ToLocalTime();

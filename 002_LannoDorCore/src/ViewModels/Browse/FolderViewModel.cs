@@ -26,6 +26,7 @@ using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModelsContext;
 using ContextInfo = LannoDor.Core.Services.Entities.ContextInfo;
+using LannoDor.Logging;
 
 namespace LannoDor.Core.ViewModels.Browse;
 
@@ -310,7 +311,7 @@ public class FolderViewModel
         Logger.Trace($"FolderViewModel.GetBrowsingContent() - ProjectId: {ProjectId} FolderId: {FolderId} FavoriteId {FavoriteId}.");
         return new Context
         {
-            ContextType = FavoriteId.HasValue ? ContextType.Favorites : ContextType.FolderTree,
+            ContextType = FavoriteId.HasValue ? ContextType.Favorites : ContextType.Files,
             ProjectId = ProjectId,
             FolderId = FolderId,
             FavoriteId = FavoriteId,
@@ -548,7 +549,7 @@ public class FolderViewModel
         await _projectBrowseService.UpdateSearchQuery(
             GetContextCancellationToken(),
             SearchQuery,
-            searchSettings: searchSettings,
+            settings: searchSettings,
             forceSearch: forceSearch
         );
     }
@@ -1609,7 +1610,7 @@ public class FolderViewModel
     {
         var targetFilename = await DownloadDocumentToTempLocation(item);
         await NavigationService.ChangePresentation(
-            new ShowShareFilePopoverViewModelHint(_originView, targetFilename, item.Document.OriginalFileName));
+            new ShowShareFilePopoverViewModelHint(_originView, targetFilename, item.Document.OriginalFileName, FileType.Any));
     }
 
     /// <summary>
@@ -1696,7 +1697,7 @@ public class FolderViewModel
         await this.RaisePropertyChanged(nameof(ShowOfflineSurveyBanner));
 
         // Records how many times the banner was dismissed, kept as a setting.
-        var count = await AccountService.GetSetting<int>("OfflineSurveyDismissCount");
+        var count = await AccountService.GetSetting("OfflineSurveyDismissCount", 0);
         await AccountService.SetSetting("OfflineSurveyDismissCount", (++count).ToString());
     }
 }

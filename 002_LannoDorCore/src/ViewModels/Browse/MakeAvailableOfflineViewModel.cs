@@ -111,8 +111,8 @@ namespace LannoDor.Core.ViewModels.Browse
 
             // Available space is given in bytes but download size in kilobytes, so each uses its
             // own formatter.
-            var localizedAvailableSpace = FileSizeHelper.SizeSuffixFromBytes(validationResult.AvailableSpaceInBytes);
-            var localizedDownloadSize = FileSizeHelper.SizeSuffixFromKb(validationResult.DownloadSizeInKb);
+            var localizedAvailableSpace = FileSizeHelper.SizeSuffixFromBytes((long)validationResult.AvailableSpaceInBytes);
+            var localizedDownloadSize = FileSizeHelper.SizeSuffixFromKb((long)validationResult.DownloadSizeInKb);
 
             if (validationResult.Error == OfflineValidationError.NotEnoughDiskSpace)
             {

@@ -25,7 +25,7 @@ namespace LannoDor.Core.ViewModels.Browse
 
         public string UploadedDateAndBy { get; set; }
 
-        public string RevisionName => DocumentHelper.GetDisplayableRevisionName(Document.RevisionName);
+        public string RevisionName => DocumentHelper.GetDisplayableRevisionName(Document.RevisionName, false);
         public string VersionName => Document.VersionName;
 
         public bool IsCurrentRevision => Document.IsCurrentRevision;

@@ -868,7 +868,7 @@ public class DailyReportDetailViewModel(
         // Storage info and users are cached in fields. Later photo and document inserts reuse them
         // without refetching.
         _storageInfo = await _projectService.GetStorageInfo(projectId);
-        _projectUsers = (await _projectService.GetUsers(projectId, skipCache: false)).ToArray();
+        _projectUsers = (await _projectService.GetUsers(projectId, false, false, skipGetFromBackend: false)).ToArray();
 
         DailyReport.InitializePhotos(_storageInfo, _projectUsers);
         await InitializeDocuments(_storageInfo, _projectUsers);
@@ -1331,7 +1331,7 @@ public class DailyReportDetailViewModel(
     private async Task ShareDocumentData(Document document, object originatingView)
     {
         var targetFilename = await DownloadDocumentToTempLocation(document);
-        await NavigationService.ChangePresentation(new ShowShareFilePopoverViewModelHint(originatingView, targetFilename, document.OriginalFileName));
+        await NavigationService.ChangePresentation(new ShowShareFilePopoverViewModelHint(originatingView, targetFilename, document.OriginalFileName, FileType.Any));
     }
 
     #endregion

@@ -80,9 +80,10 @@ public class DailyReportListFilters : MvxNotifyPropertyChanged
         Statuses.AddRange(FilterableStatuses.Select(s =>
             new DailyReportFilterOptionViewModel(
                 DailyReportListColumn.Status,
+                userId: null,
                 status: s,
                 name: _localize($"{nameof(ReportStatus)}_{s}"),
-                optionChanged: OnOptionChanged)));
+                selectedChanged: OnOptionChanged)));
     }
 
     public IObservable<System.Reactive.Unit> ObserveChanged() => _changed;
@@ -116,8 +117,9 @@ public class DailyReportListFilters : MvxNotifyPropertyChanged
             .Select(u => new DailyReportFilterOptionViewModel(
                 column,
                 userId: u.Id,
+                status: null,
                 name: u.Name,
-                optionChanged: OnOptionChanged))
+                selectedChanged: OnOptionChanged))
             .ToArray();
 
         // Carries selections over to the rebuilt list by user id. Users no longer present lose

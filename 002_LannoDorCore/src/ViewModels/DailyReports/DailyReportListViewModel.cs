@@ -156,7 +156,7 @@ public class DailyReportListViewModel : BaseBrowseViewModel
 
         // Includes users without access so that reports by removed members can still be named in
         // the filters.
-        var users = await _projectService.GetUsers(ProjectId, includeNoAccess: true).SafeOrDefault();
+        var users = await _projectService.GetUsers(ProjectId, false, includeDisabled: true).SafeOrDefault();
         _projectUsers = users?.ToArray() ?? [];
 
         using (Progress(textKey: "progress_loading"))

@@ -20,6 +20,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
+using LannoDor.Logging;
 
 namespace LannoDor.Core.ViewModels.IssueTracking;
 
@@ -567,7 +568,7 @@ public class IssueDetailViewModel : BaseIssueTrackingViewModel
         {
             annotationVm.IsPopupShown = false;
             annotationVm.SetState(AnnotationState.Unselected);
-            _ = _annotationManager.Draw(annotationVm.Id, annotationVm.AnnotationManagerContextId, true);
+            _annotationManager.Draw(annotationVm.Id, annotationVm.AnnotationManagerContextId, true);
         }
     }
 

@@ -84,13 +84,13 @@ namespace LannoDor.Core.ViewModels.Preferences
             RaisePropertyChanged(() => TextSource);
 
             // If account is set, we update the remote account to match the selected language
-            Account account = this.Account;
+            Account account = CurrentAccount;
             // Without a signed-in account the choice stays local and nothing is sent to the
             // server.
             if (account != null)
             {
                 // we dont wait (and dont want user to wait)
-                UpdateAccount(account.FirstName, account.LastName, CurrentLanguage, account.TimezoneId).FireAndForget();
+                AccountService.UpdateAccount(account.FirstName, account.LastName, CurrentLanguage, account.TimezoneId).FireAndForget();
             }
 
             // Resources for the new language are synced without awaiting, so the first screens may

@@ -70,10 +70,10 @@ namespace LannoDor.Core.ViewModels.Preferences
                 RaisePropertyChanged(() => TextSource);
 
                 // Update localy + api request
-                var account = this.Account;
+                var account = CurrentAccount;
                 // The language is kept and only the time zone changes; the update is not awaited,
                 // so the screen closes before the server answers.
-                UpdateAccount(account.FirstName, account.LastName, CurrentLanguage, timezone.Id).FireAndForget();
+                AccountService.UpdateAccount(account.FirstName, account.LastName, CurrentLanguage, timezone.Id).FireAndForget();
 
                 NavigationService.Close(this);
             }

@@ -994,7 +994,7 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
                 _pinDocumentId.Value,
                 _pinPageNumber.Value,
                 _pinLocation,
-                annotationId: _pinAnnotationId.Value);
+                pinId: _pinAnnotationId.Value);
 
             var annotation = _annotationService.FindAnnotation(_pinAnnotationId.Value);
             if (annotation != null)

@@ -15,6 +15,7 @@ using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Core.ViewModels.Workflows.Entities;
 using System.Collections.Specialized;
+using ProjectRole = LannoDor.Client.Entities.ProjectRole;
 
 namespace LannoDor.Core.ViewModels.Workflows;
 
@@ -236,7 +237,7 @@ public class WorkflowPinFilterViewModel : BaseViewModel
 
         // Users with a blank name or a role not above Unsubscribed get no row. Ids already saved
         // for them stay in the service lists, but the panel cannot show or clear them one by one.
-        var users = (await _projectService.GetUsers(ProjectId))
+        var users = (await _projectService.GetUsers(ProjectId, false, false))
             .Where(u => !string.IsNullOrWhiteSpace(u.FullName))
             .Where(u => u.ProjectRole > ProjectRole.Unsubscribed)
             .OrderBy(u => u.FullName).ToArray();

@@ -246,7 +246,7 @@ namespace LannoDor.Core.ViewModels.Browse.ExportDocument
             await _folderLayerService.SyncDown(projectId.Value);
 
             var folderLayers = await _folderLayerService
-                .GetFolderLayers(projectId.Value, _folderIds, _documentIds, onlyAssigned: true)
+                .GetFolderLayers(projectId.Value, _folderIds, _documentIds)
                 .ToArrayAsync();
 
             // Stored in the service so the folder layer picker and the description reuse the same

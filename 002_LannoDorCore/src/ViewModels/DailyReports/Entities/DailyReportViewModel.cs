@@ -1064,7 +1064,7 @@ namespace LannoDor.Core.ViewModels.DailyReports.Entities
         {
             // The text is trimmed before sending. If the service call throws, the list and the
             // typed text stay unchanged, because both are updated only after the await.
-            var comment = await _dailyReportService.CreateComment(ProjectId, Id, CommentText.Trim());
+            var comment = await _dailyReportService.CreateComment(ProjectId, Id, CommentText.Trim(), ProjectCommentBadge.None);
 
             Comments.Insert(0, new CommentViewModel(comment, _currentUserId));
             CommentText = string.Empty;

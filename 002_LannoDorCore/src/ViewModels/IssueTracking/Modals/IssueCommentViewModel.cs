@@ -8,6 +8,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using ProjectRole = LannoDor.Client.Entities.ProjectRole;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals
 {
@@ -112,7 +113,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
         /// Relies on enum order: roles at or below Employee may comment only as owner or assignee;
         /// higher roles always may.
         /// </summary>
-        public bool CanCommentOnIssue => IssueTrackingService.CurrentIssue.Project.ProjectRole <= Client.Project.ProjectUserRole.Employee ?
+        public bool CanCommentOnIssue => IssueTrackingService.CurrentIssue.Project.ProjectRole <= ProjectRole.Employee ?
                                          IssueTrackingService.CurrentIssue.IsOwner || IssueTrackingService.CurrentIssue.IsAssignee :
                                          true;
 

@@ -151,7 +151,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
                 // The message shows only when the document is not fully downloaded and there is no
                 // connection.
                 ShouldDisplayOfflineMessage = !IsConnected;
-                ImageUrl = documentItemViewModel.GetThumbnailUrl(TargetPage);
+                ImageUrl = documentItemViewModel.GetThumbnailUrl(TargetPage, 3);
             }
 
             // Checked after all awaits. A cancelled load throws here before it sets

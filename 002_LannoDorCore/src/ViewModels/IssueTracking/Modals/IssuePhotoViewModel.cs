@@ -6,6 +6,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
+using ProjectRole = LannoDor.Client.Entities.ProjectRole;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 
@@ -63,7 +64,7 @@ public abstract partial class IssuePhotoViewModel : BasePhotoViewModel, IMvxView
 	/// <summary>
 	/// Any role above NoAccess, ownership or assignment of the current issue allows changes.
 	/// </summary>
-	public override bool UserCanModify => IssueTrackingService.CurrentIssue.Project.ProjectRole > ProjectRoleTypeEntity.NoAccess
+	public override bool UserCanModify => IssueTrackingService.CurrentIssue.Project.ProjectRole > ProjectRole.NoAccess
 		|| IssueTrackingService.CurrentIssue.IsOwner
 		|| IssueTrackingService.CurrentIssue.IsAssignee;
 

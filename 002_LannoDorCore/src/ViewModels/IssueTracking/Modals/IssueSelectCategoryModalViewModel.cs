@@ -184,7 +184,7 @@ public class IssueSelectCategoryModalViewModel : BaseIssueTrackingViewModel
             {
                 using (Progress(true, true))
                 {
-                    success = await IssueTrackingService.UpdateCurrentIssue(nameof(IssueModel.CategoryId), newValue, oldValue);
+                    success = await IssueTrackingService.UpdateCurrentIssue(nameof(Issue.CategoryId), newValue, oldValue);
 
                 }
             }

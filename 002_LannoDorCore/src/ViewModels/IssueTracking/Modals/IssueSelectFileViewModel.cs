@@ -68,7 +68,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
                     Id = Guid.NewGuid(),
                     Filename = file.Filename,
                     Size = file.Size,
-                    UploadedBy = Account.Id,
+                    UploadedBy = CurrentAccount.Id,
                     UploadedOn = DateTimeOffset.Now
                 };
                 // Each attachment is stored locally before upload, and the uploads run in the

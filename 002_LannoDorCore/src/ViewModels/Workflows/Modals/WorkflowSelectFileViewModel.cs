@@ -69,7 +69,7 @@ public class WorkflowSelectFileViewModel : SelectFileViewModel<WorkflowFile, Wor
 				WorkflowId = _workflowId,
 				Filename = file.Filename,
 				Size = file.Size,
-				UserCreatedId = ClientConfig.Account.Id,
+				UserCreatedId = CurrentAccount.Id,
         		DateCreated = DateTimeOffset.Now,
 			};
             
