@@ -180,7 +180,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
     {
         get
         {
-            return _rename ??= new MvxAsyncCommand(async _ =>
+            return _rename ??= new MvxAsyncCommand(async () =>
                 {
                     await ShowRename();
                 },
@@ -346,7 +346,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
                     // written.
                     photoViewModel.LocalImagePath = null;
 
-                    var result = PhotoService.SavePhoto(bytes, notEditedPhotoId: _notEditedPhotoId);
+                    var result = PhotoService.SavePhoto(bytes);
                     photoViewModel.Id = result.Id;
                     photoViewModel.LocalImagePath = result.LocalPath;
                     photoViewModel.TakenOn = DateTimeOffset.Now;
