@@ -171,7 +171,7 @@ namespace LannoDor.Core.ViewModels.Browse
                     // with no storage check or download.
                     if (!offlineFavorites.Any())
                     {
-                        using (Progress(displayLoadingMessage: true))
+                        using (Progress())
                         {
                             foreach (var favorite in selectedFavorites)
                             {
@@ -195,7 +195,7 @@ namespace LannoDor.Core.ViewModels.Browse
 
                         // Any validation error stops here and the screen stays open; nothing has
                         // been added yet.
-                        if (validationResult.Error != OfflineDownloadError.None)
+                        if (validationResult.Error != OfflineValidationError.None)
                         {
                             return;
                         }
@@ -204,7 +204,7 @@ namespace LannoDor.Core.ViewModels.Browse
                             await _asyncAlert.ShowSystem(Localize("addtofavorite_title"), Localize("favorites_offline_dialog_error_no_connection"), Localize("ok"));
                             return;
                         }
-                        using (Progress(displayLoadingMessage: true))
+                        using (Progress())
                         {
                             foreach (var favorite in selectedFavorites)
                             {

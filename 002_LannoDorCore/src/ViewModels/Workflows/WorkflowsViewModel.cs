@@ -128,7 +128,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 
 			// The banner flag is stored per project under the same key CloseBanner writes. It
 			// defaults to true when no setting exists.
-			ShouldShowMoreWorkflowsBanner = await _accountService.GetSetting($"{ProjectId}_moreWorkflowsBanner", true);
+			ShouldShowMoreWorkflowsBanner = await AccountService.GetSetting($"{ProjectId}_moreWorkflowsBanner", true);
 
 			// The group-by default is set after loading, so the first grouping runs against loaded
 			// workflows.
@@ -421,10 +421,10 @@ namespace LannoDor.Core.ViewModels.Workflows
 						.ToList()
 					: new List<WorkflowFilterValuesViewModel>();
 
-			// AsQueryable over an in-memory array keeps the Where chain deferred until ToList
+			// AsEnumerable over an in-memory array keeps the Where chain deferred until ToList
 			// below. The lambdas capture tmp and filterValue, so they must not change before the
 			// query is run.
-			var workflows = Workflows.AsQueryable();
+			var workflows = Workflows.AsEnumerable();
 
 			// today is read once, so every date window in this pass uses the same day even if
 			// midnight passes during the loop.
@@ -823,9 +823,9 @@ namespace LannoDor.Core.ViewModels.Workflows
 			// FilterByCurrentUser.
 			var workflowFilterViewModel = WorkflowFilters.FirstOrDefault(w => !w.IsGrouping);
 
-			if (workflowFilterViewModel?.SelectedFilterId.HasValue == true)
+			if (workflowFilterViewModel != null)
 			{
-				ClearSelectedFilter(new ClearFilterMessage(this, workflowFilterViewModel.SelectedFilterId.Value));
+				ClearSelectedFilter(new ClearFilterMessage(this, workflowFilterViewModel.SelectedFilterId));
 			}
 		}
 
@@ -840,7 +840,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 		void ShowWorkflowFilters(object originatingView) =>
 			ShowPopoverViewModel<WorkflowFiltersViewModel>(
 				originatingView,
-				new NavigationTuple<Guid, Guid>(ProjectId, _workflowTypeId));
+				new { projectId = ProjectId, workflowTypeId = _workflowTypeId });
 
 		/// <summary>
 		/// Passes the inverse of the item's current state, so tapping a selected option turns
@@ -1108,7 +1108,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 		void CloseBanner()
 		{
 			ShouldShowMoreWorkflowsBanner = false;
-			_accountService.SetSetting(
+			AccountService.SetSetting(
 				$"{ProjectId}_moreWorkflowsBanner",
 				ShouldShowMoreWorkflowsBanner.ToString());
 		}
