@@ -2,6 +2,8 @@
 // document view): draws nothing, but records each call with its arguments and keeps the state
 // that callers read back (annotations per layer, selection, scale and zoom per context).
 using LannoDor.Client.Entities.Annotations;
+using Point = LannoDor.Client.Entities.Annotations.Point;
+using Size = LannoDor.Client.Entities.Annotations.Size;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 
@@ -131,7 +133,7 @@ public class AnnotationManager : IAnnotationManager
     public Point GetCenterOfDocumentViewer(string context = "Main")
     {
         var size = GetCanvasSize(context);
-        return new Point { X = size.Width / 2, Y = size.Height / 2 };
+        return new Point(size.Width / 2, size.Height / 2);
     }
 
     public void SetAnnotationSubElements(Guid id, string groupName, object[] subElements)
@@ -150,5 +152,5 @@ public class AnnotationManager : IAnnotationManager
     }
 
     /// <summary>The canvas the stand-in pretends to draw on: a 1920x1080 view.</summary>
-    public Size GetCanvasSize(string context) => new Size { Width = 1920, Height = 1080 };
+    public Size GetCanvasSize(string context) => new Size(1920, 1080);
 }
