@@ -15,6 +15,11 @@ namespace LannoDor.Core.ViewModels.IssueTracking
         Retract = 1 << 5,
         SendBack = 1 << 6,
         Close = 1 << 7,
-        Reopen = 1 << 8
+        Reopen = 1 << 8,
+        Assign = 1 << 9,
+        ForceComplete = 1 << 10,
+        ForceClose = 1 << 11,
+        AssignAndClose = Assign | Close,
+        AcceptAndClose = Accept | Close
     }
 }
