@@ -21,6 +21,10 @@ public interface IProjectService
 
 	Task<ProjectRole> GetProjectRole(Guid id);
 
+	Task<bool> IsTemplateRequired(Guid projectId);
+
+	Task<bool> IsAdmin(Guid projectId, Guid userId);
+
 	/// <summary>
 	/// currentRevisionOnly limits the result to current revisions, which keeps the loaded structure
 	/// smaller.

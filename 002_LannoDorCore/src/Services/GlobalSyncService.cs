@@ -547,6 +547,31 @@ namespace LannoDor.Core.Services
             }
         }
 
+        /// <summary>
+        /// A folder is synced with the project that holds it; an unknown folder syncs nothing.
+        /// </summary>
+        public async Task<bool> SyncFolder(Guid folderId, bool ignoreThrottle = false)
+        {
+            var userDb = await _db.GetUserDatabase(_accountService.Account);
+            var folderRepo = await userDb.GetRepository<Folder>();
+            var folder = await folderRepo.Find(folderId);
+
+            return folder != null && await SyncProject(folder.ProjectId, ignoreThrottle);
+        }
+
+        /// <summary>
+        /// A favorite created offline is pushed up first, so the project sync finds it on the server.
+        /// </summary>
+        public async Task<bool> SyncFavorite(Guid projectId, Guid favoriteId, bool ignoreThrottle = false, bool createdInOfflineMode = false)
+        {
+            if (createdInOfflineMode)
+            {
+                await _favoriteService.SyncUp(projectId);
+            }
+
+            return await SyncProject(projectId, ignoreThrottle);
+        }
+
         public async Task<bool> SyncCurrentProject(bool ignoreThrottle = false)
         {
             if (_lastProjectId != null)

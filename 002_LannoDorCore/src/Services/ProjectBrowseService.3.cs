@@ -86,20 +86,6 @@ public partial class ProjectBrowseService : IProjectBrowseService
 
 	private long TotalSizeInKb => _offlineItems?.Sum(item => item.SizeInKb) ?? 0;
 
-	private async Task UpdateContextInfoForOfflineItems()
-	{
-		var projectId = _currentContext.ProjectId;
-		var project = await _projectService.GetProject(projectId);
-		// Specialized quantities are only fetched for specialized projects and are null otherwise.
-		var specializedQuantities = project.IsSpecialized ? await _projectService.GetSpecializedQuantities(projectId) : null;
-		var variablesPerCategory = await _projectService.GetVariablesPerCategory(projectId);
-		var selectableAnnotationItems = project.SelectableAnnotationItems;
-
-		var isProjectAdmin = await _accountService.IsProjectAdministrator(projectId);
-
-		Labels = GetLabelsWithAllFilterType(project.GetLabels(), isProjectAdmin, true, false, project.IsSpecialized, specializedQuantities, variablesPerCategory, selectableAnnotationItems);
-	}
-
 	private void UpdateDownloadProgress(DownloadedItem item)
 	{
 		// Not awaited so progress callbacks are never blocked by the offline items lock.
@@ -230,12 +216,10 @@ public partial class ProjectBrowseService : IProjectBrowseService
 				documentContents?.FirstOrDefault(s => s.Key == d.RowId)))];
 	}
 
-	private async Task<bool> HasActiveKeywordSearch()
+	private Task<bool> HasActiveKeywordSearch()
 	{
 		var query = GetSearchQuery();
-		var keywordFilter = await GetInputFilter();
-
-		return HasActiveKeywordSearch(query) || HasActiveKeywordSearch(keywordFilter?.InputText);
+		return Task.FromResult(HasActiveKeywordSearch(query));
 	}
 
 	private bool HasActiveKeywordSearch(string query) => !string.IsNullOrWhiteSpace(query);

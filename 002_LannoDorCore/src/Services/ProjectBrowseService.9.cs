@@ -25,7 +25,7 @@ public partial class ProjectBrowseService
     /// the selected item count. Otherwise it shows the search summary or the active version, tag or
     /// annotation filter, or the current set.
     /// </summary>
-    public async Task ToggleMultiSelection()
+    private async Task UpdateContextInfoForFiles()
     {
       // Take(1) reads the current mode without keeping a subscription alive.
       var isActive = await _multiSelectionActivated.Take(1);

@@ -43,10 +43,10 @@ public partial class ProjectBrowseService
     }
 
     /// <summary>
-    /// This is the offline counterpart of ToggleMultiSelection. It shows the selected count, the
+    /// This is the offline counterpart of UpdateContextInfoForFiles. It shows the selected count, the
     /// totals with size, or the matches by kind.
     /// </summary>
-    public async Task ToggleOfflineMultiSelection()
+    private async Task UpdateContextInfoForOfflineItems()
     {
       var isActive = await _multiSelectionActivated.Take(1);
 

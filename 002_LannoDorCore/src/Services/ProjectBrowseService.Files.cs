@@ -19,6 +19,8 @@ namespace LannoDor.Core.Services;
 
 public partial class ProjectBrowseService
 {
+    private readonly ISubject<EmptyFolderMessage> _emptyFoldersList = new BehaviorSubject<EmptyFolderMessage>(new EmptyFolderMessage(false, null));
+
     private async Task RefreshFilesAndFolders(CancellationToken ct, Context context, bool executeSync, SearchLocationSettings? settings = null)
     {
         // Linking to a fresh cancellation disposable cancels any refresh still running from an
@@ -355,29 +357,9 @@ public partial class ProjectBrowseService
         }).FireAndForget();
     }
 
-    private async Task UpdateContextInfoForFiles()
-    {
-        // Selection mode is only offered online; offline mode instead shows a hint about it.
-        var offlineMode = !UserOptedForOnlineMode();
-
-        // Rebuilds the context from the current one for the files view, keeping project, folder
-        // and favorite.
-        Context context = CreateContextForFiles(x => new Context(ContextType.Files, _currentContext.ProjectId, _currentContext.FolderId, _currentContext.FavoriteId, x)
-        {
-            Backs = _folderStack.Count - 2, // -1 for root, -1 for the "just added" folder. if we're wrong, the view will autocorrect to -1
-            ShowOfflineSelectionModeHint = offlineMode,
-            SelectionMode = IsSelectionActive && !offlineMode,
-            OfflineMode = offlineMode
-        });
-
-        await SetContext(context);
-    }
-
     private async Task<SyncStatusStrings> GetCurrentDocumentTextSyncStatus()
     {
-        var isDownloadingContent = _context.current.IsDownloadingContent();
-
-        return new SyncStatusStrings(isDownloadingContent ? "content_download_progress" : "cache_content_header", isDownloadingContent ? "content_download_progress_msg" : "cache_content_body");
+        return await _sheetTextService.SyncStatus.Take(1);
     }
 
     private async Task<List<FolderItemViewModel>> CreateFolderItemViewModels(IEnumerable<Folder> folders, CancellationToken token)
@@ -401,8 +383,8 @@ public partial class ProjectBrowseService
         // document.
         var issues = await _issueTrackingService.LoadIssuesOfLatestRevisionsOfProjectIfExisting(projectId, z => z.ForVm(), token, ignoreClose: true); 
         var downloadItems = await _documentDownloadService.GetDownloadItems(projectId, documents.Select(x => x.Document.Id));
-        var storage = await Task.Run(() => _fileStorageService.GetStorageInfo());
-        var offline = UserOptedForOfflineModeViaSetting();
+        var storage = await _projectService.GetStorageInfo(projectId);
+        var displayDescription = await _accountService.GetAndObserveDisplayDescriptionInList().Take(1);
 
         token.ThrowIfCancellationRequested();
 
@@ -414,7 +396,7 @@ public partial class ProjectBrowseService
                 // through its own id.
                 var issue = issues.FirstOrDefault(x => d.Document.RevisionOf == x.DocumentId) ?? issues.FirstOrDefault(x => d.Document.Id == x.DocumentId); 
                 var downloadedItem = downloadItems.FirstOrDefault(x => d.Document.Id == x.Id);
-                var vm = CreateDocumentItemModelWithOfflineInfo(d, downloadedItem, storage, displayDescription: offline, hasIssues: issue != null);
+                var vm = CreateDocumentItemModelWithOfflineInfo(d, downloadedItem, storage, displayDescription: displayDescription, hasIssues: issue != null);
                 
                 return vm;
             }).ToList();
@@ -425,7 +407,7 @@ public partial class ProjectBrowseService
     private DocumentItemViewModel CreateDocumentItemModelWithOfflineInfo(DocumentSearchResult document, DownloadedItem? downloadedItem, StorageInfo storageInfo, bool displayDescription, bool hasIssues)
     {
         // note: whenever we set things here that are not necessary, opening the collection view becomes a lot slower on large projects => just initialize offline values in one create statement and don't modify
-        var vm = DocumentItemViewModel.Create(document, storageInfo, downloadedItem, selectionMode: SelectionMode.Csv);
+        var vm = DocumentItemViewModel.Create(document, storageInfo, downloadedItem);
         vm.DisplayDescription = displayDescription;
         vm.HasIssues = hasIssues;
 

@@ -99,9 +99,9 @@ public partial class ProjectBrowseService
             // Load Project to get DocumentOrderPatterns
             var project = await _projectService.GetSimpleProject(projectId);
             // Sort Items by Document order or Name
-            var newOfflineItems = favoriteVms.OrderBy(v => v.ListHeaderTitle)
+            var newOfflineItems = favoriteVms.OrderBy(v => v.GetName())
                 .Cast<SelectableOfflineItemViewModel>()
-                .Concat(folderVms.OrderBy(v => v.ListHeaderTitle))
+                .Concat(folderVms.OrderBy(v => v.GetName()))
                 .Concat(documentVms.SortByPatternsAndName(d => d.Document?.Name, project.DocumentOrderPatterns))
                 .ToList();
 

@@ -43,4 +43,38 @@ public partial class ProjectBrowseService
             token, 
             context);
     }
+
+    /// <summary>
+    /// Searches the tree under the context's folder, favorite or project root with the current
+    /// query, filters and search locations, and completes the source with the folders and
+    /// documents found, or with the failure.
+    /// </summary>
+    private async Task SearchFolderFilesRecursive(int[] levels, ItemType rootType, TaskCompletionSource<SearchResult> tcs, Context context, SearchLocationSettings? settings)
+    {
+        try
+        {
+            settings ??= _searchService.GetSearchLocationSettings();
+            var query = GetSearchQuery();
+            var hasQuery = HasActiveKeywordSearch(query);
+            var versions = GetSelectedVersions();
+            var tags = GetSelectedTags();
+            var annotations = GetSelectedAnnotations();
+
+            var documents = await _searchService.GetAllFilesInTree(context.ProjectId, context.FolderId, context.FavoriteId, versions);
+            var contents = hasQuery && settings.DocumentsContent
+                ? await _searchService.SearchDocumentContent(context.ProjectId, context.FolderId, query!, CancellationToken.None)
+                : null;
+            var documentResults = await FilterAndMergeDocumentsResults(documents, contents, context.ProjectId, hasQuery ? query! : null!,
+                versions, tags, annotations, searchInNames: !hasQuery || settings.DocumentsName);
+            var folders = hasQuery && settings.FoldersName
+                ? await _searchService.SearchFolders(context.ProjectId, context.FolderId, context.FavoriteId, query!, CancellationToken.None)
+                : [];
+
+            tcs.TrySetResult(new SearchResult { Folders = folders, Documents = documentResults });
+        }
+        catch (Exception ex)
+        {
+            tcs.TrySetException(ex);
+        }
+    }
 }

@@ -291,7 +291,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
         return ChangeContext(ct, ContextType.OfflineItems, projectId, null, null);
     }
 
-    private Context CreateContext(ContextType contextType, Guid projectId, Guid? folderId, Guid? favoriteId)
+    private Context CreateContext(ContextType contextType, Guid projectId, Guid? folderId = null, Guid? favoriteId = null)
     {
         return new Context
         {

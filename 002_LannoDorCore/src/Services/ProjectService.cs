@@ -110,6 +110,24 @@ public class ProjectService : IProjectService
         return project.ProjectRole;
     }
 
+    /// <summary>
+    /// A project that forces additional information on issue completion requires its issues to
+    /// follow the template.
+    /// </summary>
+    public async Task<bool> IsTemplateRequired(Guid projectId)
+    {
+        Project? project = await GetSimpleProject(projectId);
+        return project?.ForceAdditionalInformationsOnIssueCompletion ?? false;
+    }
+
+    public async Task<bool> IsAdmin(Guid projectId, Guid userId)
+    {
+        IDatabaseConnection db = await _db.GetUserDatabase(_accountService.Account);
+        IRepository<User> userRepo = await db.GetRepository<User>();
+        User? user = await userRepo.AsQueryable().FirstOrDefaultAsync(u => u.ProjectId == projectId && u.UserId == userId);
+        return user != null && user.ProjectRole >= ProjectRole.Admin;
+    }
+
     public async Task<ProjectFull> GetProject(Guid id, bool currentRevisionOnly = false, CancellationToken token = default(CancellationToken))
     {
         IDatabaseConnection userDb = await _db.GetUserDatabase(_accountService.Account);

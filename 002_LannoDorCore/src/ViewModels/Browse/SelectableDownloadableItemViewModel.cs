@@ -24,6 +24,11 @@ namespace LannoDor.Core.ViewModels.Browse
         public abstract ItemType ItemType { get; }
         public abstract Guid? GetParentFolderId();
 
+        /// <summary>
+        /// True when the item was listed as a result of a keyword search.
+        /// </summary>
+        public bool ContainsKeywordResults { get; set; }
+
         private bool _isOffline;
         public bool IsOffline
         {

@@ -21,7 +21,7 @@ public class TakeoffSnapshotDocument : IKeyEntity, IProjectRelatedEntity, ITakeo
 
     public Guid DocumentId { get; set; }
 
-    public Guid ViewportId { get; set; }
+    public Guid? ViewportId { get; set; }
 
     public int Width { get; set; }
 
