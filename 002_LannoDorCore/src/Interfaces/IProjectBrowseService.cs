@@ -29,7 +29,7 @@ namespace LannoDor.Core.Interfaces
         /// <summary>
         /// A null favoriteId or folderId browses at the top level.
         /// </summary>
-        Task ChangeToFavoritesContext(CancellationToken ct, Guid projectId, Guid? favoriteId, Guid? folderId);
+        Task ChangeToFavoritesContext(CancellationToken ct, Guid projectId, Guid? favoriteId = null, Guid? folderId = null);
         Task ChangeToOfflineContext(CancellationToken ct, Guid projectId);
         IObservable<ContextInfo> GetAndObserveCurrentContextInfo();
         IObservable<string> GetAndObserveCurrentContextName();
@@ -85,7 +85,7 @@ namespace LannoDor.Core.Interfaces
         /// forceSearch runs the search even when it would otherwise be skipped. Null settings fall
         /// back to defaults.
         /// </summary>
-        Task UpdateSearchQuery(CancellationToken ct, string value, SearchLocationSettings settings = null, bool forceSearch = false);
+        Task UpdateSearchQuery(CancellationToken ct, string value, SearchLocationSettings searchSettings = null, bool forceSearch = false);
         void ResetSearchQuery();
     }
 }

@@ -134,8 +134,8 @@ public partial class ProjectBrowseService : IProjectBrowseService
 		}
 	}
 
-	public Task UpdateSearchQuery(CancellationToken ct, string value, SearchLocationSettings settings = null, bool forceSearch = false)
-		=> UpdateSearchQuery(ct, _currentContext, value, settings, forceSearch);
+	public Task UpdateSearchQuery(CancellationToken ct, string value, SearchLocationSettings searchSettings = null, bool forceSearch = false)
+		=> UpdateSearchQuery(ct, _currentContext, value, searchSettings, forceSearch);
 
 	private async Task UpdateSearchQuery(CancellationToken ct, Context context, string value, SearchLocationSettings settings = null, bool forceSearch = false)
 	{

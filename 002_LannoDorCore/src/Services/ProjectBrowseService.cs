@@ -281,7 +281,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
         return ChangeContext(ct, ContextType.Files, projectId, folderId, null, updateContent);
     }
 
-    public Task ChangeToFavoritesContext(CancellationToken ct, Guid projectId, Guid? favoriteId, Guid? folderId)
+    public Task ChangeToFavoritesContext(CancellationToken ct, Guid projectId, Guid? favoriteId = null, Guid? folderId = null)
     {
         return ChangeContext(ct, ContextType.Favorites, projectId, folderId, favoriteId);
     }

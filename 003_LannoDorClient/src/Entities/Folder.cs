@@ -4,7 +4,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities
 {
-    public class Folder : IKeyEntity, IActiveEntity, IProjectRelatedEntity
+    public class Folder : IKeyEntity, IActiveEntity, IProjectRelatedEntity, ISearchableItem
     {
         [PrimaryKey]
         public Guid Id { get; set; }
@@ -34,5 +34,8 @@ namespace LannoDor.Client.Entities
 
         [Ignore, JsonIgnore]
         public bool IsDeleted => !IsActive;
+
+        [Ignore, JsonIgnore]
+        public string[] SearchableText => new[] { Name };
     }
 }
