@@ -21,6 +21,10 @@ public interface IProjectService
 
 	Task<ProjectRole> GetProjectRole(Guid id);
 
+	Task<bool> IsTemplateRequired(Guid projectId);
+
+	Task<bool> IsAdmin(Guid projectId, Guid userId);
+
 	/// <summary>
 	/// currentRevisionOnly limits the result to current revisions, which keeps the loaded structure
 	/// smaller.
@@ -41,12 +45,6 @@ public interface IProjectService
 	/// </summary>
 	Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser = false, bool includeDisabled = false,
 		bool skipGetFromBackend = false);
-
-	/// <summary>
-	/// Whether the user is an administrator (or owner) of the project, from the project's user list
-	/// held on the device.
-	/// </summary>
-	Task<bool> IsAdmin(Guid projectId, Guid userId);
 
 	Task<IEnumerable<Discipline>> GetDisciplines(Guid projectId);
 

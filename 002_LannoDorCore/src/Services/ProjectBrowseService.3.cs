@@ -134,8 +134,8 @@ public partial class ProjectBrowseService : IProjectBrowseService
 		}
 	}
 
-	public Task UpdateSearchQuery(CancellationToken ct, string value, SearchLocationSettings settings = null, bool forceSearch = false)
-		=> UpdateSearchQuery(ct, _currentContext, value, settings, forceSearch);
+	public Task UpdateSearchQuery(CancellationToken ct, string value, SearchLocationSettings searchSettings = null, bool forceSearch = false)
+		=> UpdateSearchQuery(ct, _currentContext, value, searchSettings, forceSearch);
 
 	private async Task UpdateSearchQuery(CancellationToken ct, Context context, string value, SearchLocationSettings settings = null, bool forceSearch = false)
 	{
@@ -216,11 +216,10 @@ public partial class ProjectBrowseService : IProjectBrowseService
 				documentContents?.FirstOrDefault(s => s.Key == d.RowId)))];
 	}
 
-	private async Task<bool> HasActiveKeywordSearch()
+	private Task<bool> HasActiveKeywordSearch()
 	{
 		var query = GetSearchQuery();
-
-		return HasActiveKeywordSearch(query);
+		return Task.FromResult(HasActiveKeywordSearch(query));
 	}
 
 	private bool HasActiveKeywordSearch(string query) => !string.IsNullOrWhiteSpace(query);

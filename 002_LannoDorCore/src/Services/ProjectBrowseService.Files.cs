@@ -19,6 +19,8 @@ namespace LannoDor.Core.Services;
 
 public partial class ProjectBrowseService
 {
+    private readonly ISubject<EmptyFolderMessage> _emptyFoldersList = new BehaviorSubject<EmptyFolderMessage>(new EmptyFolderMessage(false, null));
+
     private async Task RefreshFilesAndFolders(CancellationToken ct, Context context, bool executeSync, SearchLocationSettings? settings = null)
     {
         // Linking to a fresh cancellation disposable cancels any refresh still running from an
@@ -219,7 +221,7 @@ public partial class ProjectBrowseService
         {
             _logger.Warn($"Favorite {favoriteId} no longer exists locally, browsing project {projectId} root instead");
 
-            await RefreshFilesAndFoldersOfProject(token, CreateContext(context.ContextType, projectId, null, null), executeSync, initialSync);
+            await RefreshFilesAndFoldersOfProject(token, CreateContext(context.ContextType, projectId), executeSync, initialSync);
             return;
         }
 
@@ -342,7 +344,7 @@ public partial class ProjectBrowseService
 
                 _items.ReplaceAll(list);
 
-                await ToggleMultiSelection();
+                await UpdateContextInfoForFiles();
 
                 // The empty message is only shown for filter or keyword results that came back
                 // empty; favorites use their own empty text, files use the default.
@@ -357,7 +359,6 @@ public partial class ProjectBrowseService
 
     private async Task<SyncStatusStrings> GetCurrentDocumentTextSyncStatus()
     {
-        // The sheet text service holds the status of the document text download.
         return await _sheetTextService.SyncStatus.Take(1);
     }
 
@@ -383,7 +384,7 @@ public partial class ProjectBrowseService
         var issues = await _issueTrackingService.LoadIssuesOfLatestRevisionsOfProjectIfExisting(projectId, z => z.ForVm(), token, ignoreClose: true); 
         var downloadItems = await _documentDownloadService.GetDownloadItems(projectId, documents.Select(x => x.Document.Id));
         var storage = await _projectService.GetStorageInfo(projectId);
-        var offline = await _accountService.GetAndObserveDisplayDescriptionInList().Take(1);
+        var displayDescription = await _accountService.GetAndObserveDisplayDescriptionInList().Take(1);
 
         token.ThrowIfCancellationRequested();
 
@@ -395,7 +396,7 @@ public partial class ProjectBrowseService
                 // through its own id.
                 var issue = issues.FirstOrDefault(x => d.Document.RevisionOf == x.DocumentId) ?? issues.FirstOrDefault(x => d.Document.Id == x.DocumentId); 
                 var downloadedItem = downloadItems.FirstOrDefault(x => d.Document.Id == x.Id);
-                var vm = CreateDocumentItemModelWithOfflineInfo(d, downloadedItem, storage, displayDescription: offline, hasIssues: issue != null);
+                var vm = CreateDocumentItemModelWithOfflineInfo(d, downloadedItem, storage, displayDescription: displayDescription, hasIssues: issue != null);
                 
                 return vm;
             }).ToList();

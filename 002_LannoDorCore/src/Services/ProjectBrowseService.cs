@@ -38,7 +38,6 @@ public partial class ProjectBrowseService : IProjectBrowseService
     private readonly ISubject<ContextInfo?> _currentContextInfo = new BehaviorSubject<ContextInfo?>(null);
     private readonly ISubject<bool> _multiSelectionActivated = new BehaviorSubject<bool>(false);
     private readonly ISubject<Context?> _contextLoaded = new BehaviorSubject<Context?>(null);
-    private readonly ISubject<EmptyFolderMessage> _emptyFoldersList = new BehaviorSubject<EmptyFolderMessage>(null);
     private readonly ISubject<Context?> _contextLoading = new BehaviorSubject<Context?>(null);
     private readonly ISubject<bool> _anyItemSelected = new BehaviorSubject<bool>(false);
     private readonly ISubject<Guid> _currentFolderRemoved = new Subject<Guid>();
@@ -282,7 +281,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
         return ChangeContext(ct, ContextType.Files, projectId, folderId, null, updateContent);
     }
 
-    public Task ChangeToFavoritesContext(CancellationToken ct, Guid projectId, Guid? favoriteId, Guid? folderId)
+    public Task ChangeToFavoritesContext(CancellationToken ct, Guid projectId, Guid? favoriteId = null, Guid? folderId = null)
     {
         return ChangeContext(ct, ContextType.Favorites, projectId, folderId, favoriteId);
     }
@@ -292,7 +291,7 @@ public partial class ProjectBrowseService : IProjectBrowseService
         return ChangeContext(ct, ContextType.OfflineItems, projectId, null, null);
     }
 
-    private Context CreateContext(ContextType contextType, Guid projectId, Guid? folderId, Guid? favoriteId)
+    private Context CreateContext(ContextType contextType, Guid projectId, Guid? folderId = null, Guid? favoriteId = null)
     {
         return new Context
         {

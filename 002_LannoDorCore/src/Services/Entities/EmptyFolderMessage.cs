@@ -1,19 +1,8 @@
 namespace LannoDor.Core.Services.Entities
 {
     /// <summary>
-    /// Whether the browsed list shows its empty message, and the text to show (null for the
-    /// default text).
+    /// Whether the browse list shows its empty message, and the text to show instead of the
+    /// default one (null keeps the default).
     /// </summary>
-    public class EmptyFolderMessage
-    {
-        public EmptyFolderMessage(bool isVisible, string text)
-        {
-            IsVisible = isVisible;
-            Text = text;
-        }
-
-        public bool IsVisible { get; }
-
-        public string Text { get; }
-    }
+    public record EmptyFolderMessage(bool Show, string? Text);
 }

@@ -26,6 +26,7 @@ using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModelsContext;
 using ContextInfo = LannoDor.Core.Services.Entities.ContextInfo;
+using LannoDor.Logging;
 
 namespace LannoDor.Core.ViewModels.Browse;
 
@@ -171,9 +172,9 @@ public class FolderViewModel
             }
         );
 
-        Observe(ept.GetAndObserveDisplayDescriptionInList(), ShowHideDescriptionInList);
-        Observe(ept.GetAndObservePreferredThumbnailSize(), value => SetProperty(ref _thumbnailZoomLevel, value));
-        Observe(ept.GetAndObserveListViewPreferred(), value => SetProperty(ref _isList, value));
+        Observe(AccountService.GetAndObserveDisplayDescriptionInList(), ShowHideDescriptionInList);
+        Observe(AccountService.GetAndObservePreferredThumbnailSize(), value => SetProperty(ref _thumbnailZoomLevel, value));
+        Observe(AccountService.GetAndObserveListViewPreferred(), value => SetProperty(ref _isList, value));
 
         Observe(
             _searchService.GetAndObserveSearchInDocumentsName(),
@@ -228,7 +229,7 @@ public class FolderViewModel
         ShowPopoverViewModelWithContext<FolderViewMenuViewModel>(
             message.Origin,
             new { CanShareWithALink },
-            viewModel: message.ViewModel
+            vmContext: message.ViewModel
         );
     }
 
@@ -310,7 +311,7 @@ public class FolderViewModel
         Logger.Trace($"FolderViewModel.GetBrowsingContent() - ProjectId: {ProjectId} FolderId: {FolderId} FavoriteId {FavoriteId}.");
         return new Context
         {
-            ContextType = FavoriteId.HasValue ? ContextType.Favorites : ContextType.FolderTree,
+            ContextType = FavoriteId.HasValue ? ContextType.Favorites : ContextType.Files,
             ProjectId = ProjectId,
             FolderId = FolderId,
             FavoriteId = FavoriteId,
@@ -328,7 +329,7 @@ public class FolderViewModel
 
         // Only the owner of a favorite may remove items from it; see CanRemoveFromFavorite.
         if (FavoriteId != null)
-            CanEditFavorite = (await _favoriteService.GetFavorite(FavoriteId.Value)).OwnerId == ept.Account.Id;
+            CanEditFavorite = (await _favoriteService.GetFavorite(FavoriteId.Value)).OwnerId == AccountService.Account.Id;
     }
 
     protected override void InitCommands()
@@ -548,7 +549,7 @@ public class FolderViewModel
         await _projectBrowseService.UpdateSearchQuery(
             GetContextCancellationToken(),
             SearchQuery,
-            searchSettings: searchSettings,
+            settings: searchSettings,
             forceSearch: forceSearch
         );
     }
@@ -610,7 +611,7 @@ public class FolderViewModel
     {
         if (!string.IsNullOrEmpty(issueNavigationModel))
         {
-            ShowModalViewModel<IssuesViewModel>(true, viewModelParameter: new { issueNavigationModel });
+            ShowModalViewModel<IssuesViewModel>(true, parameterValuesObject: new { issueNavigationModel });
         }
     }
 
@@ -806,7 +807,7 @@ public class FolderViewModel
         set
         {
             if (SetProperty(ref _thumbnailZoomLevel, value))
-                ept.SetPreferredThumbnailSize(value).FireAndForget();
+                AccountService.SetPreferredThumbnailSize(value).FireAndForget();
         }
     }
 
@@ -822,10 +823,10 @@ public class FolderViewModel
         {
             // Only one form factor keeps the chosen value; all others are forced to thumbnails
             // (false).
-            value = DeviceInfo.FormFactor == FormFactor.Untethered ? value : false; // webviews crash on device
+            value = DeviceInfo.FormFactor == FormFactor.Desktop ? value : false; // webviews crash on device
             if (SetProperty(ref _isList, value))
             {
-                ept.SetIsListViewPreferred(value.GetValueOrDefault()).FireAndForget();
+                AccountService.SetIsListViewPreferred(value.GetValueOrDefault()).FireAndForget();
                 RaisePropertyChanged(nameof(ToolTipListOrThumbnails));
             }
         }
@@ -944,10 +945,10 @@ public class FolderViewModel
                 var baseUrl = await _resourceService.GetWebAppBaseUrl();
                 var project = await _projectService.GetProject(ProjectId, true);
                 var destination =
-                    $"{baseUrl}/{project.OrganizationId}/{ProjectId}/documents/{FolderId?.ToString() ?? "root"}?email={Uri.EscapeDataString(ept.Account.Email!)}&authserver={Uri.EscapeDataString(_authorizationServerService.CurrentAuthorizationServer.Id.ToString())}";
+                    $"{baseUrl}/{project.OrganizationId}/{ProjectId}/documents/{FolderId?.ToString() ?? "root"}?email={Uri.EscapeDataString(AccountService.Account.Email!)}&authserver={Uri.EscapeDataString(_authorizationServerService.CurrentAuthorizationServer.Id.ToString())}";
                 var navParam = new LegacyNavigationModel();
                 navParam.Data["url"] = destination;
-                navParam.Data["cacheId"] = ept.Account.UserServerId.ToString();
+                navParam.Data["cacheId"] = AccountService.Account.UserServerId.ToString();
                 await NavigationService.Navigate<EmbeddedWebBrowserViewModel, LegacyNavigationModel>(navParam);
             },
             () => IsConnected
@@ -1088,7 +1089,7 @@ public class FolderViewModel
                     {
                         ShowModalViewModel<FileRevisionsViewModel>(
                             true,
-                            viewModelParameter: new { document = documentItemViewModel.Document.Serialize() }
+                            parameterValuesObject: new { document = documentItemViewModel.Document.Serialize() }
                         );
                     }
                 }
@@ -1432,7 +1433,7 @@ public class FolderViewModel
             {
                 folders.Add(((FolderItemViewModel)item).Folder);
             }
-            ShowModalViewModel<AddToFavoriteViewModel>(true, viewModelParameter: new { folders = folders.Serialize(), documents = documents.Serialize() });
+            ShowModalViewModel<AddToFavoriteViewModel>(true, parameterValuesObject: new { folders = folders.Serialize(), documents = documents.Serialize() });
         })!;
 
     private ICommand? _addItemsToFavorite;
@@ -1461,7 +1462,7 @@ public class FolderViewModel
 
             // The modal is shown before multi-select ends, and the favorite itself is chosen in
             // that modal.
-            ShowModalViewModel<AddToFavoriteViewModel>(true, viewModelParameter: new { folders = folders.Serialize(), documents = documents.Serialize() });
+            ShowModalViewModel<AddToFavoriteViewModel>(true, parameterValuesObject: new { folders = folders.Serialize(), documents = documents.Serialize() });
             await _projectBrowseService.SetMultiSelectionActivated(false);
         });
 
@@ -1609,7 +1610,7 @@ public class FolderViewModel
     {
         var targetFilename = await DownloadDocumentToTempLocation(item);
         await NavigationService.ChangePresentation(
-            new ShowShareFilePopoverViewModelHint(_originView, targetFilename, item.Document.OriginalFileName));
+            new ShowShareFilePopoverViewModelHint(_originView, targetFilename, item.Document.OriginalFileName, FileType.Any));
     }
 
     /// <summary>
@@ -1696,7 +1697,7 @@ public class FolderViewModel
         await this.RaisePropertyChanged(nameof(ShowOfflineSurveyBanner));
 
         // Records how many times the banner was dismissed, kept as a setting.
-        var count = await ept.GetSetting<int>("OfflineSurveyDismissCount");
-        await ept.SetSetting("OfflineSurveyDismissCount", (++count).ToString());
+        var count = await AccountService.GetSetting("OfflineSurveyDismissCount", 0);
+        await AccountService.SetSetting("OfflineSurveyDismissCount", (++count).ToString());
     }
 }

@@ -20,6 +20,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Core.ViewModels.IssueTracking.Models;
+using LannoDor.Logging;
 
 namespace LannoDor.Core.ViewModels.IssueTracking;
 
@@ -491,9 +492,9 @@ public class IssueDetailViewModel : BaseIssueTrackingViewModel
         // Assumes the current issue has a Document; the tuple passes the document id first, then
         // the issue id.
         ShowModalViewModel<IssueDocumentPreviewViewModel>(
-            modal: true,
-            background: null,
-            (issue.Document.Id, issue.Id));
+            true,
+            null,
+            new { documentId = issue.Document.Id, issueId = issue.Id });
     }
 
     private void ShowCustomField(IssueCustomFieldItemViewModel customField)
@@ -567,7 +568,7 @@ public class IssueDetailViewModel : BaseIssueTrackingViewModel
         {
             annotationVm.IsPopupShown = false;
             annotationVm.SetState(AnnotationState.Unselected);
-            _ = _annotationManager.Draw(annotationVm.Id, annotationVm.AnnotationManagerContextId, true);
+            _annotationManager.Draw(annotationVm.Id, annotationVm.AnnotationManagerContextId, true);
         }
     }
 
