@@ -46,12 +46,6 @@ public interface IProjectService
 	Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser = false, bool includeDisabled = false,
 		bool skipGetFromBackend = false);
 
-	/// <summary>
-	/// Whether the user is an administrator (or owner) of the project, from the project's user list
-	/// held on the device.
-	/// </summary>
-	Task<bool> IsAdmin(Guid projectId, Guid userId);
-
 	Task<IEnumerable<Discipline>> GetDisciplines(Guid projectId);
 
 	Task<User> GetUser(Guid projectId, Guid userId);

@@ -120,14 +120,6 @@ public class ProjectService : IProjectService
         return project?.ForceAdditionalInformationsOnIssueCompletion ?? false;
     }
 
-    public async Task<bool> IsAdmin(Guid projectId, Guid userId)
-    {
-        IDatabaseConnection db = await _db.GetUserDatabase(_accountService.Account);
-        IRepository<User> userRepo = await db.GetRepository<User>();
-        User? user = await userRepo.AsQueryable().FirstOrDefaultAsync(u => u.ProjectId == projectId && u.UserId == userId);
-        return user != null && user.ProjectRole >= ProjectRole.Admin;
-    }
-
     public async Task<ProjectFull> GetProject(Guid id, bool currentRevisionOnly = false, CancellationToken token = default(CancellationToken))
     {
         IDatabaseConnection userDb = await _db.GetUserDatabase(_accountService.Account);
@@ -260,6 +252,12 @@ public class ProjectService : IProjectService
         return tags.Select(x => x.Name).Distinct();
     }
 
+    public async Task<bool> IsAdmin(Guid projectId, Guid userId)
+    {
+        var users = await GetUsers(projectId, includeDisabled: true, skipGetFromBackend: true);
+        return users.Any(user => user.UserId == userId && user.ProjectRole >= ProjectRole.Admin);
+    }
+
     /// <summary>
     /// Gets project users from the local db, retrieving it from the backend first (if possible)
     /// </summary>
@@ -268,12 +266,6 @@ public class ProjectService : IProjectService
     /// <param name="includeDisabled"></param>
     /// <param name="skipGetFromBackend">typically used when leaving a project (the API will fail if we request it)</param>
     /// <returns></returns>
-    public async Task<bool> IsAdmin(Guid projectId, Guid userId)
-    {
-        var users = await GetUsers(projectId, includeDisabled: true, skipGetFromBackend: true);
-        return users.Any(user => user.UserId == userId && user.ProjectRole >= ProjectRole.Admin);
-    }
-
     public async Task<IEnumerable<User>> GetUsers(Guid projectId, bool skipCurrentUser = false, bool includeDisabled = false,
         bool skipGetFromBackend = false)
     {
