@@ -66,7 +66,7 @@ namespace LannoDor.Core.PlatformIntegrations
 
             _projectBrowseService.GetAndObserveContextLoaded()
                 .DistinctUntilChanged(c => c.ProjectId)
-                .SkipWhile<Context>(c => c.ContextType == Client.Entities.TemplateType.Project)
+                .SkipWhile<Context>(c => c.ContextType == ContextType.None)
                 .SelectMany(async c =>
                 {
                     var organizationId = await GetOrganizationId(c);
