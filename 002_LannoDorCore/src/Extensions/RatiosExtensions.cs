@@ -6,7 +6,7 @@ namespace LannoDor.Core.Extensions;
 
 public static class RatiosExtensions
 {
-    public static List<RatioModel> GetScaleList(UnitType unitType, decimal? selectedRatio, string[] headerNames = default)
+    public static List<RatioModel> GetScaleList(this UnitType unitType, decimal? selectedRatio = null, string[] headerNames = default)
     {
         var models = new List<RatioModel>();
 

@@ -27,6 +27,15 @@ public static class ServerResultExtensions
         return serverResult.Payload;
     }
 
+    /// <summary>
+    /// Logs the stored exception, if any, and returns the result unchanged.
+    /// </summary>
+    public static ServerResult LogException(this ServerResult serverResult)
+    {
+        _ = serverResult.Exception?.LogException();
+        return serverResult;
+    }
+
     public static ServerResult<T> LogException<T>(this ServerResult<T> serverResult)
     {
         // Logs only when an exception is present; the result is returned unchanged so calls can be

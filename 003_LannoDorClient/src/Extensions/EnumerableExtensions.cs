@@ -1,7 +1,8 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace LannoDor.Client
+namespace LannoDor
 {
     public static class EnumerableExtensions
     {
@@ -11,6 +12,14 @@ namespace LannoDor.Client
         public static IEnumerable<T> Safe<T>(this IEnumerable<T> items)
         {
             return items ?? Enumerable.Empty<T>();
+        }
+
+        /// <summary>
+        /// A null sequence enumerates as empty.
+        /// </summary>
+        public static IEnumerable Safe(this IEnumerable items)
+        {
+            return items ?? Enumerable.Empty<object>();
         }
     }
 }

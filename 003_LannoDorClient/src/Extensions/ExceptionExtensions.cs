@@ -3,7 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using LannoDor.Logging;
 
-namespace LannoDor.Client
+namespace LannoDor
 {
     public static class ExceptionExtensions
     {
