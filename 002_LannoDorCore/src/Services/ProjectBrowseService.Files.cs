@@ -344,6 +344,12 @@ public partial class ProjectBrowseService
 
                 _items.ReplaceAll(list);
 
+                // As for favorites and offline items: selection changes refresh the header, and
+                // the views learn that this context's items are in place.
+                _itemsSelectedChangeSubcription.Disposable = SubscribeToSelectedChanged(
+                    list.Select(x => x.SelectedChanged()), _ => UpdateContextInfo().FireAndForget());
+                _contextLoaded.OnNext(context);
+
                 await UpdateContextInfoForFiles();
 
                 // The empty message is only shown for filter or keyword results that came back

@@ -395,6 +395,9 @@ public partial class ProjectBrowseService : IProjectBrowseService
         // Leaving multi-selection first also unselects everything, so no selection from the
         // previous context is counted in the new context info.
         await SetMultiSelectionActivated(false);
+        // The new context is current from here on (SetContext stores it before its first await),
+        // so loads and searches started below, or later without updateContent, use its ids.
+        SetContext(context).FireAndForget();
         await UpdateContextInfo(context);
         _logger.Info(
             $"Browsing context changed to type {context.ContextType} project {context.ProjectId} folder {context.FolderId} favorite {context.FavoriteId}");
