@@ -199,7 +199,7 @@ namespace LannoDor.Core.ViewModels
 			});
 			_notificationRegistrationFailedSubscription = _platformNotificationService.WeakSubscribe<IPlatformNotificationService, string>(nameof(_platformNotificationService.RegistrationFailed), (sender, error) =>
 			{
-				Logger.Log(LogLevel.WARN, $"APNS notifications registration failed ({error})");
+				Logger.Log(LogLevel.Warn, $"APNS notifications registration failed ({error})");
 			});
 
 			_platformNotificationService.RegisterForNotificationsOnDevice();
@@ -310,7 +310,7 @@ namespace LannoDor.Core.ViewModels
 			catch (Exception ex)
 			{
 				// If we're unable to check device integrity, log the error but don't block the user
-				Logger.Log(LogLevel.ERROR, ex, "Device integrity check failed");
+				Logger.Log(LogLevel.Error, ex, "Device integrity check failed");
 				SentrySdk.CaptureException(ex);
 			}
 		}
@@ -341,7 +341,7 @@ namespace LannoDor.Core.ViewModels
 
 			// Progress is reported off the UI thread. Without an account there is nothing to
 			// migrate.
-			await _migrationService.ApplyMigrations(account, () => Progress(onUI: false, progressMessage: "migration_in_progress"));
+			await _migrationService.ApplyMigrations(account, () => Progress(textKey: "migration_in_progress"));
 		}
 
 		protected override async Task HandleUnauthorized()
@@ -374,7 +374,7 @@ namespace LannoDor.Core.ViewModels
 				await _globalSyncService.ResetSyncContexts();
 			}
 
-			bool updated = await _projectSyncService.SyncProjectList(showDialogOnError: false);
+			bool updated = await _projectSyncService.SyncProjectList();
 			// The sync may change maintenance mode, so the property is raised after every sync,
 			// whether or not the list changed.
 			await RaisePropertyChanged(() => IsInMaintenanceMode);
@@ -586,7 +586,7 @@ namespace LannoDor.Core.ViewModels
 
 			// Progress is shown on screen only when the project has no local data yet. It is
 			// disposed when this lambda returns, because the navigation below is not awaited.
-			using var _ = Progress(autoUIExecution:true, !projectDataExists);
+			using var _ = Progress(true, !projectDataExists);
 			// Do not await as this is a big loading time
 			#pragma warning disable CS4014
 			ShowViewModel<FolderViewModel, FolderNavModel>(new FolderNavModel() { ProjectId = projectId });
