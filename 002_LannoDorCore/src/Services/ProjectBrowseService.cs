@@ -512,17 +512,17 @@ public partial class ProjectBrowseService : IProjectBrowseService
         switch (context.ContextType)
         {
             case ContextType.Files:
-                await UpdateContextInfoForFiles();
+                await ToggleMultiSelection();
                 break;
             case ContextType.OfflineItems:
-                await UpdateContextInfoForOfflineItems();
+                await ToggleOfflineMultiSelection();
                 break;
             case ContextType.Favorites:
                 // A favorites context with a favorite id shows files-style info; the favorites
                 // list itself uses the favorites info.
                 if (context.FavoriteId != null)
                 {
-                    await UpdateContextInfoForFiles();
+                    await ToggleMultiSelection();
                 }
                 else
                 {
