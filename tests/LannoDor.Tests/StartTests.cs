@@ -1,13 +1,49 @@
+using System.Net.Sockets;
 using LannoDor.Core;
 using LannoDor.Core.ViewModels;
 using LannoDor.Platform;
-using MvvmCross.ViewModels;
+using LannoDor.Settings;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace LannoDor.Tests
 {
-	// The app's start, as the host runs it through stubs/Platform's Setup, against the API stand-in
-	// (started by .ci/run) and its seed file (stubs/ApiServer/seed.json).
+	// The API stand-in at the address Config.json names: the one .ci/run started, or else one
+	// hosted in this process, with its seed file (stubs/ApiServer/seed.json).
+	public class ApiStandIn : IAsyncLifetime
+	{
+		private WebApplication _api;
+
+		public async Task InitializeAsync()
+		{
+			var baseUrl = new AppSettings().BaseUrl;
+			try
+			{
+				using var client = new TcpClient();
+				await client.ConnectAsync(baseUrl.Host, baseUrl.Port);
+			}
+			catch (SocketException)
+			{
+				_api = ApiHost.Build(Array.Empty<string>());
+				await _api.StartAsync();
+			}
+		}
+
+		public async Task DisposeAsync()
+		{
+			if (_api != null)
+			{
+				await _api.StopAsync();
+			}
+		}
+	}
+
+	[CollectionDefinition("App")]
+	public class AppCollection : ICollectionFixture<ApiStandIn>
+	{
+	}
+
+	// The app's start, as the host runs it through stubs/Platform's Setup.
 	[Collection("App")]
 	public class StartTests
 	{
