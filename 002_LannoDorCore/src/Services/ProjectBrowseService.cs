@@ -512,17 +512,17 @@ public partial class ProjectBrowseService : IProjectBrowseService
         switch (context.ContextType)
         {
             case ContextType.Files:
-                await ToggleMultiSelection();
+                await UpdateContextInfoForFiles();
                 break;
             case ContextType.OfflineItems:
-                await ToggleOfflineMultiSelection();
+                await UpdateContextInfoForOfflineItems();
                 break;
             case ContextType.Favorites:
                 // A favorites context with a favorite id shows files-style info; the favorites
                 // list itself uses the favorites info.
                 if (context.FavoriteId != null)
                 {
-                    await ToggleMultiSelection();
+                    await UpdateContextInfoForFiles();
                 }
                 else
                 {
