@@ -6,7 +6,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities
 {
-    public class Project : IKeyEntity, IActiveEntity
+    public class Project : IKeyEntity, IActiveEntity, ISearchableItem
     {
         private readonly JsonColumn<ProjectInfoSettings> _settings = new();
 
@@ -91,5 +91,8 @@ namespace LannoDor.Client.Entities
         public double? Longitude { get; set; }
 
         public UnitType WeatherUnit { get; set; }
+    
+        [Ignore, JsonIgnore]
+        public string[] SearchableText => new[] { Name };
     }
 }
