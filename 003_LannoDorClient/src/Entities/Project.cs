@@ -79,6 +79,9 @@ namespace LannoDor.Client.Entities
         /// </summary>
         [Ignore, JsonIgnore]
         public IssueType[] IssueTypes { get; set; }
+
+        [Ignore, JsonIgnore]
+        public string[] SearchableText => new[] { Name };
     }
 
     /// <summary>
@@ -91,8 +94,5 @@ namespace LannoDor.Client.Entities
         public double? Longitude { get; set; }
 
         public UnitType WeatherUnit { get; set; }
-    
-        [Ignore, JsonIgnore]
-        public string[] SearchableText => new[] { Name };
     }
 }
