@@ -6,7 +6,7 @@ using SQLite;
 
 namespace LannoDor.Client.Entities
 {
-    public class Project : IKeyEntity, IActiveEntity
+    public class Project : IKeyEntity, IActiveEntity, ISearchableItem
     {
         private readonly JsonColumn<ProjectInfoSettings> _settings = new();
 
@@ -79,6 +79,9 @@ namespace LannoDor.Client.Entities
         /// </summary>
         [Ignore, JsonIgnore]
         public IssueType[] IssueTypes { get; set; }
+
+        [Ignore, JsonIgnore]
+        public string[] SearchableText => new[] { Name };
     }
 
     /// <summary>
