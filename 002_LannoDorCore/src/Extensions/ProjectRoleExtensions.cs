@@ -46,6 +46,11 @@ public static class ProjectRoleExtensions
     
     public static bool CanReadSmartPathSnapshots(this ProjectRole role) => role >= ProjectRole.Observer;
 
+    /// <summary>
+    /// A takeoff administrator edits every takeoff snapshot, as CanEditSmartPathSnapshots allows.
+    /// </summary>
+    public static bool IsTakeoffAdmin(this ProjectRole role) => role.CanEditSmartPathSnapshots();
+
     public static bool HasDailyReportsAccess(this ProjectRole role) => role >= ProjectRole.Responder;
 
     /// <summary>

@@ -7,6 +7,7 @@ namespace LannoDor.Core.Services
     {
         Phone,
         Tablet,
-        Desktop
+        Desktop,
+        Watch
     }
 }
