@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MvvmCross.ViewModels;
-using LannoDor;
 using LannoDor.Client;
 
 namespace Models.Navigation
