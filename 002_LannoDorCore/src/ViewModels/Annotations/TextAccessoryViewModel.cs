@@ -270,12 +270,12 @@ namespace LannoDor.Core.ViewModels.Annotations
             var showBorderSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBorderSettingKey" : "ArrowTextAnnotationBorderSettingKey";
             var hasBackgroundSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBackgroundSettingKey" : "ArrowTextAnnotationBackgroundSettingKey";
 
-            var fontSize = await ept
+            var fontSize = await AccountService
                                         .GetSetting(fontSizeSettingKey, RegularFont);
             // The border defaults to on for every type except plain Text.
-            var fontShowBorder = await ept
+            var fontShowBorder = await AccountService
                                         .GetSetting(showBorderSettingKey, annotationType != Client.Entities.Annotations.AnnotationType.Text);
-            var fontHasBackground = await ept
+            var fontHasBackground = await AccountService
                                         .GetSetting(hasBackgroundSettingKey, false);
 
             // HasBackground is applied last because the ShowBorder setter reloads HasBackground
@@ -294,9 +294,9 @@ namespace LannoDor.Core.ViewModels.Annotations
             var hasBackgroundSettingKey = annotationType == Client.Entities.Annotations.AnnotationType.Text ? "TextAnnotationBackgroundSettingKey" : "ArrowTextAnnotationBackgroundSettingKey";
 
             // Values are stored as strings in the user database.
-            await ept.SetSetting(fontSizeSettingKey, FontSize.ToString());
-            await ept.SetSetting(showBorderSettingKey, ShowBorder.ToString());
-            await ept.SetSetting(hasBackgroundSettingKey, HasBackground.ToString());
+            await AccountService.SetSetting(fontSizeSettingKey, FontSize.ToString());
+            await AccountService.SetSetting(showBorderSettingKey, ShowBorder.ToString());
+            await AccountService.SetSetting(hasBackgroundSettingKey, HasBackground.ToString());
         }
 
         #endregion Setters and Getters

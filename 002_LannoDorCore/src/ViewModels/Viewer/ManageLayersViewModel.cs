@@ -296,7 +296,7 @@ public class ManageLayersViewModel : BaseViewModel, IHasCallingViewModel<BaseVie
     private void SelectLayer(LayerViewModel layer)
     {
         // Layers the current account may not select are ignored before any mode-specific handling.
-        if (!layer.CanBeSelectedByUser(ept.Account.Id)) return;
+        if (!layer.CanBeSelectedByUser(AccountService.Account.Id)) return;
         // Group moves apply only when a group id came in through navigation; without one these
         // modes fall through to the checks below.
         if (_annotationService.Mode == EditionMode.ChangingAnnotationLayerForMeasureGroup && _groupId.HasValue)
@@ -402,7 +402,7 @@ public class ManageLayersViewModel : BaseViewModel, IHasCallingViewModel<BaseVie
 
     private void ManageLayerHeaders()
     {       
-        var myUserId = ept.Account.Id;
+        var myUserId = AccountService.Account.Id;
         // Smart path layers are kept out of the owner grouping here and get their own trailing
         // group below, so each appears exactly once.
         var availableLayers = _annotationService.MyManageableLayersAndShared.Where(m => m is not SmartPathLayerViewModel);
@@ -436,7 +436,7 @@ public class ManageLayersViewModel : BaseViewModel, IHasCallingViewModel<BaseVie
                 header = formerUser.FullName;
             }
 
-            var manageableLayerViewModel = new ManageableLayerViewModel(_annotationService, ept, _documentSettingService, _folderLayerService)
+            var manageableLayerViewModel = new ManageableLayerViewModel(_annotationService, AccountService, _documentSettingService, _folderLayerService)
             {
                 OwnerId = groupedLayer.Key,
                 Name = header,
@@ -470,8 +470,8 @@ public class ManageLayersViewModel : BaseViewModel, IHasCallingViewModel<BaseVie
     {
         // With no smart path layers no extra group is added.
         if (splayers.Count == 0) return null;
-        var myUserId = ept.Account.Id;
-        var spManageable = new ManageableLayerViewModel(_annotationService, ept, _documentSettingService, _folderLayerService)
+        var myUserId = AccountService.Account.Id;
+        var spManageable = new ManageableLayerViewModel(_annotationService, AccountService, _documentSettingService, _folderLayerService)
         {
             OwnerId = myUserId,
             Name = Localize("takeoff_layer_group"),

@@ -113,7 +113,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             if (_isSmartPathLayer)
             {
                 var permissions = await _smartPathService.GetTakeoffSnapshotPermissionsForSnapshot(_projectId, _layerId);
-                var loggedInUser = _usersInProject.FirstOrDefault(u => u.UserId == ept.Account!.Id);
+                var loggedInUser = _usersInProject.FirstOrDefault(u => u.UserId == AccountService.Account!.Id);
                 var canLoggedInUserEditPermission = loggedInUser.ProjectRole.CanEditSmartPathSnapshots();
 
                 // Snapshot layers list every user who can read snapshots, including the logged-in
@@ -123,7 +123,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                     .OrderBy(x => x.FullName)
                     .Select(x =>
                     {
-                        var isSelf = x.UserId == ept.Account!.Id;
+                        var isSelf = x.UserId == AccountService.Account!.Id;
                         var isOwner = x.ProjectRole == ProjectRole.Owner;
                         var isEditAdmin = x.ProjectRole.IsTakeoffAdmin();
 
@@ -291,7 +291,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         /// </summary>
         private bool UserHasEditPermission(bool isSmartPathLayer = false)
         {
-            var user = _usersInProject?.FirstOrDefault(u => u.UserId == ept.Account!.Id);
+            var user = _usersInProject?.FirstOrDefault(u => u.UserId == AccountService.Account!.Id);
             return user is not null && (isSmartPathLayer ? user.ProjectRole.CanEditSmartPathSnapshots() : user.ProjectRole.CanShareHisLayers());
         }
     }

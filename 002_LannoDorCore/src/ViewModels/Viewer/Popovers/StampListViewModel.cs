@@ -406,7 +406,7 @@ public class StampListViewModel : BaseViewModel
 		await NavigationService.Close(this);
 
 		var annotations = new List<Annotation>();
-		var userId = ept.Account.Id;
+		var userId = AccountService.Account.Id;
 		var stampAnnotation = _annotationService.AddAnnotation(AnnotationType.Stamp, AnnotationToolState.Selected, true, ann => ann.Stamp = new StampInfo { UserId = userId, StampId = stamp.Id, TransparentBackground = MakeTransparent });
 		annotations.Add(stampAnnotation.ToAnnotation());
 
@@ -430,7 +430,7 @@ public class StampListViewModel : BaseViewModel
 				? new Rectangle(new Point(stampRect.Left, stampRect.Top + stampRect.Height / 2),
 					new Size((float)stampRect.Width, (float)(stampRect.Height / 2)))
 				: stampRect;
-			annotations.Add(AddTextAnnotation(ept.Account.FullName, nameRect));
+			annotations.Add(AddTextAnnotation(AccountService.Account.FullName, nameRect));
 		}
 
 		// The stamp is selected before saving so it, not the last text annotation, ends up as the
