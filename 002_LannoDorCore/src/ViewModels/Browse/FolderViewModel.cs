@@ -27,6 +27,7 @@ using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModelsContext;
 using ContextInfo = LannoDor.Core.Services.Entities.ContextInfo;
 using LannoDor.Logging;
+using LannoDor.Client;
 
 namespace LannoDor.Core.ViewModels.Browse;
 
@@ -549,7 +550,7 @@ public class FolderViewModel
         await _projectBrowseService.UpdateSearchQuery(
             GetContextCancellationToken(),
             SearchQuery,
-            settings: searchSettings,
+            searchSettings: searchSettings,
             forceSearch: forceSearch
         );
     }

@@ -42,6 +42,7 @@ using LannoDor.Core.ViewModelsContext;
 using LannoDor.Database.Entities;
 using User = LannoDor.Database.Entities.User;
 using LannoDor.Settings;
+using LannoDor.Client;
 
 namespace LannoDor.Core.ViewModels.DailyReports;
 

@@ -48,6 +48,7 @@ using LannoDor.Core.ViewModels.Workflows.Popovers;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
 using LannoDor.Settings;
+using LannoDor.Client;
 
 namespace LannoDor.Core.ViewModels.Workflows;
 

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Windows.Input;
+using LannoDor.Client;
 
 namespace LannoDor.Core.ViewModels.IssueTracking.Modals;
 

@@ -1,5 +1,7 @@
 using LannoDor.Client.Entities.Workflow.Filter;
 using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Client;
+using System.Reactive.Linq;
 
 namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// <summary>
