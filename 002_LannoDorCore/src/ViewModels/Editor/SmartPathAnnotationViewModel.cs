@@ -69,7 +69,7 @@ public class SmartPathAnnotationViewModel : AnnotationViewModel
             return AnnotationType == AnnotationType.Note ? SmartPathAnnotation.TakeoffSnapshotId : SmartPathGeometry.TakeoffSnapshotId;
         }
     }
-    public int ViewportId
+    public Guid ViewportId
     {
         get
         {
@@ -123,7 +123,7 @@ public class SmartPathAnnotationViewModel : AnnotationViewModel
             foreach (var ring in polygon.ExteriorRing)
             {
                 var ringPoints = ring.GetPoints();
-                var newPoints = ringPoints.Select(p => new Client.Entities.Annotations.Point(p.X, p.Y)).ToArray();
+                var newPoints = ringPoints.Select(p => new Client.Entities.Annotations.Point((double)p.X, (double)p.Y)).ToArray();
                 points.AddRange(newPoints);
             }
 
@@ -134,7 +134,7 @@ public class SmartPathAnnotationViewModel : AnnotationViewModel
                 foreach (var ring in ringList)
                 {
                     var ringPoints = ring.GetPoints();
-                    var newPoints = ringPoints.Select(p => new Client.Entities.Annotations.Point(p.X, p.Y)).ToArray();
+                    var newPoints = ringPoints.Select(p => new Client.Entities.Annotations.Point((double)p.X, (double)p.Y)).ToArray();
                     points.AddRange(newPoints);
                 }
             }
@@ -145,7 +145,7 @@ public class SmartPathAnnotationViewModel : AnnotationViewModel
             foreach (var segment in polyline.Segments)
             {
                 var segmentPoints = segment.GetPoints();
-                var newPoints = segmentPoints.Select(p => new Client.Entities.Annotations.Point(p.X, p.Y)).ToArray();
+                var newPoints = segmentPoints.Select(p => new Client.Entities.Annotations.Point((double)p.X, (double)p.Y)).ToArray();
                 points.AddRange(newPoints);
             }
         }
@@ -155,7 +155,7 @@ public class SmartPathAnnotationViewModel : AnnotationViewModel
             foreach (var lineString in gc.Geometries.OfType<ILineString>())
             {
                 var lineStringPoints = lineString.GetPoints();
-                var newPoints = lineStringPoints.Select(p => new Client.Entities.Annotations.Point(p.X, p.Y)).ToArray();
+                var newPoints = lineStringPoints.Select(p => new Client.Entities.Annotations.Point((double)p.X, (double)p.Y)).ToArray();
                 points.AddRange(newPoints);
             }
 
@@ -163,12 +163,12 @@ public class SmartPathAnnotationViewModel : AnnotationViewModel
             {
                 foreach (var ring in polygonInCollection.ExteriorRing)
                 {
-                    points.AddRange(ring.GetPoints().Select(p => new Client.Entities.Annotations.Point(p.X, p.Y)));
+                    points.AddRange(ring.GetPoints().Select(p => new Client.Entities.Annotations.Point((double)p.X, (double)p.Y)));
                 }
             }
 
             // Bare points in a collection are added as-is, after every line and polygon point.
-            points.AddRange(gc.Geometries.OfType<Point>().Select(point => new Client.Entities.Annotations.Point(point.X, point.Y)));
+            points.AddRange(gc.Geometries.OfType<Point>().Select(point => new Client.Entities.Annotations.Point((double)point.X, (double)point.Y)));
         }
 
         // Null instead of an empty stroke when nothing was collected.

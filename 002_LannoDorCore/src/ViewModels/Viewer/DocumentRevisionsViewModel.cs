@@ -74,7 +74,7 @@ public class DocumentRevisionsViewModel : BaseViewModel, IHasCallingViewModel<ID
 
         foreach (var document in documents)
         {
-            var uploadedBy = _projectUsers.FirstOrFormerUser(u => u.UserId == document.UploadedBy, document.UploadedBy);
+            var uploadedBy = _projectUsers.FirstOrFormerUser(u => u.UserId == document.UploadedBy, document.UploadedBy.GetValueOrDefault());
             var by = _mvxTextProvider.GetText("by");
             // Version date is shown in device local time, not in the project timezone passed in
             // Prepare.

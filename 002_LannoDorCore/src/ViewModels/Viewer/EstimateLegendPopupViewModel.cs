@@ -20,7 +20,7 @@ namespace LannoDor.Core.ViewModels.Viewer;
 public class EstimateLegendPopupViewModel : BaseClosablePopupViewModel
 {
     private Guid _takeoffSnapshotId;
-    private int _viewportId;
+    private Guid _viewportId;
     private readonly IAnnotationService _annotationService;
 
     public string Title { get; private set; }
@@ -36,10 +36,10 @@ public class EstimateLegendPopupViewModel : BaseClosablePopupViewModel
 
     public override void Prepare(LegacyNavigationModel parameter)
     {
-        // SafeToGuid and SafeToInt are used so a missing or malformed parameter still yields a
+        // SafeToGuid is used so a missing or malformed parameter still yields a
         // value.
         _takeoffSnapshotId = parameter.Get("takeoffSnapshotId", id => id.SafeToGuid());
-        _viewportId = parameter.Get("viewportId", id => id.SafeToInt());
+        _viewportId = parameter.Get("viewportId", id => id.SafeToGuid());
     }
 
     public override async Task Initialize()

@@ -312,7 +312,7 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
 
             // A user who is no longer in the project still resolves to a placeholder user, so the
             // uploader name can be shown.
-            LannoDor.Database.Entities.User uploadedBy = this._projectUsers.FirstOrFormerUser(u => u.UserId == document.UploadedBy, document.UploadedBy);
+            LannoDor.Database.Entities.User uploadedBy = this._projectUsers.FirstOrFormerUser(u => u.UserId == document.UploadedBy, document.UploadedBy.GetValueOrDefault());
             string by = _mvxTextProvider.GetText("by");
             var dateConverter = new DateConverter();
             // The version date is shown in device local time with the revision date format of the

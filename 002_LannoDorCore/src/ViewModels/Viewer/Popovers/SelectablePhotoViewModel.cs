@@ -49,7 +49,7 @@ public class SelectablePhotoViewModel : BaseSelectablePhotoViewModel
             photo.Extension,
             photo.UploadedBy,
             usersOfProject.FirstOrDefault(x => x.UserId == photo.UploadedBy)?.FullName,
-            photo.TakenOn,
+            photo.TakenOn.GetValueOrDefault(),
             projectId,
             storageInfo,
             canDelete)
