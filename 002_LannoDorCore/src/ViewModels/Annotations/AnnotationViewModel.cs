@@ -1583,7 +1583,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 				return box;
 
 			var padding = HandleSpreadPadding;
-			return box.Inflate((int)padding.Width, (int)padding.Height);
+			return new Rectangle(box.Left - (int)padding.Width, box.Top - (int)padding.Height, box.Right + (int)padding.Width, box.Bottom + (int)padding.Height);
 		}
 
 		public Point[] GetHandlePoints()
@@ -2007,11 +2007,11 @@ namespace LannoDor.Core.ViewModels.Annotations
 				var localExpandedBB = BoundingBox;
 				if (RotationBoundingBox != null)
 				{
-					localExpandedBB = localExpandedBB.Expand(RotationBoundingBox);
+					localExpandedBB = Rectangle.FromRectangles(new[] { localExpandedBB, RotationBoundingBox });
 				}
 				if (MoveBoundingBox != null)
 				{
-					localExpandedBB = localExpandedBB.Expand(MoveBoundingBox);
+					localExpandedBB = Rectangle.FromRectangles(new[] { localExpandedBB, MoveBoundingBox });
 				}
 				return ToWorldRotation(localExpandedBB);
 			}
