@@ -588,9 +588,9 @@ public abstract class IssuesFilterViewModel : BaseViewModel, IIssueFiltersViewMo
     }
 
     /// <summary>
-    /// Statuses below zero are always excluded. The upper bound, by enum order, is Active, or Away
-    /// when completed issues are shown.
+    /// Statuses below zero are always excluded. Assignees whose issues are all closed count only
+    /// when completed issues are shown, as IssuesFilterService counts them.
     /// </summary>
     private List<User> GetActiveAssignees(bool includeCompleted) => IssueTrackingService.IssueAssigneesWithStatus.Where(assignee => (int)assignee.Status > -1 
-                                                                                                                      && !(assignee.Status > (includeCompleted ? IssueUserStatus.Away : IssueUserStatus.Active))).Select(assignee => assignee.User).ToList();
+                                                                                                                      && (includeCompleted || assignee.Status != IssueStatus.Closed)).Select(assignee => assignee.User).ToList();
 }

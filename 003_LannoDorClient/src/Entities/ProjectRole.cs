@@ -25,5 +25,7 @@ namespace LannoDor.Client.Entities
         Editor = ManagerForIssues,
         SiteManager = ManagerForIssues,
         ProjectManager = ManagerForLayers,
+        NoAccess = Unsubscribed,
+        Employee = Responder,
     }
 }

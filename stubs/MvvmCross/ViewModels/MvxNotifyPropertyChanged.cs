@@ -46,6 +46,14 @@ namespace MvvmCross.ViewModels
             return RaisePropertyChanged(AllPropertiesChanged);
         }
 
+        /// <summary>
+        /// Runs the action on the main thread through the registered dispatcher.
+        /// </summary>
+        protected Task InvokeOnMainThreadAsync(Action action, bool maskExceptions = true)
+        {
+            return Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(action, maskExceptions);
+        }
+
         public Task RaisePropertyChanged(PropertyChangedEventArgs changedArgs)
         {
             if (_shouldAlwaysRaiseInpcOnUserInterfaceThread

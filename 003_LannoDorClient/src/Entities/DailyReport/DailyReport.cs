@@ -62,7 +62,7 @@ public class DailyReport : Shared.Entity
     [Ignore]
     public ProjectUser ProjectUserReporter { get; set; }
 
-    public Guid ProjectUserReporterId { get; set; }
+    public Guid? ProjectUserReporterId { get; set; }
 
     [Ignore]
     public ProjectUser ProjectUserReviewer { get; set; }

@@ -20,9 +20,9 @@ namespace LannoDor.Core.ViewModels.DailyReports.Entities
         private readonly Guid _currentUserId;
 
         /// <summary>
-        /// The edit time wins over the creation time; the value is null only if both are missing.
+        /// The edit time wins over the creation time; a time never set is the default value.
         /// </summary>
-        public DateTimeOffset? Date => _source.DateModified ?? _source.DateCreated;
+        public DateTimeOffset? Date => _source.DateModified != default ? _source.DateModified : _source.DateCreated;
 
         public string Text
         {

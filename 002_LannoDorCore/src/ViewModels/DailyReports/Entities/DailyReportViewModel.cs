@@ -816,7 +816,7 @@ namespace LannoDor.Core.ViewModels.DailyReports.Entities
         /// id. Documents the report does not link are ignored. The loaded flag is set before
         /// inserting for the same reason as in InitializePhotos.
         /// </summary>
-        public void InitializeDocuments(StorageInfo storageInfo, User[] usersInProject, IEnumerable<Document> documents, bool isWorkflowPinsEnabled = false)
+        public void InitializeDocuments(StorageInfo storageInfo, User[] usersInProject, IEnumerable<LannoDor.Client.Entities.Document> documents, bool isWorkflowPinsEnabled = false)
         {
             foreach (var document in documents.Safe())
             {

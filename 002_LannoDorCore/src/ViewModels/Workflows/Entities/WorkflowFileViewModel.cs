@@ -37,15 +37,15 @@ public class WorkflowFileViewModel : BaseSelectableFileViewModel<WorkflowFile>, 
     public Guid Id => _source.Id;
 
     public Guid ProjectId => _source.ProjectId;
-    public Guid CreatedById => _source.UserCreatedId.GetValueOrDefault();
-    public Guid ModifiedBy => _source.UserModifiedId.GetValueOrDefault();
-    public DateTimeOffset CreatedOn => _source.DateCreated.GetValueOrDefault();
-    public DateTimeOffset ModifiedOn => _source.DateModified.GetValueOrDefault();
+    public Guid CreatedById => _source.UserCreatedId;
+    public Guid ModifiedBy => _source.UserModifiedId;
+    public DateTimeOffset CreatedOn => _source.DateCreated;
+    public DateTimeOffset ModifiedOn => _source.DateModified;
 
     public ICommand MoreInfoCommand { get; set; }
     public override DateTimeOffset? UploadedOn => _source.DateCreated;
 
-    public string CreatedDateAndBy => string.Format(Localize("workflow_history_created_date_and_by"), _source.DateCreated.GetValueOrDefault().ToLocalTime().ToString("t", TextProvider.CurrentLanguage), CreatedBy?.FullName);
+    public string CreatedDateAndBy => string.Format(Localize("workflow_history_created_date_and_by"), _source.DateCreated.ToLocalTime().ToString("t", TextProvider.CurrentLanguage), CreatedBy?.FullName);
     private User CreatedBy => _users.FirstOrDefault(u => u.UserId == CreatedById);
 
     public WorkflowFileViewModel(WorkflowFile source, User[] users) : base(source)

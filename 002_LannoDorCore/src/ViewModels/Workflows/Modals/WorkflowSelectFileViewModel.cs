@@ -53,7 +53,7 @@ public class WorkflowSelectFileViewModel : SelectFileViewModel<WorkflowFile, Wor
 		// Files with no creation date sort as MaxValue, so they appear first, ahead of the newest
 		// dated files.
 		var files = _workflow.Files
-			.OrderByDescending(f => f.DateCreated ?? DateTimeOffset.MaxValue)
+			.OrderByDescending(f => f.DateCreated)
 			.Select(f => new WorkflowSelectableFileViewModel(f, DownloadCommand, OpenWithCommand));
 		Files.ReplaceAll(files);
 	}
