@@ -1,0 +1,60 @@
+using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Core.ViewModels.IssueTracking;
+using LannoDor.Core.ViewModels.IssueTracking.Modals;
+using LannoDor.Core.ViewModels.Viewer.Popovers;
+using LannoDor.Platform;
+using Xunit;
+using static LannoDor.Tests.StartTests;
+
+namespace LannoDor.Tests
+{
+	// Issue tracking, daily reports, workflows and the plan board, from the seeded project's folder screen.
+	[Collection("App")]
+	public class IssuesReportsWorkflowsTests
+	{
+		private static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
+		{
+			for (var i = 0; i < 600 && !done(read()); i++)
+			{
+				await Task.Delay(100);
+			}
+			return read();
+		}
+
+		private static async Task<T> Screen<T>(Setup setup) where T : class, MvvmCross.ViewModels.IMvxViewModel
+			=> Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
+
+		// Signs in and opens the seeded project "Harbour Office Tower", as the user taps it on home.
+		private static async Task<(Setup Setup, FolderViewModel Folder)> ProjectOpened()
+		{
+			var setup = new Setup(NewDataFolder());
+			var login = await LoginScreen(setup);
+			login.Password = SeededPassword;
+			login.LoginCommand.Execute(null);
+			var home = await Screen<HomeViewModel>(setup);
+			var projects = await Until(() => home.Projects, p => p is { Count: > 0 });
+			var project = projects.Single(p => p.Project.Name == "Harbour Office Tower");
+			home.ProjectSelected.Execute(project);
+			return (setup, await Screen<FolderViewModel>(setup));
+		}
+
+		private static async Task<IssuesViewModel> IssuesOpened(Setup setup, FolderViewModel folder)
+		{
+			folder.ShowIssuesPhotoMenu.Execute(null);
+			var menu = await Screen<IssuesPhotoMenuViewModel>(setup);
+			menu.ToggleIssuesView.Execute(null);
+			return await Screen<IssuesViewModel>(setup);
+		}
+
+		[Fact]
+		public async Task IssueListOpensFromTheProjectsFolderScreen()
+		{
+			var (setup, folder) = await ProjectOpened();
+
+			var issues = await IssuesOpened(setup, folder);
+
+			Assert.Same(issues, setup.Presenter.Current);
+		}
+	}
+}
