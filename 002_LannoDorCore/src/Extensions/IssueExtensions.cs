@@ -118,7 +118,7 @@ namespace LannoDor.Core.Extensions
                 Files = model.Files.Safe().ToArray(),
                 History = Array.Empty<IssueHistory>(),
                 Number = model.Number,
-                PriorityId = model.IssuePriority.Id,
+                PriorityId = model.IssuePriority?.Id,
                 Flag = model.Flag,
                 CreatedOn = model.CreatedOn,
                 IsActive = model.IsActive
