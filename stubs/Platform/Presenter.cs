@@ -11,6 +11,7 @@ using MvvmCross.Views;
 using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels;
+using LannoDor.Core.Extensions;
 
 namespace LannoDor.Platform;
 
@@ -84,7 +85,15 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             Changed();
         }
         shown?.TrySetResult(viewModel);
+        if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
+    }
+
+    /// <summary>A view tells its view model it is ready once the view model has initialized.</summary>
+    private static async Task Ready(BaseViewModel viewModel)
+    {
+        if (viewModel.InitializeTask is { } initialize) await initialize;
+        await viewModel.ReadyAsync();
     }
 
     public Task<bool> Close(IMvxViewModel viewModel)
