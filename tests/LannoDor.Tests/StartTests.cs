@@ -47,16 +47,16 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class StartTests
 	{
-		private const string SeededEmail = "ada@example.com";
-		private const string SeededPassword = "Lanno-Demo-1";
-		private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
+		internal const string SeededEmail = "ada@example.com";
+		internal const string SeededPassword = "Lanno-Demo-1";
+		internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
-		private static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "lannodor-tests", Guid.NewGuid().ToString("N"));
+		internal static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "lannodor-tests", Guid.NewGuid().ToString("N"));
 
-		private static async Task<LoginViewModel> LoginScreen(Setup setup)
+		internal static async Task<LoginViewModel> LoginScreen(Setup setup, string email = SeededEmail)
 		{
 			var emailSelection = Assert.IsType<EmailSelectionViewModel>(await setup.Start());
-			emailSelection.Email = SeededEmail;
+			emailSelection.Email = email;
 			emailSelection.NavigateNextCommand.Execute(null);
 			return Assert.IsType<LoginViewModel>(await setup.Presenter.WaitFor<LoginViewModel>(Wait));
 		}

@@ -1,0 +1,186 @@
+using LannoDor.Client;
+using LannoDor.Core;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Preferences;
+using LannoDor.Platform;
+using MvvmCross;
+using MvvmCross.ViewModels;
+using Xunit;
+using static LannoDor.Tests.StartTests;
+
+namespace LannoDor.Tests
+{
+	// Preferences, subscriptions, notifications, licences and the licensed modules, driven as a
+	// user taps through them after signing in.
+	[Collection("App")]
+	public class PreferencesAndModulesTests
+	{
+		private const string NewUserPassword = "Grace-Demo-1";
+
+		private static async Task<(Setup Setup, HomeViewModel Home)> SignIn(string email = SeededEmail, string password = SeededPassword)
+		{
+			var setup = new Setup(NewDataFolder());
+			var login = await LoginScreen(setup, email);
+			login.Password = password;
+			login.LoginCommand.Execute(null);
+			return (setup, Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait)));
+		}
+
+		// Account changes go to an account of the test's own, so the seeded user stays as it is.
+		private static async Task<(Setup Setup, HomeViewModel Home, string Email)> SignInAsNewUser()
+		{
+			var email = $"{Guid.NewGuid():N}@example.com";
+			await new Setup(NewDataFolder()).Start();
+			Assert.True((await Mvx.IoCProvider.Resolve<IAccountService>().CreateAccount("Grace", "Hopper", email, NewUserPassword, "en")).IsSuccessful);
+			var (setup, home) = await SignIn(email, NewUserPassword);
+			return (setup, home, email);
+		}
+
+		private static async Task<T> FromMenu<T>(Setup setup, HomeViewModel home, string name) where T : class, IMvxViewModel
+		{
+			home.ShowMenu.Execute(null);
+			var menu = Assert.IsType<MenuViewModel>(await setup.Presenter.WaitFor<MenuViewModel>(Wait));
+			var item = menu.MenuItems.First(i => i.Name == name);
+			item.Command.Execute(item.CommmandParameter);
+			return Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
+		}
+
+		private static Task<AccountViewModel> AccountScreen(Setup setup, HomeViewModel home)
+			=> FromMenu<AccountViewModel>(setup, home, "Grace Hopper");
+
+		private static async Task Until(Func<bool> done)
+		{
+			for (var i = 0; i < 600 && !done(); i++)
+			{
+				await Task.Delay(100);
+			}
+			Assert.True(done());
+		}
+
+		private static async Task<LannoDor.Client.Entities.Account> StoredAccount()
+			=> (await Mvx.IoCProvider.Resolve<AccountServiceClient>().GetAccount()).Payload;
+
+		[Fact]
+		public async Task EditingTheFirstNameIsStoredByTheServer()
+		{
+			var (setup, home, _) = await SignInAsNewUser();
+			var account = await AccountScreen(setup, home);
+
+			account.PreferencesItems.First(i => i.Name == Strings.editprofile_firstname).Action();
+			var edit = Assert.IsType<EditProfileViewModel>(await setup.Presenter.WaitFor<EditProfileViewModel>(Wait));
+			edit.StringValue = "Ada";
+			edit.Save.Execute(null);
+
+			Assert.Same(account, await setup.Presenter.WaitFor<AccountViewModel>(Wait));
+			Assert.Equal("Ada", (await StoredAccount()).FirstName);
+		}
+
+		[Fact]
+		public async Task ChangingThePasswordSignsOutAndOnlyTheNewOneSignsIn()
+		{
+			var (setup, home, email) = await SignInAsNewUser();
+			var account = await AccountScreen(setup, home);
+
+			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_changepassword).Action();
+			var change = Assert.IsType<ChangePasswordViewModel>(await setup.Presenter.WaitFor<ChangePasswordViewModel>(Wait));
+			change.CurrentPassword = NewUserPassword;
+			change.NewPassword = change.NewPasswordConfirmed = "Hopper-Demo-2";
+			change.ChangePassword.Execute(null);
+
+			var emailSelection = Assert.IsType<EmailSelectionViewModel>(await setup.Presenter.WaitFor<EmailSelectionViewModel>(Wait));
+			emailSelection.Email = email;
+			emailSelection.NavigateNextCommand.Execute(null);
+			var login = Assert.IsType<LoginViewModel>(await setup.Presenter.WaitFor<LoginViewModel>(Wait));
+			login.Password = NewUserPassword;
+			login.LoginCommand.Execute(null);
+			await Until(() => !string.IsNullOrEmpty(login.ErrorMessage));
+			login.Password = "Hopper-Demo-2";
+			login.LoginCommand.Execute(null);
+			Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+		}
+
+		[Fact]
+		public async Task ChoosingATimezoneIsStoredByTheServer()
+		{
+			var (setup, home, _) = await SignInAsNewUser();
+			var account = await AccountScreen(setup, home);
+
+			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_timezone).Action();
+			var select = Assert.IsType<SelectTimezoneViewModel>(await setup.Presenter.WaitFor<SelectTimezoneViewModel>(Wait));
+			await Until(() => select.Timezones.Count > 1);
+			var chosen = select.Timezones.First(t => !t.IsSelected);
+			select.TimezoneSelected.Execute(chosen);
+
+			Assert.Same(account, await setup.Presenter.WaitFor<AccountViewModel>(Wait));
+			await Until(() => StoredAccount().Result.TimezoneId == chosen.Id);
+		}
+
+		[Fact]
+		public async Task ChoosingALanguageIsStoredAndHomeIsRebuilt()
+		{
+			var (setup, home, _) = await SignInAsNewUser();
+			var account = await AccountScreen(setup, home);
+
+			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_language).Action();
+			var select = Assert.IsType<SelectLanguageViewModel>(await setup.Presenter.WaitFor<SelectLanguageViewModel>(Wait));
+			try
+			{
+				select.LanguageSelected.Execute(select.Languages.First(l => l.TwoLettersLanguageCode == "fr"));
+
+				Assert.NotSame(home, await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+				await Until(() => StoredAccount().Result.PreferredLanguage == "fr");
+			}
+			finally
+			{
+				select.CurrentLanguage = "en";
+			}
+		}
+
+		[Fact]
+		public async Task ClearingTheCacheGoesBackToAFreshHome()
+		{
+			var (setup, home) = await SignIn();
+			var preferences = await FromMenu<PreferencesViewModel>(setup, home, Strings.menu_item_preferences);
+			var maxCache = preferences.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_maxcache);
+			await Until(() => maxCache.IsEnabled);
+
+			maxCache.Action();
+			var cache = Assert.IsType<CacheSettingsViewModel>(await setup.Presenter.WaitFor<CacheSettingsViewModel>(Wait));
+			cache.ClearCache.Execute(null);
+
+			Assert.NotSame(home, await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+			await Until(() => setup.Presenter.Stack.Count == 1);
+		}
+
+		[Fact]
+		public async Task AFeatureSwitchedOnStaysOn()
+		{
+			var (setup, home) = await SignIn();
+			Mvx.IoCProvider.Resolve<IFeatureService>().SetDeveloperMode(true);
+			var features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
+			var item = features.PreferencesItems.First(i => i.IsEnabled && !(bool)i.Value!);
+
+			await item.SetValue(true);
+			features.CloseCommand.Execute(null);
+
+			await setup.Presenter.WaitFor<HomeViewModel>(Wait);
+			features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
+			Assert.True((bool)features.PreferencesItems.First(i => i.AccessibilityIdentifier == item.AccessibilityIdentifier).Value!);
+		}
+
+		[Fact]
+		public async Task DeletingTheAccountSignsOutAndTheAccountIsGone()
+		{
+			var (setup, home, email) = await SignInAsNewUser();
+			var account = await AccountScreen(setup, home);
+
+			account.NavigateToDeleteAccount.Execute(null);
+			var delete = Assert.IsType<DeleteAccountViewModel>(await setup.Presenter.WaitFor<DeleteAccountViewModel>(Wait));
+			delete.DeleteCommand.Execute(null);
+
+			Assert.IsType<AccountDeletedViewModel>(await setup.Presenter.WaitFor<AccountDeletedViewModel>(Wait));
+			Assert.Empty((await Mvx.IoCProvider.Resolve<AuthorizationServerServiceClient>().GetAuthorizationServers(email, null)).Payload);
+		}
+	}
+}
