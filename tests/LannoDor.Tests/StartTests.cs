@@ -47,7 +47,7 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class StartTests
 	{
-		private const string SeededEmail = "ada@example.com";
+		internal const string SeededEmail = "ada@example.com";
 		internal const string SeededPassword = "Lanno-Demo-1";
 		internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
