@@ -13,12 +13,21 @@ start_services() {
     dotnet build "$root/stubs/ApiServer/LannoDor.ApiServer.csproj" -nologo -v q -clp:ErrorsOnly -o "$root/stubs/ApiServer/bin/serve" >/dev/null
 
     SERVICES_DATA="$(mktemp -d)"
-    "$root/.tools/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 \
-        --location "$SERVICES_DATA" --skipApiVersionCheck --silent >"$SERVICES_DATA/azurite.log" 2>&1 &
-    AZURITE_PID=$!
-    dotnet "$root/stubs/ApiServer/bin/serve/LannoDor.ApiServer.dll" --seed "$seed" >"$SERVICES_DATA/api.log" 2>&1 &
-    API_PID=$!
     trap stop_services EXIT
+    # One already listening on a port (started earlier by hand) is used as it is.
+    if (exec 3<>/dev/tcp/127.0.0.1/10000) 2>/dev/null; then
+        echo "azurite: 127.0.0.1:10000 is already listening; using it" >&2
+    else
+        "$root/.tools/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 \
+            --location "$SERVICES_DATA" --skipApiVersionCheck --silent >"$SERVICES_DATA/azurite.log" 2>&1 &
+        AZURITE_PID=$!
+    fi
+    if (exec 3<>/dev/tcp/127.0.0.1/5080) 2>/dev/null; then
+        echo "API stand-in: 127.0.0.1:5080 is already listening; using it" >&2
+    else
+        dotnet "$root/stubs/ApiServer/bin/serve/LannoDor.ApiServer.dll" --seed "$seed" >"$SERVICES_DATA/api.log" 2>&1 &
+        API_PID=$!
+    fi
 
     local i
     for i in $(seq 1 60); do
