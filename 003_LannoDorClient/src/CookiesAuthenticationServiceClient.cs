@@ -19,7 +19,7 @@ namespace LannoDor.Client
 
         public Task<ServerResult<Account>> SignIn(string email, string password)
         {
-            return _httpClient.PostAsJsonAsync("auth/sign-in", new SignInRequest(email, password)).ToServerResult<Account>();
+            return _httpClient.PostAsJsonAsync("auth/signin", new SignInRequest(email, password)).ToServerResult<Account>();
         }
 
         public Task<ServerResult> SignOut()

@@ -93,7 +93,7 @@ public static partial class Routes
         });
 
         // CookiesAuthenticationServiceClient.SignIn: the email and password checked against the seed.
-        app.MapPost("auth/sign-in", async (HttpContext context, Users users, Store store, Blobs blobs) =>
+        app.MapPost("auth/signin", async (HttpContext context, Users users, Store store, Blobs blobs) =>
         {
             var body = await Body(context.Request);
             var user = users.Check(Store.Get(body, "Email"), Store.Get(body, "Password"));
