@@ -71,8 +71,10 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             return Task.FromResult(false);
         }
         TaskCompletionSource<IMvxViewModel>? shown = null;
+        IMvxViewModel? covered;
         lock (_lock)
         {
+            covered = _stack.LastOrDefault();
             Shown.Add(viewModel);
             _stack.Remove(viewModel);
             _stack.Add(viewModel);
@@ -85,6 +87,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             Changed();
         }
         shown?.TrySetResult(viewModel);
+        if (covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
         if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
     }
@@ -93,20 +96,31 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     private static async Task Ready(BaseViewModel viewModel)
     {
         if (viewModel.InitializeTask is { } initialize) await initialize;
+        await OnMainThread(() => viewModel.ViewWillAppear(true));
         await viewModel.ReadyAsync();
     }
 
+    /// <summary>Views appear and go on the main thread, as the platform's do.</summary>
+    private static Task OnMainThread(Action action) => Mvx.IoCProvider.Resolve<MvvmCross.Base.IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(action);
+
     public Task<bool> Close(IMvxViewModel viewModel)
     {
+        bool removed, wasTop;
+        IMvxViewModel? uncovered;
         lock (_lock)
         {
             Closed.Add(viewModel);
-            var removed = _stack.Remove(viewModel);
+            wasTop = _stack.LastOrDefault() == viewModel;
+            removed = _stack.Remove(viewModel);
+            uncovered = _stack.LastOrDefault();
             _modalRoots.Remove(viewModel);
             _popoverContexts.Remove(viewModel);
             Changed();
-            return Task.FromResult(removed);
         }
+        // A view going away from the top leaves the view under it on screen again.
+        if (wasTop && viewModel is BaseViewModel gone) OnMainThread(gone.ViewWillDisappear);
+        if (wasTop && uncovered is BaseViewModel back) OnMainThread(() => back.ViewWillAppear(false));
+        return Task.FromResult(removed);
     }
 
     public async Task<bool> ChangePresentation(MvxPresentationHint hint)
