@@ -87,6 +87,11 @@ public static partial class Routes
             {
                 var count = store.List(collection, e => InProject(e, id), start ?? 0, end, includeDeleted: start is not null).Count;
                 entities.Add(new JsonObject { ["Name"] = name, ["Count"] = count, ["FullSync"] = false });
+                if (name == "IssueDTO")
+                {
+                    // The issues' own sync reads its count under the projection's name.
+                    entities.Add(new JsonObject { ["Name"] = "IssueProjectionDTO", ["Count"] = count, ["FullSync"] = false });
+                }
             }
             return Json(new JsonObject
             {
