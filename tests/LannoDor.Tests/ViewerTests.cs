@@ -29,7 +29,15 @@ namespace LannoDor.Tests
 			login.LoginCommand.Execute(null);
 			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
 			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
-			await ((MvvmCross.Commands.MvxAsyncCommand<ProjectViewModel>)home.ProjectSelected).ExecuteAsync(home.Projects!.First(p => p.Project.Name == "Harbour Office Tower"));
+			var project = home.Projects!.First(p => p.Project.Name == "Harbour Office Tower");
+			home.ProjectSelected.Execute(project);
+			// The first opening syncs the project; the user goes back and opens it again to browse it.
+			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+			await Until(() => root.ProjectSyncState == LannoDor.Core.Interfaces.SyncState.Completed);
+			await MvvmCross.Mvx.IoCProvider.Resolve<MvvmCross.Navigation.IMvxNavigationService>().Close(root);
+			await setup.Presenter.WaitFor<HomeViewModel>(Wait);
+			home.ProjectSelected.Execute(project);
+			await Until(() => setup.Presenter.Current is FolderViewModel f && f != root);
 			foreach (var name in new[] { "Architecture", "Floor plans", "Level 1" })
 			{
 				var folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
