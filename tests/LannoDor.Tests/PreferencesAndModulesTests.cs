@@ -1,7 +1,9 @@
 using LannoDor.Client;
 using LannoDor.Core;
 using LannoDor.Core.Interfaces;
+using LannoDor.Settings;
 using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Preferences;
 using LannoDor.Platform;
 using MvvmCross;
@@ -56,6 +58,16 @@ namespace LannoDor.Tests
 				await Task.Delay(100);
 			}
 			Assert.True(done());
+		}
+
+		private static async Task<NavigationMenuViewModel> ProjectMenu(Setup setup, HomeViewModel home)
+		{
+			await Until(() => home.Projects?.Count > 0);
+			home.ProjectSelected.Execute(home.Projects!.First());
+			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+			// The pro badge shows once the project's licensed modules are read.
+			await Until(() => root.NavigationMenuViewModel.IsCustomFormsProBadgeVisible);
+			return root.NavigationMenuViewModel;
 		}
 
 		private static async Task<LannoDor.Client.Entities.Account> StoredAccount()
@@ -181,6 +193,53 @@ namespace LannoDor.Tests
 
 			Assert.IsType<AccountDeletedViewModel>(await setup.Presenter.WaitFor<AccountDeletedViewModel>(Wait));
 			Assert.Empty((await Mvx.IoCProvider.Resolve<AuthorizationServerServiceClient>().GetAuthorizationServers(email, null)).Payload);
+		}
+
+		[Fact]
+		public async Task TheSubscriptionScreenShowsNothingToBuy()
+		{
+			var (setup, home) = await SignIn();
+
+			home.UpgradeTrialCommand.Execute(null);
+			var subscriptions = Assert.IsType<SubscriptionsViewModel>(await setup.Presenter.WaitFor<SubscriptionsViewModel>(Wait));
+
+			await Until(() => !subscriptions.IsLoading);
+			Assert.True(subscriptions.ShowEmptyMessage);
+			Assert.False(subscriptions.ShowPurchaseLayout);
+		}
+
+		[Fact]
+		public async Task TheLicencesScreenListsTheOpenSourceLicences()
+		{
+			var (setup, home) = await SignIn();
+
+			var licences = await FromMenu<OSSLicensesViewModel>(setup, home, Strings.menu_item_oss_licenses);
+
+			await Until(() => licences.Licenses.Length > 0);
+			Assert.All(licences.Licenses, l => Assert.False(string.IsNullOrEmpty(l.LicenseUrl)));
+		}
+
+		[Fact]
+		public async Task CustomFormsWithoutALicenceShowTheProAd()
+		{
+			var (setup, home) = await SignIn();
+			var menu = await ProjectMenu(setup, home);
+
+			Assert.False(menu.HasCustomFormsAccess);
+			menu.CustomFormsCommand.Execute(null);
+
+			Assert.IsType<CustomFormsProAdViewModel>(await setup.Presenter.WaitFor<CustomFormsProAdViewModel>(Wait));
+		}
+
+		[Fact]
+		public async Task TheAgentChatStaysHiddenWithoutALicence()
+		{
+			var (setup, home) = await SignIn();
+			Mvx.IoCProvider.Resolve<IFeatureService>().SaveFlag(FeatureFlags.StackAgent, true);
+
+			var menu = await ProjectMenu(setup, home);
+
+			Assert.False(menu.HasStackAgent);
 		}
 	}
 }

@@ -571,7 +571,7 @@ namespace LannoDor.Core.ViewModels
 			// The skip-sync prompt appears only for an editable project while a different
 			// project's sync is in progress. If the user chooses to skip, the project is not
 			// opened.
-			var syncStatus = await _globalSyncService.GetAndObserveSyncStatus().FirstOrDefaultAsync();
+			var syncStatus = await _globalSyncService.GetAndObserveSyncStatus(false).FirstOrDefaultAsync();
 			if (p.Project.IsReadOnly == false &&
 				(syncStatus != null && syncStatus.ProjectId != p.Project.Id) && syncStatus.State == SyncState.InProgress)
 			{
