@@ -4,6 +4,7 @@
 // (show and clear the stack, modals, popovers, pop, close modals and popover contexts; sharing is
 // recorded), and answers INavigationStackService from its stack.
 using MvvmCross;
+using MvvmCross.Base;
 using MvvmCross.Navigation;
 using MvvmCross.Presenters;
 using MvvmCross.ViewModels;
@@ -37,6 +38,8 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     public IMvxViewModel? Current { get { lock (_lock) return _stack.LastOrDefault(); } }
 
     public IReadOnlyList<IMvxViewModel> Stack { get { lock (_lock) return _stack.ToList(); } }
+
+    private static IMvxMainThreadAsyncDispatcher MainThread => Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>();
 
     private static IMvxNavigationService Navigation => Mvx.IoCProvider.Resolve<IMvxNavigationService>();
 
@@ -85,6 +88,8 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             Changed();
         }
         shown?.TrySetResult(viewModel);
+        // The view appears, on the main thread: the view model connects what it observes.
+        if (viewModel is BaseViewModel appearing) MainThread.ExecuteOnMainThreadAsync(() => appearing.ViewWillAppear(true)).FireAndForget();
         if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
     }
@@ -98,6 +103,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 
     public Task<bool> Close(IMvxViewModel viewModel)
     {
+        if (viewModel is BaseViewModel disappearing) MainThread.ExecuteOnMainThreadAsync(disappearing.ViewWillDisappear).FireAndForget();
         lock (_lock)
         {
             Closed.Add(viewModel);

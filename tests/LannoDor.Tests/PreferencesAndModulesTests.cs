@@ -43,7 +43,8 @@ namespace LannoDor.Tests
 		{
 			home.ShowMenu.Execute(null);
 			var menu = Assert.IsType<MenuViewModel>(await setup.Presenter.WaitFor<MenuViewModel>(Wait));
-			var item = menu.MenuItems.First(i => i.Name == name);
+			await Until(() => menu.MenuItems.ToArray().Any(i => i.Name == name));
+			var item = menu.MenuItems.ToArray().First(i => i.Name == name);
 			item.Command.Execute(item.CommmandParameter);
 			return Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
 		}
@@ -70,6 +71,13 @@ namespace LannoDor.Tests
 			return root.NavigationMenuViewModel;
 		}
 
+		// The item once the screen's initialization has listed it.
+		private static async Task<PreferencesItem> Item(BasePreferencesViewModel screen, Func<PreferencesItem, bool> match)
+		{
+			await Until(() => screen.PreferencesItems.ToArray().Any(match));
+			return screen.PreferencesItems.ToArray().First(match);
+		}
+
 		private static async Task<LannoDor.Client.Entities.Account> StoredAccount()
 			=> (await Mvx.IoCProvider.Resolve<AccountServiceClient>().GetAccount()).Payload;
 
@@ -79,7 +87,7 @@ namespace LannoDor.Tests
 			var (setup, home, _) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.editprofile_firstname).Action();
+			(await Item(account, i => i.Name == Strings.editprofile_firstname)).Action();
 			var edit = Assert.IsType<EditProfileViewModel>(await setup.Presenter.WaitFor<EditProfileViewModel>(Wait));
 			edit.StringValue = "Ada";
 			edit.Save.Execute(null);
@@ -94,7 +102,7 @@ namespace LannoDor.Tests
 			var (setup, home, email) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_changepassword).Action();
+			(await Item(account, i => i.Name == Strings.preferences_item_name_changepassword)).Action();
 			var change = Assert.IsType<ChangePasswordViewModel>(await setup.Presenter.WaitFor<ChangePasswordViewModel>(Wait));
 			change.CurrentPassword = NewUserPassword;
 			change.NewPassword = change.NewPasswordConfirmed = "Hopper-Demo-2";
@@ -118,7 +126,7 @@ namespace LannoDor.Tests
 			var (setup, home, _) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_timezone).Action();
+			(await Item(account, i => i.Name == Strings.preferences_item_name_timezone)).Action();
 			var select = Assert.IsType<SelectTimezoneViewModel>(await setup.Presenter.WaitFor<SelectTimezoneViewModel>(Wait));
 			await Until(() => select.Timezones.Count > 1);
 			var chosen = select.Timezones.First(t => !t.IsSelected);
@@ -134,7 +142,7 @@ namespace LannoDor.Tests
 			var (setup, home, _) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_language).Action();
+			(await Item(account, i => i.Name == Strings.preferences_item_name_language)).Action();
 			var select = Assert.IsType<SelectLanguageViewModel>(await setup.Presenter.WaitFor<SelectLanguageViewModel>(Wait));
 			try
 			{
@@ -154,7 +162,7 @@ namespace LannoDor.Tests
 		{
 			var (setup, home) = await SignIn();
 			var preferences = await FromMenu<PreferencesViewModel>(setup, home, Strings.menu_item_preferences);
-			var maxCache = preferences.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_maxcache);
+			var maxCache = await Item(preferences, i => i.Name == Strings.preferences_item_name_maxcache);
 			await Until(() => maxCache.IsEnabled);
 
 			maxCache.Action();
@@ -171,14 +179,14 @@ namespace LannoDor.Tests
 			var (setup, home) = await SignIn();
 			Mvx.IoCProvider.Resolve<IFeatureService>().SetDeveloperMode(true);
 			var features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
-			var item = features.PreferencesItems.First(i => i.IsEnabled && !(bool)i.Value!);
+			var item = await Item(features, i => i.IsEnabled && !(bool)i.Value!);
 
 			await item.SetValue(true);
 			features.CloseCommand.Execute(null);
 
 			await setup.Presenter.WaitFor<HomeViewModel>(Wait);
 			features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
-			Assert.True((bool)features.PreferencesItems.First(i => i.AccessibilityIdentifier == item.AccessibilityIdentifier).Value!);
+			Assert.True((bool)(await Item(features, i => i.AccessibilityIdentifier == item.AccessibilityIdentifier)).Value!);
 		}
 
 		[Fact]
@@ -217,6 +225,33 @@ namespace LannoDor.Tests
 
 			await Until(() => licences.Licenses.Length > 0);
 			Assert.All(licences.Licenses, l => Assert.False(string.IsNullOrEmpty(l.LicenseUrl)));
+		}
+
+		// Enabled once the project's email notification settings are read.
+		private static async Task<PreferencesItem> EmailPublishItem(ProjectSettingsViewModel settings)
+		{
+			await Until(() => settings.PreferencesItems.Any(i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled));
+			return await Item(settings, i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled);
+		}
+
+		[Fact]
+		public async Task ANotificationSettingChangedIsKeptForTheProject()
+		{
+			var (setup, home) = await SignIn();
+			var menu = await ProjectMenu(setup, home);
+
+			menu.ProjectSettingsCommand.Execute(null);
+			var settings = Assert.IsType<ProjectSettingsViewModel>(await setup.Presenter.WaitFor<ProjectSettingsViewModel>(Wait));
+			var publish = await EmailPublishItem(settings);
+			var changed = !(bool)publish.Value!;
+			await publish.SetValue(changed);
+			settings.CloseCommand.Execute(null);
+
+			await Until(() => setup.Presenter.Current is FolderViewModel);
+			menu.ProjectSettingsCommand.Execute(null);
+			settings = Assert.IsType<ProjectSettingsViewModel>(await setup.Presenter.WaitFor<ProjectSettingsViewModel>(Wait));
+			publish = await EmailPublishItem(settings);
+			Assert.Equal(changed, publish.Value);
 		}
 
 		[Fact]
