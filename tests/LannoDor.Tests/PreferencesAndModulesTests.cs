@@ -49,8 +49,12 @@ namespace LannoDor.Tests
 			return Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
 		}
 
+		// The menu's first item is named after the signed-in user.
 		private static Task<AccountViewModel> AccountScreen(Setup setup, HomeViewModel home)
-			=> FromMenu<AccountViewModel>(setup, home, "Grace Hopper");
+		{
+			var account = Mvx.IoCProvider.Resolve<IAccountService>().Account;
+			return FromMenu<AccountViewModel>(setup, home, $"{account.FirstName} {account.LastName}");
+		}
 
 		private static async Task Until(Func<bool> done)
 		{
@@ -118,6 +122,23 @@ namespace LannoDor.Tests
 			login.Password = "Hopper-Demo-2";
 			login.LoginCommand.Execute(null);
 			Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+		}
+
+		[Fact]
+		public async Task AWrongCurrentPasswordIsRefusedWithAnAlert()
+		{
+			var (setup, home) = await SignIn();
+			var account = await AccountScreen(setup, home);
+
+			(await Item(account, i => i.Name == Strings.preferences_item_name_changepassword)).Action();
+			var change = Assert.IsType<ChangePasswordViewModel>(await setup.Presenter.WaitFor<ChangePasswordViewModel>(Wait));
+			change.CurrentPassword = "not-the-password";
+			change.NewPassword = change.NewPasswordConfirmed = "Hopper-Demo-2";
+			change.ChangePassword.Execute(null);
+
+			await Until(() => setup.Alert.Last is not null);
+			Assert.Equal((Strings.changepassword_error_title, Strings.changepassword_error_generic), (setup.Alert.Last!.Title, setup.Alert.Last.Message));
+			Assert.Same(change, setup.Presenter.Current);
 		}
 
 		[Fact]
