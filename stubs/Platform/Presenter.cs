@@ -4,6 +4,7 @@
 // (show and clear the stack, modals, popovers, pop, close modals and popover contexts; sharing is
 // recorded), and answers INavigationStackService from its stack.
 using MvvmCross;
+using MvvmCross.Base;
 using MvvmCross.Navigation;
 using MvvmCross.Presenters;
 using MvvmCross.ViewModels;
@@ -37,6 +38,8 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     public IMvxViewModel? Current { get { lock (_lock) return _stack.LastOrDefault(); } }
 
     public IReadOnlyList<IMvxViewModel> Stack { get { lock (_lock) return _stack.ToList(); } }
+
+    private static IMvxMainThreadAsyncDispatcher MainThread => Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>();
 
     private static IMvxNavigationService Navigation => Mvx.IoCProvider.Resolve<IMvxNavigationService>();
 
