@@ -1,6 +1,7 @@
 using LannoDor.Client;
 using LannoDor.Core;
 using LannoDor.Core.Interfaces;
+using LannoDor.Core.Services;
 using LannoDor.Settings;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
@@ -68,11 +69,13 @@ namespace LannoDor.Tests
 		private static async Task<NavigationMenuViewModel> ProjectMenu(Setup setup, HomeViewModel home)
 		{
 			await Until(() => home.Projects?.Count > 0);
+			var project = home.Projects!.First().Project.Id;
 			home.ProjectSelected.Execute(home.Projects!.First());
-			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
-			// The pro badge shows once the project's licensed modules are read.
-			await Until(() => root.NavigationMenuViewModel.IsCustomFormsProBadgeVisible);
-			return root.NavigationMenuViewModel;
+			var menu = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait)).NavigationMenuViewModel;
+			// The project is the browse context once its root appears; the pro badge shows once the
+			// project's licensed modules are read.
+			await Until(() => Mvx.IoCProvider.Resolve<ProjectBrowseService>().GetCurrentProjectId() == project && menu.IsCustomFormsProBadgeVisible);
+			return menu;
 		}
 
 		// The item once the screen's initialization has listed it.
