@@ -12,7 +12,7 @@ namespace LannoDor.Tests
 	{
 		private static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
 		{
-			for (var i = 0; i < 600 && !done(read()); i++)
+			for (var i = 0; i < 300 && !done(read()); i++)
 			{
 				await Task.Delay(100);
 			}
@@ -26,6 +26,17 @@ namespace LannoDor.Tests
 			login.Password = SeededPassword;
 			login.LoginCommand.Execute(null);
 			return (setup, Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait)));
+		}
+
+		[Fact]
+		public async Task HomeShowsTheSyncedProjects()
+		{
+			var (_, home) = await SignedIn();
+
+			var projects = await Until(() => home.Projects?.Select(p => p.Project.Name).ToList(), p => p?.Count >= 2);
+
+			Assert.Contains("Harbour Office Tower", projects);
+			Assert.Contains("Riverside School", projects);
 		}
 
 		[Fact]
