@@ -1,4 +1,9 @@
 using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.DailyReports;
+using LannoDor.Core.ViewModels.Preferences;
+using LannoDor.Core.ViewModels.Workflows;
+using LannoDor.Core.ViewModels.Workflows.Entities;
+using MvvmCross.Commands;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
@@ -55,6 +60,45 @@ namespace LannoDor.Tests
 			var issues = await IssuesOpened(setup, folder);
 
 			Assert.Same(issues, setup.Presenter.Current);
+		}
+
+		// The stand-in grants no licensed module: the menu's daily reports show the pro-ad screen.
+		[Fact]
+		public async Task DailyReportsWithoutALicenceShowTheProAd()
+		{
+			var (setup, folder) = await ProjectOpened();
+			var menu = folder.NavigationMenuViewModel;
+			await Until(() => menu.IsDailyReportsProBadgeVisible, v => v);
+
+			menu.DailyReportsCommand.Execute(null);
+
+			Assert.True((await Screen<DailyReportsProAdViewModel>(setup)).IsDailyReportsProBadgeVisible);
+		}
+
+		[Fact]
+		public async Task PlanBoardWithoutALicenceShowsTheProAd()
+		{
+			var (setup, folder) = await ProjectOpened();
+			var menu = folder.NavigationMenuViewModel;
+			await Until(() => menu.IsPlanProBadgeVisible, v => v);
+
+			menu.PlanCommand.Execute(null);
+
+			Assert.True((await Screen<PlanProAdViewModel>(setup)).IsPlanProBadgeVisible);
+		}
+
+		// Without the workflow licence the seeded RFI type is not synced down: the menu offers the ad item, which shows the pro-ad screen.
+		[Fact]
+		public async Task WorkflowsWithoutALicenceOfferOnlyTheProAd()
+		{
+			var (setup, folder) = await ProjectOpened();
+			var menu = folder.NavigationMenuViewModel;
+			var types = await Until(() => menu.WorkflowTypes, t => t?.Any(w => w.IsAd) == true);
+
+			await ((IMvxAsyncCommand<WorkflowTypeItemViewModel>)menu.WorkflowsCommand).ExecuteAsync(types.Single(w => w.IsAd));
+
+			Assert.DoesNotContain(types, w => w.WorkflowType.NameSingular == "RFI");
+			Assert.IsType<WorkflowsProAdViewModel>(await setup.Presenter.WaitFor<WorkflowsProAdViewModel>(Wait));
 		}
 	}
 }
