@@ -42,7 +42,7 @@ namespace LannoDor.Tests
 			{
 				var folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
 				Assert.True(folder != null, string.Join(" > ", setup.Presenter.Shown.Select(v => v.GetType().Name)));
-				await Until(() => folder.Items.Any(i => i.GetName() == name));
+				await Until(() => folder.Items.Any(i => i.GetName() == name) && folder.ProjectSyncState == LannoDor.Core.Interfaces.SyncState.Completed);
 				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
 				if (name != "Level 1") await Until(() => setup.Presenter.Current != folder);
 			}
@@ -57,6 +57,22 @@ namespace LannoDor.Tests
 			var (_, viewer) = await OpenLevel1();
 
 			Assert.Equal("Level 1", viewer.Document.Name);
+		}
+
+		[Fact]
+		public async Task ALayerCreatedFromManageLayersJoinsTheDocumentsLayers()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			await Until(() => viewer.LayersReady);
+
+			viewer.ToggleManageLayers.Execute(null);
+			var layers = Assert.IsType<ManageLayersViewModel>(await setup.Presenter.WaitFor<ManageLayersViewModel>(Wait));
+			setup.Alert.AnswerNext("Electrical");
+			layers.CreateLayerCommand.Execute(null);
+
+			var annotations = MvvmCross.Mvx.IoCProvider.Resolve<LannoDor.Core.Interfaces.IAnnotationService>();
+			await Until(() => annotations.AllLayers.Any(l => l.Name == "Electrical"));
+			Assert.Contains(annotations.AllLayers, l => l.Name == "Electrical");
 		}
 	}
 }
