@@ -1,7 +1,9 @@
 using LannoDor.Client;
 using LannoDor.Core;
 using LannoDor.Core.Interfaces;
+using LannoDor.Settings;
 using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Preferences;
 using LannoDor.Platform;
 using MvvmCross;
@@ -41,13 +43,18 @@ namespace LannoDor.Tests
 		{
 			home.ShowMenu.Execute(null);
 			var menu = Assert.IsType<MenuViewModel>(await setup.Presenter.WaitFor<MenuViewModel>(Wait));
-			var item = menu.MenuItems.First(i => i.Name == name);
+			await Until(() => menu.MenuItems.ToArray().Any(i => i.Name == name));
+			var item = menu.MenuItems.ToArray().First(i => i.Name == name);
 			item.Command.Execute(item.CommmandParameter);
 			return Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
 		}
 
+		// The menu's first item is named after the signed-in user.
 		private static Task<AccountViewModel> AccountScreen(Setup setup, HomeViewModel home)
-			=> FromMenu<AccountViewModel>(setup, home, "Grace Hopper");
+		{
+			var account = Mvx.IoCProvider.Resolve<IAccountService>().Account;
+			return FromMenu<AccountViewModel>(setup, home, $"{account.FirstName} {account.LastName}");
+		}
 
 		private static async Task Until(Func<bool> done)
 		{
@@ -56,6 +63,23 @@ namespace LannoDor.Tests
 				await Task.Delay(100);
 			}
 			Assert.True(done());
+		}
+
+		private static async Task<NavigationMenuViewModel> ProjectMenu(Setup setup, HomeViewModel home)
+		{
+			await Until(() => home.Projects?.Count > 0);
+			home.ProjectSelected.Execute(home.Projects!.First());
+			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+			// The pro badge shows once the project's licensed modules are read.
+			await Until(() => root.NavigationMenuViewModel.IsCustomFormsProBadgeVisible);
+			return root.NavigationMenuViewModel;
+		}
+
+		// The item once the screen's initialization has listed it.
+		private static async Task<PreferencesItem> Item(BasePreferencesViewModel screen, Func<PreferencesItem, bool> match)
+		{
+			await Until(() => screen.PreferencesItems.ToArray().Any(match));
+			return screen.PreferencesItems.ToArray().First(match);
 		}
 
 		private static async Task<LannoDor.Client.Entities.Account> StoredAccount()
@@ -67,7 +91,7 @@ namespace LannoDor.Tests
 			var (setup, home, _) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.editprofile_firstname).Action();
+			(await Item(account, i => i.Name == Strings.editprofile_firstname)).Action();
 			var edit = Assert.IsType<EditProfileViewModel>(await setup.Presenter.WaitFor<EditProfileViewModel>(Wait));
 			edit.StringValue = "Ada";
 			edit.Save.Execute(null);
@@ -82,7 +106,7 @@ namespace LannoDor.Tests
 			var (setup, home, email) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_changepassword).Action();
+			(await Item(account, i => i.Name == Strings.preferences_item_name_changepassword)).Action();
 			var change = Assert.IsType<ChangePasswordViewModel>(await setup.Presenter.WaitFor<ChangePasswordViewModel>(Wait));
 			change.CurrentPassword = NewUserPassword;
 			change.NewPassword = change.NewPasswordConfirmed = "Hopper-Demo-2";
@@ -101,12 +125,29 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
+		public async Task AWrongCurrentPasswordIsRefusedWithAnAlert()
+		{
+			var (setup, home) = await SignIn();
+			var account = await AccountScreen(setup, home);
+
+			(await Item(account, i => i.Name == Strings.preferences_item_name_changepassword)).Action();
+			var change = Assert.IsType<ChangePasswordViewModel>(await setup.Presenter.WaitFor<ChangePasswordViewModel>(Wait));
+			change.CurrentPassword = "not-the-password";
+			change.NewPassword = change.NewPasswordConfirmed = "Hopper-Demo-2";
+			change.ChangePassword.Execute(null);
+
+			await Until(() => setup.Alert.Last is not null);
+			Assert.Equal((Strings.changepassword_error_title, Strings.changepassword_error_generic), (setup.Alert.Last!.Title, setup.Alert.Last.Message));
+			Assert.Same(change, setup.Presenter.Current);
+		}
+
+		[Fact]
 		public async Task ChoosingATimezoneIsStoredByTheServer()
 		{
 			var (setup, home, _) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_timezone).Action();
+			(await Item(account, i => i.Name == Strings.preferences_item_name_timezone)).Action();
 			var select = Assert.IsType<SelectTimezoneViewModel>(await setup.Presenter.WaitFor<SelectTimezoneViewModel>(Wait));
 			await Until(() => select.Timezones.Count > 1);
 			var chosen = select.Timezones.First(t => !t.IsSelected);
@@ -122,7 +163,7 @@ namespace LannoDor.Tests
 			var (setup, home, _) = await SignInAsNewUser();
 			var account = await AccountScreen(setup, home);
 
-			account.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_language).Action();
+			(await Item(account, i => i.Name == Strings.preferences_item_name_language)).Action();
 			var select = Assert.IsType<SelectLanguageViewModel>(await setup.Presenter.WaitFor<SelectLanguageViewModel>(Wait));
 			try
 			{
@@ -142,7 +183,7 @@ namespace LannoDor.Tests
 		{
 			var (setup, home) = await SignIn();
 			var preferences = await FromMenu<PreferencesViewModel>(setup, home, Strings.menu_item_preferences);
-			var maxCache = preferences.PreferencesItems.First(i => i.Name == Strings.preferences_item_name_maxcache);
+			var maxCache = await Item(preferences, i => i.Name == Strings.preferences_item_name_maxcache);
 			await Until(() => maxCache.IsEnabled);
 
 			maxCache.Action();
@@ -159,14 +200,14 @@ namespace LannoDor.Tests
 			var (setup, home) = await SignIn();
 			Mvx.IoCProvider.Resolve<IFeatureService>().SetDeveloperMode(true);
 			var features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
-			var item = features.PreferencesItems.First(i => i.IsEnabled && !(bool)i.Value!);
+			var item = await Item(features, i => i.IsEnabled && !(bool)i.Value!);
 
 			await item.SetValue(true);
 			features.CloseCommand.Execute(null);
 
 			await setup.Presenter.WaitFor<HomeViewModel>(Wait);
 			features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
-			Assert.True((bool)features.PreferencesItems.First(i => i.AccessibilityIdentifier == item.AccessibilityIdentifier).Value!);
+			Assert.True((bool)(await Item(features, i => i.AccessibilityIdentifier == item.AccessibilityIdentifier)).Value!);
 		}
 
 		[Fact]
@@ -181,6 +222,80 @@ namespace LannoDor.Tests
 
 			Assert.IsType<AccountDeletedViewModel>(await setup.Presenter.WaitFor<AccountDeletedViewModel>(Wait));
 			Assert.Empty((await Mvx.IoCProvider.Resolve<AuthorizationServerServiceClient>().GetAuthorizationServers(email, null)).Payload);
+		}
+
+		[Fact]
+		public async Task TheSubscriptionScreenShowsNothingToBuy()
+		{
+			var (setup, home) = await SignIn();
+
+			home.UpgradeTrialCommand.Execute(null);
+			var subscriptions = Assert.IsType<SubscriptionsViewModel>(await setup.Presenter.WaitFor<SubscriptionsViewModel>(Wait));
+
+			await Until(() => !subscriptions.IsLoading);
+			Assert.True(subscriptions.ShowEmptyMessage);
+			Assert.False(subscriptions.ShowPurchaseLayout);
+		}
+
+		[Fact]
+		public async Task TheLicencesScreenListsTheOpenSourceLicences()
+		{
+			var (setup, home) = await SignIn();
+
+			var licences = await FromMenu<OSSLicensesViewModel>(setup, home, Strings.menu_item_oss_licenses);
+
+			await Until(() => licences.Licenses.Length > 0);
+			Assert.All(licences.Licenses, l => Assert.False(string.IsNullOrEmpty(l.LicenseUrl)));
+		}
+
+		// Enabled once the project's email notification settings are read.
+		private static async Task<PreferencesItem> EmailPublishItem(ProjectSettingsViewModel settings)
+		{
+			await Until(() => settings.PreferencesItems.Any(i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled));
+			return await Item(settings, i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled);
+		}
+
+		[Fact]
+		public async Task ANotificationSettingChangedIsKeptForTheProject()
+		{
+			var (setup, home) = await SignIn();
+			var menu = await ProjectMenu(setup, home);
+
+			menu.ProjectSettingsCommand.Execute(null);
+			var settings = Assert.IsType<ProjectSettingsViewModel>(await setup.Presenter.WaitFor<ProjectSettingsViewModel>(Wait));
+			var publish = await EmailPublishItem(settings);
+			var changed = !(bool)publish.Value!;
+			await publish.SetValue(changed);
+			settings.CloseCommand.Execute(null);
+
+			await Until(() => setup.Presenter.Current is FolderViewModel);
+			menu.ProjectSettingsCommand.Execute(null);
+			settings = Assert.IsType<ProjectSettingsViewModel>(await setup.Presenter.WaitFor<ProjectSettingsViewModel>(Wait));
+			publish = await EmailPublishItem(settings);
+			Assert.Equal(changed, publish.Value);
+		}
+
+		[Fact]
+		public async Task CustomFormsWithoutALicenceShowTheProAd()
+		{
+			var (setup, home) = await SignIn();
+			var menu = await ProjectMenu(setup, home);
+
+			Assert.False(menu.HasCustomFormsAccess);
+			menu.CustomFormsCommand.Execute(null);
+
+			Assert.IsType<CustomFormsProAdViewModel>(await setup.Presenter.WaitFor<CustomFormsProAdViewModel>(Wait));
+		}
+
+		[Fact]
+		public async Task TheAgentChatStaysHiddenWithoutALicence()
+		{
+			var (setup, home) = await SignIn();
+			Mvx.IoCProvider.Resolve<IFeatureService>().SaveFlag(FeatureFlags.StackAgent, true);
+
+			var menu = await ProjectMenu(setup, home);
+
+			Assert.False(menu.HasStackAgent);
 		}
 	}
 }
