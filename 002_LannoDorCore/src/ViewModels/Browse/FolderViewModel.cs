@@ -914,7 +914,7 @@ public class FolderViewModel
     private ICommand? _showIssuesPhotoMenu;
     public ICommand ShowIssuesPhotoMenu =>
         _showIssuesPhotoMenu ??= new MvxCommand<object>(orginatingView =>
-            ShowPopoverViewModel<Viewer.Popovers.IssuesPhotoMenuViewModel>(orginatingView, new { context = ProjectId.ToString(), foldercontext = FolderId?.ToString() })
+            ShowPopoverViewModel<Viewer.Popovers.IssuesPhotoMenuViewModel>(orginatingView, new { projectId = ProjectId.ToString(), folderId = FolderId?.ToString() })
         );
 
     private ICommand? _showSearchFilterDropdown;

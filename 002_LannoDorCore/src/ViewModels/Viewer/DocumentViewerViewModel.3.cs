@@ -228,7 +228,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                             folderId = document.ParentFolderId?.ToString(),
                             documentId = document.Id.ToString(),
                             documentName = document.Name,
-                            revisionOf = document.RevisionOf?.ToString()
+                            documentRevisionOf = document.RevisionOf?.ToString()
                         }
                     );
                 }, _ => Document != null));
