@@ -1,6 +1,6 @@
 // Stands for the platform's view presenter (the views are not in this repository): records each
 // view model shown and closed and keeps the stack of what is on screen, so a caller can read the
-// current screen. It carries out the core's presentation hints as the platform presenters do
+// current screen; once a view model is shown it is told it is ready (ReadyAsync), as its view does. It carries out the core's presentation hints as the platform presenters do
 // (show and clear the stack, modals, popovers, pop, close modals and popover contexts; sharing is
 // recorded), and answers INavigationStackService from its stack.
 using MvvmCross;
@@ -84,6 +84,21 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             Changed();
         }
         shown?.TrySetResult(viewModel);
+        if (viewModel is BaseViewModel ready)
+        {
+            // As a platform view does once it is loaded and on screen: tell the view model it is ready.
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await ready.ReadyAsync();
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine($"{viewModel.GetType().Name}.ReadyAsync: {e}");
+                }
+            });
+        }
         return Task.FromResult(true);
     }
 
