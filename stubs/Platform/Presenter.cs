@@ -1,6 +1,7 @@
 // Stands for the platform's view presenter (the views are not in this repository): records each
 // view model shown and closed and keeps the stack of what is on screen, so a caller can read the
-// current screen; once a view model is shown it is told it is ready (ReadyAsync), as its view does. It carries out the core's presentation hints as the platform presenters do
+// current screen; once a view model is shown it is told it is ready (ReadyAsync), as its view
+// does. It carries out the core's presentation hints as the platform presenters do
 // (show and clear the stack, modals, popovers, pop, close modals and popover contexts; sharing is
 // recorded), and answers INavigationStackService from its stack.
 using MvvmCross;
@@ -11,6 +12,7 @@ using MvvmCross.Views;
 using LannoDor.Core.PresentationHints;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels;
+using LannoDor.Core.Extensions;
 
 namespace LannoDor.Platform;
 
@@ -84,22 +86,15 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             Changed();
         }
         shown?.TrySetResult(viewModel);
-        if (viewModel is BaseViewModel ready)
-        {
-            // As a platform view does once it is loaded and on screen: tell the view model it is ready.
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    await ready.ReadyAsync();
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine($"{viewModel.GetType().Name}.ReadyAsync: {e}");
-                }
-            });
-        }
+        if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
+    }
+
+    /// <summary>A view tells its view model it is ready once the view model has initialized.</summary>
+    private static async Task Ready(BaseViewModel viewModel)
+    {
+        if (viewModel.InitializeTask is { } initialize) await initialize;
+        await viewModel.ReadyAsync();
     }
 
     public Task<bool> Close(IMvxViewModel viewModel)
