@@ -1,6 +1,7 @@
 // Stands for the platform's view presenter (the views are not in this repository): records each
 // view model shown and closed and keeps the stack of what is on screen, so a caller can read the
-// current screen. It carries out the core's presentation hints as the platform presenters do
+// current screen; once a view model is shown it is told it is ready (ReadyAsync), as its view
+// does. It carries out the core's presentation hints as the platform presenters do
 // (show and clear the stack, modals, popovers, pop, close modals and popover contexts; sharing is
 // recorded), and answers INavigationStackService from its stack.
 using MvvmCross;
