@@ -27,4 +27,22 @@ public class Callout
     public HyperlinkShape HyperlinkShape { get; set; }
 
     public bool IsSmartlink { get; set; }
+
+    /// <summary>
+    /// Copies the link area of source onto this row of documentId. A source without an id (an
+    /// extracted link) gets a new one.
+    /// </summary>
+    protected void CopyAreaFrom(Guid documentId, Callout source)
+    {
+        Id = source.Id == Guid.Empty ? Guid.NewGuid() : source.Id;
+        DocumentId = documentId;
+        X = source.X;
+        Y = source.Y;
+        Width = source.Width;
+        Height = source.Height;
+        Rotation = source.Rotation;
+        Text = source.Text;
+        HyperlinkType = source.HyperlinkType;
+        HyperlinkShape = source.HyperlinkShape;
+    }
 }

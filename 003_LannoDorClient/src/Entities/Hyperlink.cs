@@ -14,24 +14,12 @@ public class Hyperlink : Callout, IKeyEntity, IDocumentRelatedEntity
     public string SequenceNumber { get; set; }
 
     /// <summary>
-    /// Copies the link area of source onto a new row of documentId. A source without an id (an
-    /// extracted link) gets a new one.
+    /// A new row of documentId with the link area of source.
     /// </summary>
     public static Hyperlink CreateHyperlink(Guid documentId, Callout source, bool isSmartlink)
     {
-        return new Hyperlink
-        {
-            Id = source.Id == Guid.Empty ? Guid.NewGuid() : source.Id,
-            DocumentId = documentId,
-            X = source.X,
-            Y = source.Y,
-            Width = source.Width,
-            Height = source.Height,
-            Rotation = source.Rotation,
-            Text = source.Text,
-            HyperlinkType = source.HyperlinkType,
-            HyperlinkShape = source.HyperlinkShape,
-            IsSmartlink = isSmartlink,
-        };
+        var hyperlink = new Hyperlink { IsSmartlink = isSmartlink };
+        hyperlink.CopyAreaFrom(documentId, source);
+        return hyperlink;
     }
 }

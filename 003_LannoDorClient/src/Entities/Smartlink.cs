@@ -17,21 +17,8 @@ public class Smartlink : Callout, IKeyEntity, IDocumentRelatedEntity, IActiveEnt
 
     public static Smartlink CreateSmartlink(Guid documentId, Callout source, bool isPending)
     {
-        return new Smartlink
-        {
-            Id = source.Id == Guid.Empty ? Guid.NewGuid() : source.Id,
-            DocumentId = documentId,
-            X = source.X,
-            Y = source.Y,
-            Width = source.Width,
-            Height = source.Height,
-            Rotation = source.Rotation,
-            Text = source.Text,
-            HyperlinkType = source.HyperlinkType,
-            HyperlinkShape = source.HyperlinkShape,
-            IsSmartlink = true,
-            IsActive = true,
-            IsPending = isPending,
-        };
+        var smartlink = new Smartlink { IsSmartlink = true, IsActive = true, IsPending = isPending };
+        smartlink.CopyAreaFrom(documentId, source);
+        return smartlink;
     }
 }
