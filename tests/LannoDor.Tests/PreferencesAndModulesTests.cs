@@ -271,6 +271,13 @@ namespace LannoDor.Tests
 			await publish.SetValue(changed);
 			settings.CloseCommand.Execute(null);
 
+			// Closing saves without waiting for the server; the screen is opened again once it has.
+			var notifications = Mvx.IoCProvider.Resolve<INotificationService>();
+			var projectId = Mvx.IoCProvider.Resolve<ProjectBrowseService>().GetCurrentProjectId()!.Value;
+			for (var i = 0; i < 100 && (await notifications.GetDefaultEmailInstallationSettingsForProject(projectId)).NotifyOfBatchPublish != changed; i++)
+			{
+				await Task.Delay(100);
+			}
 			await Until(() => setup.Presenter.Current is FolderViewModel);
 			menu.ProjectSettingsCommand.Execute(null);
 			settings = Assert.IsType<ProjectSettingsViewModel>(await setup.Presenter.WaitFor<ProjectSettingsViewModel>(Wait));

@@ -31,18 +31,10 @@ namespace LannoDor.Tests
 			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
 			var project = home.Projects!.First(p => p.Project.Name == "Harbour Office Tower");
 			home.ProjectSelected.Execute(project);
-			// The first opening syncs the project; the user goes back and opens it again to browse it.
-			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
-			await Until(() => root.ProjectSyncState == LannoDor.Core.Interfaces.SyncState.Completed);
-			await MvvmCross.Mvx.IoCProvider.Resolve<MvvmCross.Navigation.IMvxNavigationService>().Close(root);
-			await setup.Presenter.WaitFor<HomeViewModel>(Wait);
-			home.ProjectSelected.Execute(project);
-			await Until(() => setup.Presenter.Current is FolderViewModel f && f != root);
 			foreach (var name in new[] { "Architecture", "Floor plans", "Level 1" })
 			{
 				var folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
-				Assert.True(folder != null, string.Join(" > ", setup.Presenter.Shown.Select(v => v.GetType().Name)));
-				await Until(() => folder.Items.Any(i => i.GetName() == name) && folder.ProjectSyncState == LannoDor.Core.Interfaces.SyncState.Completed);
+				await Until(() => folder.Items.Any(i => i.GetName() == name));
 				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
 				if (name != "Level 1") await Until(() => setup.Presenter.Current != folder);
 			}

@@ -201,7 +201,16 @@ public partial class ProjectBrowseService
 
         token.ThrowIfCancellationRequested();
 
-        Func<Task> syncTask = () => _globalSyncService.SyncProject(projectId, executeSync);
+        Func<Task> syncTask = async () =>
+        {
+            // The initial sync's folders and documents replace the first list, read before they
+            // were stored.
+            if (await _globalSyncService.SyncProject(projectId, executeSync) && initialSync)
+            {
+                project = await _projectService.GetProject(projectId, true, token: token);
+                await SetFilesAndFolders(project.Folders, project.Documents, project, searchQuery: null, token, context);
+            }
+        };
 
         await (initialSync ? syncTask() : Task.Factory.StartNew(async () => await syncTask()));
     }
