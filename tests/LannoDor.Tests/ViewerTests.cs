@@ -1,7 +1,15 @@
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
+using LannoDor.Client.Entities.Annotations;
+using LannoDor.Client.Interfaces;
+using LannoDor.Core.Helpers;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.PlatformIntegrations;
+using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Platform;
+using MvvmCross;
+using Point = LannoDor.Client.Entities.Annotations.Point;
 using Xunit;
 using static LannoDor.Tests.StartTests;
 
@@ -20,8 +28,16 @@ namespace LannoDor.Tests
 			}
 		}
 
+		private static async Task UntilAsync(Func<Task<bool>> condition)
+		{
+			for (var i = 0; i < 600 && !await condition(); i++)
+			{
+				await Task.Delay(100);
+			}
+		}
+
 		// Signs in, opens the seeded project and walks its folders to the document "Level 1".
-		private static async Task<(Setup Setup, DocumentViewerViewModel Viewer)> OpenLevel1()
+		internal static async Task<(Setup Setup, DocumentViewerViewModel Viewer)> OpenLevel1()
 		{
 			var setup = new Setup(NewDataFolder());
 			var login = await LoginScreen(setup);
@@ -65,6 +81,37 @@ namespace LannoDor.Tests
 			var annotations = MvvmCross.Mvx.IoCProvider.Resolve<LannoDor.Core.Interfaces.IAnnotationService>();
 			await Until(() => annotations.AllLayers.Any(l => l.Name == "Electrical"));
 			Assert.Contains(annotations.AllLayers, l => l.Name == "Electrical");
+		}
+	
+		// Picks the cloud tool and drags it across the page, as the view hands on the touches.
+		private static async Task<AnnotationViewModel> DrawCloud(DocumentViewerViewModel viewer, IAnnotationService annotations)
+		{
+			await Until(() => viewer.LayersReady && viewer.ToggleCloud.CanExecute(null));
+			viewer.ToggleCloud.Execute(null);
+			annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
+			annotations.ReceiveTouch(new Point(700, 600), TouchState.Move);
+			annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+			return annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Cloud);
+		}
+
+		private static async Task<bool> StoredOnServer(Guid documentId, Guid annotationId)
+		{
+			var layers = await Mvx.IoCProvider.Resolve<IDocumentServiceClient>().GetLayersForDocument(documentId, null);
+			return layers.Payload?.Annotations?.Any(a => a.Id == annotationId) == true;
+		}
+
+		[Fact]
+		public async Task ACloudDrawnWithTheCloudToolIsDrawnAndSyncedUp()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+
+			var cloud = await DrawCloud(viewer, annotations);
+
+			var manager = Assert.IsType<AnnotationManager>(Mvx.IoCProvider.Resolve<IAnnotationManager>());
+			Assert.Contains(cloud.Id, manager.Annotations);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, cloud.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, cloud.Id));
 		}
 	}
 }

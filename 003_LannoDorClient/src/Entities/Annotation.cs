@@ -83,7 +83,10 @@ public class Annotation : IKeyEntity, IProjectRelatedEntity, IDocumentRelatedEnt
 
     public string Source { get; set; }
 
-    public bool IsActive { get; set; }
+    /// <summary>
+    /// A new annotation is active; removing one sets it false.
+    /// </summary>
+    public bool IsActive { get; set; } = true;
 
     public bool IsClosed { get; set; }
 

@@ -20,9 +20,9 @@ public static class AnnotationViewModelExtensions
 			model.FontSize.IsNaNOrInfinity())
 			return false;
 
-		// Line-like types need at least two points in the first stroke and measure data; the
-		// listed fixed stamps are always valid, and other types need valid bounds and must be
-		// drawable.
+		// Line-like types need at least two points in the first stroke, a measure its measure data
+		// too; the listed fixed stamps are always valid, and other types need valid bounds and must
+		// be drawable.
 		return model.AnnotationType switch
 		{
 			AnnotationType.ArrowStamp => false,
@@ -30,7 +30,7 @@ public static class AnnotationViewModelExtensions
 			AnnotationType.Issue => model.Issue != null,
 			AnnotationType.Line or AnnotationType.Arrow or AnnotationType.Marking
 				or AnnotationType.Cloud
-				or AnnotationType.Measure => model.Strokes.FirstOrDefault()?.Points?.Length >= 2 && model.Measure != null,
+				or AnnotationType.Measure => model.Strokes.FirstOrDefault()?.Points?.Length >= 2 && (model.Measure != null || !model.IsMeasure),
 			AnnotationType.CrossOnlyStamp or AnnotationType.CircleOnlyStamp or AnnotationType.CheckOnlyStamp
 				or AnnotationType.XLargeStamp or AnnotationType.StampCombo => true,
 			_ => model.HasValidBounds && model.CanBeDrawn
