@@ -21,7 +21,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 {
     private readonly object _lock = new();
     private readonly List<IMvxViewModel> _stack = new();
-    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown)> _pending = new();
+    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown, bool Popover)> _pending = new();
     private readonly HashSet<IMvxViewModel> _modalRoots = new();
     private readonly Dictionary<IMvxViewModel, string> _popoverContexts = new();
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -75,6 +75,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             return Task.FromResult(false);
         }
         TaskCompletionSource<IMvxViewModel>? shown = null;
+        var popover = false;
         IMvxViewModel? covered;
         lock (_lock)
         {
@@ -85,13 +86,14 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             var index = _pending.FindIndex(p => p.Type.IsInstanceOfType(viewModel));
             if (index >= 0)
             {
-                shown = _pending[index].Shown;
+                (_, shown, popover) = _pending[index];
                 _pending.RemoveAt(index);
             }
             Changed();
         }
         shown?.TrySetResult(viewModel);
-        if (covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
+        // A popover opens over the view under it, which stays on screen.
+        if (!popover && covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
         if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
     }
@@ -111,6 +113,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     {
         bool removed, wasTop;
         IMvxViewModel? uncovered;
+        bool popover;
         lock (_lock)
         {
             Closed.Add(viewModel);
@@ -118,12 +121,12 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             removed = _stack.Remove(viewModel);
             uncovered = _stack.LastOrDefault();
             _modalRoots.Remove(viewModel);
-            _popoverContexts.Remove(viewModel);
+            popover = _popoverContexts.Remove(viewModel);
             Changed();
         }
         // A view going away from the top leaves the view under it on screen again.
         if (wasTop && viewModel is BaseViewModel gone) OnMainThread(gone.ViewWillDisappear);
-        if (wasTop && uncovered is BaseViewModel back) OnMainThread(() => back.ViewWillAppear(false));
+        if (wasTop && !popover && uncovered is BaseViewModel back) OnMainThread(() => back.ViewWillAppear(false));
         return Task.FromResult(removed);
     }
 
@@ -153,7 +156,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
                 return true;
             }
             case ShowPopoverViewModelHint popover:
-                return await ShowInContext(popover.MvxViewModelRequest, popover.Context);
+                return await ShowInContext(popover.MvxViewModelRequest, popover.Context, popover.CallingViewModel);
             case ShowInPopoverContextHint inContext:
                 return await ShowInContext(inContext.MvxViewModelRequest, inContext.Context);
             case PopViewHint pop:
@@ -196,19 +199,21 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     }
 
     /// <summary>Has navigation build the view model of the request (through the IoC, with its lifecycle) and show it here.</summary>
-    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request)
+    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request, bool popover = false)
     {
         var shown = new TaskCompletionSource<IMvxViewModel>(TaskCreationOptions.RunContinuationsAsynchronously);
-        lock (_lock) _pending.Add((request.ViewModelType, shown));
+        lock (_lock) _pending.Add((request.ViewModelType, shown, popover));
         await Navigation.Navigate(request);
         lock (_lock) _pending.RemoveAll(p => p.Shown == shown);
         return shown.Task.IsCompletedSuccessfully ? shown.Task.Result : null;
     }
 
-    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context)
+    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context, MvxViewModel? caller = null)
     {
-        var shown = await ShowRequest(request);
+        var shown = await ShowRequest(request, true);
         if (shown is null) return false;
+        // A popover's view hands it the view model that opened it.
+        shown.TrySetCallingViewModel(caller!);
         lock (_lock) _popoverContexts[shown] = context ?? "";
         return true;
     }

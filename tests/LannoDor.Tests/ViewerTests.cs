@@ -9,6 +9,7 @@ using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 using LannoDor.Platform;
 using MvvmCross;
+using MvvmCross.Base;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 using Xunit;
 using static LannoDor.Tests.StartTests;
@@ -83,15 +84,21 @@ namespace LannoDor.Tests
 			Assert.Contains(annotations.AllLayers, l => l.Name == "Electrical");
 		}
 	
-		// Picks the cloud tool and drags it across the page, as the view hands on the touches.
-		private static async Task<AnnotationViewModel> DrawCloud(DocumentViewerViewModel viewer, IAnnotationService annotations)
+		// Once the document's layers are bound, picks the rectangle in the shape
+		// tool's popover and drags it across the page; the view hands touches on from the main thread.
+		private static async Task<AnnotationViewModel> DrawRectangle(Setup setup, DocumentViewerViewModel viewer, IAnnotationService annotations)
 		{
-			await Until(() => viewer.LayersReady && viewer.ToggleCloud.CanExecute(null));
-			viewer.ToggleCloud.Execute(null);
-			annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
-			annotations.ReceiveTouch(new Point(700, 600), TouchState.Move);
-			annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
-			return annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Cloud);
+			await Until(() => viewer.LayersReady && viewer.ToggleSelectShape.CanExecute(null));
+			viewer.ToggleSelectShape.Execute(null);
+			var shapes = Assert.IsType<SelectShapeViewModel>(await setup.Presenter.WaitFor<SelectShapeViewModel>(Wait));
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
+			{
+				shapes.ShapeSelected.Execute(AnnotationType.Rectangle);
+				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
+				annotations.ReceiveTouch(new Point(700, 600), TouchState.Move);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+			});
+			return annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Rectangle);
 		}
 
 		private static async Task<bool> StoredOnServer(Guid documentId, Guid annotationId)
@@ -101,17 +108,34 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
-		public async Task ACloudDrawnWithTheCloudToolIsDrawnAndSyncedUp()
+		public async Task ARectangleDrawnWithTheShapeToolIsDrawnAndSyncedUp()
 		{
 			var (setup, viewer) = await OpenLevel1();
 			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
 
-			var cloud = await DrawCloud(viewer, annotations);
+			var rectangle = await DrawRectangle(setup, viewer, annotations);
 
 			var manager = Assert.IsType<AnnotationManager>(Mvx.IoCProvider.Resolve<IAnnotationManager>());
-			Assert.Contains(cloud.Id, manager.Annotations);
-			await UntilAsync(() => StoredOnServer(viewer.Document.Id, cloud.Id));
-			Assert.True(await StoredOnServer(viewer.Document.Id, cloud.Id));
+			Assert.Contains(manager.Calls.ToList(), c => c.StartsWith($"Draw({rectangle.Id}"));
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, rectangle.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, rectangle.Id));
+		}
+	
+		[Fact]
+		public async Task UndoTakesADrawnRectangleAwayFromThePageAndTheServer()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			var rectangle = await DrawRectangle(setup, viewer, annotations);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, rectangle.Id));
+			await Until(() => viewer.CanUndo);
+
+			await viewer.UndoCommand.ExecuteAsync();
+
+			Assert.DoesNotContain(annotations.AllAnnotations, a => a.Id == rectangle.Id);
+			Assert.True(viewer.CanRedo);
+			await UntilAsync(async () => !await StoredOnServer(viewer.Document.Id, rectangle.Id));
+			Assert.False(await StoredOnServer(viewer.Document.Id, rectangle.Id));
 		}
 	}
 }

@@ -204,10 +204,6 @@ public partial class AnnotationService : IAnnotationService
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        // Marked ready before the view models are built, so this is set even if every layer below
-        // fails.
-        DocumentViewerViewModel.LayersReady = true;
-
         var layers = new List<SmartPathLayerViewModel>();
         // Order snapshots by creation date to ensure consistent layer ordering
         foreach (var snapshot in snapshots.Safe().OrderByDescending(s => s.CreatedOn))
