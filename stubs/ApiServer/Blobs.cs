@@ -26,13 +26,20 @@ public class Blobs
     public static string ProjectContainer(Guid projectId) => $"content-{projectId}";
     public static string UserContainer(Guid userId) => $"user-{userId}";
 
-    /// <summary>A container SAS (token without '?'); the container is made when missing.</summary>
-    public async Task<(string Token, DateTimeOffset Expires)> ContainerSas(string container, bool write)
+    /// <summary>
+    /// A container SAS (token with its leading '?', as the clients append it to blob URLs); the
+    /// container is made when missing, and then filled with what <paramref name="fill"/> puts there.
+    /// </summary>
+    public async Task<(string Token, DateTimeOffset Expires)> ContainerSas(string container, bool write, Func<BlobContainerClient, Task>? fill = null)
     {
         var service = new BlobServiceClient(StorageUri, _credential);
         try
         {
-            await service.GetBlobContainerClient(container).CreateIfNotExistsAsync();
+            var client = service.GetBlobContainerClient(container);
+            if (await client.CreateIfNotExistsAsync() is not null && fill is not null)
+            {
+                await fill(client);
+            }
         }
         catch (Exception e) when (e is Azure.RequestFailedException or HttpRequestException or AggregateException)
         {
@@ -49,13 +56,43 @@ public class Blobs
         builder.SetPermissions(write
             ? BlobContainerSasPermissions.Read | BlobContainerSasPermissions.Write | BlobContainerSasPermissions.Create | BlobContainerSasPermissions.List
             : BlobContainerSasPermissions.Read | BlobContainerSasPermissions.List);
-        return (builder.ToSasQueryParameters(_credential).ToString(), expires);
+        return ("?" + builder.ToSasQueryParameters(_credential), expires);
     }
+
+    // A 1x1 PNG: the page thumbnail that the backend renders for each page of a document.
+    private static readonly BinaryData Thumbnail = BinaryData.FromBytes(Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg=="));
+
+    /// <summary>
+    /// What the backend's document processing leaves beside each of the project's documents: a
+    /// thumbnail per page and, for a document the seed has extracted text of (collection
+    /// "sheet-texts", by document id), its words as gzipped JSON.
+    /// </summary>
+    public static Func<BlobContainerClient, Task> ProcessedDocuments(Guid projectId, Store store) => async container =>
+    {
+        foreach (var document in store.List("documents", d => Store.Matches(d, "ProjectId", projectId)))
+        {
+            var id = Store.Get(document, "Id");
+            for (var page = 1; page <= (int.TryParse(Store.Get(document, "PageCount"), out var pages) ? pages : 1); page++)
+            {
+                await container.GetBlobClient($"{id}/page_{page:000}_thumbnail.png").UploadAsync(Thumbnail, overwrite: true);
+            }
+            if (store.Find("sheet-texts", id!) is { } text)
+            {
+                using var gzipped = new MemoryStream();
+                using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionLevel.Fastest, true))
+                {
+                    gzip.Write(System.Text.Encoding.UTF8.GetBytes(text["Words"]!.ToJsonString()));
+                }
+                await container.GetBlobClient($"{id}/{id}_sheettext.bin").UploadAsync(BinaryData.FromBytes(gzipped.ToArray()), overwrite: true);
+            }
+        }
+    };
 
     /// <summary>A blob's URL with a SAS (read, or write too), for transfers that go by URL.</summary>
     public async Task<string> BlobUrl(string container, string path, bool write = false)
     {
         var (token, _) = await ContainerSas(container, write);
-        return $"{StorageUri}{container}/{path}?{token}";
+        return $"{StorageUri}{container}/{path}{token}";
     }
 }

@@ -108,11 +108,11 @@ public static partial class Routes
             Sync(store, request, $"{group}/{collection}", e => InProject(e, projectId.ToString()))).RequireAuthorization();
 
         // ProjectServiceClient.GetSharedAccessSignature and ...ForResourceUploadBlob: SAS tokens
-        // for the project's container in azurite.
-        app.MapGet("project/{projectId:guid}/sas", async (Guid projectId, Blobs blobs) =>
-            Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), false)).Token)).RequireAuthorization();
-        app.MapGet("project/{projectId:guid}/sas/upload", async (Guid projectId, Blobs blobs) =>
-            Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), true)).Token)).RequireAuthorization();
+        // for the project's container in azurite, made with the project's processed documents in it.
+        app.MapGet("project/{projectId:guid}/sas", async (Guid projectId, Blobs blobs, Store store) =>
+            Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), false, Blobs.ProcessedDocuments(projectId, store))).Token)).RequireAuthorization();
+        app.MapGet("project/{projectId:guid}/sas/upload", async (Guid projectId, Blobs blobs, Store store) =>
+            Json((await blobs.ContainerSas(Blobs.ProjectContainer(projectId), true, Blobs.ProcessedDocuments(projectId, store))).Token)).RequireAuthorization();
 
         // ProjectServiceClient.GetLicensedModules: the stand-in grants no licensed module.
         app.MapGet("project/{projectId:guid}/licensed-modules", () => Json(NoLicensedModules())).RequireAuthorization();

@@ -94,7 +94,8 @@ public static partial class Routes
         {
             var user = CurrentUser(context);
             if (user is null) return Results.Unauthorized();
-            bool Visible(JsonObject f) => Store.Matches(f, "OwnerId", user.Id) || !string.IsNullOrEmpty(Store.Get(f, "UserIds")) && Store.Get(f, "UserIds")!.Contains(user.Id.ToString(), StringComparison.OrdinalIgnoreCase);
+            // The owner's, the public ones (FavoritePermission.Public, 2) and those shared with the user.
+            bool Visible(JsonObject f) => Store.Matches(f, "OwnerId", user.Id) || Store.Get(f, "Permission") is "2" or "Public" || !string.IsNullOrEmpty(Store.Get(f, "UserIds")) && Store.Get(f, "UserIds")!.Contains(user.Id.ToString(), StringComparison.OrdinalIgnoreCase);
             var favorites = store.List("favorites", f => Visible(f) && (Store.Get(f, "ProjectId") is null || InProject(f, projectId.ToString())) && ModifiedSince(f, modifiedSince), includeDeleted: modifiedSince is not null);
             var ids = favorites.Select(f => Store.Get(f, "Id")).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var items = store.List("favorite-items", i => ids.Contains(Store.Get(i, "FavoriteId") ?? "") && ModifiedSince(i, modifiedSince), includeDeleted: modifiedSince is not null);

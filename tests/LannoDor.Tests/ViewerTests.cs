@@ -12,7 +12,7 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class ViewerTests
 	{
-		private static async Task Until(Func<bool> condition)
+		internal static async Task Until(Func<bool> condition)
 		{
 			for (var i = 0; i < 600 && !condition(); i++)
 			{
@@ -20,27 +20,49 @@ namespace LannoDor.Tests
 			}
 		}
 
-		// Signs in, opens the seeded project and walks its folders to the document "Level 1".
-		private static async Task<(Setup Setup, DocumentViewerViewModel Viewer)> OpenLevel1()
+		// Signs in and opens the seeded project of that name at its root folder.
+		internal static async Task<(Setup Setup, HomeViewModel Home)> OpenProject(string name = "Harbour Office Tower")
 		{
 			var setup = new Setup(NewDataFolder());
 			var login = await LoginScreen(setup);
 			login.Password = SeededPassword;
 			login.LoginCommand.Execute(null);
 			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
-			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
-			var project = home.Projects!.First(p => p.Project.Name == "Harbour Office Tower");
-			home.ProjectSelected.Execute(project);
-			foreach (var name in new[] { "Architecture", "Floor plans", "Level 1" })
+			await Until(() => home.Projects?.Any(p => p.Project.Name == name) == true);
+			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project.Name == name));
+			return (setup, home);
+		}
+
+		// Signs in, opens the project and walks its folders down the path.
+		internal static async Task<(Setup Setup, FolderViewModel Folder)> OpenFolder(string project, params string[] path)
+		{
+			var (setup, _) = await OpenProject(project);
+			var folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
+			foreach (var name in path)
 			{
-				var folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
 				await Until(() => folder.Items.Any(i => i.GetName() == name));
 				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
-				if (name != "Level 1") await Until(() => setup.Presenter.Current != folder);
+				await Until(() => setup.Presenter.Current != folder);
+				folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
 			}
+			return (setup, folder);
+		}
+
+		// Opens the document from the folder it is listed in, as a tap on it does.
+		internal static async Task<DocumentViewerViewModel> OpenDocument(Setup setup, FolderViewModel folder, string name)
+		{
+			await Until(() => folder.Items.Any(i => i.GetName() == name));
+			folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
 			var viewer = Assert.IsType<DocumentViewerViewModel>(await setup.Presenter.WaitFor<DocumentViewerViewModel>(Wait));
 			await Until(() => viewer.Document != null);
-			return (setup, viewer);
+			return viewer;
+		}
+
+		// Signs in, opens the seeded project and walks its folders to the document "Level 1".
+		internal static async Task<(Setup Setup, DocumentViewerViewModel Viewer)> OpenLevel1()
+		{
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
+			return (setup, await OpenDocument(setup, folder, "Level 1"));
 		}
 
 		[Fact]

@@ -5,6 +5,7 @@ namespace LannoDor.Client.Entities
         Private,
         Shared,
         Public,
-        OnlyForPeople,
+        // Shared with the chosen users: the sharing screen names it Shared, FavoriteService OnlyForPeople.
+        OnlyForPeople = Shared,
     }
 }
