@@ -208,7 +208,7 @@ namespace LannoDor.Tests
 			await item.SetValue(true);
 			features.CloseCommand.Execute(null);
 
-			await setup.Presenter.WaitFor<HomeViewModel>(Wait);
+			await Until(() => setup.Presenter.Closed.Contains(features));
 			features = await FromMenu<FeaturesViewModel>(setup, home, Strings.menu_item_developer_tools);
 			Assert.True((bool)(await Item(features, i => i.AccessibilityIdentifier == item.AccessibilityIdentifier)).Value!);
 		}

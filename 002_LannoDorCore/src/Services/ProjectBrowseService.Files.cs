@@ -203,13 +203,10 @@ public partial class ProjectBrowseService
 
         Func<Task> syncTask = async () =>
         {
-            // The initial sync's folders and documents replace the first list, read before they
-            // were stored.
+            // Lists read before the initial sync stored the project are read again once it has,
+            // in whichever context the user has gone to meanwhile.
             if (await _globalSyncService.SyncProject(projectId, executeSync) && initialSync)
-            {
-                project = await _projectService.GetProject(projectId, true, token: token);
-                await SetFilesAndFolders(project.Folders, project.Documents, project, searchQuery: null, token, context);
-            }
+                await _dispatcher.ExecuteOnMainThreadAsync(ReloadCurrentContext);
         };
 
         await (initialSync ? syncTask() : Task.Factory.StartNew(async () => await syncTask()));
