@@ -79,17 +79,16 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
-		public async Task TheSheetTextOfADocumentIsSearchedInTheViewer()
+		public async Task AWordOfADocumentsSheetTextFindsItAndItsViewerShowsTheWord()
 		{
-			var (setup, folder) = await OpenFolder("Riverside School", "Structure");
+			var (setup, root) = await OpenFolder("Riverside School");
+			await Until(() => root.Items.Any());
+			var structure = root.Items.OfType<FolderItemViewModel>().First().Folder;
 			var documents = Mvx.IoCProvider.Resolve<IDocumentService>();
-			await Until(() => folder.Items.Any(i => i.GetName() == "Foundation plan"));
-			var id = folder.Items.OfType<DocumentItemViewModel>().First().Document.Id;
-			await Until(() => documents.GetDocument(id).GetAwaiter().GetResult()?.IsTextSaved == true);
+			await Until(() => documents.GetFolderDocuments(root.ProjectId, structure.Id).GetAwaiter().GetResult().Any(d => d.IsTextSaved));
 
-			var viewer = await OpenDocument(setup, folder, "Foundation plan");
-			await Until(() => viewer.DocumentSearchActive);
-			viewer.SearchQuery = "footing";
+			root.SearchQuery = "footing";
+			var viewer = await OpenDocument(setup, root, "Foundation plan");
 			await Until(() => viewer.SearchResults?.Any() == true);
 
 			Assert.Equal(new[] { "FOOTING" }, viewer.SearchResults.Select(r => r.Text));

@@ -27,18 +27,7 @@ public partial class ProjectBrowseService
         // The background search reports through this source; the Task.Run task is not awaited, so
         // results come only from here.
         var tcs = new TaskCompletionSource<SearchResult>();
-        Task.Run(async () =>
-            {
-                try
-                {
-                    tcs.TrySetResult(await _searchService.SearchFolderTreeForDocuments(context.ProjectId, context.FolderId,
-                        context.FavoriteId, searchQuery, GetSelectedVersions(), GetSelectedTags(), GetSelectedAnnotations(), token));
-                }
-                catch (Exception e)
-                {
-                    tcs.TrySetException(e);
-                }
-            }, token)
+        Task.Run(() => SearchFolderFilesRecursive([0], ItemType.Folder, tcs, context, settings), token)
             .FireAndForget();
         await tcs.Task.ConfigureAwait(false);
 
