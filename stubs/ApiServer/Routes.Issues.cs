@@ -15,7 +15,7 @@ public static partial class Routes
     private static readonly string[] IssueStatuses =
     {
         "None", "Accepted", "Approved", "Assigned", "BETWEEN_REFRESHES_LOADING_ITEMS", "Closed", "Draft", "InProgress", "InValidation",
-        "New", "OnHold", "Open", "PendingValidation", "Planned", "Progress", "Review", "Solved", "Unsuspecting", "open",
+        "New", "OnHold", "Open", "Planned", "Progress", "Review", "Solved", "Unsuspecting", "Completed", "Done", "Audited",
     };
 
     private static string? StatusName(JsonNode? status)
@@ -144,7 +144,7 @@ public static partial class Routes
         app.MapGet($"{issues}/{{issueId:guid}}", (Guid projectId, Guid issueId, Store store) =>
             store.Find("issues", issueId.ToString()) is { } issue && InProject(issue, projectId.ToString()) ? Json(issue) : Error(404, "issue_not_found")).RequireAuthorization();
 
-        // A new issue gets the project's next number, its creator and a Created history entry.
+        // A new issue gets the project's next number, its creator, the status New and a Created history entry.
         app.MapPost(issues, async (HttpContext context, Guid projectId, Store store) =>
         {
             var user = CurrentUser(context);
@@ -156,7 +156,7 @@ public static partial class Routes
                 .Select(e => int.TryParse(Store.Get(e, "Number"), out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
             issue["CreatedBy"] = user.Id;
             issue["CreatedOn"] ??= DateTimeOffset.UtcNow;
-            issue["Status"] = StatusName(issue["Status"]) is { } status and not "None" ? status : "Open";
+            issue["Status"] = "New";
             foreach (var task in Items(issue, "Tasks").OfType<JsonObject>())
             {
                 task["Status"] = StatusName(task["Status"]);

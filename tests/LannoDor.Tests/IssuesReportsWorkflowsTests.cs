@@ -18,7 +18,7 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class IssuesReportsWorkflowsTests
 	{
-		private static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
+		internal static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
 		{
 			for (var i = 0; i < 600 && !done(read()); i++)
 			{
@@ -27,11 +27,21 @@ namespace LannoDor.Tests
 			return read();
 		}
 
-		private static async Task<T> Screen<T>(Setup setup) where T : class, MvvmCross.ViewModels.IMvxViewModel
+		// A user's tap: the command runs on the main thread, as a view runs it; an async command's run is awaited.
+		internal static Task Tap(System.Windows.Input.ICommand command, object parameter = null) =>
+			MvvmCross.Mvx.IoCProvider.Resolve<MvvmCross.Base.IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
+			{
+				if (command is IMvxAsyncCommand run) return run.ExecuteAsync(parameter);
+				if (command.GetType().GetMethod("ExecuteAsync") is { } runWith) return (Task)runWith.Invoke(command, new[] { parameter });
+				command.Execute(parameter);
+				return Task.CompletedTask;
+			}, maskExceptions: false);
+
+		internal static async Task<T> Screen<T>(Setup setup) where T : class, MvvmCross.ViewModels.IMvxViewModel
 			=> Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
 
 		// Signs in and opens the seeded project "Harbour Office Tower", as the user taps it on home.
-		private static async Task<(Setup Setup, FolderViewModel Folder)> ProjectOpened()
+		internal static async Task<(Setup Setup, FolderViewModel Folder)> ProjectOpened()
 		{
 			var setup = new Setup(NewDataFolder());
 			var login = await LoginScreen(setup);
@@ -44,11 +54,11 @@ namespace LannoDor.Tests
 			return (setup, await Screen<FolderViewModel>(setup));
 		}
 
-		private static async Task<IssuesViewModel> IssuesOpened(Setup setup, FolderViewModel folder)
+		internal static async Task<IssuesViewModel> IssuesOpened(Setup setup, FolderViewModel folder)
 		{
-			folder.ShowIssuesPhotoMenu.Execute(null);
+			await Tap(folder.ShowIssuesPhotoMenu);
 			var menu = await Screen<IssuesPhotoMenuViewModel>(setup);
-			menu.ToggleIssuesView.Execute(null);
+			await Tap(menu.ToggleIssuesView);
 			return await Screen<IssuesViewModel>(setup);
 		}
 

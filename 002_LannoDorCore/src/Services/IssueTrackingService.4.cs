@@ -212,22 +212,22 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
     }
 
     /// <summary>
-    /// Runs the upload when the device is online and the queueing branch otherwise; either
-    /// branch's result (null when it did not go through) is returned.
+    /// Runs the upload when the device is online and the queueing branch otherwise, and stores
+    /// the result in the user database (InsertQueueIfNotConnected); null when it did not go through.
     /// </summary>
-    private async Task<TResult?> SyncOrQueue<T, TResult>(T item,
+    private Task<TResult?> SyncOrQueue<T, TResult>(T item,
         Func<T, Task<TResult?>> syncFunction, Func<T, Task<TResult?>> queueFunction,
         [CallerMemberName] string callerMethod = "Unknown")
-        where TResult : class
-    {
-        if (_connectivityService.IsConnected)
-        {
-            return await syncFunction(item);
-        }
+        where TResult : class, new()
+        => InsertQueueIfNotConnected(callerMethod, item, syncFunction, queueFunction);
 
-        _logger.Info("{0}: offline, the change is queued", callerMethod);
-        return await queueFunction(item);
-    }
+    /// <summary>
+    /// Files go as arrays, which have no table of their own: uploaded or queued, nothing stored.
+    /// </summary>
+    private async Task<TItem[]?> SyncOrQueue<TItem>(TItem[] items,
+        Func<TItem[], Task<TItem[]?>> syncFunction, Func<TItem[], Task<TItem[]?>> queueFunction,
+        [CallerMemberName] string callerMethod = "Unknown")
+        => _connectivityService.IsConnected ? await syncFunction(items) : await queueFunction(items);
 
     /// <summary>
     /// The children array and TChild are not used; this only forwards to SyncOrQueue.
