@@ -1,10 +1,10 @@
+using LannoDor.Client.Entities.IssueTracking;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Core.ViewModels.IssueTracking.Modals;
 using LannoDor.Platform;
 using MvvmCross;
-using MvvmCross.Commands;
 using Xunit;
 using static LannoDor.Tests.IssuesReportsWorkflowsTests;
 using static LannoDor.Tests.StartTests;
@@ -15,71 +15,159 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class IssueTrackingTests
 	{
-		// Creates an issue through the create screens: a new category, a new list (type), the title,
-		// a priority and a due date, then saves it; answers the issue list's row for it.
-		internal static async Task<(Setup Setup, IssuesViewModel Issues, IssueItemViewModel Row)> IssueCreated(string title)
+		private static IIssueTrackingService Service => Mvx.IoCProvider.Resolve<IIssueTrackingService>();
+
+		// Opens the seeded project's issue list once the project is listed, the list's first sync
+		// down (which reloads the list) has landed and issues may be created.
+		private static async Task<(Setup Setup, IssuesViewModel Issues)> IssueListOpened()
 		{
 			var (setup, folder) = await ProjectOpened();
 			await Until(() => folder.Items.Any(i => i.GetName() == "Architecture"), listed => listed);
 			var issues = await IssuesOpened(setup, folder);
 			await Until(() => issues.CanCreateAnIssue, can => can);
+			await Service.SyncDownCurrentProject();
+			return (setup, issues);
+		}
+
+		// Starts an issue from the list in the category with this title; answers its screen.
+		private static async Task<IssueDetailViewModel> IssueStarted(Setup setup, IssuesViewModel issues, string category)
+		{
 			await Tap(issues.CreateIssueCommand);
 			var categories = await Screen<IssueSelectCategoryViewModel>(setup);
-			await Tap(categories.CreateCategoryCommand);
-			var newCategory = await Screen<EditIssueListModalViewModel>(setup);
-			newCategory.IssueListTitle = "Electrical";
-			newCategory.Acronym = "EL";
-			await Tap(newCategory.OkCommand);
-			Assert.Same(categories, await setup.Presenter.WaitFor<IssueSelectCategoryViewModel>(Wait));
-			var category = (await Until(() => categories.Items.ToArray(), i => i.Any(c => c.Title == "Electrical"))).First(c => c.Title == "Electrical");
-			await Tap(categories.CategorySelectedCommand, category);
+			var item = (await Until(() => categories.Items.ToArray(), i => i.Any(c => c.Title == category))).First(c => c.Title == category);
+			await Tap(categories.CategorySelectedCommand, item);
+			return await Screen<IssueDetailViewModel>(setup);
+		}
 
+		// Saves the new issue with its title typed in; answers its row once the list shows it.
+		private static async Task<IssueItemViewModel> IssueSaved(IssuesViewModel issues, IssueDetailViewModel detail, string title)
+		{
+			Service.CurrentIssue.DescriptionWithUpdate = title;
+			await Tap(detail.SaveIssueCommand);
+			var rows = await Until(() => issues.Items?.ToArray() ?? [], r => r.Any(i => i.IssueDetails.Description == title));
+			return rows.First(i => i.IssueDetails.Description == title);
+		}
+
+		// Creates an issue in the seeded category and opens it from the list.
+		private static async Task<(Setup Setup, IssuesViewModel Issues, IssueDetailViewModel Detail, IssueModel Issue)> IssueOpened(string title)
+		{
+			var (setup, issues) = await IssueListOpened();
+			var row = await IssueSaved(issues, await IssueStarted(setup, issues, "General"), title);
+			await Tap(issues.IssueSelectedCommand, row);
+			return (setup, issues, await Screen<IssueDetailViewModel>(setup), row.IssueDetails);
+		}
+
+		// The issue as the server stand-in stores it, once it shows what the test waits for.
+		private static async Task<Issue> Stored(IssueModel issue, Func<Issue, bool> done)
+		{
+			var client = Mvx.IoCProvider.Resolve<IIssueTrackingServiceClient>();
+			var stored = (await client.GetIssue(issue.Project.Id, issue.Id)).Payload;
+			for (var i = 0; i < 600 && !done(stored); i++)
+			{
+				await Task.Delay(100);
+				stored = (await client.GetIssue(issue.Project.Id, issue.Id)).Payload;
+			}
+			return stored;
+		}
+
+		// A picker of the project's lists (categories, types): a new entry made there, then picked.
+		private static async Task<SelectableIssueListItemViewModel> NewEntry(Setup setup, Func<IEnumerable<SelectableIssueListItemViewModel>> entries, System.Windows.Input.ICommand create, string title, string acronym = null)
+		{
+			var picker = setup.Presenter.Current;
+			await Tap(create);
+			var edit = await Screen<EditIssueListModalViewModel>(setup);
+			edit.IssueListTitle = title;
+			edit.Acronym = acronym;
+			await Tap(edit.OkCommand);
+			Assert.Same(picker, await Until(() => setup.Presenter.Current, current => current == picker));
+			return (await Until(() => entries().ToArray(), e => e.Any(x => x.Title == title))).First(x => x.Title == title);
+		}
+
+		[Fact]
+		public async Task AnIssueCreatedWithANewCategoryListPriorityAndDueDateIsListedAndStoredByTheServer()
+		{
+			var (setup, issues) = await IssueListOpened();
+			var name = Guid.NewGuid().ToString("N")[..6];
+			await Tap(issues.CreateIssueCommand);
+			var categories = await Screen<IssueSelectCategoryViewModel>(setup);
+			await Tap(categories.CategorySelectedCommand, await NewEntry(setup, () => categories.Items, categories.CreateCategoryCommand, $"Electrical {name}", name));
 			var detail = await Screen<IssueDetailViewModel>(setup);
-			var service = Mvx.IoCProvider.Resolve<IIssueTrackingService>();
-			service.CurrentIssue.DescriptionWithUpdate = title;
 
 			await Tap(detail.EditTypeCommand);
 			var types = await Screen<IssueSelectTypeModalViewModel>(setup);
-			await Tap(types.CreateTypeCommand);
-			var newType = await Screen<EditIssueListModalViewModel>(setup);
-			newType.IssueListTitle = "Snag list";
-			await Tap(newType.OkCommand);
-			Assert.Same(types, await setup.Presenter.WaitFor<IssueSelectTypeModalViewModel>(Wait));
-			var type = (await Until(() => types.Types.ToArray(), t => t.Any(x => x.Title == "Snag list"))).First(x => x.Title == "Snag list");
+			var type = await NewEntry(setup, () => types.Types, types.CreateTypeCommand, $"Snag list {name}");
 			if (!type.Selected) await Tap(types.ItemSelected, type);
 			await Tap(types.OkCommand);
-			await Until(() => service.CurrentIssue.IssueType, t => t != null);
-
+			await Until(() => Service.CurrentIssue.IssueType, t => t != null);
 			await Tap(detail.EditPriorityCommand);
 			var priorities = await Screen<IssueSelectPriorityViewModel>(setup);
-			var high = (await Until(() => priorities.Priorities.ToArray(), p => p.Length > 0)).First(p => p.DisplayName == "High");
-			await Tap(priorities.ItemSelected, high);
+			await Tap(priorities.ItemSelected, priorities.Priorities.First(p => p.DisplayName == "High"));
 			await Tap(priorities.OkCommand);
-			await Until(() => service.CurrentIssue.IssuePriority, p => p != null);
-
+			await Until(() => Service.CurrentIssue.IssuePriority, p => p != null);
 			await Tap(detail.EditDueDateCommand);
 			var dueDate = await Screen<IssueSelectDueDateViewModel>(setup);
 			dueDate.SelectedDate = DateTime.Today.AddDays(14).AddHours(12);
 			await Tap(dueDate.OkCommand);
-			await Until(() => service.CurrentIssue.DueDate, d => d != null);
+			await Until(() => Service.CurrentIssue.DueDate, d => d != null);
+			var row = await IssueSaved(issues, detail, "Cable tray loose");
 
-			Assert.Same(detail, await setup.Presenter.WaitFor<IssueDetailViewModel>(Wait));
-			await Tap(detail.SaveIssueCommand);
-			var rows = await Until(() => issues.Items?.ToArray() ?? [], r => r.Any(i => i.IssueDetails.Description == title));
-			return (setup, issues, rows.First(i => i.IssueDetails.Description == title));
+			var stored = await Stored(row.IssueDetails, i => i != null);
+			Assert.Equal("Cable tray loose", stored.Description);
+			Assert.Equal(row.IssueDetails.Category.Id, stored.CategoryId);
+			Assert.Equal($"Snag list {name}", row.IssueDetails.IssueType.Title);
+			Assert.Equal(row.IssueDetails.IssueType.Id, stored.TypeId);
+			Assert.Equal("High", row.IssueDetails.IssuePriority.DisplayName);
+			Assert.Equal(row.IssueDetails.IssuePriority.Id, stored.PriorityId);
+			Assert.Equal(row.IssueDetails.DueDate, stored.DueDate);
 		}
 
 		[Fact]
-		public async Task AnIssueCreatedFromTheListIsListedAndStoredByTheServer()
+		public async Task AnIssuesTitleAndStatusEditedOnItsScreenAreStoredByTheServer()
 		{
-			var (_, _, row) = await IssueCreated("Cable tray loose");
+			var (setup, _, detail, issue) = await IssueOpened("Door frame scratched");
 
-			var stored = (await Mvx.IoCProvider.Resolve<IIssueTrackingServiceClient>().GetIssue(row.IssueDetails.Project.Id, row.IssueDetails.Id)).Payload;
-			Assert.Equal("Cable tray loose", stored.Description);
-			Assert.Equal(row.IssueDetails.Category.Id, stored.CategoryId);
-			Assert.Equal(row.IssueDetails.IssuePriority.Id, stored.PriorityId);
-			Assert.Equal(row.IssueDetails.IssueType.Id, stored.TypeId);
-			Assert.NotNull(stored.DueDate);
+			Service.CurrentIssue.DescriptionWithUpdate = "Door frame dented";
+			await Stored(issue, i => i.Description == "Door frame dented");
+			_ = Tap(detail.CloseIssueCommand);
+			var close = await Screen<IssueCloseViewModel>(setup);
+			await Tap(close.ItemSelected, close.CloseReasons.First());
+			await Tap(close.DoneCommand);
+
+			var stored = await Stored(issue, i => i.Status == IssueStatus.Closed);
+			Assert.Equal(IssueStatus.Closed, stored.Status);
+			Assert.Equal("Door frame dented", stored.Description);
+		}
+
+		[Fact]
+		public async Task ACommentPostedOnAnIssueIsListedAndStoredByTheServer()
+		{
+			var (setup, _, detail, issue) = await IssueOpened("Socket missing");
+			await Tap(detail.ShowCommentsCommand);
+			var comments = await Screen<IssueCommentViewModel>(setup);
+
+			comments.Comment = "Ordered, fitted on Monday";
+			await Tap(comments.PostCommentCommand);
+
+			await Until(() => comments.Comments.ToArray(), c => c.Any(x => x.Comment == "Ordered, fitted on Monday"));
+			Assert.Contains(comments.Comments, c => c.Comment == "Ordered, fitted on Monday");
+			Assert.Contains((await Stored(issue, i => i.Comments?.Length > 0)).Comments, c => c.Comment == "Ordered, fitted on Monday");
+		}
+
+		[Fact]
+		public async Task AnIssuesHistoryShowsItsCreationAndChanges()
+		{
+			var (setup, _, detail, _) = await IssueOpened("Pipe leaking");
+			await Tap(detail.EditDueDateCommand);
+			var dueDate = await Screen<IssueSelectDueDateViewModel>(setup);
+			dueDate.SelectedDate = DateTime.Today.AddDays(7).AddHours(12);
+			await Tap(dueDate.OkCommand);
+
+			await Tap(detail.ShowHistoryCommand);
+			await Screen<IssueHistoryViewModel>(setup);
+
+			var history = await Until(() => Service.CurrentIssue.History?.ToArray() ?? [], h => h.Any(x => x.Event == IssueHistoryEvent.DueDate));
+			Assert.Contains(history, h => h.Event == IssueHistoryEvent.Created);
+			Assert.Contains(history, h => h.Event == IssueHistoryEvent.DueDate);
 		}
 	}
 }
