@@ -21,7 +21,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 {
     private readonly object _lock = new();
     private readonly List<IMvxViewModel> _stack = new();
-    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown)> _pending = new();
+    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown, MvxViewModel? Caller)> _pending = new();
     private readonly HashSet<IMvxViewModel> _modalRoots = new();
     private readonly Dictionary<IMvxViewModel, string> _popoverContexts = new();
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -75,6 +75,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             return Task.FromResult(false);
         }
         TaskCompletionSource<IMvxViewModel>? shown = null;
+        MvxViewModel? caller = null;
         IMvxViewModel? covered;
         lock (_lock)
         {
@@ -85,12 +86,14 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             var index = _pending.FindIndex(p => p.Type.IsInstanceOfType(viewModel));
             if (index >= 0)
             {
-                shown = _pending[index].Shown;
+                (_, shown, caller) = _pending[index];
                 _pending.RemoveAt(index);
             }
             Changed();
         }
         shown?.TrySetResult(viewModel);
+        // A popover learns the view model that opened it before its view is ready.
+        viewModel.TrySetCallingViewModel(caller);
         if (covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
         if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
@@ -153,7 +156,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
                 return true;
             }
             case ShowPopoverViewModelHint popover:
-                return await ShowInContext(popover.MvxViewModelRequest, popover.Context);
+                return await ShowInContext(popover.MvxViewModelRequest, popover.Context, popover.CallingViewModel);
             case ShowInPopoverContextHint inContext:
                 return await ShowInContext(inContext.MvxViewModelRequest, inContext.Context);
             case PopViewHint pop:
@@ -196,18 +199,18 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     }
 
     /// <summary>Has navigation build the view model of the request (through the IoC, with its lifecycle) and show it here.</summary>
-    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request)
+    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request, MvxViewModel? caller = null)
     {
         var shown = new TaskCompletionSource<IMvxViewModel>(TaskCreationOptions.RunContinuationsAsynchronously);
-        lock (_lock) _pending.Add((request.ViewModelType, shown));
+        lock (_lock) _pending.Add((request.ViewModelType, shown, caller));
         await Navigation.Navigate(request);
         lock (_lock) _pending.RemoveAll(p => p.Shown == shown);
         return shown.Task.IsCompletedSuccessfully ? shown.Task.Result : null;
     }
 
-    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context)
+    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context, MvxViewModel? caller = null)
     {
-        var shown = await ShowRequest(request);
+        var shown = await ShowRequest(request, caller);
         if (shown is null) return false;
         lock (_lock) _popoverContexts[shown] = context ?? "";
         return true;

@@ -21,7 +21,7 @@ namespace LannoDor.Tests
 		}
 
 		// Signs in, opens the seeded project and walks its folders to the document "Level 1".
-		private static async Task<(Setup Setup, DocumentViewerViewModel Viewer)> OpenLevel1()
+		internal static async Task<(Setup Setup, DocumentViewerViewModel Viewer)> OpenLevel1()
 		{
 			var setup = new Setup(NewDataFolder());
 			var login = await LoginScreen(setup);

@@ -16,7 +16,7 @@ namespace MvvmCross.ViewModels
     public class MvxDefaultViewModelLocator : IMvxViewModelLocator
     {
         /// <summary>
-        /// Builds the view model (constructor parameters from the container), then runs Start,
+        /// Builds the view model (constructor parameters from the container) and runs its Init(), then Start,
         /// Prepare and starts Initialize; the caller awaits InitializeTask.
         /// </summary>
         public virtual IMvxViewModel Load(Type viewModelType, IMvxBundle parameterValues, IMvxBundle savedState, IMvxNavigateEventArgs navigationArgs)
@@ -47,6 +47,8 @@ namespace MvvmCross.ViewModels
         {
             if (Mvx.IoCProvider.IoCConstruct(viewModelType) is not IMvxViewModel viewModel)
                 throw new MvxException($"{viewModelType.FullName} is not a view model");
+            // The legacy lifecycle step: a public Init() that the view model declares runs before Start.
+            viewModelType.GetMethod("Init", Type.EmptyTypes)?.Invoke(viewModel, null);
             return viewModel;
         }
     }

@@ -1,0 +1,72 @@
+using LannoDor.Client.Entities.Annotations;
+using LannoDor.Core.Helpers;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.ViewModels.Editor;
+using LannoDor.Core.ViewModels.Viewer;
+using LannoDor.Core.ViewModels.Viewer.Popovers;
+using Xunit;
+using Point = LannoDor.Client.Entities.Annotations.Point;
+using Xunit.Abstractions;
+using static LannoDor.Tests.StartTests;
+
+namespace LannoDor.Tests
+{
+	[Collection("App")]
+	public class MeasurementsAndExportTests
+	{
+		private readonly ITestOutputHelper _out;
+		public MeasurementsAndExportTests(ITestOutputHelper o) { _out = o; }
+
+		private static async Task Until(Func<bool> condition)
+		{
+			for (var i = 0; i < 600 && !condition(); i++)
+			{
+				await Task.Delay(100);
+			}
+		}
+
+		[Fact]
+		public async Task AMeasureDrawnInAGroupIsExportedAsCsv()
+		{
+			var (setup, viewer) = await ViewerTests.OpenLevel1();
+			await Until(() => viewer.LayersReady);
+			var annotations = MvvmCross.Mvx.IoCProvider.Resolve<IAnnotationService>();
+			viewer.ToggleMeasure.Execute(null);
+			viewer.ToggleCalibration.Execute(null);
+			var calibration = await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait);
+			calibration.SetIsImperial.Execute(false);
+			var scale = calibration.RatioValues.First(r => !r.IsHeader);
+			calibration.RatioSelected.Execute(scale);
+			_out.WriteLine($"scale {scale.DisplayIndice} {viewer.SelectedRatioDisplay} can {viewer.ToggleMeasureGroupsCommand.CanExecute(null)}");
+
+			viewer.ToggleMeasureGroupsCommand.Execute(null);
+			var groups = await setup.Presenter.WaitFor<MeasureGroupsViewModel>(Wait);
+			await Until(() => groups.AddCommand.CanExecute(null));
+			setup.Alert.AnswerNext("Walls");
+			groups.AddCommand.Execute(null);
+			await Until(() => groups.MeasureGroups.Any(g => g.Name == "Walls"));
+			foreach (var a in setup.Alert.Shown) _out.WriteLine($"alert {a.Title} {a.Message}");
+			_out.WriteLine($"svc groups {string.Join(",", annotations.MeasureGroups.Select(g => g.Name + ":" + g.IsDefault))} vm {groups.MeasureGroups.Count}");
+			var walls = groups.MeasureGroups.First(g => g.Name == "Walls");
+			groups.SelectGroupCommand.Execute(walls);
+			_out.WriteLine($"selected {annotations.SelectedMeasureGroupId == walls.Id}");
+
+			viewer.ToggleLineMeasure.Execute(null);
+			foreach (var (point, state) in new[] { (new Point(100, 100), TouchState.Start), (new Point(500, 100), TouchState.Move), (new Point(500, 100), TouchState.End) })
+			{
+				await setup.MainThread.ExecuteOnMainThreadAsync(() => annotations.ReceiveTouch(point, state));
+			}
+			await Until(() => walls.Measures.Any(m => m.HasPerimeter));
+			var measure = walls.Measures.Single();
+			_out.WriteLine($"measure {measure.Perimeter} group {walls.MeasureGroup.Perimeter}");
+
+			groups.ExportCommand.Execute(null);
+			var saved = Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Level 1.csv");
+			await Until(() => File.Exists(saved));
+			var csv = await File.ReadAllTextAsync(saved);
+			_out.WriteLine(csv);
+			Assert.Contains($"Walls", csv);
+			Assert.Contains(measure.Perimeter.ToString(), csv);
+		}
+	}
+}
