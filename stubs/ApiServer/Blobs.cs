@@ -26,7 +26,7 @@ public class Blobs
     public static string ProjectContainer(Guid projectId) => $"content-{projectId}";
     public static string UserContainer(Guid userId) => $"user-{userId}";
 
-    /// <summary>A container SAS (token without '?'); the container is made when missing.</summary>
+    /// <summary>A container SAS, as the query it is (starting with '?'), which the clients put right after a blob's path; the container is made when missing.</summary>
     public async Task<(string Token, DateTimeOffset Expires)> ContainerSas(string container, bool write)
     {
         var service = new BlobServiceClient(StorageUri, _credential);
@@ -49,13 +49,13 @@ public class Blobs
         builder.SetPermissions(write
             ? BlobContainerSasPermissions.Read | BlobContainerSasPermissions.Write | BlobContainerSasPermissions.Create | BlobContainerSasPermissions.List
             : BlobContainerSasPermissions.Read | BlobContainerSasPermissions.List);
-        return (builder.ToSasQueryParameters(_credential).ToString(), expires);
+        return ("?" + builder.ToSasQueryParameters(_credential), expires);
     }
 
     /// <summary>A blob's URL with a SAS (read, or write too), for transfers that go by URL.</summary>
     public async Task<string> BlobUrl(string container, string path, bool write = false)
     {
         var (token, _) = await ContainerSas(container, write);
-        return $"{StorageUri}{container}/{path}?{token}";
+        return $"{StorageUri}{container}/{path}{token}";
     }
 }

@@ -1,6 +1,11 @@
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
+using LannoDor.Core.Services;
+using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Core.ViewModels.PhotosExplorer;
+using LannoDor.Platform;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
@@ -67,6 +72,37 @@ namespace LannoDor.Tests
 			_out.WriteLine(csv);
 			Assert.Contains($"Walls", csv);
 			Assert.Contains(measure.Perimeter.ToString(), csv);
+		}
+
+		[Fact]
+		public async Task ThePhotosExplorerShowsTheProjectsPhotos()
+		{
+			var setup = new Setup(NewDataFolder());
+			var login = await LoginScreen(setup);
+			login.Password = SeededPassword;
+			login.LoginCommand.Execute(null);
+			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
+			var project = home.Projects!.First(p => p.Project.Name == "Harbour Office Tower").Project;
+			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project == project));
+			var folder = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+			await Until(() => folder.Items.Any());
+			// The image of the seeded photo, as the app uploads a photo's image.
+			var image = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+			await setup.Resolve<AzureBlobStorage>().UploadProjectResource(project.Id, "photos/e1f2a3b4-c5d6-4e7f-8a9b-0c1d2e3f4a62.jpg", image, "image/jpeg");
+
+			folder.ShowIssuesPhotoMenu.Execute(null);
+			var menu = Assert.IsType<IssuesPhotoMenuViewModel>(await setup.Presenter.WaitFor<IssuesPhotoMenuViewModel>(Wait));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => menu.TogglePhotosExplorer.Execute(null));
+			var explorer = Assert.IsType<PhotosExplorerViewModel>(await setup.Presenter.WaitFor<PhotosExplorerViewModel>(Wait));
+			await Until(() => explorer.Photos?.Any() == true);
+			var photo = Assert.Single(explorer.Photos);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => explorer.PhotoSelected.Execute(photo));
+			var fullScreen = Assert.IsType<FullScreenPhotoViewModel>(await setup.Presenter.WaitFor<FullScreenPhotoViewModel>(Wait));
+
+			Assert.Equal(("Stair core, level 2", "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Description, photo.DocumentName));
+			using var http = new HttpClient();
+			Assert.Equal(image, await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
 		}
 	}
 }
