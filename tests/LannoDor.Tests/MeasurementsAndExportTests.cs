@@ -1,6 +1,9 @@
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Core.Helpers;
+using LannoDor.Core;
 using LannoDor.Core.Interfaces;
+using LannoDor.Core.Services.Entities;
+using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
@@ -103,6 +106,43 @@ namespace LannoDor.Tests
 			Assert.Equal(("Stair core, level 2", "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Description, photo.DocumentName));
 			using var http = new HttpClient();
 			Assert.Equal(image, await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
+		}
+
+		[Fact]
+		public async Task ExportingADocumentFromBrowseSendsTheArchiveLink()
+		{
+			var setup = new Setup(NewDataFolder());
+			var login = await LoginScreen(setup);
+			login.Password = SeededPassword;
+			login.LoginCommand.Execute(null);
+			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
+			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project.Name == "Harbour Office Tower"));
+			FolderViewModel folder = null!;
+			foreach (var name in new[] { "Architecture", "Floor plans", "Level 1" })
+			{
+				folder = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+				await Until(() => folder.Items.Any(i => i.GetName() == name));
+				if (name == "Level 1") break;
+				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
+				await Until(() => setup.Presenter.Current != folder);
+			}
+
+			var level1 = folder.Items.First(i => i.GetName() == "Level 1");
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => folder.DownloadItem.Execute(level1));
+			var config = Assert.IsType<ExportDocumentConfigViewModel>(await setup.Presenter.WaitFor<ExportDocumentConfigViewModel>(Wait));
+			await Until(() => config.SelectLayerPermissionCommand.CanExecute(null));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => config.SelectLayerPermissionCommand.Execute(null));
+			var permissions = Assert.IsType<ExportLayerPermissionConfigViewModel>(await setup.Presenter.WaitFor<ExportLayerPermissionConfigViewModel>(Wait));
+			permissions.LayerPermissionSelectedCommand.Execute(permissions.LayerPermissions.First(p => p.LayerPermission == ExportLayerPermission.Private));
+			await Until(() => config.LayerPermission.HasFlag(ExportLayerPermission.Private));
+			_out.WriteLine($"perm {config.LayerPermissions}");
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => permissions.CloseCommand.Execute(null));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => config.CompleteCommand.Execute(null));
+
+			await Until(() => setup.Alert.Last?.Title == Strings.download_dialog_title);
+			foreach (var a in setup.Alert.Shown) _out.WriteLine($"alert {a.Title} {a.Message}");
+			Assert.Equal(Strings.download_dialog_email_sent, setup.Alert.Last?.Message);
 		}
 	}
 }
