@@ -48,7 +48,7 @@ public partial class ProjectSyncService : IProjectSyncService
 
         var reference = new ProjectSyncReference
         {
-            ProjectSync = GetProjectSync(ProjectSyncType.Data),
+            ProjectSync = GetProjectSync(ProjectSyncType.ProjectInfo),
             FoldersSync = GetProjectSync(ProjectSyncType.Folders),
             DocumentsSync = GetProjectSync(ProjectSyncType.Documents),
             LayersSync = GetProjectSync(ProjectSyncType.Layers),
@@ -81,7 +81,7 @@ public partial class ProjectSyncService : IProjectSyncService
     {
         var keys = new Dictionary<ProjectSyncType, string>
         {
-            [ProjectSyncType.Data] = GetModifiedSinceKeyForProjects(account.Id),
+            [ProjectSyncType.ProjectInfo] = GetModifiedSinceKeyForProjects(account.Id),
             [ProjectSyncType.Folders] = GetModifiedSinceKeyForFolders(account.Id),
             [ProjectSyncType.Documents] = GetModifiedSinceKeyForDocuments(account.Id),
             [ProjectSyncType.Layers] = GetModifiedSinceKeyForLayers(account.Id),

@@ -20,9 +20,7 @@ namespace LannoDor.Client.Entities
         DailyReports = 10,
         Workflow = 11,
         SmartPath = 12,
-        SmartPathProjectData = 13,
         Plan = 14,
-        ProjectInfo = 15,
         Sync = 16,
         Version = 17,
         Tag = 18,
@@ -40,5 +38,9 @@ namespace LannoDor.Client.Entities
         Issue = Issues,
         Folder = Folders,
         Document = Documents,
+        // The project's own row is read as Data by the global sync and stored as ProjectInfo by the
+        // project sync; the smart path's is read as SmartPath and stored as SmartPathProjectData.
+        ProjectInfo = Data,
+        SmartPathProjectData = SmartPath,
     }
 }
