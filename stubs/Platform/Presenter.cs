@@ -21,7 +21,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 {
     private readonly object _lock = new();
     private readonly List<IMvxViewModel> _stack = new();
-    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown, bool Popover)> _pending = new();
+    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown, MvxViewModel? Caller, bool Popover)> _pending = new();
     private readonly HashSet<IMvxViewModel> _modalRoots = new();
     private readonly Dictionary<IMvxViewModel, string> _popoverContexts = new();
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -75,6 +75,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             return Task.FromResult(false);
         }
         TaskCompletionSource<IMvxViewModel>? shown = null;
+        MvxViewModel? caller = null;
         var popover = false;
         IMvxViewModel? covered;
         lock (_lock)
@@ -86,12 +87,14 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             var index = _pending.FindIndex(p => p.Type.IsInstanceOfType(viewModel));
             if (index >= 0)
             {
-                (_, shown, popover) = _pending[index];
+                (_, shown, caller, popover) = _pending[index];
                 _pending.RemoveAt(index);
             }
             Changed();
         }
         shown?.TrySetResult(viewModel);
+        // A popover learns the view model that opened it before its view is ready.
+        viewModel.TrySetCallingViewModel(caller);
         // A popover opens over the view under it, which stays on screen.
         if (!popover && covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
         if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
@@ -199,10 +202,10 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     }
 
     /// <summary>Has navigation build the view model of the request (through the IoC, with its lifecycle) and show it here.</summary>
-    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request, bool popover = false)
+    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request, MvxViewModel? caller = null, bool popover = false)
     {
         var shown = new TaskCompletionSource<IMvxViewModel>(TaskCreationOptions.RunContinuationsAsynchronously);
-        lock (_lock) _pending.Add((request.ViewModelType, shown, popover));
+        lock (_lock) _pending.Add((request.ViewModelType, shown, caller, popover));
         await Navigation.Navigate(request);
         lock (_lock) _pending.RemoveAll(p => p.Shown == shown);
         return shown.Task.IsCompletedSuccessfully ? shown.Task.Result : null;
@@ -210,10 +213,8 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 
     private async Task<bool> ShowInContext(MvxViewModelRequest request, string context, MvxViewModel? caller = null)
     {
-        var shown = await ShowRequest(request, true);
+        var shown = await ShowRequest(request, caller, true);
         if (shown is null) return false;
-        // A popover's view hands it the view model that opened it.
-        shown.TrySetCallingViewModel(caller!);
         lock (_lock) _popoverContexts[shown] = context ?? "";
         return true;
     }

@@ -1,0 +1,131 @@
+using LannoDor.Core;
+using LannoDor.Core.Helpers;
+using LannoDor.Core.Interfaces;
+using LannoDor.Core.Services;
+using LannoDor.Core.Services.Entities;
+using LannoDor.Core.ViewModels;
+using LannoDor.Core.ViewModels.Browse;
+using LannoDor.Core.ViewModels.Browse.ExportDocument;
+using LannoDor.Core.ViewModels.Editor;
+using LannoDor.Core.ViewModels.PhotosExplorer;
+using LannoDor.Core.ViewModels.Viewer.Popovers;
+using LannoDor.Platform;
+using Xunit;
+using static LannoDor.Tests.StartTests;
+using Point = LannoDor.Client.Entities.Annotations.Point;
+
+namespace LannoDor.Tests
+{
+	// Measurements (calibration, measure groups, CSV export), the photos explorer and document
+	// export, driven as a user's taps would drive them after signing in with the seeded user.
+	[Collection("App")]
+	public class MeasurementsAndExportTests
+	{
+		private static async Task Until(Func<bool> condition)
+		{
+			for (var i = 0; i < 600 && !condition(); i++)
+			{
+				await Task.Delay(100);
+			}
+		}
+
+		// Signs in and opens the seeded project at its root folder, once its folders are listed.
+		private static async Task<(Setup Setup, FolderViewModel Root)> OpenHarbourOfficeTower()
+		{
+			var setup = new Setup(NewDataFolder());
+			var login = await LoginScreen(setup);
+			login.Password = SeededPassword;
+			login.LoginCommand.Execute(null);
+			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
+			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project.Name == "Harbour Office Tower"));
+			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+			await Until(() => root.Items.Any());
+			return (setup, root);
+		}
+
+		[Fact]
+		public async Task AMeasureDrawnInAGroupOnACalibratedSheetIsExportedAsCsv()
+		{
+			var (setup, viewer) = await ViewerTests.OpenLevel1();
+			await Until(() => viewer.LayersReady);
+			viewer.ToggleMeasure.Execute(null);
+			viewer.ToggleCalibration.Execute(null);
+			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
+			calibration.SetIsImperial.Execute(false);
+			var scale = calibration.RatioValues!.First(r => !r.IsHeader);
+			calibration.RatioSelected.Execute(scale);
+
+			viewer.ToggleMeasureGroupsCommand.Execute(null);
+			var groups = Assert.IsType<MeasureGroupsViewModel>(await setup.Presenter.WaitFor<MeasureGroupsViewModel>(Wait));
+			await Until(() => groups.AddCommand.CanExecute(null));
+			setup.Alert.AnswerNext("Walls");
+			groups.AddCommand.Execute(null);
+			await Until(() => groups.MeasureGroups.Any(g => g.Name == "Walls"));
+			var walls = groups.MeasureGroups.First(g => g.Name == "Walls");
+			groups.SelectGroupCommand.Execute(walls);
+			viewer.ToggleLineMeasure.Execute(null);
+			var annotations = setup.Resolve<IAnnotationService>();
+			foreach (var (point, state) in new[] { (new Point(100, 100), TouchState.Start), (new Point(500, 100), TouchState.Move), (new Point(500, 100), TouchState.End) })
+			{
+				await setup.MainThread.ExecuteOnMainThreadAsync(() => annotations.ReceiveTouch(point, state));
+			}
+			await Until(() => walls.Measures.Any(m => m.HasPerimeter));
+			var measure = Assert.Single(walls.Measures);
+
+			groups.ExportCommand.Execute(null);
+			await Until(() => setup.DeviceInfo.Requests.Contains(("SaveFileAs", "Level 1.csv")));
+			var csv = await File.ReadAllTextAsync(Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Level 1.csv"));
+			Assert.Contains($"Walls,\"Measure #1\",\"{scale.DisplayIndice}\",A,\"{measure.Perimeter}\"", csv);
+		}
+
+		[Fact]
+		public async Task ThePhotosExplorerShowsTheProjectsPhotos()
+		{
+			var (setup, root) = await OpenHarbourOfficeTower();
+			// The image of the seeded photo, put where the app uploads a photo's image.
+			var image = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+			await setup.Resolve<AzureBlobStorage>().UploadProjectResource(root.ProjectId, "photos/e1f2a3b4-c5d6-4e7f-8a9b-0c1d2e3f4a62.jpg", image, "image/jpeg");
+
+			root.ShowIssuesPhotoMenu.Execute(null);
+			var menu = Assert.IsType<IssuesPhotoMenuViewModel>(await setup.Presenter.WaitFor<IssuesPhotoMenuViewModel>(Wait));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => menu.TogglePhotosExplorer.Execute(null));
+			var explorer = Assert.IsType<PhotosExplorerViewModel>(await setup.Presenter.WaitFor<PhotosExplorerViewModel>(Wait));
+			await Until(() => explorer.Photos?.Any() == true);
+			var photo = Assert.Single(explorer.Photos);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => explorer.PhotoSelected.Execute(photo));
+			var fullScreen = Assert.IsType<FullScreenPhotoViewModel>(await setup.Presenter.WaitFor<FullScreenPhotoViewModel>(Wait));
+
+			Assert.Equal(("Stair core, level 2", "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Description, photo.DocumentName));
+			using var http = new HttpClient();
+			Assert.Equal(image, await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
+		}
+
+		[Fact]
+		public async Task ExportingADocumentWithItsPrivateLayersSendsTheArchiveLink()
+		{
+			var (setup, folder) = await OpenHarbourOfficeTower();
+			foreach (var name in new[] { "Architecture", "Floor plans" })
+			{
+				await Until(() => folder.Items.Any(i => i.GetName() == name));
+				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
+				await Until(() => setup.Presenter.Current != folder);
+				folder = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
+			}
+			await Until(() => folder.Items.Any(i => i.GetName() == "Level 1"));
+
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => folder.DownloadItem.Execute(folder.Items.First(i => i.GetName() == "Level 1")));
+			var config = Assert.IsType<ExportDocumentConfigViewModel>(await setup.Presenter.WaitFor<ExportDocumentConfigViewModel>(Wait));
+			await Until(() => config.SelectLayerPermissionCommand.CanExecute(null));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => config.SelectLayerPermissionCommand.Execute(null));
+			var permissions = Assert.IsType<ExportLayerPermissionConfigViewModel>(await setup.Presenter.WaitFor<ExportLayerPermissionConfigViewModel>(Wait));
+			permissions.LayerPermissionSelectedCommand.Execute(permissions.LayerPermissions.First(p => p.LayerPermission == ExportLayerPermission.Private));
+			await Until(() => config.LayerPermission.HasFlag(ExportLayerPermission.Private));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => permissions.CloseCommand.Execute(null));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => config.CompleteCommand.Execute(null));
+
+			await Until(() => setup.Alert.Last?.Title == Strings.download_dialog_title);
+			Assert.Equal(Strings.download_dialog_email_sent, setup.Alert.Last?.Message);
+		}
+	}
+}
