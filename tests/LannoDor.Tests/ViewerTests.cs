@@ -159,5 +159,43 @@ namespace LannoDor.Tests
 			await UntilAsync(async () => !await StoredOnServer(viewer.Document.Id, rectangle.Id));
 			Assert.False(await StoredOnServer(viewer.Document.Id, rectangle.Id));
 		}
+	
+		[Fact]
+		public async Task AHyperlinkDrawnToLevel2IsStoredAndFollowingItOpensLevel2()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			await Until(() => viewer.LayersReady && viewer.Hyperlink.CanExecute(null));
+			viewer.Hyperlink.Execute(null);
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
+			{
+				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.Move);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+			});
+			viewer.PositiveCommand.Execute(null);
+			foreach (var name in new[] { "Architecture", "Floor plans", "Level 2" })
+			{
+				var picker = Assert.IsType<CreateHyperlinkViewModel>(await setup.Presenter.WaitFor<CreateHyperlinkViewModel>(Wait));
+				await Until(() => picker.Items.Any(i => i.GetName() == name));
+				picker.DocumentSelected.Execute(picker.Items.First(i => i.GetName() == name));
+				if (name != "Level 2") await Until(() => setup.Presenter.Current != picker);
+			}
+			var create = Assert.IsType<CreateHyperlinkViewModel>(setup.Presenter.Current);
+			await Until(() => create.SelectedDocument?.Name == "Level 2");
+			create.Create.Execute(null);
+
+			var link = annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Hyperlink);
+			Assert.Equal("Level 2", link.HyperlinkInfo.TargetDocumentName);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, link.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, link.Id));
+
+			viewer.ShowHyperlinkPopup.Execute(link);
+			var popup = Assert.IsType<HyperlinkPopupViewModel>(await setup.Presenter.WaitFor<HyperlinkPopupViewModel>(Wait));
+			await Until(() => popup.NavigateToHyperlink.CanExecute(null) && popup.DocumentItemViewModel != null);
+			popup.NavigateToHyperlink.Execute(null);
+			await Until(() => viewer.Document?.Name == "Level 2");
+			Assert.Equal("Level 2", viewer.Document.Name);
+		}
 	}
 }
