@@ -1,6 +1,7 @@
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
+using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
@@ -196,6 +197,26 @@ namespace LannoDor.Tests
 			popup.NavigateToHyperlink.Execute(null);
 			await Until(() => viewer.Document?.Name == "Level 2");
 			Assert.Equal("Level 2", viewer.Document.Name);
+		}
+	
+		[Fact]
+		public async Task ADefaultStampPickedFromTheStampListIsPlacedAndSyncedUp()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			await Until(() => viewer.LayersReady && viewer.ToggleSelectStampCommand.CanExecute(null));
+
+			viewer.ToggleSelectStampCommand.Execute(null);
+			var menu = Assert.IsType<SelectStampViewModel>(await setup.Presenter.WaitFor<SelectStampViewModel>(Wait));
+			menu.StampListCommand.Execute(null);
+			var list = Assert.IsType<StampListViewModel>(await setup.Presenter.WaitFor<StampListViewModel>(Wait));
+			await Until(() => list.DefaultStamps.Any());
+			list.SelectDefaultStampCommand.Execute(list.DefaultStamps.First());
+
+			await Until(() => annotations.AllAnnotations.Any(a => a.AnnotationType == AnnotationType.Stamp));
+			var stamp = annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Stamp);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, stamp.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, stamp.Id));
 		}
 	}
 }
