@@ -218,5 +218,28 @@ namespace LannoDor.Tests
 			await UntilAsync(() => StoredOnServer(viewer.Document.Id, stamp.Id));
 			Assert.True(await StoredOnServer(viewer.Document.Id, stamp.Id));
 		}
+	
+		[Fact]
+		public async Task ASmartlinkPlacedOnLevel1ToLevel2IsStoredOnTheServer()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			await Until(() => viewer.LayersReady && viewer.ToggleSelectSmartLinkOption.CanExecute(null) && viewer.CanEditSmartLinks);
+
+			viewer.ToggleSelectSmartLinkOption.Execute(null);
+			var options = Assert.IsType<SelectSmartLinkOptionViewModel>(await setup.Presenter.WaitFor<SelectSmartLinkOptionViewModel>(Wait));
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() => options.ToggleAddSmartLink.Execute());
+			Assert.True(viewer.InCreateSmartLinkMode);
+			viewer.PositiveCommand.Execute(null);
+			var create = Assert.IsType<CreateSmartLinkViewModel>(await setup.Presenter.WaitFor<CreateSmartLinkViewModel>(Wait));
+			await Until(() => create.Documents.Any(d => d.Document.Name == "Level 2"));
+			create.DocumentSelected.Execute(create.Documents.First(d => d.Document.Name == "Level 2"));
+			create.Create.Execute(null);
+
+			var client = Mvx.IoCProvider.Resolve<IDocumentServiceClient>();
+			async Task<bool> Stored() => (await client.GetSmartlinksForDocument(viewer.Document.Id, null, null)).Payload?.Hyperlinks?
+				.Any(l => l.Id == create.Hyperlink.Id && l.Text == "Level 2") == true;
+			await UntilAsync(Stored);
+			Assert.True(await Stored());
+		}
 	}
 }
