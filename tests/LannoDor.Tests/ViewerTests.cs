@@ -5,6 +5,7 @@ using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
+using LannoDor.Core.DownloadCacheEx;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
@@ -240,6 +241,24 @@ namespace LannoDor.Tests
 				.Any(l => l.Id == create.Hyperlink.Id && l.Text == "Level 2") == true;
 			await UntilAsync(Stored);
 			Assert.True(await Stored());
+		}
+	
+		// Needs blob storage (azurite at 127.0.0.1:10000, as .ci/run starts it).
+		[Fact]
+		public async Task ATileOfLevel1IsFetchedFromTheProjectsBlobStorage()
+		{
+			var (_, viewer) = await OpenLevel1();
+			await Until(() => viewer.Tiles != null);
+			var tile = Assert.Single(viewer.Tiles.Tiles, t => t.HorizontalIndex == 0 && t.VerticalIndex == 0);
+			// The backend's processing of the sheet stored the tile in the project's container.
+			var segments = tile.ImageUrl.AbsolutePath.TrimStart('/').Split('/', 3);
+			var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+			var upload = await new LannoDor.ApiServer.Blobs($"{tile.ImageUrl.GetLeftPart(UriPartial.Authority)}/{segments[0]}").BlobUrl(segments[1], segments[2], write: true);
+			await new Azure.Storage.Blobs.BlobClient(new Uri(upload)).UploadAsync(BinaryData.FromBytes(png), overwrite: true);
+
+			var file = await Mvx.IoCProvider.Resolve<ILannoDorFileDownloadCache>().GetOrDownloadTile(tile.ImageUrl);
+
+			Assert.Equal(png, File.ReadAllBytes(file));
 		}
 	}
 }
