@@ -3,6 +3,7 @@ using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
+using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.DownloadCacheEx;
@@ -243,22 +244,52 @@ namespace LannoDor.Tests
 			Assert.True(await Stored());
 		}
 	
-		// Needs blob storage (azurite at 127.0.0.1:10000, as .ci/run starts it).
+		private const string HarbourOfficeTower = "c3d4e5f6-a7b8-4933-8c1d-2e3f4a5b6c7d", Level1 = "b8c9d0e1-f2a3-4e88-9b6c-7d8e9f0a1b2c";
+		private static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+
+		// Stores what the backend's processing of Level 1 puts beside it in the project's container
+		// (blob storage: azurite at 127.0.0.1:10000, as .ci/run starts it): its page thumbnail and
+		// the given file.
+		private static async Task StoreProcessedFilesOfLevel1(string path, byte[] content)
+		{
+			var blobs = new LannoDor.ApiServer.Blobs("http://127.0.0.1:10000/devstoreaccount1");
+			foreach (var (name, data) in new[] { ("page_001_thumbnail.png", Png), (path, content) })
+			{
+				var url = await blobs.BlobUrl($"content-{HarbourOfficeTower}", $"{Level1}/{name}", write: true);
+				await new Azure.Storage.Blobs.BlobClient(new Uri(url)).UploadAsync(BinaryData.FromBytes(data), overwrite: true);
+			}
+		}
+
 		[Fact]
 		public async Task ATileOfLevel1IsFetchedFromTheProjectsBlobStorage()
 		{
+			await StoreProcessedFilesOfLevel1("1/tile_001_000_000.png", Png);
 			var (_, viewer) = await OpenLevel1();
 			await Until(() => viewer.Tiles != null);
 			var tile = Assert.Single(viewer.Tiles.Tiles, t => t.HorizontalIndex == 0 && t.VerticalIndex == 0);
-			// The backend's processing of the sheet stored the tile in the project's container.
-			var segments = tile.ImageUrl.AbsolutePath.TrimStart('/').Split('/', 3);
-			var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
-			var upload = await new LannoDor.ApiServer.Blobs($"{tile.ImageUrl.GetLeftPart(UriPartial.Authority)}/{segments[0]}").BlobUrl(segments[1], segments[2], write: true);
-			await new Azure.Storage.Blobs.BlobClient(new Uri(upload)).UploadAsync(BinaryData.FromBytes(png), overwrite: true);
 
 			var file = await Mvx.IoCProvider.Resolve<ILannoDorFileDownloadCache>().GetOrDownloadTile(tile.ImageUrl);
 
-			Assert.Equal(png, File.ReadAllBytes(file));
+			Assert.Equal(Png, File.ReadAllBytes(file));
+		}
+
+		[Fact]
+		public async Task ACalloutOnLevel1NamingLevel2ShowsAsASmartlinkToLevel2()
+		{
+			// The processing found the callout "Level 2" on the sheet and stored it gzipped.
+			var callout = Guid.NewGuid();
+			using var gzipped = new MemoryStream();
+			using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionMode.Compress, true))
+			{
+				gzip.Write(System.Text.Encoding.UTF8.GetBytes($"[{{\"Id\":\"{callout}\",\"DocumentId\":\"{Level1}\",\"X\":100,\"Y\":100,\"Width\":60,\"Height\":20,\"Text\":\"Level 2\",\"HyperlinkType\":{(int)HyperlinkType.SheetName}}}]"));
+			}
+			await StoreProcessedFilesOfLevel1($"{Level1}_hyperlinks.bin", gzipped.ToArray());
+
+			var (_, viewer) = await OpenLevel1();
+
+			await Until(() => viewer.HyperlinkViewModels.Any(h => h.Hyperlink.Id == callout && h.Hyperlink.CanNavigate));
+			var link = Assert.Single(viewer.HyperlinkViewModels, h => h.Hyperlink.Id == callout);
+			Assert.Equal(Guid.Parse("c9d0e1f2-a3b4-4f99-8c7d-8e9f0a1b2c3d"), link.Hyperlink.TargetDocumentId);
 		}
 	}
 }

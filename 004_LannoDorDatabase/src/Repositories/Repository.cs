@@ -206,8 +206,9 @@ namespace LannoDor.Database.Repositories
 
         public virtual Task InsertAll(IList<T> entities)
         {
-            // One transaction for the whole list, so either every row is inserted or none.
-            return _db.RunInTransactionAsync((conn) => conn.InsertAll(entities, false));
+            // One transaction for the whole list, so either every row is inserted or none; a
+            // savepoint, so it also runs inside a transaction the caller began.
+            return _db.InsertAllAsync(entities, true);
         }
 
         public virtual Task UpdateAll(IList<T> entities)
