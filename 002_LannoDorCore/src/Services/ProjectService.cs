@@ -237,9 +237,9 @@ public class ProjectService : IProjectService
         else
         {
             List<Folder> folders = await folderRepo.List(x => x.ProjectId == projectId);
-            // Whether the starting folder itself is included depends on GetAllSubfoldersOfFolder.
+            // The starting folder is included, so the tags of the documents listed in it are offered.
             IEnumerable<Guid?> allSubfolderIds = _documentService
-                .GetAllSubfoldersOfFolder(folders, folderId.Value)
+                .GetAllSubfoldersOfFolder(folders, folderId.Value, true)
                 .Select(f => (Guid?)f.Id);
 
             // The Guid list is turned into a predicate by the repository. FolderId is nullable, so
