@@ -1,11 +1,13 @@
+using System.Reactive.Linq;
+using LannoDor.Client.Interfaces;
+using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Platform;
 using Xunit;
-using Xunit.Abstractions;
-using static LannoDor.Tests.StartTests;
+using static LannoDor.Tests.IssuesReportsWorkflowsTests;
+using static LannoDor.Tests.ViewerTests;
 
 namespace LannoDor.Tests
 {
@@ -14,139 +16,80 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class BrowseTests
 	{
-		private readonly ITestOutputHelper _out;
-		public BrowseTests(ITestOutputHelper o) { _out = o; }
-
-		private static async Task Until(Func<bool> condition)
-		{
-			for (var i = 0; i < 600 && !condition(); i++)
-			{
-				await Task.Delay(100);
-			}
-		}
-
-		private static async Task<(Setup Setup, FolderViewModel Folder)> OpenFolder(params string[] path)
-		{
-			var setup = new Setup(NewDataFolder());
-			var login = await LoginScreen(setup);
-			login.Password = SeededPassword;
-			login.LoginCommand.Execute(null);
-			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
-			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
-			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project.Name == "Harbour Office Tower"));
-			var folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
-			foreach (var name in path)
-			{
-				await Until(() => folder.Items.Any(i => i.GetName() == name));
-				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
-				await Until(() => setup.Presenter.Current != folder);
-				folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
-			}
-			return (setup, folder);
-		}
+		private static string[] Names(FolderViewModel folder) => folder.Items.Select(i => i.GetName()).ToArray();
 
 		[Fact]
-		public async Task Explore()
+		public async Task AFolderFiltersByTagAndADocumentShowsItsRevisionsDetailsAndComparesTwoRevisions()
 		{
-			var (setup, folder) = await OpenFolder("Architecture");
-			await Until(() => folder.Items.Any(i => i.GetName() == "Specifications"));
-			_out.WriteLine("items: " + string.Join(", ", folder.Items.Select(i => i.GetName())));
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture");
+			await Until(() => Names(folder).Contains("Specifications"));
 
-			var ps = setup.Resolve<LannoDor.Core.Services.ProjectService>();
-			_out.WriteLine("db tags: " + string.Join(",", await ps.GetTagsOrderedByName(folder.ProjectId, null)));
-			var client = setup.Resolve<LannoDor.Client.Interfaces.IProjectServiceClient>();
-			var docs = await client.GetProjectDocuments(folder.ProjectId, null, null, null);
-			_out.WriteLine("server docs: " + string.Join(",", docs.Payload.Data.Select(d => d.Name + "[" + string.Join("/", d.Tags) + "]")));
-			folder.ShowPopoverFilter.Execute(null);
-			var filter = await setup.Presenter.WaitFor<FilterViewModel>(Wait);
-			_out.WriteLine("filter: " + filter?.GetType());
-			for (var k = 0; k < 50 && !filter.Tags.Any(); k++) await Task.Delay(100);
-			_out.WriteLine("tags: " + string.Join(", ", filter.Tags.Select(t => t.TagName)) + " versions: " + filter.Versions.Count);
-			if (filter.Tags.Any())
-			{
-				filter.ItemSelected.Execute(filter.Tags.First());
-				await Until(() => !folder.Items.Any(i => i.GetName() == "Floor plans"));
-				_out.WriteLine("filtered items: " + string.Join(", ", folder.Items.Select(i => i.GetName())));
-				filter.ClearAllFilters.Execute(null);
-				await Until(() => folder.Items.Any(i => i.GetName() == "Floor plans"));
-				_out.WriteLine("cleared items: " + string.Join(", ", folder.Items.Select(i => i.GetName())));
-			}
-			await setup.Presenter.Close(filter);
+			await Tap(folder.ViewRevisionsCommand, folder.Items.First(i => i.GetName() == "Specifications"));
+			var revisions = await Screen<FileRevisionsViewModel>(setup);
+			await Until(() => revisions.Revisions.Count == 2);
+			Assert.Equal(new[] { "B", "A" }, revisions.Revisions.Select(r => r.Document.RevisionName));
+			Assert.All(revisions.Revisions, r => Assert.EndsWith("Ada Mason", r.UploadedDateAndBy));
+			await Tap(revisions.CloseCommand);
 
-			var specs = folder.Items.First(i => i.GetName() == "Specifications");
-			folder.ViewRevisionsCommand.Execute(specs);
-			var revisions = await setup.Presenter.WaitFor<FileRevisionsViewModel>(Wait);
-			_out.WriteLine("revisions vm: " + setup.Presenter.Current?.GetType());
-			if (revisions != null)
-			{
-				await Until(() => revisions.Revisions.Count >= 2);
-				_out.WriteLine("revisions: " + string.Join(", ", revisions.Revisions.Select(r => r.RevisionName + " " + r.UploadedDateAndBy)) + " / " + revisions.RevisionsCountText);
-				await setup.Presenter.Close(revisions);
-			}
+			await Tap(folder.ShowPopoverFilter, null);
+			var filter = await Screen<FilterViewModel>(setup);
+			await Until(() => filter.Tags.Any(t => t.TagName == "Tender"));
+			await Tap(filter.ItemSelected, filter.Tags.First(t => t.TagName == "Tender"));
+			await Until(() => Names(folder).SequenceEqual(new[] { "Specifications" }));
+			Assert.Equal(new[] { "Specifications" }, Names(folder));
+			await Tap(filter.ClearAllFilters);
+			await Until(() => Names(folder).Contains("Floor plans"));
+			await Tap(filter.CloseCommand);
 
-			folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == "Floor plans"));
+			await Tap(folder.ItemSelectedCommand, folder.Items.First(i => i.GetName() == "Floor plans"));
 			await Until(() => setup.Presenter.Current != folder);
-			folder = await setup.Presenter.WaitFor<FolderViewModel>(Wait);
-			await Until(() => folder.Items.Any(i => i.GetName() == "Level 2"));
-			var level1 = (DocumentItemViewModel)folder.Items.First(i => i.GetName() == "Level 2");
-			level1.ShowDetailCommand.Execute(true);
-			var details = await setup.Presenter.WaitFor<DocumentDetailViewModel>(Wait);
-			_out.WriteLine("details vm: " + setup.Presenter.Current?.GetType());
-			await Until(() => details?.DocumentItemViewModel != null);
-			_out.WriteLine("details: " + details?.DocumentItemViewModel?.Document?.Name);
-			details.OpenInViewer.Execute(null);
-			var viewer = await setup.Presenter.WaitFor<DocumentViewerViewModel>(Wait);
-			await Until(() => viewer.Document != null);
-			_out.WriteLine("viewer: " + viewer.Document?.Name);
-			await Until(() => viewer.ToggleCompareSelection.CanExecute(null));
-			_out.WriteLine("can compare: " + viewer.ToggleCompareSelection.CanExecute(null));
-			viewer.ToggleCompareSelection.Execute(null);
-			var compare = await setup.Presenter.WaitFor<CompareSelectionViewModel>(Wait);
-			_out.WriteLine("compare vm: " + setup.Presenter.Current?.GetType());
-			await Until(() => compare.Items.Any());
-			_out.WriteLine("compare items: " + string.Join(", ", compare.Items.Select(i => i.GetType().Name + ":" + ((SelectableDownloadableItemViewModel)i).RevisionName)));
-			var older = compare.Items.OfType<CompareItemViewModel>().First(i => !i.IsCurrentlyDisplayedRevision);
-			compare.SelectItemCommand.Execute(older);
-			await Until(() => compare.CompareCommand.CanExecute(null));
-			_out.WriteLine("selected: " + compare.SelectedDocument?.RevisionName + " can: " + compare.CompareCommand.CanExecute(null));
-			compare.CompareCommand.Execute(null);
-			await Task.Delay(3000);
-			_out.WriteLine("shown: " + string.Join(", ", setup.Presenter.Shown.Select(v => v.GetType().Name)));
-			_out.WriteLine("closed: " + string.Join(", ", setup.Presenter.Closed.Select(v => v.GetType().Name)));
-			_out.WriteLine("stack: " + string.Join(", ", setup.Presenter.Stack.Select(v => v.GetType().Name)));
-			var comparer = await setup.Presenter.WaitFor<ComparerViewViewModel>(TimeSpan.FromSeconds(5));
-			_out.WriteLine("comparer: " + setup.Presenter.Current?.GetType());
-			if (comparer != null) await Until(() => comparer?.RightDocument != null);
-			_out.WriteLine("comparer: " + comparer?.LeftDocument?.Document.RevisionName + " vs " + comparer?.RightDocument?.Document.RevisionName);
+			folder = await Screen<FolderViewModel>(setup);
+			await Until(() => Names(folder).Contains("Level 2"));
+			await Tap(((DocumentItemViewModel)folder.Items.First(i => i.GetName() == "Level 2")).ShowDetailCommand, true);
+			var details = await Screen<DocumentDetailViewModel>(setup);
+			await Until(() => details.DocumentItemViewModel != null);
+			Assert.Equal("B", details.DocumentItemViewModel.Document.RevisionName);
+
+			await Tap(details.OpenInViewer);
+			var viewer = await Screen<DocumentViewerViewModel>(setup);
+			await Until(() => viewer.Document != null && viewer.ToggleCompareSelection.CanExecute(null));
+			_ = Tap(viewer.ToggleCompareSelection);
+			var compare = await Screen<CompareSelectionViewModel>(setup);
+			await Until(() => compare.Items.Count == 2);
+			await Tap(compare.SelectItemCommand, compare.Items.OfType<CompareItemViewModel>().Single(i => !i.IsCurrentlyDisplayedRevision));
+			await Tap(compare.CompareCommand);
+			var comparer = await Screen<ComparerViewViewModel>(setup);
+			await Until(() => comparer.RightDocument != null);
+			Assert.Equal(("B", "A"), (comparer.LeftDocument.Document.RevisionName, comparer.RightDocument.Document.RevisionName));
 		}
 
 		[Fact]
-		public async Task ExploreOffline()
+		public async Task ADocumentMadeAvailableOfflineIsDownloadedListedAndKeptBySync()
 		{
-			var (setup, folder) = await OpenFolder("Architecture");
-			await Until(() => folder.Items.Any(i => i.GetName() == "Specifications"));
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture");
+			await Until(() => Names(folder).Contains("Specifications"));
 			var specs = (DocumentItemViewModel)folder.Items.First(i => i.GetName() == "Specifications");
-			var url = await new LannoDor.ApiServer.Blobs("http://127.0.0.1:10000/devstoreaccount1").BlobUrl(LannoDor.ApiServer.Blobs.ProjectContainer(folder.ProjectId), $"{specs.Document.Id}/original.docx", write: true);
-			using (var put = new HttpRequestMessage(HttpMethod.Put, url) { Content = new ByteArrayContent(new byte[] { 80, 75, 3, 4 }) })
+			// The document's file, where the backend keeps it in the project's storage.
+			var storage = await setup.Resolve<ProjectService>().GetStorageInfo(folder.ProjectId);
+			var sas = await setup.Resolve<IProjectServiceClient>().GetSharedAccessSignatureForResourceUploadBlob(folder.ProjectId, "");
+			using (var put = new HttpRequestMessage(HttpMethod.Put, $"{storage.Uri}content-{folder.ProjectId}/{specs.Document.Id}/original.docx{sas}"))
 			{
+				put.Content = new ByteArrayContent(new byte[] { 80, 75, 5, 6 });
 				put.Headers.Add("x-ms-blob-type", "BlockBlob");
-				_out.WriteLine("put: " + (await new HttpClient().SendAsync(put)).StatusCode);
+				(await new HttpClient().SendAsync(put)).EnsureSuccessStatusCode();
 			}
-			await setup.MainThread.ExecuteOnMainThreadAsync(() => folder.MakeItemAvailableOffline.Execute(specs));
-			var offline = await setup.Presenter.WaitFor<OfflineItemsViewModel>(Wait);
-			_out.WriteLine("offline vm: " + setup.Presenter.Current?.GetType());
-			foreach (var a in setup.Alert.Shown) _out.WriteLine($"alert: {a.Title} / {a.Message}");
-			if (offline != null)
-			{
-				await Until(() => offline.Items.Any());
-				_out.WriteLine("offline items: " + string.Join(", ", offline.Items.Select(i => i.GetName() + " downloaded=" + i.IsDownloaded + " processing=" + i.IsProcessing + " failed=" + i.HasFailed + " st=" + i.OfflineItem.Status)));
-				for (var k = 0; k < 100 && !offline.Items.Any(i => i.IsDownloaded); k++) await Task.Delay(100);
-				var pds = (PlatformDownloadService)setup.Resolve<LannoDor.Core.PlatformIntegrations.IPlatformDownloadService>();
-				_out.WriteLine("downloaded: " + pds.Downloaded.Count);
-				var si = await setup.Resolve<LannoDor.Core.Services.ProjectService>().GetStorageInfo(folder.ProjectId);
-				_out.WriteLine("url: " + LannoDor.Core.Extensions.DocumentExtensions.GetOriginalStorageFileUrl(specs.Document, si));
-				_out.WriteLine("offline items: " + string.Join(", ", offline.Items.Select(i => i.GetName() + " downloaded=" + i.IsDownloaded + " processing=" + i.IsProcessing + " failed=" + i.HasFailed + " st=" + i.OfflineItem.Status)));
-			}
+
+			await Tap(folder.MakeItemAvailableOffline, specs);
+			var offline = await Screen<OfflineItemsViewModel>(setup);
+			await Until(() => offline.Items.Any(i => i.GetName() == "Specifications" && i.IsDownloaded));
+			Assert.True(offline.Items.Single(i => i.GetName() == "Specifications").IsDownloaded);
+			Assert.Equal(new byte[] { 80, 75, 5, 6 }, File.ReadAllBytes(setup.Resolve<DocumentDownloadService>().GetFilePath(specs.Document)));
+
+			await Tap(offline.SyncCommand);
+			var status = await setup.Resolve<GlobalSyncService>().GetAndObserveSyncStatus(false).Take(1);
+			Assert.Equal((folder.ProjectId, LannoDor.Core.Interfaces.SyncState.Completed), (status.ProjectId, status.State));
+			Assert.NotNull(status.LastSyncDate);
+			Assert.True(offline.Items.Single(i => i.GetName() == "Specifications").IsDownloaded);
 		}
 	}
 }

@@ -330,9 +330,9 @@ public partial class ProjectSyncService : IProjectSyncService
     {
         // Layers linked to a revision that is no longer current lose that link, so no layer points
         // at an outdated document.
-        var notCurrentDocumentIds = documentGroupRevisions.Where(d => !d.IsCurrentRevision).Select(d => d.Id).ToList();
+        var notCurrentDocumentIds = documentGroupRevisions.Where(d => !d.IsCurrentRevision).Select(d => (Guid?)d.Id).ToList();
         var layersConnectedWithFolders = await layerRepo.List(notCurrentDocumentIds,
-            ids => x => x.ConnectedWithFolderLayerId != null && ids.Contains(x.ConnectedWithFolderLayerId.Value));
+            ids => x => x.ConnectedWithFolderLayerId != null && ids.Contains(x.ConnectedWithFolderLayerId));
 
         foreach (var layersConnectedWithFolder in layersConnectedWithFolders)
         {
