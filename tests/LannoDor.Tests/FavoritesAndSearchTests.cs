@@ -42,6 +42,7 @@ namespace LannoDor.Tests
 		public async Task AFavoriteSharedWithAUserIsStoredOnTheServerWithThatUser()
 		{
 			var (setup, root) = await OpenFolder("Harbour Office Tower");
+			await Until(() => root.Items.Any());
 			await Mvx.IoCProvider.Resolve<IFavoriteService>().CreateFavorite("Handover", root.ProjectId);
 			root.NavigationMenuViewModel.FavoritesCommand.Execute(null);
 			var favorites = Assert.IsType<FavoritesViewModel>(await setup.Presenter.WaitFor<FavoritesViewModel>(Wait));
@@ -49,7 +50,7 @@ namespace LannoDor.Tests
 
 			favorites.ShareFavoriteCommand.Execute(favorites.Items.First(f => f.Name == "Handover"));
 			var manage = Assert.IsType<ManageSharedFavoritesViewModel>(await setup.Presenter.WaitFor<ManageSharedFavoritesViewModel>(Wait));
-			await Until(() => manage.SelectablePermissions.Any(p => p.Permission == FavoritePermission.Shared));
+			await Until(() => manage.SelectablePermissions.Any(p => p.Selected));
 			var shared = manage.SelectablePermissions.First(p => p.Permission == FavoritePermission.Shared);
 			manage.PermissionSelectedCommand.Execute(shared);
 			var users = Assert.IsType<SelectUsersForSharedFavoriteViewModel>(await setup.Presenter.WaitFor<SelectUsersForSharedFavoriteViewModel>(Wait));
@@ -57,6 +58,8 @@ namespace LannoDor.Tests
 			var olli = users.Users.First(u => u.Email == "olli@example.com").Id;
 			users.ItemSelectedCommand.Execute(users.Users.First(u => u.Id == olli));
 			await Until(() => shared.Users.Contains(olli));
+			users.CloseCommand.Execute(null);
+			await Until(() => setup.Presenter.Current == manage);
 			manage.SaveCommand.Execute(null);
 
 			var server = Mvx.IoCProvider.Resolve<FavoriteServiceClient>();
@@ -72,7 +75,7 @@ namespace LannoDor.Tests
 			await Until(() => folder.Items.Any(i => i.GetName() == "Level 1"));
 
 			folder.SearchQuery = "2";
-			await Until(() => folder.Items.All(i => i.GetName() != "Level 1"));
+			await Until(() => folder.Items.Any(i => i.GetName() == "Level 2") && folder.Items.All(i => i.GetName() != "Level 1"));
 
 			Assert.Contains(folder.Items, i => i.GetName() == "Level 2");
 			Assert.DoesNotContain(folder.Items, i => i.GetName() == "Level 1");
