@@ -310,7 +310,7 @@ namespace LannoDor.Core.Services
                 _globalProgress = new GlobalSyncProgress(projectId, 0);
 
                 // Step 1: Get project and smartpath metadata
-                var projectMetadata = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.ProjectInfo);
+                var projectMetadata = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.Data);
                 var smartPathMetadata = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.SmartPathProjectData);
 
                 byte[] projectRowVersion = projectMetadata.RowVersion;
@@ -417,7 +417,7 @@ namespace LannoDor.Core.Services
 
         private async Task UpdateGlobalSyncStatus(Guid projectId, int cumulativeCount, int globalTotal, SyncState state)
         {
-            var syncReference = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.ProjectInfo);
+            var syncReference = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.Data);
             var lastSyncDate = syncReference.LastSuccessfullSync;
 
             // The status is tagged with the project being synced, or Guid.Empty before any project
@@ -652,7 +652,7 @@ namespace LannoDor.Core.Services
 
         private async Task<SyncStatus> InnerInitStatus(Guid projectId, bool isConnected)
         {
-            var syncReference = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.ProjectInfo);
+            var syncReference = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.Data);
 
             return new SyncStatus(projectId, 
                 isConnected ? SyncState.Completed : SyncState.Offline, 
