@@ -153,7 +153,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
                 return true;
             }
             case ShowPopoverViewModelHint popover:
-                return await ShowInContext(popover.MvxViewModelRequest, popover.Context);
+                return await ShowInContext(popover.MvxViewModelRequest, popover.Context, popover.CallingViewModel);
             case ShowInPopoverContextHint inContext:
                 return await ShowInContext(inContext.MvxViewModelRequest, inContext.Context);
             case PopViewHint pop:
@@ -205,10 +205,12 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
         return shown.Task.IsCompletedSuccessfully ? shown.Task.Result : null;
     }
 
-    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context)
+    /// <summary>A popover is told the screen that opened it, as the platform's popover views tell it.</summary>
+    private async Task<bool> ShowInContext(MvxViewModelRequest request, string context, MvxViewModel? caller = null)
     {
         var shown = await ShowRequest(request);
         if (shown is null) return false;
+        shown.TrySetCallingViewModel(caller);
         lock (_lock) _popoverContexts[shown] = context ?? "";
         return true;
     }

@@ -70,6 +70,16 @@ namespace LannoDor.Tests
 			return stored;
 		}
 
+		// The issue's priority picked on its screen, once the screen shows it.
+		private static async Task PriorityPicked(Setup setup, IssueDetailViewModel detail, string priority)
+		{
+			await Tap(detail.EditPriorityCommand);
+			var priorities = await Screen<IssueSelectPriorityViewModel>(setup);
+			await Tap(priorities.ItemSelected, priorities.Priorities.First(p => p.DisplayName == priority));
+			await Tap(priorities.OkCommand);
+			await Until(() => Service.CurrentIssue.IssuePriority, p => p?.DisplayName == priority);
+		}
+
 		// A picker of the project's lists (categories, types): a new entry made there, then picked.
 		private static async Task<SelectableIssueListItemViewModel> NewEntry(Setup setup, Func<IEnumerable<SelectableIssueListItemViewModel>> entries, System.Windows.Input.ICommand create, string title, string acronym = null)
 		{
@@ -99,11 +109,7 @@ namespace LannoDor.Tests
 			if (!type.Selected) await Tap(types.ItemSelected, type);
 			await Tap(types.OkCommand);
 			await Until(() => Service.CurrentIssue.IssueType, t => t != null);
-			await Tap(detail.EditPriorityCommand);
-			var priorities = await Screen<IssueSelectPriorityViewModel>(setup);
-			await Tap(priorities.ItemSelected, priorities.Priorities.First(p => p.DisplayName == "High"));
-			await Tap(priorities.OkCommand);
-			await Until(() => Service.CurrentIssue.IssuePriority, p => p != null);
+			await PriorityPicked(setup, detail, "High");
 			await Tap(detail.EditDueDateCommand);
 			var dueDate = await Screen<IssueSelectDueDateViewModel>(setup);
 			dueDate.SelectedDate = DateTime.Today.AddDays(14).AddHours(12);
@@ -168,6 +174,62 @@ namespace LannoDor.Tests
 			var history = await Until(() => Service.CurrentIssue.History?.ToArray() ?? [], h => h.Any(x => x.Event == IssueHistoryEvent.DueDate));
 			Assert.Contains(history, h => h.Event == IssueHistoryEvent.Created);
 			Assert.Contains(history, h => h.Event == IssueHistoryEvent.DueDate);
+		}
+
+		[Fact]
+		public async Task APhotoPickedOnAnIssueIsAttachedAndStoredByTheServer()
+		{
+			var (setup, _, detail, issue) = await IssueOpened("Ceiling stain");
+			var photo = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.jpg");
+			using (var bitmap = new SkiaSharp.SKBitmap(16, 16))
+			using (var jpeg = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 80))
+			{
+				File.WriteAllBytes(photo, jpeg.ToArray());
+			}
+			((PhotoManager)Mvx.IoCProvider.Resolve<LannoDor.Core.PlatformIntegrations.IPhotoManager>()).Pick(photo);
+			await Tap(detail.ShowPhotosCommand);
+			var photos = await Screen<IssueSelectPhotoViewModel>(setup);
+
+			await Tap(photos.AddPhotos);
+
+			var attached = await Until(() => Service.CurrentIssue.Photos?.ToArray() ?? [], p => p.Length > 0);
+			var stored = await Stored(issue, i => i.Photos?.Length > 0);
+			Assert.Equal(attached.Single().Id, stored.Photos.Single().Id);
+		}
+
+		[Fact]
+		public async Task FilteringTheListByAPriorityListsOnlyTheIssuesOfThatPriority()
+		{
+			var (setup, issues) = await IssueListOpened();
+			var detail = await IssueStarted(setup, issues, "General");
+			await PriorityPicked(setup, detail, "High");
+			await IssueSaved(issues, detail, "Fire door jammed");
+			await IssueSaved(issues, await IssueStarted(setup, issues, "General"), "Paint chipped");
+
+			await Tap(issues.ShowListFiltersCommand);
+			var filters = await Screen<IssuesListFilterViewModel>(setup);
+			var high = await Until(() => filters.IssuePriorities.FirstOrDefault(p => p.DisplayName == "High"), p => p != null);
+			await Tap(filters.IssuePrioritySelectedCommand, high);
+
+			var listed = await Until(() => issues.Items.ToArray(), i => i.All(x => x.IssueDetails.IssuePriority?.DisplayName == "High"));
+			Assert.Contains(listed, i => i.IssueDetails.Description == "Fire door jammed");
+			Assert.DoesNotContain(listed, i => i.IssueDetails.Description == "Paint chipped");
+		}
+
+		// The export is made and mailed by the server: the app sends the request and tells the user so.
+		[Fact]
+		public async Task ExportingTheSelectedIssuesAsCsvSendsTheRequestToTheServer()
+		{
+			var (setup, issues) = await IssueListOpened();
+			var row = await IssueSaved(issues, await IssueStarted(setup, issues, "General"), "Handrail loose");
+			await Tap(issues.EnableMultiSelectCommand);
+
+			await Tap(issues.ExportCsvCommand);
+
+			Assert.Equal(LannoDor.Core.Strings.issue_export_details_title, setup.Alert.Last?.Title);
+			Assert.False(issues.MultiSelectionActivated);
+			var exports = System.Text.Json.Nodes.JsonNode.Parse(await Mvx.IoCProvider.Resolve<HttpClient>().GetStringAsync($"project/{row.IssueDetails.Project.Id}/exports"))!.AsArray();
+			Assert.Contains(exports, e => (string)e!["MimeType"] == "text/csv");
 		}
 	}
 }

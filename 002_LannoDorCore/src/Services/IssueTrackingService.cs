@@ -204,6 +204,7 @@ namespace LannoDor.Core.Services
                     History = new System.Collections.Generic.List<IssueHistoryModel>(),
                     IssueType = _lastIssueTypeId != null ? IssueTypes.FirstOrDefault(t => t.Id == _lastIssueTypeId.Value) : null,
                     IssueLocation = _lastIssueLocationId != null ? IssueLocations.FirstOrDefault(l => l.Id == _lastIssueLocationId.Value) : null,
+                    IssuePriority = DefaultIssuePriority,
                     IsActive = true
                 };
                 // The handler is attached before the model becomes CurrentIssue so location
