@@ -21,7 +21,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 {
     private readonly object _lock = new();
     private readonly List<IMvxViewModel> _stack = new();
-    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown, MvxViewModel? Caller)> _pending = new();
+    private readonly List<(Type Type, TaskCompletionSource<IMvxViewModel> Shown, MvxViewModel? Caller, bool Popover)> _pending = new();
     private readonly HashSet<IMvxViewModel> _modalRoots = new();
     private readonly Dictionary<IMvxViewModel, string> _popoverContexts = new();
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -76,6 +76,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
         }
         TaskCompletionSource<IMvxViewModel>? shown = null;
         MvxViewModel? caller = null;
+        var popover = false;
         IMvxViewModel? covered;
         lock (_lock)
         {
@@ -86,7 +87,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             var index = _pending.FindIndex(p => p.Type.IsInstanceOfType(viewModel));
             if (index >= 0)
             {
-                (_, shown, caller) = _pending[index];
+                (_, shown, caller, popover) = _pending[index];
                 _pending.RemoveAt(index);
             }
             Changed();
@@ -94,7 +95,8 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
         shown?.TrySetResult(viewModel);
         // A popover learns the view model that opened it before its view is ready.
         viewModel.TrySetCallingViewModel(caller);
-        if (covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
+        // A popover opens over the view under it, which stays on screen.
+        if (!popover && covered != viewModel && covered is BaseViewModel hidden) OnMainThread(hidden.ViewWillDisappear);
         if (viewModel is BaseViewModel view) Ready(view).FireAndForget();
         return Task.FromResult(true);
     }
@@ -114,6 +116,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     {
         bool removed, wasTop;
         IMvxViewModel? uncovered;
+        bool popover;
         lock (_lock)
         {
             Closed.Add(viewModel);
@@ -121,12 +124,12 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
             removed = _stack.Remove(viewModel);
             uncovered = _stack.LastOrDefault();
             _modalRoots.Remove(viewModel);
-            _popoverContexts.Remove(viewModel);
+            popover = _popoverContexts.Remove(viewModel);
             Changed();
         }
         // A view going away from the top leaves the view under it on screen again.
         if (wasTop && viewModel is BaseViewModel gone) OnMainThread(gone.ViewWillDisappear);
-        if (wasTop && uncovered is BaseViewModel back) OnMainThread(() => back.ViewWillAppear(false));
+        if (wasTop && !popover && uncovered is BaseViewModel back) OnMainThread(() => back.ViewWillAppear(false));
         return Task.FromResult(removed);
     }
 
@@ -199,10 +202,10 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
     }
 
     /// <summary>Has navigation build the view model of the request (through the IoC, with its lifecycle) and show it here.</summary>
-    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request, MvxViewModel? caller = null)
+    private async Task<IMvxViewModel?> ShowRequest(MvxViewModelRequest request, MvxViewModel? caller = null, bool popover = false)
     {
         var shown = new TaskCompletionSource<IMvxViewModel>(TaskCreationOptions.RunContinuationsAsynchronously);
-        lock (_lock) _pending.Add((request.ViewModelType, shown, caller));
+        lock (_lock) _pending.Add((request.ViewModelType, shown, caller, popover));
         await Navigation.Navigate(request);
         lock (_lock) _pending.RemoveAll(p => p.Shown == shown);
         return shown.Task.IsCompletedSuccessfully ? shown.Task.Result : null;
@@ -210,7 +213,7 @@ public class Presenter : IMvxViewPresenter, INavigationStackService
 
     private async Task<bool> ShowInContext(MvxViewModelRequest request, string context, MvxViewModel? caller = null)
     {
-        var shown = await ShowRequest(request, caller);
+        var shown = await ShowRequest(request, caller, true);
         if (shown is null) return false;
         lock (_lock) _popoverContexts[shown] = context ?? "";
         return true;

@@ -1,14 +1,17 @@
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
+using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
+using LannoDor.Core.DownloadCacheEx;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
 using MvvmCross;
+using MvvmCross.Base;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 using Xunit;
 using static LannoDor.Tests.StartTests;
@@ -105,15 +108,21 @@ namespace LannoDor.Tests
 			Assert.Contains(annotations.AllLayers, l => l.Name == "Electrical");
 		}
 	
-		// Picks the cloud tool and drags it across the page, as the view hands on the touches.
-		private static async Task<AnnotationViewModel> DrawCloud(DocumentViewerViewModel viewer, IAnnotationService annotations)
+		// Once the document's layers are bound, picks the rectangle in the shape
+		// tool's popover and drags it across the page; the view hands touches on from the main thread.
+		private static async Task<AnnotationViewModel> DrawRectangle(Setup setup, DocumentViewerViewModel viewer, IAnnotationService annotations)
 		{
-			await Until(() => viewer.LayersReady && viewer.ToggleCloud.CanExecute(null));
-			viewer.ToggleCloud.Execute(null);
-			annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
-			annotations.ReceiveTouch(new Point(700, 600), TouchState.Move);
-			annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
-			return annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Cloud);
+			await Until(() => viewer.LayersReady && viewer.ToggleSelectShape.CanExecute(null));
+			viewer.ToggleSelectShape.Execute(null);
+			var shapes = Assert.IsType<SelectShapeViewModel>(await setup.Presenter.WaitFor<SelectShapeViewModel>(Wait));
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
+			{
+				shapes.ShapeSelected.Execute(AnnotationType.Rectangle);
+				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
+				annotations.ReceiveTouch(new Point(700, 600), TouchState.Move);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+			});
+			return annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Rectangle);
 		}
 
 		private static async Task<bool> StoredOnServer(Guid documentId, Guid annotationId)
@@ -123,17 +132,133 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
-		public async Task ACloudDrawnWithTheCloudToolIsDrawnAndSyncedUp()
+		public async Task ARectangleDrawnWithTheShapeToolIsDrawnAndSyncedUp()
 		{
 			var (setup, viewer) = await OpenLevel1();
 			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
 
-			var cloud = await DrawCloud(viewer, annotations);
+			var rectangle = await DrawRectangle(setup, viewer, annotations);
 
 			var manager = Assert.IsType<AnnotationManager>(Mvx.IoCProvider.Resolve<IAnnotationManager>());
-			Assert.Contains(cloud.Id, manager.Annotations);
-			await UntilAsync(() => StoredOnServer(viewer.Document.Id, cloud.Id));
-			Assert.True(await StoredOnServer(viewer.Document.Id, cloud.Id));
+			Assert.Contains(manager.Calls.ToList(), c => c.StartsWith($"Draw({rectangle.Id}"));
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, rectangle.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, rectangle.Id));
+		}
+	
+		[Fact]
+		public async Task UndoTakesADrawnRectangleAwayFromThePageAndTheServer()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			var rectangle = await DrawRectangle(setup, viewer, annotations);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, rectangle.Id));
+			await Until(() => viewer.CanUndo);
+
+			await viewer.UndoCommand.ExecuteAsync();
+
+			Assert.DoesNotContain(annotations.AllAnnotations, a => a.Id == rectangle.Id);
+			Assert.True(viewer.CanRedo);
+			await UntilAsync(async () => !await StoredOnServer(viewer.Document.Id, rectangle.Id));
+			Assert.False(await StoredOnServer(viewer.Document.Id, rectangle.Id));
+		}
+	
+		[Fact]
+		public async Task AHyperlinkDrawnToLevel2IsStoredAndFollowingItOpensLevel2()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			await Until(() => viewer.LayersReady && viewer.Hyperlink.CanExecute(null));
+			viewer.Hyperlink.Execute(null);
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
+			{
+				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.Move);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+			});
+			viewer.PositiveCommand.Execute(null);
+			foreach (var name in new[] { "Architecture", "Floor plans", "Level 2" })
+			{
+				var picker = Assert.IsType<CreateHyperlinkViewModel>(await setup.Presenter.WaitFor<CreateHyperlinkViewModel>(Wait));
+				await Until(() => picker.Items.Any(i => i.GetName() == name));
+				picker.DocumentSelected.Execute(picker.Items.First(i => i.GetName() == name));
+				if (name != "Level 2") await Until(() => setup.Presenter.Current != picker);
+			}
+			var create = Assert.IsType<CreateHyperlinkViewModel>(setup.Presenter.Current);
+			await Until(() => create.SelectedDocument?.Name == "Level 2");
+			create.Create.Execute(null);
+
+			var link = annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Hyperlink);
+			Assert.Equal("Level 2", link.HyperlinkInfo.TargetDocumentName);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, link.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, link.Id));
+
+			viewer.ShowHyperlinkPopup.Execute(link);
+			var popup = Assert.IsType<HyperlinkPopupViewModel>(await setup.Presenter.WaitFor<HyperlinkPopupViewModel>(Wait));
+			await Until(() => popup.NavigateToHyperlink.CanExecute(null) && popup.DocumentItemViewModel != null);
+			popup.NavigateToHyperlink.Execute(null);
+			await Until(() => viewer.Document?.Name == "Level 2");
+			Assert.Equal("Level 2", viewer.Document.Name);
+		}
+	
+		[Fact]
+		public async Task ADefaultStampPickedFromTheStampListIsPlacedAndSyncedUp()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			await Until(() => viewer.LayersReady && viewer.ToggleSelectStampCommand.CanExecute(null));
+
+			viewer.ToggleSelectStampCommand.Execute(null);
+			var menu = Assert.IsType<SelectStampViewModel>(await setup.Presenter.WaitFor<SelectStampViewModel>(Wait));
+			menu.StampListCommand.Execute(null);
+			var list = Assert.IsType<StampListViewModel>(await setup.Presenter.WaitFor<StampListViewModel>(Wait));
+			await Until(() => list.DefaultStamps.Any());
+			list.SelectDefaultStampCommand.Execute(list.DefaultStamps.First());
+
+			await Until(() => annotations.AllAnnotations.Any(a => a.AnnotationType == AnnotationType.Stamp));
+			var stamp = annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Stamp);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, stamp.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, stamp.Id));
+		}
+	
+		[Fact]
+		public async Task ASmartlinkPlacedOnLevel1ToLevel2IsStoredOnTheServer()
+		{
+			var (setup, viewer) = await OpenLevel1();
+			await Until(() => viewer.LayersReady && viewer.ToggleSelectSmartLinkOption.CanExecute(null) && viewer.CanEditSmartLinks);
+
+			viewer.ToggleSelectSmartLinkOption.Execute(null);
+			var options = Assert.IsType<SelectSmartLinkOptionViewModel>(await setup.Presenter.WaitFor<SelectSmartLinkOptionViewModel>(Wait));
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() => options.ToggleAddSmartLink.Execute());
+			Assert.True(viewer.InCreateSmartLinkMode);
+			viewer.PositiveCommand.Execute(null);
+			var create = Assert.IsType<CreateSmartLinkViewModel>(await setup.Presenter.WaitFor<CreateSmartLinkViewModel>(Wait));
+			await Until(() => create.Documents.Any(d => d.Document.Name == "Level 2"));
+			create.DocumentSelected.Execute(create.Documents.First(d => d.Document.Name == "Level 2"));
+			create.Create.Execute(null);
+
+			var client = Mvx.IoCProvider.Resolve<IDocumentServiceClient>();
+			async Task<bool> Stored() => (await client.GetSmartlinksForDocument(viewer.Document.Id, null, null)).Payload?.Hyperlinks?
+				.Any(l => l.Id == create.Hyperlink.Id && l.Text == "Level 2") == true;
+			await UntilAsync(Stored);
+			Assert.True(await Stored());
+		}
+	
+		// Needs blob storage (azurite at 127.0.0.1:10000, as .ci/run starts it).
+		[Fact]
+		public async Task ATileOfLevel1IsFetchedFromTheProjectsBlobStorage()
+		{
+			var (_, viewer) = await OpenLevel1();
+			await Until(() => viewer.Tiles != null);
+			var tile = Assert.Single(viewer.Tiles.Tiles, t => t.HorizontalIndex == 0 && t.VerticalIndex == 0);
+			// The backend's processing of the sheet stored the tile in the project's container.
+			var segments = tile.ImageUrl.AbsolutePath.TrimStart('/').Split('/', 3);
+			var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+			var upload = await new LannoDor.ApiServer.Blobs($"{tile.ImageUrl.GetLeftPart(UriPartial.Authority)}/{segments[0]}").BlobUrl(segments[1], segments[2], write: true);
+			await new Azure.Storage.Blobs.BlobClient(new Uri(upload)).UploadAsync(BinaryData.FromBytes(png), overwrite: true);
+
+			var file = await Mvx.IoCProvider.Resolve<ILannoDorFileDownloadCache>().GetOrDownloadTile(tile.ImageUrl);
+
+			Assert.Equal(png, File.ReadAllBytes(file));
 		}
 	}
 }
