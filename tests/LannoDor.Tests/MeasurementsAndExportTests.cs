@@ -3,15 +3,14 @@ using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.PhotosExplorer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Platform;
 using Xunit;
 using static LannoDor.Tests.StartTests;
+using static LannoDor.Tests.ViewerTests;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 
 namespace LannoDor.Tests
@@ -21,33 +20,12 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class MeasurementsAndExportTests
 	{
-		private static async Task Until(Func<bool> condition)
-		{
-			for (var i = 0; i < 600 && !condition(); i++)
-			{
-				await Task.Delay(100);
-			}
-		}
-
-		// Signs in and opens the seeded project at its root folder, once its folders are listed.
-		private static async Task<(Setup Setup, FolderViewModel Root)> OpenHarbourOfficeTower()
-		{
-			var setup = new Setup(NewDataFolder());
-			var login = await LoginScreen(setup);
-			login.Password = SeededPassword;
-			login.LoginCommand.Execute(null);
-			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
-			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
-			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project.Name == "Harbour Office Tower"));
-			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
-			await Until(() => root.Items.Any());
-			return (setup, root);
-		}
-
 		[Fact]
 		public async Task AMeasureDrawnInAGroupOnACalibratedSheetIsExportedAsCsv()
 		{
-			var (setup, viewer) = await ViewerTests.OpenLevel1();
+			// A sheet that no other test marks up, so its layers are the ones this session makes.
+			var (setup, folder) = await OpenFolder("Riverside School", "Structure");
+			var viewer = await OpenDocument(setup, folder, "Foundation plan");
 			await Until(() => viewer.LayersReady);
 			viewer.ToggleMeasure.Execute(null);
 			viewer.ToggleCalibration.Execute(null);
@@ -74,15 +52,16 @@ namespace LannoDor.Tests
 			var measure = Assert.Single(walls.Measures);
 
 			groups.ExportCommand.Execute(null);
-			await Until(() => setup.DeviceInfo.Requests.Contains(("SaveFileAs", "Level 1.csv")));
-			var csv = await File.ReadAllTextAsync(Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Level 1.csv"));
+			await Until(() => setup.DeviceInfo.Requests.Contains(("SaveFileAs", "Foundation plan.csv")));
+			var csv = await File.ReadAllTextAsync(Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Foundation plan.csv"));
 			Assert.Contains($"Walls,\"Measure #1\",\"{scale.DisplayIndice}\",A,\"{measure.Perimeter}\"", csv);
 		}
 
 		[Fact]
 		public async Task ThePhotosExplorerShowsTheProjectsPhotos()
 		{
-			var (setup, root) = await OpenHarbourOfficeTower();
+			var (setup, root) = await OpenFolder("Harbour Office Tower");
+			await Until(() => root.Items.Any());
 			// The image of the seeded photo, put where the app uploads a photo's image.
 			var image = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
 			await setup.Resolve<AzureBlobStorage>().UploadProjectResource(root.ProjectId, "photos/e1f2a3b4-c5d6-4e7f-8a9b-0c1d2e3f4a62.jpg", image, "image/jpeg");
@@ -104,14 +83,7 @@ namespace LannoDor.Tests
 		[Fact]
 		public async Task ExportingADocumentWithItsPrivateLayersSendsTheArchiveLink()
 		{
-			var (setup, folder) = await OpenHarbourOfficeTower();
-			foreach (var name in new[] { "Architecture", "Floor plans" })
-			{
-				await Until(() => folder.Items.Any(i => i.GetName() == name));
-				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
-				await Until(() => setup.Presenter.Current != folder);
-				folder = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
-			}
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
 			await Until(() => folder.Items.Any(i => i.GetName() == "Level 1"));
 
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => folder.DownloadItem.Execute(folder.Items.First(i => i.GetName() == "Level 1")));
