@@ -3,7 +3,6 @@ using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.PhotosExplorer;
