@@ -64,15 +64,25 @@ public class Blobs
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg=="));
 
     /// <summary>
-    /// What the backend's document processing leaves beside each of the project's documents: a
-    /// thumbnail per page and, for a document the seed has extracted text of (collection
-    /// "sheet-texts", by document id), its words as gzipped JSON.
+    /// What users uploaded and the backend's document processing left in the project's storage: each
+    /// document's original file (a plain stand-in holding its file name), a thumbnail per page and,
+    /// for a document the seed has extracted text of (collection "sheet-texts", by document id), its
+    /// words as gzipped JSON; and the image of each seeded photo (collection "photo-annotations").
     /// </summary>
     public static Func<BlobContainerClient, Task> ProcessedDocuments(Guid projectId, Store store) => async container =>
     {
+        foreach (var annotation in store.List("photo-annotations", a => Store.Matches(a, "ProjectId", projectId)))
+        {
+            foreach (var photo in System.Text.Json.Nodes.JsonNode.Parse(Store.Get(annotation, "Data") ?? "[]")!.AsArray())
+            {
+                await container.GetBlobClient($"resources/photos/{photo!["Id"]}{photo["Extension"]}").UploadAsync(Thumbnail, overwrite: true);
+            }
+        }
         foreach (var document in store.List("documents", d => Store.Matches(d, "ProjectId", projectId)))
         {
             var id = Store.Get(document, "Id");
+            await container.GetBlobClient($"{id}/original{Store.Get(document, "FileExtension")}")
+                .UploadAsync(BinaryData.FromString(Store.Get(document, "OriginalFileName") ?? id!), overwrite: true);
             for (var page = 1; page <= (int.TryParse(Store.Get(document, "PageCount"), out var pages) ? pages : 1); page++)
             {
                 await container.GetBlobClient($"{id}/page_{page:000}_thumbnail.png").UploadAsync(Thumbnail, overwrite: true);
