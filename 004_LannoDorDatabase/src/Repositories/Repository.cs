@@ -266,20 +266,26 @@ namespace LannoDor.Database.Repositories
         }
 
         /// <summary>
-        /// All updates and inserts share one transaction, so a failure rolls back the whole batch.
+        /// All updates and inserts share one transaction (a savepoint, so it also runs inside a
+        /// transaction the caller began), so a failure rolls back the whole batch.
         /// </summary>
         public virtual async Task InsertOrUpdateAll(IEnumerable<T> entities)
         {
-            await _db.RunInTransactionAsync((syncDb) =>
+            var syncDb = _db.GetConnection();
+            await Task.Run(() =>
             {
-                foreach (T entity in entities)
+                using var _ = syncDb.Lock();
+                syncDb.RunInTransaction(() =>
                 {
-                    int result = syncDb.Update(entity);
-                    if (result == 0)
+                    foreach (T entity in entities)
                     {
-                        syncDb.Insert(entity);
+                        int result = syncDb.Update(entity);
+                        if (result == 0)
+                        {
+                            syncDb.Insert(entity);
+                        }
                     }
-                }
+                });
             });
         }
 
