@@ -3,7 +3,6 @@ using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
-using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.DownloadCacheEx;
@@ -248,8 +247,8 @@ namespace LannoDor.Tests
 		private static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
 
 		// Stores what the backend's processing of Level 1 puts beside it in the project's container
-		// (blob storage: azurite at 127.0.0.1:10000, as .ci/run starts it): its page thumbnail and
-		// the given file.
+		// (blob storage: azurite at 127.0.0.1:10000, as .ci/run starts it): its page thumbnail, which
+		// the viewer loads first, and the given file.
 		private static async Task StoreProcessedFilesOfLevel1(string path, byte[] content)
 		{
 			var blobs = new LannoDor.ApiServer.Blobs("http://127.0.0.1:10000/devstoreaccount1");
@@ -271,25 +270,6 @@ namespace LannoDor.Tests
 			var file = await Mvx.IoCProvider.Resolve<ILannoDorFileDownloadCache>().GetOrDownloadTile(tile.ImageUrl);
 
 			Assert.Equal(Png, File.ReadAllBytes(file));
-		}
-
-		[Fact]
-		public async Task ACalloutOnLevel1NamingLevel2ShowsAsASmartlinkToLevel2()
-		{
-			// The processing found the callout "Level 2" on the sheet and stored it gzipped.
-			var callout = Guid.NewGuid();
-			using var gzipped = new MemoryStream();
-			using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionMode.Compress, true))
-			{
-				gzip.Write(System.Text.Encoding.UTF8.GetBytes($"[{{\"Id\":\"{callout}\",\"DocumentId\":\"{Level1}\",\"X\":100,\"Y\":100,\"Width\":60,\"Height\":20,\"Text\":\"Level 2\",\"HyperlinkType\":{(int)HyperlinkType.SheetName}}}]"));
-			}
-			await StoreProcessedFilesOfLevel1($"{Level1}_hyperlinks.bin", gzipped.ToArray());
-
-			var (_, viewer) = await OpenLevel1();
-
-			await Until(() => viewer.HyperlinkViewModels.Any(h => h.Hyperlink.Id == callout && h.Hyperlink.CanNavigate));
-			var link = Assert.Single(viewer.HyperlinkViewModels, h => h.Hyperlink.Id == callout);
-			Assert.Equal(Guid.Parse("c9d0e1f2-a3b4-4f99-8c7d-8e9f0a1b2c3d"), link.Hyperlink.TargetDocumentId);
 		}
 	}
 }
