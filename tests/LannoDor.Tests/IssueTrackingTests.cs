@@ -54,7 +54,9 @@ namespace LannoDor.Tests
 			var (setup, issues) = await IssueListOpened();
 			var row = await IssueSaved(issues, await IssueStarted(setup, issues, "General"), title);
 			await Tap(issues.IssueSelectedCommand, row);
-			return (setup, issues, await Screen<IssueDetailViewModel>(setup), row.IssueDetails);
+			var detail = await Screen<IssueDetailViewModel>(setup);
+			await Until(() => Service.CurrentIssue, shown => shown == row.IssueDetails);
+			return (setup, issues, detail, row.IssueDetails);
 		}
 
 		// The issue as the server stand-in stores it, once it shows what the test waits for.
@@ -167,6 +169,7 @@ namespace LannoDor.Tests
 			var dueDate = await Screen<IssueSelectDueDateViewModel>(setup);
 			dueDate.SelectedDate = DateTime.Today.AddDays(7).AddHours(12);
 			await Tap(dueDate.OkCommand);
+			await Until(() => Service.CurrentIssue.DueDate, d => d != null);
 
 			await Tap(detail.ShowHistoryCommand);
 			await Screen<IssueHistoryViewModel>(setup);
