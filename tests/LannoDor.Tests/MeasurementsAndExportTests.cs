@@ -22,9 +22,7 @@ namespace LannoDor.Tests
 		[Fact]
 		public async Task AMeasureDrawnInAGroupOnACalibratedSheetIsExportedAsCsv()
 		{
-			// A sheet that no other test marks up, so its layers are the ones this session makes.
-			var (setup, folder) = await OpenFolder("Riverside School", "Structure");
-			var viewer = await OpenDocument(setup, folder, "Foundation plan");
+			var (setup, viewer) = await OpenLevel1();
 			await Until(() => viewer.LayersReady);
 			viewer.ToggleMeasure.Execute(null);
 			viewer.ToggleCalibration.Execute(null);
@@ -51,8 +49,8 @@ namespace LannoDor.Tests
 			var measure = Assert.Single(walls.Measures);
 
 			groups.ExportCommand.Execute(null);
-			await Until(() => setup.DeviceInfo.Requests.Contains(("SaveFileAs", "Foundation plan.csv")));
-			var csv = await File.ReadAllTextAsync(Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Foundation plan.csv"));
+			await Until(() => setup.DeviceInfo.Requests.Contains(("SaveFileAs", "Level 1.csv")));
+			var csv = await File.ReadAllTextAsync(Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Level 1.csv"));
 			Assert.Contains($"Walls,\"Measure #1\",\"{scale.DisplayIndice}\",A,\"{measure.Perimeter}\"", csv);
 		}
 

@@ -1,5 +1,5 @@
 // Replaces MvvmCross for this project: an ObservableCollection whose change events can be held
-// back while many items change, with range operations that raise one Reset.
+// back while many items change; adding a range raises one Add with the items, replacing all raises one Reset.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -54,12 +54,16 @@ namespace MvvmCross.ViewModels
             if (added.Count == 0)
                 return;
 
+            var index = Count;
             using (SuppressEvents())
             {
                 foreach (var item in added)
                     Add(item);
             }
-            RaiseReset();
+            // One Add with every added item, as the listeners that sort new items by kind read them.
+            OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, added, index));
         }
 
         public void ReplaceWith(IEnumerable<T> items)
