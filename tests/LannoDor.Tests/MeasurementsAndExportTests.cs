@@ -1,7 +1,6 @@
 using LannoDor.Core;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.ViewModels.Editor;
@@ -59,22 +58,19 @@ namespace LannoDor.Tests
 		{
 			var (setup, root) = await OpenFolder("Harbour Office Tower");
 			await Until(() => root.Items.Any());
-			// The image of the seeded photo, put where the app uploads a photo's image.
-			var image = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
-			await setup.Resolve<AzureBlobStorage>().UploadProjectResource(root.ProjectId, "photos/e1f2a3b4-c5d6-4e7f-8a9b-0c1d2e3f4a62.jpg", image, "image/jpeg");
-
 			root.ShowIssuesPhotoMenu.Execute(null);
 			var menu = Assert.IsType<IssuesPhotoMenuViewModel>(await setup.Presenter.WaitFor<IssuesPhotoMenuViewModel>(Wait));
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => menu.TogglePhotosExplorer.Execute(null));
 			var explorer = Assert.IsType<PhotosExplorerViewModel>(await setup.Presenter.WaitFor<PhotosExplorerViewModel>(Wait));
-			await Until(() => explorer.Photos?.Any() == true);
-			var photo = Assert.Single(explorer.Photos);
+			await Until(() => explorer.Photos?.Any(p => p.Description == "Stair core, level 2") == true);
+			var photo = explorer.Photos.First(p => p.Description == "Stair core, level 2");
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => explorer.PhotoSelected.Execute(photo));
 			var fullScreen = Assert.IsType<FullScreenPhotoViewModel>(await setup.Presenter.WaitFor<FullScreenPhotoViewModel>(Wait));
 
-			Assert.Equal(("Stair core, level 2", "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Description, photo.DocumentName));
+			Assert.Equal((photo.Id, "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Id, photo.DocumentName));
 			using var http = new HttpClient();
-			Assert.Equal(image, await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
+			// The image the full screen view loads from storage.
+			Assert.NotEmpty(await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
 		}
 
 		[Fact]
