@@ -103,8 +103,8 @@ namespace LannoDor.Core.ViewModels.Viewer
                 () =>
                 {
                     LineMeasureState = !LineMeasureState;
-                    UnselectAllAnnotationToolsExcept(LineMeasureState ? AnnotationType.MeasureLine : AnnotationType.None);
-                    _annotationService.AddAnnotation(AnnotationType.MeasureLine, LineMeasureState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
+                    UnselectAllAnnotationToolsExcept(LineMeasureState ? AnnotationType.LineMeasure : AnnotationType.None);
+                    _annotationService.AddAnnotation(AnnotationType.LineMeasure, LineMeasureState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
                 },
                 () => _annotationService.CurrentCalibrationRatio > 0 && _annotationService.Mode == EditionMode.Edition);
         }
@@ -115,8 +115,8 @@ namespace LannoDor.Core.ViewModels.Viewer
                 () =>
                 {
                     AreaMeasureState = !AreaMeasureState;
-                    UnselectAllAnnotationToolsExcept(AreaMeasureState ? AnnotationType.MeasureArea : AnnotationType.None);
-                    _annotationService.AddAnnotation(AnnotationType.MeasureArea, AreaMeasureState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
+                    UnselectAllAnnotationToolsExcept(AreaMeasureState ? AnnotationType.AreaMeasure : AnnotationType.None);
+                    _annotationService.AddAnnotation(AnnotationType.AreaMeasure, AreaMeasureState ? AnnotationToolState.Selected : AnnotationToolState.Unselected, true);
                 },
                 () => _annotationService.CurrentCalibrationRatio > 0 && _annotationService.Mode == EditionMode.Edition);
         }
