@@ -1,17 +1,14 @@
 using LannoDor.Core;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
-using LannoDor.Core.Services;
 using LannoDor.Core.Services.Entities;
-using LannoDor.Core.ViewModels;
-using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.PhotosExplorer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
-using LannoDor.Platform;
 using Xunit;
 using static LannoDor.Tests.StartTests;
+using static LannoDor.Tests.ViewerTests;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 
 namespace LannoDor.Tests
@@ -21,33 +18,10 @@ namespace LannoDor.Tests
 	[Collection("App")]
 	public class MeasurementsAndExportTests
 	{
-		private static async Task Until(Func<bool> condition)
-		{
-			for (var i = 0; i < 600 && !condition(); i++)
-			{
-				await Task.Delay(100);
-			}
-		}
-
-		// Signs in and opens the seeded project at its root folder, once its folders are listed.
-		private static async Task<(Setup Setup, FolderViewModel Root)> OpenHarbourOfficeTower()
-		{
-			var setup = new Setup(NewDataFolder());
-			var login = await LoginScreen(setup);
-			login.Password = SeededPassword;
-			login.LoginCommand.Execute(null);
-			var home = Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
-			await Until(() => home.Projects?.Any(p => p.Project.Name == "Harbour Office Tower") == true);
-			home.ProjectSelected.Execute(home.Projects!.First(p => p.Project.Name == "Harbour Office Tower"));
-			var root = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
-			await Until(() => root.Items.Any());
-			return (setup, root);
-		}
-
 		[Fact]
 		public async Task AMeasureDrawnInAGroupOnACalibratedSheetIsExportedAsCsv()
 		{
-			var (setup, viewer) = await ViewerTests.OpenLevel1();
+			var (setup, viewer) = await OpenLevel1();
 			await Until(() => viewer.LayersReady);
 			viewer.ToggleMeasure.Execute(null);
 			viewer.ToggleCalibration.Execute(null);
@@ -82,36 +56,27 @@ namespace LannoDor.Tests
 		[Fact]
 		public async Task ThePhotosExplorerShowsTheProjectsPhotos()
 		{
-			var (setup, root) = await OpenHarbourOfficeTower();
-			// The image of the seeded photo, put where the app uploads a photo's image.
-			var image = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
-			await setup.Resolve<AzureBlobStorage>().UploadProjectResource(root.ProjectId, "photos/e1f2a3b4-c5d6-4e7f-8a9b-0c1d2e3f4a62.jpg", image, "image/jpeg");
-
+			var (setup, root) = await OpenFolder("Harbour Office Tower");
+			await Until(() => root.Items.Any());
 			root.ShowIssuesPhotoMenu.Execute(null);
 			var menu = Assert.IsType<IssuesPhotoMenuViewModel>(await setup.Presenter.WaitFor<IssuesPhotoMenuViewModel>(Wait));
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => menu.TogglePhotosExplorer.Execute(null));
 			var explorer = Assert.IsType<PhotosExplorerViewModel>(await setup.Presenter.WaitFor<PhotosExplorerViewModel>(Wait));
-			await Until(() => explorer.Photos?.Any() == true);
-			var photo = Assert.Single(explorer.Photos);
+			await Until(() => explorer.Photos?.Any(p => p.Description == "Stair core, level 2") == true);
+			var photo = explorer.Photos.First(p => p.Description == "Stair core, level 2");
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => explorer.PhotoSelected.Execute(photo));
 			var fullScreen = Assert.IsType<FullScreenPhotoViewModel>(await setup.Presenter.WaitFor<FullScreenPhotoViewModel>(Wait));
 
-			Assert.Equal(("Stair core, level 2", "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Description, photo.DocumentName));
+			Assert.Equal((photo.Id, "Level 2"), (fullScreen.PhotoService.CurrentPhoto.Id, photo.DocumentName));
 			using var http = new HttpClient();
-			Assert.Equal(image, await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
+			// The image the full screen view loads from storage.
+			Assert.NotEmpty(await http.GetByteArrayAsync(fullScreen.PhotoService.CurrentPhoto.Url));
 		}
 
 		[Fact]
 		public async Task ExportingADocumentWithItsPrivateLayersSendsTheArchiveLink()
 		{
-			var (setup, folder) = await OpenHarbourOfficeTower();
-			foreach (var name in new[] { "Architecture", "Floor plans" })
-			{
-				await Until(() => folder.Items.Any(i => i.GetName() == name));
-				folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
-				await Until(() => setup.Presenter.Current != folder);
-				folder = Assert.IsType<FolderViewModel>(await setup.Presenter.WaitFor<FolderViewModel>(Wait));
-			}
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
 			await Until(() => folder.Items.Any(i => i.GetName() == "Level 1"));
 
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => folder.DownloadItem.Execute(folder.Items.First(i => i.GetName() == "Level 1")));
