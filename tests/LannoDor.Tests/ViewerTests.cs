@@ -70,7 +70,8 @@ namespace LannoDor.Tests
 			await Until(() => folder.Items.Any(i => i.GetName() == name));
 			folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
 			var viewer = Assert.IsType<DocumentViewerViewModel>(await setup.Presenter.WaitFor<DocumentViewerViewModel>(Wait));
-			await Until(() => viewer.Document != null);
+			// Loaded once its page is shown, after the document's own calibration is applied.
+			await Until(() => viewer.Document != null && viewer.ImageUrl != null);
 			return viewer;
 		}
 
