@@ -311,7 +311,7 @@ namespace LannoDor.Core.Services
 
                 // Step 1: Get project and smartpath metadata
                 var projectMetadata = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.Data);
-                var smartPathMetadata = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.SmartPathProjectData);
+                var smartPathMetadata = await _projectSyncService.GetProjectSync(projectId, ProjectSyncType.SmartPath);
 
                 byte[] projectRowVersion = projectMetadata.RowVersion;
                 byte[] smartPathRowVersion = smartPathMetadata.RowVersion;
