@@ -59,11 +59,13 @@ namespace LannoDor.Tests
 
 		private static async Task Until(Func<bool> done)
 		{
-			for (var i = 0; i < 600 && !done(); i++)
+			// A list that the main thread is changing may throw while it is read: not yet.
+			bool Met() { try { return done(); } catch (InvalidOperationException) { return false; } }
+			for (var i = 0; i < 600 && !Met(); i++)
 			{
 				await Task.Delay(100);
 			}
-			Assert.True(done());
+			Assert.True(Met());
 		}
 
 		private static async Task<NavigationMenuViewModel> ProjectMenu(Setup setup, HomeViewModel home)
@@ -100,7 +102,7 @@ namespace LannoDor.Tests
 			edit.Save.Execute(null);
 
 			Assert.Same(account, await setup.Presenter.WaitFor<AccountViewModel>(Wait));
-			Assert.Equal("Ada", (await StoredAccount()).FirstName);
+			await Until(() => StoredAccount().Result.FirstName == "Ada");
 		}
 
 		[Fact]
@@ -172,7 +174,7 @@ namespace LannoDor.Tests
 			{
 				select.LanguageSelected.Execute(select.Languages.First(l => l.TwoLettersLanguageCode == "fr"));
 
-				Assert.NotSame(home, await setup.Presenter.WaitFor<HomeViewModel>(Wait));
+				await Until(() => setup.Presenter.Current is HomeViewModel rebuilt && rebuilt != home);
 				await Until(() => StoredAccount().Result.PreferredLanguage == "fr");
 			}
 			finally
@@ -193,8 +195,7 @@ namespace LannoDor.Tests
 			var cache = Assert.IsType<CacheSettingsViewModel>(await setup.Presenter.WaitFor<CacheSettingsViewModel>(Wait));
 			cache.ClearCache.Execute(null);
 
-			Assert.NotSame(home, await setup.Presenter.WaitFor<HomeViewModel>(Wait));
-			await Until(() => setup.Presenter.Stack.Count == 1);
+			await Until(() => setup.Presenter.Current is HomeViewModel fresh && fresh != home && setup.Presenter.Stack.Count == 1);
 		}
 
 		[Fact]
@@ -254,7 +255,7 @@ namespace LannoDor.Tests
 		// Enabled once the project's email notification settings are read.
 		private static async Task<PreferencesItem> EmailPublishItem(ProjectSettingsViewModel settings)
 		{
-			await Until(() => settings.PreferencesItems.Any(i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled));
+			await Until(() => settings.PreferencesItems.ToArray().Any(i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled));
 			return await Item(settings, i => i.AccessibilityIdentifier == "publishedDocumentsEmail" && i.IsEnabled);
 		}
 

@@ -25,7 +25,9 @@ namespace LannoDor.Tests
 	{
 		internal static async Task Until(Func<bool> condition)
 		{
-			for (var i = 0; i < 600 && !condition(); i++)
+			// A list that the main thread is changing may throw while it is read: not yet.
+			bool Met() { try { return condition(); } catch (InvalidOperationException) { return false; } }
+			for (var i = 0; i < 600 && !Met(); i++)
 			{
 				await Task.Delay(100);
 			}
