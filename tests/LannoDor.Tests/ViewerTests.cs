@@ -25,7 +25,9 @@ namespace LannoDor.Tests
 	{
 		internal static async Task Until(Func<bool> condition)
 		{
-			for (var i = 0; i < 600 && !condition(); i++)
+			// A list that the main thread is changing may throw while it is read: not yet.
+			bool Met() { try { return condition(); } catch (InvalidOperationException) { return false; } }
+			for (var i = 0; i < 600 && !Met(); i++)
 			{
 				await Task.Delay(100);
 			}
@@ -73,7 +75,8 @@ namespace LannoDor.Tests
 			await Until(() => folder.Items.Any(i => i.GetName() == name));
 			folder.ItemSelectedCommand.Execute(folder.Items.First(i => i.GetName() == name));
 			var viewer = Assert.IsType<DocumentViewerViewModel>(await setup.Presenter.WaitFor<DocumentViewerViewModel>(Wait));
-			await Until(() => viewer.Document != null);
+			// Loaded once its page is shown, after the document's own calibration is applied.
+			await Until(() => viewer.Document != null && viewer.ImageUrl != null);
 			return viewer;
 		}
 
