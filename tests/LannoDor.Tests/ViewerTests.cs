@@ -99,7 +99,7 @@ namespace LannoDor.Tests
 		public async Task ALayerCreatedFromManageLayersJoinsTheDocumentsLayers()
 		{
 			var (setup, viewer) = await OpenLevel1();
-			await Until(() => viewer.LayersReady);
+			await Until(() => viewer.LayersReady && viewer.ToggleManageLayers.CanExecute(null));
 
 			viewer.ToggleManageLayers.Execute(null);
 			var layers = Assert.IsType<ManageLayersViewModel>(await setup.Presenter.WaitFor<ManageLayersViewModel>(Wait));
