@@ -99,7 +99,7 @@ namespace LannoDor.Tests
 		public async Task ALayerCreatedFromManageLayersJoinsTheDocumentsLayers()
 		{
 			var (setup, viewer) = await OpenLevel1();
-			await Until(() => viewer.LayersReady);
+			await Until(() => viewer.LayersReady && viewer.ToggleManageLayers.CanExecute(null));
 
 			viewer.ToggleManageLayers.Execute(null);
 			var layers = Assert.IsType<ManageLayersViewModel>(await setup.Presenter.WaitFor<ManageLayersViewModel>(Wait));
@@ -246,22 +246,33 @@ namespace LannoDor.Tests
 			Assert.True(await Stored());
 		}
 	
-		// Needs blob storage (azurite at 127.0.0.1:10000, as .ci/run starts it).
+		private const string HarbourOfficeTower = "c3d4e5f6-a7b8-4933-8c1d-2e3f4a5b6c7d", Level1 = "b8c9d0e1-f2a3-4e88-9b6c-7d8e9f0a1b2c";
+		private static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+
+		// Stores what the backend's processing of Level 1 puts beside it in the project's container
+		// (blob storage: azurite at 127.0.0.1:10000, as .ci/run starts it): its page thumbnail, which
+		// the viewer loads first, and the given file.
+		private static async Task StoreProcessedFilesOfLevel1(string path, byte[] content)
+		{
+			var blobs = new LannoDor.ApiServer.Blobs("http://127.0.0.1:10000/devstoreaccount1");
+			foreach (var (name, data) in new[] { ("page_001_thumbnail.png", Png), (path, content) })
+			{
+				var url = await blobs.BlobUrl($"content-{HarbourOfficeTower}", $"{Level1}/{name}", write: true);
+				await new Azure.Storage.Blobs.BlobClient(new Uri(url)).UploadAsync(BinaryData.FromBytes(data), overwrite: true);
+			}
+		}
+
 		[Fact]
 		public async Task ATileOfLevel1IsFetchedFromTheProjectsBlobStorage()
 		{
+			await StoreProcessedFilesOfLevel1("1/tile_001_000_000.png", Png);
 			var (_, viewer) = await OpenLevel1();
 			await Until(() => viewer.Tiles != null);
 			var tile = Assert.Single(viewer.Tiles.Tiles, t => t.HorizontalIndex == 0 && t.VerticalIndex == 0);
-			// The backend's processing of the sheet stored the tile in the project's container.
-			var segments = tile.ImageUrl.AbsolutePath.TrimStart('/').Split('/', 3);
-			var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
-			var upload = await new LannoDor.ApiServer.Blobs($"{tile.ImageUrl.GetLeftPart(UriPartial.Authority)}/{segments[0]}").BlobUrl(segments[1], segments[2], write: true);
-			await new Azure.Storage.Blobs.BlobClient(new Uri(upload)).UploadAsync(BinaryData.FromBytes(png), overwrite: true);
 
 			var file = await Mvx.IoCProvider.Resolve<ILannoDorFileDownloadCache>().GetOrDownloadTile(tile.ImageUrl);
 
-			Assert.Equal(png, File.ReadAllBytes(file));
+			Assert.Equal(Png, File.ReadAllBytes(file));
 		}
 	}
 }

@@ -206,8 +206,9 @@ namespace LannoDor.Database.Repositories
 
         public virtual Task InsertAll(IList<T> entities)
         {
-            // One transaction for the whole list, so either every row is inserted or none.
-            return _db.RunInTransactionAsync((conn) => conn.InsertAll(entities, false));
+            // One transaction for the whole list, so either every row is inserted or none; a
+            // savepoint, so it also runs inside a transaction the caller began.
+            return _db.InsertAllAsync(entities, true);
         }
 
         public virtual Task UpdateAll(IList<T> entities)
@@ -265,20 +266,26 @@ namespace LannoDor.Database.Repositories
         }
 
         /// <summary>
-        /// All updates and inserts share one transaction, so a failure rolls back the whole batch.
+        /// All updates and inserts share one transaction (a savepoint, so it also runs inside a
+        /// transaction the caller began), so a failure rolls back the whole batch.
         /// </summary>
         public virtual async Task InsertOrUpdateAll(IEnumerable<T> entities)
         {
-            await _db.RunInTransactionAsync((syncDb) =>
+            var syncDb = _db.GetConnection();
+            await Task.Run(() =>
             {
-                foreach (T entity in entities)
+                using var _ = syncDb.Lock();
+                syncDb.RunInTransaction(() =>
                 {
-                    int result = syncDb.Update(entity);
-                    if (result == 0)
+                    foreach (T entity in entities)
                     {
-                        syncDb.Insert(entity);
+                        int result = syncDb.Update(entity);
+                        if (result == 0)
+                        {
+                            syncDb.Insert(entity);
+                        }
                     }
-                }
+                });
             });
         }
 
