@@ -206,9 +206,8 @@ namespace LannoDor.Database.Repositories
 
         public virtual Task InsertAll(IList<T> entities)
         {
-            // One transaction for the whole list, so either every row is inserted or none; a
-            // savepoint, so it also runs inside a transaction the caller began.
-            return _db.InsertAllAsync(entities, true);
+            // One transaction for the whole list, so either every row is inserted or none.
+            return _db.RunInTransactionAsync((conn) => conn.InsertAll(entities, false));
         }
 
         public virtual Task UpdateAll(IList<T> entities)
@@ -266,26 +265,20 @@ namespace LannoDor.Database.Repositories
         }
 
         /// <summary>
-        /// All updates and inserts share one transaction (a savepoint, so it also runs inside a
-        /// transaction the caller began), so a failure rolls back the whole batch.
+        /// All updates and inserts share one transaction, so a failure rolls back the whole batch.
         /// </summary>
         public virtual async Task InsertOrUpdateAll(IEnumerable<T> entities)
         {
-            var syncDb = _db.GetConnection();
-            await Task.Run(() =>
+            await _db.RunInTransactionAsync((syncDb) =>
             {
-                using var _ = syncDb.Lock();
-                syncDb.RunInTransaction(() =>
+                foreach (T entity in entities)
                 {
-                    foreach (T entity in entities)
+                    int result = syncDb.Update(entity);
+                    if (result == 0)
                     {
-                        int result = syncDb.Update(entity);
-                        if (result == 0)
-                        {
-                            syncDb.Insert(entity);
-                        }
+                        syncDb.Insert(entity);
                     }
-                });
+                }
             });
         }
 
