@@ -205,7 +205,7 @@ namespace LannoDor.Core.ViewModels.Viewer
 
                         // Every value is serialized, so the popover receives its starting shape,
                         // state and anchor point as strings.
-                        var parameter = new { selectedShape = SelectedShape.Serialize(), shapeState = ShapeState.Serialize(), location = SelectShapeLocation.Serialize() };
+                        var parameter = new { currentShape = SelectedShape.Serialize(), currentState = ShapeState.Serialize(), location = SelectShapeLocation.Serialize() };
 
                         this.ShowPopoverViewModel<SelectShapeViewModel>(originatingView, parameter, SelectShapeViewModel.StaticContext);
                     }
