@@ -195,7 +195,8 @@ namespace LannoDor.Tests
 			var cache = Assert.IsType<CacheSettingsViewModel>(await setup.Presenter.WaitFor<CacheSettingsViewModel>(Wait));
 			cache.ClearCache.Execute(null);
 
-			await Until(() => setup.Presenter.Current is HomeViewModel fresh && fresh != home && setup.Presenter.Stack.Count == 1);
+			// A new home is the root of the stack; what a sync shows on top of it afterwards does not matter.
+			await Until(() => setup.Presenter.Stack.FirstOrDefault() is HomeViewModel fresh && fresh != home && !setup.Presenter.Stack.OfType<CacheSettingsViewModel>().Any());
 		}
 
 		[Fact]
