@@ -11,12 +11,8 @@ namespace LannoDor.ApiServer;
 
 public static partial class Routes
 {
-    /// <summary>IssueStatus as the client's enum orders it: an incoming number is read by this list, and the stand-in writes names.</summary>
-    private static readonly string[] IssueStatuses =
-    {
-        "None", "Accepted", "Approved", "Assigned", "BETWEEN_REFRESHES_LOADING_ITEMS", "Closed", "Draft", "InProgress", "InValidation",
-        "New", "OnHold", "Open", "Planned", "Progress", "Review", "Solved", "Unsuspecting", "Completed", "Done", "Audited",
-    };
+    /// <summary>IssueStatus as the client's enum numbers it: an incoming number is read by this list, and the stand-in writes these names.</summary>
+    private static readonly string[] IssueStatuses = { "None", "Open", "InProgress", "PendingValidation", "Closed" };
 
     private static string? StatusName(JsonNode? status)
     {
@@ -144,7 +140,7 @@ public static partial class Routes
         app.MapGet($"{issues}/{{issueId:guid}}", (Guid projectId, Guid issueId, Store store) =>
             store.Find("issues", issueId.ToString()) is { } issue && InProject(issue, projectId.ToString()) ? Json(issue) : Error(404, "issue_not_found")).RequireAuthorization();
 
-        // A new issue gets the project's next number, its creator, the status New and a Created history entry.
+        // A new issue gets the project's next number, its creator, the status Open (its tasks too) and a Created history entry.
         app.MapPost(issues, async (HttpContext context, Guid projectId, Store store) =>
         {
             var user = CurrentUser(context);
@@ -156,10 +152,10 @@ public static partial class Routes
                 .Select(e => int.TryParse(Store.Get(e, "Number"), out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
             issue["CreatedBy"] = user.Id;
             issue["CreatedOn"] ??= DateTimeOffset.UtcNow;
-            issue["Status"] = "New";
+            issue["Status"] = "Open";
             foreach (var task in Items(issue, "Tasks").OfType<JsonObject>())
             {
-                task["Status"] = StatusName(task["Status"]);
+                task["Status"] = "Open";
             }
             AddHistory(store, issue, user.Id, "Created");
             var stored = store.Put("issues", issue);
@@ -182,16 +178,16 @@ public static partial class Routes
             store.Find("issues", issueId.ToString()) is { } issue && InProject(issue, projectId.ToString()) && store.Delete("issues", issueId.ToString()) is not null
                 ? Results.Ok() : Results.NotFound()).RequireAuthorization();
 
-        // The assignees' tasks; a solved issue whose tasks are all open again is open again.
+        // The assignees' tasks (a new one is open); an issue pending validation whose tasks are all open again is open again.
         app.MapPut($"{issues}/{{issueId:guid}}/tasks", async (HttpContext context, Guid projectId, Guid issueId) =>
         {
             var tasks = await BodyArray(context.Request);
             return await ChangeIssue(context, projectId, issueId, readBody: false, change: (issue, userId, _) =>
             {
-                foreach (var task in tasks.OfType<JsonObject>()) task["Status"] = StatusName(task["Status"]) ?? "Open";
+                foreach (var task in tasks.OfType<JsonObject>()) task["Status"] = StatusName(task["Status"]) is { } name and not "None" ? name : "Open";
                 issue["Tasks"] = tasks.DeepClone();
                 AddHistory(context.RequestServices.GetRequiredService<Store>(), issue, userId, "AssignedToList");
-                if (HasStatus(issue, "Solved") && tasks.OfType<JsonObject>().All(t => HasStatus(t, "Open")))
+                if (HasStatus(issue, "PendingValidation") && tasks.OfType<JsonObject>().All(t => HasStatus(t, "Open")))
                 {
                     SetStatus(context.RequestServices.GetRequiredService<Store>(), issue, userId, "Open");
                 }
@@ -199,18 +195,18 @@ public static partial class Routes
             });
         }).RequireAuthorization();
 
-        // Complete: the user's own tasks are solved; an open issue becomes solved and loses its flag.
+        // Complete: the user's own tasks are pending validation; an open issue becomes so too and loses its flag.
         app.MapPost($"{issues}/{{issueId:guid}}/complete", (HttpContext context, Guid projectId, Guid issueId) =>
             ChangeIssue(context, projectId, issueId, (issue, userId, body) =>
             {
                 var store = context.RequestServices.GetRequiredService<Store>();
                 foreach (var task in Items(issue, "Tasks").OfType<JsonObject>().Where(t => Store.Matches(t, "AssigneeId", userId)))
                 {
-                    task["Status"] = "Solved";
+                    task["Status"] = "PendingValidation";
                 }
                 if (HasStatus(issue, "Open"))
                 {
-                    SetStatus(store, issue, userId, "Solved");
+                    SetStatus(store, issue, userId, "PendingValidation");
                     issue["Flag"] = "None";
                 }
                 AddComment(store, issue, userId, Store.Get(body, "Comment"), isSolution: true);
@@ -245,8 +241,8 @@ public static partial class Routes
                 })).RequireAuthorization();
         }
 
-        // Send back: the user hands back the task; an issue on hold is in progress again once
-        // every remaining task is.
+        // Send back: the user hands back the task; an open issue is in progress once every
+        // remaining task is.
         app.MapPost($"{issues}/{{issueId:guid}}/send-back", (HttpContext context, Guid projectId, Guid issueId) =>
             ChangeIssue(context, projectId, issueId, (issue, userId, body) =>
             {
@@ -255,7 +251,7 @@ public static partial class Routes
                     .Where(t => !Store.Matches(t, "AssigneeId", userId)).Select(t => (JsonNode)t.DeepClone()).ToArray());
                 issue["Tasks"] = remaining;
                 issue["Flag"] = "ForReAssignment";
-                if (HasStatus(issue, "OnHold") && remaining.OfType<JsonObject>().All(t => HasStatus(t, "InProgress")))
+                if (HasStatus(issue, "Open") && remaining.OfType<JsonObject>().All(t => HasStatus(t, "InProgress")))
                 {
                     SetStatus(store, issue, userId, "InProgress");
                 }
@@ -264,16 +260,16 @@ public static partial class Routes
                 return null;
             })).RequireAuthorization();
 
-        // Retract: the user's own tasks go on hold, and so does a done issue.
+        // Retract: the user's own tasks are open again, and so is an issue pending validation.
         app.MapPost($"{issues}/{{issueId:guid}}/retract", (HttpContext context, Guid projectId, Guid issueId) =>
             ChangeIssue(context, projectId, issueId, (issue, userId, body) =>
             {
                 var store = context.RequestServices.GetRequiredService<Store>();
                 foreach (var task in Items(issue, "Tasks").OfType<JsonObject>().Where(t => Store.Matches(t, "AssigneeId", userId)))
                 {
-                    task["Status"] = "OnHold";
+                    task["Status"] = "Open";
                 }
-                if (HasStatus(issue, "Done")) SetStatus(store, issue, userId, "OnHold");
+                if (HasStatus(issue, "PendingValidation")) SetStatus(store, issue, userId, "Open");
                 AddComment(store, issue, userId, Store.Get(body, "Reason"));
                 return null;
             })).RequireAuthorization();

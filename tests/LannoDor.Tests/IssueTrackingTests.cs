@@ -82,6 +82,15 @@ namespace LannoDor.Tests
 			await Until(() => Service.CurrentIssue.IssuePriority, p => p?.DisplayName == priority);
 		}
 
+		// The issue's assignee picker, as the user toggles the seeded user in it and saves.
+		private static async Task AssigneeToggled(Setup setup, IssueDetailViewModel detail)
+		{
+			await Tap(detail.EditAssigneeCommand);
+			var picker = await Screen<IssueSelectAssigneeViewModel>(setup);
+			await Tap(picker.ItemSelected, await Until(() => picker.Users.FirstOrDefault(u => u.Email == SeededEmail), u => u != null));
+			await Tap(picker.OkCommand);
+		}
+
 		// A picker of the project's lists (categories, types): a new entry made there, then picked.
 		private static async Task<SelectableIssueListItemViewModel> NewEntry(Setup setup, Func<IEnumerable<SelectableIssueListItemViewModel>> entries, System.Windows.Input.ICommand create, string title, string acronym = null)
 		{
@@ -130,9 +139,28 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
+		public async Task AnAssigneePickedOnANewIssueIsStoredWithItsTaskAndCanBeChangedLater()
+		{
+			var (setup, issues) = await IssueListOpened();
+			var detail = await IssueStarted(setup, issues, "General");
+			await AssigneeToggled(setup, detail);
+			await Until(() => Service.CurrentIssue.HasAssignee, assigned => assigned);
+			var row = await IssueSaved(issues, detail, "Window seal torn");
+
+			var stored = await Stored(row.IssueDetails, i => i != null);
+			Assert.Equal(IssueStatus.Open, stored.Status);
+			var task = Assert.Single(stored.Tasks);
+			Assert.Equal(Mvx.IoCProvider.Resolve<IAccountService>().Account.Id, task.AssigneeId);
+			Assert.Equal(IssueStatus.Open, task.Status);
+			await Tap(issues.IssueSelectedCommand, row);
+			await AssigneeToggled(setup, await Screen<IssueDetailViewModel>(setup));
+			Assert.Empty((await Stored(row.IssueDetails, i => i.Tasks.Length == 0)).Tasks);
+		}
+
+		[Fact]
 		public async Task AnIssuesTitleAndStatusEditedOnItsScreenAreStoredByTheServer()
 		{
-			var (setup, _, detail, issue) = await IssueOpened("Door frame scratched");
+			var (setup, issues, detail, issue) = await IssueOpened("Door frame scratched");
 
 			Service.CurrentIssue.DescriptionWithUpdate = "Door frame dented";
 			await Stored(issue, i => i.Description == "Door frame dented");
@@ -144,6 +172,7 @@ namespace LannoDor.Tests
 			var stored = await Stored(issue, i => i.Status == IssueStatus.Closed);
 			Assert.Equal(IssueStatus.Closed, stored.Status);
 			Assert.Equal("Door frame dented", stored.Description);
+			Assert.DoesNotContain(await Until(() => issues.Items.ToArray(), i => i.All(x => x.IssueDetails.Id != issue.Id)), x => x.IssueDetails.Id == issue.Id);
 		}
 
 		[Fact]

@@ -227,7 +227,7 @@ namespace LannoDor.Core.Services
             return null;
         }
 
-                public static readonly IssueStatus[] DefaultSelectedStatuses = new[] { IssueStatus.New, IssueStatus.InProgress, IssueStatus.Review };
+                public static readonly IssueStatus[] DefaultSelectedStatuses = new[] { IssueStatus.Open, IssueStatus.InProgress, IssueStatus.Review };
         /// <summary>
         /// This status is only used while loading between refreshes and is never offered as a user
         /// choice.
