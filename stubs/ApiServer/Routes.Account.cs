@@ -79,8 +79,8 @@ public static partial class Routes
 
     internal static JsonObject NoLicensedModules() => new()
     {
-        ["DailyReport"] = false, ["Workflow"] = false, ["CustomForms"] = false, ["ChatWithPlans"] = false,
-        ["OrganizationDailyReport"] = false, ["OrganizationWorkflow"] = false, ["OrganizationCustomForms"] = false,
+        ["DailyReport"] = false, ["Workflow"] = false, ["CustomForms"] = false, ["Scheduler"] = false, ["ChatWithPlans"] = false,
+        ["OrganizationDailyReport"] = false, ["OrganizationWorkflow"] = false, ["OrganizationCustomForms"] = false, ["OrganizationScheduler"] = false,
     };
 
     private static void MapAuthentication(WebApplication app)
@@ -180,6 +180,9 @@ public static partial class Routes
             if (user is null) return Results.Unauthorized();
             var body = await Body(context.Request);
             body["Id"] = user.Id;
+            // UpdateAccountSettingsRequest names the account's NewMarkupsArePublic DefaultLayerIsPublic.
+            body["NewMarkupsArePublic"] = body["DefaultLayerIsPublic"]?.DeepClone();
+            body.Remove("DefaultLayerIsPublic");
             store.Put("accounts", body);
             return Json(Account(store, blobs, user));
         }).RequireAuthorization();

@@ -83,8 +83,11 @@ public static partial class Routes
             var end = store.CurrentRowVersion;
             var id = projectId.ToString();
             var entities = new JsonArray();
+            var scheduler = NoLicensedModules()["Scheduler"]!.GetValue<bool>();
             foreach (var (collection, name) in SyncEntityNames)
             {
+                // Without the Scheduler licence the plan is left out, as the backend does.
+                if (!scheduler && collection.StartsWith("plan/")) continue;
                 var count = store.List(collection, e => InProject(e, id), start ?? 0, end, includeDeleted: start is not null).Count;
                 entities.Add(new JsonObject { ["Name"] = name, ["Count"] = count, ["FullSync"] = false });
                 if (name == "IssueDTO")

@@ -1,3 +1,4 @@
+using System.Reactive.Linq;
 using LannoDor.Core.ViewModels;
 using LannoDor.Core.ViewModels.DailyReports;
 using LannoDor.Core.ViewModels.Preferences;
@@ -95,6 +96,11 @@ namespace LannoDor.Tests
 			menu.PlanCommand.Execute(null);
 
 			Assert.True((await Screen<PlanProAdViewModel>(setup)).IsPlanProBadgeVisible);
+			// Nor are the seeded plan rows synced down by the project's sync (done once it has a date).
+			await setup.Resolve<LannoDor.Core.Services.GlobalSyncService>().GetAndObserveSyncStatus(false)
+				.FirstAsync(s => s?.ProjectId == folder.ProjectId && s.State == LannoDor.Core.Interfaces.SyncState.Completed && s.LastSyncDate != null).Timeout(Wait);
+			var db = await setup.Resolve<LannoDor.Database.IDatabaseService>().GetUserDatabase(setup.Resolve<LannoDor.Core.Interfaces.IAccountService>().Account);
+			Assert.Empty(await (await db.GetRepository<LannoDor.Client.Entities.Plan.PlanItem>()).List(i => i.ProjectId == folder.ProjectId));
 		}
 
 		// Without the workflow licence the seeded RFI type is not synced down: the menu offers the ad item, which shows the pro-ad screen.

@@ -184,6 +184,18 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
+		public async Task NewMarkupsArePublicSwitchedOnIsStoredByTheServer()
+		{
+			var (setup, home, _) = await SignInAsNewUser();
+			var preferences = await FromMenu<PreferencesViewModel>(setup, home, Strings.menu_item_preferences);
+
+			await (await Item(preferences, i => i.AccessibilityIdentifier == "newMarkupsArePublic")).SetValue(true);
+			preferences.CloseCommand.Execute(null);
+
+			await Until(() => StoredAccount().Result.NewMarkupsArePublic);
+		}
+
+		[Fact]
 		public async Task ClearingTheCacheGoesBackToAFreshHome()
 		{
 			var (setup, home) = await SignIn();

@@ -907,7 +907,7 @@ public class DailyReportDetailViewModel(
 
     private void ShowStatusInfo(object sender) => ShowPopoverViewModel<DailyReportStatusInfoViewModel>(
             sender,
-            new { DailyReportId = _dailyReportId, Reporter = ObjectExtensions.Serialize(Reporter), Reviewer = ObjectExtensions.Serialize(Reviewer) });
+            new { id = _dailyReportId, Reporter = ObjectExtensions.Serialize(Reporter), Reviewer = ObjectExtensions.Serialize(Reviewer) });
 
     #endregion
 
@@ -1417,7 +1417,7 @@ public class DailyReportDetailViewModel(
         }
         else
         {
-            ShowPopoverViewModel<NotesViewModel>(@params.OriginatingView, new { Notes = notes });
+            ShowPopoverViewModel<NotesViewModel>(@params.OriginatingView, new { text = notes });
         }
     }
 
@@ -1934,10 +1934,10 @@ public class DailyReportDetailViewModel(
         // this id.
         ShowModalViewModel<CreateOrEditDailyReportViewModel>(true, null, new
         {
-            Date = DailyReport.DateReport.ToString(),
+            reportDate = DailyReport.DateReport.ToString(),
             ProjectId = DailyReport.ProjectId,
-            IsReport = true,
-            Id = _dailyReportId
+            canEdit = true,
+            id = _dailyReportId
         });
     }
     #endregion

@@ -438,9 +438,9 @@ public class DailyReportsViewModel : BaseBrowseViewModel
             ShowModalViewModel<CreateOrEditDailyReportViewModel>(true,
                 null, new
                 {
-                    Date = SelectedDate.Date.ToString(),
+                    reportDate = SelectedDate.Date.ToString(),
                     ProjectId = ProjectId,
-                    IsEdit = false
+                    canEdit = false
                 });
         else
             await AsyncAlert.ShowSystem(string.Empty, Localize("daily_reports_outside_scope_message"),
@@ -478,7 +478,7 @@ public class DailyReportsViewModel : BaseBrowseViewModel
         if (IsWithinProjectScope(SelectedDate))
             ShowPopoverViewModel<DailyReportsSelectedDateViewModel>(calendarCell!, new
             {
-                Date = SelectedDate.Date.ToString(),
+                reportDate = SelectedDate.Date.ToString(),
                 ProjectDate = (int)GetProjectDate(SelectedDate),
                 CanAddDailyReport = CanAddDailyReport,
                 ProjectId = ProjectId

@@ -914,7 +914,7 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
     {
         ShowPopoverViewModel<ReferenceNumberViewModel>(originatingView, new
         {
-            ReferenceNumber = Workflow.Reference
+            text = Workflow.Reference
         });
     }
 
@@ -1043,7 +1043,7 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
 
     private void ShowStatusInfo(object sender) => ShowPopoverViewModel<WorkflowStatusInfoViewModel>(sender, new
     {
-        WorkflowId = Workflow.Id
+        id = Workflow.Id
     });
 
     private void OnDateUpdated(DateTimeOffset selectedDate)

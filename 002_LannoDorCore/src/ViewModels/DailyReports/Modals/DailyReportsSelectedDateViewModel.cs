@@ -110,7 +110,7 @@ namespace LannoDor.Core.ViewModels.DailyReports.Modals
             await NavigationService.Close(this);
 
             // The date is passed as a string because the navigation parameters are sent as text.
-            ShowModalViewModel<CreateOrEditDailyReportViewModel>(true, null, new { reportDate = SelectedDate.Date.ToString(), projectId = _projectId, isEdit = false });
+            ShowModalViewModel<CreateOrEditDailyReportViewModel>(true, null, new { reportDate = SelectedDate.Date.ToString(), projectId = _projectId, canEdit = false });
         }
     }
 }
