@@ -67,7 +67,8 @@ public class Blobs
     /// What users uploaded and the backend's document processing left in the project's storage: each
     /// document's original file (a plain stand-in holding its file name), a thumbnail per page and,
     /// for a document the seed has extracted text of (collection "sheet-texts", by document id), its
-    /// words as gzipped JSON; and the image of each seeded photo (collection "photo-annotations").
+    /// words as gzipped JSON; a processed drawing's offline archive of these; and the image of each
+    /// seeded photo (collection "photo-annotations").
     /// </summary>
     public static Func<BlobContainerClient, Task> ProcessedDocuments(Guid projectId, Store store) => async container =>
     {
@@ -87,6 +88,8 @@ public class Blobs
             {
                 await container.GetBlobClient($"{id}/page_{page:000}_thumbnail.png").UploadAsync(Thumbnail, overwrite: true);
             }
+            // The list's thumbnail of the first page, at the size the app asks for.
+            await container.GetBlobClient($"{id}/page_001_thumbnail_3.png").UploadAsync(Thumbnail, overwrite: true);
             if (store.Find("sheet-texts", id!) is { } text)
             {
                 using var gzipped = new MemoryStream();
@@ -96,6 +99,26 @@ public class Blobs
                 }
                 await container.GetBlobClient($"{id}/{id}_sheettext.bin").UploadAsync(BinaryData.FromBytes(gzipped.ToArray()), overwrite: true);
             }
+        }
+        // A processed drawing (one with tiles) also gets the archive that the app downloads to take
+        // it offline, "{id}_{scale}.zip", holding the files above put beside it (all but the
+        // original); the desktop device info asks for scale "1".
+        foreach (var document in store.List("documents", d => Store.Matches(d, "ProjectId", projectId)
+            && long.TryParse(Store.Get(d, "TilesSize"), out var tiles) && tiles > 0))
+        {
+            var id = Store.Get(document, "Id");
+            using var zipped = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(zipped, System.IO.Compression.ZipArchiveMode.Create, true))
+            {
+                await foreach (var blob in container.GetBlobsAsync(prefix: $"{id}/"))
+                {
+                    var name = blob.Name[(id!.Length + 1)..];
+                    if (name.StartsWith("original") || name.EndsWith(".zip")) continue;
+                    await using var entry = zip.CreateEntry(name).Open();
+                    await (await container.GetBlobClient(blob.Name).DownloadContentAsync()).Value.Content.ToStream().CopyToAsync(entry);
+                }
+            }
+            await container.GetBlobClient($"{id}/{id}_1.zip").UploadAsync(BinaryData.FromBytes(zipped.ToArray()), overwrite: true);
         }
     };
 

@@ -1,6 +1,6 @@
 // Stands for the platform's IPlatformDownloadService (the background download session): queued
 // files are downloaded one after the other while the session runs, to the offline path that
-// DocumentDownloadService names, which is then told the file has arrived.
+// DocumentDownloadService names, which is then told the file has arrived or that it failed.
 using MvvmCross;
 using LannoDor.Client.Entities;
 using LannoDor.Core.Interfaces;
@@ -110,8 +110,10 @@ public class PlatformDownloadService : IPlatformDownloadService
             }
             catch (HttpRequestException)
             {
-                // The file stays missing; the core validates offline files and restarts what is missing.
+                // The file stays missing and the core is told, as a failed platform download is: it
+                // queues the download again until its retry limit puts the item in error.
                 if (File.Exists(path)) File.Delete(path);
+                await service.RetryDownload(next.Account, next.Url, next.DocumentId);
             }
         }
     }

@@ -64,22 +64,27 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
-		public async Task ADocumentMadeAvailableOfflineIsDownloadedListedAndKeptBySync()
+		public async Task ADrawingMadeAvailableOfflineIsDownloadedListedKeptBySyncAndOpensOffline()
 		{
-			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture");
-			await Until(() => Names(folder).Contains("Specifications"));
-			var specs = (DocumentItemViewModel)folder.Items.First(i => i.GetName() == "Specifications");
-			await Tap(folder.MakeItemAvailableOffline, specs);
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
+			await Until(() => Names(folder).Contains("Level 1"));
+			await Tap(folder.MakeItemAvailableOffline, folder.Items.First(i => i.GetName() == "Level 1"));
 			var offline = await Screen<OfflineItemsViewModel>(setup);
-			await Until(() => offline.Items.Any(i => i.GetName() == "Specifications" && i.IsDownloaded));
-			Assert.True(offline.Items.Single(i => i.GetName() == "Specifications").IsDownloaded);
-			Assert.NotEmpty(File.ReadAllBytes(setup.Resolve<DocumentDownloadService>().GetFilePath(specs.Document)));
+			await Until(() => offline.Items.Any(i => i.GetName() == "Level 1" && i.IsDownloaded));
+			Assert.True(offline.Items.Single(i => i.GetName() == "Level 1").IsDownloaded);
 
 			await Tap(offline.SyncCommand);
 			var status = await setup.Resolve<GlobalSyncService>().GetAndObserveSyncStatus(false).Take(1);
 			Assert.Equal((folder.ProjectId, LannoDor.Core.Interfaces.SyncState.Completed), (status.ProjectId, status.State));
 			Assert.NotNull(status.LastSyncDate);
-			Assert.True(offline.Items.Single(i => i.GetName() == "Specifications").IsDownloaded);
+			Assert.True(offline.Items.Single(i => i.GetName() == "Level 1").IsDownloaded);
+
+			setup.Connectivity.IsOnline = false;
+			var viewer = await OpenDocument(setup, folder, "Level 1");
+			await Until(() => viewer.IsDownloaded);
+			Assert.Contains("?entry=page_001_thumbnail.png", viewer.ImageUrl);
+			using var page = LannoDor.Core.Helpers.ArchiveHelpers.GetStreamEntryInZip(viewer.ImageUrl);
+			Assert.NotNull(page);
 		}
 	}
 }
