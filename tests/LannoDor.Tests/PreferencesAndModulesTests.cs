@@ -199,6 +199,8 @@ namespace LannoDor.Tests
 		public async Task ClearingTheCacheGoesBackToAFreshHome()
 		{
 			var (setup, home) = await SignIn();
+			// The first start's migration runs under the overlay, which keeps the user's taps out.
+			await Until(() => setup.LoadingOverlay.Texts.ToArray().Contains(Strings.migration_in_progress) && !setup.LoadingOverlay.IsShowing);
 			var preferences = await FromMenu<PreferencesViewModel>(setup, home, Strings.menu_item_preferences);
 			var maxCache = await Item(preferences, i => i.Name == Strings.preferences_item_name_maxcache);
 			await Until(() => maxCache.IsEnabled);
