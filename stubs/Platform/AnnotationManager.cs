@@ -1,11 +1,14 @@
 // Stands for the platform's IAnnotationManager (the renderer that draws annotations on the
 // document view): draws nothing, but records each call with its arguments and keeps the state
-// that callers read back (annotations per layer, selection, scale and zoom per context).
+// that callers read back (annotations per layer, selection, scale and zoom per context); it
+// counts an area measure's pixels as the renderer does.
 using LannoDor.Client.Entities.Annotations;
 using Point = LannoDor.Client.Entities.Annotations.Point;
 using Size = LannoDor.Client.Entities.Annotations.Size;
+using LannoDor.Core.Interfaces;
 using LannoDor.Core.PlatformIntegrations;
 using LannoDor.Core.ViewModels.Annotations;
+using MvvmCross;
 
 namespace LannoDor.Platform;
 
@@ -126,7 +129,24 @@ public class AnnotationManager : IAnnotationManager
         lock (_lock) return _annotations.TryGetValue(id, out var entry) ? entry.Annotation : null;
     }
 
-    public void CountPixelsForArea(CancellationToken ct, Guid id, string context) => Record($"CountPixelsForArea({id}, {context})");
+    /// <summary>
+    /// The renderer counts the pixels inside an area measure's outline and hands them to its
+    /// measure; here they are the outline's surface in stroke units.
+    /// </summary>
+    public void CountPixelsForArea(CancellationToken ct, Guid id, string context)
+    {
+        Record($"CountPixelsForArea({id}, {context})");
+        var annotation = Mvx.IoCProvider.Resolve<IAnnotationService>().FindAnnotation(id);
+        var points = annotation?.Strokes?.FirstOrDefault()?.Points;
+        if (annotation?.Measure == null || points == null || ct.IsCancellationRequested) return;
+        var twice = 0L;
+        for (var i = 0; i < points.Length; i++)
+        {
+            var next = points[(i + 1) % points.Length];
+            twice += (long)points[i].X * next.Y - (long)next.X * points[i].Y;
+        }
+        annotation.Measure.AreaInPixels = Math.Abs(twice) / 2m;
+    }
 
     public object GetAccessoryPositionRect(AnnotationViewModel annotation) => null;
 

@@ -1,3 +1,4 @@
+using LannoDor.Client.Interfaces;
 using LannoDor.Core;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
@@ -6,6 +7,7 @@ using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.PhotosExplorer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
+using LannoDor.Platform;
 using Xunit;
 using static LannoDor.Tests.StartTests;
 using static LannoDor.Tests.ViewerTests;
@@ -51,6 +53,72 @@ namespace LannoDor.Tests
 			await Until(() => setup.DeviceInfo.Requests.Contains(("SaveFileAs", "Level 1.csv")));
 			var csv = await File.ReadAllTextAsync(Path.Combine(setup.Storage.GetExternalDataPath(), "Saved", "Level 1.csv"));
 			Assert.Contains($"Walls,\"Measure #1\",\"{scale.DisplayIndice}\",A,\"{measure.Perimeter}\"", csv);
+		}
+
+		// Touches as the view hands them on, from the main thread.
+		private static async Task Touch(Setup setup, params (int X, int Y, TouchState State)[] touches)
+		{
+			foreach (var (x, y, state) in touches)
+			{
+				await setup.MainThread.ExecuteOnMainThreadAsync(() => setup.Resolve<IAnnotationService>().ReceiveTouch(new Point(x, y), state));
+			}
+		}
+
+		// The seeded sheets are 72 pixels to the inch and strokes run at twice the page, so 1440
+		// stroke units are 10 drawing inches: 254 mm, 12.7 m at 1:50.
+		[Fact]
+		public async Task ALineAndAnAreaMeasuredAtAScaleReadTheirRealLengthAndArea()
+		{
+			var (setup, folder) = await OpenFolder("Riverside School", "Structure");
+			var viewer = await OpenDocument(setup, folder, "Foundation plan");
+			await Until(() => viewer.LayersReady);
+			viewer.ToggleMeasure.Execute(null);
+			viewer.ToggleCalibration.Execute(null);
+			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
+			calibration.SetIsImperial.Execute(false);
+			calibration.RatioSelected.Execute(calibration.RatioValues!.First(r => r.Ratio == 50));
+
+			viewer.ToggleLineMeasure.Execute(null);
+			await Touch(setup, (100, 100, TouchState.Start), (1540, 100, TouchState.Move), (1540, 100, TouchState.End));
+			var line = setup.Resolve<IAnnotationService>().FocusedAnnotation!;
+			viewer.ToggleAreaMeasure.Execute(null);
+			foreach (var (x, y) in new[] { (100, 100), (1540, 100), (1540, 1540), (100, 1540) })
+			{
+				await Touch(setup, (x, y, TouchState.Start), (x, y, TouchState.End));
+			}
+			var area = setup.Resolve<IAnnotationService>().FocusedAnnotation!;
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.PositiveBottomButtonCommand.Execute(null));
+
+			Assert.Equal(("12.7 m", "161.29 m²"), (line.Measure!.Perimeter.AsString(), area.Measure!.Area.AsString()));
+		}
+
+		// 1440 stroke units typed as 5 m make 720 read 2.5 m.
+		[Fact]
+		public async Task CalibratingByALineOfKnownLengthMakesALaterLineReadInProportion()
+		{
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
+			var viewer = await OpenDocument(setup, folder, "Level 2");
+			await Until(() => viewer.LayersReady);
+			viewer.ToggleMeasure.Execute(null);
+			viewer.ToggleCalibration.Execute(null);
+			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
+			calibration.SetIsImperial.Execute(false);
+			calibration.ToggleCalibrationMode.Execute(null);
+			await Touch(setup, (100, 100, TouchState.Start), (1540, 100, TouchState.Move), (1540, 100, TouchState.End));
+			Assert.True(calibration.CanEnterDistance);
+			calibration.CalibrationMajorUnitValue = "5";
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => calibration.SaveCalibration.Execute());
+
+			viewer.ToggleLineMeasure.Execute(null);
+			await Touch(setup, (100, 400, TouchState.Start), (820, 400, TouchState.Move), (820, 400, TouchState.End));
+
+			Assert.Equal("2.5 m", setup.Resolve<IAnnotationService>().FocusedAnnotation!.Measure!.Perimeter.AsString());
+			// The calibration line as the server keeps it, with its scale: 5 m to 254 mm.
+			var calibrationId = setup.Resolve<IAnnotationService>().CalibrationMeasure!.Id;
+			Task<string?> Stored() => setup.Resolve<IDocumentServiceClient>().GetLayersForDocument(viewer.Document.Id, null)
+				.ContinueWith(t => t.Result.Payload?.Annotations?.FirstOrDefault(a => a.Id == calibrationId)?.Data);
+			await UntilAsync(async () => (await Stored())?.Contains("\"CalibrationRatio\":19.685") == true);
+			Assert.Contains("\"CalibrationRatio\":19.685", await Stored());
 		}
 
 		[Fact]

@@ -33,7 +33,7 @@ namespace LannoDor.Tests
 			}
 		}
 
-		private static async Task UntilAsync(Func<Task<bool>> condition)
+		internal static async Task UntilAsync(Func<Task<bool>> condition)
 		{
 			for (var i = 0; i < 600 && !await condition(); i++)
 			{
@@ -149,7 +149,7 @@ namespace LannoDor.Tests
 		}
 	
 		[Fact]
-		public async Task UndoTakesADrawnRectangleAwayFromThePageAndTheServer()
+		public async Task UndoTakesADrawnRectangleAwayFromThePageAndTheServerAndRedoPutsItBack()
 		{
 			var (setup, viewer) = await OpenLevel1();
 			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
@@ -163,6 +163,9 @@ namespace LannoDor.Tests
 			Assert.True(viewer.CanRedo);
 			await UntilAsync(async () => !await StoredOnServer(viewer.Document.Id, rectangle.Id));
 			Assert.False(await StoredOnServer(viewer.Document.Id, rectangle.Id));
+
+			await viewer.RedoCommand.ExecuteAsync();
+			Assert.Contains(annotations.AllAnnotations, a => a.Id == rectangle.Id);
 		}
 	
 		[Fact]

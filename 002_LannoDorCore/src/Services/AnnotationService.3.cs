@@ -280,10 +280,11 @@ public partial class AnnotationService : IAnnotationService
     public bool SetAnnotationCalibrationRatioAndUnit(decimal ratio, UnitType unitType, bool save = false)
     {
         // The ratio goes to the first selected measure only; false tells the caller no measure was
-        // selected and it should fall back.
+        // selected and it should fall back. A selected calibration line is no such measure: its
+        // ratio is the document's.
         if (SelectedAnnotations.Any())
         {
-            var measure = SelectedAnnotations.Where(a => a.IsMeasure).FirstOrDefault();
+            var measure = SelectedAnnotations.Where(a => a.IsMeasure && a.AnnotationType != AnnotationType.Calibration).FirstOrDefault();
             if (measure != null)
             {
                 measure.Measure.CalibrationRatio = ratio;

@@ -114,9 +114,9 @@ namespace LannoDor.Core.Services
             return annotation.AnnotationType switch
             {
                 AnnotationType.CalibrationMeasure or
-                AnnotationType.Ellipse or
-                AnnotationType.Measure or
-                AnnotationType.Rectangle or
+                AnnotationType.MeasureDepth or
+                AnnotationType.MeasureLine or
+                AnnotationType.MeasureArea or
                 AnnotationType.Pen => FindMeasureGroup(annotation.GroupId)?.AnnotationGroup,
 
                 AnnotationType.StraightLine => CountGroups.FirstOrDefault(g => g.Id == annotation.GroupId),
@@ -139,8 +139,8 @@ namespace LannoDor.Core.Services
             // Second condition:
             // If it *is* one of these annotation types, then we need to ensure the associated AnnotationGroup
             // is actually present in the document.
-            return (annotation.AnnotationType is AnnotationType.StraightLine or AnnotationType.Measure or AnnotationType.Pen or AnnotationType.Rectangle ||
-                    annotation.AnnotationType is AnnotationType.Ellipse) &&
+            return (annotation.AnnotationType is AnnotationType.StraightLine or AnnotationType.MeasureLine or AnnotationType.Pen or AnnotationType.MeasureArea ||
+                    annotation.AnnotationType is AnnotationType.MeasureDepth) &&
                    FindAnnotationGroup(annotation) is null;
         }
 

@@ -71,6 +71,13 @@ namespace LannoDor.Client.Entities
 
         public int Height { get; set; }
 
+        /// <summary>
+        /// The page's resolution, in pixels per inch of the drawing.
+        /// </summary>
+        public int XRes { get; set; }
+
+        public int YRes { get; set; }
+
         public int Rotation { get; set; }
 
         public int PageCount { get; set; }

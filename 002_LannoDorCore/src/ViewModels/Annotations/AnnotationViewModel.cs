@@ -178,6 +178,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			// stroke coordinates.
 			this.DocumentSize = new Size(document.Width * AnnotationsViewportScale, document.Height * AnnotationsViewportScale);
 			this.DocumentUpscale = document.UpscaleRatio ?? 1m;
+			this.DocumentResolution = ResolutionOf(document);
 			this.Text = source.Text;
 			this.FontSize = source.FontSize;
 			this.InitialScale = source.InitialScale;
@@ -219,6 +220,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			this.DocumentRotation = document.Rotation;
 			this.DocumentSize = new Size(document.Width * AnnotationsViewportScale, document.Height * AnnotationsViewportScale);
 			this.DocumentUpscale = document.UpscaleRatio ?? 1m;
+			this.DocumentResolution = ResolutionOf(document);
 			this.State = AnnotationState.Unselected;
 			this.Color = Color.FromInt(0);
 		}
@@ -233,6 +235,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			this.DocumentRotation = document.Rotation;
 			this.DocumentSize = new Size(document.Width * AnnotationsViewportScale, document.Height * AnnotationsViewportScale);
 			this.DocumentUpscale = document.UpscaleRatio ?? 1m;
+			this.DocumentResolution = ResolutionOf(document);
 			this.Text = source.Text;
 			this.FontSize = source.FontSize;
 			this.State = AnnotationState.Unselected;
@@ -284,6 +287,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			State = AnnotationState.Initialized;
 			this.DocumentSize = new Size(document.Width * AnnotationsViewportScale, document.Height * AnnotationsViewportScale);
 			this.DocumentUpscale = document.UpscaleRatio ?? 1m;
+			this.DocumentResolution = ResolutionOf(document);
 			InitialScale = GetInitialScaleForZoom();
 		}
 		public AnnotationViewModel(AnnotationType annotationType, Guid layerId, Guid currentUserId, Document document, Color color)
@@ -301,6 +305,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			DocumentRotation = document.Rotation;
 			this.DocumentSize = new Size(document.Width * AnnotationsViewportScale, document.Height * AnnotationsViewportScale);
 			this.DocumentUpscale = document.UpscaleRatio ?? 1m;
+			this.DocumentResolution = ResolutionOf(document);
 
 			Text = string.Empty;
 			FontSize = DefaultTextFontSize;
@@ -334,6 +339,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			DocumentRotation = source.DocumentRotation;
 			DocumentSize = document != null ? new Size(document.Width * AnnotationsViewportScale, document.Height * AnnotationsViewportScale) : source.DocumentSize;
 			this.DocumentUpscale = document?.UpscaleRatio ?? 1;
+			this.DocumentResolution = document != null ? ResolutionOf(document) : source.DocumentResolution;
 
 			AnnotationType = source.AnnotationType;
 			Thickness = source.Thickness;
@@ -1489,6 +1495,14 @@ namespace LannoDor.Core.ViewModels.Annotations
 			set => SetProperty(ref _documentSize, value);
 		}
 		public decimal DocumentUpscale { get; set; }
+
+		/// <summary>
+		/// Stroke units per drawing inch: the document's resolution (the mean of its XRes and YRes, in
+		/// page pixels per inch) in the annotation viewport, which doubles the page.
+		/// </summary>
+		public decimal DocumentResolution { get; set; }
+
+		private static decimal ResolutionOf(Document document) => (document.XRes + document.YRes) / 2m * AnnotationsViewportScale;
 
 		public TouchedPoint FindHandleAt(Point point)
 		{

@@ -111,7 +111,7 @@ public class MeasureStrokeViewModel : MvxNotifyPropertyChanged
     private string ToLengthText(decimal value)
     {
         // Overridden values are formatted with 128 where measured ones use 4.
-        return Unit.From(value, MeasureViewModel.CalibrationRatio, MeasureViewModel.GetCurrentUnitType(), MeasureViewModel.GetCurrentUnitType() == UnitType.Metric ? UnitList.Meter : UnitList.Inch, default, MeasureViewModel.Annotation.DocumentUpscale, IsOverriden ? 128 : 4).ToString();
+        return Unit.From(value, MeasureViewModel.CalibrationRatio, MeasureViewModel.GetCurrentUnitType(), MeasureViewModel.GetCurrentUnitType() == UnitType.Metric ? UnitList.Meter : UnitList.Inch, default, MeasureViewModel.Annotation.DocumentUpscale, MeasureViewModel.Annotation.DocumentResolution, IsOverriden ? 128 : 4).ToString();
     }
 
     public void UpdateStrokeLengthText() => RaisePropertyChanged(nameof(EffectiveLengthText));

@@ -264,7 +264,7 @@ namespace LannoDor.Core.ViewModels.Editor
         }
 
         private Unit GetUnit(Client.Entities.Annotations.MeasureType measureType, decimal value, int fractionPrecision = 128, decimal? ratio = null) =>
-            Unit.From(value, ratio ?? CalibrationRatio, GetCurrentUnitType(), Client.Entities.Annotations.UnitList.Project, measureType, Annotation.DocumentUpscale,
+            Unit.From(value, ratio ?? CalibrationRatio, GetCurrentUnitType(), Client.Entities.Annotations.UnitList.Project, measureType, Annotation.DocumentUpscale, Annotation.DocumentResolution,
                 fractionPrecision);
 
         public Client.Entities.Annotations.UnitType GetCurrentUnitType()
@@ -308,7 +308,7 @@ namespace LannoDor.Core.ViewModels.Editor
 
         public decimal? ParseLength(string heightText, decimal? ratio = null)
         {
-            if (Unit.ParseLength(heightText, GetCurrentUnitType(), ratio ?? CalibrationRatio, Annotation.DocumentUpscale, out decimal pixelsAtRatio1))
+            if (Unit.ParseLength(heightText, GetCurrentUnitType(), ratio ?? CalibrationRatio, Annotation.DocumentUpscale, Annotation.DocumentResolution, out decimal pixelsAtRatio1))
             {
                 return pixelsAtRatio1;
             }

@@ -8,7 +8,8 @@ namespace LannoDor.Core.ViewModels.Editor
     /// <summary>
     /// The drawing scales offered for measuring: one drawing length to one real length, both in
     /// the same unit (meters for metric, inches for imperial). A scale's Ratio is reality divided
-    /// by drawing, so 1:100 has the ratio 100 and 1/8" = 1'-0" the ratio 96.
+    /// by drawing, so 1:100 has the ratio 100 and 1/8" = 1'-0" the ratio 96. The drawing length is
+    /// the one on the sheet, page units turned into inches by the document's resolution (Unit.From).
     /// </summary>
     public static class Ratios
     {

@@ -13,7 +13,6 @@ public enum AnnotationType
     ArrowStamp,
     ArrowText,
     ArrowWithText,
-    Calibrate,
     Callout,
     CheckOnlyStamp,
     Circle,
@@ -91,8 +90,6 @@ public enum AnnotationType
     NotSelected,
     Note,
     ObjectEraser,
-    Oval,
-    Pen,
     Pencil,
     PencilEraser,
     Perimeter,
@@ -130,7 +127,6 @@ public enum AnnotationType
     StaticMeasureLine,
     StaticMeasurePath,
     StaticPolygon,
-    StraightLine,
     System,
     Tag,
     Text,
@@ -154,9 +150,16 @@ public enum AnnotationType
     Takeoff,
     RevisionCloud,
     PolyLine = Polyline,
-    // One type under the names that the tools, the service and the sidebar give it.
+    // One type under the names that the tools, the service and the sidebar give it: the
+    // calibration line is the measure type that the measure checks name MeasureText.
+    Calibrate = MeasureText,
     Calibration = Calibrate,
     CalibrationMeasure = Calibrate,
     LineMeasure = MeasureLine,
     AreaMeasure = MeasureArea,
+    // The names that the measure group lookup gives the count and the free line measure.
+    StraightLine = Count,
+    Pen = MeasureFreeLine,
+    // The shape picker's name for the ellipse.
+    Oval = Ellipse,
 }

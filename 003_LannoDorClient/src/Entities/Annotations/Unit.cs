@@ -4,17 +4,20 @@ using System.Text.RegularExpressions;
 namespace LannoDor.Client.Entities.Annotations;
 
 /// <summary>
-/// A measured quantity in real-world units. Lengths in pixels of the (upscaled) document become
-/// real lengths through the calibration ratio: real = pixels / upscale * ratio, in meters for the
-/// metric system and in inches otherwise; areas and volumes use the ratio squared and cubed.
+/// A measured quantity. Page units become drawing inches by the document's upscale and resolution
+/// (page units per inch), as the takeoff geometries' coordinates do by the document's XRes and
+/// YRes; the ratio (reality divided by drawing) then makes them real, in meters for the metric
+/// system and in inches otherwise. Areas and volumes use the factors squared and cubed.
 /// </summary>
 public class Unit
 {
     private const decimal InchesPerFoot = 12m;
+    private const decimal MetersPerInch = 0.0254m;
 
-    private Unit(decimal value, decimal ratio, UnitType unitType, UnitList unitList, MeasureType measureType, int fractionPrecision)
+    private Unit(decimal value, decimal realValue, decimal ratio, UnitType unitType, UnitList unitList, MeasureType measureType, int fractionPrecision)
     {
         Value = value;
+        RealValue = realValue;
         Ratio = ratio;
         UnitType = unitType;
         UnitList = unitList;
@@ -23,11 +26,17 @@ public class Unit
     }
 
     /// <summary>
-    /// The quantity in meters (m², m³) for the metric system, in inches (in², in³) otherwise.
+    /// The quantity on the drawing, whatever the ratio: in inches (in², in³).
     /// </summary>
     public decimal Value { get; }
 
     public decimal AbsoluteValue => Math.Abs(Value);
+
+    /// <summary>
+    /// The real quantity at the ratio: in meters (m², m³) for the metric system, in inches (in², in³)
+    /// otherwise; 0 without a ratio.
+    /// </summary>
+    public decimal RealValue { get; }
 
     public decimal Ratio { get; }
 
@@ -45,9 +54,10 @@ public class Unit
     private bool IsMetric => UnitType == UnitType.Metric;
 
     public static Unit From(decimal pixels, decimal ratio, UnitType unitType, UnitList unitList, MeasureType measureType,
-        decimal upscale, int fractionPrecision = 128)
+        decimal upscale, decimal resolution, int fractionPrecision = 128)
     {
-        var scale = ratio / (upscale == 0 ? 1 : upscale);
+        var inchesPerPixel = 1 / ((upscale == 0 ? 1 : upscale) * (resolution == 0 ? 1 : resolution));
+        var realPerInch = ratio > 0 ? ratio * (unitType == UnitType.Metric ? MetersPerInch : 1) : 0;
         var power = measureType switch
         {
             MeasureType.Surface => 2,
@@ -55,33 +65,39 @@ public class Unit
             _ => 1,
         };
         var value = pixels;
+        var realValue = pixels;
         for (var i = 0; i < power; i++)
-            value *= scale;
-        return new Unit(value, ratio, unitType, unitList, measureType, fractionPrecision);
+        {
+            value *= inchesPerPixel;
+            realValue *= inchesPerPixel * realPerInch;
+        }
+        return new Unit(value, realValue, ratio, unitType, unitList, measureType, fractionPrecision);
     }
 
     /// <summary>
-    /// The ratio that makes a calibration line of measuredPixels as long as the typed distance
-    /// (major plus minor unit, e.g. 10 ft 6 in or 3 m 20 cm). An unreadable value counts as 0.
+    /// The ratio that makes a calibration line as long as the typed distance (major plus minor unit,
+    /// e.g. 10 ft 6 in or 3 m 20 cm). measuredInches is the line's length on the drawing, the Value
+    /// of its perimeter, which has already taken the upscale into account. An unreadable value
+    /// counts as 0.
     /// </summary>
-    public static Unit FromManualCalibration(double measuredPixels, UnitList majorUnit, string majorValue,
+    public static Unit FromManualCalibration(double measuredInches, UnitList majorUnit, string majorValue,
         UnitList minorUnit, string minorValue, decimal upscale)
     {
         var real = ParseNumber(majorValue) * BaseFactor(majorUnit) + ParseNumber(minorValue) * BaseFactor(minorUnit);
         var unitType = majorUnit is UnitList.Feet or UnitList.Inch ? UnitType.Architecture : UnitType.Metric;
-        var pixels = (decimal)measuredPixels / (upscale == 0 ? 1 : upscale);
-        var ratio = pixels == 0 ? 0 : real / pixels;
-        return new Unit(real, ratio, unitType, majorUnit, MeasureType.Length, 128);
+        var drawing = (decimal)measuredInches * (unitType == UnitType.Metric ? MetersPerInch : 1);
+        var ratio = drawing == 0 ? 0 : real / drawing;
+        return new Unit((decimal)measuredInches, real, ratio, unitType, majorUnit, MeasureType.Length, 128);
     }
 
     /// <summary>
     /// Reads a typed length (metric: "2.5" or "2,5m"; otherwise feet and inches such as 10' 6 1/2",
-    /// 6" or a bare number of feet) and gives the pixels it spans at ratio 1. False when the text
-    /// is not a length.
+    /// 6" or a bare number of feet) and gives the pixels that From reads as that length at the ratio.
+    /// False when the text is not a length.
     /// </summary>
-    public static bool ParseLength(string text, UnitType unitType, decimal ratio, decimal upscale, out decimal pixelsAtRatio1)
+    public static bool ParseLength(string text, UnitType unitType, decimal ratio, decimal upscale, decimal resolution, out decimal pixels)
     {
-        pixelsAtRatio1 = 0;
+        pixels = 0;
         if (string.IsNullOrWhiteSpace(text))
             return false;
 
@@ -91,20 +107,21 @@ public class Unit
             var metric = Regex.Match(text.Trim(), @"^([0-9]*[.,]?[0-9]*)\s*m?$");
             if (!metric.Success || !TryParseNumber(metric.Groups[1].Value, out real))
                 return false;
+            real /= MetersPerInch;
         }
         else if (!TryParseFeetAndInches(text, out real))
         {
             return false;
         }
 
-        pixelsAtRatio1 = real * (upscale == 0 ? 1 : upscale);
+        pixels = real / (ratio > 0 ? ratio : 1) * (upscale == 0 ? 1 : upscale) * (resolution == 0 ? 1 : resolution);
         return true;
     }
 
     /// <summary>
     /// The total of a group of measures: the included values added, the excluded ones (openings)
-    /// taken away. Each value is already real, so the total carries ratio 1. Null when there is
-    /// nothing to add.
+    /// taken away. Each measure is made real at its own ratio first, so the total carries ratio 1.
+    /// Null when there is nothing to add.
     /// </summary>
     public static Unit SumOfValuesForRatio1(IEnumerable<Unit> included, IEnumerable<Unit> excluded)
     {
@@ -115,7 +132,8 @@ public class Unit
             return null;
 
         var total = includedUnits.Sum(u => u.Value) - excludedUnits.Sum(u => u.Value);
-        return new Unit(total, 1m, first.UnitType, first.UnitList, first.MeasureType, first.FractionPrecision);
+        var realTotal = includedUnits.Sum(u => u.RealValue) - excludedUnits.Sum(u => u.RealValue);
+        return new Unit(total, realTotal, 1m, first.UnitType, first.UnitList, first.MeasureType, first.FractionPrecision);
     }
 
     public string AsString()
@@ -128,13 +146,13 @@ public class Unit
                 MeasureType.Volume => " m³",
                 _ => " m",
             };
-            return Value.ToString("0.##", CultureInfo.CurrentCulture) + suffix;
+            return RealValue.ToString("0.##", CultureInfo.CurrentCulture) + suffix;
         }
 
         return MeasureType switch
         {
-            MeasureType.Surface => (Value / (InchesPerFoot * InchesPerFoot)).ToString("0.##", CultureInfo.CurrentCulture) + " sq ft",
-            MeasureType.Volume => (Value / (InchesPerFoot * InchesPerFoot * InchesPerFoot)).ToString("0.##", CultureInfo.CurrentCulture) + " cu ft",
+            MeasureType.Surface => (RealValue / (InchesPerFoot * InchesPerFoot)).ToString("0.##", CultureInfo.CurrentCulture) + " sq ft",
+            MeasureType.Volume => (RealValue / (InchesPerFoot * InchesPerFoot * InchesPerFoot)).ToString("0.##", CultureInfo.CurrentCulture) + " cu ft",
             _ => FormatLength(),
         };
     }
@@ -146,8 +164,8 @@ public class Unit
     /// </summary>
     private string FormatLength()
     {
-        var negative = Value < 0;
-        var totalSteps = (long)Math.Round(Math.Abs(Value) * FractionPrecision, MidpointRounding.AwayFromZero);
+        var negative = RealValue < 0;
+        var totalSteps = (long)Math.Round(Math.Abs(RealValue) * FractionPrecision, MidpointRounding.AwayFromZero);
         var wholeInches = totalSteps / FractionPrecision;
         var fraction = totalSteps % FractionPrecision;
         var feet = UnitList == UnitList.Inch ? 0 : wholeInches / (long)InchesPerFoot;
