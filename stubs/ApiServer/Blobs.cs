@@ -96,6 +96,17 @@ public class Blobs
                 }
                 await container.GetBlobClient($"{id}/{id}_sheettext.bin").UploadAsync(BinaryData.FromBytes(gzipped.ToArray()), overwrite: true);
             }
+            // The links that the processing found on a sheet (collection "hyperlinks", by document id),
+            // gzipped JSON as well.
+            if (store.Find("hyperlinks", id!) is { } links)
+            {
+                using var gzipped = new MemoryStream();
+                using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionLevel.Fastest, true))
+                {
+                    gzip.Write(System.Text.Encoding.UTF8.GetBytes(links["Links"]!.ToJsonString()));
+                }
+                await container.GetBlobClient($"{id}/{id}_hyperlinks.bin").UploadAsync(BinaryData.FromBytes(gzipped.ToArray()), overwrite: true);
+            }
         }
     };
 

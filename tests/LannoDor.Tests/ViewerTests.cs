@@ -3,6 +3,7 @@ using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
+using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.DownloadCacheEx;
@@ -96,7 +97,7 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
-		public async Task ALayerCreatedFromManageLayersJoinsTheDocumentsLayers()
+		public async Task ALayerCreatedFromManageLayersIsStoredAndThereAfterAFreshStart()
 		{
 			var (setup, viewer) = await OpenLevel1();
 			await Until(() => viewer.LayersReady && viewer.ToggleManageLayers.CanExecute(null));
@@ -109,6 +110,14 @@ namespace LannoDor.Tests
 			var annotations = MvvmCross.Mvx.IoCProvider.Resolve<LannoDor.Core.Interfaces.IAnnotationService>();
 			await Until(() => annotations.AllLayers.Any(l => l.Name == "Electrical"));
 			Assert.Contains(annotations.AllLayers, l => l.Name == "Electrical");
+			// Stored in the user database, where a fresh start without a network finds it.
+			async Task<bool> Stored() => (await (await (await Mvx.IoCProvider.Resolve<LannoDor.Database.IDatabaseService>()
+				.GetUserDatabase(Mvx.IoCProvider.Resolve<IAccountService>().Account)).GetRepository<Layer>()).List(l => l.Name == "Electrical")).Any();
+			await UntilAsync(Stored);
+			var again = new Setup(setup.DataFolder);
+			again.Connectivity.IsOnline = false;
+			Assert.IsType<HomeViewModel>(await again.Start());
+			Assert.True(await Stored());
 		}
 	
 		// Once the document's layers are bound, picks the rectangle in the shape
@@ -246,6 +255,26 @@ namespace LannoDor.Tests
 			Assert.True(await Stored());
 		}
 	
+		[Fact]
+		public async Task Level2sParsedLinksAreStoredAndShownAsCalloutsAndFollowingOneOpensItsTarget()
+		{
+			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
+			var viewer = await OpenDocument(setup, folder, "Level 2");
+
+			await Until(() => viewer.HyperlinkViewModels.Count(h => !h.Hidden) == 3);
+			Assert.Equal(new[] { "Level 1", "level-1.pdf", "https://example.com/harbour-office-tower" }.Order(), viewer.HyperlinkViewModels.Where(h => !h.Hidden).Select(h => h.Hyperlink.RawText).Order());
+			var db = await Mvx.IoCProvider.Resolve<LannoDor.Database.IDatabaseService>().GetUserDatabase(Mvx.IoCProvider.Resolve<IAccountService>().Account);
+			Assert.Equal(3, (await (await db.GetRepository<Hyperlink>()).List(h => h.DocumentId == viewer.Document.Id)).Count);
+			Assert.True((await (await db.GetRepository<Document>()).Get(viewer.Document.Id)).IsHyperlinkSaved);
+
+			viewer.ShowSmartLinkPopup.Execute(viewer.HyperlinkViewModels.First(h => h.Hyperlink.RawText == "Level 1"));
+			var popup = Assert.IsType<HyperlinkPopupViewModel>(await setup.Presenter.WaitFor<HyperlinkPopupViewModel>(Wait));
+			await Until(() => popup.NavigateToHyperlink.CanExecute(null) && popup.DocumentItemViewModel != null);
+			popup.NavigateToHyperlink.Execute(null);
+			await Until(() => viewer.Document?.Name == "Level 1");
+			Assert.Equal("Level 1", viewer.Document.Name);
+		}
+
 		private const string HarbourOfficeTower = "c3d4e5f6-a7b8-4933-8c1d-2e3f4a5b6c7d", Level1 = "b8c9d0e1-f2a3-4e88-9b6c-7d8e9f0a1b2c";
 		private static readonly byte[] Png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
 

@@ -254,14 +254,15 @@ namespace LannoDor.Core.Services
             {
                 var userDb = await _db.GetUserDatabase(_accountService.Account, true);
                 _logger.Debug($"Saving Hyperlinks for Document: {document.Id} to database");
-                // The flag is set before the transaction so the document update inside it saves
-                // the flag together with the inserted rows.
+                // The flag is saved last, after the rows and their merge: the user database's
+                // connection is shared with the syncs, so this save runs as their steps do, each
+                // list write in a transaction of its own, and no transaction is held open across
+                // them. A save that fails half-way leaves the flag unset, and the next sync deletes
+                // the document's rows and saves them again.
                 document.IsHyperlinkSaved = true;
                 var hyperlinkRepo = await userDb.GetRepository<Hyperlink>();
                 try
                 {
-                    hyperlinkRepo.BeginTransaction();
-
                     foreach (var hyperlink in hyperlinks)
                     {
                         // Each hyperlink takes the document's sheet number as its sequence number.
@@ -273,13 +274,11 @@ namespace LannoDor.Core.Services
                     await _mergeService.SyncHyperlinks(document.Id);
 
                     await documentRepo.Update(document);
-                    hyperlinkRepo.CommitTransaction();
                 }
                 catch (Exception innerEx)
                 {
                     _logger.Warn(
                         $"This is an expected exception: Hyperlink synchronization failed because the document was deleted or updated, you should see a reason in the log below:{innerEx}");
-                    hyperlinkRepo.RollbackTransaction();
                 }
 
                 token?.ThrowIfCancellationRequested();

@@ -8,5 +8,6 @@ public enum HyperlinkType
     PageNumber,
     SheetName,
     SmartLink,
-    Url,
+    // A link to a web page: ParsedHyperlink names it External, the rest of the code Url.
+    Url = External,
 }

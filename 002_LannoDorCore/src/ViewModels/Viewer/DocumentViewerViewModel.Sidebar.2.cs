@@ -258,7 +258,7 @@ public partial class DocumentViewerViewModel
                         TogglePotentialSmartLinks.Execute();
 
                     this.ShowPopoverViewModel<ManageLayersViewModel>(originatingView,
-                        new { arguments = UsersInProject.Serialize(), parameters = _project.ProjectRole },
+                        new { usersInProject = UsersInProject.Serialize(), role = _project.ProjectRole },
                         ManageLayersViewModel.StaticContext);
                 }
                 else
