@@ -60,11 +60,4 @@ public interface IRepository<T>
     Task<bool> ColumnExists(string columnName);
     Task ReplaceAll(IEnumerable<T> entities);
     Task<bool> Exists(Expression<Func<T, bool>> predicate);
-    /// <summary>
-    /// The transaction is the database connection's, so it takes in what every repository of
-    /// the same database writes until it is committed or rolled back.
-    /// </summary>
-    void BeginTransaction();
-    void CommitTransaction();
-    void RollbackTransaction();
 }

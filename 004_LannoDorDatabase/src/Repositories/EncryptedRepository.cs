@@ -141,11 +141,5 @@ namespace LannoDor.Database.Repositories
         public Task ReplaceAll(IEnumerable<T> entities) => _repository.ReplaceAll(EncryptAll(entities));
 
         public Task<bool> Exists(Expression<Func<T, bool>> predicate) => _repository.Exists(predicate);
-
-        public void BeginTransaction() => _repository.BeginTransaction();
-
-        public void CommitTransaction() => _repository.CommitTransaction();
-
-        public void RollbackTransaction() => _repository.RollbackTransaction();
     }
 }

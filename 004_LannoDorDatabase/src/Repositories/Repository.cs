@@ -354,32 +354,5 @@ namespace LannoDor.Database.Repositories
             int existingElementsCount = await _db.ExecuteScalarAsync<int>(existsQuery, args.ToArray());
             return existingElementsCount > 0;
         }
-
-        public void BeginTransaction()
-        {
-            SQLiteConnectionWithLock connection = _db.GetConnection();
-            using (connection.Lock())
-            {
-                connection.BeginTransaction();
-            }
-        }
-
-        public void CommitTransaction()
-        {
-            SQLiteConnectionWithLock connection = _db.GetConnection();
-            using (connection.Lock())
-            {
-                connection.Commit();
-            }
-        }
-
-        public void RollbackTransaction()
-        {
-            SQLiteConnectionWithLock connection = _db.GetConnection();
-            using (connection.Lock())
-            {
-                connection.Rollback();
-            }
-        }
     }
 }
