@@ -245,7 +245,7 @@ namespace LannoDor.Tests
 			var options = Assert.IsType<SelectSmartLinkOptionViewModel>(await setup.Presenter.WaitFor<SelectSmartLinkOptionViewModel>(Wait));
 			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() => options.ToggleAddSmartLink.Execute());
 			Assert.True(viewer.InCreateSmartLinkMode);
-			viewer.PositiveCommand.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.PositiveCommand.Execute(null));
 			var create = Assert.IsType<CreateSmartLinkViewModel>(await setup.Presenter.WaitFor<CreateSmartLinkViewModel>(Wait));
 			await Until(() => create.Documents.Any(d => d.Document.Name == "Level 2"));
 			create.DocumentSelected.Execute(create.Documents.First(d => d.Document.Name == "Level 2"));
