@@ -105,15 +105,25 @@ namespace LannoDor.Tests
 			viewer.ToggleManageLayers.Execute(null);
 			var layers = Assert.IsType<ManageLayersViewModel>(await setup.Presenter.WaitFor<ManageLayersViewModel>(Wait));
 			setup.Alert.AnswerNext("Electrical");
-			layers.CreateLayerCommand.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => layers.CreateLayerCommand.Execute(null));
 
 			var annotations = MvvmCross.Mvx.IoCProvider.Resolve<LannoDor.Core.Interfaces.IAnnotationService>();
 			await Until(() => annotations.AllLayers.Any(l => l.Name == "Electrical"));
-			Assert.Contains(annotations.AllLayers, l => l.Name == "Electrical");
+			Assert.Contains(annotations.AllLayers.ToArray(), l => l.Name == "Electrical");
 			// Stored in the user database, where a fresh start without a network finds it.
 			async Task<bool> Stored() => (await (await (await Mvx.IoCProvider.Resolve<LannoDor.Database.IDatabaseService>()
 				.GetUserDatabase(Mvx.IoCProvider.Resolve<IAccountService>().Account)).GetRepository<Layer>()).List(l => l.Name == "Electrical")).Any();
 			await UntilAsync(Stored);
+			// Leaving the edit mode of Manage layers pushes the edits up, or joins an upload that is
+			// already running, whose changes are sent the next time.
+			async Task<bool> OnServer() => (await Mvx.IoCProvider.Resolve<IDocumentServiceClient>().GetLayersForDocument(viewer.Document.Id, null))
+				.Payload?.Layers.Any(l => l.Name == "Electrical") == true;
+			await UntilAsync(async () =>
+			{
+				await setup.MainThread.ExecuteOnMainThreadAsync(() => { layers.ToggleEditCommand.Execute(null); layers.ToggleEditCommand.Execute(null); });
+				return await OnServer();
+			});
+			Assert.True(await OnServer());
 			var again = new Setup(setup.DataFolder);
 			again.Connectivity.IsOnline = false;
 			Assert.IsType<HomeViewModel>(await again.Start());
