@@ -105,6 +105,7 @@ namespace LannoDor.Tests
 			calibration.SetIsImperial.Execute(false);
 			calibration.ToggleCalibrationMode.Execute(null);
 			await Touch(setup, (100, 100, TouchState.Start), (1540, 100, TouchState.Move), (1540, 100, TouchState.End));
+			await Until(() => calibration.CanEnterDistance);
 			Assert.True(calibration.CanEnterDistance);
 			calibration.CalibrationMajorUnitValue = "5";
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => calibration.SaveCalibration.Execute());
