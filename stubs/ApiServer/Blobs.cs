@@ -84,54 +84,55 @@ public class Blobs
             var id = Store.Get(document, "Id");
             await container.GetBlobClient($"{id}/original{Store.Get(document, "FileExtension")}")
                 .UploadAsync(BinaryData.FromString(Store.Get(document, "OriginalFileName") ?? id!), overwrite: true);
+            var processed = new Dictionary<string, BinaryData>();
             for (var page = 1; page <= (int.TryParse(Store.Get(document, "PageCount"), out var pages) ? pages : 1); page++)
             {
-                await container.GetBlobClient($"{id}/page_{page:000}_thumbnail.png").UploadAsync(Thumbnail, overwrite: true);
+                processed[$"page_{page:000}_thumbnail.png"] = Thumbnail;
             }
             // The list's thumbnail of the first page, at the size the app asks for.
-            await container.GetBlobClient($"{id}/page_001_thumbnail_3.png").UploadAsync(Thumbnail, overwrite: true);
+            processed["page_001_thumbnail_3.png"] = Thumbnail;
             if (store.Find("sheet-texts", id!) is { } text)
             {
-                using var gzipped = new MemoryStream();
-                using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionLevel.Fastest, true))
-                {
-                    gzip.Write(System.Text.Encoding.UTF8.GetBytes(text["Words"]!.ToJsonString()));
-                }
-                await container.GetBlobClient($"{id}/{id}_sheettext.bin").UploadAsync(BinaryData.FromBytes(gzipped.ToArray()), overwrite: true);
+                processed[$"{id}_sheettext.bin"] = Gzipped(text["Words"]!);
             }
-            // The links that the processing found on a sheet (collection "hyperlinks", by document id),
-            // gzipped JSON as well.
+            // The links that the processing found on a sheet (collection "hyperlinks", by document id).
             if (store.Find("hyperlinks", id!) is { } links)
             {
-                using var gzipped = new MemoryStream();
-                using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionLevel.Fastest, true))
-                {
-                    gzip.Write(System.Text.Encoding.UTF8.GetBytes(links["Links"]!.ToJsonString()));
-                }
-                await container.GetBlobClient($"{id}/{id}_hyperlinks.bin").UploadAsync(BinaryData.FromBytes(gzipped.ToArray()), overwrite: true);
+                processed[$"{id}_hyperlinks.bin"] = Gzipped(links["Links"]!);
             }
-        }
-        // A processed drawing (one with tiles) also gets the archive that the app downloads to take
-        // it offline, "{id}_{scale}.zip", holding the files above put beside it (all but the
-        // original); the desktop device info asks for scale "1".
-        foreach (var document in store.List("documents", d => Store.Matches(d, "ProjectId", projectId)
-            && long.TryParse(Store.Get(d, "TilesSize"), out var tiles) && tiles > 0))
-        {
-            var id = Store.Get(document, "Id");
-            using var zipped = new MemoryStream();
-            using (var zip = new System.IO.Compression.ZipArchive(zipped, System.IO.Compression.ZipArchiveMode.Create, true))
+            foreach (var (name, data) in processed)
             {
-                await foreach (var blob in container.GetBlobsAsync(prefix: $"{id}/"))
-                {
-                    var name = blob.Name[(id!.Length + 1)..];
-                    if (name.StartsWith("original") || name.EndsWith(".zip")) continue;
-                    await using var entry = zip.CreateEntry(name).Open();
-                    await (await container.GetBlobClient(blob.Name).DownloadContentAsync()).Value.Content.ToStream().CopyToAsync(entry);
-                }
+                await container.GetBlobClient($"{id}/{name}").UploadAsync(data, overwrite: true);
             }
-            await container.GetBlobClient($"{id}/{id}_1.zip").UploadAsync(BinaryData.FromBytes(zipped.ToArray()), overwrite: true);
+            // A processed drawing (one with tiles) also gets the archive that the app downloads to
+            // take it offline, "{id}_{scale}.zip", holding the same files; the desktop device info
+            // asks for scale "1".
+            if (long.TryParse(Store.Get(document, "TilesSize"), out var tiles) && tiles > 0)
+            {
+                using var zipped = new MemoryStream();
+                using (var zip = new System.IO.Compression.ZipArchive(zipped, System.IO.Compression.ZipArchiveMode.Create, true))
+                {
+                    foreach (var (name, data) in processed)
+                    {
+                        await using var entry = zip.CreateEntry(name).Open();
+                        await entry.WriteAsync(data.ToMemory());
+                    }
+                }
+                await container.GetBlobClient($"{id}/{id}_1.zip").UploadAsync(BinaryData.FromBytes(zipped.ToArray()), overwrite: true);
+            }
         }
     };
+
+    // JSON as the processing stores it in a .bin file: gzipped.
+    private static BinaryData Gzipped(System.Text.Json.Nodes.JsonNode json)
+    {
+        using var gzipped = new MemoryStream();
+        using (var gzip = new System.IO.Compression.GZipStream(gzipped, System.IO.Compression.CompressionLevel.Fastest, true))
+        {
+            gzip.Write(System.Text.Encoding.UTF8.GetBytes(json.ToJsonString()));
+        }
+        return BinaryData.FromBytes(gzipped.ToArray());
+    }
 
     /// <summary>A blob's URL with a SAS (read, or write too), for transfers that go by URL.</summary>
     public async Task<string> BlobUrl(string container, string path, bool write = false)
