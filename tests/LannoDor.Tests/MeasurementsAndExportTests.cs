@@ -6,6 +6,7 @@ using LannoDor.Core.Services.Entities;
 using LannoDor.Core.ViewModels.Browse.ExportDocument;
 using LannoDor.Core.ViewModels.Editor;
 using LannoDor.Core.ViewModels.PhotosExplorer;
+using LannoDor.Core.ViewModels.Viewer;
 using LannoDor.Core.ViewModels.Viewer.Popovers;
 using LannoDor.Platform;
 using Xunit;
@@ -24,11 +25,7 @@ namespace LannoDor.Tests
 		public async Task AMeasureDrawnInAGroupOnACalibratedSheetIsExportedAsCsv()
 		{
 			var (setup, viewer) = await OpenLevel1();
-			await Until(() => viewer.LayersReady);
-			viewer.ToggleMeasure.Execute(null);
-			viewer.ToggleCalibration.Execute(null);
-			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
-			calibration.SetIsImperial.Execute(false);
+			var calibration = await MetricCalibration(setup, viewer);
 			var scale = calibration.RatioValues!.First(r => !r.IsHeader);
 			calibration.RatioSelected.Execute(scale);
 
@@ -55,6 +52,17 @@ namespace LannoDor.Tests
 			Assert.Contains($"Walls,\"Measure #1\",\"{scale.DisplayIndice}\",A,\"{measure.Perimeter}\"", csv);
 		}
 
+		// The sheet's calibration screen, opened from the measure tools once its layers are bound, in metric.
+		private static async Task<CalibrationAndRatioViewModel> MetricCalibration(Setup setup, DocumentViewerViewModel viewer)
+		{
+			await Until(() => viewer.LayersReady);
+			viewer.ToggleMeasure.Execute(null);
+			viewer.ToggleCalibration.Execute(null);
+			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
+			calibration.SetIsImperial.Execute(false);
+			return calibration;
+		}
+
 		// Touches as the view hands them on, from the main thread.
 		private static async Task Touch(Setup setup, params (int X, int Y, TouchState State)[] touches)
 		{
@@ -71,11 +79,7 @@ namespace LannoDor.Tests
 		{
 			var (setup, folder) = await OpenFolder("Riverside School", "Structure");
 			var viewer = await OpenDocument(setup, folder, "Foundation plan");
-			await Until(() => viewer.LayersReady);
-			viewer.ToggleMeasure.Execute(null);
-			viewer.ToggleCalibration.Execute(null);
-			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
-			calibration.SetIsImperial.Execute(false);
+			var calibration = await MetricCalibration(setup, viewer);
 			calibration.RatioSelected.Execute(calibration.RatioValues!.First(r => r.Ratio == 50));
 
 			viewer.ToggleLineMeasure.Execute(null);
@@ -98,11 +102,7 @@ namespace LannoDor.Tests
 		{
 			var (setup, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");
 			var viewer = await OpenDocument(setup, folder, "Level 2");
-			await Until(() => viewer.LayersReady);
-			viewer.ToggleMeasure.Execute(null);
-			viewer.ToggleCalibration.Execute(null);
-			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
-			calibration.SetIsImperial.Execute(false);
+			var calibration = await MetricCalibration(setup, viewer);
 			calibration.ToggleCalibrationMode.Execute(null);
 			await Touch(setup, (100, 100, TouchState.Start), (1540, 100, TouchState.Move), (1540, 100, TouchState.End));
 			await Until(() => calibration.CanEnterDistance);
