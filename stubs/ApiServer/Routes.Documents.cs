@@ -74,6 +74,8 @@ public static partial class Routes
                     }
                     else
                     {
+                        // Sent active again (an undone delete): no longer deleted.
+                        if (Store.Get(entity, "IsDeleted") is null) entity["IsDeleted"] = false;
                         store.Put(collection, entity);
                     }
                 }

@@ -130,21 +130,24 @@ namespace LannoDor.Tests
 			Assert.True(await Stored());
 		}
 	
-		// Once the document's layers are bound, picks the rectangle in the shape
-		// tool's popover and drags it across the page; the view hands touches on from the main thread.
+		// Once the document's layers are bound, picks the rectangle in the shape tool's popover and
+		// drags it across the page; the view hands touches on from the main thread, where the new one is read.
 		private static async Task<AnnotationViewModel> DrawRectangle(Setup setup, DocumentViewerViewModel viewer, IAnnotationService annotations)
 		{
 			await Until(() => viewer.LayersReady && viewer.ToggleSelectShape.CanExecute(null));
 			viewer.ToggleSelectShape.Execute(null);
 			var shapes = Assert.IsType<SelectShapeViewModel>(await setup.Presenter.WaitFor<SelectShapeViewModel>(Wait));
+			AnnotationViewModel? drawn = null;
 			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
 			{
+				var before = annotations.AllAnnotations.ToList();
 				shapes.ShapeSelected.Execute(AnnotationType.Rectangle);
 				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
 				annotations.ReceiveTouch(new Point(700, 600), TouchState.Move);
 				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+				drawn = annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Rectangle && !before.Contains(a));
 			});
-			return annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Rectangle);
+			return drawn!;
 		}
 
 		private static async Task<bool> StoredOnServer(Guid documentId, Guid annotationId)
@@ -185,6 +188,15 @@ namespace LannoDor.Tests
 
 			await viewer.RedoCommand.ExecuteAsync();
 			Assert.Contains(annotations.AllAnnotations, a => a.Id == rectangle.Id);
+			// The next shape drawn syncs up, and sends the redone rectangle with it.
+			await DrawRectangle(setup, viewer, annotations);
+			await UntilAsync(() => StoredOnServer(viewer.Document.Id, rectangle.Id));
+			Assert.True(await StoredOnServer(viewer.Document.Id, rectangle.Id));
+			// A fresh start on another device shows it again.
+			var (_, again) = await OpenLevel1();
+			var shown = Mvx.IoCProvider.Resolve<IAnnotationService>();
+			await Until(() => again.LayersReady && shown.AllAnnotations.Any(a => a.Id == rectangle.Id));
+			Assert.Contains(shown.AllAnnotations, a => a.Id == rectangle.Id);
 		}
 	
 		[Fact]

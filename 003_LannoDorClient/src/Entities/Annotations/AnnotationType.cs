@@ -15,7 +15,6 @@ public enum AnnotationType
     ArrowWithText,
     Callout,
     CheckOnlyStamp,
-    Circle,
     CircleOnlyStamp,
     ClosedPDFIssue,
     Cloud,
@@ -116,7 +115,6 @@ public enum AnnotationType
     SmartPath,
     SmartPathAnnotation,
     SmartPathGeometry,
-    Square,
     StaffLine,
     Stamp,
     StampCombo,
@@ -160,6 +158,9 @@ public enum AnnotationType
     // The names that the measure group lookup gives the count and the free line measure.
     StraightLine = Count,
     Pen = MeasureFreeLine,
-    // The shape picker's name for the ellipse.
+    // The shape picker's names for the ellipse and the rectangle (its Circle and Square tools), as
+    // the lists of the types each platform draws give them.
     Oval = Ellipse,
+    Circle = Ellipse,
+    Square = Rectangle,
 }
