@@ -1,3 +1,4 @@
+using System;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using MvvmCross;
@@ -44,12 +45,20 @@ public class AppStart : MvxAppStart
         // captured synchronization context.
         _ = Task.Run(async () =>
         {
-            var result = await SignInSilent();
-            tcs.SetResult(result);
+            try
+            {
+                var result = await SignInSilent();
+                tcs.SetResult(result);
+            }
+            catch (Exception ex)
+            {
+                _logger.Info($"Silent sign-in failed: {ex.Message}");
+                tcs.SetResult(false);
+            }
         });
 
-        // Blocks until SignInSilent completes; if it throws, SetResult is never reached and this
-        // wait does not return.
+        // Blocks until SignInSilent completes; if it throws, the result is false and email
+        // selection is shown.
         var isSignedIn = tcs.Task.Result;
 
         // Only a successful silent sign-in skips email selection; the bool passed to HomeViewModel
