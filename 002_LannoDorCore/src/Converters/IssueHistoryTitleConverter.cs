@@ -56,7 +56,7 @@ namespace LannoDor.Core.Converters
 				case IssueHistoryEvent.ClosedCost:
 					// A value that is not a number gives an empty argument rather than failing the
 					// whole title.
-					var cost = decimal.TryParse(value.NewValue?.ToString(), out decimal result)
+					var cost = decimal.TryParse(value.NewValue?.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal result)
 						? _mvxTextProvider.GetText("", "", "currency_symbol", result)
 						: string.Empty;
 					return FormatEvent(value.Event, cost);
