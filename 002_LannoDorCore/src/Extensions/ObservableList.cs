@@ -51,7 +51,9 @@ public class ObservableList<T> : MvxObservableCollection<T>
 		using (SuppressEvents())
 			((IList<T0>)this).InsertRangeSorted<T0, T1>(toAdd, selector, false);
 		
-		OnCollectionChanged(new(NotifyCollectionChangedAction.Add, toAdd));
+		OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+		OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+		OnCollectionChanged(new(NotifyCollectionChangedAction.Reset));
 	}
 
 	public IDisposable SuppressChangeEvents() => SuppressEvents();
