@@ -164,9 +164,9 @@ public static class StringExtensions
 
         if (string.IsNullOrWhiteSpace(offset))
         {
-            // Parsed outside the try, so a malformed date throws here instead of returning null
-            // when no offset is given.
-            var timeWithLocalOffset = DateTimeOffset.Parse(date + " " + time, System.Globalization.CultureInfo.InvariantCulture);
+            // Parsed outside the try, so a malformed date returns null here when no offset is given.
+            if (!DateTimeOffset.TryParse(date + " " + time, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var timeWithLocalOffset))
+                return null;
             // Uses the local offset in effect at that date, so daylight saving is applied for the
             // photo's own time.
             var localOffset = TimeZoneInfo.Local.GetUtcOffset(timeWithLocalOffset);
