@@ -245,13 +245,13 @@ public static class GeometryPropertiesHelper
 
     private static void AddPitchedLinearProperties(List<GeometryProperty> properties, SmartPathGeometry geometry)
     {
-        properties.Add(CreateProperty("PitchedLinear", 
-            ToFeetInchesForScaledLength(geometry.TotalMeasuredQty), needsTranslation: true));
+        properties.Add(CreateProperty("PitchedLinear", geometry.IsMetric
+            ? ToMetersAsMillimeters(geometry.TotalMeasuredQty)
+            : ToFeetInchesForScaledLength(geometry.TotalMeasuredQty), needsTranslation: true));
         properties.Add(CreateRiseProperty(geometry));
         properties.Add(CreateRunProperty(geometry));
         properties.Add(CreateAngleProperty(geometry));
-        properties.Add(CreateProperty("FlatLinear", 
-            CalculateFlatLinearString(geometry.ScaledLength, geometry.RiseInInches, geometry.RunInInches, geometry.IsMetric), needsTranslation: true));
+        properties.Add(CreateFlatLinearProperty(geometry));
     }
 
     private static void AddSurfaceAreaProperties(List<GeometryProperty> properties, SmartPathGeometry geometry)
@@ -414,7 +414,7 @@ public static class GeometryPropertiesHelper
     
     private static string ToMetersAsMillimeters(double scaledLength)
     {
-        var millimeters = Math.Round(scaledLength * 1000.0, MidpointRounding.AwayFromZero);
+        var millimeters = Math.Round(scaledLength * 304.8, MidpointRounding.AwayFromZero);
         return $"{millimeters:N0} mm";
     }
 
@@ -563,9 +563,9 @@ public static class GeometryPropertiesHelper
         var slopeFactor = CalculateSlopeFactor(geometry.RiseInInches, geometry.RunInInches);
         if (slopeFactor == 0) return string.Empty;
 
-        // This divides ScaledArea, which holds the plan area of the drawn polygon, not the pitched
+        // ScaledArea already holds the plan area of the drawn polygon, not the pitched
         // area.
-        var flatArea = geometry.ScaledArea / slopeFactor;
+        var flatArea = geometry.ScaledArea;
         return $"{flatArea:N2} {geometry.DisplayUnit}";
     }
 
@@ -580,7 +580,7 @@ public static class GeometryPropertiesHelper
 
         if (isMetric)
         {
-            var flatMm = Math.Round(flatFeet * 1000.0, MidpointRounding.AwayFromZero);
+            var flatMm = Math.Round(flatFeet * 304.8, MidpointRounding.AwayFromZero);
             return $"{flatMm:N0} mm";
         }
 
@@ -992,9 +992,10 @@ public static class GeometryPropertiesHelper
         if (area == 0) return c; // Points are collinear
 
         var radius = (a * b * c) / (4 * area);
-        // Asin only returns angles up to π, so this is the minor-arc angle; the middle point only
-        // serves to find the radius.
-        var centralAngle = 2 * Math.Asin(c / (2 * radius));
+        // Asin only returns angles up to π, so this is the minor-arc angle; an acute angle at the
+        // middle point means the arc runs the major way around.
+        var centralAngle = 2 * Math.Asin(Math.Min(1.0, c / (2 * radius)));
+        if (a * a + b * b > c * c) centralAngle = 2 * Math.PI - centralAngle;
 
         return radius * centralAngle;
     }
