@@ -27,7 +27,7 @@ namespace LannoDor.Core.Helpers.Geometries
 
         public string Wkt()
         {
-            return $"POINT({this.X} {this.Y})";
+            return FormattableString.Invariant($"POINT({this.X} {this.Y})");
         }
 
         public WellknownType GetWellknownType() => WellknownType.Point;
