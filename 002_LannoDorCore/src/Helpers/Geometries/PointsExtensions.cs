@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,7 +12,7 @@ namespace LannoDor.Core.Helpers.Geometries
     {
         public static string Wkt(this List<Point> points)
         {
-            return string.Join(", ", points.Select(p => $"{p.X} {p.Y}").ToList());
+            return string.Join(", ", points.Select(p => FormattableString.Invariant($"{p.X} {p.Y}")).ToList());
         }
     }
 }
