@@ -278,7 +278,7 @@ namespace LannoDor.Core.Helpers.Geometries
                 Wkt = Wkt.Skip('(');
 
                 var polygon = new Polygon();
-                while (Wkt.StartsWith('(') || Wkt.ToUpper().StartsWith(CompoundCurveParser._wktType))
+                while (Wkt.StartsWith('(') || Wkt.ToUpper().StartsWith(CompoundCurveParser._wktType) || Wkt.ToUpper().StartsWith(CircularStringParser._wktType))
                 {
                     var lines = new List<ILineString>();
                     if (Wkt.ToUpper().StartsWith(CompoundCurveParser._wktType))
@@ -286,6 +286,12 @@ namespace LannoDor.Core.Helpers.Geometries
                         var compoundCurveParser = new CompoundCurveParser(Wkt);
                         compoundCurveParser.Parse().ForEach(lines.Add);
                         Wkt = compoundCurveParser.Wkt;
+                    }
+                    else if (Wkt.ToUpper().StartsWith(CircularStringParser._wktType))
+                    {
+                        var circularStringParser = new CircularStringParser(Wkt);
+                        lines.Add(circularStringParser.Parse());
+                        Wkt = circularStringParser.Wkt;
                     }
                     else
                     {
