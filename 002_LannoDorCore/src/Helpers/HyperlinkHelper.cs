@@ -160,7 +160,7 @@ public static class HyperlinkHelper
 
             indexOfMatch = sheetname.IndexOf(hyperlinkText, StringComparison.OrdinalIgnoreCase);
 
-            if (indexOfMatch < 0)
+            if (indexOfMatch < 0 || hyperlinkText.Length == 0)
             {
                 return false;
             }
