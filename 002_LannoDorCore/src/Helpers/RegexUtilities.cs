@@ -23,7 +23,7 @@ public static class RegexUtilities
 
         // Longer terms come first, so the alternation prefers "wall panel" over "wall" where both
         // fit. Match positions refer to the normalised text.
-        var unionPattern = string.Join("|", searchTerms.OrderByDescending(s => s.Length));
+        var unionPattern = string.Join("|", searchTerms.OrderByDescending(s => s.Length).Select(Regex.Escape));
         var highlightRegex = new Regex($"({unionPattern})");
         return highlightRegex.Match(pageText);
     }
