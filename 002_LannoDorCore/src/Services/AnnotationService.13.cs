@@ -115,7 +115,7 @@ public partial class AnnotationService : IAnnotationService
                 var layer = AllLayers.FirstOrDefault(x => x.Id == takeoffSnapshotId);
                 if (layer is null)
                 {
-                    return;
+                    continue;
                 }
 
                 UnselectFocusedAnnotation();
