@@ -14,6 +14,7 @@ namespace LannoDor.Core.Services {
 
             // Waits until no other connected-layer update is running, then raises the flag so that
             // concurrent calls run one at a time.
+            await _connectedLayersLock.WaitAsync();
             await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
             _updatingConnectedLayersSubject.OnNext(true);
             try {
@@ -44,12 +45,14 @@ namespace LannoDor.Core.Services {
             }
             finally {
                 _updatingConnectedLayersSubject.OnNext(false);
+                _connectedLayersLock.Release();
             }
         }
 
         public async Task UpdateLayerWithNameRemote(Guid layerId, string newName) {
             var layer = AllLayers.FirstOrDefault(x => x.Id == layerId);
 
+            await _connectedLayersLock.WaitAsync();
             await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
             _updatingConnectedLayersSubject.OnNext(true);
             try {
@@ -69,12 +72,14 @@ namespace LannoDor.Core.Services {
             }
             finally {
                 _updatingConnectedLayersSubject.OnNext(false);
+                _connectedLayersLock.Release();
             }
         }
 
         public async Task AddUsersToLayer(Guid layerId, Guid[] userIds, SharedLayerPermission permission) {
             var layer = AllLayers.FirstOrDefault(x => x.Id == layerId);
 
+            await _connectedLayersLock.WaitAsync();
             await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
             _updatingConnectedLayersSubject.OnNext(true);
             try {
@@ -92,6 +97,7 @@ namespace LannoDor.Core.Services {
             }
             finally {
                 _updatingConnectedLayersSubject.OnNext(false);
+                _connectedLayersLock.Release();
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using LannoDor.Client.Entities;
 using LannoDor.Client.Entities.Annotations;
@@ -14,10 +15,13 @@ namespace LannoDor.Core.Services
 {
     public partial class AnnotationService : IAnnotationService
     {
+        private readonly SemaphoreSlim _connectedLayersLock = new SemaphoreSlim(1, 1);
+
         public async Task RefreshConnectedLayersStatus(LayerViewModel layer, IEnumerable<Guid> userIds)
         {
             // Waits for the first moment no other connected-layer update is running, so these
             // updates run one after another instead of overlapping.
+            await _connectedLayersLock.WaitAsync();
             await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
 
             // Marks an update as running so other callers wait. The finally block clears the flag,
@@ -43,6 +47,7 @@ namespace LannoDor.Core.Services
             finally
             {
                 _updatingConnectedLayersSubject.OnNext(false);
+                _connectedLayersLock.Release();
             }
         }
 
@@ -50,6 +55,7 @@ namespace LannoDor.Core.Services
         {
             // Uses the same wait-and-flag sequence as the status refresh, so a delete never
             // overlaps an update.
+            await _connectedLayersLock.WaitAsync();
             await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
 
             _updatingConnectedLayersSubject.OnNext(true);
@@ -63,6 +69,7 @@ namespace LannoDor.Core.Services
             finally
             {
                 _updatingConnectedLayersSubject.OnNext(false);
+                _connectedLayersLock.Release();
             }
         }
 
