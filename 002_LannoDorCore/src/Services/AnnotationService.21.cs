@@ -73,11 +73,10 @@ public partial class AnnotationService : IAnnotationService
 
         Project project = await _projectService.GetSimpleProject(document.ProjectId);
 
-        // A missing project falls back to the Viewer role, but the next assignment still
-        // dereferences project.
+        // A missing project falls back to the Viewer role and keeps the public default layer enabled.
         var projectRole = project?.ProjectRole ?? ProjectRole.Viewer;
         _projectRole = projectRole;
-        _projectDisablePublicDefaultLayer = project.DisablePublicDefaultLayer;
+        _projectDisablePublicDefaultLayer = project?.DisablePublicDefaultLayer ?? false;
 
         SetSelectedMeasureGroup(null, false);
 
@@ -112,7 +111,7 @@ public partial class AnnotationService : IAnnotationService
         //START warten
         await _updatingConnectedLayersSubject.IsValueFalse().Take(1);
 
-        var projectId = project.Id;
+        var projectId = document.ProjectId;
 
         // Started without awaiting so smart path layers load in parallel with the regular layers;
         // they are awaited only after the main layers are shown.
