@@ -367,7 +367,7 @@ namespace LannoDor.Core.Services
         {
             // newItems is published on every action, including Remove and Reset, so subscribers
             // must handle an empty set.
-            var newItems = args.NewItems?.OfType<LayerViewModel>().Safe().ToArray();
+            var newItems = (args.NewItems?.OfType<LayerViewModel>()).Safe().ToArray();
             if (args.Action == NotifyCollectionChangedAction.Add)
             {
                 // Owned layers, including owned defaults, go to MyLayers. Only owned non-default
