@@ -38,7 +38,7 @@ namespace LannoDor.Core.Services
         {
             var annotations = annotationsToCut.Where(a => !a.IsIssue);
 
-            if (CanEditOtherAnnotations)
+            if (!CanEditOtherAnnotations)
             {
                 annotations = annotations.Where(a => a.IsOwner);
             }
