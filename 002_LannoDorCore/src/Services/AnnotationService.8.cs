@@ -347,8 +347,14 @@ namespace LannoDor.Core.Services
 			}
 
 			// FirstOrDefault may return null if every copied annotation is flagged as not
-			// copyable; the dereference below assumes at least one is not.
+			// copyable; nothing is pasted in that case.
 			var copiedAnnotation = CopiedAnnotations.FirstOrDefault(a => !a.CannotBeCopied);
+
+			if (copiedAnnotation == null)
+			{
+				return;
+			}
+
 			var pasteWithDelta = false;
 			var                 bBox               = copiedAnnotation.BoundingBox;
 			Point               destinationPoint;
