@@ -390,12 +390,12 @@ namespace LannoDor.Core.Services
                 if (annotation.PencilAttachedToId != null)
                 {
                     existingStrokes = sameType.FirstOrDefault(a => a.Id == annotation.PencilAttachedToId);
-                    existingStrokes ??= sameType.FirstOrDefault(a => a.PencilAttachedToId == annotation.PencilAttachedToId);
+                    existingStrokes ??= sameType.FirstOrDefault(a => a.Id != annotation.Id && a.PencilAttachedToId == annotation.PencilAttachedToId);
                 }
                 else
                 {
                     //first vvv
-                    existingStrokes = sameType.FirstOrDefault(a =>
+                    existingStrokes = sameType.Where(a => a.Id != annotation.Id).FirstOrDefault(a =>
                     {
                         //new annotation lines...
                         foreach (Line line in a.GetLines())
