@@ -243,7 +243,7 @@ public partial class AnnotationService
 
     private void FilterLayersForVisibility(bool refreshAllLayers)
     {
-        foreach (var layer in AllLayers.Where(l => l.Layer != null && (refreshAllLayers || (l.IsPrivateDefault && l.IsPublicDefault))))
+        foreach (var layer in AllLayers.Where(l => l.Layer != null && (refreshAllLayers || (l.IsPrivateDefault || l.IsPublicDefault))))
         {
             // A layer stays visible unless HideAllExceptMine is on, and then only the user's own
             // layers stay visible.
