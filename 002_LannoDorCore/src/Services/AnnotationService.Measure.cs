@@ -30,9 +30,9 @@ public partial class AnnotationService
     {
         var defaultGroup = GetDefaultMeasureGroup();
 
-        // The query is deferred, so it is evaluated again after the loop. The Group == null filter
-        // then matches nothing, which means the array sent to AddOrUpdate below is always empty.
-        var annotations = MyAnnotations.Concat(SharedAnnotations).Where(a => a.IsMeasure && a.Group == null);
+        // The query is materialised before the loop, so the annotations sent to AddOrUpdate below
+        // are the ones that had no group.
+        var annotations = MyAnnotations.Concat(SharedAnnotations).Where(a => a.IsMeasure && a.Group == null).ToArray();
         
         foreach (var annotation in annotations)
         {
@@ -332,9 +332,9 @@ public partial class AnnotationService
             {
                 changedGroupIds.AddDistinctRange(new[] { annotation.Group.Id, measureGroupChange.OriginalGroupId });
                 annotation.Group = MeasureGroups.First(it => it.Id == measureGroupChange.OriginalGroupId).AnnotationGroup;
-                // Colour is reset from the group colour, not from the recorded OriginalColor, so a
-                // measure whose colour differed from its group's comes back with the group colour.
-                annotation.Color = annotation.Group.GroupColor.ToColor();
+                // Colour is reset from the recorded OriginalColor, so a measure whose colour
+                // differed from its group's comes back with its own colour.
+                annotation.Color = measureGroupChange.OriginalColor.ToColor();
             }
         }
         _measureGroupChanges.Clear();
