@@ -26,7 +26,7 @@ namespace LannoDor.Core.Services.CustomForms
         /// </summary>
         private static readonly System.Text.RegularExpressions.Regex SafeIdentifier =
             new System.Text.RegularExpressions.Regex(
-                @"^[A-Za-z0-9_-]{1,128}$",
+                @"^[A-Za-z0-9_-]{1,128}\z",
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
         public static CustomFormSubmissionBuildResult Build(CustomFormShowResult result)
