@@ -1545,6 +1545,7 @@ namespace LannoDor.Core.Services
                 // limit; for example, with a limit of 3, any count becomes at most 2.
                 item.RetryNum = Math.Min(item.RetryNum, Constants.Offline.MaxRetryCount - 1);
             }).ToList();
+            await downloadRepository.UpdateAll(itemsInError).ConfigureAwait(false);
             await RestartDownload(itemsReady.Concat(itemsInError).ToList(), account);
         }
 
