@@ -66,6 +66,7 @@ namespace LannoDor.Core.Services
 
         private async Task InitializeCoreAsync()
         {
+            var readFailed = false;
             try
             {
                 // Load existing keys
@@ -86,6 +87,9 @@ namespace LannoDor.Core.Services
                 // If loading keys fails (corrupted storage, permission issue),
                 // fall through to generation. Log but don't rethrow.
                 _logger.Warn(ex, "Failed to load encryption keys from secure storage, will regenerate");
+                // Only stored values that are not valid base64 are replaced; after a read error
+                // the new keys stay in memory, so the stored ones are not overwritten.
+                readFailed = ex is not FormatException;
                 _key = null;
                 _iv = null;
             }
@@ -106,8 +110,11 @@ namespace LannoDor.Core.Services
                 try
                 {
                     // Store in secure storage (hardware-backed on iOS/Android)
-                    await _secureStorage.SetValue(KeyStorageKey, Convert.ToBase64String(_key)).ConfigureAwait(false);
-                    await _secureStorage.SetValue(IvStorageKey, Convert.ToBase64String(_iv)).ConfigureAwait(false);
+                    if (!readFailed)
+                    {
+                        await _secureStorage.SetValue(KeyStorageKey, Convert.ToBase64String(_key)).ConfigureAwait(false);
+                        await _secureStorage.SetValue(IvStorageKey, Convert.ToBase64String(_iv)).ConfigureAwait(false);
+                    }
                 }
                 catch (Exception ex)
                 {
