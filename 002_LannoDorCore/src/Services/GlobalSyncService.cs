@@ -96,6 +96,7 @@ namespace LannoDor.Core.Services
 
         private readonly AsyncLock _projectLock = new AsyncLock();
         private readonly AsyncLock _suspendLock = new AsyncLock();
+        private readonly AsyncLock _projectRunLock = new AsyncLock();
         private readonly ILogger _logger;
         private readonly Subject<bool> _notifyProjectsUpdatedSubject = new Subject<bool>();
         private readonly Subject<SyncParams> _manualExecutionSubject = new Subject<SyncParams>();
@@ -236,7 +237,15 @@ namespace LannoDor.Core.Services
             // cancelling text sync.
             _currentProjectSyncTask = SyncWithContextConstraints(_projectLock, ignoreThrottle ? TimeSpan.Zero : Constants.Sync.ProjectSyncThrottle,
                 () => GetProjectSyncContext(projectId),
-                async () => await InnerSyncProject(projectId, resetTextSyncStatus));
+                async () =>
+                {
+                    // Runs for different projects share the progress and project-id fields, so
+                    // they run one at a time.
+                    using (await _projectRunLock.LockAsync())
+                    {
+                        return await InnerSyncProject(projectId, resetTextSyncStatus);
+                    }
+                });
 
             return await _currentProjectSyncTask;
         }
