@@ -134,7 +134,7 @@ namespace LannoDor.Core.Services
             previous = stopwatch.Elapsed;
 
             // Sorted by due date, then by category title, before being shown.
-            var issues = issuesModel.Select(issue => new IssueItemViewModel(issue)).OrderBy(x => x.DueDate).ThenBy(x => x.IssueDetails.Category.Title).ToArray();
+            var issues = issuesModel.Select(issue => new IssueItemViewModel(issue)).OrderBy(x => x.DueDate).ThenBy(x => x.IssueDetails.Category?.Title).ToArray();
 
             SyncCurrentlySelectedIssues(issues);
             _logger.Info($"SyncCurrentlySelectedIssues : {stopwatch.Elapsed - previous} - {session}");

@@ -98,9 +98,8 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_category");
         }
 
-        // Every loaded issue is checked for this category, so IssueCategory must not be null on
-        // any of them.
-        if (Issues.Any(ic => ic.IssueDetails.Category.Id == category.Id))
+        // Every loaded issue is checked for this category.
+        if (Issues.Any(ic => ic.IssueDetails.Category?.Id == category.Id))
         {
             throw new Exception("category_still_in_use_in_active_issue");
         }

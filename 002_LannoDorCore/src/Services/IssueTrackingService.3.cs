@@ -286,9 +286,7 @@ namespace LannoDor.Core.Services
 
         private void UpdateIssuesModelWithCategory(IssueCategory categoryUpdated)
         {
-            // This assumes every issue in Issues has a Category. Unlike the type lookup below, it
-            // does not null-check Category.
-            foreach (var issue in Issues.Where(x => x.IssueDetails.Category.Id == categoryUpdated.Id))
+            foreach (var issue in Issues.Where(x => x.IssueDetails.Category?.Id == categoryUpdated.Id))
             {
                 issue.IssueDetails.Category = categoryUpdated;
             }

@@ -533,7 +533,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking
 
             if (shouldFilterByCategory)
             {
-                filters = filters.Where(i => categoryFilters.Contains(i.IssueDetails.Category.Id));
+                filters = filters.Where(i => categoryFilters.Contains(i.IssueDetails.Category?.Id ?? Guid.Empty));
             }
 
             if (shouldFilterByPriority)
