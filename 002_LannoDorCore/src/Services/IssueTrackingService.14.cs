@@ -60,9 +60,12 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             throw new UnauthorizedException("user_cannot_create_or_modify_an_issue_list");
         }
 
-        // Offline, the queue callback returns the item without queuing anything, so nothing here
-        // records the delete for later.
-        var itemFromDb = await SyncOrQueue(issueType, x => UploadDeletedIssueType(x, true), x => Task.FromResult(x), nameof(DeleteIssueList)).ConfigureAwait(false);
+        // Offline, the queue callback records a Delete action so the removal reaches the server later.
+        var itemFromDb = await SyncOrQueue(issueType, x => UploadDeletedIssueType(x, true), async (IssueType x) =>
+        {
+            await AddToQueue(IssueSyncQueue.ActionType.Delete, StateType.IssueType, x);
+            return x;
+        }, nameof(DeleteIssueList)).ConfigureAwait(false);
         if (itemFromDb == null)
             return false;
 
