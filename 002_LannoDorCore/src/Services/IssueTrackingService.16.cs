@@ -129,7 +129,7 @@ public partial class IssueTrackingService : MvvmCross.ViewModels.MvxNotifyProper
 
         var result = await SyncOrQueueWithChildren<IssueSyncQueue.IssueFilesOperation, IssueFile, Issue>(
             context,
-            issue.Files,
+            files,
             ctx => UploadNewFiles(ctx, true),
             async f =>
             {
