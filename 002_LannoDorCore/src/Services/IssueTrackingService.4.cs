@@ -25,21 +25,23 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         if (_loadedProject == null || ClosedIssuesLoaded)
             return;
 
+        await _queryIssuesLock.WaitAsync(_activeLoadIssuesToken);
         try
         {
-            await _queryIssuesLock.WaitAsync(_activeLoadIssuesToken);
             var sw = new Stopwatch();
             var session = Guid.NewGuid();
             sw.Start();
 
             _logger.Info($"LoadClosedIssuesAsync Start - {session}");
 
+            var closedLockTaken = false;
             try
             {
                 // Runs inside _queryIssuesLock, so it also holds off other issue queries for the
                 // whole load; both locks are released in the finally blocks, and a Release that
                 // throws is swallowed.
                 await _loadClosedIssuesLock.WaitAsync(_activeLoadIssuesToken);
+                closedLockTaken = true;
 
                 // in case the task got cancelled while waiting, or another active task already loaded closed issues
                 if (ClosedIssuesLoaded)
@@ -147,7 +149,8 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             {
                 try
                 {
-                    _loadClosedIssuesLock.Release();
+                    if (closedLockTaken)
+                        _loadClosedIssuesLock.Release();
                 }
                 catch
                 {
@@ -409,6 +412,10 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         }
         else
         {
+            // no queue entry for this account means there is nothing to save
+            if (!_issueActions.ContainsKey(account.UserServerId))
+                return;
+
             // we save to the same database we read from in order to pick tasks back up
             var userDb = await _db.GetUserDatabase(_issueActions[account.UserServerId].Account, true);
             var settingsRepo = await userDb.GetRepository<Setting>();
@@ -427,7 +434,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             Operation = operation, State = state.Serialize(), StateType = type, RequestDate = DateTimeOffset.Now
         };
 
-        // If the account has no queue entry, the action is dropped but the queues are still saved.
+        // If the account has no queue entry, the action is dropped and nothing is saved for it.
         // Account must not be null here.
         if (_issueActions.ContainsKey(_accountService.Account!.UserServerId))
             _issueActions[_accountService.Account!.UserServerId].Actions.Add(action);

@@ -34,9 +34,9 @@ namespace LannoDor.Core.Services
                 RequestDate = DateTimeOffset.Now
             };
 
-            // This assumes the current user's entry already exists in _issueActions; a missing key
-            // throws KeyNotFoundException.
-            _issueActions[_accountService.Account.UserServerId].Actions.Add(issueAction);
+            // If the account has no queue entry, the action is dropped and nothing is saved for it.
+            if (_issueActions.ContainsKey(_accountService.Account.UserServerId))
+                _issueActions[_accountService.Account.UserServerId].Actions.Add(issueAction);
 
             return SaveQueue();
         }
