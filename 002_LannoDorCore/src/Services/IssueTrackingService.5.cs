@@ -461,6 +461,7 @@ namespace LannoDor.Core.Services
             catch (Exception e)
             {
                 e.LogException();
+                retryAtEnd = false;
             }
             finally
             {
@@ -476,9 +477,9 @@ namespace LannoDor.Core.Services
                 _syncNotifier.OnNext(false);
             }
 
-            // A QueueOperationException or any other non-HTTP exception leaves retryAtEnd true, so
-            // the whole pass starts again. It ends when the queue is empty, the account is gone,
-            // the device is offline, or an HttpRequestException occurs.
+            // A QueueOperationException leaves retryAtEnd true, so the whole pass starts again.
+            // It ends when the queue is empty, the account is gone, the device is offline, or any
+            // other exception occurs.
             if (retryAtEnd)
             {
                 // Yielding before the recursive call lets the current continuation unwind before
@@ -566,8 +567,8 @@ namespace LannoDor.Core.Services
                         break;
 
                     default:
-                        // An unknown state type throws, and with retryAtEnd still true the same
-                        // action is tried again on each pass.
+                        // An unknown state type throws, which ends this run. The action stays
+                        // queued and is tried again on the next call to SyncUp.
                         throw new ArgumentOutOfRangeException();
                 }
 
