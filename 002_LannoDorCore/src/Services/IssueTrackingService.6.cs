@@ -68,10 +68,11 @@ namespace LannoDor.Core.Services
             IList<IssueCategory> issueCategories, IList<IssueType> issueTypes, IList<IssueLocation> issueLocations,
             IList<IssueCustomField> issueCustomFields, IList<IssueCustomValue> issueCustomValues)
         {
-            // Only issues, categories and types decide whether to replace. If all three are empty,
-            // the stored locations, custom fields and custom values are kept even when new ones
-            // arrived. issues is not passed through Safe, so a null issues list throws here.
-            var hasChangedElements = issues.Any() || issueCategories.Safe().Any() || issueTypes.Safe().Any();
+            // Any non-empty list decides whether to replace. If all lists are empty, the stored
+            // data is kept. issues is not passed through Safe, so a null issues list throws here.
+            var hasChangedElements = issues.Any() || issueCategories.Safe().Any() || issueTypes.Safe().Any() ||
+                                     issueLocations.Safe().Any() || issueCustomFields.Safe().Any() ||
+                                     issueCustomValues.Safe().Any();
 
             if (!hasChangedElements)
             {
