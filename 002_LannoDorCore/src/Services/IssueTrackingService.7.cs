@@ -443,7 +443,8 @@ namespace LannoDor.Core.Services
             else if (result.StatusCode == HttpStatusCode.BadRequest && result.ErrorMessage == "value_must_be_unique")
             {
                 DenyIfIsDirect(isDirect, string.Format(_errorKeyFormat, "IssueCustomValue"));
-                return await UploadModifiedIssueCustomFieldValueRelation(projectId, fieldValueRelation, isDirect);
+                // Sending the same data again would be refused the same way, so the server copy wins.
+                return await GetIssueFromServerForQueueSync(projectId, fieldValueRelation.IssueId);
             }
             else if (result.StatusCode == HttpStatusCode.NotFound && !isDirect)
             {
