@@ -44,16 +44,16 @@ namespace LannoDor.Core.Services
                 }
                 else if (serverResult.StatusCode == System.Net.HttpStatusCode.Forbidden)  // user has no rights
                 {
-                    // Only queued (non-direct) syncs refresh the issue before failing. A direct
+                    // Only queued (non-direct) syncs refresh the issue and return it. A direct
                     // call surfaces the error to the caller instead.
                     if (isDirect == false)
                     {
                         _logger.Debug($"Deleting photo is forbidden, fetch the issue from the server to update locally");
                         lastReceivedIssueFromServer = await GetIssueFromServerForQueueSync(photosesToDelete.ProjectId, photosesToDelete.IssueId);
+                        return lastReceivedIssueFromServer;
                     }
 
-                    // Even after the refresh the loop stops here, so photos after this one in the
-                    // batch are never sent.
+                    // The loop stops here, so photos after this one in the batch are never sent.
                     throw new UnauthorizedException();
                 }
                 else if (serverResult.StatusCode == System.Net.HttpStatusCode.NotFound)
