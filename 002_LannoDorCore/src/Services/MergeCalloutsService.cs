@@ -81,7 +81,7 @@ namespace LannoDor.Core.Services
 
             // Incoming links are stored first, then matched only against smartlinks already
             // stored, so the takeover below replaces links from this same batch.
-            await hyperlinkRepo.InsertAll(hyperlinks);
+            await hyperlinkRepo.InsertOrUpdateAll(hyperlinks);
 
             if (smartlinks.None())
             {
@@ -106,11 +106,11 @@ namespace LannoDor.Core.Services
 
             if (hyperlinks.None())
             {
-                // With no stored links for the document, each active smartlink becomes a plain
-                // link (isSmartlink false) and inactive ones are skipped.
+                // With no stored links for the document, each active smartlink becomes a
+                // smartlink-flagged link (isSmartlink true) and inactive ones are skipped.
                 await hyperlinkRepo.InsertAll(
                     smartlinks
-                        .Where(s => s.IsActive).Select(s => Hyperlink.CreateHyperlink(s.DocumentId, s, isSmartlink: false))
+                        .Where(s => s.IsActive).Select(s => Hyperlink.CreateHyperlink(s.DocumentId, s, isSmartlink: true))
                         .ToList()
                 );
                 _logger.Trace($"Updating {smartlinks.Count} smartlinks");
