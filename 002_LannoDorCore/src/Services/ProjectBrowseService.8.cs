@@ -46,8 +46,16 @@ public partial class ProjectBrowseService : IProjectBrowseService
                     item.Selected = false;
                 break;
             case ContextType.Favorites:
-                foreach (var item in _favoriteItems.Where(x => x.Selected))
-                    item.Selected = false;
+                if (!_currentContext.FavoriteId.HasValue && !_currentContext.FolderId.HasValue)
+                {
+                    foreach (var item in _favoriteItems.Where(x => x.Selected))
+                        item.Selected = false;
+                }
+                else
+                {
+                    foreach (var item in _items.Where(x => x.Selected))
+                        item.Selected = false;
+                }
                 break;
         }
 
