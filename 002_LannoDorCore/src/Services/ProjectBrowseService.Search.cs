@@ -27,6 +27,7 @@ public partial class ProjectBrowseService
         // The background search reports through this source; the Task.Run task is not awaited, so
         // results come only from here.
         var tcs = new TaskCompletionSource<SearchResult>();
+        using var registration = token.Register(() => tcs.TrySetCanceled(token));
         Task.Run(() => SearchFolderFilesRecursive([0], ItemType.Folder, tcs, context, settings), token)
             .FireAndForget();
         await tcs.Task.ConfigureAwait(false);
