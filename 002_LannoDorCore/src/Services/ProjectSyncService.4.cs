@@ -312,9 +312,11 @@ public partial class ProjectSyncService : IProjectSyncService
         }
 
         // The group key is the root document's Id, so the root itself is pulled in from
-        // newDocuments when it arrived in this batch. Incoming documents come before stored ones,
-        // so Distinct keeps the incoming copy when both share an identity under DocumentComparer.
-        var documentGroupRevisions = documentGroup.Concat(newDocuments.Where(d => d.Id == documentGroup.Key))
+        // newDocuments when it arrived in this batch. Stored copies flagged for removal come first,
+        // then incoming documents, then other stored ones, so Distinct keeps the flagged copy over a
+        // removal-list copy and the incoming copy over a stored one under DocumentComparer.
+        var documentGroupRevisions = documentsPendingRemoval.Concat(documentGroup)
+            .Concat(newDocuments.Where(d => d.Id == documentGroup.Key))
             .Concat(currentDocuments)
             .Distinct(comparer)
             .ToList();
