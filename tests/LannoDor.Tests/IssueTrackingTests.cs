@@ -248,6 +248,27 @@ namespace LannoDor.Tests
 			Assert.DoesNotContain(listed, i => i.IssueDetails.Description == "Paint chipped");
 		}
 
+		// Syncing a second project keeps the priorities that the first project's sync stored.
+		[Fact]
+		public async Task SyncingAnotherProjectKeepsTheFirstProjectsPriorities()
+		{
+			var (setup, folder) = await ProjectOpened();
+			var db = await setup.Resolve<LannoDor.Database.IDatabaseService>().GetUserDatabase(setup.Resolve<IAccountService>().Account);
+			var priorities = await db.GetRepository<IssuePriority>();
+			async Task<bool> Kept() => (await priorities.List(p => p.ProjectId == folder.ProjectId)).Any(p => p.DisplayName == "High");
+			for (var i = 0; i < 600 && !await Kept(); i++)
+			{
+				await Task.Delay(100);
+			}
+			Assert.True(await Kept());
+
+			var projects = await db.GetRepository<LannoDor.Client.Entities.Project>();
+			var other = (await projects.List(p => p.Name == "Riverside School")).Single();
+			Assert.True(await setup.Resolve<LannoDor.Core.Services.GlobalSyncService>().SyncProject(other.Id, ignoreThrottle: true));
+
+			Assert.True(await Kept());
+		}
+
 		// The export is made and mailed by the server: the app sends the request and tells the user so.
 		[Fact]
 		public async Task ExportingTheSelectedIssuesAsCsvSendsTheRequestToTheServer()

@@ -351,8 +351,7 @@ namespace LannoDor.Core.Services
                 forceManualFullSync: syncReference.IssuesSync.RowVersion == null,
                 forceManualClear: async (repo) =>
                 {
-                    var items = await repo.List();
-                    await repo.DeleteAll(items, p => p.Id);
+                    await repo.DeleteProjectRelatedItems(new Guid[] { projectId });
                 }
             );
 
