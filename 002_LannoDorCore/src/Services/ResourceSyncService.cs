@@ -73,9 +73,13 @@ public class ResourceSyncService
         var commonDb = await _db.GetCommonDatabase();
         var settingRepo = await commonDb.GetRepository<Setting>();
 
-        // No success check here: a failed call stores a null WebAppBaseUrl, replacing the
-        // previously stored value.
+        // A failed call leaves the previously stored WebAppBaseUrl in place.
         var result = await _resourceServiceClient.GetAppConfig();
+        if (!result.IsSuccessful)
+        {
+            return;
+        }
+
         var appConfig = result.Payload;
 
         await settingRepo.InsertOrUpdate(new Setting
