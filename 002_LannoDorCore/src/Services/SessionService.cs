@@ -56,7 +56,8 @@ public partial class SessionService
         // Each account change first tears down the previous account's subscriptions and closes its
         // open sessions, and only then starts tracking for the new account, if there is one.
         _ = _accountService.GetAndObserveAccountChanged()
-            .SelectMany(account => HandleAccountChanged(account).ToObservable())
+            .Select(account => Observable.FromAsync(() => HandleAccountChanged(account)))
+            .Concat()
             .Subscribe();
     }
 
@@ -93,6 +94,7 @@ public partial class SessionService
             .SelectManyDisposePrevious(lastFocused => observeUpdateSessions
                 .Do(_ => UpdateSessions(lastFocused, DateTimeOffset.Now).FireAndForget())
                 .TakeUntil(observeLostFocus
+                    .Do(_ => _lastFocused = null)
                     .Do(_ => UpdateSessions(lastFocused, DateTimeOffset.Now).FireAndForget())))
             .LogException()
             .Subscribe()
@@ -306,10 +308,11 @@ public partial class SessionService
         foreach (UserSession session in yesterdaySessions)
         {
             // The copy keeps the element, project and organization but gets a new identity. Its
-            // UpdatedOn is the original's, so its first update counts from focus or last update,
-            // not from midnight.
+            // UpdatedOn is set to midnight, so its first update counts from focus or midnight,
+            // whichever is later.
             var newSession = session.CloneAsNewEntity();
             newSession.StartTime = now.Date; // today, in local
+            newSession.UpdatedOn = newSession.StartTime;
             newSession.Duration = 0;
             newSession.IsDirty = true;
 
