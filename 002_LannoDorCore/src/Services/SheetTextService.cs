@@ -146,7 +146,7 @@ namespace LannoDor.Core.Services
             if (_currentSyncTask != null && !IsCurrentSyncCompleted())
             {
                 _currentSyncTask = _currentSyncTask.ContinueWith(
-                    _ => SyncSheetTextForDocuments(projectId, isPreparing: false, token));
+                    _ => SyncSheetTextForDocuments(projectId, isPreparing: false, token)).Unwrap();
             }
             else
             {
@@ -353,7 +353,7 @@ namespace LannoDor.Core.Services
         {
             bool errorRetry;
             // Retries the same document while SyncTextContentOfDocument reports a retry. This
-            // happens after the user picks retry on a full disk, or after any other SQLite error.
+            // happens after the user picks retry on a full disk.
             // Cancellation is the only other way out of the loop.
             do
             {
@@ -565,7 +565,7 @@ namespace LannoDor.Core.Services
             catch (SQLite.SQLiteException e)
             {
                 _logger.Log(LogLevel.Error, e, "Unhandled SQLite error");
-                return true;
+                return false;
             }
         }
 
