@@ -106,7 +106,11 @@ namespace LannoDor.Core.Services
         public async Task DeleteNonDirtyItems(Guid projectId)
         {
             IDatabaseConnection db = await _databaseService.GetUserDatabase(_accountService.Account);
+            await DeleteNonDirtyItems(db, projectId);
+        }
 
+        private async Task DeleteNonDirtyItems(IDatabaseConnection db, Guid projectId)
+        {
             IRepository<TakeoffSnapshot> repo = await db.GetRepository<TakeoffSnapshot>();
             await repo.DeleteSyncedItems(projectId);
 
@@ -139,10 +143,9 @@ namespace LannoDor.Core.Services
             await db.ExecuteAsync("BEGIN TRANSACTION");
             try
             {
-                // Opens its own connection from the current account, not from the account
-                // parameter. The transaction only covers this work if both resolve to the same
-                // database.
-                await DeleteNonDirtyItems(projectId);
+                // Uses the connection of the account parameter, so the transaction covers this
+                // work.
+                await DeleteNonDirtyItems(db, projectId);
 
                 await db.ExecuteAsync("COMMIT");
 
