@@ -470,17 +470,23 @@ namespace LannoDor.Core.Services
                     }
 
                     // The same snapshot object is reused for each document row. If two rows share
-                    // a snapshot, the later row overwrites Geometries and Annotations, and the
-                    // snapshot is added to the result twice.
-                    snapshot.Geometries = GetSmartPathGeometries(allGeometries, labelRelationsByGeometry, labelsById, document, isSmartPath2Enabled);
-                    snapshot.Annotations = GetSmartPathAnnotations(allAnnotations, document);
+                    // a snapshot, the later row appends its Geometries and Annotations, and the
+                    // snapshot is added to the result once.
+                    bool isFirstDocument = !takeoffSnapshots.Contains(snapshot);
+                    SmartPathGeometry[] documentGeometries = GetSmartPathGeometries(allGeometries, labelRelationsByGeometry, labelsById, document, isSmartPath2Enabled);
+                    SmartPathAnnotation[] documentAnnotations = GetSmartPathAnnotations(allAnnotations, document);
+                    snapshot.Geometries = isFirstDocument ? documentGeometries : snapshot.Geometries.Concat(documentGeometries).ToArray();
+                    snapshot.Annotations = isFirstDocument ? documentAnnotations : snapshot.Annotations.Concat(documentAnnotations).ToArray();
 
                     // Filter permissions for this specific snapshot
                     snapshot.Permissions = allPermissions
                         .Where(p => p.TakeoffSnapshotId == snapshot.Id)
                         .ToArray();
 
-                    takeoffSnapshots.Add(snapshot);
+                    if (isFirstDocument)
+                    {
+                        takeoffSnapshots.Add(snapshot);
+                    }
                 }
 
                 _logger?.Debug($"Successfully loaded {takeoffSnapshots.Count} takeoff snapshots with {allGeometries.Length} geometries and {allAnnotations.Length} annotations");
