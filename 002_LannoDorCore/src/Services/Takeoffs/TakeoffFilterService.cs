@@ -313,7 +313,7 @@ public class TakeoffFilterService : ITakeoffFilterService
 
     private bool ApplyTakeoffFilter(SmartPathAnnotationViewModel annotation)
     {
-        return TakeoffFiltersHideAllTakeoffs && annotation.AnnotationType == AnnotationType.RevisionCloud;
+        return TakeoffFiltersHideAllTakeoffs && annotation.AnnotationType != AnnotationType.RevisionCloud;
     }
 
     private bool ApplyTakeoffTemplateFilter(SmartPathAnnotationViewModel annotation)
