@@ -179,14 +179,14 @@ namespace LannoDor.Core.Services
 			var currentUsers = values.Where(v => v.FieldId == field.Id).ToArray();
 
 			// Remove
-			var currentUsersToRemove = GetValueItemsToRemove(users, u => u.UserProjectRelationId, currentUsers);
+			var currentUsersToRemove = GetValueItemsToRemove(users, u => field.FilterType == WorkflowFilterType.ExecutorUser ? u.UserId : u.UserProjectRelationId, currentUsers);
 			foreach (var currentUser in currentUsersToRemove)
 			{
 				await repo.Delete(currentUser);
 				values.Remove(currentUser);
 			}
 
-			var usersToAdd = GetValueItemsToAdd(users, u => u.UserProjectRelationId, currentUsers);
+			var usersToAdd = GetValueItemsToAdd(users, u => field.FilterType == WorkflowFilterType.ExecutorUser ? u.UserId : u.UserProjectRelationId, currentUsers);
 			foreach (var user in usersToAdd)
 			{
 				// Executor filters store the account's UserId, while other user filters store the
