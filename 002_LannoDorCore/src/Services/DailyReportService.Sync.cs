@@ -18,6 +18,7 @@ namespace LannoDor.Core.Services
     public partial class DailyReportService
     {
         private Task _currentSyncDown;
+        private Guid _currentSyncDownProjectId;
         private Task _currentSyncUp;
 
         /// <summary>
@@ -31,8 +32,7 @@ namespace LannoDor.Core.Services
 
         /// <summary>
         /// Skips quietly when offline or when the device lacks daily report support. A call made
-        /// while a download is running awaits that download, even if it was started for a different
-        /// project.
+        /// while a download for the same project is running awaits that download.
         /// </summary>
         public async Task SyncDown(Guid projectId)
         {
@@ -44,8 +44,9 @@ namespace LannoDor.Core.Services
 
             // A finished, faulted or cancelled task is replaced, so a failed sync can be retried
             // by the next call.
-            if (_currentSyncDown == null || _currentSyncDown.IsCompleted || _currentSyncDown.IsFaulted || _currentSyncDown.IsCanceled)
+            if (_currentSyncDown == null || _currentSyncDown.IsCompleted || _currentSyncDown.IsFaulted || _currentSyncDown.IsCanceled || _currentSyncDownProjectId != projectId)
             {
+                _currentSyncDownProjectId = projectId;
                 _currentSyncDown = SyncDownInternal(projectId);
             }
 

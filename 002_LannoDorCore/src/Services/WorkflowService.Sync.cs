@@ -40,6 +40,8 @@ namespace LannoDor.Core.Services
         }
         #endregion Events
 
+        private Guid _currentSyncDownProjectId;
+
         /// <inheritdoc />
         public async Task SyncDown(Guid projectId)
         {
@@ -48,10 +50,11 @@ namespace LannoDor.Core.Services
                 return;
             }
 
-            // Reuses the running task, so concurrent callers share one sync down even if they pass
-            // different project ids.
-            if (_currentSyncDown == null || _currentSyncDown.IsCompleted || _currentSyncDown.IsFaulted || _currentSyncDown.IsCanceled)
+            // Reuses the running task, so concurrent callers share one sync down when they pass
+            // the same project id.
+            if (_currentSyncDown == null || _currentSyncDown.IsCompleted || _currentSyncDown.IsFaulted || _currentSyncDown.IsCanceled || _currentSyncDownProjectId != projectId)
             {
+                _currentSyncDownProjectId = projectId;
                 _currentSyncDown = SyncDownInternal(projectId);
             }
 
