@@ -191,7 +191,7 @@ public class AgentViewModel : BaseViewModel<AgentNavModel>
             // Thread and storage ids are null on the first message of a discussion and are filled
             // in from the headers event.
             var observable = _agentService.SendMessage(text, userMessage.Id.ToString(), _sessionDataJson, Discussion.ThreadId, Discussion.StorageId, _cancellationTokenSource.Token);
-            _sendCompletionSource = new TaskCompletionSource<bool>();
+            var completionSource = _sendCompletionSource = new TaskCompletionSource<bool>();
 
             // The source is subscribed on the task pool, so handlers run off the UI thread and UI
             // state is changed only through the dispatcher.
@@ -210,6 +210,8 @@ public class AgentViewModel : BaseViewModel<AgentNavModel>
                             case ChatDeltaEvent deltaEvent:
                                 _dispatcher.ExecuteOnMainThreadAsync(() =>
                                 {
+                                    // Deltas queued before this send ended are dropped.
+                                    if (completionSource.Task.IsCompleted) return;
                                     // The first delta ends the thinking phase; deltas are appended
                                     // in dispatch order.
                                     IsThinking = false;
@@ -277,6 +279,7 @@ public class AgentViewModel : BaseViewModel<AgentNavModel>
         _contextManager.Agent.Set(_projectId, Discussion);
         UpdateWelcomeVisibility();
         ResetStreamState();
+        _sendCompletionSource?.TrySetResult(true);
     }
 
     private void SetFeedback(FeedbackParams feedbackParams)
