@@ -117,9 +117,9 @@ public class SmartPathLayerViewModel : LayerViewModel
         });
     private async Task<string> GetSharedUsersInformation(User[] users)
     {
-        // Only the read-only label is appended for every listed user, whatever their permission.
+        // Only users with write access are listed, so each is labelled with the write permission.
         var permissions = await _smartPathService.GetTakeoffSnapshotPermissionsForSnapshot(ProjectId, TakeoffSnapshotLayer.Id);
-        var read = Localize("layer_permission_read");
+        var write = Localize("layer_permission_write");
         var sb = new StringBuilder($"{System.Environment.NewLine}");
 
         foreach (var user in users)
@@ -149,7 +149,7 @@ public class SmartPathLayerViewModel : LayerViewModel
             {
                 sb.AppendLine($"{System.Environment.NewLine}{user.FullName}");
                 sb.AppendLine($"{user.Email}");
-                sb.AppendLine($"({read})");
+                sb.AppendLine($"({write})");
             }
         }
 
