@@ -84,7 +84,8 @@ namespace LannoDor.Core.ViewModels.Annotations
             set
             {
                 // Runs only when the value changed: snapshot, apply, redraw, then record.
-                if (SetProperty(ref _description, value))
+                if (SetProperty(ref _description, value) &&
+                    Annotation.TextInfo.Description != _description)
                 {
                     var annotation = Annotation.ToAnnotation();
                     Annotation.TextInfo.Description = _description;
@@ -99,7 +100,8 @@ namespace LannoDor.Core.ViewModels.Annotations
             get => _hasBackground;
             set
             {
-                if (SetProperty(ref _hasBackground, value))
+                if (SetProperty(ref _hasBackground, value) &&
+                    Annotation.TextInfo.HasBackground != _hasBackground)
                 {
                     var annotation = Annotation.ToAnnotation();
                     Annotation.TextInfo.HasBackground = _hasBackground;
@@ -114,7 +116,8 @@ namespace LannoDor.Core.ViewModels.Annotations
             get => _fontSize;
             set
             {
-                if (SetProperty(ref _fontSize, value))
+                if (SetProperty(ref _fontSize, value) &&
+                    Annotation.FontSize != _fontSize)
                 {
                     var annotation = Annotation.ToAnnotation();
                     Annotation.FontSize = _fontSize;
@@ -128,7 +131,8 @@ namespace LannoDor.Core.ViewModels.Annotations
             get => _showBorder;
             set
             {
-                if (SetProperty(ref _showBorder, value))
+                if (SetProperty(ref _showBorder, value) &&
+                    Annotation.ShowBorder != _showBorder)
                 {
                     var annotation = Annotation.ToAnnotation();
                     Annotation.ShowBorder = _showBorder;
