@@ -69,8 +69,6 @@ namespace LannoDor.Core.ViewModels.Browse
             {
                 return _openInViewer ?? (_openInViewer = new MvxCommand(() =>
                 {
-                    // OpenInViewer can also run before ReadyAsync has set DocumentItemViewModel,
-                    // and the Id lookup below needs it to be set.
                     if (!_shouldAllowNavigationToViewer)
                     {
                         return;
@@ -79,7 +77,7 @@ namespace LannoDor.Core.ViewModels.Browse
                     // The details screen closes before the viewer opens, so going back from the
                     // viewer skips these details.
                     NavigationService.Close(this);
-                    ShowViewModel<DocumentViewerViewModel, DocumentViewerNavModel>(new DocumentViewerNavModel { DocumentId = DocumentItemViewModel.Document.Id });
+                    ShowViewModel<DocumentViewerViewModel, DocumentViewerNavModel>(new DocumentViewerNavModel { DocumentId = _documentId });
                 }));
             }
         }
