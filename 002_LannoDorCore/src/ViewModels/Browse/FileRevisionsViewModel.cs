@@ -172,7 +172,20 @@ public class FileRevisionsViewModel(IDocumentDownloadService documentDownloadSer
             {
                 using (Progress())
                 {
-                    await _documentService.DownloadDocument(message.Document, targetFilename).Safe($"Unable to download document {message.Document.Id}");
+                    try
+                    {
+                        await _documentService.DownloadDocument(message.Document, targetFilename);
+                    }
+                    catch (Exception)
+                    {
+                        // An incomplete file is removed so it is neither opened nor reused later.
+                        if (File.Exists(targetFilename))
+                        {
+                            File.Delete(targetFilename);
+                        }
+
+                        throw;
+                    }
                 }
             }
         }
