@@ -1603,6 +1603,8 @@ public class FolderViewModel
     private async Task OpenWith(DocumentItemViewModel item)
     {
         var targetFilename = await DownloadDocumentToTempLocation(item);
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
         // Replacing the SerialDisposable ends the previous open-with session.
         _openWithDisposable.Disposable = _fileManager.OpenWith(targetFilename, _originView);
     }
@@ -1610,6 +1612,8 @@ public class FolderViewModel
     private async Task Share(DocumentItemViewModel item)
     {
         var targetFilename = await DownloadDocumentToTempLocation(item);
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
         await NavigationService.ChangePresentation(
             new ShowShareFilePopoverViewModelHint(_originView, targetFilename, item.Document.OriginalFileName, FileType.Any));
     }
@@ -1639,9 +1643,12 @@ public class FolderViewModel
 
             using (Progress(true, true, "progress_loading"))
             {
-                // Download failures are passed to Safe with a message, so the path may be returned
-                // even when no file was written.
-                await _documentService.DownloadDocument(item.Document, targetFilename).Safe($"Unable to download document {item.Document.Id}");
+                // On a failed download any partial file is removed and an empty path is returned.
+                await _documentService.DownloadDocument(item.Document, targetFilename).Safe($"Unable to download document {item.Document.Id}", _ =>
+                {
+                    File.Delete(targetFilename);
+                    targetFilename = string.Empty;
+                });
             }
         }
 

@@ -1223,6 +1223,8 @@ public class DailyReportDetailViewModel(
     private async Task OpenWith(Document originalDocument, object originatingView)
     {
         var targetFilename = await DownloadDocumentToTempLocation(originalDocument);
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
         // Assigning to the SerialDisposable disposes the previous open-with handle, so only one
         // external open is tracked at a time.
         _openWithDisposable.Disposable = _fileManager.OpenWith(targetFilename, originatingView);
@@ -1251,9 +1253,12 @@ public class DailyReportDetailViewModel(
             {
                 using (Progress(true, true, "progress_loading"))
                 {
-                    // A failed download is swallowed with a message. The returned path may point
-                    // to a missing file.
-                    await _documentService.DownloadDocument(document, targetFilename).Safe($"Unable to download document {document.Id}");
+                    // On a failed download any partial file is removed and an empty path is returned.
+                    await _documentService.DownloadDocument(document, targetFilename).Safe($"Unable to download document {document.Id}", _ =>
+                    {
+                        File.Delete(targetFilename);
+                        targetFilename = string.Empty;
+                    });
                 }
             }
         }
@@ -1332,6 +1337,8 @@ public class DailyReportDetailViewModel(
     private async Task ShareDocumentData(Document document, object originatingView)
     {
         var targetFilename = await DownloadDocumentToTempLocation(document);
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
         await NavigationService.ChangePresentation(new ShowShareFilePopoverViewModelHint(originatingView, targetFilename, document.OriginalFileName, FileType.Any));
     }
 

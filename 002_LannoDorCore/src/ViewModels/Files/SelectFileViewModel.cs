@@ -239,10 +239,18 @@ public abstract class SelectFileViewModel<T> : BaseViewModel where T : LannoDor.
         {
             using (Progress(true, true, "progress_loading"))
             {
+                // A failed download removes any partial file, and nothing is opened.
                 await _attachmentService.DownloadAttachment(file.Id, ProjectId, targetFilename)
-                    .Safe($"Unable to download attachment {file.Filename}");
+                    .Safe($"Unable to download attachment {file.Filename}", _ =>
+                    {
+                        System.IO.File.Delete(targetFilename);
+                        targetFilename = string.Empty;
+                    });
             }
         }
+
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
 
         _openWithDisposable.Disposable = _fileManager.OpenWith(targetFilename, origin);
     }

@@ -540,12 +540,19 @@ public class HyperlinkPopupViewModel : BaseViewModel, IHasCallingViewModel<Docum
         if (!File.Exists(filePath))
         {
           using var p = Progress(true, true);
-          // Download failures are caught and logged by Safe. OpenWith is still called on the path,
-          // even if the file is not there.
+          // Download failures are caught and logged by Safe. Any partial file is removed and
+          // nothing is opened.
           await _documentService.DownloadDocument(DocumentItemViewModel.Document, filePath)
-            .Safe($"Unable to download document {DocumentItemViewModel.Document.Id}");
+            .Safe($"Unable to download document {DocumentItemViewModel.Document.Id}", _ =>
+            {
+              File.Delete(filePath);
+              filePath = string.Empty;
+            });
         }
       }
+
+      if (string.IsNullOrEmpty(filePath))
+        return;
 
       // Replacing the handle disposes the previous open-with session.
       _openWithDisposable.Disposable = _fileManager.OpenWith(filePath, sender);

@@ -1324,6 +1324,8 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
     private async Task OpenWith(Document originalDocument, object originatingView)
     {
         var targetFilename = await DownloadDocumentToTempLocation(originalDocument);
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
 
         // Assigning a new handle disposes the previous open-with handle.
         _openWithDisposable.Disposable = _fileManager.OpenWith(targetFilename, originatingView);
@@ -1351,9 +1353,12 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
             {
                 using (Progress(true, true, "progress_loading"))
                 {
-                    // Download errors are swallowed, so the path returned may point to a file that
-                    // does not exist.
-                    await _documentService.DownloadDocument(document, targetFilename).Safe($"Unable to download document {document.Id}");
+                    // On a failed download any partial file is removed and an empty path is returned.
+                    await _documentService.DownloadDocument(document, targetFilename).Safe($"Unable to download document {document.Id}", _ =>
+                    {
+                        File.Delete(targetFilename);
+                        targetFilename = string.Empty;
+                    });
                 }
             }
         }
@@ -1438,6 +1443,8 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
     private async Task ShareDocumentData(Document document, object originatingView)
     {
         var targetFilename = await DownloadDocumentToTempLocation(document);
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
         await NavigationService.ChangePresentation(new ShowShareFilePopoverViewModelHint(originatingView, targetFilename, document.OriginalFileName, FileType.Any));
     }
 

@@ -95,11 +95,18 @@ public class WorkflowFileViewModel : BaseSelectableFileViewModel<WorkflowFile>, 
         {
             using (_loadingOverlay.Show(true, true, Localize("progress_loading")))
             {
-                await _attachmentService.DownloadAttachment(_source.Id, ProjectId, targetFilename).Safe("Unable to download attachment " + _source.Filename);
+                await _attachmentService.DownloadAttachment(_source.Id, ProjectId, targetFilename).Safe("Unable to download attachment " + _source.Filename, _ =>
+                {
+                    File.Delete(targetFilename);
+                    targetFilename = string.Empty;
+                });
             }
         }
 
-        // Shared even when the download failed, since Safe swallows the error.
+        // A failed download removed any partial file, and nothing is shared.
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
+
         var param = new ShowShareFilePopoverViewModelHint(_originatingView, targetFilename, _source.Filename, FileType.Any);
         await _navigationService.ChangePresentation(param);
     }
