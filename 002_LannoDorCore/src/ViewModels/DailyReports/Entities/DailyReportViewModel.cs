@@ -129,6 +129,7 @@ namespace LannoDor.Core.ViewModels.DailyReports.Entities
                 {
                     RaisePropertyChanged(nameof(HasReviewer));
                     RaisePropertyChanged(nameof(IsReviewer));
+                    RaisePropertyChanged(nameof(Status));
                 }
             }
         }
@@ -748,7 +749,7 @@ namespace LannoDor.Core.ViewModels.DailyReports.Entities
                       })
                       .DisposeWith(_subscriptions);
             
-            // Comment edits can start a report, so IsStarted is re-raised. This in turn cascades
+            // Comment and None flag edits can start a report, so IsStarted is re-raised. This in turn cascades
             // into the permission flags above.
             Observable.Merge( 
                                this.ObservePropertyChanged(nameof(WeatherComment)),
@@ -756,7 +757,16 @@ namespace LannoDor.Core.ViewModels.DailyReports.Entities
                                this.ObservePropertyChanged(nameof(EquipmentComment)),
                                this.ObservePropertyChanged(nameof(PhotosComment)),
                                this.ObservePropertyChanged(nameof(ObservationsComment)),
-                               this.ObservePropertyChanged(nameof(DocumentsComment)))
+                               this.ObservePropertyChanged(nameof(DocumentsComment)),
+                               this.ObservePropertyChanged(nameof(VisitorsComment)),
+                               this.ObservePropertyChanged(nameof(WorkforceIsNone)),
+                               this.ObservePropertyChanged(nameof(EquipmentIsNone)),
+                               this.ObservePropertyChanged(nameof(PhotosIsNone)),
+                               this.ObservePropertyChanged(nameof(DocumentsIsNone)),
+                               this.ObservePropertyChanged(nameof(ObservationsIsNone)),
+                               this.ObservePropertyChanged(nameof(HealthSafetyIsNone)),
+                               this.ObservePropertyChanged(nameof(VisitorsIsNone)),
+                               this.ObservePropertyChanged(nameof(DeliveryIsNone)))
                       .Subscribe(_ => RaisePropertyChanged(nameof(IsStarted)))
                       .DisposeWith(_subscriptions);
         }
