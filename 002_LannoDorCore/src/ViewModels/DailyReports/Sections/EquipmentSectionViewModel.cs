@@ -153,6 +153,12 @@ namespace LannoDor.Core.ViewModels.DailyReports.Sections
             {
                 projectActivity = await _dailyReportService.CreateProjectActivity(DailyReport.ProjectId, item.ActivityDataContext.SelectedSuggestion.Text.Trim());
                 _projectActivities.Add(projectActivity);
+                item.ActivityDataContext.SelectedSuggestion = new NewItemFromSuggestionViewModel
+                {
+                    Id = projectActivity.Id,
+                    Text = projectActivity.Name,
+                    LastUsedDate = item.ActivityDataContext.SelectedSuggestion.LastUsedDate
+                };
             }
 
             // Runs for both existing and new activities, passing the suggestion's last-used date.
@@ -165,6 +171,8 @@ namespace LannoDor.Core.ViewModels.DailyReports.Sections
         {
             ITag[] tags = item.ResourcesDataContext.Tags.ToArray();
             var projectEquipments = new List<ProjectEquipment>();
+            var savedTags = new List<ITag>();
+            bool tagsCreated = false;
 
             foreach (ITag tag in tags)
             {
@@ -176,6 +184,12 @@ namespace LannoDor.Core.ViewModels.DailyReports.Sections
                 {
                     projectEquipment = await _dailyReportService.CreateProjectEquipment(DailyReport.ProjectId, tag.Text.Trim());
                     _projectEquipments.Add(projectEquipment);
+                    savedTags.Add(new ResourceViewModel { Id = projectEquipment.Id, Text = projectEquipment.Name });
+                    tagsCreated = true;
+                }
+                else
+                {
+                    savedTags.Add(tag);
                 }
 
                 projectEquipments.Add(projectEquipment);
@@ -183,6 +197,9 @@ namespace LannoDor.Core.ViewModels.DailyReports.Sections
                 ISuggestion selectedSuggestion = item.ResourcesDataContext.Suggestions.FirstOrDefault(s => s.Id == tag.Id);
                 await _dailyReportService.UpdateProjectEquipment(projectEquipment, selectedSuggestion?.LastUsedDate);
             }
+
+            if (tagsCreated)
+                item.ResourcesDataContext.Tags.ReplaceAll(savedTags.ToArray());
 
             return projectEquipments.ToArray();
         }

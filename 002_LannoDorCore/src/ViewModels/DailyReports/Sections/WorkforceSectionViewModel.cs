@@ -161,6 +161,12 @@ public class WorkforceSectionViewModel : SectionViewModel
 			projectActivity = await _dailyReportService.CreateProjectActivity(
 				DailyReport.ProjectId, item.ActivityDataContext.SelectedSuggestion.Text.Trim());
 			_projectActivities.Add(projectActivity);
+			item.ActivityDataContext.SelectedSuggestion = new NewItemFromSuggestionViewModel
+			{
+				Id = projectActivity.Id,
+				Text = projectActivity.Name,
+				LastUsedDate = item.ActivityDataContext.SelectedSuggestion.LastUsedDate,
+			};
 		}
 
 		await _dailyReportService.UpdateProjectActivity(
@@ -175,6 +181,8 @@ public class WorkforceSectionViewModel : SectionViewModel
 		// resource is created and cached. Duplicate tags give duplicate entries in the result.
 		var tags = item.ResourcesDataContext.Tags.ToArray();
 		var projectWorkforces = new List<ProjectWorkforce>();
+		var savedTags = new List<ITag>();
+		var tagsCreated = false;
 		foreach (var tag in tags)
 		{
 			var projectWorkforce = _projectWorkforces.FirstOrDefault(w => w.Id == tag.Id);
@@ -183,6 +191,12 @@ public class WorkforceSectionViewModel : SectionViewModel
 				projectWorkforce = await _dailyReportService.CreateProjectWorkforce(
 					DailyReport.ProjectId, tag.Text.Trim());
 				_projectWorkforces.Add(projectWorkforce);
+				savedTags.Add(new ResourceViewModel { Id = projectWorkforce.Id, Text = projectWorkforce.Name });
+				tagsCreated = true;
+			}
+			else
+			{
+				savedTags.Add(tag);
 			}
 
 			projectWorkforces.Add(projectWorkforce);
@@ -190,6 +204,9 @@ public class WorkforceSectionViewModel : SectionViewModel
 			var selectedSuggestion = item.ResourcesDataContext.Suggestions.FirstOrDefault(s => s.Id == tag.Id);
 			await _dailyReportService.UpdateProjectWorkforce(projectWorkforce, selectedSuggestion?.LastUsedDate);
 		}
+
+		if (tagsCreated)
+			item.ResourcesDataContext.Tags.ReplaceAll(savedTags.ToArray());
 
 		return [.. projectWorkforces];
 	}
