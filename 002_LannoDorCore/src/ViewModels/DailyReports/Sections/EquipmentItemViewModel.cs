@@ -35,7 +35,11 @@ public class EquipmentItemViewModel : SectionItemViewModel<EquipmentViewModel>
 			throw new ArgumentNullException();
 		}
 
-		entity.ObservePropertyChanged(nameof(entity.TotalHours))
+		this.ObservePropertyChanged(nameof(Entity))
+			.Select(_ => Entity)
+			.StartWith(entity)
+			.Select(e => e.ObservePropertyChanged(nameof(EquipmentViewModel.TotalHours)))
+			.Switch()
 			.Subscribe(_ => RaisePropertyChanged(nameof(IsTotalVisible)).FireAndForget())
 			.DisposeWith(subscriptions);
 

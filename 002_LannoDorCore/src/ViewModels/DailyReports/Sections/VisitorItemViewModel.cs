@@ -57,11 +57,19 @@ public class VisitorItemViewModel : SectionItemViewModel<VisitorViewModel>
 
         _dailyReportDate = dailyReportDate;
 
-        entity.ObservePropertyChanged(nameof(VisitorViewModel.Arrival))
+        this.ObservePropertyChanged(nameof(Entity))
+              .Select(_ => Entity)
+              .StartWith(entity)
+              .Select(e => e.ObservePropertyChanged(nameof(VisitorViewModel.Arrival)))
+              .Switch()
               .Subscribe(_ => OnBoundedValueChanged(ClampArrival))
               .DisposeWith(subscriptions);
 
-        entity.ObservePropertyChanged(nameof(VisitorViewModel.Departure))
+        this.ObservePropertyChanged(nameof(Entity))
+              .Select(_ => Entity)
+              .StartWith(entity)
+              .Select(e => e.ObservePropertyChanged(nameof(VisitorViewModel.Departure)))
+              .Switch()
               .Subscribe(_ => OnBoundedValueChanged(ClampDeparture))
               .DisposeWith(subscriptions);
 

@@ -33,7 +33,11 @@ public class WorkforceItemViewModel : SectionItemViewModel<WorkforceViewModel>
 
         // IsTotalVisible depends on Quantity and Duration, yet it is refreshed only when
         // TotalHours changes.
-        entity.ObservePropertyChanged(nameof(WorkforceViewModel.TotalHours))
+        this.ObservePropertyChanged(nameof(Entity))
+              .Select(_ => Entity)
+              .StartWith(entity)
+              .Select(e => e.ObservePropertyChanged(nameof(WorkforceViewModel.TotalHours)))
+              .Switch()
               .Subscribe(_ => RaisePropertyChanged(nameof(IsTotalVisible)).FireAndForget())
               .DisposeWith(subscriptions);
 
