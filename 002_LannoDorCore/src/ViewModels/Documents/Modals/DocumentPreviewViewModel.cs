@@ -75,9 +75,9 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
             : "file_open_with");
 
         /// <summary>
-        /// RevisionItem must be set before this is read; it is assigned only by LoadVersionSet.
+        /// Null until RevisionItem is set; it is assigned only by LoadVersionSet.
         /// </summary>
-        public string VersionSetFormatted => $"{this.RevisionItem.VersionName} ({this.RevisionItem.UploadedOnFormatted})";
+        public string VersionSetFormatted => this.RevisionItem == null ? null : $"{this.RevisionItem.VersionName} ({this.RevisionItem.UploadedOnFormatted})";
 
         public ObservableList<IDocumentViewModel> Documents { get; set; } = new ObservableList<IDocumentViewModel>();
 
@@ -360,6 +360,7 @@ namespace LannoDor.Core.ViewModels.Documents.Modals
             CurrentDocument.ProjectDocumentId = documentId;
             CurrentDocument.RefreshLinkedDocument(_selectedRevision);
 
+            this.CurrentPage = page;
             this.ImageUrl = await GetPageThumbnail(this.CurrentDocument, CurrentPage, 0);
             await LoadVersionSet(documentId);
             await this.RaiseAllPropertiesChanged();
