@@ -82,6 +82,17 @@ public abstract class BaseTextAccessoryViewModel : BaseViewModel, ITextAccessory
 
     public void Close()
     {
+        if (Annotation is null)
+        {
+            if (_token is not null)
+            {
+                _messenger.Unsubscribe<CloseAllPopups>(_token);
+            }
+
+            Close(Context);
+            return;
+        }
+
         AccessoryClosed();
 
         // Unselect and save are started without waiting; closing goes on even if saving fails
