@@ -247,8 +247,15 @@ public class CalibrationAndRatioViewModel : BaseViewModel
         var minorUnitType = IsImperial
             ? UnitList.Inches
             : UnitList.Centimeters;
-        // Assumes a calibration measure exists whenever a distance is typed.
-        var upscale = _annotationService.CalibrationMeasure!.DocumentUpscale;
+        // Without a calibration measure there is no ratio to compute, so no ratio is pending.
+        if (_annotationService.CalibrationMeasure == null)
+        {
+            _tempRatio = null;
+            SaveCalibration.RaiseCanExecuteChanged();
+            return;
+        }
+
+        var upscale = _annotationService.CalibrationMeasure.DocumentUpscale;
         var value = Unit.FromManualCalibration(
             _annotationService.MeasuredCalibration,
             majorUnitType,
