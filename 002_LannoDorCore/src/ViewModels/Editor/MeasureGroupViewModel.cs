@@ -119,7 +119,7 @@ public class MeasureGroupViewModel : CalculatedMeasuresViewModel
                 else if (count < currentStrokeCount)
                 {
                     // Removes from the end so the remaining indexes stay valid.
-                    for (var i = currentStrokeCount - 1; i >= count; i--)
+                    for (var i = currentStrokeCount - 1; i >= Math.Max(count, justUpdatingOneMeasure ? 0 : 1); i--)
                         strokes.RemoveAt(i);
                 }
             }
