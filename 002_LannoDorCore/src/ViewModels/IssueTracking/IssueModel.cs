@@ -183,6 +183,8 @@ namespace LannoDor.Core.ViewModels.IssueTracking
                     // Updates tooltip bt on status change
                     RaisePropertyChanged(nameof(ToolTipText));
                     RaisePropertyChanged(nameof(UserStatus));
+                    RaisePropertyChanged(nameof(IsClosed));
+                    RaisePropertyChanged(nameof(IssueAction));
                 }
             }
         }
