@@ -284,5 +284,28 @@ namespace LannoDor.Tests
 			var exports = System.Text.Json.Nodes.JsonNode.Parse(await Mvx.IoCProvider.Resolve<HttpClient>().GetStringAsync($"project/{row.IssueDetails.Project.Id}/exports"))!.AsArray();
 			Assert.Contains(exports, e => (string)e!["MimeType"] == "text/csv");
 		}
+
+		// With a recent-changes filter, the export's date window still holds an issue changed today.
+		[Fact]
+		public async Task ExportingIssuesChangedTodaySendsAWindowThatHoldsToday()
+		{
+			var (setup, issues) = await IssueListOpened();
+			var name = Guid.NewGuid().ToString("N")[..6];
+			var row = await IssueSaved(issues, await IssueStarted(setup, issues, "General"), $"Skirting loose {name}");
+			await Tap(issues.ShowListFiltersCommand);
+			var filters = await Screen<IssuesListFilterViewModel>(setup);
+			var today = await Until(() => filters.IssueRecentChanges.FirstOrDefault(r => r.RecentChange == IssueRecentChange.Today), r => r != null);
+			await Tap(filters.IssueRecentChangesSelectedCommand, today);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => issues.SearchQuery = name);
+			await Until(() => issues.Items.ToArray(), i => i.Length == 1 && i[0].IssueDetails.Id == row.IssueDetails.Id);
+			await Tap(issues.EnableMultiSelectCommand);
+
+			await Tap(issues.ExportCsvCommand);
+
+			var exports = System.Text.Json.Nodes.JsonNode.Parse(await Mvx.IoCProvider.Resolve<HttpClient>().GetStringAsync($"project/{row.IssueDetails.Project.Id}/exports"))!.AsArray();
+			var window = exports.Select(e => e!["ContentDefinition"]?["Filters"]).Single(f => (string)f?["SearchString"] == name)!;
+			var modified = (await Stored(row.IssueDetails, i => i != null)).LastModified;
+			Assert.True(DateTimeOffset.Parse((string)window["DateRecentChangesBefore"]!) > modified);
+		}
 	}
 }

@@ -893,14 +893,14 @@ namespace LannoDor.Core.ViewModels.IssueTracking
             DateTimeOffset? dateRecentChangesBefore = null;
             DateTimeOffset? dateRecentChangesAfter = null;
             // The server gets a date window, not a range enum. The window runs from N days before
-            // today to the start of today in the project's time zone. For example, with today on
-            // the 10th, OneToThreeDays sends after the 7th and before the 10th. Only the first
+            // today to the end of today in the project's time zone. For example, with today on
+            // the 10th, OneToThreeDays sends after the 7th and before the 11th. Only the first
             // selected range is used.
             if (_issuesFilterService.IssueRecentChangesFilters is not null
                 && _issuesFilterService.IssueRecentChangesFilters.Any())
             {
-                var today = DateTimeOffset.Now.ToTimezone(project.Timezone).Date;
-                dateRecentChangesBefore = today;
+                var today = DateTimeOffset.Now.ToTimezone(project.Timezone).Date.FromTimezone(project.Timezone);
+                dateRecentChangesBefore = today.AddDays(1);
                 var selectedIssueRecentChange = _issuesFilterService.IssueRecentChangesFilters.FirstOrDefault();
                 switch (selectedIssueRecentChange)
                 {
