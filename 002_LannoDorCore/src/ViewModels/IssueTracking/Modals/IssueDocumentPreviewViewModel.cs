@@ -192,7 +192,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
         private async Task OpenDocument()
         {
             await CloseAllModal();
-            _messenger.Publish(new LoadDocumentMessage(this, DocumentItemViewModel.Document.Id));
+            _messenger.Publish(new LoadDocumentMessage(this, _documentId));
         }
     }
 }
