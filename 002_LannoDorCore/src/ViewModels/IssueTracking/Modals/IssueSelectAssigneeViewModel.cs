@@ -222,6 +222,12 @@ public class IssueSelectAssigneeViewModel : BaseIssueTrackingViewModel, IMvxView
     private async Task<bool> SaveChanges()
     {
         var result = true;
+        // Without a loaded user list nothing was chosen, so the tasks are left as they are.
+        if (_allUsers == null)
+        {
+            return result;
+        }
+
         // Every issue is tried even after one fails; &= only records that something failed.
         foreach (var issue in _issues)
         {
