@@ -102,7 +102,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
 
         private void SelectIssueCustomValue(IssueCustomValue issueCustomValue)
         {
-            foreach (var customValue in CustomValues)
+            foreach (var customValue in _allCustomValues.Safe())
             {
                 customValue.Selected = customValue.Id == issueCustomValue.Id;
             }
@@ -134,7 +134,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
             // Single selection that can be undone: tapping the selected item clears it, and
             // tapping another selects it and clears all the rest.
             item.Selected = !item.Selected;
-            foreach (var customValue in CustomValues)
+            foreach (var customValue in _allCustomValues.Safe())
             {
                 if (customValue == item && item.Selected)
                 {
@@ -207,7 +207,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
                // An unchanged selection counts as success and makes no call; this includes keeping
                // nothing selected when no relation exists.
                var oldRelation = IssueTrackingService.CurrentIssue.FieldValueRelations.FirstOrDefault(r => r.FieldId == _customFieldId);
-               var newValue = CustomValues.FirstOrDefault(u => u.Selected)?.Id;
+               var newValue = _allCustomValues.Safe().FirstOrDefault(u => u.Selected)?.Id;
                var oldValue = oldRelation?.ValueId;
                var success = newValue == oldValue;
                if (!success)
@@ -280,15 +280,14 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
 
         private void SetItems()
         {
-            // The projection is lazy, so every RefreshItems enumerates it again and makes new item
-            // view models with selection recomputed from the issue; selection state not yet saved
-            // is lost whenever the search text changes.
+            // The item view models are built once here with selection taken from the issue;
+            // RefreshItems only filters them, so selection survives search text changes.
             _allCustomValues = IssueTrackingService.IssueCustomValues.Safe()
                 .Where(customValue => customValue.FieldId == _customFieldId).Trim()
                 .Select(customValue => new SelectableIssueListItemViewModel(customValue,
                     IssueTrackingService.CurrentIssue?.FieldValueRelations.Safe()
                         .Trim().Count(c => c.FieldId == _customFieldId && c.ValueId == customValue.Id) > 0)
-                );
+                ).ToList();
 
             RefreshItems();
         }

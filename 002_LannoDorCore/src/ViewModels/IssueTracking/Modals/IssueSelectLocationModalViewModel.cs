@@ -108,7 +108,7 @@ public class IssueSelectLocationModalViewModel : BaseIssueTrackingViewModel
 	/// </summary>
 	private void SelectIssueLocation(IssueLocation issueLocation)
 	{
-		foreach (var item in Locations)
+		foreach (var item in _allLocations.Safe())
 		{
 			item.Selected = item.Id == issueLocation.Id;
 		}
@@ -139,7 +139,7 @@ public class IssueSelectLocationModalViewModel : BaseIssueTrackingViewModel
 		else
 		{
 			item.Selected = !item.Selected;
-			foreach (var selectableItem in Locations)
+			foreach (var selectableItem in _allLocations.Safe())
 			{
 				//if it is the current item and it is being selected we dont need update it since it is what we just set
 				if (selectableItem == item && item.Selected) continue;
@@ -203,7 +203,7 @@ public class IssueSelectLocationModalViewModel : BaseIssueTrackingViewModel
 	/// </summary>
 	public IMvxCommand OkCommand => _okCommand ?? (_okCommand = new MvxAsyncCommand(async () =>
 	{
-		var newValue = Locations.FirstOrDefault(u => u.Selected)?.Id;
+		var newValue = _allLocations.Safe().FirstOrDefault(u => u.Selected)?.Id;
 		var oldValue = IssueTrackingService.CurrentIssue.IssueLocation?.Id;
 				
 		//If value has changed
