@@ -51,12 +51,16 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
             }
 
             var oldValue = IssueTrackingService.CurrentIssue.DueDate;
+            var success = false;
             using (Progress(true))
             {
-                await IssueTrackingService.UpdateCurrentIssue(nameof(IssueTrackingService.CurrentIssue.DueDate), date, oldValue);
+                success = await IssueTrackingService.UpdateCurrentIssue(nameof(IssueTrackingService.CurrentIssue.DueDate), date, oldValue);
             }
-            // Closes whatever the update returned, while ClearCommand closes only on success.
-            await NavigationService.Close(this);
+            // Closes only on success, like ClearCommand.
+            if (success)
+            {
+                await NavigationService.Close(this);
+            }
         }));
 
         private IMvxCommand _okCommand;
