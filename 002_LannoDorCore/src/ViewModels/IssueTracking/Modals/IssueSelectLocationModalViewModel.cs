@@ -247,9 +247,9 @@ public class IssueSelectLocationModalViewModel : BaseIssueTrackingViewModel
 
 	private void SetItems()
 	{
-		// Deferred query, so item view models are recreated each time the list is enumerated. A
-		// refresh therefore resets selection to the issue's current location.
-		_allLocations = IssueTrackingService.IssueLocations.Select(issueLocation => new SelectableIssueListItemViewModel(issueLocation, IssueTrackingService.CurrentIssue?.IssueLocation?.Id == issueLocation.Id));
+		// Item view models are created once per collection change, so a search refresh keeps the
+		// user's selection.
+		_allLocations = IssueTrackingService.IssueLocations.Select(issueLocation => new SelectableIssueListItemViewModel(issueLocation, IssueTrackingService.CurrentIssue?.IssueLocation?.Id == issueLocation.Id)).ToList();
 	    RefreshItems();
 	}
 }
