@@ -134,6 +134,9 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
             ShowAssignedToMeOnly = false;
             ShowCreatedByMeOnly = false;
             ShowFlaggedOnly = false;
+            // The toggles start off in a new dialog, so setting them may change nothing; the
+            // service's own filters are cleared here.
+            IssueTrackingService.ClearPersistentFilters();
             // Also clears a single-issue filter, which none of the toggles above reset.
             IssueTrackingService.FilterBySingleIssueId(null);
             UpdateNbSelected();
