@@ -381,7 +381,7 @@ public class ProjectSettingsViewModel : BasePreferencesViewModel
     {
         // When offline or when the server returns no settings, the push items keep their default
         // and stay disabled.
-        if (!_connectivityService.IsConnected)
+        if (!_connectivityService.IsConnected || _deviceInfo.IsWPF())
             return;
         
         _pushNotificationSettings = await _notificationService.GetInstallationSettingsForProject(_project.Id);
