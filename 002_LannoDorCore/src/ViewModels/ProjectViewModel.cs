@@ -23,10 +23,11 @@ namespace LannoDor.Core.ViewModels
             Organization = organization;
 
             // Every sync status event refreshes this project's last successful sync date, and the
-            // spinner only shows while the current sync is for this project. SelectMany does not
-            // keep order, so two lookups still running can finish out of order.
+            // spinner only shows while the current sync is for this project. Lookups run one after
+            // another, so results are applied in the order the statuses arrived.
             globalSyncService.GetAndObserveSyncStatus()
-                .SelectMany(async syncStatus => await GetProjectSyncDate(syncStatus, project.Id))
+                .Select(syncStatus => Observable.FromAsync(() => GetProjectSyncDate(syncStatus, project.Id)))
+                .Concat()
                 .Subscribe(
                     tuple =>
                     {
