@@ -235,6 +235,20 @@ namespace LannoDor.Tests
 			popup.NavigateToHyperlink.Execute(null);
 			await Until(() => viewer.Document?.Name == "Level 2");
 			Assert.Equal("Level 2", viewer.Document.Name);
+
+			// The next hyperlink starts with no target document, not with the last one's.
+			await Until(() => viewer.LayersReady && viewer.Hyperlink.CanExecute(null));
+			viewer.Hyperlink.Execute(null);
+			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
+			{
+				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.Move);
+				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
+			});
+			viewer.PositiveCommand.Execute(null);
+			var next = Assert.IsType<CreateHyperlinkViewModel>(await setup.Presenter.WaitFor<CreateHyperlinkViewModel>(Wait));
+			await Until(() => next.Items.Any());
+			Assert.Null(next.SelectedDocument);
 		}
 	
 		[Fact]

@@ -71,6 +71,7 @@ namespace LannoDor.Core.ViewModels.Viewer
                 SearchQuery = string.Empty;
                 HyperlinkTitle = string.Empty;
                 SelectedDocument = null;
+                _modalFolderNavigationService.UpdateSelectedDocument(null);
                 SelectedPage = 1;
             }
         }

@@ -118,6 +118,7 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
             SearchQuery = string.Empty;
             HyperlinkTitle = Hyperlink.Text;
             SelectedDocument = document;
+            _modalFolderNavigationService.UpdateSelectedDocument(document);
             SelectedPage = Hyperlink.HyperlinkInfo.TargetDocumentPage;
         }
 
