@@ -67,6 +67,8 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         BackText = string.IsNullOrEmpty(searchContext) ? Localize("back") : Localize("search_results");
     }
     
+    private bool _initialLoadStarted;
+
     /// <summary>
     /// This is the iOS counterpart of the load skipped in Prepare. Each platform loads the initial
     /// document exactly once.
@@ -74,8 +76,9 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
     public override void ViewAppeared()
     {
         base.ViewAppeared();
-        if (DeviceInfo.IsIos())
+        if (DeviceInfo.IsIos() && !_initialLoadStarted)
         {
+            _initialLoadStarted = true;
             LoadDocument(_initialDocumentId, _initialPageNumber, isFirstLaunch: true).FireAndForget();
         }
     }
@@ -578,9 +581,9 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
         token.ThrowIfCancellationRequested();
         Logger.Log(LogLevel.Info, $"LoadDocument - GetDocument completed - Document is null: {Document == null}, DocumentId requested: {documentId}");
         
-        // A null document counts as access denied only when there is no search context. Coming
-        // from search results, a null document goes on to the code below unchecked.
-        if (Document == null && _lastSearchContext == null)
+        // A null document counts as access denied, whether or not the viewer was opened from
+        // search results.
+        if (Document == null)
         {
             Logger.Log(LogLevel.Info, $"Document access denied - DocumentId: {documentId}, Document is null: {Document == null}, LastSearchContext is null: {_lastSearchContext == null}");
             Logger.Log(LogLevel.Info, $"Document access denied - Current context - ProjectId: {_project?.Id}, ProjectName: {_project?.Name}, AccountId: {CurrentAccount?.Id}");
