@@ -58,12 +58,17 @@ public partial class DocumentViewerViewModel
             SaveState();
         }
 
+        var toast = ++_stepToasts;
         IsInformativeMode = true;
         ToastText = Localize("toast_smartlink_created");
         ToastImage = "icon_checkmark";
         ShowToast = true;
         await Task.Delay(TimeSpan.FromSeconds(2));
-        ShowToast = false;
+        // A newer toast, or a confirmation toast shown during the delay, stays.
+        if (toast == _stepToasts && IsInformativeMode)
+        {
+            ShowToast = false;
+        }
     }
 
     private async Task ShowSmartLinkDeletedToast()
@@ -73,12 +78,16 @@ public partial class DocumentViewerViewModel
             SaveState();
         }
 
+        var toast = ++_stepToasts;
         IsInformativeMode = true;
         ToastText = Localize("toast_smartlink_deleted");
         ToastImage = "icon_checkmark";
         ShowToast = true;
         await Task.Delay(TimeSpan.FromSeconds(2));
-        ShowToast = false;
+        if (toast == _stepToasts && IsInformativeMode)
+        {
+            ShowToast = false;
+        }
     }
 
     private async Task ShowHyperlinkDeletedToast()
@@ -88,12 +97,16 @@ public partial class DocumentViewerViewModel
             SaveState();
         }
 
+        var toast = ++_stepToasts;
         IsInformativeMode = true;
         ToastText = Localize("toast_hyperlink_deleted");
         ToastImage = "icon_checkmark";
         ShowToast = true;
         await Task.Delay(TimeSpan.FromSeconds(2));
-        ShowToast = false;
+        if (toast == _stepToasts && IsInformativeMode)
+        {
+            ShowToast = false;
+        }
     }
 
     /// <summary>
@@ -147,14 +160,23 @@ public partial class DocumentViewerViewModel
 
     private async Task ShowToastWithDelay()
     {
+        var toast = ++_stepToasts;
+        var text = ToastText;
         ShowToast = true;
         await Task.Delay(TimeSpan.FromSeconds(2));
-        // Unlike ShowStepToast, there is no check for newer toasts here, so this timer runs out
-        // even if the toast changed during the delay.
+        // Like ShowStepToast, this stops if a newer toast was shown, or the toast was closed or
+        // changed, during the delay.
+        if (toast != _stepToasts || !ShowToast || ToastText != text)
+        {
+            return;
+        }
+
         if (_previousState != null && !_previousState.IsInformativeMode)
         {
             RestoreState();
             _previousState = null;
+            // RestoreState does not touch visibility, so the toast is shown again explicitly.
+            ShowToast = true;
         }
         else
         {
