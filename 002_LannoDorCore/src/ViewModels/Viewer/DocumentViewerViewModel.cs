@@ -324,11 +324,11 @@ namespace LannoDor.Core.ViewModels.Viewer
 
             // Every measure annotation in each emitted list contributes its IsSelectedChanged
             // stream, and Merge flattens them, so toggling selection on any single measure reaches
-            // OnMeasureAnnotationSelected. A new list from GetAndObserveAnnotations adds its own
-            // streams next to the earlier ones rather than replacing them.
+            // OnMeasureAnnotationSelected. A new list from GetAndObserveAnnotations replaces the
+            // streams of the earlier list.
             var measureSelectionChanged = annotationService.GetAndObserveAnnotations().Trim()
-                .SelectMany(annotations => annotations.Where(a => a.IsMeasure).Select(a => a.IsSelectedChanged()))
-                .Merge();
+                .Select(annotations => annotations.Where(a => a.IsMeasure).Select(a => a.IsSelectedChanged()).Merge())
+                .Switch();
             this.Observe(measureSelectionChanged, _ => OnMeasureAnnotationSelected());
 
             var lineStyleEnabled = ObserveFlag(featureService, FeatureFlags.MarkupLineStyles);
