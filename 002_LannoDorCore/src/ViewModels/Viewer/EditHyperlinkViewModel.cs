@@ -93,11 +93,10 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
     {
         _entryPoint = parameter.Get("isEntryPoint", e => e.SafeToBool());
         var id = parameter.Get("annotationId", a => a.SafeToGuid());
+        _clearUrl = parameter.Get("clearUrl", cu => cu.SafeToBool());
         Hyperlink = _annotationService.FindAnnotation(id);
 
         FolderId = parameter.Get("folderId", f => f.SafeToNullableGuid());
-
-        _clearUrl = parameter.Get("clearUrl", cu => cu.SafeToBool());
     }
 
     public override async Task Initialize()
@@ -381,8 +380,8 @@ public class EditHyperlinkViewModel(IAnnotationService annotationService, Docume
             Hyperlink.HyperlinkInfo.Url = Url;
             ShowInPopoverViewModel<EditHyperlinkViewModel>(Context, new
             {
-                annotationId = item.GetId(),
-                folderId = Hyperlink.Id.ToString(),
+                annotationId = Hyperlink.Id,
+                folderId = item.GetId().ToString(),
                 clearUrl = true
             });
         }
