@@ -561,7 +561,7 @@ public class HyperlinkPopupViewModel : BaseViewModel, IHasCallingViewModel<Docum
     {
       if (Hyperlink.HyperlinkInfo.Url != null)
       {
-        DeviceInfo.OpenUrl(Hyperlink.HyperlinkInfo.Url);
+        DeviceInfo.OpenUrl(Url);
       }
     }
     else if (CallingViewModel != null && DocumentItemViewModel != null)
