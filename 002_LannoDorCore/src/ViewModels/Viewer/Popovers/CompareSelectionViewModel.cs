@@ -144,7 +144,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers {
 
 				// Selection is kept across both the revision list and the project items, so a pick
 				// in one clears any pick left in the other.
-				var list = _revisionList.Safe().Concat(_unfilteredProjectItems.Safe());
+				var list = _revisionList.Safe().Concat(_unfilteredProjectItems.Safe()).Concat(Items.OfType<SelectableDownloadableItemViewModel>());
 				foreach (var i in list.Where(i => i.Selected && i.GetId() != item.GetId())) {
 					i.Selected = false;
 				}
