@@ -228,6 +228,7 @@ public class FullScreenPhotoViewModel : BaseViewModel<FullScreenPhotoNavModel>
             return _displayPhoto ??= new MvxCommand<int>(photoIndex =>
                 {
                     PhotoService.CurrentPhoto = PhotoService.PhotoViewModels[photoIndex];
+                    _notEditedPhotoId = PhotoService.CurrentPhoto.Id;
                 }, CanDisplayPhoto);
         }
     }
