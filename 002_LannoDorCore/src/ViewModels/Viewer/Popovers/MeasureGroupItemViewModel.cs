@@ -33,6 +33,7 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
         public event EventHandler StrokesCountChanged;
 
         private readonly CompositeDisposable _subscriptions = new CompositeDisposable();
+        private readonly ConcurrentDictionary<MeasureViewModel, IDisposable> _selectionSubscriptions = new ConcurrentDictionary<MeasureViewModel, IDisposable>();
         private readonly Action<MeasureGroupItemViewModel> _toggleExpandAction;
         private readonly Action<MeasureGroupItemViewModel> _selectGroupAction;
         private readonly Action<MeasureGroupItemViewModel> _manageLayerAction;
@@ -243,18 +244,30 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
             }
 
             var measures = annotations.Select(a => a.Measure)
-                                      .Do(m => m.HeightChanged += OnChildHeightChanged)
+                                      .Do(m =>
+                                      {
+                                          m.HeightChanged += OnChildHeightChanged;
+                                          m.StrokesCountChanged += OnChildStrokesCountChanged;
+                                      })
                                       .ToArray();
 
-            // One merged subscription covers all initial measures and ends with this item.
-            Observable.Merge(measures.Select(m => m.IsSelectedChanged()))
-                      .Subscribe(OnChildIsSelectedChanged)
-                      .DisposeWith(_subscriptions);
+            // Each initial measure gets its own selection subscription, ended on removal or with this item.
+            foreach (var m in measures)
+            {
+                var selectionSubscription = m.IsSelectedChanged()
+                                             .Subscribe(OnChildIsSelectedChanged);
+                selectionSubscription.DisposeWith(_subscriptions);
+                _selectionSubscriptions[m] = selectionSubscription;
+            }
 
             Measures.AddRange(measures);
 
             UpdateExcludeMeasureButtonVisibility();
-            Disposable.Create(() => measures.Do(m => m.HeightChanged -= OnChildHeightChanged)).DisposeWith(_subscriptions);
+            Disposable.Create(() => measures.Do(m =>
+            {
+                m.HeightChanged -= OnChildHeightChanged;
+                m.StrokesCountChanged -= OnChildStrokesCountChanged;
+            })).DisposeWith(_subscriptions);
             RaisePropertyChanged(() => HasContent);
             RaisePropertyChanged(() => HasNoContent);
         }
@@ -276,9 +289,10 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
             var measure = annotation.Measure;
             measure.HeightChanged += OnChildHeightChanged;
             measure.StrokesCountChanged += OnChildStrokesCountChanged;
-            measure.IsSelectedChanged()
-                   .Subscribe(OnChildIsSelectedChanged)
-                   .DisposeWith(_subscriptions);
+            var subscription = measure.IsSelectedChanged()
+                                      .Subscribe(OnChildIsSelectedChanged);
+            subscription.DisposeWith(_subscriptions);
+            _selectionSubscriptions[measure] = subscription;
 
 
             Measures.Add(measure);
@@ -311,6 +325,12 @@ namespace LannoDor.Core.ViewModels.Viewer.Popovers
             }
 
             Measures.Remove(measure);
+            measure.HeightChanged -= OnChildHeightChanged;
+            measure.StrokesCountChanged -= OnChildStrokesCountChanged;
+            if (_selectionSubscriptions.TryRemove(measure, out var selectionSubscription))
+            {
+                _subscriptions.Remove(selectionSubscription);
+            }
 
             // LastMeasureDeleted fires only when the list becomes empty. There is nothing left to
             // update then.
