@@ -114,7 +114,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             {
                 var permissions = await _smartPathService.GetTakeoffSnapshotPermissionsForSnapshot(_projectId, _layerId);
                 var loggedInUser = _usersInProject.FirstOrDefault(u => u.UserId == AccountService.Account!.Id);
-                var canLoggedInUserEditPermission = loggedInUser.ProjectRole.CanEditSmartPathSnapshots();
+                var canLoggedInUserEditPermission = loggedInUser?.ProjectRole.CanEditSmartPathSnapshots() ?? false;
 
                 // Snapshot layers list every user who can read snapshots, including the logged-in
                 // user and the owner.
