@@ -126,9 +126,8 @@ public class WorkflowFileViewModel : BaseSelectableFileViewModel<WorkflowFile>, 
 
     private void DeleteFile()
     {
-        // Deletes by Name from the share cache, which may differ from the Id-based folder
-        // FileOpenWith writes to.
-        var target = _downloadCacheService.GetShareCacheTempFileName(Name);
+        // Deletes from the same Id-based share cache folder FileOpenWith writes to.
+        var target = Path.Combine(_downloadCacheService.GetShareCacheTempFileName(_source.Id.ToString()), Path.GetFileName(_source.Filename) ?? string.Empty);
         var success = _fileManager.DeleteFile(target);
         if (success)
         {
