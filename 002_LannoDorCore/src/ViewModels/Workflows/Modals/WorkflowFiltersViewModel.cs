@@ -599,7 +599,7 @@ public class WorkflowFiltersViewModel : BaseViewModel, IHasCallingViewModel<Work
 
         _workflowFilterService.UpdateFilters(value.Id, isSelected, above, below);
 
-        if (!_workflowFilteredValueIds.Contains(value.Id))
+        if (isSelected && !_workflowFilteredValueIds.Contains(value.Id))
         {
             _workflowFilteredValueIds.Add(value.Id);
         }
