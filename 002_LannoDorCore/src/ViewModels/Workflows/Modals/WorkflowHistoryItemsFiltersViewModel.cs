@@ -179,6 +179,7 @@ public class WorkflowHistoryItemsFiltersViewModel : BaseViewModel, IHasCallingVi
         // list does it close the dialog.
         if (ShowingWorkflowFilters == false)
         {
+            SelectedFilter = null;
             ShowingWorkflowFilters = true;
             WorkflowFiltersRaisePropertyChanged();
         }
