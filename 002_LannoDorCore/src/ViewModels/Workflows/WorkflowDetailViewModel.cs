@@ -454,7 +454,7 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
         if (selectedIds != null && selectedIds.Any())
         {
             RefreshItems(new ObservableList<Guid>(selectedIds));
-            if (selectedFilterValuesList.FirstOrDefault(v => v.FilterType == WorkflowFilterType.Assignee && v.IsCurrentUser) != null)
+            if (!IsFilteredByCurrentUser && selectedFilterValuesList.FirstOrDefault(v => v.FilterType == WorkflowFilterType.Assignee && v.IsCurrentUser) != null)
             {
                 ToggleFilterByCurrentUser();
             }
@@ -699,12 +699,10 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
             .Subscribe(_ => RaisePropertyChanged(nameof(FilesTitle)).FireAndForget())
             .DisposeWith(Subscriptions);
 
-        // Autosave. The throttle waits until 250 ms pass with no property change, and the filter
-        // runs after it, so only the last property name in a burst is tested. Typing in Title and
-        // then changing an untracked property within 250 ms drops that save.
+        // Autosave. The filter keeps only tracked property names, and the throttle then waits
+        // until 250 ms pass with no tracked change.
         Workflow
             .ObservePropertyChanged()
-            .Throttle(TimeSpan.FromMilliseconds(250))
             .Where(name => name is nameof(WorkflowViewModel.Name)
                 or nameof(WorkflowViewModel.Title)
                 or nameof(WorkflowViewModel.Reference)
@@ -720,16 +718,17 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
                 or nameof(WorkflowViewModel.Resolution)
                 or nameof(WorkflowViewModel.CostImpact)
                 or nameof(WorkflowViewModel.ScheduleImpact))
+            .Throttle(TimeSpan.FromMilliseconds(250))
             .Subscribe(_ => Save().FireAndForget())
             .DisposeWith(Subscriptions);
 
         IsOffline = !ConnectivityService.IsConnected;
 
-        // This subscription is not added to Subscriptions, so it is never disposed here.
+        // This subscription is added to Subscriptions and disposed with them.
         ConnectivityService.ObserveIsConnected()?.Do(isConnected =>
         {
             IsOffline = !isConnected;
-        }).Subscribe();
+        }).Subscribe().DisposeWith(Subscriptions);
 
         // Any open-with handle still active is released when the subscriptions are disposed.
         _openWithDisposable.DisposeWith(Subscriptions);
@@ -772,6 +771,12 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
         {
             // On return from a photo view, the rebind of Photos picks up edits made there.
             Workflow.RaisePropertyChanged(nameof(Workflow.Photos)).FireAndForget();
+
+            _tabChangeMessageToken = _messenger.Subscribe<TabIndexChangedMessage>(OnTabIndexChanged);
+            _historyOrderMessageToken = _messenger.Subscribe<HistoryOrderByDateMessage>(p =>
+            {
+                OnHistorySortChanged();
+            });
         }
     }
 
@@ -780,7 +785,7 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
         base.ViewWillDisappear();
 
         // Filter selections are cleared when the screen goes away. The token disposal below means
-        // sort and tab messages stop and are not re-subscribed if the view appears again.
+        // sort and tab messages stop until the view appears again and re-subscribes them.
         _workflowHistoryFilterService.ResetFilters(_projectId, _workflowTypeId);
 
         _historyOrderMessageToken?.Dispose();
@@ -1500,12 +1505,11 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
             if (assignee != null)
             {
                 WorkflowFilters?.Remove(assignee);
-                SetAssigneeSelectedInFilters(false);
             }
+            SetAssigneeSelectedInFilters(false);
         }
-
-        // This runs whenever no pill was found, even when the toggle has just gone off.
-        if (assignee == null)
+        // This runs when the toggle has just gone on and no pill was found.
+        else if (assignee == null)
         {
             var model = new WorkflowFilterPillViewModel
             {
