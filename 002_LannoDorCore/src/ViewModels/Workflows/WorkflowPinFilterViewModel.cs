@@ -44,19 +44,19 @@ public class WorkflowPinFilterViewModel : BaseViewModel
     /// </summary>
     public decimal? CostImpactAbove { 
         get => _workflowPinFilterService.CostImpactAbove;
-        set { _workflowPinFilterService.CostImpactAbove = value; _workflowPinFilterService.UpdateNbFilters(); RaisePropertyChanged(nameof(CostImpactAbove)); }
+        set { _workflowPinFilterService.CostImpactAbove = value; _workflowPinFilterService.UpdateNbFilters(); _annotationService.SetDocumentFilters(); _workflowPinFilterService.PersistFilters(ProjectId).FireAndForget(); RaisePropertyChanged(nameof(CostImpactAbove)); }
     }
     public decimal? CostImpactBelow {
         get => _workflowPinFilterService.CostImpactBelow;
-        set { _workflowPinFilterService.CostImpactBelow = value; _workflowPinFilterService.UpdateNbFilters(); RaisePropertyChanged(nameof(CostImpactBelow)); }
+        set { _workflowPinFilterService.CostImpactBelow = value; _workflowPinFilterService.UpdateNbFilters(); _annotationService.SetDocumentFilters(); _workflowPinFilterService.PersistFilters(ProjectId).FireAndForget(); RaisePropertyChanged(nameof(CostImpactBelow)); }
     }
     public decimal? ScheduleImpactAbove {
         get => _workflowPinFilterService.ScheduleImpactAbove;
-        set { _workflowPinFilterService.ScheduleImpactAbove = value; _workflowPinFilterService.UpdateNbFilters(); RaisePropertyChanged(nameof(ScheduleImpactAbove)); }
+        set { _workflowPinFilterService.ScheduleImpactAbove = value; _workflowPinFilterService.UpdateNbFilters(); _annotationService.SetDocumentFilters(); _workflowPinFilterService.PersistFilters(ProjectId).FireAndForget(); RaisePropertyChanged(nameof(ScheduleImpactAbove)); }
     }
     public decimal? ScheduleImpactBelow {
         get => _workflowPinFilterService.ScheduleImpactBelow;
-        set { _workflowPinFilterService.ScheduleImpactBelow = value; _workflowPinFilterService.UpdateNbFilters(); RaisePropertyChanged(nameof(ScheduleImpactBelow)); }
+        set { _workflowPinFilterService.ScheduleImpactBelow = value; _workflowPinFilterService.UpdateNbFilters(); _annotationService.SetDocumentFilters(); _workflowPinFilterService.PersistFilters(ProjectId).FireAndForget(); RaisePropertyChanged(nameof(ScheduleImpactBelow)); }
     }
 
     public Guid ProjectId { get; set; }
