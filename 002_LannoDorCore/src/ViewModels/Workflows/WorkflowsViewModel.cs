@@ -642,7 +642,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 
 			WorkflowFilters ??= new ObservableList<WorkflowFilterPillViewModel>();
 			// Resets the panel result to the full list before the saved selections are reapplied.
-			// Without selections, both the panel result and FilteredWorkflows show everything.
+			// Without selections, the panel result shows everything and only the search text narrows it.
 			FilteredWorkflowsUsingFilter = Workflows;
 
 			var selectedFilterValuesList = _workflowFilterService.WorkflowFilterValues?
@@ -659,7 +659,7 @@ namespace LannoDor.Core.ViewModels.Workflows
 			}
 			else
 			{
-				FilteredWorkflows = Workflows;
+				ApplyFilters();
 			}
 
 			RaiseFilterPropertyChanged();
