@@ -129,6 +129,7 @@ namespace LannoDor.Database
             if (migrationsToApply.Any())
             {
                 Logger.Info("Sqlite applying migration");
+                var appliedCount = databaseVersion;
                 foreach (var migration in migrationsToApply)
                 {
                     try
@@ -142,7 +143,10 @@ namespace LannoDor.Database
                     catch (Exception e)
                     {
                         Logger.Warn($"Error during sqlite migration {e.Message}");
+                        await SetDatabaseVersion(appliedCount);
+                        return;
                     }
+                    appliedCount++;
                 }
                 // Stored as the full step count, not the count actually run, so the next start
                 // resumes after the last step.
