@@ -43,13 +43,13 @@ namespace LannoDor.Database.Extensions
         }
 
         /// <summary>
-        /// Only works for a direct member access; a body wrapped in a conversion, such as a boxed
-        /// value type property, is not a MemberExpression.
+        /// Only works for a direct member access, which may be wrapped in a conversion, such as a
+        /// boxed value type property.
         /// </summary>
         public static PropertyInfo GetProperty<T>(Expression<Func<T, object>> expression)
         {
             Type type = typeof(T);
-            MemberExpression member = expression.Body as MemberExpression;
+            MemberExpression member = (expression.Body as MemberExpression) ?? ((expression.Body as UnaryExpression)?.Operand as MemberExpression);
             string name = member.Member.Name;
             return type.GetRuntimeProperty(name);
         }
