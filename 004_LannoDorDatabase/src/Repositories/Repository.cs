@@ -98,10 +98,10 @@ namespace LannoDor.Database.Repositories
             List<object> args = new List<object>();
             // CompileExpression fills args with the parameter values in the order their
             // placeholders appear in CommandText.
-            CompileResult expressionQuery = builder.CompileExpression(predicate, args);
+            CompileResult expressionQuery = predicate != null ? builder.CompileExpression(predicate, args) : null;
 
             // Then we create our sql query
-            string query = "SELECT rowid, * FROM " + builder.TableMapping.TableName + " WHERE " + expressionQuery.CommandText;
+            string query = "SELECT rowid, * FROM " + builder.TableMapping.TableName + (expressionQuery != null ? " WHERE " + expressionQuery.CommandText : "");
 
             // And we finally query our database
             return _db.QueryAsync<TWithRowId>(query, args.ToArray());
@@ -254,9 +254,8 @@ namespace LannoDor.Database.Repositories
             {
                 Type type = typeof(T);
                 string placeholdersString = string.Join(",", Enumerable.Repeat("?", splitKeys.Count()));
-                // The table is named from type.Name, not from a Table attribute, so it matches
-                // only when both names agree.
-                string deleteQuery = $"delete from {type.Name} where {keyColumnName} in ({placeholdersString})";
+                // The table is named from T's Table attribute, or from its type name without one.
+                string deleteQuery = $"delete from {type.GetTableName()} where {keyColumnName} in ({placeholdersString})";
                 await _db.ExecuteAsync(deleteQuery, splitKeys.ToArray());
 
                 // Chunks deleted before cancellation stay deleted.
