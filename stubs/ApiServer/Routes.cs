@@ -1,5 +1,5 @@
 // Stand-in for the backend's REST routes: the ones the project's own client classes call
-// (003_LannoDorClient), answered from the in-memory Store. Each group below names the client it
+// (LannoDor.Client), answered from the in-memory Store. Each group below names the client it
 // serves.
 using System.Security.Claims;
 using System.Text.Json;
