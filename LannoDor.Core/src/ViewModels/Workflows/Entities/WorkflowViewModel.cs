@@ -180,7 +180,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
                     // is assigned. Add or Remove on the current collection leaves the ids as they
                     // were, so replace the whole collection to change the assignees that get
                     // saved.
-                    ProjectUserAssigneeIds = System.Linq.Enumerable.ToArray<System.Guid>(System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDropdownItem>)_selectedAssignees, new System.Func<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>((LannoDor.Core.Interfaces.IDropdownItem a) => a.Id)));
+                    ProjectUserAssigneeIds = System.Linq.Enumerable.ToArray<System.Guid>(System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>(_selectedAssignees, new System.Func<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>((LannoDor.Core.Interfaces.IDropdownItem a) => a.Id)));
                     this.RaisePropertyChanged("ProjectUserAssigneeIds");
                 }
             }
@@ -191,7 +191,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
                 if (this.SetProperty<System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>>(ref _selectedDisciplines, value, "SelectedDisciplines")) {
                     // Same rule as SelectedAssignees: DisciplineIds follow only a replaced
                     // collection, not edits made inside it.
-                    DisciplineIds = System.Linq.Enumerable.ToArray<System.Guid>(System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDropdownItem>)_selectedDisciplines, new System.Func<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>((LannoDor.Core.Interfaces.IDropdownItem a) => a.Id)));
+                    DisciplineIds = System.Linq.Enumerable.ToArray<System.Guid>(System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>(_selectedDisciplines, new System.Func<LannoDor.Core.Interfaces.IDropdownItem, System.Guid>((LannoDor.Core.Interfaces.IDropdownItem a) => a.Id)));
                     this.RaisePropertyChanged("DisciplineIds");
                 }
             }
@@ -204,7 +204,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             get {
                 // Null here, not an empty list, when nothing is loaded. HasAssignee checks for
                 // that null, and IsAssigneeCurrentUser wraps the list in Safe.
-                if (_selectedAssignees == null || LannoDor.Core.Extensions.LinqExtensions.None<LannoDor.Database.Entities.User>((System.Collections.Generic.IEnumerable<LannoDor.Database.Entities.User>)ProjectUsers)) {
+                if (_selectedAssignees == null || LannoDor.Core.Extensions.LinqExtensions.None<LannoDor.Database.Entities.User>(ProjectUsers)) {
                     return null;
                 }
                 // This is a cross join of selected assignees with ProjectUsers, matched on
@@ -260,7 +260,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             get => string.IsNullOrEmpty(Name) ? WorkflowNumber : string.Concat(WorkflowNumber, " - " + Name);
         }
         public bool HasPhotos {
-            get => System.Linq.Enumerable.Any<LannoDor.Core.Interfaces.IPhotoViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IPhotoViewModel>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IPhotoViewModel>)Photos));
+            get => System.Linq.Enumerable.Any<LannoDor.Core.Interfaces.IPhotoViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IPhotoViewModel>(Photos));
         }
         public System.Collections.Generic.IEnumerable<System.Guid> DocumentIds {
             get {
@@ -274,15 +274,15 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             }
         }
         public bool HasDocuments {
-            get => System.Linq.Enumerable.Any<LannoDor.Core.Interfaces.IDocumentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IDocumentViewModel>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDocumentViewModel>)this.Documents));
+            get => System.Linq.Enumerable.Any<LannoDor.Core.Interfaces.IDocumentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IDocumentViewModel>(Documents));
         }
         public bool HasFiles {
-            get => System.Linq.Enumerable.Any<LannoDor.Core.Interfaces.IFileViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IFileViewModel>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IFileViewModel>)this.Files));
+            get => System.Linq.Enumerable.Any<LannoDor.Core.Interfaces.IFileViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IFileViewModel>(Files));
         }
         public bool IsAssigneeCurrentUser {
             // Matching is on ProjectUser.UserId, the account id, not on the project relation id
             // that the dropdown items use.
-            get => System.Linq.Enumerable.Contains<System.Guid>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.DailyReport.ProjectUser, System.Guid>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.DailyReport.ProjectUser>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.DailyReport.ProjectUser>)ProjectUserAssignees), new System.Func<LannoDor.Client.Entities.DailyReport.ProjectUser, System.Guid>((LannoDor.Client.Entities.DailyReport.ProjectUser a) => a.UserId)), _currentUserId);
+            get => System.Linq.Enumerable.Contains<System.Guid>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.DailyReport.ProjectUser, System.Guid>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.DailyReport.ProjectUser>(ProjectUserAssignees), new System.Func<LannoDor.Client.Entities.DailyReport.ProjectUser, System.Guid>((LannoDor.Client.Entities.DailyReport.ProjectUser a) => a.UserId)), _currentUserId);
         }
         public string CreatedByFormatted {
             get => FormatCreatedBy();
@@ -296,15 +296,15 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             get => FormatDueDateHeader();
         }
         public bool HasAssignee {
-            get => ProjectUserAssignees != null && System.Linq.Enumerable.Any<LannoDor.Client.Entities.DailyReport.ProjectUser>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.DailyReport.ProjectUser>)ProjectUserAssignees);
+            get => ProjectUserAssignees != null && System.Linq.Enumerable.Any<LannoDor.Client.Entities.DailyReport.ProjectUser>(ProjectUserAssignees);
         }
         public LannoDor.Client.Entities.Workflow.WorkflowStatus SelectedWorkflowStatus {
             // This is matched by id against the raw source statuses. A null SelectedStatus never
             // equals a status id, so the result is null.
-            get => System.Linq.Enumerable.FirstOrDefault<LannoDor.Client.Entities.Workflow.WorkflowStatus>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowStatus>(_source.Statuses), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowStatus, bool>((LannoDor.Client.Entities.Workflow.WorkflowStatus s) => object.Equals((object)s.Id, (object)SelectedStatus?.Id)));
+            get => System.Linq.Enumerable.FirstOrDefault<LannoDor.Client.Entities.Workflow.WorkflowStatus>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowStatus>(_source.Statuses), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowStatus, bool>((LannoDor.Client.Entities.Workflow.WorkflowStatus s) => object.Equals(s.Id, SelectedStatus?.Id)));
         }
         public LannoDor.Client.Entities.Workflow.WorkflowPriority SelectedWorkflowPriority {
-            get => System.Linq.Enumerable.FirstOrDefault<LannoDor.Client.Entities.Workflow.WorkflowPriority>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowPriority>(_source.Priorities), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPriority, bool>((LannoDor.Client.Entities.Workflow.WorkflowPriority p) => object.Equals((object)p.Id, (object)SelectedPriority?.Id)));
+            get => System.Linq.Enumerable.FirstOrDefault<LannoDor.Client.Entities.Workflow.WorkflowPriority>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowPriority>(_source.Priorities), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPriority, bool>((LannoDor.Client.Entities.Workflow.WorkflowPriority p) => object.Equals(p.Id, SelectedPriority?.Id)));
         }
         public System.Guid ProjectId {
             get => _source.ProjectId;
@@ -337,40 +337,40 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             set;
         }
         public string TitleLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_title");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_title");
         }
         public string NumberLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_number");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_number");
         }
         public string ReferenceLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_reference_number");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_reference_number");
         }
         public string AssigneesLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_assignees");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_assignees");
         }
         public string DateLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_due_date");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_due_date");
         }
         public string StatusLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_status");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_status");
         }
         public string TitlePlaceholder {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_title_placeholder");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_title_placeholder");
         }
         public string ReferencePlaceholder {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_reference_number_placeholder");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_reference_number_placeholder");
         }
         public string RaisedByLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_raised_by");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_raised_by");
         }
         public string OpenedDateLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_opened_date");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_opened_date");
         }
         public string ClosedDateLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_closed_date");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_closed_date");
         }
         public string PriorityLabel {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_priority");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_priority");
         }
         public System.Windows.Input.ICommand SelectDateCommand {
             get;
@@ -456,7 +456,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // Both the assignee and the raised-by lists draw only from users whose ProjectRole
             // value is at least 2, sorted by FullName. A null projectUsers makes Where throw here,
             // outside the try below, so construction fails.
-            LannoDor.Database.Entities.User[] workflowUsers = System.Linq.Enumerable.ToArray<LannoDor.Database.Entities.User>((System.Collections.Generic.IEnumerable<LannoDor.Database.Entities.User>)System.Linq.Enumerable.OrderBy<LannoDor.Database.Entities.User, string>(System.Linq.Enumerable.Where<LannoDor.Database.Entities.User>((System.Collections.Generic.IEnumerable<LannoDor.Database.Entities.User>)projectUsers, new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User u) => (int)u.ProjectRole >= 2)), new System.Func<LannoDor.Database.Entities.User, string>((LannoDor.Database.Entities.User a) => a.FullName)));
+            LannoDor.Database.Entities.User[] workflowUsers = System.Linq.Enumerable.ToArray<LannoDor.Database.Entities.User>(System.Linq.Enumerable.Where<LannoDor.Database.Entities.User>(projectUsers, new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User u) => (int)u.ProjectRole >= 2)).OrderBy<LannoDor.Database.Entities.User, string>(new System.Func<LannoDor.Database.Entities.User, string>((LannoDor.Database.Entities.User a) => a.FullName)));
             // A failure in any of these steps is logged and sets HasInvalidData instead of failing
             // construction. The steps after it are skipped, so lists later in this order can stay
             // unset while earlier ones are filled.
@@ -475,7 +475,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             CreatedOn = source.DateCreated;
             // Comments are shown newest first. A null DateCreated ranks lowest, so those comments
             // come last. AddComment inserts at index 0 to keep this order.
-            Comments = new LannoDor.Core.Extensions.ObservableList<LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowComment, LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowComment>)System.Linq.Enumerable.OrderByDescending<LannoDor.Client.Entities.Workflow.WorkflowComment, System.Nullable<System.DateTimeOffset>>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowComment>(source.Comments), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowComment, System.Nullable<System.DateTimeOffset>>((LannoDor.Client.Entities.Workflow.WorkflowComment c) => ((LannoDor.Client.Entities.Shared.Comment)c).DateCreated)), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowComment, LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>((LannoDor.Client.Entities.Workflow.WorkflowComment c) => new LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel(c, currentUserId))));
+            Comments = new LannoDor.Core.Extensions.ObservableList<LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowComment, LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowComment>(source.Comments).OrderByDescending<LannoDor.Client.Entities.Workflow.WorkflowComment, System.Nullable<System.DateTimeOffset>>(new System.Func<LannoDor.Client.Entities.Workflow.WorkflowComment, System.Nullable<System.DateTimeOffset>>((LannoDor.Client.Entities.Workflow.WorkflowComment c) => c.DateCreated)), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowComment, LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>((LannoDor.Client.Entities.Workflow.WorkflowComment c) => new LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel(c, currentUserId))));
             // Init subscribes after InitializeStatuses has filled Statuses, so the initial
             // AddRange does not raise IsStarted or CanDelete.
             Init();
@@ -504,49 +504,49 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
         private void Init() {
             // A change to Statuses re-raises IsStarted and CanDelete. This subscription is held in
             // _subscriptions.
-            LannoDor.Core.Extensions.ObservableExtensions.DisposeWith(System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IStatusDropdownItem>)Statuses).CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IStatusDropdownItem>)Statuses).CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
+            LannoDor.Core.Extensions.ObservableExtensions.DisposeWith(System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Statuses.CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Statuses.CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
                 this.RaisePropertyChanged("IsStarted");
                 this.RaisePropertyChanged("CanDelete");
             } )), _subscriptions);
             // A change to Photos re-raises HasPhotos.
-            System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IPhotoViewModel>)Photos).CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IPhotoViewModel>)Photos).CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
+            System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Photos.CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Photos.CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
                 this.RaisePropertyChanged("HasPhotos");
             } ));
             // A change to Documents re-raises HasDocuments.
-            System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDocumentViewModel>)this.Documents).CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDocumentViewModel>)this.Documents).CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
+            System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Documents.CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Documents.CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
                 this.RaisePropertyChanged("HasDocuments");
             } ));
             // A change to Files re-raises HasFiles.
-            System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IFileViewModel>)this.Files).CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => ((System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IFileViewModel>)this.Files).CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
+            System.ObservableExtensions.Subscribe<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>(System.Reactive.Linq.Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Files.CollectionChanged += h), new System.Action<System.Collections.Specialized.NotifyCollectionChangedEventHandler>((System.Collections.Specialized.NotifyCollectionChangedEventHandler h) => Files.CollectionChanged -= h)), new System.Action<System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs>>((System.Reactive.EventPattern<System.Collections.Specialized.NotifyCollectionChangedEventArgs> _) => {
                 this.RaisePropertyChanged("HasFiles");
             } ));
         }
         private void InitializeAssignees(LannoDor.Database.Entities.User[] workflowProjectUsers) {
-            System.Collections.Generic.List<LannoDor.Core.Models.UserDropdownItem> assigneeItems = System.Linq.Enumerable.ToList<LannoDor.Core.Models.UserDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Database.Entities.User>)workflowProjectUsers, new System.Func<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>((LannoDor.Database.Entities.User u) => CreateUserDropDownItem(u, System.Linq.Enumerable.Contains<System.Guid>(LannoDor.Client.IEnumerableExtensions.Safe<System.Guid>(ProjectUserAssigneeIds), u.UserProjectRelationId)))));
+            System.Collections.Generic.List<LannoDor.Core.Models.UserDropdownItem> assigneeItems = System.Linq.Enumerable.ToList<LannoDor.Core.Models.UserDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>(workflowProjectUsers, new System.Func<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>((LannoDor.Database.Entities.User u) => CreateUserDropDownItem(u, System.Linq.Enumerable.Contains<System.Guid>(LannoDor.Client.IEnumerableExtensions.Safe<System.Guid>(ProjectUserAssigneeIds), u.UserProjectRelationId)))));
             Assignees = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Models.UserDropdownItem>(assigneeItems);
             // These selected items are new instances, separate from the ones in Assignees. An
             // assignee id with no match among the filtered users yields a null item, and the
             // OrderBy on Name then throws. The constructor's catch turns that into HasInvalidData.
             // The null check on selectedItems never fires, because Select does not return null.
             System.Collections.Generic.IEnumerable<LannoDor.Core.Models.UserDropdownItem> selectedItems = System.Linq.Enumerable.Select<System.Guid, LannoDor.Core.Models.UserDropdownItem>(LannoDor.Client.IEnumerableExtensions.Safe<System.Guid>(ProjectUserAssigneeIds), new System.Func<System.Guid, LannoDor.Core.Models.UserDropdownItem>((System.Guid assigneeId) => CreateUserDropDownItem(System.Linq.Enumerable.FirstOrDefault<LannoDor.Database.Entities.User>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Database.Entities.User>(workflowProjectUsers), new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User u) => u.UserProjectRelationId == assigneeId)), true)));
-            SelectedAssignees = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDropdownItem>)(selectedItems != null ? System.Linq.Enumerable.OrderBy<LannoDor.Core.Models.UserDropdownItem, string>(selectedItems, new System.Func<LannoDor.Core.Models.UserDropdownItem, string>((LannoDor.Core.Models.UserDropdownItem a) => a.Name)) : null));
+            SelectedAssignees = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>(selectedItems != null ? System.Linq.Enumerable.OrderBy<LannoDor.Core.Models.UserDropdownItem, string>(selectedItems, new System.Func<LannoDor.Core.Models.UserDropdownItem, string>((LannoDor.Core.Models.UserDropdownItem a) => a.Name)) : null);
         }
         private void InitializeDisciplines(LannoDor.Client.Entities.Discipline[] disciplines) {
-            LannoDor.Core.Models.OrderedDropDownItem[] disciplineItems = System.Linq.Enumerable.ToArray<LannoDor.Core.Models.OrderedDropDownItem>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Discipline, LannoDor.Core.Models.OrderedDropDownItem>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Discipline>)System.Linq.Enumerable.OrderBy<LannoDor.Client.Entities.Discipline, int>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Discipline>(disciplines), new System.Func<LannoDor.Client.Entities.Discipline, int>((LannoDor.Client.Entities.Discipline d) => d.Order)), new System.Func<LannoDor.Client.Entities.Discipline, LannoDor.Core.Models.OrderedDropDownItem>((LannoDor.Client.Entities.Discipline d) => CreateDropDownItem(d, System.Linq.Enumerable.Contains<System.Guid>(LannoDor.Client.IEnumerableExtensions.Safe<System.Guid>(DisciplineIds), d.Id)))));
-            Disciplines = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDropdownItem>)disciplineItems);
+            LannoDor.Core.Models.OrderedDropDownItem[] disciplineItems = System.Linq.Enumerable.ToArray<LannoDor.Core.Models.OrderedDropDownItem>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Discipline, LannoDor.Core.Models.OrderedDropDownItem>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Discipline>(disciplines).OrderBy<LannoDor.Client.Entities.Discipline, int>(new System.Func<LannoDor.Client.Entities.Discipline, int>((LannoDor.Client.Entities.Discipline d) => d.Order)), new System.Func<LannoDor.Client.Entities.Discipline, LannoDor.Core.Models.OrderedDropDownItem>((LannoDor.Client.Entities.Discipline d) => CreateDropDownItem(d, System.Linq.Enumerable.Contains<System.Guid>(LannoDor.Client.IEnumerableExtensions.Safe<System.Guid>(DisciplineIds), d.Id)))));
+            Disciplines = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>(disciplineItems);
             // As with assignees, an id not found in disciplines gives a null item and the OrderBy
             // on Order throws, which the constructor records as HasInvalidData.
             System.Collections.Generic.IEnumerable<LannoDor.Core.Models.OrderedDropDownItem> selectedItems = System.Linq.Enumerable.Select<System.Guid, LannoDor.Core.Models.OrderedDropDownItem>(LannoDor.Client.IEnumerableExtensions.Safe<System.Guid>(DisciplineIds), new System.Func<System.Guid, LannoDor.Core.Models.OrderedDropDownItem>((System.Guid disciplineId) => CreateDropDownItem(System.Linq.Enumerable.FirstOrDefault<LannoDor.Client.Entities.Discipline>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Discipline>(disciplines), new System.Func<LannoDor.Client.Entities.Discipline, bool>((LannoDor.Client.Entities.Discipline u) => u.Id == disciplineId)), true)));
-            SelectedDisciplines = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDropdownItem>)System.Linq.Enumerable.OrderBy<LannoDor.Core.Models.OrderedDropDownItem, int>(selectedItems, new System.Func<LannoDor.Core.Models.OrderedDropDownItem, int>((LannoDor.Core.Models.OrderedDropDownItem a) => a.Order)));
+            SelectedDisciplines = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Interfaces.IDropdownItem>(selectedItems.OrderBy<LannoDor.Core.Models.OrderedDropDownItem, int>(new System.Func<LannoDor.Core.Models.OrderedDropDownItem, int>((LannoDor.Core.Models.OrderedDropDownItem a) => a.Order)));
         }
         private void InitializeRaisedBys(LannoDor.Database.Entities.User[] workflowProjectUsers) {
-            System.Collections.Generic.List<LannoDor.Core.Models.UserDropdownItem> raisedByItems = System.Linq.Enumerable.ToList<LannoDor.Core.Models.UserDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Database.Entities.User>)workflowProjectUsers, new System.Func<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>((LannoDor.Database.Entities.User u) => CreateUserDropDownItem(u, false))));
+            System.Collections.Generic.List<LannoDor.Core.Models.UserDropdownItem> raisedByItems = System.Linq.Enumerable.ToList<LannoDor.Core.Models.UserDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>(workflowProjectUsers, new System.Func<LannoDor.Database.Entities.User, LannoDor.Core.Models.UserDropdownItem>((LannoDor.Database.Entities.User u) => CreateUserDropDownItem(u, false))));
             RaisedBys = new System.Collections.ObjectModel.ObservableCollection<LannoDor.Core.Models.UserDropdownItem>(raisedByItems);
             // Unlike the assignees, the raised-by selection is the same instance as its entry in
             // RaisedBys. An unmatched ProjectUserRaisedById leaves SelectedRaisedBy null, since
             // CreateUserDropDownItem returns null for a null user.
-            LannoDor.Database.Entities.User selectedRaisedBy = System.Linq.Enumerable.FirstOrDefault<LannoDor.Database.Entities.User>((System.Collections.Generic.IEnumerable<LannoDor.Database.Entities.User>)workflowProjectUsers, new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User u) => u.UserProjectRelationId == _source.ProjectUserRaisedById));
-            LannoDor.Core.Models.UserDropdownItem selectedItem = selectedRaisedBy == null ? null : System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.UserDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Models.UserDropdownItem>)RaisedBys, new System.Func<LannoDor.Core.Models.UserDropdownItem, bool>((LannoDor.Core.Models.UserDropdownItem r) => r.Id == selectedRaisedBy.UserProjectRelationId));
+            LannoDor.Database.Entities.User selectedRaisedBy = System.Linq.Enumerable.FirstOrDefault<LannoDor.Database.Entities.User>(workflowProjectUsers, new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User u) => u.UserProjectRelationId == _source.ProjectUserRaisedById));
+            LannoDor.Core.Models.UserDropdownItem selectedItem = selectedRaisedBy == null ? null : System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.UserDropdownItem>(RaisedBys, new System.Func<LannoDor.Core.Models.UserDropdownItem, bool>((LannoDor.Core.Models.UserDropdownItem r) => r.Id == selectedRaisedBy.UserProjectRelationId));
             if (selectedItem != null) {
                 selectedItem.Selected = true;
             }
@@ -556,11 +556,11 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // For read-only workflow types the name becomes a localization key: lower case, with
             // spaces turned into underscores. "In Progress" gives "workflow_status_in_progress". A
             // null status Name throws here.
-            LannoDor.Core.Models.StatusDropdownItem[] statusItems = System.Linq.Enumerable.ToArray<LannoDor.Core.Models.StatusDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowStatus, LannoDor.Core.Models.StatusDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowStatus>)System.Linq.Enumerable.OrderBy<LannoDor.Client.Entities.Workflow.WorkflowStatus, int>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowStatus>(source.Statuses), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowStatus, int>((LannoDor.Client.Entities.Workflow.WorkflowStatus s) => s.Order)), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowStatus, LannoDor.Core.Models.StatusDropdownItem>((LannoDor.Client.Entities.Workflow.WorkflowStatus rs) => new LannoDor.Core.Models.StatusDropdownItem(){Id = rs.Id, Name = WorkflowType != null && WorkflowType.IsReadOnly ? Localize("workflow_status_" + rs.Name.ToLower().Replace(" ", "_")) : rs.Name, Color = rs.Color, BorderColor = rs.BorderColor, Selected = false})));
-            Statuses.AddRange((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IStatusDropdownItem>)statusItems);
+            LannoDor.Core.Models.StatusDropdownItem[] statusItems = System.Linq.Enumerable.ToArray<LannoDor.Core.Models.StatusDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowStatus, LannoDor.Core.Models.StatusDropdownItem>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowStatus>(source.Statuses).OrderBy<LannoDor.Client.Entities.Workflow.WorkflowStatus, int>(new System.Func<LannoDor.Client.Entities.Workflow.WorkflowStatus, int>((LannoDor.Client.Entities.Workflow.WorkflowStatus s) => s.Order)), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowStatus, LannoDor.Core.Models.StatusDropdownItem>((LannoDor.Client.Entities.Workflow.WorkflowStatus rs) => new LannoDor.Core.Models.StatusDropdownItem(){Id = rs.Id, Name = WorkflowType != null && WorkflowType.IsReadOnly ? Localize("workflow_status_" + rs.Name.ToLower().Replace(" ", "_")) : rs.Name, Color = rs.Color, BorderColor = rs.BorderColor, Selected = false})));
+            Statuses.AddRange(statusItems);
             // If the stored status id is not in the list, the lowest Order status is selected. An
             // empty list leaves SelectedStatus null.
-            SelectedStatus = System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Models.StatusDropdownItem>)statusItems, new System.Func<LannoDor.Core.Models.StatusDropdownItem, bool>((LannoDor.Core.Models.StatusDropdownItem s) => s.Id == source.ProjectWorkflowStatusId)) ?? System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Models.StatusDropdownItem>)statusItems);
+            SelectedStatus = System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>(statusItems, new System.Func<LannoDor.Core.Models.StatusDropdownItem, bool>((LannoDor.Core.Models.StatusDropdownItem s) => s.Id == source.ProjectWorkflowStatusId)) ?? System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>(statusItems);
             // PreviousStatus is the rollback target OnStatusChanged uses when a change is refused.
             PreviousStatus = SelectedStatus;
             if (SelectedStatus != null) {
@@ -581,14 +581,14 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
                 historyItems.Add(new HistoryItemViewModel(historyEntry, WorkflowType.IsReadOnly, source.Statuses));
             }
             // History is shown newest first by Date.
-            History = new System.Collections.ObjectModel.ObservableCollection<HistoryItemViewModel>((System.Collections.Generic.IEnumerable<HistoryItemViewModel>)System.Linq.Enumerable.OrderByDescending<HistoryItemViewModel, System.DateTimeOffset>((System.Collections.Generic.IEnumerable<HistoryItemViewModel>)historyItems, new System.Func<HistoryItemViewModel, System.DateTimeOffset>((HistoryItemViewModel h) => h.Date)));
+            History = new System.Collections.ObjectModel.ObservableCollection<HistoryItemViewModel>(historyItems.OrderByDescending<HistoryItemViewModel, System.DateTimeOffset>(new System.Func<HistoryItemViewModel, System.DateTimeOffset>((HistoryItemViewModel h) => h.Date)));
         }
         private void InitializePriorities(LannoDor.Client.Entities.Workflow.Workflow source) {
             // Same key rule as statuses, with the "workflow_priority_" prefix.
-            LannoDor.Core.Models.StatusDropdownItem[] priorityItems = System.Linq.Enumerable.ToArray<LannoDor.Core.Models.StatusDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowPriority, LannoDor.Core.Models.StatusDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowPriority>)System.Linq.Enumerable.OrderBy<LannoDor.Client.Entities.Workflow.WorkflowPriority, int>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowPriority>(source.Priorities), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPriority, int>((LannoDor.Client.Entities.Workflow.WorkflowPriority s) => s.Order)), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPriority, LannoDor.Core.Models.StatusDropdownItem>((LannoDor.Client.Entities.Workflow.WorkflowPriority rs) => new LannoDor.Core.Models.StatusDropdownItem(){Id = rs.Id, Name = WorkflowType != null && WorkflowType.IsReadOnly ? Localize("workflow_priority_" + rs.Name.ToLower().Replace(" ", "_")) : rs.Name, Color = rs.Color, BorderColor = rs.BorderColor, Selected = false})));
-            Priorities.AddRange((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IStatusDropdownItem>)priorityItems);
+            LannoDor.Core.Models.StatusDropdownItem[] priorityItems = System.Linq.Enumerable.ToArray<LannoDor.Core.Models.StatusDropdownItem>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowPriority, LannoDor.Core.Models.StatusDropdownItem>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowPriority>(source.Priorities).OrderBy<LannoDor.Client.Entities.Workflow.WorkflowPriority, int>(new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPriority, int>((LannoDor.Client.Entities.Workflow.WorkflowPriority s) => s.Order)), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPriority, LannoDor.Core.Models.StatusDropdownItem>((LannoDor.Client.Entities.Workflow.WorkflowPriority rs) => new LannoDor.Core.Models.StatusDropdownItem(){Id = rs.Id, Name = WorkflowType != null && WorkflowType.IsReadOnly ? Localize("workflow_priority_" + rs.Name.ToLower().Replace(" ", "_")) : rs.Name, Color = rs.Color, BorderColor = rs.BorderColor, Selected = false})));
+            Priorities.AddRange(priorityItems);
             // Same fallback as statuses: the lowest Order priority, or null when there are none.
-            SelectedPriority = System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Models.StatusDropdownItem>)priorityItems, new System.Func<LannoDor.Core.Models.StatusDropdownItem, bool>((LannoDor.Core.Models.StatusDropdownItem s) => s.Id == source.ProjectWorkflowPriorityId)) ?? System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>((System.Collections.Generic.IEnumerable<LannoDor.Core.Models.StatusDropdownItem>)priorityItems);
+            SelectedPriority = System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>(priorityItems, new System.Func<LannoDor.Core.Models.StatusDropdownItem, bool>((LannoDor.Core.Models.StatusDropdownItem s) => s.Id == source.ProjectWorkflowPriorityId)) ?? System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Models.StatusDropdownItem>(priorityItems);
             if (SelectedPriority != null) {
                 SelectedPriority.Selected = true;
             }
@@ -599,13 +599,13 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
         public WorkflowPhotoViewModel[] InsertPhotos(LannoDor.Core.Services.Entities.StorageInfo storageInfo, LannoDor.Database.Entities.User[] usersInProject, LannoDor.Client.Entities.Workflow.WorkflowPhoto[] photos, bool initializing = false) {
             // This builds view models for every passed photo, newest first. The creator name comes
             // from usersInProject through FirstOrFormerUser.
-            WorkflowPhotoViewModel[] photoVms = System.Linq.Enumerable.ToArray<WorkflowPhotoViewModel>((System.Collections.Generic.IEnumerable<WorkflowPhotoViewModel>)System.Linq.Enumerable.OrderByDescending<WorkflowPhotoViewModel, System.DateTimeOffset>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowPhoto, WorkflowPhotoViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(photos), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPhoto, WorkflowPhotoViewModel>((LannoDor.Client.Entities.Workflow.WorkflowPhoto photo) => new WorkflowPhotoViewModel(photo, storageInfo, true, LannoDor.Core.Extensions.UserExtensions.FirstOrFormerUser<LannoDor.Database.Entities.User>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Database.Entities.User>(usersInProject), new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User x) => x.UserId == ((LannoDor.Client.Entities.Shared.Photo)photo).UserCreatedId), ((LannoDor.Client.Entities.Shared.Photo)photo).UserCreatedId)?.FullName, true))), new System.Func<WorkflowPhotoViewModel, System.DateTimeOffset>((WorkflowPhotoViewModel p) => p.CreatedOn)));
-            if (LannoDor.Core.Extensions.LinqExtensions.None<WorkflowPhotoViewModel>((System.Collections.Generic.IEnumerable<WorkflowPhotoViewModel>)photoVms)) {
+            WorkflowPhotoViewModel[] photoVms = System.Linq.Enumerable.ToArray<WorkflowPhotoViewModel>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowPhoto, WorkflowPhotoViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(photos), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPhoto, WorkflowPhotoViewModel>((LannoDor.Client.Entities.Workflow.WorkflowPhoto photo) => new WorkflowPhotoViewModel(photo, storageInfo, true, LannoDor.Core.Extensions.UserExtensions.FirstOrFormerUser<LannoDor.Database.Entities.User>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Database.Entities.User>(usersInProject), new System.Func<LannoDor.Database.Entities.User, bool>((LannoDor.Database.Entities.User x) => x.UserId == photo.UserCreatedId), photo.UserCreatedId)?.FullName, true))).OrderByDescending<WorkflowPhotoViewModel, System.DateTimeOffset>(new System.Func<WorkflowPhotoViewModel, System.DateTimeOffset>((WorkflowPhotoViewModel p) => p.CreatedOn)));
+            if (LannoDor.Core.Extensions.LinqExtensions.None<WorkflowPhotoViewModel>(photoVms)) {
                 return System.Array.Empty<WorkflowPhotoViewModel>();
             }
             // Except drops ids already in Photos and removes duplicate ids, so repeated calls do
             // not show the same photo twice.
-            System.Collections.Generic.IEnumerable<System.Guid> newPhotoIds = System.Linq.Enumerable.Except<System.Guid>(System.Linq.Enumerable.Select<WorkflowPhotoViewModel, System.Guid>((System.Collections.Generic.IEnumerable<WorkflowPhotoViewModel>)photoVms, new System.Func<WorkflowPhotoViewModel, System.Guid>((WorkflowPhotoViewModel p) => p.Id)), System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IPhotoViewModel, System.Guid>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IPhotoViewModel>)Photos, new System.Func<LannoDor.Core.Interfaces.IPhotoViewModel, System.Guid>((LannoDor.Core.Interfaces.IPhotoViewModel p) => p.Id)));
+            System.Collections.Generic.IEnumerable<System.Guid> newPhotoIds = System.Linq.Enumerable.Except<System.Guid>(System.Linq.Enumerable.Select<WorkflowPhotoViewModel, System.Guid>(photoVms, new System.Func<WorkflowPhotoViewModel, System.Guid>((WorkflowPhotoViewModel p) => p.Id)), System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IPhotoViewModel, System.Guid>(Photos, new System.Func<LannoDor.Core.Interfaces.IPhotoViewModel, System.Guid>((LannoDor.Core.Interfaces.IPhotoViewModel p) => p.Id)));
             System.Collections.Generic.List<WorkflowPhotoViewModel> newPhotos = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.SelectMany(newPhotoIds, (System.Guid id) => (System.Collections.Generic.IEnumerable<WorkflowPhotoViewModel>)photoVms, (System.Guid id, WorkflowPhotoViewModel photo) => new { id, photo }), a => a.photo.Id == a.id), a => a.photo));
             // Only the new view models are inserted, positioned by CreatedOn. The return value
             // still holds all the built view models, including ones already shown.
@@ -614,61 +614,61 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // Otherwise every passed photo is appended to the source, not only the new ones. A
             // null _source.Photos makes Concat throw.
             if (!initializing) {
-                System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowPhoto> allPhotos = System.Linq.Enumerable.Concat<LannoDor.Client.Entities.Workflow.WorkflowPhoto>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowPhoto>)_source.Photos, (System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowPhoto>)photos);
+                System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowPhoto> allPhotos = System.Linq.Enumerable.Concat<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(_source.Photos, photos);
                 _source.Photos = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(allPhotos);
             }
             return photoVms;
         }
         public void DeletePhoto(WorkflowPhotoViewModel photo) {
-            ((System.Collections.ObjectModel.Collection<LannoDor.Core.Interfaces.IPhotoViewModel>)Photos).Remove((LannoDor.Core.Interfaces.IPhotoViewModel)photo);
-            _source.Photos = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(System.Linq.Enumerable.Where<LannoDor.Client.Entities.Workflow.WorkflowPhoto>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowPhoto>)_source.Photos, new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPhoto, bool>((LannoDor.Client.Entities.Workflow.WorkflowPhoto p) => p.Id != photo.Id)));
+            Photos.Remove(photo);
+            _source.Photos = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(System.Linq.Enumerable.Where<LannoDor.Client.Entities.Workflow.WorkflowPhoto>(_source.Photos, new System.Func<LannoDor.Client.Entities.Workflow.WorkflowPhoto, bool>((LannoDor.Client.Entities.Workflow.WorkflowPhoto p) => p.Id != photo.Id)));
         }
         public void RefreshPhoto(System.Guid photoId, string imageCachePath) {
-            System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Interfaces.IPhotoViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IPhotoViewModel>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IPhotoViewModel>)Photos), new System.Func<LannoDor.Core.Interfaces.IPhotoViewModel, bool>((LannoDor.Core.Interfaces.IPhotoViewModel p) => p.Id == photoId))?.RefreshLocalImage(imageCachePath);
+            System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Interfaces.IPhotoViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IPhotoViewModel>(Photos), new System.Func<LannoDor.Core.Interfaces.IPhotoViewModel, bool>((LannoDor.Core.Interfaces.IPhotoViewModel p) => p.Id == photoId))?.RefreshLocalImage(imageCachePath);
         }
         public void InitializeDocuments(LannoDor.Core.Services.Entities.StorageInfo storageInfo, LannoDor.Database.Entities.User[] usersInProject, System.Collections.Generic.Dictionary<System.Guid, LannoDor.Client.Entities.Document> documents, bool isWorkflowPinsEnabled = false) {
             // Each Document is attached to the first WorkflowDocument with the same DocumentId
             // before the view models are built, so they are created with LinkedDocument set.
-            foreach (System.Collections.Generic.KeyValuePair<System.Guid, LannoDor.Client.Entities.Document> kvp in LannoDor.Client.IEnumerableExtensions.Safe<System.Collections.Generic.KeyValuePair<System.Guid, LannoDor.Client.Entities.Document>>((System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<System.Guid, LannoDor.Client.Entities.Document>>)documents)) {
+            foreach (System.Collections.Generic.KeyValuePair<System.Guid, LannoDor.Client.Entities.Document> kvp in LannoDor.Client.IEnumerableExtensions.Safe<System.Collections.Generic.KeyValuePair<System.Guid, LannoDor.Client.Entities.Document>>(documents)) {
                 LannoDor.Client.Entities.Workflow.WorkflowDocument workflowDocument = System.Linq.Enumerable.FirstOrDefault<LannoDor.Client.Entities.Workflow.WorkflowDocument>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowDocument>(_source.Documents), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowDocument, bool>((LannoDor.Client.Entities.Workflow.WorkflowDocument d) => d.DocumentId == kvp.Key));
                 if (workflowDocument != null) {
-                    ((LannoDor.Client.Entities.Shared.Document)workflowDocument).LinkedDocument = kvp.Value;
+                    workflowDocument.LinkedDocument = kvp.Value;
                 }
             }
             InsertDocuments(storageInfo, usersInProject, _source.Documents, true, isWorkflowPinsEnabled);
         }
         public WorkflowDocumentViewModel[] InsertDocuments(LannoDor.Core.Services.Entities.StorageInfo storageInfo, LannoDor.Database.Entities.User[] usersInProject, LannoDor.Client.Entities.Workflow.WorkflowDocument[] documents, bool initializing = false, bool isWorkflowPinsEnabled = false) {
-            WorkflowDocumentViewModel[] documentVms = System.Linq.Enumerable.ToArray<WorkflowDocumentViewModel>((System.Collections.Generic.IEnumerable<WorkflowDocumentViewModel>)System.Linq.Enumerable.OrderByDescending<WorkflowDocumentViewModel, System.DateTimeOffset>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowDocument, WorkflowDocumentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowDocument>(documents), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowDocument, WorkflowDocumentViewModel>((LannoDor.Client.Entities.Workflow.WorkflowDocument document) => new WorkflowDocumentViewModel(document, storageInfo, true){IsWorkflowPinsEnabled = isWorkflowPinsEnabled})), new System.Func<WorkflowDocumentViewModel, System.DateTimeOffset>((WorkflowDocumentViewModel p) => p.CreatedOn)));
-            if (LannoDor.Core.Extensions.LinqExtensions.None<WorkflowDocumentViewModel>((System.Collections.Generic.IEnumerable<WorkflowDocumentViewModel>)documentVms)) {
+            WorkflowDocumentViewModel[] documentVms = System.Linq.Enumerable.ToArray<WorkflowDocumentViewModel>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowDocument, WorkflowDocumentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowDocument>(documents), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowDocument, WorkflowDocumentViewModel>((LannoDor.Client.Entities.Workflow.WorkflowDocument document) => new WorkflowDocumentViewModel(document, storageInfo, true) { IsWorkflowPinsEnabled = isWorkflowPinsEnabled })).OrderByDescending<WorkflowDocumentViewModel, System.DateTimeOffset>(new System.Func<WorkflowDocumentViewModel, System.DateTimeOffset>((WorkflowDocumentViewModel p) => p.CreatedOn)));
+            if (LannoDor.Core.Extensions.LinqExtensions.None<WorkflowDocumentViewModel>(documentVms)) {
                 return System.Array.Empty<WorkflowDocumentViewModel>();
             }
             // Same merge as photos: only documents whose Id is not yet listed get inserted, by
             // CreatedOn.
-            System.Collections.Generic.IEnumerable<System.Guid> newDocumentIds = System.Linq.Enumerable.Except<System.Guid>(System.Linq.Enumerable.Select<WorkflowDocumentViewModel, System.Guid>((System.Collections.Generic.IEnumerable<WorkflowDocumentViewModel>)documentVms, new System.Func<WorkflowDocumentViewModel, System.Guid>((WorkflowDocumentViewModel p) => p.Id)), System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IDocumentViewModel, System.Guid>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDocumentViewModel>)this.Documents, new System.Func<LannoDor.Core.Interfaces.IDocumentViewModel, System.Guid>((LannoDor.Core.Interfaces.IDocumentViewModel p) => p.Id)));
+            System.Collections.Generic.IEnumerable<System.Guid> newDocumentIds = System.Linq.Enumerable.Except<System.Guid>(System.Linq.Enumerable.Select<WorkflowDocumentViewModel, System.Guid>(documentVms, new System.Func<WorkflowDocumentViewModel, System.Guid>((WorkflowDocumentViewModel p) => p.Id)), System.Linq.Enumerable.Select<LannoDor.Core.Interfaces.IDocumentViewModel, System.Guid>(Documents, new System.Func<LannoDor.Core.Interfaces.IDocumentViewModel, System.Guid>((LannoDor.Core.Interfaces.IDocumentViewModel p) => p.Id)));
             System.Collections.Generic.List<WorkflowDocumentViewModel> newDocuments = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.SelectMany(newDocumentIds, (System.Guid id) => (System.Collections.Generic.IEnumerable<WorkflowDocumentViewModel>)documentVms, (System.Guid id, WorkflowDocumentViewModel document) => new { id, document }), a => a.document.Id == a.id), a => a.document));
             LannoDor.Core.Extensions.IListExtensions.InsertRangeSorted<LannoDor.Core.Interfaces.IDocumentViewModel, System.DateTimeOffset>(this.Documents, newDocuments, new System.Func<LannoDor.Core.Interfaces.IDocumentViewModel, System.DateTimeOffset>((LannoDor.Core.Interfaces.IDocumentViewModel p) => p.CreatedOn), true);
             // As with photos, every passed document is appended to the source when not
             // initializing.
             if (!initializing) {
-                System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowDocument> allDocuments = System.Linq.Enumerable.Concat<LannoDor.Client.Entities.Workflow.WorkflowDocument>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowDocument>)_source.Documents, (System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowDocument>)documents);
+                System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowDocument> allDocuments = System.Linq.Enumerable.Concat<LannoDor.Client.Entities.Workflow.WorkflowDocument>(_source.Documents, documents);
                 _source.Documents = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowDocument>(allDocuments);
             }
             return documentVms;
         }
         public void DeleteDocument(WorkflowDocumentViewModel document) {
-            ((System.Collections.ObjectModel.Collection<LannoDor.Core.Interfaces.IDocumentViewModel>)this.Documents).Remove((LannoDor.Core.Interfaces.IDocumentViewModel)document);
+            Documents.Remove(document);
             // This filters on the WorkflowDocument Id, not on DocumentId.
-            _source.Documents = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowDocument>(System.Linq.Enumerable.Where<LannoDor.Client.Entities.Workflow.WorkflowDocument>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowDocument>)_source.Documents, new System.Func<LannoDor.Client.Entities.Workflow.WorkflowDocument, bool>((LannoDor.Client.Entities.Workflow.WorkflowDocument d) => d.Id != document.Id)));
+            _source.Documents = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowDocument>(System.Linq.Enumerable.Where<LannoDor.Client.Entities.Workflow.WorkflowDocument>(_source.Documents, new System.Func<LannoDor.Client.Entities.Workflow.WorkflowDocument, bool>((LannoDor.Client.Entities.Workflow.WorkflowDocument d) => d.Id != document.Id)));
         }
         public void RefreshDocument(LannoDor.Core.Interfaces.IDocumentViewModel newDocument) {
-            System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Interfaces.IDocumentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IDocumentViewModel>((System.Collections.Generic.IEnumerable<LannoDor.Core.Interfaces.IDocumentViewModel>)this.Documents), new System.Func<LannoDor.Core.Interfaces.IDocumentViewModel, bool>((LannoDor.Core.Interfaces.IDocumentViewModel p) => p.Id == newDocument.Id))?.RaiseAllPropertiesChanged();
+            System.Linq.Enumerable.FirstOrDefault<LannoDor.Core.Interfaces.IDocumentViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Core.Interfaces.IDocumentViewModel>(Documents), new System.Func<LannoDor.Core.Interfaces.IDocumentViewModel, bool>((LannoDor.Core.Interfaces.IDocumentViewModel p) => p.Id == newDocument.Id))?.RaiseAllPropertiesChanged();
         }
         public void InitializeFiles(LannoDor.Core.Services.Entities.StorageInfo storageInfo, LannoDor.Database.Entities.User[] usersInProject) {
             ReplaceFiles(storageInfo, _source.Files, true);
         }
         public void ReplaceFiles(LannoDor.Core.Services.Entities.StorageInfo storageInfo, LannoDor.Client.Entities.Workflow.WorkflowFile[] files, bool initializing = false) {
             // Files are replaced wholesale, unlike photos and documents, which are merged.
-            WorkflowFileViewModel[] fileVms = System.Linq.Enumerable.ToArray<WorkflowFileViewModel>((System.Collections.Generic.IEnumerable<WorkflowFileViewModel>)System.Linq.Enumerable.OrderByDescending<WorkflowFileViewModel, System.DateTimeOffset>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowFile, WorkflowFileViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowFile>(files), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowFile, WorkflowFileViewModel>((LannoDor.Client.Entities.Workflow.WorkflowFile @file) => new WorkflowFileViewModel(@file, ProjectUsers))), new System.Func<WorkflowFileViewModel, System.DateTimeOffset>((WorkflowFileViewModel p) => p.CreatedOn)));
+            WorkflowFileViewModel[] fileVms = System.Linq.Enumerable.ToArray<WorkflowFileViewModel>(System.Linq.Enumerable.Select<LannoDor.Client.Entities.Workflow.WorkflowFile, WorkflowFileViewModel>(LannoDor.Client.IEnumerableExtensions.Safe<LannoDor.Client.Entities.Workflow.WorkflowFile>(files), new System.Func<LannoDor.Client.Entities.Workflow.WorkflowFile, WorkflowFileViewModel>((LannoDor.Client.Entities.Workflow.WorkflowFile @file) => new WorkflowFileViewModel(@file, ProjectUsers))).OrderByDescending<WorkflowFileViewModel, System.DateTimeOffset>(new System.Func<WorkflowFileViewModel, System.DateTimeOffset>((WorkflowFileViewModel p) => p.CreatedOn)));
             this.Files.ReplaceAll(fileVms);
             if (!initializing) {
                 // The source takes the passed array itself.
@@ -681,8 +681,8 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             WorkflowNumber = WorkflowType?.Prefix + "-" + Number.ToString().PadLeft(4, '0');
         }
         public void DeleteFile(LannoDor.Core.Interfaces.IFileViewModel @file) {
-            ((System.Collections.ObjectModel.Collection<LannoDor.Core.Interfaces.IFileViewModel>)this.Files).Remove(@file);
-            _source.Files = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowFile>(System.Linq.Enumerable.Where<LannoDor.Client.Entities.Workflow.WorkflowFile>((System.Collections.Generic.IEnumerable<LannoDor.Client.Entities.Workflow.WorkflowFile>)_source.Files, new System.Func<LannoDor.Client.Entities.Workflow.WorkflowFile, bool>((LannoDor.Client.Entities.Workflow.WorkflowFile p) => ((LannoDor.Client.Entities.Shared.File)p).Id != @file.Id)));
+            Files.Remove(@file);
+            _source.Files = System.Linq.Enumerable.ToArray<LannoDor.Client.Entities.Workflow.WorkflowFile>(System.Linq.Enumerable.Where<LannoDor.Client.Entities.Workflow.WorkflowFile>(_source.Files, new System.Func<LannoDor.Client.Entities.Workflow.WorkflowFile, bool>((LannoDor.Client.Entities.Workflow.WorkflowFile p) => p.Id != @file.Id)));
         }
         private void ShowMenu(object sender) {
             WorkflowMenuButton = sender;
@@ -775,8 +775,8 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             LannoDor.Core.Converters.DateConverter converter = new LannoDor.Core.Converters.DateConverter();
             // CreatedOn.Value throws if CreatedOn is null. The text reads "<created on label>
             // <date> <by label> <name>", with the date shown in local time.
-            string createdOn = converter.Convert((object)CreatedOn.Value.ToLocalTime(), typeof(string), (object)"docRevisionFormat", System.Globalization.CultureInfo.CurrentCulture) as string;
-            string createdBy = string.Concat(string.Concat(global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_created_on"), " " + createdOn + " ", global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_general_by")), " " + CreatedBy?.FullName);
+            string createdOn = converter.Convert(CreatedOn.Value.ToLocalTime(), typeof(string), "docRevisionFormat", System.Globalization.CultureInfo.CurrentCulture) as string;
+            string createdBy = string.Concat(string.Concat(global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_created_on"), " " + createdOn + " ", global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_by")), " " + CreatedBy?.FullName);
             return createdBy;
         }
         private string FormatDueDateHeader() {
@@ -788,13 +788,13 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
                 // today at 08:00 gives 12 hours, so the item counts as past due with 0 days. Due
                 // three days ago at midnight and now 10:00 gives 3.
                 System.Nullable<int> overdueDays = ((System.DateTimeOffset)System.DateTime.Now - DateRequired)?.Days;
-                return string.Format(global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_due_date_overdue"), (object)overdueDays);
+                return string.Format(global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_due_date_overdue"), overdueDays);
             }
-            return global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "workflow_due_date");
+            return global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_due_date");
         }
         public void Dispose() {
             Dispose(true);
-            System.GC.SuppressFinalize((object)this);
+            System.GC.SuppressFinalize(this);
         }
         private void Dispose(bool disposing) {
             // Repeated calls do nothing after the first.
@@ -826,7 +826,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             }
         }
         public string PlaceholderText {
-            get => global::Extensions.IMvxTextProviderExtensions.GetText((MvvmCross.Localization.IMvxTextProvider)TextProvider, "daily_report_comment_placeholder");
+            get => global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "daily_report_comment_placeholder");
         }
         public System.Windows.Input.ICommand AddCommentCommand {
             get;
@@ -839,7 +839,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // The comment is trimmed before it is sent. CommentText is cleared only after the
             // service returns, so a failed send keeps the typed text.
             LannoDor.Client.Entities.Workflow.WorkflowComment comment = await _workflowService.CreateComment(ProjectId, Id, CommentText.Trim(), LannoDor.Client.Entities.Shared.ProjectCommentBadge.None, default(System.Nullable<System.DateTimeOffset>), null, false);
-            ((System.Collections.ObjectModel.Collection<LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel>)Comments).Insert(0, new LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel(comment, _currentUserId));
+            Comments.Insert(0, new LannoDor.Core.ViewModels.DailyReports.Entities.CommentViewModel(comment, _currentUserId));
             CommentText = string.Empty;
         }
         private async System.Threading.Tasks.Task OnStatusChanged(LannoDor.Core.Interfaces.IStatusDropdownItem changedStatus) {
@@ -850,7 +850,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // _source.Statuses, and an item not found there makes status null, so status.Type
             // throws.
             if ((status.Type == LannoDor.Client.Entities.Workflow.ProjectWorkflowStatusType.Open || status.Type == LannoDor.Client.Entities.Workflow.ProjectWorkflowStatusType.Closed) && string.IsNullOrEmpty(Name)) {
-                await _asyncAlert.ShowSystem(Localize("workflow_status_not_saved_title"), Localize("workflow_status_not_saved_message") + TitleLabel, Localize("ok"), (System.Action)null);
+                await _asyncAlert.ShowSystem(Localize("workflow_status_not_saved_title"), Localize("workflow_status_not_saved_message") + TitleLabel, Localize("ok"), null);
                 SelectedStatus.Selected = false;
                 SelectedStatus = PreviousStatus;
                 SelectedStatus.Selected = true;
@@ -905,10 +905,10 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // Both outcomes use the same title, formatted with the type's singular name. Only the
             // message differs.
             if (await _workflowService.GeneratePdfExport(ProjectId, Id)) {
-                await _asyncAlert.ShowSystem(string.Format(Localize("workflow_export_pdf_title"), (object)WorkflowType.NameSingular), Localize("daily_report_export_details_message"), Localize("ok"), (System.Action)null);
+                await _asyncAlert.ShowSystem(string.Format(Localize("workflow_export_pdf_title"), WorkflowType.NameSingular), Localize("daily_report_export_details_message"), Localize("ok"), null);
             }
             else {
-                await _asyncAlert.ShowSystem(string.Format(Localize("workflow_export_pdf_title"), (object)WorkflowType.NameSingular), Localize("error_generating_pdf"), Localize("ok"), (System.Action)null);
+                await _asyncAlert.ShowSystem(string.Format(Localize("workflow_export_pdf_title"), WorkflowType.NameSingular), Localize("error_generating_pdf"), Localize("ok"), null);
             }
         }
         public bool HasWorkflowPins {
@@ -978,7 +978,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
         public string CurrentPinLabel {
             // The label is 1-based: index 0 of 3 shows 1 and 3. The Strings resource is used when
             // Localize returns null.
-            get => string.Format(Localize("workflow_pin_counter_format") ?? Strings.workflow_pin_counter_format, (object)(CurrentPinIndex + 1), (object)TotalPinCount);
+            get => string.Format(Localize("workflow_pin_counter_format") ?? Strings.workflow_pin_counter_format, CurrentPinIndex + 1, TotalPinCount);
         }
         public System.Windows.Input.ICommand NextPinCommand {
             get => _nextPinCommand;
