@@ -248,7 +248,7 @@ public static partial class Routes
             {
                 var store = context.RequestServices.GetRequiredService<Store>();
                 var remaining = new JsonArray(Items(issue, "Tasks").OfType<JsonObject>()
-                    .Where(t => !Store.Matches(t, "AssigneeId", userId)).Select(t => (JsonNode)t.DeepClone()).ToArray());
+                    .Where(t => !Store.Matches(t, "AssigneeId", userId)).Select(t => t.DeepClone()).ToArray());
                 issue["Tasks"] = remaining;
                 issue["Flag"] = "ForReAssignment";
                 if (HasStatus(issue, "Open") && remaining.OfType<JsonObject>().All(t => HasStatus(t, "InProgress")))

@@ -31,7 +31,7 @@ namespace LannoDor.Core.Services
             {
                 var impactedLayers = new List<Layer>();
 
-                foreach (var l in await GetConnectedLayers(((Layer) layer.Layer).ConnectedWithLayerId, ((Layer) layer.Layer).ConnectedWithFolderLayerId))
+                foreach (var l in await GetConnectedLayers(layer.Layer.ConnectedWithLayerId, layer.Layer.ConnectedWithFolderLayerId))
                 {
                     // Every connected layer gets edit-and-approve rights before the given users
                     // are removed from it.
@@ -61,8 +61,8 @@ namespace LannoDor.Core.Services
             _updatingConnectedLayersSubject.OnNext(true);
             try
             {
-                var layers = await GetConnectedLayers(((Layer) layer.Layer).ConnectedWithLayerId,
-                    ((Layer) layer.Layer).ConnectedWithFolderLayerId);
+                var layers = await GetConnectedLayers(layer.Layer.ConnectedWithLayerId,
+                    layer.Layer.ConnectedWithFolderLayerId);
 
                 await Remove(layers.ToArray());
             }

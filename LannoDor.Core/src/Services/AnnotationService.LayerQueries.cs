@@ -327,7 +327,7 @@ public partial class AnnotationService : IAnnotationService
             .ToArray();
         foreach (var annotation in missingAnnotations)
         {
-            ((Collection<AnnotationViewModel>)localDefaultLayer.Annotations).Add(annotation);
+            localDefaultLayer.Annotations.Add(annotation);
         }
 
         return remoteLayers.Where(v => !defaultLayerSelector(v)).ToArray();

@@ -243,7 +243,7 @@ namespace LannoDor.Core.Services
 				DocumentId          = document.Id,
 				ProjectId           = document.ProjectId,
 				DocumentRotation    = document.Rotation,
-				DocumentSize        = new Size((float)document.Width, (float)document.Height),
+				DocumentSize        = new Size(document.Width, document.Height),
 			};
 
 			if (pastedAnnotation.IsMeasure)

@@ -313,7 +313,7 @@ namespace LannoDor.Core.Services
                     // oldValue is cast to string, so an old value of any other non-null type
                     // throws here; a value that does not parse as a Guid clears TypeId rather than
                     // keeping the rejected one.
-                    currentIssue.TypeId = Guid.TryParse((string)oldValue, out Guid id) ? id : (Guid?)null;
+                    currentIssue.TypeId = Guid.TryParse((string)oldValue, out Guid id) ? id : null;
                     _logger.Debug($"Putting the old list value back {id}");
                     return currentIssue;
                 }
@@ -346,7 +346,7 @@ namespace LannoDor.Core.Services
 
                 if (result.ErrorMessage == "issue_location_not_found")
                 {
-                    currentIssue.LocationId = Guid.TryParse((string)oldValue, out Guid id) ? id : (Guid?)null;
+                    currentIssue.LocationId = Guid.TryParse((string)oldValue, out Guid id) ? id : null;
                     _logger.Debug($"Putting the old location value back {id}");
                     return currentIssue;
                 }

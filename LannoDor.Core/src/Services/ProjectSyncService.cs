@@ -447,7 +447,7 @@ public partial class ProjectSyncService : IProjectSyncService
         await issueCustomValueRepo.Drop(true);
         await issuePhotos.Drop(true);
         await issueHistoryRepo.Drop(true);
-        await ((IRepository<SheetText>)sheetTextRepo).Drop(true);
+        await sheetTextRepo.Drop(true);
         await documentSettingRepo.Drop(true);
         await folderLayerRepo.Drop(true);
         await hyperlinkRepo.Drop(true);

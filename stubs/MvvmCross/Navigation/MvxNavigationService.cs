@@ -119,7 +119,7 @@ namespace MvvmCross.Navigation
         public Task<bool> Close<TResult>(IMvxViewModelResult<TResult> viewModel, TResult result, CancellationToken cancellationToken = default)
         {
             viewModel.CloseCompletionSource?.TrySetResult(result);
-            return Close((IMvxViewModel)viewModel, cancellationToken);
+            return Close(viewModel, cancellationToken);
         }
 
         public Task<bool> ChangePresentation(MvxPresentationHint hint, CancellationToken cancellationToken = default)

@@ -616,8 +616,8 @@ public static class GeometryPropertiesHelper
         var renderwell = Wellknown.Parse(geometry.GeometryWkt);
 
         // Scale coordinates from DPI back to normalized space (0-1)
-        var scaleX = (double)geometry.DocumentWidth / (double)geometry.DocumentXRes;
-        var scaleY = (double)geometry.DocumentHeight / (double)geometry.DocumentYRes;
+        var scaleX = geometry.DocumentWidth / (double)geometry.DocumentXRes;
+        var scaleY = geometry.DocumentHeight / (double)geometry.DocumentYRes;
         
         // Both divisors are nonzero because callers check IsValidForCalculation first.
         return renderwell.Scale((decimal)(scaleX / geometry.DocumentWidth), 

@@ -1431,7 +1431,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 			var quarterEdge = 1;
 			// Only rectangles widen the inner side band by thickness; other shapes use 1, and
 			// every band is then padded by 50.
-			var shouldComputeThreshold = AnnotationType == AnnotationType.Rectangle ? (int)threshold : (int)1;
+			var shouldComputeThreshold = AnnotationType == AnnotationType.Rectangle ? (int)threshold : 1;
 			var leftRectangle = new Rectangle(topLeft.X - quarterEdge, topLeft.Y - quarterEdge, bottomLeft.X + shouldComputeThreshold, bottomLeft.Y + quarterEdge).Inflate(50);
 			var rightRectangle = new Rectangle(topRight.X - shouldComputeThreshold, topRight.Y - quarterEdge, bottomRight.X + quarterEdge, bottomRight.Y + quarterEdge).Inflate(50);
 			var topRectangle = new Rectangle(topLeft.X - quarterEdge, topLeft.Y - quarterEdge, topRight.X + quarterEdge, topRight.Y + shouldComputeThreshold).Inflate(50);

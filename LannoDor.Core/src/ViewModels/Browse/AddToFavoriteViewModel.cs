@@ -188,7 +188,7 @@ namespace LannoDor.Core.ViewModels.Browse
 
                         var itemsToDownload = new List<SelectableDownloadableItemViewModel>();
                         itemsToDownload.AddRange(_folders.Select(x => FolderItemViewModel.Create(x)));
-                        itemsToDownload.AddRange(_documents.Select(x => DocumentItemViewModel.Create(x, storageInfo, (DownloadedItem)null, 3)));
+                        itemsToDownload.AddRange(_documents.Select(x => DocumentItemViewModel.Create(x, storageInfo, null, 3)));
 
                         var offlineFavoriteIds = offlineFavorites.Select(x => x.GetId()).ToArray();
                         var validationResult = await _documentDownloadService.GetOfflineDocumentsWithValidation(itemsToDownload, _projectId, offlineFavoriteIds);

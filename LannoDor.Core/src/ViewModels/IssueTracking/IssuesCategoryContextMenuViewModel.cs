@@ -15,7 +15,7 @@ namespace LannoDor.Core.ViewModels.IssueTracking
         {
             return new List<ContextMenuItem>
             {
-                new ContextMenuItem{Action = (System.Action<BaseViewModel,SelectableItemViewModel>)DeleteAction, ContextColorType = ContextColorType.Destructive, ImageUrl = "icon_delete", Name = Localize("delete")}
+                new ContextMenuItem{Action = DeleteAction, ContextColorType = ContextColorType.Destructive, ImageUrl = "icon_delete", Name = Localize("delete")}
             };
         }
 

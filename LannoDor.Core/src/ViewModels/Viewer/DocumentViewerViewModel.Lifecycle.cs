@@ -409,7 +409,7 @@ public partial class DocumentViewerViewModel : BaseViewerViewModel, IPreventClos
 
         if (_selectSmartLinkOptionOpened)
         {
-            ((IMvxCommand)ToggleSelectSmartLinkOption).Execute();
+            ToggleSelectSmartLinkOption.Execute();
         }
 
         if (IsCompareSelectionVisible)

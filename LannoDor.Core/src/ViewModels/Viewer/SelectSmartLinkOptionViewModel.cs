@@ -21,7 +21,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             // Closes this menu first, then passes the originating view on so the list can anchor
             // to it.
             CallingViewModel.Close(StaticContext);
-            ((System.Windows.Input.ICommand)CallingViewModel.TogglePotentialSmartLinks).Execute(originatingView);
+            CallingViewModel.TogglePotentialSmartLinks.Execute(originatingView);
         }));
 
         public IMvxCommand ToggleAddSmartLink => _toggleAddSmartLink ?? (_toggleAddSmartLink = new MvxCommand(() =>

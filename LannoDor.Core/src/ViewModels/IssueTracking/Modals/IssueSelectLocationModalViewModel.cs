@@ -48,8 +48,8 @@ public class IssueSelectLocationModalViewModel : BaseIssueTrackingViewModel
         //Subscribe Events
 		//reset each time
 		this.SubscribeWithPersistence(Observable.FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(
-			h => ((System.Collections.ObjectModel.ObservableCollection<IssueLocation>)IssueTrackingService.IssueLocations).CollectionChanged += h,
-			h => ((System.Collections.ObjectModel.ObservableCollection<IssueLocation>)IssueTrackingService.IssueLocations).CollectionChanged -= h),
+			h => IssueTrackingService.IssueLocations.CollectionChanged += h,
+			h => IssueTrackingService.IssueLocations.CollectionChanged -= h),
 			obj => SetItems());
 		
 		//Subscribe to changes

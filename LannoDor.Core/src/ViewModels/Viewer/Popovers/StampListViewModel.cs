@@ -417,7 +417,7 @@ public class StampListViewModel : BaseViewModel
 			// With both date and name on, the date takes the top half of the stamp box; e.g. a
 			// 100x60 box gives a 100x30 date area at the same top-left corner.
 			var dateRect = IncludeName
-				? new Rectangle(stampRect.TopLeft(), new Size((float)stampRect.Width, (float)(stampRect.Height / 2)))
+				? new Rectangle(stampRect.TopLeft(), new Size(stampRect.Width, stampRect.Height / 2))
 				: stampRect;
 			annotations.Add(AddTextAnnotation(DateTime.Now.ToString("d"), dateRect));
 		}
@@ -428,7 +428,7 @@ public class StampListViewModel : BaseViewModel
 			// height below its top; with only the name it fills the whole stamp box.
 			var nameRect = IncludeDate
 				? new Rectangle(new Point(stampRect.Left, stampRect.Top + stampRect.Height / 2),
-					new Size((float)stampRect.Width, (float)(stampRect.Height / 2)))
+					new Size(stampRect.Width, stampRect.Height / 2))
 				: stampRect;
 			annotations.Add(AddTextAnnotation(AccountService.Account.FullName, nameRect));
 		}
