@@ -24,9 +24,9 @@ namespace LannoDor.Core.Comparers
             return x.IssueDetails.Id == y.IssueDetails.Id;
         }
 
-        public int GetHashCode(IssueItemViewModel layer)
+        public int GetHashCode(IssueItemViewModel issueItem)
         {
-            var hash = layer.IssueDetails.Id.GetHashCode();
+            var hash = issueItem.IssueDetails.Id.GetHashCode();
             return hash;
         }
     }

@@ -48,8 +48,8 @@ public static class StringExtensions
         if (string.IsNullOrEmpty(email)) return false;
         // Accepts a dotted local part and either a domain ending in a 2 to 63 letter label or a
         // dotted four-number IP form.
-        var rgv = new Regex(@"^[\w!#$%&'*+\-/=?\^_`{|}~]+(\.[\w!#$%&'*+\-/=?\^_`{|}~]+)*@((([\-\w]+\.)+[a-zA-Z]{2,63})|(([0-9]{1,3}\.){3}[0-9]{1,3}))$");
-        var result = rgv.Match(email);
+        var emailRegex = new Regex(@"^[\w!#$%&'*+\-/=?\^_`{|}~]+(\.[\w!#$%&'*+\-/=?\^_`{|}~]+)*@((([\-\w]+\.)+[a-zA-Z]{2,63})|(([0-9]{1,3}\.){3}[0-9]{1,3}))$");
+        var result = emailRegex.Match(email);
         return result.Success;
     }
 

@@ -349,16 +349,16 @@ public partial class AnnotationService : IAnnotationService
                                 AddAnnotation(AnnotationSelectedType, AnnotationSelectedState, false);
 
                                 //Duplicate the last part of the previous pencil into the new pencil to keep on having the last drawn paths
-                                var stro = annotation.Strokes.Last().Points.Skip(Math.Max(0, 125)).Take(3).Select(p => new Point(p)).ToArray();
+                                var lastPoints = annotation.Strokes.Last().Points.Skip(Math.Max(0, 125)).Take(3).Select(p => new Point(p)).ToArray();
 
-                                var xxr = FindAnnotation(_lockList.LastOrDefault())!;
-                                xxr.AddStroke();
-                                xxr.Strokes.Last().Points = stro;
-                                xxr.SkipSaveOnTouchEnd = true;
-                                xxr.SetState(AnnotationState.BeingDrawn);
+                                var newPencil = FindAnnotation(_lockList.LastOrDefault())!;
+                                newPencil.AddStroke();
+                                newPencil.Strokes.Last().Points = lastPoints;
+                                newPencil.SkipSaveOnTouchEnd = true;
+                                newPencil.SetState(AnnotationState.BeingDrawn);
 
                                 //Store a faked attachment to pencils to the pencil we just splitted to augment the chances of a hit on measure group when touching.
-                                xxr.PencilAttachedToId = annotation.PencilAttachedToId == null ? annotation.Id : annotation.PencilAttachedToId;
+                                newPencil.PencilAttachedToId = annotation.PencilAttachedToId == null ? annotation.Id : annotation.PencilAttachedToId;
                             }
                         }
 
