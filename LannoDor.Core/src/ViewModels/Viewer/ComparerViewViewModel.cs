@@ -479,8 +479,7 @@ namespace LannoDor.Core.ViewModels.Viewer
         public ICommand ToggleFlippedState => _toggleFlippedState ??= new MvxCommand(() =>
         {
             var temp = BackgroundCustomColor;
-            var temp2 = ForegroundCustomColor;
-            BackgroundCustomColor = temp2;
+            BackgroundCustomColor = ForegroundCustomColor;
             ForegroundCustomColor = temp;
             IsFlipped = !IsFlipped;
         });

@@ -776,8 +776,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities {
             // CreatedOn.Value throws if CreatedOn is null. The text reads "<created on label>
             // <date> <by label> <name>", with the date shown in local time.
             string createdOn = converter.Convert(CreatedOn.Value.ToLocalTime(), typeof(string), "docRevisionFormat", System.Globalization.CultureInfo.CurrentCulture) as string;
-            string createdBy = string.Concat(string.Concat(global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_created_on"), " " + createdOn + " ", global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_by")), " " + CreatedBy?.FullName);
-            return createdBy;
+            return string.Concat(string.Concat(global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_created_on"), " " + createdOn + " ", global::Extensions.IMvxTextProviderExtensions.GetText(TextProvider, "workflow_general_by")), " " + CreatedBy?.FullName);
         }
         private string FormatDueDateHeader() {
             if (!DateRequired.HasValue) {
