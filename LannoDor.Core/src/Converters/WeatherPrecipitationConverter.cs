@@ -13,7 +13,7 @@ namespace LannoDor.Core.Converters
 		/// <summary>
 		/// 25.4 mm per inch, to two decimals: 12.7 mm gives 0.5.
 		/// </summary>
-		protected override double ConvertToImperial(double value) => Math.Round(value / 25.4, 2);
+		protected override double ConvertToImperial(double value) => Math.Round(value / EstimateConstants.MillimetersPerInch, 2);
 
 		/// <summary>
 		/// Keeps two decimals; the base class would round metric values to whole numbers.

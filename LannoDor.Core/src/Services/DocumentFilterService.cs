@@ -7,6 +7,7 @@ using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Database;
 using LannoDor.Database.Extensions;
+using LannoDor.Settings;
 
 namespace LannoDor.Core.Services;
 
@@ -149,7 +150,7 @@ public class DocumentFilterService(
 
         // Batches of 990 tags plus the project id keep each query under the default SQLite limit
         // of 999 bound parameters.
-        foreach (var batch in tags!.Split(990))
+        foreach (var batch in tags!.Split(Constants.Repository.QueryLimit))
         {
             var tagNames = batch.Select(t => t.TagName);
             var query = BuildTagQuery(tagNames);

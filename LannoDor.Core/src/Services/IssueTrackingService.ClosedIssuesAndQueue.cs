@@ -14,6 +14,7 @@ using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
+using LannoDor.Settings;
 
 namespace LannoDor.Core.Services;
 
@@ -77,7 +78,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
                 // Document ids go to the repository in batches of 990 so that each query's
                 // Contains list stays under 990 ids. For example, 2,500 ids become three queries
                 // of 990, 990 and 520.
-                foreach (var docBatch in issueDocumentIds.Split(990))
+                foreach (var docBatch in issueDocumentIds.Split(Constants.Repository.QueryLimit))
                 {
                     // A match on RevisionOf finds the current revision when the issue points at an
                     // older one, so one issue id can return both the document and its newer

@@ -19,6 +19,7 @@ using LannoDor.Core.ViewModels.IssueTracking;
 using LannoDor.Database;
 using LannoDor.Database.Entities;
 using LannoDor.Logging;
+using LannoDor.Settings;
 
 #endregion
 
@@ -109,7 +110,7 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
             var documents = new List<Document>();
             // Ids are queried in chunks of 990 so each query's id list stays bounded. For example,
             // 2500 ids give three queries of 990, 990 and 520.
-            foreach (var docBatch in documentIds.Split(990))
+            foreach (var docBatch in documentIds.Split(Constants.Repository.QueryLimit))
             {
                 // A document matches when it is the current active revision and either is the
                 // linked id itself or is a revision of it.

@@ -21,6 +21,7 @@ using LannoDor.Core.Threading;
 using LannoDor.Database;
 using LannoDor.Database.Extensions;
 using LannoDor.Logging;
+using LannoDor.Settings;
 using SheetText = LannoDor.Client.Entities.SheetText;
 using Task = System.Threading.Tasks.Task;
 
@@ -853,7 +854,7 @@ namespace LannoDor.Core.Services
             // Document row ids go into an IN list as literals, so long lists are cut into chunks
             // of at most 990 ids. Each chunk runs as a separate query, and the results of all
             // chunks are concatenated.
-            var splitDocuments = documentIds.Split(990);
+            var splitDocuments = documentIds.Split(Constants.Repository.QueryLimit);
             var searchTasks = new List<Task<List<SheetTextWithKeyword>>>();
             foreach (var chunk in splitDocuments)
             {

@@ -173,7 +173,7 @@ public abstract class SelectFileViewModel<T> : BaseViewModel where T : LannoDor.
         // Rejects files over 104857600 bytes (100 MiB) and extensions outside the supported list,
         // compared case-insensitively.
         var excludedFiles = files.Where(f =>
-            f.Size > 104857600 ||
+            f.Size > Constants.Attachment.MaxSize ||
             !Constants.Attachment.SupportedExtensions.Contains(f.Extension, StringComparer.OrdinalIgnoreCase))
             .ToArray();
 
