@@ -402,8 +402,8 @@ public static class GeometryPropertiesHelper
         int feet = (int)Math.Floor(value);
         double fractionalFeet = value - feet;
 
-        int inches = (int)Math.Round(fractionalFeet * 12, MidpointRounding.AwayFromZero);
-        if (inches == 12)
+        int inches = (int)Math.Round(fractionalFeet * EstimateConstants.InchesPerFoot, MidpointRounding.AwayFromZero);
+        if (inches == EstimateConstants.InchesPerFoot)
         {
             feet += 1;
             inches = 0;
@@ -420,7 +420,7 @@ public static class GeometryPropertiesHelper
 
     private static string ToInchesAsMillimeters(double inches)
     {
-        var millimeters = Math.Round(inches * 25.4, MidpointRounding.AwayFromZero);
+        var millimeters = Math.Round(inches * EstimateConstants.MillimetersPerInch, MidpointRounding.AwayFromZero);
         return $"{millimeters:N0} mm";
     }
 
@@ -430,11 +430,11 @@ public static class GeometryPropertiesHelper
     /// </summary>
     private static string ToFeetInches(double totalInches)
     {
-        int feet = (int)(totalInches / 12);
-        double inches = totalInches % 12;
+        int feet = (int)(totalInches / EstimateConstants.InchesPerFoot);
+        double inches = totalInches % EstimateConstants.InchesPerFoot;
 
         int wholeInches = (int)Math.Round(inches, MidpointRounding.AwayFromZero);
-        if (wholeInches == 12)
+        if (wholeInches == EstimateConstants.InchesPerFoot)
         {
             feet += 1;
             wholeInches = 0;
@@ -457,7 +457,7 @@ public static class GeometryPropertiesHelper
             return $"{RoundFractionPart(reducedNum)}:{RoundFractionPart(reducedDen)}";
         }
 
-        var ftInches = denominator / 12.0;
+        var ftInches = denominator / EstimateConstants.InchesPerFoot;
 
         // Handle Civil scale type (tenths)
         if (scaleType == "Civil")
@@ -585,11 +585,11 @@ public static class GeometryPropertiesHelper
         }
 
         int feet = (int)Math.Floor(flatFeet);
-        double inches = (flatFeet - feet) * 12;
+        double inches = (flatFeet - feet) * EstimateConstants.InchesPerFoot;
         int wholeInches = (int)Math.Round(inches, MidpointRounding.AwayFromZero);
         // Rounding can yield 12 inches, for example 4.99 ft giving 4' 12", so the inches carry
         // into the feet.
-        if (wholeInches == 12)
+        if (wholeInches == EstimateConstants.InchesPerFoot)
         {
             feet += 1;
             wholeInches = 0;
@@ -663,7 +663,7 @@ public static class GeometryPropertiesHelper
                     {
                         // Convert SQFT to CY: SQFT * depth (ft) / 27
                         geometry.TotalMeasuredQty =
-                            area * (geometry.DepthInInches / 12.0) / 27 * geometry.Multiplier;
+                            area * (geometry.DepthInInches / EstimateConstants.InchesPerFoot) / EstimateConstants.CubicFeetPerCubicYard * geometry.Multiplier;
                     }
                     else
                     {
@@ -681,7 +681,7 @@ public static class GeometryPropertiesHelper
                     {
                         // Volume: LF * width (ft) * depth (ft) / 27 = CY
                         geometry.TotalMeasuredQty =
-                            length * (geometry.WidthInInches / 12.0) * (geometry.DepthInInches / 12.0) / 27 *
+                            length * (geometry.WidthInInches / EstimateConstants.InchesPerFoot) * (geometry.DepthInInches / EstimateConstants.InchesPerFoot) / EstimateConstants.CubicFeetPerCubicYard *
                             geometry.Multiplier;
                     }
                     else if (IsPitchedGeometry(geometry))
@@ -693,7 +693,7 @@ public static class GeometryPropertiesHelper
                     else if (IsSurfaceArea(geometry))
                     {
                         // Convert LF to SQFT: LF * height (ft)
-                        geometry.TotalMeasuredQty = length * (geometry.HeightInInches / 12.0) * geometry.Multiplier;
+                        geometry.TotalMeasuredQty = length * (geometry.HeightInInches / EstimateConstants.InchesPerFoot) * geometry.Multiplier;
                     }
                     else
                     {
@@ -707,7 +707,7 @@ public static class GeometryPropertiesHelper
                     geometry.ScaledLength = linearLength;
                     
                     // LinearWithDrop: (LF + (dropCount × dropLength)) × multiplier
-                    geometry.TotalMeasuredQty = (linearLength + (geometry.DropCount * (geometry.DropLengthInInches / 12.0))) * geometry.Multiplier;
+                    geometry.TotalMeasuredQty = (linearLength + (geometry.DropCount * (geometry.DropLengthInInches / EstimateConstants.InchesPerFoot))) * geometry.Multiplier;
                     break;
 
                 case SmartPathAnnotationType.Rectangle:
@@ -731,7 +731,7 @@ public static class GeometryPropertiesHelper
                     {
                         // Convert SQFT to CY: SQFT * depth (ft) / 27
                         geometry.TotalMeasuredQty =
-                            rectArea * (geometry.DepthInInches / 12.0) / 27 * geometry.Multiplier;
+                            rectArea * (geometry.DepthInInches / EstimateConstants.InchesPerFoot) / EstimateConstants.CubicFeetPerCubicYard * geometry.Multiplier;
                     }
                     else
                     {
@@ -762,7 +762,7 @@ public static class GeometryPropertiesHelper
     /// inches is 10 ft.
     /// </summary>
     private static double ScaledFeet(double inches, double ratioFloat) =>
-        ratioFloat == 0 ? 0 : inches / (ratioFloat * 12);
+        ratioFloat == 0 ? 0 : inches / (ratioFloat * EstimateConstants.InchesPerFoot);
 
     /// <summary>
     /// Area scales by the square of the linear factor. Example: a ratio of 0.25 means 3 drawing
@@ -771,7 +771,7 @@ public static class GeometryPropertiesHelper
     private static double ScaledSqFeet(double squareInches, double ratioFloat)
     {
         if (ratioFloat == 0) return 0;
-        var inchesPerFoot = ratioFloat * 12;
+        var inchesPerFoot = ratioFloat * EstimateConstants.InchesPerFoot;
         return squareInches / (inchesPerFoot * inchesPerFoot);
     }
 
