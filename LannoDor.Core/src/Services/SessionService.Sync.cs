@@ -38,7 +38,7 @@ public partial class SessionService
         var platform = _deviceInfo.GetPlatform();
 
         // let's decompose all these sessions in separate calls
-        var batchSessions = sessions.Split(50);
+        var batchSessions = sessions.Split(Constants.Sessions.MaxSessionsPerCall);
 
         foreach (var batchSession in batchSessions)
         {
