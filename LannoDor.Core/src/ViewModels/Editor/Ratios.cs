@@ -169,12 +169,12 @@ namespace LannoDor.Core.ViewModels.Editor
 
                 if (IsArchitecture)
                 {
-                    var feet = (long)Math.Floor(Reality / 12);
-                    var inches = Reality - feet * 12;
+                    var feet = (long)Math.Floor(Reality / EstimateConstants.InchesPerFoot);
+                    var inches = Reality - feet * EstimateConstants.InchesPerFoot;
                     return $"{FormatInches(Drawing, withIndices)}\" = {feet}'-{FormatNumber(inches)}\"";
                 }
 
-                return $"{FormatInches(Drawing, withIndices)}\" = {FormatNumber(Reality / 12)}'";
+                return $"{FormatInches(Drawing, withIndices)}\" = {FormatNumber(Reality / EstimateConstants.InchesPerFoot)}'";
             }
 
             public static RatioModel CreateHeader(string header) => new(header);
