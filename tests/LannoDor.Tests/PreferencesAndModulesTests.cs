@@ -60,7 +60,7 @@ namespace LannoDor.Tests
 		private static async Task Until(Func<bool> done)
 		{
 			// A list that the main thread is changing may throw while it is read: not yet.
-			bool Met() { try { return done(); } catch (InvalidOperationException) { return false; } }
+			bool Met() { try { return done(); } catch (Exception e) when (e is InvalidOperationException or ArgumentException) { return false; } }
 			for (var i = 0; i < 600 && !Met(); i++)
 			{
 				await Task.Delay(100);
