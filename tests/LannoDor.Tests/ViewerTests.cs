@@ -27,7 +27,7 @@ namespace LannoDor.Tests
 		internal static async Task Until(Func<bool> condition)
 		{
 			// A list that the main thread is changing may throw while it is read: not yet.
-			bool Met() { try { return condition(); } catch (InvalidOperationException) { return false; } }
+			bool Met() { try { return condition(); } catch (Exception e) when (e is InvalidOperationException or ArgumentException) { return false; } }
 			for (var i = 0; i < 600 && !Met(); i++)
 			{
 				await Task.Delay(100);
@@ -224,6 +224,7 @@ namespace LannoDor.Tests
 			await Until(() => create.SelectedDocument?.Name == "Level 2");
 			create.Create.Execute(null);
 
+			await Until(() => annotations.AllAnnotations.Any(a => a.AnnotationType == AnnotationType.Hyperlink));
 			var link = annotations.AllAnnotations.Single(a => a.AnnotationType == AnnotationType.Hyperlink);
 			Assert.Equal("Level 2", link.HyperlinkInfo.TargetDocumentName);
 			await UntilAsync(() => StoredOnServer(viewer.Document.Id, link.Id));
