@@ -569,34 +569,6 @@ public static class GeometryPropertiesHelper
         return $"{flatArea:N2} {geometry.DisplayUnit}";
     }
 
-    private static string CalculateFlatLinearString(double pitchedLength, double rise, double run, bool isMetric)
-    {
-        var slopeFactor = CalculateSlopeFactor(rise, run);
-        if (slopeFactor == 0)
-            return "";
-
-        // scaledLength is already in feet
-        var flatFeet = pitchedLength / slopeFactor;
-
-        if (isMetric)
-        {
-            var flatMm = Math.Round(flatFeet * 304.8, MidpointRounding.AwayFromZero);
-            return $"{flatMm:N0} mm";
-        }
-
-        int feet = (int)Math.Floor(flatFeet);
-        double inches = (flatFeet - feet) * EstimateConstants.InchesPerFoot;
-        int wholeInches = (int)Math.Round(inches, MidpointRounding.AwayFromZero);
-        // Rounding can yield 12 inches, for example 4.99 ft giving 4' 12", so the inches carry
-        // into the feet.
-        if (wholeInches == EstimateConstants.InchesPerFoot)
-        {
-            feet += 1;
-            wholeInches = 0;
-        }
-        return $"{feet}' {wholeInches}\"";
-    }
-
     #endregion
 
     #region Measurement Methods
