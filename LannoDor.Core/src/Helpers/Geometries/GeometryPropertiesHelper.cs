@@ -246,7 +246,7 @@ public static class GeometryPropertiesHelper
     private static void AddPitchedLinearProperties(List<GeometryProperty> properties, SmartPathGeometry geometry)
     {
         properties.Add(CreateProperty("PitchedLinear", geometry.IsMetric
-            ? ToMetersAsMillimeters(geometry.TotalMeasuredQty)
+            ? ToFeetAsMillimeters(geometry.TotalMeasuredQty)
             : ToFeetInchesForScaledLength(geometry.TotalMeasuredQty), needsTranslation: true));
         properties.Add(CreateRiseProperty(geometry));
         properties.Add(CreateRunProperty(geometry));
@@ -328,7 +328,7 @@ public static class GeometryPropertiesHelper
         }
 
         return CreateProperty("Linear", smartPathGeometry.IsMetric
-            ? ToMetersAsMillimeters(smartPathGeometry.ScaledLength)
+            ? ToFeetAsMillimeters(smartPathGeometry.ScaledLength)
             : ToFeetInchesForScaledLength(smartPathGeometry.ScaledLength), needsTranslation: true);
     }
 
@@ -351,7 +351,7 @@ public static class GeometryPropertiesHelper
 
     private static GeometryProperty CreateFlatLinearProperty(SmartPathGeometry smartPathGeometry) =>
         CreateProperty("FlatLinear", smartPathGeometry.IsMetric
-            ? ToMetersAsMillimeters(smartPathGeometry.ScaledLength)
+            ? ToFeetAsMillimeters(smartPathGeometry.ScaledLength)
             : ToFeetInchesForScaledLength(smartPathGeometry.ScaledLength), needsTranslation: true);
 
     private static GeometryProperty CreateVolumeProperty(SmartPathGeometry smartPathGeometry) =>
@@ -412,7 +412,7 @@ public static class GeometryPropertiesHelper
         return $"{feet}' {inches}\"";
     }
     
-    private static string ToMetersAsMillimeters(double scaledLength)
+    private static string ToFeetAsMillimeters(double scaledLength)
     {
         var millimeters = Math.Round(scaledLength * 304.8, MidpointRounding.AwayFromZero);
         return $"{millimeters:N0} mm";
