@@ -172,23 +172,18 @@ public class FileRevisionsViewModel(IDocumentDownloadService documentDownloadSer
             {
                 using (Progress())
                 {
-                    try
+                    // An incomplete file is removed so it is neither opened nor reused later.
+                    await _documentService.DownloadDocument(message.Document, targetFilename).Safe($"Unable to download document {message.Document.Id}", _ =>
                     {
-                        await _documentService.DownloadDocument(message.Document, targetFilename);
-                    }
-                    catch (Exception)
-                    {
-                        // An incomplete file is removed so it is neither opened nor reused later.
-                        if (File.Exists(targetFilename))
-                        {
-                            File.Delete(targetFilename);
-                        }
-
-                        throw;
-                    }
+                        File.Delete(targetFilename);
+                        targetFilename = string.Empty;
+                    });
                 }
             }
         }
+
+        if (string.IsNullOrEmpty(targetFilename))
+            return;
 
         _openWithDisposable.Disposable = _fileManager.OpenWith(targetFilename, message.Origin);
     }
