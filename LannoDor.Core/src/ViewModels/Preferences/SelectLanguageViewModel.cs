@@ -90,12 +90,12 @@ namespace LannoDor.Core.ViewModels.Preferences
             if (account != null)
             {
                 // we dont wait (and dont want user to wait)
-                AccountService.UpdateAccount(account.FirstName, account.LastName, CurrentLanguage, account.TimezoneId).FireAndForget();
+                AccountService.UpdateAccount(account.FirstName, account.LastName, language.TwoLettersLanguageCode, account.TimezoneId).FireAndForget();
             }
 
             // Resources for the new language are synced without awaiting, so the first screens may
             // show strings until the sync finishes.
-            _resourceSyncService.SyncResources(CurrentLanguage).FireAndForget();
+            _resourceSyncService.SyncResources(language.TwoLettersLanguageCode).FireAndForget();
 
             Close(null);
 
