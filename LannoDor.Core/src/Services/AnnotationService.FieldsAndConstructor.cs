@@ -155,6 +155,9 @@ public partial class AnnotationService : IAnnotationService
     private readonly ISubject<AnnotationPropertyChange> _annotationPropertiesChangedSubject =
         new Subject<AnnotationPropertyChange>();
     private readonly PendingTaskTracker _localWrites = new();
+    // Held by an upload from reading the dirty rows until it writes them back as sent, and by each
+    // local annotation write, so a write made meanwhile is not overwritten and stays dirty.
+    private readonly SemaphoreSlim _syncUpLock = new SemaphoreSlim(1, 1);
     #endregion
     #endregion
 

@@ -397,7 +397,7 @@ namespace LannoDor.Core.Services
             var documentRepo = await userDb.GetRepository<Document>();
             try
             {
-                var saveTask = forceUpdateOnly ? annotationRepo.UpdateAll(annotations) : annotationRepo.InsertOrUpdateAll(annotations);
+                var saveTask = WithSyncUpLock(() => forceUpdateOnly ? annotationRepo.UpdateAll(annotations) : annotationRepo.InsertOrUpdateAll(annotations));
                 await saveTask;
             }
             catch (Exception ex)

@@ -302,7 +302,20 @@ public partial class AnnotationService : IAnnotationService
 
         var userDb = await _db.GetUserDatabase(_accountService.Account);
 
-        await SyncUp(userDb);
+        await WithSyncUpLock(() => SyncUp(userDb));
+    }
+
+    private async Task WithSyncUpLock(Func<Task> action)
+    {
+        await _syncUpLock.WaitAsync();
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            _syncUpLock.Release();
+        }
     }
 
     private async Task SyncUp(IDatabaseConnection userDb)
