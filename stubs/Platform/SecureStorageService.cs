@@ -52,5 +52,12 @@ public class SecureStorageService : ISecureStorageService
         ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(_path)) ?? new()
         : new();
 
-    private void Write(Dictionary<string, string> values) => File.WriteAllText(_path, JsonConvert.SerializeObject(values));
+    // Written whole beside the file and moved over it, so an app started on the same folder never
+    // reads a half-written file.
+    private void Write(Dictionary<string, string> values)
+    {
+        var written = $"{_path}.{Guid.NewGuid():N}";
+        File.WriteAllText(written, JsonConvert.SerializeObject(values));
+        File.Move(written, _path, true);
+    }
 }
