@@ -37,7 +37,7 @@ namespace LannoDor.Tests
 			await Until(() => groups.MeasureGroups.Any(g => g.Name == "Walls"));
 			var walls = groups.MeasureGroups.First(g => g.Name == "Walls");
 			groups.SelectGroupCommand.Execute(walls);
-			viewer.ToggleLineMeasure.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.ToggleLineMeasure.Execute(null));
 			var annotations = setup.Resolve<IAnnotationService>();
 			foreach (var (point, state) in new[] { (new Point(100, 100), TouchState.Start), (new Point(500, 100), TouchState.Move), (new Point(500, 100), TouchState.End) })
 			{
@@ -55,9 +55,8 @@ namespace LannoDor.Tests
 		// The sheet's calibration screen, opened from the measure tools once its layers are bound, in metric.
 		private static async Task<CalibrationAndRatioViewModel> MetricCalibration(Setup setup, DocumentViewerViewModel viewer)
 		{
-			await Until(() => viewer.LayersReady);
-			viewer.ToggleMeasure.Execute(null);
-			viewer.ToggleCalibration.Execute(null);
+			await Until(() => viewer.LayersReady && viewer.ToggleMeasure.CanExecute(null) && viewer.ToggleCalibration.CanExecute(null));
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => { viewer.ToggleMeasure.Execute(null); viewer.ToggleCalibration.Execute(null); });
 			var calibration = Assert.IsType<CalibrationAndRatioViewModel>(await setup.Presenter.WaitFor<CalibrationAndRatioViewModel>(Wait));
 			calibration.SetIsImperial.Execute(false);
 			return calibration;
@@ -82,10 +81,10 @@ namespace LannoDor.Tests
 			var calibration = await MetricCalibration(setup, viewer);
 			calibration.RatioSelected.Execute(calibration.RatioValues!.First(r => r.Ratio == 50));
 
-			viewer.ToggleLineMeasure.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.ToggleLineMeasure.Execute(null));
 			await Touch(setup, (100, 100, TouchState.Start), (1540, 100, TouchState.Move), (1540, 100, TouchState.End));
 			var line = setup.Resolve<IAnnotationService>().FocusedAnnotation!;
-			viewer.ToggleAreaMeasure.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.ToggleAreaMeasure.Execute(null));
 			foreach (var (x, y) in new[] { (100, 100), (1540, 100), (1540, 1540), (100, 1540) })
 			{
 				await Touch(setup, (x, y, TouchState.Start), (x, y, TouchState.End));
@@ -110,7 +109,7 @@ namespace LannoDor.Tests
 			calibration.CalibrationMajorUnitValue = "5";
 			await setup.MainThread.ExecuteOnMainThreadAsync(() => calibration.SaveCalibration.Execute());
 
-			viewer.ToggleLineMeasure.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.ToggleLineMeasure.Execute(null));
 			await Touch(setup, (100, 400, TouchState.Start), (820, 400, TouchState.Move), (820, 400, TouchState.End));
 
 			Assert.Equal("2.5 m", setup.Resolve<IAnnotationService>().FocusedAnnotation!.Measure!.Perimeter.AsString());

@@ -205,14 +205,14 @@ namespace LannoDor.Tests
 			var (setup, viewer) = await OpenLevel1();
 			var annotations = Mvx.IoCProvider.Resolve<IAnnotationService>();
 			await Until(() => viewer.LayersReady && viewer.Hyperlink.CanExecute(null));
-			viewer.Hyperlink.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.Hyperlink.Execute(null));
 			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
 			{
 				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
 				annotations.ReceiveTouch(new Point(900, 700), TouchState.Move);
 				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
 			});
-			viewer.PositiveCommand.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.PositiveCommand.Execute(null));
 			foreach (var name in new[] { "Architecture", "Floor plans", "Level 2" })
 			{
 				var picker = Assert.IsType<CreateHyperlinkViewModel>(await setup.Presenter.WaitFor<CreateHyperlinkViewModel>(Wait));
@@ -239,14 +239,14 @@ namespace LannoDor.Tests
 
 			// The next hyperlink starts with no target document, not with the last one's.
 			await Until(() => viewer.LayersReady && viewer.Hyperlink.CanExecute(null));
-			viewer.Hyperlink.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.Hyperlink.Execute(null));
 			await Mvx.IoCProvider.Resolve<IMvxMainThreadAsyncDispatcher>().ExecuteOnMainThreadAsync(() =>
 			{
 				annotations.ReceiveTouch(new Point(400, 300), TouchState.Start);
 				annotations.ReceiveTouch(new Point(900, 700), TouchState.Move);
 				annotations.ReceiveTouch(new Point(900, 700), TouchState.End);
 			});
-			viewer.PositiveCommand.Execute(null);
+			await setup.MainThread.ExecuteOnMainThreadAsync(() => viewer.PositiveCommand.Execute(null));
 			var next = Assert.IsType<CreateHyperlinkViewModel>(await setup.Presenter.WaitFor<CreateHyperlinkViewModel>(Wait));
 			await Until(() => next.Items.Any());
 			Assert.Null(next.SelectedDocument);
