@@ -18,6 +18,7 @@ using LannoDor.Client.Entities.Annotations;
 using LannoDor.Client.Helpers;
 using LannoDor.Client.Interfaces;
 using LannoDor.Core.Extensions;
+using LannoDor.Core.Threading;
 using LannoDor.Core.Helpers;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.Interfaces.Takeoffs;
@@ -157,7 +158,7 @@ public partial class AnnotationService : IAnnotationService
     private readonly PendingTaskTracker _localWrites = new();
     // Held by an upload from reading the dirty rows until it writes them back as sent, and by each
     // local annotation write, so a write made meanwhile is not overwritten and stays dirty.
-    private readonly SemaphoreSlim _syncUpLock = new SemaphoreSlim(1, 1);
+    private readonly AsyncLock _syncUpLock = new AsyncLock();
     #endregion
     #endregion
 

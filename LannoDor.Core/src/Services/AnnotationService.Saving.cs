@@ -397,8 +397,11 @@ namespace LannoDor.Core.Services
             var documentRepo = await userDb.GetRepository<Document>();
             try
             {
-                var saveTask = WithSyncUpLock(() => forceUpdateOnly ? annotationRepo.UpdateAll(annotations) : annotationRepo.InsertOrUpdateAll(annotations));
-                await saveTask;
+                using (await _syncUpLock.LockAsync())
+                {
+                    var saveTask = forceUpdateOnly ? annotationRepo.UpdateAll(annotations) : annotationRepo.InsertOrUpdateAll(annotations);
+                    await saveTask;
+                }
             }
             catch (Exception ex)
             {

@@ -302,19 +302,9 @@ public partial class AnnotationService : IAnnotationService
 
         var userDb = await _db.GetUserDatabase(_accountService.Account);
 
-        await WithSyncUpLock(() => SyncUp(userDb));
-    }
-
-    private async Task WithSyncUpLock(Func<Task> action)
-    {
-        await _syncUpLock.WaitAsync();
-        try
+        using (await _syncUpLock.LockAsync())
         {
-            await action();
-        }
-        finally
-        {
-            _syncUpLock.Release();
+            await SyncUp(userDb);
         }
     }
 
