@@ -256,10 +256,7 @@ namespace LannoDor.Tests
 			var db = await setup.Resolve<LannoDor.Database.IDatabaseService>().GetUserDatabase(setup.Resolve<IAccountService>().Account);
 			var priorities = await db.GetRepository<IssuePriority>();
 			async Task<bool> Kept() => (await priorities.List(p => p.ProjectId == folder.ProjectId)).Any(p => p.DisplayName == "High");
-			for (var i = 0; i < 600 && !await Kept(); i++)
-			{
-				await Task.Delay(100);
-			}
+			await ViewerTests.UntilAsync(Kept);
 			Assert.True(await Kept());
 
 			var projects = await db.GetRepository<LannoDor.Client.Entities.Project>();
