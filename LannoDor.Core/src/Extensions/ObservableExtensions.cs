@@ -51,11 +51,11 @@ public static class ObservableExtensions
 		this IObservable<TSource> source,
 		Func<TSource, IObservable<TResult>> selector)
 	{
-		// The serial disposable is shared by every subscription to the result, so two subscribers
-		// cancel each other's inner streams.
-		var subscription = new SerialDisposable();
 		return Observable.Create<TResult>(o =>
 		{
+			// Each subscription to the result has its own serial disposable, so subscribers do not
+			// cancel each other's inner streams, and one made after another ended still gets values.
+			var subscription = new SerialDisposable();
 			// Each new source value disposes the previous inner subscription; inner completion is
 			// ignored, so only source completion completes the result.
 			IDisposable sourceSubscription = source.Subscribe<TSource>(v =>
