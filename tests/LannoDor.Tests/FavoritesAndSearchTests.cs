@@ -69,6 +69,27 @@ namespace LannoDor.Tests
 		}
 
 		[Fact]
+		public async Task ANameTypedWhileTheUsersToShareWithLoadNarrowsTheListOnceLoaded()
+		{
+			var (setup, root) = await OpenFolder("Harbour Office Tower");
+			await Until(() => root.Items.Any());
+			await Mvx.IoCProvider.Resolve<IFavoriteService>().CreateFavorite("Snagging", root.ProjectId);
+			root.NavigationMenuViewModel.FavoritesCommand.Execute(null);
+			var favorites = Assert.IsType<FavoritesViewModel>(await setup.Presenter.WaitFor<FavoritesViewModel>(Wait));
+			await Until(() => favorites.Items.Any(f => f.Name == "Snagging"));
+			favorites.ShareFavoriteCommand.Execute(favorites.Items.First(f => f.Name == "Snagging"));
+			var manage = Assert.IsType<ManageSharedFavoritesViewModel>(await setup.Presenter.WaitFor<ManageSharedFavoritesViewModel>(Wait));
+			await Until(() => manage.SelectablePermissions.Any(p => p.Selected));
+			manage.PermissionSelectedCommand.Execute(manage.SelectablePermissions.First(p => p.Permission == FavoritePermission.Shared));
+			var users = Assert.IsType<SelectUsersForSharedFavoriteViewModel>(await setup.Presenter.WaitFor<SelectUsersForSharedFavoriteViewModel>(Wait));
+
+			users.SearchQuery = "Bob";
+			await users.InitializeTask;
+
+			Assert.Empty(users.Users);
+		}
+
+		[Fact]
 		public async Task SearchingAWordOfADocumentsNameListsOnlyTheDocumentsItNames()
 		{
 			var (_, folder) = await OpenFolder("Harbour Office Tower", "Architecture", "Floor plans");

@@ -41,10 +41,9 @@ public class SelectUsersForSharedFavoriteViewModel
     }
 
     /// <summary>
-    /// Stays null until StartAsync has loaded the users. Changing SearchQuery before that makes
-    /// RefreshItems enumerate null.
+    /// Stays empty until StartAsync has loaded the users, so a search typed before that lists no one.
     /// </summary>
-    private IEnumerable<SelectableUserItemViewModel> _allUsers;
+    private IEnumerable<SelectableUserItemViewModel> _allUsers = [];
 
     private string _searchQuery;
     private Guid _projectId;
@@ -97,7 +96,7 @@ public class SelectUsersForSharedFavoriteViewModel
     {
         await base.StartAsync();
         var usersInProject = await _projectService.GetUsers(_projectId, true, false, false);
-        // Null from the service leaves the list empty and _allUsers unset.
+        // Null from the service leaves the list and _allUsers empty.
         if (usersInProject == null)
             return;
 
@@ -113,9 +112,9 @@ public class SelectUsersForSharedFavoriteViewModel
             .ToArray();
 
         // The same array backs both the visible list and the search source, so item selection
-        // state survives filtering.
-        Users.AddRange(viewModels);
+        // state survives filtering. A search typed while the users loaded narrows the list.
         _allUsers = viewModels;
+        RefreshItems();
     }
 
     public ICommand ItemSelectedCommand => _itemSelectedCommand ??= new MvxCommand<SelectableUserItemViewModel>(item =>
