@@ -223,9 +223,12 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
 
     private void ApplyFilters()
     {
-        // FilterText does not narrow the list. Only the list that RefreshItems precomputed is
-        // shown.
-        FilteredHistoryItems = FilteredWorkflowsHistoryUsingFilter;
+        // FilterText narrows the list that RefreshItems precomputed to the entries whose user,
+        // field, action or values contain it, ignoring case.
+        FilteredHistoryItems = string.IsNullOrEmpty(FilterText)
+            ? FilteredWorkflowsHistoryUsingFilter
+            : FilteredWorkflowsHistoryUsingFilter.Where(h => new[] { h.User?.FullName, h.FieldName, h.ActionName, h.FormattedFrom, h.FormattedTo, h.ComplexTypeFrom?.Name, h.ComplexTypeTo?.Name }
+                .Any(t => t?.Contains(FilterText, StringComparison.OrdinalIgnoreCase) == true)).ToArray();
         RaiseFilterPropertyChanged();
     }
 
