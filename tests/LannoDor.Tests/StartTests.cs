@@ -1,5 +1,9 @@
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using LannoDor.Client.Interfaces;
 using LannoDor.Core;
+using LannoDor.Core.Services;
 using LannoDor.Core.ViewModels;
 using LannoDor.Platform;
 using LannoDor.Settings;
@@ -102,6 +106,29 @@ namespace LannoDor.Tests
 
 			Assert.Equal(Strings.login_email_error_message, login.ErrorMessage);
 			Assert.Same(login, setup.Presenter.Current);
+		}
+
+		[Fact]
+		public async Task FieldEncryptionGivesEachValueItsOwnCiphertextAndStillReadsStoredOnes()
+		{
+			var setup = new Setup(NewDataFolder());
+			await setup.Start();
+			var encryption = setup.Resolve<IFieldEncryptionService>();
+
+			var first = encryption.Encrypt(SeededEmail);
+			var second = encryption.Encrypt(SeededEmail);
+
+			Assert.NotEqual(first, second);
+			Assert.Equal(SeededEmail, encryption.Decrypt(first));
+			Assert.Equal(SeededEmail, encryption.Decrypt(second));
+			// A value stored before, made with the stored key and IV alone.
+			var storage = setup.Resolve<ISecureStorageService>();
+			using var aes = Aes.Create();
+			aes.Key = Convert.FromBase64String(await storage.GetValue("field_encryption_key"));
+			aes.IV = Convert.FromBase64String(await storage.GetValue("field_encryption_iv"));
+			var plain = Encoding.UTF8.GetBytes(SeededEmail);
+			var stored = Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
+			Assert.Equal(SeededEmail, encryption.Decrypt(stored));
 		}
 	}
 }

@@ -21,6 +21,11 @@ namespace LannoDor.Core.Services
         /// </summary>
         private const string KeyStorageKey = "field_encryption_key";
         private const string IvStorageKey = "field_encryption_iv";
+        /// <summary>
+        /// Marks a value written with its own IV in front of the ciphertext; values without it were
+        /// written with the stored IV and still decrypt with it. The colon never occurs in base64.
+        /// </summary>
+        private const string OwnIvPrefix = "iv:";
 
         private readonly ISecureStorageService _secureStorage;
         private readonly ILogger _logger;
@@ -142,18 +147,18 @@ namespace LannoDor.Core.Services
 
             EnsureInitialized();
 
-            // The same key and IV are used for every value, so identical plaintexts always give
-            // identical ciphertext.
+            // A fresh IV for every value, stored in front of the ciphertext, so identical
+            // plaintexts give different ciphertext.
             using var aes = Aes.Create();
             aes.Key = _key;
-            aes.IV = _iv;
+            aes.GenerateIV();
 
             using var encryptor = aes.CreateEncryptor();
 
             var plainBytes = Encoding.UTF8.GetBytes(plainText);
             var encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
 
-            return Convert.ToBase64String(encryptedBytes);
+            return OwnIvPrefix + Convert.ToBase64String([.. aes.IV, .. encryptedBytes]);
         }
 
         /// <summary>
@@ -174,14 +179,16 @@ namespace LannoDor.Core.Services
 
             using var aes = Aes.Create();
             aes.Key = _key;
-            aes.IV = _iv;
-
-            using var decryptor = aes.CreateDecryptor();
+            var ownIv = cipherText.StartsWith(OwnIvPrefix, StringComparison.Ordinal);
 
             // Throws FormatException for text that is not base64, in addition to the
             // CryptographicException on a key mismatch.
-            var cipherBytes = Convert.FromBase64String(cipherText);
-            var decryptedBytes = decryptor.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
+            var cipherBytes = Convert.FromBase64String(ownIv ? cipherText.Substring(OwnIvPrefix.Length) : cipherText);
+            var ivLength = ownIv ? aes.BlockSize / 8 : 0;
+            aes.IV = ownIv ? cipherBytes[..ivLength] : _iv;
+
+            using var decryptor = aes.CreateDecryptor();
+            var decryptedBytes = decryptor.TransformFinalBlock(cipherBytes, ivLength, cipherBytes.Length - ivLength);
 
             return Encoding.UTF8.GetString(decryptedBytes);
         }
