@@ -8,6 +8,7 @@ using LannoDor.Core.ViewModels;
 using LannoDor.Platform;
 using LannoDor.Settings;
 using Microsoft.AspNetCore.Builder;
+using MvvmCross.Navigation;
 using Xunit;
 
 namespace LannoDor.Tests
@@ -106,6 +107,23 @@ namespace LannoDor.Tests
 
 			Assert.Equal(Strings.login_email_error_message, login.ErrorMessage);
 			Assert.Same(login, setup.Presenter.Current);
+		}
+
+		[Fact]
+		public async Task BackFromForgotPasswordWithoutLoginUnderItOpensALoginThatSignsIn()
+		{
+			var setup = new Setup(NewDataFolder());
+			await setup.Start();
+			await setup.Resolve<IMvxNavigationService>().Navigate<ForgotPasswordViewModel, string>(SeededEmail);
+			var forgotPassword = Assert.IsType<ForgotPasswordViewModel>(setup.Presenter.Current);
+
+			forgotPassword.NavigateBackCommand.Execute(null);
+			var login = Assert.IsType<LoginViewModel>(await setup.Presenter.WaitFor<LoginViewModel>(Wait));
+			await login.InitializeTask;
+			login.Password = SeededPassword;
+			login.LoginCommand.Execute(null);
+
+			Assert.IsType<HomeViewModel>(await setup.Presenter.WaitFor<HomeViewModel>(Wait));
 		}
 
 		[Fact]

@@ -14,7 +14,7 @@ namespace LannoDor.Core.ViewModels
 {
     /// <summary>
     /// Sign-in screen. One of the Prepare overloads must run before StartAsync, because StartAsync
-    /// reads Email and AuthorizationServer.
+    /// reads Email and AuthorizationServer (looked up by Email when the legacy overload ran).
     /// </summary>
     public class LoginViewModel : BaseViewModel<AuthNavModel>
     {
@@ -148,6 +148,9 @@ namespace LannoDor.Core.ViewModels
             // The base start runs alongside the biometric prompt; WhenAll waits for both.
             var tasks = new List<Task> { base.StartAsync() };
 
+            // The legacy Prepare carries only the email, so the server is looked up for it, as the
+            // server selection screen does when it is given none.
+            AuthorizationServer ??= (await _authorizationServerService.GetAuthorizationServers(Email))?.FirstOrDefault();
             var account = await AccountService.GetAccount(Email);
             if (AuthorizationServer.UsesCookies && await _biometricService.IsBiometricLoginSetupForUser(account))
             {
