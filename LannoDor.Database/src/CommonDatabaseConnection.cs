@@ -43,11 +43,12 @@ namespace LannoDor.Database
         {
             if (await Connection.ColumnExists("CachedAccount", "OfflineFolderStructureUpdated"))
             {
-                // The copy made by CREATE TABLE AS keeps only the listed columns and loses
-                // constraints and indexes; CreateTables afterwards restores what the entity
-                // mapping declares.
+                // The copy keeps only the listed columns. It is declared with the primary key on
+                // Email, because CreateTables afterwards only adds missing columns to an existing
+                // table and would not restore a lost key.
                 await this.ExecuteAsync(new[]{
-                    "CREATE TABLE CachedAccount_bak AS SELECT Email, Id, FirstName, LastName, EmailConfirmed, PreferredLanguage, DocumentNavigationVisible, DocumentWPFNavigationVisible, DefaultLayerIsPublic, TimezoneId FROM CachedAccount",
+                    "CREATE TABLE CachedAccount_bak (Email varchar primary key not null, Id varchar(36), FirstName varchar, LastName varchar, EmailConfirmed integer, PreferredLanguage varchar, DocumentNavigationVisible integer, DocumentWPFNavigationVisible integer, DefaultLayerIsPublic integer, TimezoneId varchar(36))",
+                    "INSERT INTO CachedAccount_bak SELECT Email, Id, FirstName, LastName, EmailConfirmed, PreferredLanguage, DocumentNavigationVisible, DocumentWPFNavigationVisible, DefaultLayerIsPublic, TimezoneId FROM CachedAccount",
                     "DROP TABLE CachedAccount",
                     "ALTER TABLE CachedAccount_bak RENAME TO CachedAccount"
                 });
@@ -79,7 +80,8 @@ namespace LannoDor.Database
                     "ALTER TABLE CachedAccount ADD COLUMN NewLayersArePublic integer",
                     "UPDATE CachedAccount SET NewMarkupsArePublic = DefaultLayerIsPublic",
                     "UPDATE CachedAccount SET NewLayersArePublic = NewMarkupsArePublic",
-                    "CREATE TABLE CachedAccount_bak AS SELECT Email, Id, FirstName, LastName, EmailConfirmed, PreferredLanguage, DocumentNavigationVisible, DocumentWPFNavigationVisible, NewMarkupsArePublic, NewLayersArePublic, TimezoneId, StorageUrl FROM CachedAccount",
+                    "CREATE TABLE CachedAccount_bak (Email varchar primary key not null, Id varchar(36), FirstName varchar, LastName varchar, EmailConfirmed integer, PreferredLanguage varchar, DocumentNavigationVisible integer, DocumentWPFNavigationVisible integer, NewMarkupsArePublic integer, NewLayersArePublic integer, TimezoneId varchar(36), StorageUrl varchar)",
+                    "INSERT INTO CachedAccount_bak SELECT Email, Id, FirstName, LastName, EmailConfirmed, PreferredLanguage, DocumentNavigationVisible, DocumentWPFNavigationVisible, NewMarkupsArePublic, NewLayersArePublic, TimezoneId, StorageUrl FROM CachedAccount",
                     "DROP TABLE CachedAccount",
                     "ALTER TABLE CachedAccount_bak RENAME TO CachedAccount"
                 });

@@ -98,8 +98,9 @@ internal class UserDatabaseConnection : DatabaseConnection
             "UPDATE DownloadedItem SET RetryNum = RetryThumbnail WHERE RetryThumbnail < RetryTiles"),
         () => ExecuteAsync(
             "UPDATE DownloadedItem SET Progress = 1 WHERE ProgressTiles = 1 AND ProgressThumbnails = 1"),
-        () => ExecuteAsync(
-            "CREATE TABLE DownloadedItem_bak AS SELECT Id, ProjectId, Type,HasBeenManuallySetOffline,HasNewVersionAvailable,ParentFolderId,FavoriteIds, IsChildItemHasError, IsDownloaded,RetryNum, Progress  FROM DownloadedItem"),
+        () => ExecuteAsync(new[] {
+            "CREATE TABLE DownloadedItem_bak (Id varchar(36) primary key not null, ProjectId varchar(36), Type integer, HasBeenManuallySetOffline integer, HasNewVersionAvailable integer, ParentFolderId varchar(36), FavoriteIds varchar, IsChildItemHasError integer, IsDownloaded integer, RetryNum integer, Progress float)",
+            "INSERT INTO DownloadedItem_bak SELECT Id, ProjectId, Type,HasBeenManuallySetOffline,HasNewVersionAvailable,ParentFolderId,FavoriteIds, IsChildItemHasError, IsDownloaded,RetryNum, Progress  FROM DownloadedItem" }),
         () => ExecuteAsync("DROP TABLE DownloadedItem"),
         () => ExecuteAsync("ALTER TABLE DownloadedItem_bak RENAME TO DownloadedItem"),
         () => ExecuteAsync("ALTER TABLE Favorite ADD COLUMN Permission integer NOT NULL default 1"),
@@ -114,8 +115,9 @@ internal class UserDatabaseConnection : DatabaseConnection
             "UPDATE User SET ProjectRole = 2 WHERE EXISTS (SELECT * FROM Project WHERE User.ProjectId = Project.Id AND User.ProjectRole = 1 AND Project.ReviewerCanSeePublicAnnotations =1)"),
         () => ExecuteAsync(
             "UPDATE Project SET ProjectRole =  2 WHERE ProjectRole = 1 and ReviewerCanSeePublicAnnotations = 1"),
-        () => ExecuteAsync(
-            "CREATE TABLE Project_bak AS SELECT Id, Name, LastModified,ProjectRole,IsActive,SerializedDocumentOrderPatterns,TimezoneId, OrganizationId FROM Project"),
+        () => ExecuteAsync(new[] {
+            "CREATE TABLE Project_bak (Id varchar(36) primary key not null, Name varchar, LastModified bigint, ProjectRole integer, IsActive integer, SerializedDocumentOrderPatterns varchar, TimezoneId varchar(36), OrganizationId varchar(36))",
+            "INSERT INTO Project_bak SELECT Id, Name, LastModified,ProjectRole,IsActive,SerializedDocumentOrderPatterns,TimezoneId, OrganizationId FROM Project" }),
         () => ExecuteAsync("DROP TABLE Project"),
         () => ExecuteAsync("ALTER TABLE Project_bak RENAME TO Project"),
         () => ExecuteAsync("ALTER TABLE AnnotationGroup ADD COLUMN LayerId varchar(36)"),
@@ -143,8 +145,9 @@ internal class UserDatabaseConnection : DatabaseConnection
         () => ExecuteAsync("ALTER TABLE Document ADD COLUMN IsHyperlinkSaved bit NOT NULL default 0"),
         () => ExecuteAsync("ALTER TABLE Document ADD COLUMN HyperlinksSize integer NOT NULL default 0"),
         () => ExecuteAsync("ALTER TABLE Document ADD COLUMN HyperlinksExtractedOn bigint"),
-        () => ExecuteAsync(
-            "CREATE TABLE Hyperlink_bak AS SELECT Id,DocumentId,Rotation,X,Y,Width,Height,Text,HyperlinkType,HyperlinkShape FROM Hyperlink"),
+        () => ExecuteAsync(new[] {
+            "CREATE TABLE Hyperlink_bak (Id varchar(36) primary key not null, DocumentId varchar(36), Rotation integer, X float, Y float, Width float, Height float, Text varchar, HyperlinkType integer, HyperlinkShape integer)",
+            "INSERT INTO Hyperlink_bak SELECT Id,DocumentId,Rotation,X,Y,Width,Height,Text,HyperlinkType,HyperlinkShape FROM Hyperlink" }),
         () => ExecuteAsync("DROP TABLE Hyperlink"),
         () => ExecuteAsync("ALTER TABLE Hyperlink_bak RENAME TO Hyperlink"),
         () => ExecuteAsync("ALTER TABLE DownloadedItem ADD COLUMN RootId varchar(36)"),
@@ -170,7 +173,9 @@ internal class UserDatabaseConnection : DatabaseConnection
         () => ExecuteAsync("ALTER TABLE Issue ADD COLUMN CreatedOn bigint"),
         () => ExecuteAsync("DELETE FROM ProjectSync WHERE ProjectSyncType = 6"),
         () => ExecuteAsync("ALTER TABLE ProjectSettings ADD COLUMN SyncSearchOnlyLastRevision integer NOT NULL default 0"),
-        () => ExecuteAsync("CREATE TABLE Project_bak AS SELECT Id, Name, LastModified, ProjectRole, IsActive, SerializedDocumentOrderPatterns, TimezoneId, OrganizationId, DisablePublicDefaultLayer, StorageUrl, ForceAdditionalInformationsOnIssueCompletion FROM Project"),
+        () => ExecuteAsync(new[] {
+            "CREATE TABLE Project_bak (Id varchar(36) primary key not null, Name varchar, LastModified bigint, ProjectRole integer, IsActive integer, SerializedDocumentOrderPatterns varchar, TimezoneId varchar(36), OrganizationId varchar(36), DisablePublicDefaultLayer integer, StorageUrl varchar, ForceAdditionalInformationsOnIssueCompletion integer)",
+            "INSERT INTO Project_bak SELECT Id, Name, LastModified, ProjectRole, IsActive, SerializedDocumentOrderPatterns, TimezoneId, OrganizationId, DisablePublicDefaultLayer, StorageUrl, ForceAdditionalInformationsOnIssueCompletion FROM Project" }),
         () => ExecuteAsync("DROP TABLE Project"),
         () => ExecuteAsync("ALTER TABLE Project_bak RENAME TO Project"),
         () => ExecuteAsync("ALTER TABLE Annotation ADD COLUMN IsOnLatestRevision integer default 0"),
@@ -199,7 +204,9 @@ internal class UserDatabaseConnection : DatabaseConnection
 		() => ExecuteAsync("UPDATE DailyReportComment SET Content = Text"),
 		() => ExecuteAsync("UPDATE DailyReportComment SET Content = SUBSTR(Content, 10) WHERE Text LIKE 'Approved:%' OR Text LIKE 'Approuvé:%' OR Text LIKE 'Rejected:%'"),
 		() => ExecuteAsync("UPDATE DailyReportComment SET Content = SUBSTR(Content,8) WHERE Text LIKE 'Rejeté:%'"),
-		() => ExecuteAsync("CREATE TABLE DailyReportComment_bak AS SELECT Id, ProjectId, DailyReportId, UserCreatedId, UserModifiedId , DateCreated , DateModified, ProjectUserAuthorId , ProjectUserAuthorString, Content , Badge , Silent , IsDeleted , IsPublished, IsDirty FROM DailyReportComment"),
+		() => ExecuteAsync(new[] {
+			"CREATE TABLE DailyReportComment_bak (Id varchar(36) primary key not null, ProjectId varchar(36), DailyReportId varchar(36), UserCreatedId varchar(36), UserModifiedId varchar(36), DateCreated bigint, DateModified bigint, ProjectUserAuthorId varchar(36), ProjectUserAuthorString varchar, Content varchar, Badge integer, Silent integer, IsDeleted integer, IsPublished integer, IsDirty integer)",
+			"INSERT INTO DailyReportComment_bak SELECT Id, ProjectId, DailyReportId, UserCreatedId, UserModifiedId , DateCreated , DateModified, ProjectUserAuthorId , ProjectUserAuthorString, Content , Badge , Silent , IsDeleted , IsPublished, IsDirty FROM DailyReportComment" }),
 		() => ExecuteAsync("DROP TABLE DailyReportComment"),
 		() => ExecuteAsync("ALTER TABLE DailyReportComment_bak RENAME TO DailyReportComment"),
 		() => ExecuteAsync("DELETE FROM ProjectSync WHERE ProjectSyncType = 10"),

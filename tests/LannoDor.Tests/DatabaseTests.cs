@@ -83,6 +83,26 @@ public class DatabaseTests : IDisposable
         databases.FreeDatabases();
     }
 
+    [Fact]
+    public async Task UpgradedAccountCacheKeepsItsRowsAndOneRowPerEmail()
+    {
+        var factory = new LannoDorSqliteConnectionFactory(_folder);
+        // A common database from before OfflineFolderStructureUpdated and DefaultLayerIsPublic were removed.
+        var old = factory.GetAsyncConnection("lannodor.dat");
+        await old.ExecuteAsync("CREATE TABLE CachedAccount (Email varchar primary key not null, Id varchar(36), FirstName varchar, LastName varchar, "
+            + "EmailConfirmed integer, PreferredLanguage varchar, DocumentNavigationVisible integer, DocumentWPFNavigationVisible integer, "
+            + "DefaultLayerIsPublic integer, TimezoneId varchar(36), OfflineFolderStructureUpdated bigint)");
+        await old.ExecuteAsync("INSERT INTO CachedAccount (Email, FirstName, DefaultLayerIsPublic) VALUES (?, 'Ada', 1)", _account.Email);
+        await old.CloseAsync();
+
+        var accounts = await (await new DatabaseService(factory, FTSVersion.FTS5).GetCommonDatabase()).GetRepository<CachedAccount>();
+
+        var kept = await accounts.Get(_account.Email);
+        Assert.Equal("Ada", kept.FirstName);
+        Assert.True(kept.NewLayersArePublic);
+        await Assert.ThrowsAsync<SQLite.SQLiteException>(() => accounts.Insert(new CachedAccount { Email = _account.Email }));
+    }
+
     public void Dispose()
     {
         Directory.Delete(_folder, true);
