@@ -248,15 +248,16 @@ namespace LannoDor.Core.ViewModels
 		/// <summary> Shows owner or collaborator onboarding if necessary, starts initial project synchronization, and applies migrations. </summary>
 		private async Task Setup()
 		{
+			if (_isFromNewLogin)
+			{
+				// Migrations run only after a new login. They come first, so the lock is taken
+				// before Initialize returns and the first appearance waits for them.
+				await ApplyMigrationsIfAny();
+			}
+
 			var organizations = await _organizationService.GetOrganizations();
 			// Relies on the enum order: Manager and any role ordered above it count as admin.
 			IsUserAdminOnAnyProject = organizations.Any(o => o.OrganizationRole >= OrganizationRole.Manager);
-
-			if (_isFromNewLogin)
-			{
-				// Migrations run only after a new login.
-				await ApplyMigrationsIfAny();
-			}
 
 			// The biometric prompt is considered only when there is an account and the current
 			// authorization server uses cookies. The modal is not awaited, so the rest of setup
