@@ -55,7 +55,7 @@ public partial class AnnotationService : IAnnotationService
 
             // The document is scaled against a 3456 x 2592 reference on its longer side. For
             // example, a width of 6912 gives ds = 2, so InitialScale is half the main zoom.
-            var ds = actualDocSize.Width >= actualDocSize.Height ? actualDocSize.Width / AnnotationViewModel.A0Width : actualDocSize.Height / AnnotationViewModel.A0Height;
+            var ds = actualDocSize.Width >= actualDocSize.Height ? actualDocSize.Width / AnnotationViewModel.A0Width : actualDocSize.Height / AnnotationViewModel.A0Width;
 
             annotation.InitialScale = _annotationManager.GetZoom("Main") / ds;
         }

@@ -259,7 +259,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		{
 			// Scales against the A0 reference size along the longer side; a 6912-wide landscape
 			// sheet gives 6912 / 3456 = 2.
-			return DocumentSize.Width >= DocumentSize.Height ? DocumentSize.Width / A0Width : DocumentSize.Height / A0Height;
+			return DocumentSize.Width >= DocumentSize.Height ? DocumentSize.Width / A0Width : DocumentSize.Height / A0Width;
 		}
 
 		public float GetInitialScaleForZoom()
