@@ -389,11 +389,10 @@ namespace LannoDor.Core.ViewModels.Annotations
 				TextInfo = LannoDorMvxJsonConverter.Deserialize<TextInfo>(
 					LannoDorMvxJsonConverter.Serialize(source.TextInfo)) ?? new TextInfo();
 			}
-			else if (IsMeasure)
+			else if (IsMeasure && source.Measure != null)
 			{
-				// Assumes the source measure is set; a measure built without measure data would
-				// throw here.
-				Measure = new MeasureViewModel(this, source.Measure!.ToMeasureInfo());
+				// A measure built without measure data is copied without one, as it was loaded.
+				Measure = new MeasureViewModel(this, source.Measure.ToMeasureInfo());
 			}
 		}
 		public void RectifyDefaultAnnotationBehavior()
@@ -466,9 +465,9 @@ namespace LannoDor.Core.ViewModels.Annotations
 			{
 				annotation.Data = LannoDorMvxJsonConverter.Serialize(TextInfo);
 			}
-			else if (IsMeasure)
+			else if (IsMeasure && Measure != null)
 			{
-				annotation.Data = LannoDorMvxJsonConverter.Serialize(Measure!.ToMeasureInfo());
+				annotation.Data = LannoDorMvxJsonConverter.Serialize(Measure.ToMeasureInfo());
 			}
 			else if (HasFillBehavior)
 			{
@@ -1862,7 +1861,7 @@ namespace LannoDor.Core.ViewModels.Annotations
 		public bool IsIssue => AnnotationType == AnnotationType.Issue;
 		public bool IsWorkflowPin => AnnotationType == AnnotationType.WorkflowPin;
 		public bool IsMeasure => AnnotationType is AnnotationType.MeasureText or AnnotationType.MeasureLine or AnnotationType.MeasureFreeLine or AnnotationType.MeasureArea or AnnotationType.MeasureDepth;
-		public bool DisplayMeasure => IsMeasure && Measure!.CalibrationRatio > 0 && AnnotationService.CurrentCalibrationUnitType is not UnitType.Unknown;
+		public bool DisplayMeasure => IsMeasure && Measure != null && Measure.CalibrationRatio > 0 && AnnotationService.CurrentCalibrationUnitType is not UnitType.Unknown;
 		public bool HasMeasureBadges => IsMeasure && Measure != null && Measure.CalibrationRatio > 0 && AnnotationService.CurrentDisplayUnitType is not DisplayUnitType.MeasurementUnits;
 
 		public bool IsAreaMeasure => AnnotationType is AnnotationType.MeasureArea or AnnotationType.MeasureDepth;
