@@ -256,7 +256,7 @@ namespace LannoDor.Core.ViewModels.Viewer
             {
                 // Do runs lazily, so Permission is assigned only as ToArray enumerates the
                 // sequence; removing ToArray would skip the assignment.
-                var userIds = viewModels.Do(u => u.Permission = permission).Select(u => u.Id).ToArray();
+                var userIds = viewModels.Where(u => u.EditPermissionEnabled).Do(u => u.Permission = permission).Select(u => u.Id).ToArray();
                 _annotationService.AddOrUpdateUsersToSmartPathLayerPermission(_projectId, _layerId, _documentId, userIds, SharedLayerPermission.Read);
             }
             else
