@@ -248,6 +248,26 @@ namespace LannoDor.Tests
 			Assert.DoesNotContain(listed, i => i.IssueDetails.Description == "Paint chipped");
 		}
 
+		// An issue points at its document's first revision; the list shows it on the current revision.
+		[Fact]
+		public async Task AnIssueOnARevisedDocumentIsListedWithItsCurrentRevision()
+		{
+			var (_, issues) = await IssueListOpened();
+			var issue = new Issue
+			{
+				Id = Guid.NewGuid(), ProjectId = Service.CurrentProjectId, IsActive = true, Description = "Lintel cracked",
+				CategoryId = Service.IssueCategories.First(c => c.Title == "General").Id,
+				DocumentId = Guid.Parse("3c4d5e6f-7a8b-4c92-8db3-c4d5e6f7a8b9"), // Level 2, first revision
+			};
+			Assert.True((await Mvx.IoCProvider.Resolve<IIssueTrackingServiceClient>().CreateIssue(issue)).IsSuccessful);
+			await Service.SyncDownCurrentProject();
+
+			var rows = await Until(() => issues.Items?.ToArray() ?? [], r => r.Any(i => i.IssueDetails.Id == issue.Id));
+			var document = rows.First(i => i.IssueDetails.Id == issue.Id).IssueDetails.Document;
+			Assert.Equal("Level 2", document?.Name);
+			Assert.True(document.IsCurrentRevision);
+		}
+
 		// Syncing a second project keeps the priorities that the first project's sync stored.
 		[Fact]
 		public async Task SyncingAnotherProjectKeepsTheFirstProjectsPriorities()

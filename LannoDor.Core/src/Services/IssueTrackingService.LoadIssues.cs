@@ -215,7 +215,9 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 
                 if (issue.DocumentId != null)
                 {
-                    issueModel.Document = documents.FirstOrDefault(d => d.Id == issue.DocumentId);
+                    // The issue points at the document's first revision, so its current revision
+                    // is found by RevisionOf.
+                    issueModel.Document = documents.FirstOrDefault(d => d.Id == issue.DocumentId || d.RevisionOf == issue.DocumentId);
                 }
 
                 issues.Add(issueModel);
