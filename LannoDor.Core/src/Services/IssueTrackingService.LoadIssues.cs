@@ -65,12 +65,14 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         _loadIssuesDisposable.Disposable = cancelDisposable;
         var ct = cancelDisposable.Token;
         _activeLoadIssuesToken = ct;
+        var locked = false;
 
         try
         {
             // Only one load queries at a time. The wait observes the token, so a cancelled load
             // stops waiting instead of queueing behind the running one.
             await _queryIssuesLock.WaitAsync(ct);
+            locked = true;
             var issueCategoryRepo = await _userDb.GetRepository<IssueCategory>().ConfigureAwait(false);
             var issueTypeRepo = await _userDb.GetRepository<IssueType>().ConfigureAwait(false);
             var issueLocationRepo = await _userDb.GetRepository<IssueLocation>().ConfigureAwait(false);
@@ -250,9 +252,11 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
         {
             try
             {
+                // Only a load that took the lock releases it; one cancelled while waiting does not.
                 // Release sits in its own try with an empty catch, so any exception it throws is
                 // swallowed and the stopwatch is still stopped and the final timing logged.
-                _queryIssuesLock.Release();
+                if (locked)
+                    _queryIssuesLock.Release();
             }
             catch { }
             stopwatch.Stop();
