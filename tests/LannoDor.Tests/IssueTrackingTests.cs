@@ -248,6 +248,28 @@ namespace LannoDor.Tests
 			Assert.DoesNotContain(listed, i => i.IssueDetails.Description == "Paint chipped");
 		}
 
+		// A custom field's value changed on a new issue before it is saved is stored once, with the last value.
+		[Fact]
+		public async Task ACustomFieldValueChangedOnANewIssueIsStoredOnceWithTheLastValue()
+		{
+			var (setup, issues) = await IssueListOpened();
+			var detail = await IssueStarted(setup, issues, "General");
+			async Task ValuePicked(string value)
+			{
+				await Tap(detail.EditCustomFieldCommand, await Until(() => detail.CustomFields?.FirstOrDefault(f => f.Name == "Storey"), f => f != null));
+				var picker = await Screen<IssueSelectCustomFieldModalViewModel>(setup);
+				await Tap(picker.ItemSelected, picker.CustomValues.First(v => v.Title == value));
+				await Tap(picker.OkCommand);
+				await Until(() => detail.CustomFields.First(f => f.Name == "Storey").Value, v => v == value);
+			}
+			await ValuePicked("Ground floor");
+			await ValuePicked("First floor");
+			var row = await IssueSaved(issues, detail, "Beam notched");
+
+			var relation = Assert.Single((await Stored(row.IssueDetails, i => i != null)).FieldValueRelations);
+			Assert.Equal(Service.IssueCustomValues.Single(v => v.Title == "First floor").Id, relation.ValueId);
+		}
+
 		// An issue points at its document's first revision; the list shows it on the current revision.
 		[Fact]
 		public async Task AnIssueOnARevisedDocumentIsListedWithItsCurrentRevision()

@@ -139,8 +139,9 @@ public partial class IssueTrackingService : MvxNotifyPropertyChanged, IIssueTrac
 	    }
 
 	    Issue result;
+	    // A new issue already holds the relation, so it is replaced there, not added again.
 	    if (issue.Status == IssueStatus.New) {
-		    issue.FieldValueRelations = issue.FieldValueRelations.Safe().Concat(new[] { fieldValueRelation }).ToArray();
+		    issue.FieldValueRelations = issue.FieldValueRelations.Safe().Select(r => r.Id == fieldValueRelation.Id ? fieldValueRelation : r).ToArray();
 		    result = issue;
 	    } else {
 		    result = await SyncOrQueue(
