@@ -81,15 +81,17 @@ namespace LannoDor.Core.Services
             IssueCustomFields = new ObservableList<IssueCustomField>();
 
             // Each account change, after Trim, opens that account's user database and initializes
-            // its queue. SelectMany lets these async runs overlap when accounts change quickly.
+            // its queue. Concat runs them one after another in order, so the last account's
+            // database is the one left in _userDb when accounts change quickly.
             _accountService.GetAndObserveAccountChanged()
                 .Trim()
-                .SelectMany<Account, Unit>(async account =>
+                .Select(account => Observable.FromAsync(async () =>
                 {
                     _userDb = await _db.GetUserDatabase(account, true);
                     await SyncBackgroundActions(account);
                     return Unit.Default;
-                })
+                }))
+                .Concat()
                 .LogException()
                 .Subscribe();
 
