@@ -290,6 +290,21 @@ namespace LannoDor.Tests
 			Assert.True(document.IsCurrentRevision);
 		}
 
+		// The open comment screen follows an update of the issue that brings a comment made elsewhere.
+		[Fact]
+		public async Task TheCommentScreenShowsACommentThatAnUpdateOfTheIssueBrings()
+		{
+			var (setup, _, detail, issue) = await IssueOpened("Tile cracked");
+			await Tap(detail.ShowCommentsCommand);
+			var comments = await Screen<IssueCommentViewModel>(setup);
+			await Mvx.IoCProvider.Resolve<IIssueTrackingServiceClient>().AddIssueComment(issue.Project.Id, issue.Id, "Seen from the site office", DateTimeOffset.Now);
+
+			Assert.True(await Service.UpdateCurrentIssue(nameof(Issue.DueDate), new DateTimeOffset(DateTime.Today.AddDays(3).AddHours(12)), null));
+
+			var shown = await Until(() => comments.Comments.ToArray(), c => c.Any(x => x.Comment == "Seen from the site office"));
+			Assert.Contains(shown, c => c.Comment == "Seen from the site office");
+		}
+
 		// Syncing a second project keeps the priorities that the first project's sync stored.
 		[Fact]
 		public async Task SyncingAnotherProjectKeepsTheFirstProjectsPriorities()

@@ -75,11 +75,12 @@ namespace LannoDor.Core.ViewModels.IssueTracking.Modals
 
         private void Comments_CollectionChanged(NotifyCollectionChangedEventArgs e)
         {
-            // Events without new items, such as removals, leave Comments unchanged.
-            if (e.NewItems == null)
+            // Events without new items, such as removals, leave Comments unchanged. A reset carries
+            // none either: Comments is then refilled from the issue's whole comment collection.
+            if (e.NewItems == null && e.Action != NotifyCollectionChangedAction.Reset)
                 return;
 
-            var newComments = e.NewItems.Cast<Client.Entities.IssueTracking.IssueComment>().Select(c => ToViewModel(c));
+            var newComments = (e.NewItems?.Cast<Client.Entities.IssueTracking.IssueComment>() ?? IssueTrackingService.CurrentIssue.Comments).Select(c => ToViewModel(c));
 
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
