@@ -278,7 +278,7 @@ namespace LannoDor.Tests
 			var issue = new Issue
 			{
 				Id = Guid.NewGuid(), ProjectId = Service.CurrentProjectId, IsActive = true, Description = "Lintel cracked",
-				CategoryId = Service.IssueCategories.First(c => c.Title == "General").Id,
+				CategoryId = Service.IssueCategories.First(c => c.Title == "General").Id, PriorityId = Service.DefaultIssuePriority.Id,
 				DocumentId = Guid.Parse("3c4d5e6f-7a8b-4c92-8db3-c4d5e6f7a8b9"), // Level 2, first revision
 			};
 			Assert.True((await Mvx.IoCProvider.Resolve<IIssueTrackingServiceClient>().CreateIssue(issue)).IsSuccessful);
