@@ -44,8 +44,9 @@ namespace LannoDor.Tests
 		{
 			home.ShowMenu.Execute(null);
 			var menu = Assert.IsType<MenuViewModel>(await setup.Presenter.WaitFor<MenuViewModel>(Wait));
-			await Until(() => menu.MenuItems.ToArray().Any(i => i.Name == name));
-			var item = menu.MenuItems.ToArray().First(i => i.Name == name);
+			// The menu may rebuild its items meanwhile, so the item is taken when it is seen.
+			MenuItemViewModel item = null;
+			await Until(() => (item = menu.MenuItems.ToArray().FirstOrDefault(i => i.Name == name)) != null);
 			item.Command.Execute(item.CommmandParameter);
 			return Assert.IsType<T>(await setup.Presenter.WaitFor<T>(Wait));
 		}
