@@ -3,6 +3,7 @@ using LannoDor.Client.Entities;
 using LannoDor.Core.Interfaces;
 using LannoDor.Core.ViewModels.Browse;
 using LannoDor.Core.ViewModels.Favorites;
+using LannoDor.Platform;
 using MvvmCross;
 using Xunit;
 using static LannoDor.Tests.StartTests;
@@ -38,22 +39,29 @@ namespace LannoDor.Tests
 			Assert.Equal(new[] { "Architecture" }, favorite.Items.Select(i => i.GetName()));
 		}
 
-		[Fact]
-		public async Task AFavoriteSharedWithAUserIsStoredOnTheServerWithThatUser()
+		// A new favorite of the project, shared from the favorites list: the screen of users to share it with.
+		private static async Task<(Setup, FolderViewModel, ManageSharedFavoritesViewModel, FavoritePermissionModel, SelectUsersForSharedFavoriteViewModel)> UsersToShareWith(string name)
 		{
 			var (setup, root) = await OpenFolder("Harbour Office Tower");
 			await Until(() => root.Items.Any());
-			await Mvx.IoCProvider.Resolve<IFavoriteService>().CreateFavorite("Handover", root.ProjectId);
+			await Mvx.IoCProvider.Resolve<IFavoriteService>().CreateFavorite(name, root.ProjectId);
 			root.NavigationMenuViewModel.FavoritesCommand.Execute(null);
 			var favorites = Assert.IsType<FavoritesViewModel>(await setup.Presenter.WaitFor<FavoritesViewModel>(Wait));
-			await Until(() => favorites.Items.Any(f => f.Name == "Handover"));
+			await Until(() => favorites.Items.Any(f => f.Name == name));
 
-			favorites.ShareFavoriteCommand.Execute(favorites.Items.First(f => f.Name == "Handover"));
+			favorites.ShareFavoriteCommand.Execute(favorites.Items.First(f => f.Name == name));
 			var manage = Assert.IsType<ManageSharedFavoritesViewModel>(await setup.Presenter.WaitFor<ManageSharedFavoritesViewModel>(Wait));
 			await Until(() => manage.SelectablePermissions.Any(p => p.Selected));
 			var shared = manage.SelectablePermissions.First(p => p.Permission == FavoritePermission.Shared);
 			manage.PermissionSelectedCommand.Execute(shared);
 			var users = Assert.IsType<SelectUsersForSharedFavoriteViewModel>(await setup.Presenter.WaitFor<SelectUsersForSharedFavoriteViewModel>(Wait));
+			return (setup, root, manage, shared, users);
+		}
+
+		[Fact]
+		public async Task AFavoriteSharedWithAUserIsStoredOnTheServerWithThatUser()
+		{
+			var (setup, root, manage, shared, users) = await UsersToShareWith("Handover");
 			await Until(() => users.Users.Any(u => u.Email == "olli@example.com"));
 			var olli = users.Users.First(u => u.Email == "olli@example.com").Id;
 			users.ItemSelectedCommand.Execute(users.Users.First(u => u.Id == olli));
@@ -71,17 +79,7 @@ namespace LannoDor.Tests
 		[Fact]
 		public async Task ANameTypedWhileTheUsersToShareWithLoadNarrowsTheListOnceLoaded()
 		{
-			var (setup, root) = await OpenFolder("Harbour Office Tower");
-			await Until(() => root.Items.Any());
-			await Mvx.IoCProvider.Resolve<IFavoriteService>().CreateFavorite("Snagging", root.ProjectId);
-			root.NavigationMenuViewModel.FavoritesCommand.Execute(null);
-			var favorites = Assert.IsType<FavoritesViewModel>(await setup.Presenter.WaitFor<FavoritesViewModel>(Wait));
-			await Until(() => favorites.Items.Any(f => f.Name == "Snagging"));
-			favorites.ShareFavoriteCommand.Execute(favorites.Items.First(f => f.Name == "Snagging"));
-			var manage = Assert.IsType<ManageSharedFavoritesViewModel>(await setup.Presenter.WaitFor<ManageSharedFavoritesViewModel>(Wait));
-			await Until(() => manage.SelectablePermissions.Any(p => p.Selected));
-			manage.PermissionSelectedCommand.Execute(manage.SelectablePermissions.First(p => p.Permission == FavoritePermission.Shared));
-			var users = Assert.IsType<SelectUsersForSharedFavoriteViewModel>(await setup.Presenter.WaitFor<SelectUsersForSharedFavoriteViewModel>(Wait));
+			var (_, _, _, _, users) = await UsersToShareWith("Snagging");
 
 			users.SearchQuery = "Bob";
 			await users.InitializeTask;
