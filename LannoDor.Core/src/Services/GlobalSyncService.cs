@@ -651,11 +651,9 @@ namespace LannoDor.Core.Services
                 _globalSyncStatusSubject.OnNext(await InnerInitStatus(projectId, _connectivityService.IsConnected));
             }
             
-            // The current state was settled by the check above, so it is skipped here; every later
-            // connectivity change publishes a fresh Completed or Offline status for this project.
+            // The current state was settled by the check above; every later connectivity change
+            // publishes a fresh Completed or Offline status for this project.
             _connectivityService.ObserveIsConnected()
-                .StartWith(_connectivityService.IsConnected)
-                .Skip(1)
                 .SelectMany(async isConnected => await InnerInitStatus(projectId, isConnected))
                 .Subscribe(status => _globalSyncStatusSubject.OnNext(status)).DisposeWith(_isConnectedSyncStatusSubscription);
         }
