@@ -223,12 +223,9 @@ public class WorkflowDetailViewModel : BaseViewModel<WorkflowNavModel>, IAddPhot
 
     private void ApplyFilters()
     {
-        // FilterText narrows the list that RefreshItems precomputed to the entries whose user,
-        // field, action or values contain it, ignoring case.
-        FilteredHistoryItems = string.IsNullOrEmpty(FilterText)
-            ? FilteredWorkflowsHistoryUsingFilter
-            : FilteredWorkflowsHistoryUsingFilter.Where(h => new[] { h.User?.FullName, h.FieldName, h.ActionName, h.FormattedFrom, h.FormattedTo, h.ComplexTypeFrom?.Name, h.ComplexTypeTo?.Name }
-                .Any(t => t?.Contains(FilterText, StringComparison.OrdinalIgnoreCase) == true)).ToArray();
+        // FilterText narrows the list that RefreshItems precomputed, as the workflows list's search
+        // narrows the workflows.
+        FilteredHistoryItems = FilteredWorkflowsHistoryUsingFilter.FilterBySearchPatterns(FilterText);
         RaiseFilterPropertyChanged();
     }
 

@@ -4,6 +4,7 @@ using LannoDor.Client.Entities.DailyReport;
 using LannoDor.Client.Entities.Workflow;
 using LannoDor.Client.Entities.Workflow.History;
 using LannoDor.Client.Helpers;
+using LannoDor.Client.Interfaces;
 using LannoDor.Core.Converters;
 using LannoDor.Core.Enums.Documents;
 using LannoDor.Core.ViewModels.Browse;
@@ -17,7 +18,7 @@ namespace LannoDor.Core.ViewModels.Workflows.Entities;
 /// One row of a workflow's change history, turning raw From/To strings into dates, costs, day
 /// counts or status and priority pills.
 /// </summary>
-public class HistoryItemViewModel : ItemViewModel
+public class HistoryItemViewModel : ItemViewModel, ISearchableItem
 {
     private readonly WorkflowHistory _source;
     private readonly DateConverter _dateConverter;
@@ -112,6 +113,8 @@ public class HistoryItemViewModel : ItemViewModel
     public string ActionName => IsNumberCreated ? Localize("HistoryAction_Created") : Localize($"{nameof(HistoryAction)}_{ActionType}");
     public string FormattedFrom => FormatValue(From);
     public string FormattedTo => FormatValue(To);
+    /// <summary> What the history search matches: the user, field, action and the values. </summary>
+    public string[] SearchableText => new[] { User?.FullName, FieldName, ActionName, FormattedFrom, FormattedTo, ComplexTypeFrom?.Name, ComplexTypeTo?.Name };
 
     /// <summary>
     /// A created entry has no old value and a removed one no new value, so those pills and values
